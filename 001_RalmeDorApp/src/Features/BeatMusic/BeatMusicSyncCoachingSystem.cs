@@ -1,0 +1,22 @@
+using RalmeDor.App.Features.MediaEvidence.Pose;
+
+namespace RalmeDor.App.Features.BeatMusic;
+
+/// <summary>
+/// The default value is MatchedSync, not Mismatch.
+/// </summary>
+internal enum BeatMusicChoreographySyncMode
+{
+    MatchedSync,
+    HalfTimeSync,
+    LooseSync,
+    Mismatch
+}
+
+internal enum BeatMusicHighlightEditStrategy
+{
+    CleanSequence,
+    SmoothMotion,
+    HitMoveMontage,
+    DropImpact
+}

@@ -1,0 +1,52 @@
+using RalmeDor.App.Features.Story.Director;
+using RalmeDor.App.Features.Story.Validation;
+using RalmeDor.App.ObdemexCanvas.Motion;
+using RalmeDor.App.Story.Animatics;
+using RalmeDor.Core.Obdemex.Models.Animatics;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
+
+namespace RalmeDor.App.Features.SceneDirector.DirectorPolish;
+
+public enum SceneDirectorCommandChipTone
+{
+    Neutral,
+    Good,
+    Warning,
+    Strong
+}
+
+public enum SceneDirectorDirectorGuidanceTone
+{
+    Neutral,
+    Ready,
+    Try,
+    Warning
+}
+
+/// <summary>
+/// Roles are declared in script order, from Hook to Cta; Unknown is the default value.
+/// </summary>
+public enum SceneDirectorScriptBeatRole
+{
+    Unknown,
+    Hook,
+    Setup,
+    Build,
+    Escalation,
+    Reveal,
+    Payoff,
+    Cta
+}
+
+/// <summary>
+/// Ready is the last member and Empty the default, so an unset health level reads as Empty.
+/// </summary>
+public enum SceneDirectorShotHealthLevel
+{
+    Empty,
+    NeedsFocus,
+    NeedsImpact,
+    CaptionRisk,
+    Busy,
+    Ready
+}

@@ -1,0 +1,32 @@
+using RalmeDor.App.Features.Story.Detection;
+using RalmeDor.Core.Obdemex.Models.Animatics;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
+
+namespace RalmeDor.App.Features.SceneDirector.LookAudition;
+
+public enum SceneDirectorLookAuditionMode
+{
+    TargetLooks,
+    Transitions,
+    FullSceneLooks,
+    Favorites
+}
+
+public enum SceneDirectorLookPreviewMode
+{
+    Auto,
+    WholeScene,
+    SelectedTarget
+}
+
+/// <summary>
+/// Only the member names are shown here; Demo is the default value.
+/// </summary>
+public enum SceneDirectorLookPreviewTrustKind
+{
+    Demo,
+    SimulatedEffect,
+    TargetSimulatedEffect,
+    VideoFallback,
+    Loading
+}

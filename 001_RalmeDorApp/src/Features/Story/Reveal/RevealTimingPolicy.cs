@@ -1,0 +1,26 @@
+using RalmeDor.Core.Obdemex.Models.Animatics;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
+using RalmeDor.Core.Narration.WordTiming;
+
+namespace RalmeDor.App.Features.Story.Reveal;
+
+public enum StoryImageRole
+{
+    Unknown,
+    HookSetup,
+    Escalation,
+    Payoff
+}
+
+/// <summary>
+/// Reveal states go from Hidden to Locked in declaration order.
+/// </summary>
+public enum RevealState
+{
+    Hidden,
+    Hinted,
+    Partial,
+    Dominant,
+    Full,
+    Locked
+}

@@ -1,0 +1,37 @@
+using RalmeDor.App.Features.SceneDirector.Workspace;
+using RalmeDor.App.Services.Story;
+using RalmeDor.App.ObdemexCanvas.Views.SceneDirector;
+using RalmeDor.Core.Obdemex.Models.Animatics;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
+
+namespace RalmeDor.App.Features.Story.Validation;
+
+/// <summary>
+/// Unknown is the default value.
+/// </summary>
+public enum VideoStoryGoldenCaseCategory
+{
+    Unknown,
+    HorrorMirror,
+    HauntedHallway,
+    LampOrNeonFlicker,
+    OceanOrReflection,
+    TempleOrAura,
+    ApocalypseDustSmoke,
+    CreatureFace,
+    NonFaceObject,
+    ScriptOnly,
+    WeakSourceGuarded
+}
+
+/// <summary>
+/// Gates run from least to most ready, ending with ProductionCandidate.
+/// </summary>
+public enum VideoStoryReleaseGateCategory
+{
+    InternalBuildOnly,
+    InternalAlphaReady,
+    ExternalAlphaReady,
+    BetaCandidate,
+    ProductionCandidate
+}

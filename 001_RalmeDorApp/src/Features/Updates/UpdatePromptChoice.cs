@@ -1,0 +1,8 @@
+namespace RalmeDor.App.Features.Updates;
+
+public enum UpdatePromptChoice
+{
+    Later,
+    Download,
+    Changelog
+}

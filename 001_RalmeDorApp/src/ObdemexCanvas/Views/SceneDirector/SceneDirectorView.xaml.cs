@@ -1,0 +1,7 @@
+using System.Windows.Controls;
+
+namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector;
+
+public partial class SceneDirectorView : UserControl
+{
+}

@@ -1,0 +1,8 @@
+namespace RalmeDor.App.Selection;
+
+/// <summary>
+/// Holds no state or members.
+/// </summary>
+internal class RenderMarkState
+{
+}

@@ -1,0 +1,8 @@
+namespace RalmeDor.App.Selection;
+
+/// <summary>
+/// Holds no members.
+/// </summary>
+internal class SelectionEvents
+{
+}

@@ -1,0 +1,9 @@
+namespace RalmeDor.App.Views.Components.HUD
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class ObdemexToast
+    {
+    }
+}

@@ -1,0 +1,15 @@
+namespace RalmeDor.Core.Obdemex.Enums
+{
+    /// <summary>
+    /// The narrative role of one story line.
+    /// </summary>
+    public enum VideoStoryLineRole
+    {
+        Line,
+        Hook,
+        Context,
+        Escalation,
+        Reveal,
+        OpenLoop
+    }
+}

@@ -1,0 +1,12 @@
+namespace RalmeDor.Core.Obdemex.Enums
+{
+    /// <summary>
+    /// How a clip fills its slot when its length differs from it.
+    /// </summary>
+    public enum VideoStoryLoopMode
+    {
+        Loop,
+        Trim,
+        FreezeLastFrame
+    }
+}

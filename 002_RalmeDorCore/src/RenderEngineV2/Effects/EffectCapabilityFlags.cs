@@ -1,0 +1,28 @@
+using System;
+using RalmeDor.Core.RenderEngineV2.Frames;
+using RalmeDor.Core.RenderEngineV2.Jobs;
+
+namespace RalmeDor.Core.RenderEngineV2.Effects;
+
+/// <summary>
+/// Each capability is a single bit, so combine them with |. The highest bit used is 1 &lt;&lt; 12,
+/// which is 4096, so a new flag starts at 1 &lt;&lt; 13.
+/// </summary>
+[Flags]
+public enum EffectCapabilityFlags
+{
+    None = 0,
+    Visual = 1 << 0,
+    VideoMotion = 1 << 1,
+    SupportTextures = 1 << 2,
+    Targets = 1 << 3,
+    QualityPolicy = 1 << 4,
+    AtmosphereVolume = 1 << 5,
+    SourcePreserving = 1 << 6,
+    AudioTiming = 1 << 7,
+    DualSourceTransition = 1 << 8,
+    MobileSafe = 1 << 9,
+    TabletSafe = 1 << 10,
+    ShaderDataContext = 1 << 11,
+    ProtectionTexture = 1 << 12
+}
