@@ -379,7 +379,7 @@ public partial class AppRenderEngineConnector
             {
                 SourcePath = rawPath,
                 Category = StoryMediaCategory.LoopingVideo1,
-                MediaType = StoryMediaType.VideoClip,
+                SourceType = StoryMediaSourceType.VideoClip,
                 LoopMode = VideoStoryLoopMode.None,
                 DisplayName = Path.GetFileNameWithoutExtension(rawPath),
                 OrderIndex = results.Count,

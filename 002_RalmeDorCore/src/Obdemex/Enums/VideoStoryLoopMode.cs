@@ -7,6 +7,8 @@ namespace RalmeDor.Core.Obdemex.Enums
     {
         Loop,
         Trim,
-        FreezeLastFrame
+        FreezeLastFrame,
+        Off,
+        None = Off
     }
 }

@@ -1,8 +1,5 @@
 using System;
 using System.Text.Json.Serialization;
-using RalmeDor.Core.Obdemex.Infrastructure;
-using RalmeDor.Core.Obdemex.Models.PostProduction;
-using RalmeDor.Core.Obdemex.Models.PostProduction.TransferSpeed;
 using RalmeDor.Core.Obdemex.Models.Ranking;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.VideoStory;

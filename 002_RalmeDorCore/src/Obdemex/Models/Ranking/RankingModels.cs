@@ -1,10 +1,6 @@
 using System.IO;
 using System.Text.Json.Serialization;
 using RalmeDor.Core.Infrastructure;
-using RalmeDor.Core.Obdemex.Models.MotionLab;
-using RalmeDor.Core.Obdemex.Models.PostProduction;
-using RalmeDor.Core.Obdemex.Models.PostProduction.AmbientAura;
-using RalmeDor.Core.Obdemex.Models.PostProduction.TransferSpeed;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.Core.Obdemex.Models.Ranking;

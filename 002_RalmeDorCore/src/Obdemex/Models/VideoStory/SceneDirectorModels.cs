@@ -28,6 +28,12 @@ public sealed class StoryMediaUnit
     public bool IsRenderable { get; set; }
     public int? ClipIndex { get; set; }
     public int? StillIndex { get; set; }
+    public StoryMediaCategory Category { get; set; }
+    public bool IsEnabled { get; set; } = true;
+    public bool IsHiddenFromManagement { get; set; }
+    public bool IsUserHidden { get; set; }
+    public bool UseAsPrimaryCandidate { get; set; }
+    public bool AllowAutoUse { get; set; }
 
     public bool IsStillImage => SourceType == StoryMediaSourceType.StillImage;
     public bool IsVideoClip => SourceType == StoryMediaSourceType.VideoClip;
@@ -43,6 +49,7 @@ public sealed class StoryMediaUnit
                 return SegmentEndSeconds - SegmentStartSeconds;
             return SourceDurationSeconds > 0 ? SourceDurationSeconds : 0;
         }
+        set => SourceDurationSeconds = value;
     }
 
     public bool HasExistingSourcePath()
@@ -87,6 +94,7 @@ public sealed class StoryMediaUnit
                 return "Story Media";
             }
         }
+        set => Label = value;
     }
 }
 

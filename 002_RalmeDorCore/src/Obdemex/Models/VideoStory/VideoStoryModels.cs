@@ -1,7 +1,5 @@
-using RalmeDor.Core.Obdemex.Models.PostProduction;
 using RalmeDor.Core.Obdemex.Models.Ranking;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.Core.Obdemex.Models.PostProduction.TransferSpeed;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 
 namespace RalmeDor.Core.Obdemex.Models.VideoStory;
