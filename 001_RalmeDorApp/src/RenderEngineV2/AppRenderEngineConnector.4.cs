@@ -53,14 +53,14 @@ namespace RalmeDor.App.RenderEngineV2
                 // entirely and only a warning is logged; the clip then gets at most its JSON
                 // parameters.
                 if (hookAuthorityActive &&
-                    clip.EffectTimingMode == VideoStoryEffectTimingMode.Beat3)
+                    clip.EffectTimingMode == VideoStoryEffectTimingMode.Beat3Window)
                 {
                     Serilog.Log.Warning(
                         "[VS_FX_BEAT_WINDOW_BLOCKED] Clip={Clip} TimingMode={TimingMode} Fix=Do not derive clip windows from Beat3 when HookExecutionPlan is the active render owner.",
                         clip.DisplayName,
                         clip.EffectTimingMode);
                 }
-                else if (clip.EffectTimingMode == VideoStoryEffectTimingMode.Beat3)
+                else if (clip.EffectTimingMode == VideoStoryEffectTimingMode.Beat3Window)
                 {
                     if (story.Beat3StartSeconds.HasValue && story.StoryEndSeconds > 0.01)
                     {

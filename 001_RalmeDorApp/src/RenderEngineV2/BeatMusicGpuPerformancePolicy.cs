@@ -20,7 +20,7 @@ internal static class BeatMusicGpuPerformancePolicy
 
         // A card counts as Beat either by its Kind or by carrying BeatMusic data, so a card of
         // another kind with BeatMusic still gets the Beat contract.
-        bool isBeatCard = card.Kind == ObdemexCardKind.Beat || card.BeatMusic is not null;
+        bool isBeatCard = card.Kind == ObdemexCardKind.BeatMusic || card.BeatMusic is not null;
         // SD is detected from either the card or the job, so a job tagged SD is handled even when
         // the card kind differs.
         bool isSdCard = card.Kind == ObdemexCardKind.Sd ||

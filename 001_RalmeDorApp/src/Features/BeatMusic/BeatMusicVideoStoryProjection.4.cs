@@ -222,7 +222,7 @@ internal static partial class BeatMusicVideoStoryProjection
                     TargetDurationSeconds = Math.Max(0.35, slot.DurationSeconds),
                     PlaybackSpeed = 1,
                     UseOriginalAudio = false,
-                    LoopMode = VideoStoryLoopMode.NoLoop,
+                    LoopMode = VideoStoryLoopMode.None,
                     EffectId = null
                 });
             }

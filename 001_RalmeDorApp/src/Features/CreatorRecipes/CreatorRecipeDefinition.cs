@@ -26,7 +26,7 @@ public sealed class CreatorRecipeDefinition
     public string NextStepHint { get; init; } = string.Empty;
     public string ConfidenceLabel { get; init; } = "High fit";
     public string MotionLabel { get; init; } = string.Empty;
-    public RalmeDor.Core.Obdemex.Models.VideoStory.SceneDirectorBaseMotionMode BaseMotionMode { get; init; } = RalmeDor.Core.Obdemex.Models.VideoStory.SceneDirectorBaseMotionMode.CinematicFlow;
+    public RalmeDor.Core.Obdemex.Models.VideoStory.SceneDirectorBaseMotionMode BaseMotionMode { get; init; } = RalmeDor.Core.Obdemex.Models.VideoStory.SceneDirectorBaseMotionMode.Cinematic;
     public string CaptionStyleKey { get; init; } = "clean_white";
     public string CaptionLabel { get; init; } = "Clean captions";
     public string NarrationPresetKey { get; init; } = string.Empty;

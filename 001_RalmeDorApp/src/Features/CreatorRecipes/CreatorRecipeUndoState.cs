@@ -48,7 +48,7 @@ public sealed class CreatorRecipeUndoState
     /// Init-only, so a snapshot cannot be edited after it is taken; an undo restores exactly what
     /// was captured.
     /// </summary>
-    public SceneDirectorBaseMotionMode PreviousBaseMotionMode { get; init; } = SceneDirectorBaseMotionMode.SmoothMotionV1;
+    public SceneDirectorBaseMotionMode PreviousBaseMotionMode { get; init; } = SceneDirectorBaseMotionMode.Smooth;
     public bool PreviousFinalBaseMotionEnabled { get; init; } = true;
     public string PreviousBeat1EffectId { get; init; } = string.Empty;
     public string PreviousBeat2EffectId { get; init; } = string.Empty;

@@ -82,7 +82,7 @@ public static class RankingAssetInspector
         {
             // Local clips read "Clip" whether or not the file exists. Only YouTube clips read
             // "URL".
-            if (slot.SourceType == RankingSourceType.LocalFile && File.Exists(slot.SourcePathOrUrl))
+            if (slot.SourceType == RankingSourceType.File && File.Exists(slot.SourcePathOrUrl))
             {
                 slot.AssetBadgeText = "Clip";
             }
@@ -112,7 +112,7 @@ public static class RankingAssetInspector
         NormalizeSlot(slot);
         // An existing local file becomes Ready whatever its media kind, and any earlier error is
         // cleared. A YouTube slot with a URL waits, and everything else is marked Missing.
-        if (slot.SourceType == RankingSourceType.LocalFile && File.Exists(slot.SourcePathOrUrl))
+        if (slot.SourceType == RankingSourceType.File && File.Exists(slot.SourcePathOrUrl))
         {
             slot.State = RankingSlot.RankingSlotState.Ready;
             slot.LastErrorCode = null;
@@ -122,7 +122,7 @@ public static class RankingAssetInspector
 
         if (slot.SourceType == RankingSourceType.Youtube && !string.IsNullOrWhiteSpace(slot.SourcePathOrUrl))
         {
-            slot.State = RankingSlot.RankingSlotState.Waiting;
+            slot.State = RankingSlot.RankingSlotState.Pending;
             return;
         }
 
@@ -167,10 +167,10 @@ public static class RankingAssetInspector
         return slot.State switch
         {
             RankingSlot.RankingSlotState.Missing => "Missing asset",
-            RankingSlot.RankingSlotState.Waiting => "Waiting",
+            RankingSlot.RankingSlotState.Pending => "Waiting",
             RankingSlot.RankingSlotState.Downloading => "Downloading",
             RankingSlot.RankingSlotState.Ready => "Ready",
-            RankingSlot.RankingSlotState.Error => "Error",
+            RankingSlot.RankingSlotState.Failed => "Error",
             RankingSlot.RankingSlotState.Cancelled => "Cancelled",
             _ => slot.State.ToString()
         };

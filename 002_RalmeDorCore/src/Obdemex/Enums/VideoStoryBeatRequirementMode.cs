@@ -7,6 +7,8 @@ namespace RalmeDor.Core.Obdemex.Enums
     {
         AllThree,
         Beat1And2,
-        Beat1And3
+        Beat1And3,
+        AllowFallback,
+        Auto
     }
 }

@@ -10,6 +10,14 @@ namespace RalmeDor.Core.Obdemex.Enums
         Context,
         Escalation,
         Reveal,
-        OpenLoop
+        OpenLoop,
+        Body,
+        Point,
+        Setup,
+        Support,
+        FactHook,
+        Explanation,
+        Danger,
+        Risk
     }
 }

@@ -9,6 +9,9 @@ namespace RalmeDor.Core.Obdemex.Enums
         Trim,
         FreezeLastFrame,
         Off,
-        None = Off
+        None = Off,
+        Once,
+        AutoPlay,
+        Safe
     }
 }

@@ -8,7 +8,18 @@ public enum ObdemexCardKind
     Standard = 0,
     Ranking = 1,
     VideoStory = 2,
-    BeatMusic = 3
+    BeatMusic = 3,
+    Video = 4,
+    Audio = 5,
+    Facts = 6,
+    Text = 7,
+    RankingBox = 8,
+    ProgressBar = 9,
+    AudioVolume = 10,
+    VideoVolume = 11,
+    Slide = 12,
+    Sd = 13,
+    SilentPlayer = 14
 }
 
 /// <summary>

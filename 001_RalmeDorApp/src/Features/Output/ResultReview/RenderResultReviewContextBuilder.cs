@@ -147,8 +147,8 @@ public sealed class RenderResultReviewContextBuilder
     {
         return kind switch
         {
-            ObdemexCardKind.Story => RenderResultReviewCardKind.StoryCard,
-            ObdemexCardKind.Beat => RenderResultReviewCardKind.BeatCard,
+            ObdemexCardKind.VideoStory => RenderResultReviewCardKind.StoryCard,
+            ObdemexCardKind.BeatMusic => RenderResultReviewCardKind.BeatCard,
             ObdemexCardKind.Ranking => RenderResultReviewCardKind.RankingCard,
             ObdemexCardKind.Standard => RenderResultReviewCardKind.StandardCard,
             _ => RenderResultReviewCardKind.Unknown

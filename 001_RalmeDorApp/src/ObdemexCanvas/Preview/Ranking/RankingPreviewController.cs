@@ -289,7 +289,7 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.Ranking
             if (slot is null)
                 throw new InvalidOperationException($"[RC_SEEK_FAILED] No slot found for rank {seg.Segment.RankNumber}.");
             // Si el segmento es Still, no se prepara un frame de video.
-            if (seg.Segment.MediaKind == RankingMediaKind.Still) // [RC_STILL_SEEK]
+            if (seg.Segment.MediaKind == RankingMediaKind.Image) // [RC_STILL_SEEK]
             {
                 // Ruta absoluta de la imagen actual.
                 var stillPath = slot.SourcePathOrUrl;
@@ -592,7 +592,7 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.Ranking
                     SlotStarted?.Invoke(slot);
 
                     // Still: no hay playback, solo mostramos una imagen estática durante la duración del segmento.
-                    if (seg.Segment.MediaKind == RankingMediaKind.Still)
+                    if (seg.Segment.MediaKind == RankingMediaKind.Image)
                     {
                         _currentStillSegment = seg; // [RC_STILL]
                         _currentStillSegmentStartedUtc = DateTime.UtcNow; // [RC_STILL]

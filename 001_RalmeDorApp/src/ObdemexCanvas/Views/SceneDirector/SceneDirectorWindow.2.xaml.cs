@@ -54,7 +54,7 @@ public partial class SceneDirectorWindow
             // Base preview is ensured when a motion mode is requested, the preview is stale, a
             // path exists, or the committed snapshot says it was fresh.
             var shouldAutoEnsureBasePreview = !isRawVideoSource
-                && (requestedBaseMotionMode != SceneDirectorBaseMotionMode.None
+                && (requestedBaseMotionMode != SceneDirectorBaseMotionMode.Off
                     || !_story.SceneDirectorBasePreviewFresh
                     || !string.IsNullOrWhiteSpace(_story.SceneDirectorBasePreviewPath)
                     || _story.SceneDirectorCommittedSnapshot?.BasePreviewFresh == true);

@@ -45,7 +45,7 @@ public static class RankingFfmpegCommandBuilder
                     path);
 
             // Still images must be looped with a fixed duration.
-            if (seg.MediaKind == RankingMediaKind.Still)
+            if (seg.MediaKind == RankingMediaKind.Image)
             {
                 sb.Append("-loop 1 ")
                   .Append("-t ").Append(seg.DurationSeconds.ToString("0.###", CultureInfo.InvariantCulture))
@@ -95,7 +95,7 @@ public static class RankingFfmpegCommandBuilder
         {
             var seg = plan.Segments[i].Segment;
 
-            if (seg.MediaKind == RankingMediaKind.Still)
+            if (seg.MediaKind == RankingMediaKind.Image)
             {
                 // Zoompan needs a frame count; at least 2 frames are kept so a very short still
                 // still yields output. 1.5 s at 30 fps gives 45 frames.

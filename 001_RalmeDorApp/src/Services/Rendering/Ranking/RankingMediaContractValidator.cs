@@ -46,7 +46,7 @@ public static class RankingMediaContractValidator
             }
 
             // A still of zero length would give FFmpeg an input looped for no duration.
-            if (seg.MediaKind == RankingMediaKind.Still &&
+            if (seg.MediaKind == RankingMediaKind.Image &&
                 seg.DurationSeconds <= 0d)
             {
                 throw new InvalidOperationException(

@@ -25,7 +25,7 @@ public sealed class RankingRenderSegment
         string sourcePath,
         double trimStartSeconds,
         double trimEndSeconds,
-        RankingMediaKind mediaKind = RankingMediaKind.VideoClip)
+        RankingMediaKind mediaKind = RankingMediaKind.Video)
     {
         RankNumber = rankNumber;
         // A null path throws here; an empty string is accepted.

@@ -23,7 +23,9 @@ public enum RankingMediaKind
     Unknown = 0,
     Auto = 1,
     Image = 2,
-    Video = 3
+    Video = 3,
+    StagedClip = 4,
+    Unsupported = 5
 }
 
 /// <summary>
@@ -32,7 +34,9 @@ public enum RankingMediaKind
 public enum RankingSourceType
 {
     Url = 0,
-    File = 1
+    File = 1,
+    Youtube = 2,
+    GeneratedImage = 3
 }
 
 /// <summary>

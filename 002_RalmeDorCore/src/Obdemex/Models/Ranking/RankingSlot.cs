@@ -18,7 +18,9 @@ public class RankingSlot
         Downloading,
         Ready,
         Failed,
-        Cancelled
+        Cancelled,
+        Missing,
+        UsingGeneratedImage
     }
 
     public int RankNumber { get; set; }

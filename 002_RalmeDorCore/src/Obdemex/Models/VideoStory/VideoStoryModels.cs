@@ -12,7 +12,8 @@ public enum StoryMediaSourceType
 {
     Unknown = 0,
     StillImage = 1,
-    VideoClip = 2
+    VideoClip = 2,
+    PassThroughVideo = 3
 }
 
 /// <summary>
@@ -24,5 +25,12 @@ public enum SceneDirectorBaseMotionMode
     Smooth = 1,
     Cinematic = 2,
     MaxImpact = 3,
-    DeepMotion = 4
+    DeepMotion = 4,
+    OriginalVideo = 5,
+    MotionLab = 6,
+    CompiledPlan = 7,
+    Director = 8,
+    Global = 9,
+    Scene = 10,
+    Return = 11
 }
