@@ -212,7 +212,7 @@ namespace RalmeDor.App.RenderEngineV2
                     var tts = await TTSService.GenerateForSingleCardAsync(
                         ttsProc.DisplayText,
                         null,
-                        progress: new Progress<double>(p =>
+                        onProgress: new Progress<double>(p =>
                         {
                             try
                             {

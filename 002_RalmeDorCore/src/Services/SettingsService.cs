@@ -99,6 +99,7 @@ namespace RalmeDor.Core.Services
         public bool QuietModeEnabled { get; set; } = false;
         public bool QuietModePromptShown { get; set; } = false;
         public string ElevenLabsApiKey { get; set; } = string.Empty;
+        public string ElevenLabsApiBaseUrl { get; set; } = "https://api.elevenlabs.io";
         public string DefaultVoiceId { get; set; } = string.Empty;
         public string DefaultResolution { get; set; } = "1080x1920";
         public int Fps { get; set; } = 30;

@@ -8,7 +8,9 @@ public enum MediaEvidenceQuality
     Unknown = 0,
     Fallback = 1,
     Partial = 2,
-    Full = 3
+    Full = 3,
+    LocalSemanticOrVisualReal,
+    PartialReal
 }
 
 /// <summary>
@@ -19,7 +21,9 @@ public enum MediaEvidenceSourceKind
     Unknown = 0,
     Image = 1,
     Video = 2,
-    Audio = 3
+    Audio = 3,
+    ImageAnimated,
+    RealVideo
 }
 
 /// <summary>
@@ -55,7 +59,69 @@ public enum MediaTargetEvidenceKind
     Clap,
     Stomp,
     UserTap,
-    UserArea
+    UserArea,
+    ActionImpact,
+    AutoAesthetic,
+    BackgroundMotion,
+    BackgroundRegion,
+    BackgroundSafe,
+    BeatDance,
+    BeatDrop,
+    BeatPulse,
+    Body,
+    Character,
+    CharacterRegion,
+    ChoreographyEnergy,
+    ClapTiming,
+    ClothingRegion,
+    CoreArea,
+    DrawArea,
+    ExpressiveHand,
+    FaceEyes,
+    FaceMouth,
+    FeatureLine,
+    Fingertips,
+    FishBowl,
+    Floor,
+    FloorArea,
+    Footprints,
+    FullBody,
+    FullFrame,
+    GestureMotion,
+    Ground,
+    GroundLine,
+    HeadFace,
+    Horizon,
+    Jump,
+    KeyFrame,
+    Light,
+    LowFrequencyEnergy,
+    LyricProductionArea,
+    Monitor,
+    MotionCenter,
+    MouthCenter,
+    NoseTip,
+    Orb,
+    Performer,
+    PerformerDynamics,
+    Person,
+    Product,
+    ProductRegion,
+    PublicFocus,
+    Region,
+    SafeNegative,
+    Saliency,
+    Screen,
+    Shoulders,
+    Silhouette,
+    SubjectBody,
+    SubjectCore,
+    Tap,
+    TextMark,
+    Torso,
+    UpperBodyArea,
+    Window,
+    Wrist
 }
 
 /// <summary>
@@ -73,7 +139,27 @@ public enum MediaTargetEvidenceSourceKind
     AudioDrop,
     User,
     HeuristicFallback,
-    PoseKeypoint
+    PoseKeypoint,
+    Audio,
+    AudioEvidence,
+    Audit,
+    BeatDanceMoment,
+    FaceCandidate,
+    Fallback,
+    KeyframeFallback,
+    Motion,
+    MotionPeaks,
+    ObservedRuntime,
+    PersonBodyDetection,
+    ProductDetection,
+    Saliency,
+    SceneNarrativeFallback,
+    UserManual,
+    UserTag,
+    UserTarget,
+    VideoAction,
+    VisualRegion,
+    VisualStyle
 }
 
 /// <summary>

@@ -15,7 +15,8 @@ public enum SourceErrorCode
     ProbeFailed,
     UnsupportedFormat,
     Cancelled,
-    NotImplemented
+    NotImplemented,
+    None
 }
 
 public enum SourceRefKind
