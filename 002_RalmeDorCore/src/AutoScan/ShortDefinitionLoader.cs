@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using Serilog;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
-using RalmeDor.Core.Scripts;
 
 namespace RalmeDor.Core.AutoScan
 {
