@@ -37,7 +37,7 @@ public sealed class LicenseService
 
     private static readonly TimeSpan LocalTrialDuration = TimeSpan.FromHours(24);
     private static readonly TimeSpan DefaultGraceDuration = TimeSpan.FromMinutes(5);
-    private static readonly LicenseFeatures LocalTrialFeatures = LicenseFeatures.Render | LicenseFeatures.Export | LicenseFeatures.Tts;
+    private static readonly LicenseFeatures LocalTrialFeatures = LicenseFeatures.Render | LicenseFeatures.Export | LicenseFeatures.Tts | LicenseFeatures.SceneDirector | LicenseFeatures.BaseMotionBuilder | LicenseFeatures.RankingBatch | LicenseFeatures.RenderCard | LicenseFeatures.Upload | LicenseFeatures.YouTubeUpload | LicenseFeatures.PostTiming;
     /// <summary>
     /// A wall clock up to 2 minutes behind the last-seen time is still accepted, so small clock
     /// corrections do not lock the user out.
