@@ -116,10 +116,10 @@ namespace RalmeDor.Core.Obdemex.Models
                     double duration = slot.GetEffectiveDuration(dStill, dVideoFallback);
                     
                     segments.Add(new RankingSegment(
-                        rank: slot.RankNumber,
+                        rankNumber: slot.RankNumber,
                         sourcePath: slot.Source.Value,
-                        sourceInSeconds: 0,
-                        sourceOutSeconds: duration,
+                        trimStartSeconds: 0,
+                        trimEndSeconds: duration,
                         mediaKind: RankingMediaKind.Image
                     ));
                 }
@@ -137,10 +137,10 @@ namespace RalmeDor.Core.Obdemex.Models
                     double outPoint = slot.TrimEndSeconds == 0 ? inPoint + Math.Max(0.20, RankingHeader?.DefaultVideoFallbackDurationSeconds ?? 3.0) : slot.TrimEndSeconds;
                     
                     segments.Add(new RankingSegment(
-                        rank: slot.RankNumber,
+                        rankNumber: slot.RankNumber,
                         sourcePath: slot.Source.Value,
-                        sourceInSeconds: inPoint,
-                        sourceOutSeconds: outPoint,
+                        trimStartSeconds: inPoint,
+                        trimEndSeconds: outPoint,
                         mediaKind: RankingMediaKind.Video
                     ));
                 }
