@@ -258,12 +258,8 @@ public partial class VideoStoryCardData
             .Where(p => !string.IsNullOrWhiteSpace(p))
             .Select(p => p.Trim())
             .ToList();
-        OrderedStillImagePaths ??= new ObservableCollection<string>();
-        OrderedStillImagePaths.Clear();
-        foreach (var path in list)
-        {
-            OrderedStillImagePaths.Add(path);
-        }
+        // A new collection, so a render clone that shares the old one never changes the card.
+        OrderedStillImagePaths = new ObservableCollection<string>(list);
     }
 
     /// <summary>
@@ -300,12 +296,8 @@ public partial class VideoStoryCardData
             .Where(p => !string.IsNullOrWhiteSpace(p))
             .Select(p => p.Trim())
             .ToList();
-        OrderedPrimaryVideoPaths ??= new ObservableCollection<string>();
-        OrderedPrimaryVideoPaths.Clear();
-        foreach (var path in list)
-        {
-            OrderedPrimaryVideoPaths.Add(path);
-        }
+        // A new collection, so a render clone that shares the old one never changes the card.
+        OrderedPrimaryVideoPaths = new ObservableCollection<string>(list);
     }
 
     // ─── Raw video source ─────────────────────────────────────────────────
