@@ -103,7 +103,8 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         DoorAperture,
         CorridorCenter,
         ShadowEdge,
-        WaterSurface
+        WaterSurface,
+        None
     }
 
     /// <summary>
@@ -120,7 +121,8 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         SlowTransformationDread,
         EnvironmentalOmen,
         PayoffProtection,
-        RealityBreak
+        RealityBreak,
+        None
     }
 
     public enum HookActionKind

@@ -170,7 +170,7 @@ namespace RalmeDor.Core.Obdemex.HookEngine
             ApplyDeliveryPreset(plan, contract?.DeliveryContract, timing);
             ApplyNarrativeWindows(plan, context, timing, contract, analysis);
             HookTimingFusionAdvisor.ApplyNarrationTimingWindows(plan, context, timing, authority);
-            HookTimingFusionAdvisor.ApplyCinematicTimingFusion(plan, context, timing, contract, scores! , narrationWindows: null, authority: authority);
+            HookTimingFusionAdvisor.ApplyCinematicTimingFusion(plan, context, timing, contract, scores! , narrative: null, authority: authority);
             PromoteStandardTransitions(plan);
             // Hash the plan here so that AttachExecutionPlan finds PlanHash filled in and stamps
             // it as the execution plan's id. Line 153 replaces this value once the beats are

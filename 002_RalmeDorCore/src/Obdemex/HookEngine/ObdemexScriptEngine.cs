@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Serilog;
-using RalmeDor.Core.Obdemex.AI;
 using RalmeDor.Core.Obdemex.Models;
-using RalmeDor.Core.Obdemex.NarratorGlue;
 namespace RalmeDor.Core.Obdemex.HookEngine
 {
     /// <summary>

@@ -23,7 +23,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Convergence,
         ThresholdCrossing,
         PredatorReveal,
-        CosmicEscalation
+        CosmicEscalation,
+        Mystery,
+        WitnessEscalation
     }
 
     /// <summary>
@@ -75,7 +77,11 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         MicroPause,
         BreathPause,
         DramaticPause,
-        HardBreak
+        HardBreak,
+        DramaGap,
+        BeatWindow,
+        SoftBreath,
+        TightBreath
     }
 
     public enum StoryTimingUnitRole
@@ -88,7 +94,8 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Reveal,
         Payoff,
         Aftermath,
-        Cta
+        Cta,
+        None
     }
 
     public enum TimingConfidenceLevel

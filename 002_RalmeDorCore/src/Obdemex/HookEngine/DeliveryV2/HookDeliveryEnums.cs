@@ -26,7 +26,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
         ThresholdPull,
         PresenceDrift,
         ImpactHandoff,
-        PayoffStrike
+        PayoffStrike,
+        None,
+        PressureThenPayoff
     }
 
     public enum HookDeliveryPackId
@@ -39,7 +41,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
         PredatorApproachPack,
         AbyssPressurePack,
         PresenceShockPack,
-        ThresholdEntityPack
+        ThresholdEntityPack,
+        None,
+        B_EngagementSchedule
     }
 
     /// <summary>

@@ -19,7 +19,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine.Filmic
         PayoffReveal,
         TruthLock,
         Aftershock,
-        CTARelease
+        CTARelease,
+        AmbiguousAnomaly,
+        EerieWrongness
     }
 
     public enum FilmicTargetRegionKind
@@ -37,7 +39,8 @@ namespace RalmeDor.Core.Obdemex.HookEngine.Filmic
         PayoffRegion,
         ProtectedLateRevealRegion,
         ContrastHotspotRegion,
-        SilhouetteRegion
+        SilhouetteRegion,
+        None
     }
 
     /// <summary>
@@ -70,7 +73,8 @@ namespace RalmeDor.Core.Obdemex.HookEngine.Filmic
         VisualEcho,
         MirrorRelation,
         ShadowProgression,
-        ScaleConfirmation
+        ScaleConfirmation,
+        EscalatingReveal
     }
 
     public enum SceneArchetypeKind
@@ -102,7 +106,8 @@ namespace RalmeDor.Core.Obdemex.HookEngine.Filmic
         StoryMidImage,
         StoryEndImage,
         ImportedImage,
-        GeneratedPreview
+        GeneratedPreview,
+        VideoFrameSearch
     }
 
 }
