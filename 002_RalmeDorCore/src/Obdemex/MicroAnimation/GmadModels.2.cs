@@ -31,7 +31,8 @@ public enum GmadTargetKind
     CrackSurface,
     HornsOrSpikes,
     VeinsOrRoots,
-    EnvironmentSurface
+    EnvironmentSurface,
+    None = Unknown
 }
 
 /// <summary>

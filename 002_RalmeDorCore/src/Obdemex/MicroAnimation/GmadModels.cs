@@ -269,7 +269,7 @@ public static class GmadTimelineFactory
 public sealed class GmadExtractionResult
 {
     public List<GmadCue> Cues { get; set; } = new();
-    public GmadThemeProfile? Theme { get; set; }
+    public GmadThemeProfile Theme { get; set; }
     public double ThemeConfidence { get; set; }
     public GmadNarrativeTimeline Timeline { get; set; } = new();
     public List<string> Diagnostics { get; set; } = new();

@@ -64,7 +64,9 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
     {
         Weak,
         Medium,
-        Strong
+        Strong,
+        Major,
+        Minor
     }
 
     public enum GmadNarrativeZone

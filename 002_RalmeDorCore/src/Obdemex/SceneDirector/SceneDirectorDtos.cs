@@ -1,9 +1,7 @@
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RalmeDor.Core.Obdemex.HookEngine.Models;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.Core.Obdemex.Services;
 
 namespace RalmeDor.Core.Obdemex.SceneDirector
 {

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using RalmeDor.Core.Obdemex.Aura;
 
 namespace RalmeDor.Core.Obdemex.MicroAnimation.Detection;
 

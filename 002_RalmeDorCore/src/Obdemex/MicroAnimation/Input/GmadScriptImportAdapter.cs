@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RalmeDor.Core.Obdemex.HookEngine.Prep;
 using RalmeDor.Core.Obdemex.MicroAnimation;
 
 namespace RalmeDor.Core.Obdemex.MicroAnimation.Input

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RalmeDor.Core.Obdemex.HookEngine.Prep;
 using RalmeDor.Core.Obdemex.MicroAnimation;
 using RalmeDor.Core.Obdemex.MicroAnimation.CueExtraction;
 
@@ -462,7 +461,7 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation.Resolution
                 var score = ordered.Sum(x => x.Score * 0.55) + strongest.Score * 0.65;
                 score += _conflicts.GetZoneBias(group.Key, strongest.Zone);
 
-                if (extraction.Theme != GmadTheme.None &&
+                if (extraction.Theme != GmadThemeProfile.Unknown &&
                     GmadCueLexicon.IsFamilyNaturalForTheme(extraction.Theme, group.Key))
                 {
                     score += 0.14;
@@ -491,7 +490,7 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation.Resolution
                     {
                         $"Primary cue token: {strongest.Token}",
                         $"Anchor zone: {strongest.Zone}",
-                        extraction.Theme != GmadTheme.None
+                        extraction.Theme != GmadThemeProfile.Unknown
                             ? $"Theme bonus from {extraction.Theme}."
                             : "No theme bonus applied."
                     }

@@ -3,9 +3,6 @@ using System.Linq;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.Obdemex.MicroAnimation.CueExtraction;
 using RalmeDor.Core.Obdemex.MicroAnimation.Detection;
-using RalmeDor.Core.Obdemex.MicroAnimation.ProceduralLives.Catalog;
-using RalmeDor.Core.Obdemex.MicroAnimation.ProceduralLives.Contracts;
-using RalmeDor.Core.Obdemex.MicroAnimation.ProceduralLives.Primitives;
 
 namespace RalmeDor.Core.Obdemex.MicroAnimation.Targeting;
 
@@ -132,8 +129,8 @@ public sealed class GmadTargetBinder
         var victimClaim = resolution.SupportCue;
         var secondaryTargetValue = victimClaim?.TargetHints.FirstOrDefault() ?? GmadTargetKind.Unknown;
         // Only when the support cue gives no hint and a support family exists does the family's
-        // first default target fill the secondary slot; LifeUnknown leaves it Unknown.
-        if (secondaryTargetValue == GmadTargetKind.Unknown && resolution.SupportFamily != ProceduralBehaviorFamily.LifeUnknown)
+        // first default target fill the secondary slot; None leaves it Unknown.
+        if (secondaryTargetValue == GmadTargetKind.Unknown && resolution.SupportFamily != GmadActionFamily.None)
             secondaryTargetValue = GmadCueLexicon.GetDefaultTargets(resolution.SupportFamily).FirstOrDefault();
 
         return new GmadTargetBinding

@@ -153,7 +153,7 @@ public sealed class SceneDirectorTargetBinding
 
         // A point has no extent, so its size fields are zeroed. Its role and influence policy are
         // forced, and it gets a default search radius when none is set.
-        if (Kind == SceneDirectorTargetKind.PointRect)
+        if (Kind == SceneDirectorTargetKind.Point)
         {
             WidthNorm = 0;
             HeightNorm = 0;
