@@ -7,8 +7,8 @@ namespace RalmeDor.Core.Obdemex.SceneDirector;
 
 /// <summary>
 /// Keeps the user's edits final on a timeline. A user-edited event is stamped so automatic passes
-/// leave it alone, and a deleted event leaves a tombstone so a later import or suggestion pass does
-/// not bring it back. Undo of a delete carries the restore marker and clears the tombstone.
+/// leave it alone, and a deleted event leaves a tombstone so a later hook import does not bring it
+/// back. Re-adding the event from the user's side (undo, redo, restore) clears the tombstone.
 /// </summary>
 public static class SceneDirectorUserAuthorityCore
 {
@@ -71,8 +71,8 @@ public static class SceneDirectorUserAuthorityCore
     }
 
     /// <summary>
-    /// True when the event was deleted by the user earlier and this upsert is not the undo of that
-    /// delete.
+    /// True when the event was deleted earlier and comes back as an unaccepted hook import. Events
+    /// from the user's side (user sources, accepted or user-owned events, restores) are let through.
     /// </summary>
     public static bool ShouldSkipUpsertBecauseDeleted(SceneDirectorTimeline timeline, SceneDirectorEventBase sceneEvent)
     {
@@ -81,7 +81,7 @@ public static class SceneDirectorUserAuthorityCore
             return false;
         }
 
-        if (IsRestoreOfDeletedEvent(sceneEvent))
+        if (IsRestoreOfDeletedEvent(sceneEvent) || !IsAutomaticImport(sceneEvent))
         {
             return false;
         }
@@ -89,10 +89,20 @@ public static class SceneDirectorUserAuthorityCore
         return timeline.DeletedUserEventTombstones.ContainsKey(BuildTombstoneKey(sceneEvent.EventId));
     }
 
+    private static bool IsAutomaticImport(SceneDirectorEventBase sceneEvent)
+    {
+        return sceneEvent.Source == SceneDirectorEventSource.Hook
+               && !IsUserFinal(sceneEvent)
+               && !SceneDirectorOwnershipRules.IsProtectedUserEvent(sceneEvent)
+               && sceneEvent.OwnershipState is SceneDirectorOwnershipState.None
+                   or SceneDirectorOwnershipState.AutoSuggested
+                   or SceneDirectorOwnershipState.HookOwned;
+    }
+
     /// <summary>
-    /// Puts provenance on the event before it is stored. A restore clears its tombstone. An
-    /// automatic event that replaces a user-final one keeps the user's authority, so a re-import
-    /// cannot demote a user edit.
+    /// Puts provenance on the event before it is stored and clears its tombstone, since the event
+    /// is back on the timeline. An event that replaces a user-final one keeps the user's authority,
+    /// so a re-import cannot demote a user edit.
     /// </summary>
     public static void PrepareForTimelineUpsert(
         SceneDirectorTimeline timeline,
@@ -108,10 +118,7 @@ public static class SceneDirectorUserAuthorityCore
         sceneEvent.ProjectionStringMetadata ??= new Dictionary<string, string>();
         sceneEvent.ProjectionNumericMetadata ??= new Dictionary<string, double>();
 
-        if (IsRestoreOfDeletedEvent(sceneEvent))
-        {
-            timeline?.DeletedUserEventTombstones?.Remove(BuildTombstoneKey(sceneEvent.EventId));
-        }
+        timeline?.DeletedUserEventTombstones?.Remove(BuildTombstoneKey(sceneEvent.EventId));
 
         if (!sceneEvent.ProjectionStringMetadata.ContainsKey(ProvenanceSourceKey))
         {
