@@ -12,5 +12,11 @@ public enum SceneTruthOwner
     SceneDirectorCommitted = 3,
     ProjectPersistence = 4,
     Recovery = 5,
-    LegacyPersistence = 6
+    LegacyPersistence = 6,
+    SceneDirectorTimeline = 7,
+    CommittedProjection = 8,
+    Timeline = 9,
+    TimelineCameraAuthority = 10,
+    TimelineShotContractAuthority = 11,
+    TimelineStructureCarrierOnly = 12
 }

@@ -108,7 +108,7 @@ internal static class StoryVisualTargetEvidenceAdapter
     {
         VisualTargetKind.Face => MediaTargetEvidenceKind.Face,
         VisualTargetKind.Mouth => MediaTargetEvidenceKind.FaceMouth,
-        VisualTargetKind.Eye => MediaTargetEvidenceKind.FaceEyes,
+        VisualTargetKind.Eyes => MediaTargetEvidenceKind.FaceEyes,
         VisualTargetKind.Reflection => MediaTargetEvidenceKind.Reflection,
         VisualTargetKind.Light => MediaTargetEvidenceKind.Light,
         VisualTargetKind.Window => MediaTargetEvidenceKind.Window,

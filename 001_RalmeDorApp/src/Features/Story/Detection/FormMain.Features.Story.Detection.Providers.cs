@@ -50,7 +50,7 @@ public sealed class VisualTargetAvailabilityService
     public static GmadTargetKind MapBack(VisualTargetKind target) => target switch
     {
         VisualTargetKind.Face => GmadTargetKind.Face,
-        VisualTargetKind.Eye => GmadTargetKind.Eye,
+        VisualTargetKind.Eyes => GmadTargetKind.Eyes,
         VisualTargetKind.Mouth => GmadTargetKind.Mouth,
         VisualTargetKind.Reflection => GmadTargetKind.Reflection,
         VisualTargetKind.LightSource => GmadTargetKind.Highlight,
@@ -304,7 +304,7 @@ public sealed class FaceRegionProvider : IVisualTargetProvider
             // Eye and mouth are derived from the face box only when no detector supplied them.
             if (primaryFace is not null)
             {
-                if (!detected.Any(x => x.Kind == VisualTargetKind.Eye))
+                if (!detected.Any(x => x.Kind == VisualTargetKind.Eyes))
                 {
                     detected.Add(_refiner.BuildEyeCandidate(primaryFace));
                 }

@@ -17,5 +17,14 @@ public enum VisualTargetKind
     DoorOrWindow,
     WaterSurface,
     CrackSurface,
-    EnvironmentSurface
+    EnvironmentSurface,
+    Fingers,
+    Hand,
+    Light,
+    Window,
+    Wrist,
+    DoorWindow,
+    SurfaceRegion,
+    ThreatRegion,
+    TimerRegion
 }

@@ -11,7 +11,17 @@ public enum GmadFamilyAvailabilityState
     Selected,
     SelectedThroughFallback,
     AmbientOnly,
-    Unavailable
+    Unavailable,
+    Blocked,
+    FallbackOnly,
+    NoInputSignal,
+    PlannedOnly,
+    VisibleSelected,
+    AdvisoryUnavailable,
+    AmbientFallbackOnly,
+    CloseFamilyVariant,
+    ExactSelectedFamily,
+    FallbackFamilyPreserved
 }
 
 /// <summary>
@@ -24,7 +34,29 @@ public enum GmadExecutorAvailabilityState
     NoVisibleExecutor,
     AmbientOnlyExecutor,
     GenericSharedExecutor,
-    DedicatedVisibleExecutor
+    DedicatedVisibleExecutor,
+    AvailableAmbientOnly,
+    AvailableDedicatedVisible,
+    AvailableGenericVisible,
+    Unavailable,
+    NoExecutor,
+    Available,
+    FallbackOnly,
+    Full,
+    None,
+    Reduced,
+    FamilyNotImplemented,
+    DegradedExecutor,
+    SharedVisibleExecutor,
+    AnchorFallback,
+    BasicMotionOnly,
+    GentleFallbackOnly,
+    StrongestSafeMotion,
+    AmbientOnly,
+    DedicatedAvailable,
+    DedicatedVisibleExecutorActive,
+    MetadataOnlyExecutorMissing,
+    GuardedFallbackOnly
 }
 
 /// <summary>
@@ -37,7 +69,18 @@ public enum GmadVisualTargetCertaintyState
     None,
     HeuristicFallback,
     Plausible,
-    Strong
+    Strong,
+    FallbackTarget,
+    NoTarget,
+    SoftTarget,
+    StrongVisualTarget,
+    Ambiguous,
+    TimingBackedHeuristic,
+    TrustworthyDetectionBacked,
+    AnchorDerived,
+    HeuristicDerived,
+    BoundsFallback,
+    LowConfidenceHeuristic
 }
 
 /// <summary>
@@ -49,7 +92,21 @@ public enum GmadPreviewVisibilityState
     WindowMissing,
     OutsidePreviewWindow,
     VisibleInPreviewWindow,
-    FullWindowCovered
+    FullWindowCovered,
+    InsidePreviewHead,
+    OutsidePreviewHead,
+    PartiallyPreviewed,
+    TimingRejected,
+    Blocked,
+    NotVisibleInPreview,
+    FallbackOnly,
+    None,
+    StrongActionWindow,
+    WeakActionWindow,
+    HookOnly,
+    Bounded,
+    InPreviewWindow,
+    FallbackVisible
 }
 
 /// <summary>
@@ -61,5 +118,17 @@ public enum GmadRenderTrustState
     Unknown = 0,
     MissingParity,
     Mismatch,
-    ParityAligned
+    ParityAligned,
+    Broken,
+    Trusted,
+    BlockedParityMismatch,
+    ParityUnproven,
+    ParityMismatch,
+    ProvenParity,
+    Blocked,
+    Degraded,
+    RenderBacked,
+    FallbackBlocked,
+    FullParity,
+    GuardedPreview
 }

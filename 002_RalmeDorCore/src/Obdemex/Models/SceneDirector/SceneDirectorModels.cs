@@ -13,7 +13,41 @@ public enum SceneDirectorOwnershipState
     UserModifiedAuto,
     UserLocked,
     AutoDisabledByUser,
-    HookOwned
+    HookOwned,
+    AutoOwned,
+    DirectorOwned,
+    UserOwned,
+    Projection,
+    AutoApplied,
+    HeroPack,
+    ManualMaterialised,
+    Suggested,
+    UserEdited,
+    UserHold,
+    UserHoldEditing,
+    AutoCreated,
+    Manual,
+    ManualOverride,
+    CoupledWithAudio,
+    Regenerable,
+    Suppressed,
+    Disabled,
+    AcceptedSuggestion,
+    AiAdoptedManual,
+    AiConfirmedSuggestion,
+    ImportedLegacyOverride,
+    Unspecified,
+    UsableManual,
+    UserCreatedManual,
+    UserLockedManual,
+    OverlapOwned,
+    UserAuthored,
+    UserCustomized,
+    KeptAcceptedSuggestion,
+    Locked,
+    Pinned,
+    ProtectedManual,
+    Unknown
 }
 
 /// <summary>
@@ -25,7 +59,13 @@ public enum SceneDirectorEventLockState
     None = 0,
     Locked,
     SystemProtected,
-    UserLocked
+    UserLocked,
+    AutoEditable,
+    Unlocked,
+    Suggested,
+    Editable,
+    Finalized,
+    Protected
 }
 
 /// <summary>
@@ -35,7 +75,28 @@ public enum SceneDirectorTargetKind
 {
     Point = 0,
     Circle,
-    Rect
+    Rect,
+    Circle2D,
+    Rect2D,
+    Person,
+    Background,
+    Camera,
+    Item,
+    Range,
+    Rectangle,
+    Ellipse,
+    External,
+    Particles,
+    Radial,
+    Region,
+    SinglePoint,
+    NormalizedRect,
+    Focus,
+    Ring,
+    HueZone,
+    Joint,
+    Radius,
+    Tracking
 }
 
 /// <summary>
@@ -61,7 +122,9 @@ public enum SceneDirectorTargetRole
     ConstraintRegion,
     VisibleEmitterRegion,
     GazeTarget,
-    ContactRegion
+    ContactRegion,
+    Focus,
+    Anchor
 }
 
 /// <summary>
@@ -71,7 +134,9 @@ public enum SceneDirectorVisibleInfluencePolicy
 {
     FromSupportOnly = 0,
     AllowContainedFallback,
-    ExplicitVisibleEmitter
+    ExplicitVisibleEmitter,
+    PersonLimbScoped,
+    RegionAutoSnap
 }
 
 /// <summary>
@@ -84,7 +149,10 @@ public enum SceneDirectorEventKind
     Transition,
     Behavior,
     Audio,
-    Video
+    Video,
+    ScriptBeat,
+    VideoSource,
+    AudioDispatch
 }
 
 /// <summary>
@@ -95,7 +163,8 @@ public enum SceneDirectorTransitionPlacement
     Unknown = 0,
     MediaBoundary,
     IntraScene,
-    Outro
+    Outro,
+    Boundary
 }
 
 /// <summary>
@@ -106,7 +175,32 @@ public enum SceneDirectorEventSource
     Unknown = 0,
     Hook,
     User,
-    Hybrid
+    Hybrid,
+    BeatAnalyzer,
+    DirectorAuto,
+    UserDefined,
+    BuiltIn,
+    BeatExplicitDynamicEffect,
+    AuditionPreview,
+    AutoSuggestion,
+    UserHold,
+    WaveAuto,
+    Generated,
+    Director,
+    UserAuthored,
+    Obdemex,
+    HookSuggestion,
+    Manual,
+    Override,
+    ToyListen,
+    HookCandidate,
+    Suggested,
+    System,
+    Suggestion,
+    ImportedHook,
+    Authored,
+    UserAccepted,
+    Preset
 }
 
 /// <summary>
@@ -117,7 +211,9 @@ public enum SceneDirectorOverlayVisibilityMode
     CurrentAndSelected = 0,
     CurrentOnly,
     SelectedOnly,
-    All
+    All,
+    CurrentPlusSelected,
+    Everything
 }
 
 /// <summary>
@@ -128,7 +224,10 @@ public enum SceneDirectorPlaybackState
     Idle = 0,
     Scrubbing,
     Playing,
-    LoopPreview
+    LoopPreview,
+    Holding,
+    LoopPlaying,
+    Paused
 }
 
 /// <summary>
@@ -139,7 +238,17 @@ public enum SceneDirectorPreviewQualityHint
     Ghost = 0,
     Proxy,
     Refined,
-    FinalVerification
+    FinalVerification,
+    Lite,
+    SimplifiedLive,
+    Exact,
+    Auto,
+    Degraded,
+    Simplified,
+    SimplifiedLocalPreview,
+    SceneDirectorPreview,
+    UseSimplifiedLivePreview,
+    Full
 }
 
 /// <summary>

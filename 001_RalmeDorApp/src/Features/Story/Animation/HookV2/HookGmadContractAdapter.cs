@@ -180,7 +180,7 @@ public static class HookGmadContractAdapter
         AddTargetIf(snapshot, !snapshot.InfernalTransformationTheme && !oceanThreat && text.Contains("light"), GmadTargetKind.Light, 0.88, "Hook V2 expects a real light-source driven action.");
         AddTargetIf(snapshot, !oceanThreat && (text.Contains("door") || text.Contains("aperture") || text.Contains("window")), GmadTargetKind.DoorOrWindow, 0.84, "Hook V2 expects a door/window reveal target.");
         AddTargetIf(snapshot, !oceanThreat && text.Contains("face"), GmadTargetKind.Face, 0.78, "Hook V2 expects a face-driven action.");
-        AddTargetIf(snapshot, !oceanThreat && text.Contains("eye"), GmadTargetKind.Eye, 0.82, "Hook V2 expects an eye-driven action.");
+        AddTargetIf(snapshot, !oceanThreat && text.Contains("eye"), GmadTargetKind.Eyes, 0.82, "Hook V2 expects an eye-driven action.");
         AddTargetIf(snapshot, !oceanThreat && (text.Contains("mouth") || text.Contains("smile") || text.Contains("scream")), GmadTargetKind.Mouth, 0.78, "Hook V2 expects a mouth-driven action.");
         AddTargetIf(snapshot, text.Contains("reflection"), GmadTargetKind.Reflection, 0.70, "Hook V2 sees a reflection-oriented target.");
         AddTargetIf(snapshot, !oceanThreat && (text.Contains("corridor") || text.Contains("hallway") || text.Contains("edge pressure") || text.Contains("environment")), GmadTargetKind.Hallway, 0.62, "Hook V2 expects corridor/environment pressure.");
@@ -269,7 +269,7 @@ public static class HookGmadContractAdapter
 
             if (!oceanThreat && ContainsAny(text, "blink", "blinking"))
             {
-                AddEvent(snapshot, HookGmadEventKind.EyeBlink, GmadActionFamily.EyeFocusShift, GmadTargetKind.Eye, zone, segment.Text, start, end, importance + 0.08, false, "Hook V2 extracted a blink event.");
+                AddEvent(snapshot, HookGmadEventKind.EyeBlink, GmadActionFamily.EyeFocusShift, GmadTargetKind.Eyes, zone, segment.Text, start, end, importance + 0.08, false, "Hook V2 extracted a blink event.");
             }
 
             if (!oceanThreat && ContainsAny(text, "smile", "smiling"))
@@ -805,7 +805,7 @@ public static class HookGmadContractAdapter
         {
             HookTargetWishKind.Light => GmadTargetKind.Light,
             HookTargetWishKind.Face => GmadTargetKind.Face,
-            HookTargetWishKind.Eyes => GmadTargetKind.Eye,
+            HookTargetWishKind.Eyes => GmadTargetKind.Eyes,
             HookTargetWishKind.Mouth => GmadTargetKind.Mouth,
             HookTargetWishKind.Reflection => GmadTargetKind.Reflection,
             HookTargetWishKind.DoorOrWindow => GmadTargetKind.DoorOrWindow,
@@ -1126,7 +1126,7 @@ public static class HookGmadContractAdapter
         // Face, eye and mouth targets below 0.82 are removed in environment-led scenes. Strong
         // face evidence is kept.
         snapshot.TargetHints.RemoveAll(x =>
-            (x.Target == GmadTargetKind.Face || x.Target == GmadTargetKind.Eye || x.Target == GmadTargetKind.Mouth)
+            (x.Target == GmadTargetKind.Face || x.Target == GmadTargetKind.Eyes || x.Target == GmadTargetKind.Mouth)
             && x.Confidence < 0.82);
 
         // An environment-led scene always leaves here with at least one environment anchor:
@@ -1153,7 +1153,7 @@ public static class HookGmadContractAdapter
             {
                 // Environment-led scenes demote local face, eye and mouth events by 0.12, with a
                 // floor of 0.2, rather than removing them.
-                if (hint.PreferredTarget == GmadTargetKind.Face || hint.PreferredTarget == GmadTargetKind.Eye || hint.PreferredTarget == GmadTargetKind.Mouth)
+                if (hint.PreferredTarget == GmadTargetKind.Face || hint.PreferredTarget == GmadTargetKind.Eyes || hint.PreferredTarget == GmadTargetKind.Mouth)
                     hint.Importance = Clamp(hint.Importance - 0.12, 0.2, 1.0);
             }
         }

@@ -723,7 +723,7 @@ public sealed class OnnxFaceDetector : IDisposable
         var y = yCenter - (h * 0.5f);
 
         return BuildCandidate(
-            VisualTargetKind.Eye,
+            VisualTargetKind.Eyes,
             nameof(OnnxFaceDetector) + ".YuNet",
             confidence: Math.Clamp(detection.Score - 0.02, 0.0, 0.97),
             x: x,
