@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using RalmeDor.Core.Obdemex.Aura;
 
 namespace RalmeDor.Core.Obdemex.MicroAnimation.Detection;
 
@@ -18,5 +17,14 @@ public enum VisualTargetKind
     DoorOrWindow,
     WaterSurface,
     CrackSurface,
-    EnvironmentSurface
+    EnvironmentSurface,
+    Fingers,
+    Hand,
+    Light,
+    Window,
+    Wrist,
+    DoorWindow,
+    SurfaceRegion,
+    ThreatRegion,
+    TimerRegion
 }
