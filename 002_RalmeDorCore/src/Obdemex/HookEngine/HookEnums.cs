@@ -104,7 +104,13 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         CorridorCenter,
         ShadowEdge,
         WaterSurface,
-        None
+        None,
+        Light,
+        Reflection,
+        DoorOrWindow,
+        Hallway,
+        Environment,
+        Water
     }
 
     /// <summary>
@@ -146,7 +152,10 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Unknown,
         Hook,
         Escalation,
-        Payoff
+        Payoff,
+        EstablishingTrigger,
+        SubjectPressure,
+        PayoffAnticipation
     }
 
     /// <summary>

@@ -104,9 +104,8 @@ public sealed class NarrationEventExtractor
         if (value.Length == 0)
             return NarrationEventType.Unknown;
 
-        if (Enum.TryParse<NarrationEventType>(value, ignoreCase: true, out var direct) && Enum.IsDefined(direct))
-            return direct;
-
+        // Cue types arrive as cue-ledger names (HookSubject, RevealMarker, TwistLanguage...) or as
+        // event type names; both map onto the event types the beat windows read.
         var s = value.ToLowerInvariant();
         if (s.Contains("cta") || s.Contains("calltoaction"))
             return NarrationEventType.CallToAction;

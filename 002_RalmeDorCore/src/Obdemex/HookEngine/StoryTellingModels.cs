@@ -42,7 +42,13 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Handoff,
         Peak,
         Payoff,
-        LockResolve
+        LockResolve,
+        Seed,
+        Approach,
+        Tease,
+        Build,
+        Pressure,
+        EscalationTwist
     }
 
     public enum NarrationEventType
@@ -54,7 +60,11 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Reveal,
         Payoff,
         PauseBeforeImpact,
-        CallToAction
+        CallToAction,
+        HookSubject,
+        RevealMarker,
+        PayoffMarker,
+        CtaMarker
     }
 
     public enum NarrationSentenceRole
@@ -66,7 +76,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Escalation,
         Reveal,
         Payoff,
-        CTA
+        CTA,
+        Body,
+        Story
     }
 
     /// <summary>

@@ -11,7 +11,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
         Build2,
         Build3,
         Handoff,
-        Payoff
+        Payoff,
+        PrimaryBeat,
+        PayoffStrike
     }
 
     public enum HookDeliveryClass
@@ -28,7 +30,13 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
         ImpactHandoff,
         PayoffStrike,
         None,
-        PressureThenPayoff
+        PressureThenPayoff,
+        StageElevatorMedium,
+        PressureStrike,
+        DepthPressure,
+        ReflectionVow,
+        ShadowCollapse,
+        MinmumCreatureCorruption
     }
 
     public enum HookDeliveryPackId
@@ -43,7 +51,11 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
         PresenceShockPack,
         ThresholdEntityPack,
         None,
-        B_EngagementSchedule
+        B_EngagementSchedule,
+        StageReveals,
+        SealedPressure,
+        MirrorRevealVow,
+        SilentOutlineRescue
     }
 
     /// <summary>
@@ -53,6 +65,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
     {
         Executable,
         RemapRequired,
-        Rejected
+        Rejected,
+        Missing,
+        FallbackUsed,
+        Unknown
     }
 }

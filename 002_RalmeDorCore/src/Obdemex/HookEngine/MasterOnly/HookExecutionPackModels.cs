@@ -45,7 +45,12 @@ namespace RalmeDor.Core.Obdemex.HookEngine.MasterOnly
         CreaturePressure,
         SmokeFogCarry,
         EmberAuraCarry,
-        LightPulse
+        LightPulse,
+        PortraitEmote,
+        ReverseTiltHeadForCuriosity,
+        ReverseTiltHeadForUncertainty,
+        ClosedEyesInterruptionPresence,
+        ForwardLeanResponse
     }
 
     public enum HookAccentClass
