@@ -11,7 +11,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
         Build2,
         Build3,
         Handoff,
-        Payoff
+        Payoff,
+        PrimaryBeat,
+        PayoffStrike
     }
 
     public enum HookDeliveryClass
@@ -26,7 +28,15 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
         ThresholdPull,
         PresenceDrift,
         ImpactHandoff,
-        PayoffStrike
+        PayoffStrike,
+        None,
+        PressureThenPayoff,
+        StageElevatorMedium,
+        PressureStrike,
+        DepthPressure,
+        ReflectionVow,
+        ShadowCollapse,
+        MinmumCreatureCorruption
     }
 
     public enum HookDeliveryPackId
@@ -39,7 +49,13 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
         PredatorApproachPack,
         AbyssPressurePack,
         PresenceShockPack,
-        ThresholdEntityPack
+        ThresholdEntityPack,
+        None,
+        B_EngagementSchedule,
+        StageReveals,
+        SealedPressure,
+        MirrorRevealVow,
+        SilentOutlineRescue
     }
 
     /// <summary>
@@ -49,6 +65,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2
     {
         Executable,
         RemapRequired,
-        Rejected
+        Rejected,
+        Missing,
+        FallbackUsed,
+        Unknown
     }
 }
