@@ -46,13 +46,21 @@ public static class UiFeedback
         }
     }
 
-    public static void SetStatus(string? text, double? progress01)
+    /// <summary>
+    /// With autoRevertSeconds the status goes back to "Ready" after that many seconds.
+    /// </summary>
+    public static void SetStatus(string? text, double? progress01 = null, double? autoRevertSeconds = null)
     {
         try
         {
             if (_ui is null)
             {
                 return;
+            }
+
+            if (autoRevertSeconds is > 0)
+            {
+                ClearStatusAfter(TimeSpan.FromSeconds(autoRevertSeconds.Value));
             }
 
             // Posted rather than invoked, so callers on worker threads never block; several quick

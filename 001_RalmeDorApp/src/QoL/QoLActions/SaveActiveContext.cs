@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using Serilog;
-using RalmeDor.App.Views.Dashboard;
 
 namespace RalmeDor.App.QoL.QoLActions;
 
