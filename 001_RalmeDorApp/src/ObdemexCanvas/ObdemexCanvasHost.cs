@@ -8,6 +8,7 @@ using RalmeDor.App.ObdemexCanvas.Context;
 using RalmeDor.App.ObdemexCanvas.Controllers;
 using RalmeDor.App.ObdemexCanvas.Views;
 using RalmeDor.App.UI;
+using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.Licensing;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Storage;
@@ -45,13 +46,15 @@ namespace RalmeDor.App.ObdemexCanvas
             Loaded += (_, _) =>
             {
                 Instance = this;
-                GlobalCardStorage.CardUnregistered += OnCardUnregistered;
+                EngineEventBus.CardRemoved += OnCardRemoved;
+                EngineEventBus.CardCreated += OnCardCreated;
                 ObdemexCardView.MinimizeRequestedGlobal += OnLeaveEditRequested;
                 ObdemexCardView.CloseRequestedGlobal += OnLeaveEditRequested;
             };
             Unloaded += (_, _) =>
             {
-                GlobalCardStorage.CardUnregistered -= OnCardUnregistered;
+                EngineEventBus.CardRemoved -= OnCardRemoved;
+                EngineEventBus.CardCreated -= OnCardCreated;
                 ObdemexCardView.MinimizeRequestedGlobal -= OnLeaveEditRequested;
                 ObdemexCardView.CloseRequestedGlobal -= OnLeaveEditRequested;
                 if (ReferenceEquals(Instance, this)) Instance = null;
@@ -99,21 +102,42 @@ namespace RalmeDor.App.ObdemexCanvas
                 Title = $"{kind} {_cards.Count + 1}"
             };
 
-            var controller = new ObdemexCardController(data, _context);
-            var view = new ObdemexCardView();
-            view.AttachContext(_context);
-            // AttachView registers the card in GlobalCardStorage.
-            controller.AttachView(view);
-            ObdemexCardFocusEffectController.Register(view, data.Id);
-
-            _cards[data.Id] = (controller, view);
-            _cardPanel.Children.Add(view);
+            var controller = AddCardView(data);
 
             if (focus)
                 controller.RequestFocus();
 
             Log.Information("[CANVAS_SPAWN_OK] Card={CardId} Kind={Kind} EntryPoint={EntryPoint}", data.Id, kind, entryPoint);
             return data;
+        }
+
+        /// <summary>
+        /// The entry is stored before AttachView registers the card, so the CardCreated event
+        /// that registration raises finds it and builds no second view.
+        /// </summary>
+        private ObdemexCardController AddCardView(ObdemexCardData data)
+        {
+            var controller = new ObdemexCardController(data, _context);
+            var view = new ObdemexCardView();
+            view.AttachContext(_context);
+            _cards[data.Id] = (controller, view);
+            controller.AttachView(view);
+            ObdemexCardFocusEffectController.Register(view, data.Id);
+            _cardPanel.Children.Add(view);
+            return controller;
+        }
+
+        /// <summary>
+        /// Cards registered elsewhere (drops, scans, undo) get their view here.
+        /// </summary>
+        private void OnCardCreated(Guid cardId)
+        {
+            RunOnUi(() =>
+            {
+                if (_cards.ContainsKey(cardId)) return;
+                var data = GlobalCardStorage.Get(cardId);
+                if (data != null) AddCardView(data);
+            });
         }
 
         private static bool IsCreationAllowed(ObdemexCardKind kind) => kind switch
@@ -150,7 +174,7 @@ namespace RalmeDor.App.ObdemexCanvas
             });
         }
 
-        private void OnCardUnregistered(Guid cardId)
+        private void OnCardRemoved(Guid cardId)
         {
             RunOnUi(() =>
             {
