@@ -14,9 +14,7 @@ using System.Windows.Media.Imaging;
 using RalmeDor.App.Features.Output.ResultReview;
 using RalmeDor.App.Publishing.Models;
 using RalmeDor.App.Publishing.Services;
-using RalmeDor.App.Resources;
 using RalmeDor.Core.Licensing;
-using RalmeDor.Core.Paths;
 #if OBVOVO_HAS_YOUTUBE
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Services;

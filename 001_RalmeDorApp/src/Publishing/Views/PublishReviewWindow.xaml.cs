@@ -101,12 +101,12 @@ public partial class PublishReviewWindow : Window
 
     private async void OnUploadNowClick(object sender, RoutedEventArgs e)
     {
-        await UploadAsync(false).ConfigureAwait(true);
+        await RunUploadFlowAsync(false).ConfigureAwait(true);
     }
 
     private async void OnScheduleUploadClick(object sender, RoutedEventArgs e)
     {
-        await UploadAsync(true).ConfigureAwait(true);
+        await RunUploadFlowAsync(true).ConfigureAwait(true);
     }
 
     /// <summary>
@@ -261,7 +261,7 @@ public partial class PublishReviewWindow : Window
         // A channel counts as stored when any trace of it exists: a list entry, a non-NotConnected
         // health state, a channel id or a credential key. An expired channel therefore stays
         // stored while not being connected.
-        _hasStoredYouTubeChannel = resolvedChannels.Count > 0 || channel.ConnectionHealthState != ConnectionHealthState.NotConnected || !string.IsNullOrWhiteSpace(channel.ChannelId) || !string.IsNullOrWhiteSpace(channel.CredentialStoreKey);
+        _hasStoredYouTubeChannel = resolvedChannels.Count > 0 || channel.ConnectionHealthState != ConnectionHealthState.Disconnected || !string.IsNullOrWhiteSpace(channel.ChannelId) || !string.IsNullOrWhiteSpace(channel.CredentialStoreKey);
         // Only the Connected state enables direct upload and option loading; Expired, Invalid and
         // Error all leave this false.
         _hasConnectedYouTubeChannel = channel.ConnectionHealthState == ConnectionHealthState.Connected;
