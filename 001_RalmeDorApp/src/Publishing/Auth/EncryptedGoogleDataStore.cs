@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -37,7 +38,7 @@ public sealed class EncryptedGoogleDataStore : IDataStore
         var path = BuildPath<T>(key);
         Directory.CreateDirectory(_folder);
         var json = NewtonsoftJsonSerializer.Instance.Serialize(value);
-        var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), Entropy, DataProtectionScope.CurrentUser);
+        var encrypted = Protect(Encoding.UTF8.GetBytes(json));
         await File.WriteAllBytesAsync(path, encrypted).ConfigureAwait(false);
     }
 
@@ -58,7 +59,7 @@ public sealed class EncryptedGoogleDataStore : IDataStore
         if (!File.Exists(path))
             return default!;
         var encrypted = await File.ReadAllBytesAsync(path).ConfigureAwait(false);
-        var json = Encoding.UTF8.GetString(ProtectedData.Unprotect(encrypted, Entropy, DataProtectionScope.CurrentUser));
+        var json = Encoding.UTF8.GetString(Unprotect(encrypted));
         return NewtonsoftJsonSerializer.Instance.Deserialize<T>(json);
     }
 
@@ -71,6 +72,16 @@ public sealed class EncryptedGoogleDataStore : IDataStore
         }
         return Task.CompletedTask;
     }
+
+    // The DPAPI calls sit in their own methods, so the data protection assembly is loaded only when
+    // a token is actually written or read.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static byte[] Protect(byte[] plain)
+        => ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static byte[] Unprotect(byte[] encrypted)
+        => ProtectedData.Unprotect(encrypted, Entropy, DataProtectionScope.CurrentUser);
 
     /// <summary>
     /// Same naming as Google's file store ("{type}-{key}"), with the key hashed so any user key
