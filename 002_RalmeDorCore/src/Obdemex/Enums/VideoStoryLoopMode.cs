@@ -7,6 +7,11 @@ namespace RalmeDor.Core.Obdemex.Enums
     {
         Loop,
         Trim,
-        FreezeLastFrame
+        FreezeLastFrame,
+        Off,
+        None = Off,
+        Once,
+        AutoPlay,
+        Safe
     }
 }

@@ -1,10 +1,6 @@
 using System.IO;
 using System.Text.Json.Serialization;
 using RalmeDor.Core.Infrastructure;
-using RalmeDor.Core.Obdemex.Models.MotionLab;
-using RalmeDor.Core.Obdemex.Models.PostProduction;
-using RalmeDor.Core.Obdemex.Models.PostProduction.AmbientAura;
-using RalmeDor.Core.Obdemex.Models.PostProduction.TransferSpeed;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.Core.Obdemex.Models.Ranking;
@@ -27,7 +23,9 @@ public enum RankingMediaKind
     Unknown = 0,
     Auto = 1,
     Image = 2,
-    Video = 3
+    Video = 3,
+    StagedClip = 4,
+    Unsupported = 5
 }
 
 /// <summary>
@@ -36,7 +34,9 @@ public enum RankingMediaKind
 public enum RankingSourceType
 {
     Url = 0,
-    File = 1
+    File = 1,
+    Youtube = 2,
+    GeneratedImage = 3
 }
 
 /// <summary>
