@@ -103,7 +103,14 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         DoorAperture,
         CorridorCenter,
         ShadowEdge,
-        WaterSurface
+        WaterSurface,
+        None,
+        Light,
+        Reflection,
+        DoorOrWindow,
+        Hallway,
+        Environment,
+        Water
     }
 
     /// <summary>
@@ -120,7 +127,8 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         SlowTransformationDread,
         EnvironmentalOmen,
         PayoffProtection,
-        RealityBreak
+        RealityBreak,
+        None
     }
 
     public enum HookActionKind
@@ -144,7 +152,10 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Unknown,
         Hook,
         Escalation,
-        Payoff
+        Payoff,
+        EstablishingTrigger,
+        SubjectPressure,
+        PayoffAnticipation
     }
 
     /// <summary>

@@ -23,7 +23,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Convergence,
         ThresholdCrossing,
         PredatorReveal,
-        CosmicEscalation
+        CosmicEscalation,
+        Mystery,
+        WitnessEscalation
     }
 
     /// <summary>
@@ -40,7 +42,13 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Handoff,
         Peak,
         Payoff,
-        LockResolve
+        LockResolve,
+        Seed,
+        Approach,
+        Tease,
+        Build,
+        Pressure,
+        EscalationTwist
     }
 
     public enum NarrationEventType
@@ -52,7 +60,11 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Reveal,
         Payoff,
         PauseBeforeImpact,
-        CallToAction
+        CallToAction,
+        HookSubject,
+        RevealMarker,
+        PayoffMarker,
+        CtaMarker
     }
 
     public enum NarrationSentenceRole
@@ -64,7 +76,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Escalation,
         Reveal,
         Payoff,
-        CTA
+        CTA,
+        Body,
+        Story
     }
 
     /// <summary>
@@ -75,7 +89,11 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         MicroPause,
         BreathPause,
         DramaticPause,
-        HardBreak
+        HardBreak,
+        DramaGap,
+        BeatWindow,
+        SoftBreath,
+        TightBreath
     }
 
     public enum StoryTimingUnitRole
@@ -88,7 +106,8 @@ namespace RalmeDor.Core.Obdemex.HookEngine
         Reveal,
         Payoff,
         Aftermath,
-        Cta
+        Cta,
+        None
     }
 
     public enum TimingConfidenceLevel
