@@ -1,4 +1,5 @@
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
+using RalmeDor.Core.Obdemex.Models.Lyric;
 using RalmeDor.Core.Obdemex.Models.Ranking;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.Media.Ranking;
@@ -355,6 +356,9 @@ namespace RalmeDor.Core.Obdemex.Models
         public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
 
         public double FocusWeight { get; set; }
+        /// <summary>Song lyrics shown on the card.</summary>
+        public ObservableCollection<LyricLine> Lyrics { get; set; } = new();
+
         /// <summary>Raw text narration (main card text).</summary>
         public string Text { get; set; } = string.Empty;
 

@@ -18,6 +18,7 @@ public sealed class BeatMusicActiveRemixCandidate
     public int RhythmSeed { get; set; }
     public DateTime CreatedAtUtc { get; set; }
     public string Summary { get; set; } = string.Empty;
+    public string PreviewPath { get; set; } = string.Empty;
     public List<BeatMusicCandidateSourceWindow> SourceWindows { get; set; } = new();
     public List<string> EffectIds { get; set; } = new();
 }

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using RalmeDor.Core.Obdemex.Enums;
+using RalmeDor.Core.Obdemex.Models.Lyric;
 
 namespace RalmeDor.Core.Obdemex.Models.VideoStory;
 
@@ -21,7 +22,7 @@ public partial class VideoStoryCardData
     public ObservableCollection<string> OrderedStillImagePaths { get; set; } = new();
     public ObservableCollection<string> OrderedPrimaryVideoPaths { get; set; } = new();
     public ObservableCollection<string> AdditionalImagePaths { get; set; } = new();
-    public List<string> LyricLines { get; set; } = new();
+    public List<LyricLine> LyricLines { get; set; } = new();
 
     // Legacy three-image layout (start, middle, end) kept for older cards.
     public string? ImageStartPath { get; set; }
@@ -39,6 +40,10 @@ public partial class VideoStoryCardData
     public VideoStoryDirectorSectionSettings? DirectorTease { get; set; }
     public VideoStoryDirectorSectionSettings? DirectorReveal { get; set; }
     public VideoStoryDirectorSectionSettings? DirectorPayoff { get; set; }
+    public VideoStoryLaneRevealState LaneReveal { get; set; } = new();
+    public VideoStoryPlaybackState? Playback { get; set; }
+    public VideoStoryTransportCapsule? TransportCapsule { get; set; }
+    public VideoStoryTemplateStamp? LastTemplateApplied { get; set; }
     public bool DirectorRandomnessEnabled { get; set; }
     public int DirectorSeed { get; set; }
     public bool DirectorSeedLocked { get; set; }

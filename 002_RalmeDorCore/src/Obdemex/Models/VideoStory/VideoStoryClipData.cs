@@ -11,6 +11,7 @@ public class VideoStoryClipData
 {
     public string VideoPath { get; set; } = string.Empty;
     public string DisplayName { get; set; } = string.Empty;
+    public string? ThumbnailPath { get; set; }
     public int OrderIndex { get; set; }
     public double TargetDurationSeconds { get; set; }
     public double PlaybackSpeed { get; set; } = 1.0;

@@ -11,6 +11,7 @@ public sealed class VideoStoryMicroLifeSettings
     public string PersistentProfileId { get; set; } = string.Empty;
     public string RevealProfileId { get; set; } = string.Empty;
     public string PayoffProfileId { get; set; } = string.Empty;
+    public string PreferredDriverLane { get; set; } = string.Empty;
     public double PersistentAmount { get; set; }
     public double RevealAmount { get; set; }
     public double PayoffAmount { get; set; }
