@@ -1,0 +1,53 @@
+using System;
+
+namespace RalmeDor.Core.Obdemex.Models.BeatMusic;
+
+/// <summary>
+/// A source moment the beat brain may place on a slot: its window in the source, role scores,
+/// risks, anchor and semantic scores.
+/// </summary>
+public sealed class BeatMusicMomentCandidate
+{
+    public string CandidateId { get; init; } = string.Empty;
+    public string SourcePath { get; init; } = string.Empty;
+    public string Kind { get; init; } = string.Empty;
+    public double SourceStartSeconds { get; init; }
+    public double SourceEndSeconds { get; init; }
+    public double BaseScore { get; init; }
+    public double ActionScore { get; init; }
+    public double DropScore { get; init; }
+    public double HookScore { get; init; }
+    public double EndHitScore { get; init; }
+    public double LoopRisk { get; init; }
+    public double FlashRisk { get; init; }
+    public double AnchorX { get; init; } = 0.5;
+    public double AnchorY { get; init; } = 0.5;
+    public double MotionIntensity { get; init; }
+    public double ActionPeakSeconds { get; init; }
+    public string Reason { get; init; } = string.Empty;
+    public string SemanticKey { get; init; } = string.Empty;
+    public string SemanticBundle { get; init; } = string.Empty;
+    public string SemanticReason { get; init; } = string.Empty;
+    public double SemanticImpactScore { get; init; }
+    public double SemanticActionScore { get; init; }
+    public double SemanticSubjectScore { get; init; }
+    public double SemanticBoringScore { get; init; }
+    public double SemanticConfidence { get; init; }
+    public bool SemanticModelBacked { get; init; }
+
+    /// <summary>
+    /// The score that fits the slot's role (hook, drop, end hit); other roles use the base score
+    /// or, for motion, the action score. Role names ignore case and surrounding spaces.
+    /// </summary>
+    public double ScoreForRole(string role)
+    {
+        var normalized = string.IsNullOrWhiteSpace(role) ? string.Empty : role.Trim().ToLowerInvariant();
+        return normalized switch
+        {
+            "hook" => Math.Max(HookScore, BaseScore * 0.85),
+            "drop" => Math.Max(DropScore, ActionScore),
+            "endhit" or "end hit" => Math.Max(EndHitScore, BaseScore * 0.8),
+            _ => Math.Max(BaseScore, ActionScore * 0.75),
+        };
+    }
+}
