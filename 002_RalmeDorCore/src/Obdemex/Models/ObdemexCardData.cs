@@ -400,7 +400,7 @@ namespace RalmeDor.Core.Obdemex.Models
         /// <summary>
         /// Starts a render phase for this card.
         /// </summary>
-        public void BeginRender(Guid jobId)
+        public void BeginRender(Guid jobId = default)
         {
             // BeginRender does not set Phase, so it and BeginRendering track different state.
             try

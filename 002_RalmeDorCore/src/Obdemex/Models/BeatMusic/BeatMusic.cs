@@ -54,6 +54,6 @@ namespace RalmeDor.Core.Obdemex.Models.BeatMusic
         bool IsDrop,
         double Confidence,
         string Reason,
-        double ClipMotionIntensity,
-        double FlashRisk);
+        double ClipMotionIntensity = 0.0,
+        double FlashRisk = 0.0);
 }
