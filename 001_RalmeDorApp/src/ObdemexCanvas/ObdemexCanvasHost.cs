@@ -1,12 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using RalmeDor.App.Features.EarlyAccess;
 using RalmeDor.App.ObdemexCanvas.Context;
-using RalmeDor.App.ObdemexCanvas.Controllers;
-using RalmeDor.App.ObdemexCanvas.Views;
 using RalmeDor.App.UI;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.Licensing;
@@ -17,18 +14,17 @@ using ILogger = Serilog.ILogger;
 namespace RalmeDor.App.ObdemexCanvas
 {
     /// <summary>
-    /// The card canvas of the main window: creates cards with their controller and view, lays the
-    /// views out, and follows focus, edit mode and removal through one shared context hub. The
-    /// canvas is in overview while no card is in edit mode.
+    /// The card canvas of the main window: creates cards, follows focus and edit mode through one
+    /// shared context hub, and lays out a view for every card in storage (ObdemexCanvasHost.Views).
+    /// The canvas is in overview while no card is in edit mode.
     /// </summary>
-    public sealed class ObdemexCanvasHost : UserControl
+    public sealed partial class ObdemexCanvasHost : UserControl
     {
         private static readonly ILogger Log = Serilog.Log.ForContext("Component", "ObdemexCanvas.ObdemexCanvasHost");
 
         public static ObdemexCanvasHost? Instance { get; private set; }
 
         private readonly ObdemexCanvasContextHub _context = new();
-        private readonly Dictionary<Guid, (ObdemexCardController Controller, ObdemexCardView View)> _cards = new();
         private readonly WrapPanel _cardPanel = new() { Margin = new Thickness(12) };
 
         public ObdemexCanvasHost()
@@ -41,26 +37,24 @@ namespace RalmeDor.App.ObdemexCanvas
             };
 
             _context.Focus.FocusChanged += OnFocusChanged;
-            _context.Edit.EditChanged += OnEditChanged;
+            _context.Edit.EditChanged += (cardId, editing) => OnEditChanged(cardId, editing);
 
             Loaded += (_, _) =>
             {
                 Instance = this;
-                EngineEventBus.CardRemoved += OnCardRemoved;
-                EngineEventBus.CardCreated += OnCardCreated;
-                ObdemexCardView.MinimizeRequestedGlobal += OnLeaveEditRequested;
-                ObdemexCardView.CloseRequestedGlobal += OnLeaveEditRequested;
+                SubscribeCardEvents();
             };
             Unloaded += (_, _) =>
             {
-                EngineEventBus.CardRemoved -= OnCardRemoved;
-                EngineEventBus.CardCreated -= OnCardCreated;
-                ObdemexCardView.MinimizeRequestedGlobal -= OnLeaveEditRequested;
-                ObdemexCardView.CloseRequestedGlobal -= OnLeaveEditRequested;
+                UnsubscribeCardEvents();
                 if (ReferenceEquals(Instance, this)) Instance = null;
             };
             Instance = this;
         }
+
+        partial void SubscribeCardEvents();
+        partial void UnsubscribeCardEvents();
+        partial void OnEditChanged(Guid cardId, bool editing);
 
         public bool IsOverviewMode => !_context.Edit.IsAnyEditing;
 
@@ -77,8 +71,8 @@ namespace RalmeDor.App.ObdemexCanvas
         }
 
         /// <summary>
-        /// Creates a card of the given kind and puts it on the canvas. Kinds closed in this build
-        /// and a licence refusal create nothing and return null.
+        /// Creates a card of the given kind and registers it; registration puts its view on the
+        /// canvas. Kinds closed in this build and a licence refusal create nothing and return null.
         /// </summary>
         public ObdemexCardData? SpawnCard(ObdemexCardKind kind, string entryPoint, bool focus)
         {
@@ -99,45 +93,18 @@ namespace RalmeDor.App.ObdemexCanvas
             var data = new ObdemexCardData
             {
                 Kind = kind,
-                Title = $"{kind} {_cards.Count + 1}"
+                Title = $"{kind} {GlobalCardStorage.GetAll().Count() + 1}"
             };
-
-            var controller = AddCardView(data);
+            GlobalCardStorage.Register(data);
 
             if (focus)
-                controller.RequestFocus();
+            {
+                _context.Focus.SetFocus(data.Id);
+                EngineEventBus.RaiseCardFocusRequested(data.Id);
+            }
 
             Log.Information("[CANVAS_SPAWN_OK] Card={CardId} Kind={Kind} EntryPoint={EntryPoint}", data.Id, kind, entryPoint);
             return data;
-        }
-
-        /// <summary>
-        /// The entry is stored before AttachView registers the card, so the CardCreated event
-        /// that registration raises finds it and builds no second view.
-        /// </summary>
-        private ObdemexCardController AddCardView(ObdemexCardData data)
-        {
-            var controller = new ObdemexCardController(data, _context);
-            var view = new ObdemexCardView();
-            view.AttachContext(_context);
-            _cards[data.Id] = (controller, view);
-            controller.AttachView(view);
-            ObdemexCardFocusEffectController.Register(view, data.Id);
-            _cardPanel.Children.Add(view);
-            return controller;
-        }
-
-        /// <summary>
-        /// Cards registered elsewhere (drops, scans, undo) get their view here.
-        /// </summary>
-        private void OnCardCreated(Guid cardId)
-        {
-            RunOnUi(() =>
-            {
-                if (_cards.ContainsKey(cardId)) return;
-                var data = GlobalCardStorage.Get(cardId);
-                if (data != null) AddCardView(data);
-            });
         }
 
         private static bool IsCreationAllowed(ObdemexCardKind kind) => kind switch
@@ -148,43 +115,22 @@ namespace RalmeDor.App.ObdemexCanvas
             _ => true
         };
 
+        /// <summary>
+        /// Focus on the canvas is the app's focused card: storage remembers it for Ctrl+Enter and
+        /// the dock tools, and the stage events tell the listeners.
+        /// </summary>
         private void OnFocusChanged(Guid? cardId)
         {
             if (cardId.HasValue)
+            {
                 GlobalCardStorage.SetFocusedCard(cardId.Value);
+                EngineEventBus.RaiseStageFocusChanged(cardId.Value);
+            }
             else if (GlobalCardStorage.GetCurrentlyFocusedCardId() is Guid previous)
+            {
                 GlobalCardStorage.ClearFocusIfMatching(previous);
-        }
-
-        private void OnEditChanged(Guid cardId, bool editing)
-        {
-            RunOnUi(() =>
-            {
-                if (_cards.TryGetValue(cardId, out var entry))
-                    entry.View.SetInteractive(editing);
-            });
-        }
-
-        private void OnLeaveEditRequested(Guid cardId)
-        {
-            RunOnUi(() =>
-            {
-                if (_cards.TryGetValue(cardId, out var entry))
-                    entry.Controller.RequestReset();
-            });
-        }
-
-        private void OnCardRemoved(Guid cardId)
-        {
-            RunOnUi(() =>
-            {
-                if (!_cards.Remove(cardId, out var entry)) return;
-                _context.Edit.EndEdit(cardId);
-                if (_context.Focus.IsFocused(cardId)) _context.Focus.ClearFocus();
-                _cardPanel.Children.Remove(entry.View);
-                entry.View.Dispose();
-                Log.Information("[CANVAS_CARD_REMOVED] Card={CardId}", cardId);
-            });
+                EngineEventBus.RaiseStageIdle();
+            }
         }
 
         private void RunOnUi(Action action)
