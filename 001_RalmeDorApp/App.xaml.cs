@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Windows;
 using RalmeDor.App.InputG;
-using RalmeDor.App.ObdemexCanvas.Controllers;
 using RalmeDor.Core.Licensing;
 using RalmeDor.Core.Services;
 using Serilog;
@@ -10,9 +9,9 @@ using Serilog;
 namespace RalmeDor.App
 {
     /// <summary>
-    /// Program start: settings first (they name the logs folder), then logging, licence, keyboard
-    /// shortcuts, card focus effects and the render connector, then the main window and, when the
-    /// settings ask for it, the update check.
+    /// Program start: settings first (they name the logs folder), then logging, licence and
+    /// keyboard shortcuts, then the main window and, when the settings ask for it, the update
+    /// check.
     /// </summary>
     public partial class App : Application
     {
@@ -26,8 +25,6 @@ namespace RalmeDor.App
 
             LicenseService.Instance.Initialize();
             GlobalShortcutGate.Install();
-            ObdemexCardFocusEffectController.Initialize();
-            _ = RenderEngineV2.AppRenderEngineConnector.Instance;
 
             var main = new MainWindow();
             MainWindow = main;
