@@ -17,8 +17,6 @@ public sealed class MediaDragPayload
     public MediaKind Type { get; set; }
     public string Path { get; set; } = string.Empty;
 
-    public string ToJson() => JsonSerializer.Serialize(this, JsonOptions);
-
     /// <summary>
     /// Returns null for text that is not a payload, instead of throwing inside a drag handler.
     /// </summary>

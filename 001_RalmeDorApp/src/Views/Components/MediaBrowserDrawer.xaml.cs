@@ -178,7 +178,7 @@ namespace RalmeDor.App.Views.Components
                     _ => null
                 };
                 if (kind.HasValue)
-                    data.SetData(Interop.DataFormats.MediaDrag, new MediaDragPayload { Type = kind.Value, Path = item.Path }.ToJson());
+                    data.SetData(Interop.DataFormats.MediaDrag, System.Text.Json.JsonSerializer.Serialize(new MediaDragPayload { Type = kind.Value, Path = item.Path }));
                 DragDrop.DoDragDrop(ItemsList, data, DragDropEffects.Copy);
             }
             catch (Exception ex)
