@@ -111,7 +111,7 @@ namespace RalmeDor.App.ObdemexCanvas
         {
             ObdemexCardKind.Standard => EarlyAccessFeatureFlags.AllowStandardCardCreation,
             ObdemexCardKind.Ranking => EarlyAccessFeatureFlags.AllowRankingCardCreation,
-            ObdemexCardKind.BeatMusic or ObdemexCardKind.Audio => EarlyAccessFeatureFlags.AllowBeatMusicCardCreation,
+            ObdemexCardKind.BeatMusic => EarlyAccessFeatureFlags.AllowBeatMusicCardCreation,
             _ => true
         };
 

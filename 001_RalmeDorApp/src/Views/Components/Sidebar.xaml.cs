@@ -67,13 +67,14 @@ namespace RalmeDor.App.Views.Components
 
         private void OnCreateVideoStoryCardClick(object sender, RoutedEventArgs e)
         {
-            // The "Story" button spawns a Video card, not a kind named after story.
-            CreateCard(RalmeDor.Core.Obdemex.Models.ObdemexCardKind.Video, "SidebarTab");
+            // The "Story" button spawns a video story card, the kind the story editor and the
+            // render route handle.
+            CreateCard(RalmeDor.Core.Obdemex.Models.ObdemexCardKind.VideoStory, "SidebarTab");
         }
 
         private void OnCreateBeatCardClick(object sender, RoutedEventArgs e)
         {
-            CreateCard(RalmeDor.Core.Obdemex.Models.ObdemexCardKind.Audio, "SidebarTab");
+            CreateCard(RalmeDor.Core.Obdemex.Models.ObdemexCardKind.BeatMusic, "SidebarTab");
         }
 
         /// <summary>
