@@ -3,15 +3,16 @@ using System.IO;
 using System.Windows;
 using RalmeDor.App.InputG;
 using RalmeDor.Core.Licensing;
+using RalmeDor.Core.RenderEngineV2;
 using RalmeDor.Core.Services;
 using Serilog;
 
 namespace RalmeDor.App
 {
     /// <summary>
-    /// Program start: settings first (they name the logs folder), then logging, licence and
-    /// keyboard shortcuts, then the main window and, when the settings ask for it, the update
-    /// check.
+    /// Program start: settings first (they name the logs folder), then logging, licence, keyboard
+    /// shortcuts and the render engine, then the main window and, when the settings ask for it,
+    /// the update check.
     /// </summary>
     public partial class App : Application
     {
@@ -25,6 +26,7 @@ namespace RalmeDor.App
 
             LicenseService.Instance.Initialize();
             GlobalShortcutGate.Install();
+            RenderEngineBootstrap.Initialize();
 
             var main = new MainWindow();
             MainWindow = main;
