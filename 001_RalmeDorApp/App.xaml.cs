@@ -48,7 +48,6 @@ namespace RalmeDor.App
             var folder = string.IsNullOrWhiteSpace(logsFolder)
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalmeDor", "logs")
                 : logsFolder;
-            Directory.CreateDirectory(folder);
 
             Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.Debug()
