@@ -31,7 +31,9 @@ public enum SceneDriverMode
     Unknown = 0,
     EnvironmentLed,
     SubjectLed,
-    Hybrid
+    Hybrid,
+    ProtagonistLed,
+    Mixed
 }
 
 /// <summary>

@@ -81,7 +81,7 @@ public sealed class GmadActionTimingPlanner
 
         // An unbound target blocks the plan only under strict binding; otherwise planning goes on
         // with no target.
-        if (settings.StrictTargetBinding && binding.Confidence == GmadTargetBindingConfidence.None)
+        if (settings.StrictTargetBinding && binding.Confidence == GmadTargetConfidence.None)
         {
             return new GmadTimingPlan
             {
