@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using RalmeDor.Core.Obdemex.Models;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.Core.Obdemex.HookEngine.Filmic;
 
@@ -75,6 +77,40 @@ public sealed class VisualStorySequenceBuilder
         }
 
         return nodes;
+    }
+
+    /// <summary>
+    /// Nodes for a story card: its preferred media units (raw videos or ordered stills) whose
+    /// files exist, else its ordered still images. A positive limit keeps that many nodes spread
+    /// evenly over the sequence, always with the first and the last.
+    /// </summary>
+    public IReadOnlyList<VisualStoryNode> BuildFromCard(ObdemexCardData card, VideoStoryCardData story, int requestedNodeLimit = 0)
+    {
+        if (story is null)
+            return new List<VisualStoryNode>();
+
+        var context = new HookEngineContext
+        {
+            CardId = card?.Id ?? Guid.Empty,
+            StoryMediaUnits = story.GetPreferredAdaptiveStoryMediaUnits(requireExistingFile: true).ToList(),
+            StoryImagePaths = story.GetOrderedStillImagePaths(requireExistingFile: true).ToList()
+        };
+        var nodes = BuildFromContext(context);
+        if (requestedNodeLimit <= 0 || nodes.Count <= requestedNodeLimit)
+            return nodes;
+
+        var kept = new List<VisualStoryNode>(requestedNodeLimit);
+        for (var i = 0; i < requestedNodeLimit; i++)
+        {
+            var index = requestedNodeLimit == 1
+                ? 0
+                : (int)Math.Round(i * (nodes.Count - 1) / (double)(requestedNodeLimit - 1), MidpointRounding.AwayFromZero);
+            kept.Add(nodes[index]);
+        }
+
+        for (var i = 0; i < kept.Count; i++)
+            kept[i].SequenceIndex = i;
+        return kept;
     }
 
     private static VisualStorySourceKind ResolvePathSourceKind(int index, int count)
