@@ -1,0 +1,128 @@
+using RalmeDor.Core.Obdemex.Enums;
+using RalmeDor.Core.Obdemex.HookEngine.DeliveryV2;
+using RalmeDor.Core.Obdemex.MicroAnimation;
+using RalmeDor.Core.Obdemex.MicroAnimation.CueExtraction;
+using RalmeDor.Core.Obdemex.MicroAnimation.Detection;
+using RalmeDor.Core.Obdemex.MicroAnimation.Resolution;
+using RalmeDor.Core.Obdemex.MicroAnimation.Targeting;
+using RalmeDor.Core.Obdemex.MicroAnimation.Timing;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
+using Xunit;
+
+namespace RalmeDor.Tests.Gmad;
+
+public class GmadPipelineTests
+{
+    private static VideoStoryCardData Story(params string[] lines)
+    {
+        var story = new VideoStoryCardData();
+        for (var i = 0; i < lines.Length; i++)
+        {
+            story.StoryLines.Add(new VideoStoryLineData { Text = lines[i], OrderIndex = i, Role = i == 0 ? VideoStoryLineRole.Hook : VideoStoryLineRole.Line });
+        }
+
+        return story;
+    }
+
+    [Fact]
+    public void Narration_cues_become_a_bound_and_timed_action()
+    {
+        var story = Story("The old mirror in the hallway cracked.", "Then her reflection blinked!", "Follow for part 2.");
+
+        var extraction = new GmadCueExtractor().Extract(story, 10);
+        var resolution = new GmadActionResolver().Resolve(extraction);
+        var binding = new GmadTargetBinder().Bind(story, extraction, resolution);
+        var timing = new GmadActionTimingPlanner().Plan(story, extraction, resolution, binding, 10);
+
+        Assert.Equal(new[] { GmadActionFamily.CrackSpread, GmadActionFamily.EyeBlink }, extraction.Cues.Select(x => x.Family));
+        Assert.Equal(GmadThemeProfile.HorrorMirror, extraction.Theme);
+        Assert.NotNull(extraction.Timeline.FindZone(GmadNarrativeZone.Cta));
+        Assert.Equal(GmadPlanStatus.Selected, resolution.Status);
+        Assert.Equal(GmadActionFamily.CrackSpread, resolution.PrimaryFamily);
+        Assert.Equal(GmadTargetKind.Reflection, binding.PrimaryTarget);
+        Assert.Equal(GmadTargetConfidence.High, binding.Confidence);
+        Assert.True(timing.IsApproved);
+        Assert.Equal(GmadNarrativeZone.Build, timing.Zone);
+        Assert.True(timing.StartSeconds <= timing.PeakSeconds && timing.PeakSeconds <= timing.EndSeconds);
+        var window = extraction.Timeline.FindZone(GmadNarrativeZone.Build)!;
+        Assert.InRange(timing.PeakSeconds, window.StartSeconds, window.EndSeconds);
+    }
+
+    [Fact]
+    public void Resolver_follows_settings_then_authority_then_scores()
+    {
+        var extraction = new GmadCueExtractor().Extract(Story("The mirror cracked."), 8);
+        var resolver = new GmadActionResolver();
+
+        Assert.Equal(GmadPlanStatus.Disabled, resolver.Resolve(extraction, new GmadCardSettings { Enabled = false }).Status);
+        Assert.Equal(GmadPlanStatus.NoNarration, resolver.Resolve(new GmadExtractionResult()).Status);
+
+        var forced = resolver.Resolve(extraction, new GmadCardSettings { ForcedFamily = GmadActionFamily.LightFlicker });
+        Assert.Equal(GmadActionFamily.LightFlicker, forced.PrimaryFamily);
+
+        var rejected = resolver.Resolve(extraction, null, new GmadAuthorityDirective
+        {
+            HookAuthorityLocked = true,
+            PreferredPrimaryFamily = GmadActionFamily.CrackSpread,
+            TruthState = HookDeliveryTruthState.Rejected
+        });
+        Assert.Equal(GmadPlanStatus.AmbientOnly, rejected.Status);
+        Assert.True(rejected.SelectedByAuthority);
+
+        // A target the family cannot carry leaves the locked family passive instead of retargeting.
+        var light = new GmadCueExtractor().Extract(Story("The light flickered in the hall."), 8);
+        GmadAuthorityDirective Lock(GmadTargetKind target) => new()
+        {
+            HookAuthorityLocked = true,
+            PreferredPrimaryFamily = GmadActionFamily.LightFlicker,
+            PreferredPrimaryTarget = target,
+            TruthState = HookDeliveryTruthState.Executable
+        };
+        Assert.Equal(GmadPlanStatus.AmbientOnly, resolver.Resolve(light, null, Lock(GmadTargetKind.Hair)).Status);
+        var locked = resolver.Resolve(light, null, Lock(GmadTargetKind.LightSource));
+        Assert.Equal(GmadPlanStatus.Selected, locked.Status);
+        Assert.Equal("Executable", locked.AuthorityExecutionState);
+    }
+
+    [Fact]
+    public void Binder_prefers_a_detected_region_and_maps_it_back()
+    {
+        var story = Story("Then she blinked.");
+        var extraction = new GmadCueExtractor().Extract(story, 6);
+        var resolution = new GmadActionResolver().Resolve(extraction, new GmadCardSettings { PreferUnderAnimation = false });
+        var detection = new VisualTargetDetectionSnapshot
+        {
+            Candidates =
+            {
+                new VisualTargetCandidate { Kind = VisualTargetKind.Face, Confidence = 0.9, X = 0.3, Y = 0.2, Width = 0.4, Height = 0.4, SourceProvider = "test" },
+                new VisualTargetCandidate { Kind = VisualTargetKind.Eyes, Confidence = 0.5, X = 0.4, Y = 0.3, Width = 0.2, Height = 0.1, SourceProvider = "test" }
+            }
+        };
+
+        var binding = new GmadTargetBinder().Bind(story, extraction, resolution, detection);
+
+        Assert.Equal(GmadActionFamily.EyeBlink, resolution.PrimaryFamily);
+        Assert.True(binding.UsedVisualDetection);
+        Assert.Equal(GmadTargetKind.Face, binding.PrimaryTarget);
+        Assert.Equal(0.5, binding.AnchorX, 3);
+        Assert.Equal(GmadTargetConfidence.High, binding.Confidence);
+    }
+
+    [Fact]
+    public void Timing_law_vetoes_unbound_targets_and_heavy_cta_payoffs()
+    {
+        var story = Story("Horns grew from her head.", "Subscribe for more.");
+        var extraction = new GmadCueExtractor().Extract(story, 10);
+        var planner = new GmadActionTimingPlanner();
+        var resolution = new GmadResolvedAction { Status = GmadPlanStatus.Selected, PrimaryFamily = GmadActionFamily.EyeBlink, Zone = GmadNarrativeZone.Reveal };
+
+        var unbound = planner.Plan(story, extraction, resolution, new GmadTargetBinding { Confidence = GmadTargetConfidence.None }, 10);
+        Assert.False(unbound.IsApproved);
+        Assert.Contains("Target binding failed", unbound.VetoReason);
+
+        var cta = new GmadResolvedAction { Status = GmadPlanStatus.Selected, PrimaryFamily = GmadActionFamily.HornGrowth, Zone = GmadNarrativeZone.Cta };
+        Assert.False(planner.Plan(story, extraction, cta, new GmadTargetBinding { Confidence = GmadTargetConfidence.High }, 10).IsApproved);
+
+        Assert.False(planner.Plan(story, extraction, new GmadResolvedAction(), new GmadTargetBinding(), 10).IsApproved);
+    }
+}
