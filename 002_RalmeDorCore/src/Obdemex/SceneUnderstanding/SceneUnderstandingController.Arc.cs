@@ -1091,22 +1091,22 @@ public sealed partial class SceneUnderstandingController
         priorities.Add(ResolvePrimaryTargetWish(plan.PrimaryTheme), 1, 1.0d, true, "Primary theme owner target.");
         if (focus.ThresholdPriority >= 0.44d || scenePack?.DriverMode == SceneDriverMode.EnvironmentLed)
         {
-            priorities.Add(HookTargetWishKind.CorridorCenter, 2, 0.82d, requiresDetection: false, "Threshold / corridor tension remains important.");
+            priorities.Add(HookTargetWishKind.CorridorCenter, 2, 0.82d, mustKeepInFrame: false, "Threshold / corridor tension remains important.");
         }
 
         if (focus.ReflectionPriority >= 0.42d || plan.PrimaryTheme == SceneUnderstandingTheme.ReflectionBreach)
         {
-            priorities.Add(HookTargetWishKind.ReflectionRegion, 2, 0.86d, requiresDetection: true, "Reflection mismatch support.");
+            priorities.Add(HookTargetWishKind.ReflectionRegion, 2, 0.86d, mustKeepInFrame: true, "Reflection mismatch support.");
         }
 
         if (focus.DepthPriority >= 0.46d || plan.PrimaryTheme == SceneUnderstandingTheme.OceanThreat)
         {
-            priorities.Add(HookTargetWishKind.WaterSurface, 3, 0.74d, requiresDetection: true, "Depth / water pressure support.");
+            priorities.Add(HookTargetWishKind.WaterSurface, 3, 0.74d, mustKeepInFrame: true, "Depth / water pressure support.");
         }
 
         if (plan.PrimaryTheme is SceneUnderstandingTheme.CreatureDominance or SceneUnderstandingTheme.InfernalFire)
         {
-            priorities.Add(HookTargetWishKind.Face, 2, 0.88d, requiresDetection: true, "Creature / corruption needs readable face pressure.");
+            priorities.Add(HookTargetWishKind.Face, 2, 0.88d, mustKeepInFrame: true, "Creature / corruption needs readable face pressure.");
         }
 
         priorities.Normalize();
