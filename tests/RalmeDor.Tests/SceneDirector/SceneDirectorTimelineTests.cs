@@ -2,6 +2,7 @@ using System.Text.Json;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.Infrastructure.Commands.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.Obdemex.SceneDirector;
 using Xunit;
 
@@ -107,28 +108,55 @@ public class SceneDirectorTimelineTests
     public void Commands_undo_and_redo_on_the_timeline()
     {
         var timeline = new SceneDirectorTimeline();
-        var target = Target();
-        var evt = Local(target, 1, 2);
+        var stack = new CommandStack();
+        var evt = Local(Target(), 1, 2);
 
-        var upsert = new UpsertSceneDirectorEventCommand(timeline, evt, null, Ctx(), 1, null);
-        upsert.Execute();
-        Assert.NotNull(timeline.FindEvent(evt.EventId));
-        upsert.Undo();
-        Assert.Null(timeline.FindEvent(evt.EventId));
-        upsert.Execute();
-        Assert.NotNull(timeline.FindEvent(evt.EventId));
-
-        var move = new UpdateSceneDirectorEventTimeRangeCommand(timeline, evt.EventId, 1, 2, 3, 4, Ctx(), null, null);
-        move.Execute();
+        stack.ExecuteCommand(new UpsertSceneDirectorEventCommand(timeline, evt, null, Ctx(), 1, null));
+        stack.ExecuteCommand(new UpdateSceneDirectorEventTimeRangeCommand(timeline, evt.EventId, 1, 2, 3, 4, Ctx(), null, null));
         Assert.Equal(3, timeline.FindEvent(evt.EventId)!.StartTimeSeconds);
-        move.Undo();
-        Assert.Equal(1, timeline.FindEvent(evt.EventId)!.StartTimeSeconds);
 
-        var delete = new DeleteSceneDirectorEventCommand(timeline, timeline.FindEvent(evt.EventId)!, Ctx(), null, null);
-        delete.Execute();
-        Assert.False(timeline.HasAnyEvents());
-        delete.Undo();
+        Assert.True(stack.Undo());
+        Assert.Equal(1, timeline.FindEvent(evt.EventId)!.StartTimeSeconds);
+        Assert.True(stack.Undo());
+        Assert.Null(timeline.FindEvent(evt.EventId));
+        Assert.True(stack.Redo());
         Assert.NotNull(timeline.FindEvent(evt.EventId));
+        Assert.True(stack.Redo());
+        Assert.Equal(3, timeline.FindEvent(evt.EventId)!.StartTimeSeconds);
+
+        stack.ExecuteCommand(new DeleteSceneDirectorEventCommand(timeline, timeline.FindEvent(evt.EventId)!, Ctx(), null, null));
+        Assert.False(timeline.HasAnyEvents());
+        Assert.True(stack.Undo());
+        Assert.Equal(3, timeline.FindEvent(evt.EventId)!.StartTimeSeconds);
+    }
+
+    [Fact]
+    public void Hook_suggestions_follow_the_story_beats_and_yield_to_user_events()
+    {
+        var story = new VideoStoryCardData
+        {
+            Beat1EffectId = "glow",
+            Beat1StartSeconds = 0.2,
+            Beat2EffectId = "shake",
+            Beat2StartSeconds = 3,
+            Beat1TransitionEffectId = "whip",
+            Beat1TransitionDurationSec = 0.5
+        };
+
+        var suggestions = SceneDirectorHookSuggestionService.BuildSuggestions(story, 10, "unit-1");
+        Assert.Equal(new[] { "Hook Beat 1", "Hook Beat 2", "Hook Transition 1" }, suggestions.Select(x => x.Label));
+        Assert.All(suggestions, x => Assert.Equal(SceneDirectorEventSource.Hook, x.Source));
+        Assert.Equal(3, suggestions[0].EndTimeSeconds);
+        Assert.Empty(SceneDirectorHookSuggestionService.BuildSuggestions(new VideoStoryCardData(), 10));
+        Assert.Equal(3, SceneDirectorHookSuggestionService.BuildSuggestions(new VideoStoryCardData(), 10, null, allowFallbackSuggestions: true).Count);
+
+        // A user edit on the beat 2 spot replaces that hook; the others stay visible.
+        var timeline = new SceneDirectorTimeline();
+        var beat2 = (SceneDirectorLocalEffectEvent)suggestions[1];
+        timeline.AddOrReplaceEvent(Local(beat2.TargetBinding!, 3.1, 4));
+        var merge = SceneDirectorHookMergeService.Build(timeline, suggestions, suggestionsVisible: true);
+        Assert.Equal(new[] { beat2.EventId }, merge.SuppressedHookEvents.Select(x => x.EventId));
+        Assert.Equal(3, merge.VisibleEventCount);
     }
 
     [Fact]
