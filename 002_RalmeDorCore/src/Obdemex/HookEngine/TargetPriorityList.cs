@@ -17,11 +17,11 @@ public sealed class TargetPriorityRule
 public sealed class TargetPriorityList
 {
     public List<TargetPriorityRule> Rules { get; set; } = new();
-    public void Add(HookTargetWishKind kind, int rank, double weight, bool requiresDetection, string reason)
+    public void Add(HookTargetWishKind kind, int rank, double weight, bool mustKeepInFrame, string reason)
     {
         // None is never stored.
         if (kind == HookTargetWishKind.None) return;
-        Rules.Add(new TargetPriorityRule { Kind = kind, Rank = rank, Weight = weight, RequiresDetection = requiresDetection, Reason = reason ?? string.Empty });
+        Rules.Add(new TargetPriorityRule { Kind = kind, Rank = rank, Weight = weight, RequiresDetection = mustKeepInFrame, Reason = reason ?? string.Empty });
     }
     public void Boost(HookTargetWishKind kind, double amount, string reason)
     {
