@@ -12,6 +12,9 @@ namespace RalmeDor.Core.Infrastructure
     {
         private static CommandStack? _commandStack;
 
+        private static bool IsImageFile(string filePath) =>
+            Path.GetExtension(filePath ?? string.Empty).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" or ".webp" or ".bmp";
+
         public static void Init(CommandStack stack)
         {
             _commandStack = stack;
@@ -46,7 +49,7 @@ namespace RalmeDor.Core.Infrastructure
                 var replaceCmd = new ReplaceMediaCommand(
                     createCmd.Context.TargetCardId ?? Guid.Empty,
                     filePath,
-                    overwrite: true,
+                    isImage: IsImageFile(filePath),
                     source: "UserDrop",
                     detail: "Auto-Attach");
 
@@ -91,7 +94,7 @@ namespace RalmeDor.Core.Infrastructure
                 var replaceCmd = new ReplaceMediaCommand(
                     cardId,
                     filePath,
-                    overwrite: true,
+                    isImage: IsImageFile(filePath),
                     source: "UserDrop",
                     detail: "Replace Media via Drop");
 
