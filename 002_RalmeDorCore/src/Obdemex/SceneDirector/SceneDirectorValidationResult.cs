@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using RalmeDor.Core.Obdemex.Models.SceneDirector;
 
-namespace RalmeDor.Core.Obdemex.Models.SceneDirector;
+namespace RalmeDor.Core.Obdemex.SceneDirector;
 
 /// <summary>
 /// One problem found in a scene timeline: a fixed code, a readable message and its severity.
