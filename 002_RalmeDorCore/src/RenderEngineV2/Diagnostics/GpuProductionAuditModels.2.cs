@@ -9,7 +9,9 @@ public enum RenderExecutionMode
     GpuEncode = 1,
     CpuFallback = 2,
     GpuEffectsCpuEncode = 3,
-    GpuEffectsGpuEncode = 4
+    GpuEffectsGpuEncode = 4,
+    GpuWithCpuFallback = 5,
+    GpuFullPath = 6
 }
 
 /// <summary>

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 

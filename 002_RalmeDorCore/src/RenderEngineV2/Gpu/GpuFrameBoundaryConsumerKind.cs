@@ -18,5 +18,6 @@ public enum GpuFrameBoundaryConsumerKind
     WpfPreview,
     AmbientBake,
     CpuAnalysis,
-    ForcedCpuBoundary
+    ForcedCpuBoundary,
+    HybridEncoderFfmpeg
 }

@@ -4,7 +4,6 @@ using System.Threading;
 using RalmeDor.Core.RenderEngineV2.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
-using RalmeDor.Core.RenderEngineV2.Gpu.SceneDirector;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.RenderEngineV2.Media;
 using Vortice.Direct3D11;
@@ -67,7 +66,7 @@ public interface IGpuFrameRenderer
             // caller, and the same token also goes into RenderAsync.
             await foreach (var frame in RenderAsync(innerSlide, innerJob, innerCt).WithCancellation(innerCt))
             {
-                yield return GpuFramePacket.FromRawFrame(frame);
+                yield return GpuFramePacket.FromCpu(frame);
             }
         }
     }

@@ -7,8 +7,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using RalmeDor.Core.RenderEngineV2.Assembler;
 using Vortice.Direct3D11;
-using RalmeDor.Core.RenderEngineV2.Diagnostics.PhysicalDevice;
-using RalmeDor.Core.RenderEngineV2.Diagnostics.GpuProof;
 using RalmeDor.Core.RenderEngineV2.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using Vortice.Direct3D;

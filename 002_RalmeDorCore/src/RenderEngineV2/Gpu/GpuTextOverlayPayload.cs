@@ -7,11 +7,6 @@ using Vortice.Direct3D11;
 using Bitmap = System.Drawing.Bitmap;
 using ContentAlignment = System.Drawing.ContentAlignment;
 using SystemFonts = System.Drawing.SystemFonts;
-using DirectWriteTextDocument = RalmeDor.Core.Captioning.DirectWriteTextDocument;
-using DirectWriteTextLayer = RalmeDor.Core.Captioning.DirectWriteTextLayer;
-using DirectWriteTextLayoutRasterizer = RalmeDor.Core.Captioning.DirectWriteTextLayoutRasterizer;
-using DirectWriteTextParagraph = RalmeDor.Core.Captioning.DirectWriteTextParagraph;
-using DirectWriteTextRun = RalmeDor.Core.Captioning.DirectWriteTextRun;
 
 namespace RalmeDor.Core.RenderEngineV2.Gpu;
 

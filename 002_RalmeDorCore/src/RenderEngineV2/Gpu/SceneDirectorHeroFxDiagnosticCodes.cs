@@ -1,4 +1,3 @@
-using RalmeDor.Core.RenderEngineV2.Gpu.SceneDirector;
 
 namespace RalmeDor.Core.RenderEngineV2.Gpu;
 

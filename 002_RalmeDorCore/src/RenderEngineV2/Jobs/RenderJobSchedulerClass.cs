@@ -10,5 +10,9 @@ public enum RenderJobSchedulerClass
     DraftPreview = 2,
     FinalRender = 3,
     Analysis = 4,
-    Encode = 5
+    Encode = 5,
+    Auto = 6,
+    Manual = 7,
+    FinalDelivery = 8,
+    VariantDraftPreview = 9
 }

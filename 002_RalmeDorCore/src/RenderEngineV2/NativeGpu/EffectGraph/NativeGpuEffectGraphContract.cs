@@ -21,7 +21,7 @@ public sealed class NativeGpuEffectGraphContract
     /// </summary>
     public int TemporalPasses => Passes.Count(x => x.RequiresTemporalHistory || x.RequiresMotionHistory);
     public int MaskedPasses => Passes.Count(x => x.RequiresMaskInput);
-    public int BlendPasses => Passes.Count(x => x.BlendMode != NativeGpuEffectBlendMode.Overwrite);
+    public int BlendPasses => Passes.Count(x => x.BlendMode != NativeGpuEffectGraphBlendMode.Replace);
     /// <summary>
     /// Negative pass costs count as zero, so they cannot offset other passes against the budget.
     /// </summary>

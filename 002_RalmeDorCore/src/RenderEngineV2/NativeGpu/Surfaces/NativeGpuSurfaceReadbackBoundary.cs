@@ -130,7 +130,7 @@ public static class NativeGpuSurfaceReadbackBoundary
         // flag set.
         GpuResourceSurfaceCounters.NativeSurfaceContractFrameAccepted(
             frame.CanEncoderRead,
-            readbackBridgeFrame: true);
+            readbackBridge: true);
 
         return bridge.ReadbackToRawFrame(frame, safeBoundaryName);
     }

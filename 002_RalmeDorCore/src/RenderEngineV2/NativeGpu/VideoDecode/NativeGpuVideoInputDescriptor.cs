@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.RenderEngineV2.Media;
 

@@ -92,7 +92,7 @@ public static class NativeGpuCpuFrameSurfaceUploadRouter
         {
             surface = uploader.UploadRgba(job, rgba, width, height, timestamp, frameIndex, sourceId, debugName);
             reason = "FFmpeg stdout frame uploaded into GPU surface bridge. Decode is still a visible bridge; effect input can now start from a resident surface.";
-            Diagnostics.ObvovoLogThrottle.Debug(Log, "NATIVE_GPU_SURFACE_UPLOAD_BRIDGE_FRAME",
+            RalmeDor.Core.Diagnostics.ObvovoLogThrottle.Debug(Log, "NATIVE_GPU_SURFACE_UPLOAD_BRIDGE_FRAME",
                 "[NATIVE_GPU_SURFACE_UPLOAD_BRIDGE_FRAME] Job={JobId} Uploader={Uploader} Frame={Frame} Size={Width}x{Height} Source={Source} Reason={Reason}",
                 job.JobId, uploader.Name, frameIndex, width, height, sourceId ?? string.Empty, reason);
             return true;
