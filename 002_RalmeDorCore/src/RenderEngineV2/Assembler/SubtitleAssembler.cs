@@ -128,7 +128,9 @@ public sealed class SubtitleAssembler
             }
         }
 
-        var words = joined.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        // Split on ordinary whitespace only: the no-break joiner of kept phrases counts as
+        // whitespace for string.Split(null).
+        var words = joined.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
         var current = new List<string>();
         foreach (var word in words)
         {

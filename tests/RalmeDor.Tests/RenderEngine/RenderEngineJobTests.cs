@@ -1,0 +1,106 @@
+using RalmeDor.Core.RenderEngineV2;
+using RalmeDor.Core.RenderEngineV2.Assembler;
+using RalmeDor.Core.RenderEngineV2.Diagnostics;
+using RalmeDor.Core.RenderEngineV2.Jobs;
+using RalmeDor.Core.RenderEngineV2.Scheduler;
+using Xunit;
+
+namespace RalmeDor.Tests.RenderEngine;
+
+/// <summary>
+/// Jobs go through the engine as the program wires it: RenderEngine -> RenderScheduler ->
+/// RenderPreflightGate. Diagnostic files land in a temporary data folder.
+/// </summary>
+[Collection("LocalAppData")]
+public class RenderEngineJobTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "render-" + Guid.NewGuid().ToString("N"));
+    private readonly string? _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public RenderEngineJobTests()
+    {
+        Directory.CreateDirectory(_root);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
+        try { Directory.Delete(_root, true); } catch { }
+    }
+
+    private static RalmeDor.Core.RenderEngineV2.RenderEngine NewEngine()
+    {
+        var quota = new WorkerQuota { MaxCpuWorkers = 2, MaxGpuWorkers = 1, MaxTtsWorkers = 4 };
+        var scheduler = new RenderScheduler(new WorkerLimiter(quota), new PriorityRules());
+        return new RalmeDor.Core.RenderEngineV2.RenderEngine(scheduler, new ConfigProvider());
+    }
+
+    private RenderJob NewJob(int width, int height) => new()
+    {
+        Name = "test",
+        SchedulerClass = RenderJobSchedulerClass.FinalRender,
+        OutputSettings = new RenderOutputSettings
+        {
+            Width = width,
+            Height = height,
+            FrameRate = 30,
+            OutputPath = Path.Combine(_root, "out", "video.mp4")
+        },
+        Slides = new[] { new SlideRenderInfo { DurationSeconds = 2.0, EffectId = "VS|Test" } }
+    };
+
+    private static async Task<RenderJobStatus> WaitForAsync(RalmeDor.Core.RenderEngineV2.RenderEngine engine, Guid id, Func<RenderJobStatus, bool> done)
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            var status = await engine.GetJobStatusAsync(id);
+            if (status != null && done(status)) return status;
+            await Task.Delay(25);
+        }
+        throw new TimeoutException("Job did not reach the expected state.");
+    }
+
+    [Fact]
+    public async Task Enqueued_job_with_odd_output_size_fails_at_preflight()
+    {
+        var engine = NewEngine();
+        var job = NewJob(1081, 1920);
+
+        var id = await engine.EnqueueJobAsync(job);
+        var status = await WaitForAsync(engine, id, s => s.State is RenderJobState.Failed or RenderJobState.Completed);
+
+        Assert.Equal(job.JobId, id);
+        Assert.Equal(RenderJobState.Failed, status.State);
+        Assert.StartsWith("Preflight blocked render", status.Message);
+        Assert.Equal(60, status.ExpectedFrameCount);
+        Assert.Contains(job.PreflightReport!.Issues, x => x.Code == "OUTPUT_SIZE_ODD" && x.Severity == RenderPreflightSeverity.Error);
+    }
+
+    [Fact]
+    public async Task Queued_job_held_by_preview_playback_can_be_cancelled()
+    {
+        var engine = NewEngine();
+        engine.BeginInteractivePreviewPlayback("test");
+        var job = NewJob(1080, 1920);
+        job.SchedulerClass = RenderJobSchedulerClass.DraftPreview;
+
+        var id = await engine.EnqueueJobAsync(job);
+        await Task.Delay(150);
+        Assert.Equal(RenderJobState.Pending, (await engine.GetJobStatusAsync(id))!.State);
+
+        await engine.CancelJobAsync(id);
+        engine.EndInteractivePreviewPlayback("test");
+        await Task.Delay(job.InteractivePlaybackHoldReleaseDelayMilliseconds + 300);
+
+        var status = await engine.GetJobStatusAsync(id);
+        Assert.Equal(RenderJobState.Cancelled, status!.State);
+        Assert.Null(job.StartedUtc);
+        Assert.Null(await engine.GetJobStatusAsync(Guid.Empty));
+    }
+
+    private sealed class ConfigProvider : IRenderEngineConfigProvider
+    {
+        public RenderEngineConfig Configuration { get; } = new();
+    }
+}
