@@ -14,11 +14,6 @@ namespace RalmeDor.Core.RenderEngineV2.Diagnostics
         private const double DefaultFrameRate = 30.0;
         private const long OneGiB = 1024L * 1024L * 1024L;
 
-        public Guid JobId { get; set; }
-        public int SlideCount { get; set; }
-        public int Width { get; set; }
-        public int Height { get; set; }
-        public double FrameRate { get; set; }
         public double ExpectedDurationSeconds { get; set; }
         public int ExpectedFrameCount { get; set; }
         public long EstimatedRawFrameBytes { get; set; }
@@ -43,11 +38,6 @@ namespace RalmeDor.Core.RenderEngineV2.Diagnostics
 
             return new RenderTimelineContract
             {
-                JobId = job.JobId,
-                SlideCount = slides.Count,
-                Width = width,
-                Height = height,
-                FrameRate = fps,
                 ExpectedDurationSeconds = duration,
                 ExpectedFrameCount = frames,
                 EstimatedRawFrameBytes = rawBytes,

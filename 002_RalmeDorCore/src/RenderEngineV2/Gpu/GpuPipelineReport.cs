@@ -35,8 +35,6 @@ public sealed class GpuPipelineReport
     public bool ActiveGpuFrameContractRequested { get; set; }
     public bool GpuNv12OutputPrepRequested { get; set; }
     public string PreferredEncoderInputPixelFormat { get; set; } = "rgba";
-    public string HardwareAdapterName { get; set; } = string.Empty;
-    public bool Direct3DDeviceAvailable { get; set; }
 
     public bool HasGpuWork => _stages.Any(x => x.UsedGpu);
     public bool HasCpuFallback => _stages.Any(x => x.UsedCpuFallback);
@@ -89,11 +87,12 @@ public sealed class GpuPipelineReport
         _stages.Sort((a, b) => a.Stage.CompareTo(b.Stage));
     }
 
+    /// <summary>
+    /// Stages that asked for the GPU and have not run yet learn whether a D3D11 device exists.
+    /// </summary>
     public void AttachHardware(RenderHardwareProbeResult? hardware)
     {
         if (hardware == null) return;
-        HardwareAdapterName = hardware.AdapterName ?? string.Empty;
-        Direct3DDeviceAvailable = hardware.Direct3DDeviceAvailable;
         foreach (var stage in _stages)
         {
             if (stage.GpuRequested && !stage.UsedGpu)

@@ -19,12 +19,14 @@ public static class SceneDirectorAmbientRuntimeFlags
     public static bool EnableAmbientProofFrameExport { get; set; }
     public static bool EnableAmbientPreviewFinalPlanDiagnostics { get; set; }
     public static bool EnableVerboseAmbientProofLogs { get; set; }
-    public static bool EnableRoadbookPlanArtifacts { get; set; }
 
     /// <summary>
     /// Bake artifacts are written only while the bake runtime runs and diagnostic reports are on.
     /// </summary>
     public static bool ShouldWriteBakeArtifacts => EnableAmbientSegmentBakeRuntime && RenderDiagnosticsPathResolver.JsonReportsEnabled;
 
-    public static bool ShouldWriteRoadbookPlanArtifacts => EnableRoadbookPlanArtifacts && RenderDiagnosticsPathResolver.JsonReportsEnabled;
+    /// <summary>
+    /// Plan (roadbook) files are diagnostics: written with the preview/final plan diagnostics.
+    /// </summary>
+    public static bool ShouldWriteRoadbookPlanArtifacts => EnableAmbientPreviewFinalPlanDiagnostics && RenderDiagnosticsPathResolver.JsonReportsEnabled;
 }
