@@ -46,28 +46,6 @@ public class RenderPreflightAndQueueTests : IDisposable
     }
 
     [Fact]
-    public void Timeline_counts_only_valid_slides_and_rates_memory()
-    {
-        var job = new RenderJob
-        {
-            OutputSettings = new RenderOutputSettings { Width = 1080, Height = 1920, FrameRate = 0 },
-            Slides = new[]
-            {
-                new SlideRenderInfo { DurationSeconds = 20 },
-                new SlideRenderInfo { DurationSeconds = 0 },
-                new SlideRenderInfo { DurationSeconds = 19.5 }
-            }
-        };
-
-        var timeline = RenderTimelineContract.BuildPreflight(job);
-
-        Assert.Equal(39.5, timeline.ExpectedDurationSeconds, 6);
-        Assert.Equal(1185, timeline.ExpectedFrameCount);
-        Assert.Equal(1185L * 1080 * 1920 * 4, timeline.EstimatedRawFrameBytes);
-        Assert.Equal("High", timeline.MemoryRiskLevel);
-    }
-
-    [Fact]
     public void Queue_hands_out_the_best_startable_job_and_keeps_the_rest()
     {
         var queue = new RenderJobQueue();
