@@ -71,7 +71,7 @@ public static class RankingRenderJobBuilder
                     null);
             }
 
-            if (slot.Source.Kind == MediaSourceKind.LocalFile && !File.Exists(slot.Source.Value))
+            if (slot.Source.Kind == RalmeDor.Core.Media.Sources.SourceRefKind.LocalFile && !File.Exists(slot.Source.Value))
             {
                 Log.Error("[RANKING_JOB_FILE_MISSING] Card={CardId} Rank={Rank} Path={Path}.",
                     card.Id, slot.RankNumber, slot.Source.Value);
@@ -84,20 +84,19 @@ public static class RankingRenderJobBuilder
                 ? GetDefaultRankColor(slot.RankNumber)
                 : slot.RankColorHex;
 
-            // Id and sourceId are both derived from the rank, so two slots with the same rank
-            // produce duplicate ids. A duration of zero or less falls back to 3.0 seconds, which
-            // is the same as the SlideRenderInfo default.
+            // The slide id and the source id are both derived from the rank, so two slots with
+            // the same rank produce duplicate ids. A duration of zero or less falls back to 3.0
+            // seconds, which is the same as the SlideRenderInfo default.
             var slide = new SlideRenderInfo
             {
                 Id = $"RANK-{slot.RankNumber}",
                 Text = null,
                 DurationSeconds = slot.Duration > 0 ? slot.Duration : 3.0,
                 PrimarySource = new VideoMediaSource(
-                    sourceId: $"RANK-{slot.RankNumber}",
-                    path: slot.Source.Value,
-                    startTimeSeconds: 0,
-                    durationSeconds: null,
-                    muteAudio: null),
+                    id: $"RANK-{slot.RankNumber}",
+                    physicalPath: slot.Source.Value,
+                    startOffsetSeconds: 0,
+                    durationHintSeconds: null),
                 EffectId = "EpicZoom",
             };
 
