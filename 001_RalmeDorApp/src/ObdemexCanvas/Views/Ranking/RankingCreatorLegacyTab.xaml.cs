@@ -1,10 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using RalmeDor.ObdemexCanvas;
-using RalmeDor.App.ObdemexCanvas.Models;
-using RalmeDor.App.ObdemexCanvas.Services;
-using RalmeDor.App.ObdemexCanvas.Models.Ranking;
-using RalmeDor.Services;
 
 
 namespace RalmeDor.App.ObdemexCanvas.Views.Ranking;
