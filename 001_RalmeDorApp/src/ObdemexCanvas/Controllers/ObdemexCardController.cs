@@ -8,7 +8,6 @@ using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows;
-using RalmeDor.App.Services.Media;
 using RalmeDor.App.UI;
 using RalmeDor.Core.Licensing;
 using ILog = Serilog.ILogger;

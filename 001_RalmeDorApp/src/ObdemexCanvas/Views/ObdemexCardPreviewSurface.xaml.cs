@@ -9,7 +9,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 
-using RalmeDor.App.Controls;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.App.ObdemexCanvas.Visuals;
 

@@ -11,17 +11,9 @@ using System.Windows.Data;
 using System.Windows.Threading;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using RalmeDor.App;
-using RalmeDor.App.Debugging;
-using RalmeDor.App.DaVinci.Transfer;
-using RalmeDor.App.DaVinci.Views;
-using RalmeDor.App.ObdemexCanvas.ViewModels;
-using RalmeDor.App.Services.AudioTranscription;
-using RalmeDor.App.Services.MediaAnalysis;
 using RalmeDor.Core.Obdemex;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
-using RalmeDor.Core.Obdemex.Rendering;
-using RalmeDor.Core.Obdemex.VideoGeneration;
 
 namespace RalmeDor.App.ObdemexCanvas.Views
 {

@@ -25,7 +25,7 @@ using RalmeDor.Core.Voice;
 
 namespace RalmeDor.App.ObdemexCanvas.Views
 {
-    public partial class VideoStoryCardView : UserControl, IComponentConnector, INotifyPropertyChanged, IStyleConnector
+    public partial class VideoStoryCardView : UserControl, INotifyPropertyChanged
     {
         private static readonly Serilog.ILogger MetaUiLog = Serilog.Log.ForContext<VideoStoryCardView>();
         private static readonly TimeSpan NlrsMinimumRefreshSpacing = TimeSpan.FromMilliseconds(220);

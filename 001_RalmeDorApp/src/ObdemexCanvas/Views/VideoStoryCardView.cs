@@ -37,7 +37,7 @@ using System.Runtime.InteropServices;
 
 namespace RalmeDor.App.ObdemexCanvas.Views
 {
-    public partial class VideoStoryCardView : System.Windows.Controls.UserControl, INotifyPropertyChanged, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class VideoStoryCardView : System.Windows.Controls.UserControl, INotifyPropertyChanged
     {
         private void WarnIfCustomNarrationIsRisky(VideoStoryCardData story, double audioDurationSeconds)
         {

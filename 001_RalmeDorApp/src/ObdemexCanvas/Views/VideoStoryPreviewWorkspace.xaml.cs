@@ -2,8 +2,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using RalmeDor.App.ObdemexCanvas.Helpers;
-using RalmeDor.App.ObdemexCanvas.ViewModels;
 using RalmeDor.App.ObdemexCanvas.Views.Components.Guidance;
 
 namespace RalmeDor.App.ObdemexCanvas.Views;
