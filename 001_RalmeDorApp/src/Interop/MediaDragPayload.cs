@@ -4,27 +4,27 @@ using System.Text.Json.Serialization;
 namespace RalmeDor.App.Interop;
 
 /// <summary>
-/// The JSON carried under DataFormats.MediaDrag when media is dragged inside the app: the file
-/// path and whether it is an image, a video or an audio file.
+/// What the media browser puts on the clipboard under <see cref="DataFormats.MediaDrag"/>: one
+/// file and its kind, as JSON text.
 /// </summary>
 public sealed class MediaDragPayload
 {
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
+    private static readonly JsonSerializerOptions JsonOptions = new()
     {
         Converters = { new JsonStringEnumConverter() }
     };
 
-    public string Path { get; set; } = string.Empty;
     public MediaKind Type { get; set; }
+    public string Path { get; set; } = string.Empty;
+
+    public string ToJson() => JsonSerializer.Serialize(this, JsonOptions);
 
     /// <summary>
-    /// Returns null for blank or malformed JSON, so a foreign drag is ignored instead of throwing.
+    /// Returns null for text that is not a payload, instead of throwing inside a drag handler.
     /// </summary>
-    public static MediaDragPayload? FromJson(string? json)
+    public static MediaDragPayload? FromJson(string json)
     {
-        if (string.IsNullOrWhiteSpace(json))
-            return null;
-
+        if (string.IsNullOrWhiteSpace(json)) return null;
         try
         {
             return JsonSerializer.Deserialize<MediaDragPayload>(json, JsonOptions);
