@@ -1,9 +1,11 @@
 using RalmeDor.App.Services.Rendering.Ranking;
 using RalmeDor.Core.Helpers;
 using RalmeDor.Core.Obdemex.Models;
+using RalmeDor.Core.Obdemex.Models.Ranking;
 using RalmeDor.Core.Licensing;
 using RalmeDor.Core.Services;
 using Serilog;
+using System.IO;
 
 namespace RalmeDor.App.Services.Ranking;
 

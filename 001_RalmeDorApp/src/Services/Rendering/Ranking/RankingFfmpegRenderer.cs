@@ -10,7 +10,6 @@ using RalmeDor.Core.Helpers;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Storage;
 using RalmeDor.Core.Services;
-using RalmeDor.Core.Services.Render;
 
 using Serilog;
 
