@@ -149,10 +149,10 @@ namespace RalmeDor.App.ObdemexCanvas.Controllers
 
             try
             {
-                // The visual is cleared before Data.BeginRender so the progress bar starts again
+                // The visual is cleared before Data.BeginRendering so the progress bar starts again
                 // from zero rather than from the last run's value.
                 _view?.ResetRenderVisual();
-                Data.BeginRender();
+                Data.BeginRendering();
 
                 _view?.SetGlowState(ObdemexCardGlowState.Rendering);
                 _view?.UpdateRenderProgressAnimated(0.0, "Starting");

@@ -706,7 +706,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                     sender?.GetType().Name);
             }
         }
-        public void SetEditorContent(UIElement? content, bool visible)
+        public void SetEditorContent(UIElement? content, bool visible = true)
         {
             try
             {

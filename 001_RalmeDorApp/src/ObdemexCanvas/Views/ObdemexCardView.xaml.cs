@@ -124,7 +124,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             // This handler is attached before OnLoaded, so it runs first for Facts cards.
             // EnsureKindRouted guards itself with _kindRoutedOnce, so the second call from
             // OnLoaded does nothing.
-            Loaded += (a, _) =>
+            Loaded += (a, __) =>
             {
                 try
                 {
@@ -2521,7 +2521,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                     // The text is editable while the card is editing or focused. This also needs
                     // _context to be attached.
                     bool isEditing = this._context.Edit.IsEditing(this.Data.Id) || this._context.Focus.IsFocused(this.Data.Id);
-                    this.CardStage.SetTextEditing(isEditing, allowTryInput: isEditing);
+                    this.CardStage.SetTextEditing(isEditing, focus: isEditing);
 
                     if (!isEditing && this.CardStage.TextOverlay != null)
                     {

@@ -12,5 +12,11 @@ public enum AnimationType
         UndoRemove,   // Card removed by Undo
         RenderPending,// Actively processing
         RenderComplete, // Processing done
-        Edit          // Text modified
+        Edit,         // Text modified
+        Focus,
+        Reset,
+        Progress,
+        Completed,
+        Error,
+        Idle
     }

@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using RalmeDor.Core.Obdemex.Models.Ranking;
 using System.Windows.Controls;
 using NAudio.Wave;
-using RalmeDor.Core.Obdemex.Services.Ranking;
 
 namespace RalmeDor.App.ObdemexCanvas.Preview.Ranking;
 
