@@ -37,15 +37,11 @@ public sealed class GpuEffectNode : IRenderNode
             return;
         }
 
-        // Every slide's effect is resolved and checked before the first frame, so a missing
-        // effect fails the job before any encoder starts.
+        // Every slide's effect is resolved before the first frame, so a missing effect fails the
+        // job before any encoder starts.
         var plan = new List<(SlideRenderInfo Slide, ISlideEffect Effect)>();
         foreach (var slide in slides)
-        {
-            if (!EffectRegistry.TryValidateEffectKeyForSlide(slide.EffectId, slide, out string reason))
-                throw new InvalidOperationException($"[GPU_EFFECT_NODE_EFFECT_INVALID] Slide={slide.Id} Effect={slide.EffectId} Reason={reason}");
-            plan.Add((slide, EffectRegistry.ResolveOrThrow(slide.EffectId!)));
-        }
+            plan.Add((slide, EffectRegistry.ResolveOrThrow(slide.EffectId ?? string.Empty)));
 
         job.TimelineContract ??= RenderTimelineContract.BuildPreflight(job);
         int total = Math.Max(1, job.TimelineContract.ExpectedFrameCount);
