@@ -2,8 +2,8 @@ using System;
 using System.IO;
 using System.Windows;
 using RalmeDor.App.InputG;
-using RalmeDor.App.ObdemexCanvas.Controllers;
 using RalmeDor.Core.Licensing;
+using RalmeDor.Core.RenderEngineV2;
 using RalmeDor.Core.Services;
 using Serilog;
 
@@ -11,8 +11,8 @@ namespace RalmeDor.App
 {
     /// <summary>
     /// Program start: settings first (they name the logs folder), then logging, licence, keyboard
-    /// shortcuts, card focus effects and the render connector, then the main window and, when the
-    /// settings ask for it, the update check.
+    /// shortcuts and the render engine, then the main window and, when the settings ask for it,
+    /// the update check.
     /// </summary>
     public partial class App : Application
     {
@@ -26,8 +26,7 @@ namespace RalmeDor.App
 
             LicenseService.Instance.Initialize();
             GlobalShortcutGate.Install();
-            ObdemexCardFocusEffectController.Initialize();
-            _ = RenderEngineV2.AppRenderEngineConnector.Instance;
+            RenderEngineBootstrap.Initialize();
 
             var main = new MainWindow();
             MainWindow = main;
@@ -49,7 +48,6 @@ namespace RalmeDor.App
             var folder = string.IsNullOrWhiteSpace(logsFolder)
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RalmeDor", "logs")
                 : logsFolder;
-            Directory.CreateDirectory(folder);
 
             Log.Logger = new LoggerConfiguration()
                 .MinimumLevel.Debug()
