@@ -3,6 +3,7 @@ using RalmeDor.Core.Services;
 
 namespace RalmeDor.Tests.CoreServices;
 
+[Collection("SettingsService.Current")]
 public class SettingsServiceTests
 {
     private static string SettingsFile => Path.Combine(TestAppData.Root, "RalmeDor", "settings.json");
