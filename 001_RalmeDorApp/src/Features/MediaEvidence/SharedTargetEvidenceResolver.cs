@@ -369,7 +369,7 @@ internal sealed class SharedTargetEvidenceResolver
 
         return target.Kind is MediaTargetEvidenceKind.ClothingRegion or MediaTargetEvidenceKind.Character or MediaTargetEvidenceKind.CharacterRegion
             ? 0.22
-            : target.Kind is MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Product or MediaTargetEvidenceKind.Saliency or MediaTargetEvidenceKind.ProductRegion
+            : target.Kind is MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Product or MediaTargetEvidenceKind.Saliency or MediaTargetEvidenceKind.ProductRegion
             ? 0.18
             : target.Kind is MediaTargetEvidenceKind.Person or MediaTargetEvidenceKind.SubjectBody or MediaTargetEvidenceKind.Orb
             ? 0.12
@@ -500,11 +500,11 @@ internal sealed class SharedTargetEvidenceResolver
             MediaTargetEvidenceKind.Face or MediaTargetEvidenceKind.Head =>
                 candidate is MediaTargetEvidenceKind.SubjectCore or MediaTargetEvidenceKind.Face or MediaTargetEvidenceKind.Head,
             MediaTargetEvidenceKind.Person =>
-                candidate is MediaTargetEvidenceKind.SubjectCore or MediaTargetEvidenceKind.Person or MediaTargetEvidenceKind.SubjectBody or MediaTargetEvidenceKind.Hand,
+                candidate is MediaTargetEvidenceKind.SubjectCore or MediaTargetEvidenceKind.Person or MediaTargetEvidenceKind.SubjectBody or MediaTargetEvidenceKind.Hands,
             MediaTargetEvidenceKind.SubjectBody =>
                 candidate is MediaTargetEvidenceKind.Person or MediaTargetEvidenceKind.SubjectBody or MediaTargetEvidenceKind.ClothingRegion,
             MediaTargetEvidenceKind.Product or MediaTargetEvidenceKind.ProductRegion =>
-                candidate is MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Product or MediaTargetEvidenceKind.Saliency or MediaTargetEvidenceKind.Orb or MediaTargetEvidenceKind.ProductRegion,
+                candidate is MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Product or MediaTargetEvidenceKind.Saliency or MediaTargetEvidenceKind.Orb or MediaTargetEvidenceKind.ProductRegion,
             MediaTargetEvidenceKind.Background =>
                 candidate is MediaTargetEvidenceKind.Background or MediaTargetEvidenceKind.BackgroundRegion,
             MediaTargetEvidenceKind.Character or MediaTargetEvidenceKind.CharacterRegion =>
@@ -618,7 +618,7 @@ internal sealed class SharedTargetEvidenceResolver
             or MediaTargetEvidenceKind.Head
             or MediaTargetEvidenceKind.Person
             or MediaTargetEvidenceKind.SubjectBody
-            or MediaTargetEvidenceKind.Hand;
+            or MediaTargetEvidenceKind.Hands;
     }
 
     private static double SourcePriority(MediaTargetEvidenceSourceKind source)

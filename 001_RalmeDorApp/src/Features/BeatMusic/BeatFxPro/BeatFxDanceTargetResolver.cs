@@ -181,9 +181,9 @@ internal static partial class BeatFxDanceTargetResolver
         if (Contains(text, "foot", "feet", "step", "stomp"))
             return MediaTargetEvidenceKind.Feet;
         if (Contains(text, "clap", "hand"))
-            return MediaTargetEvidenceKind.Hand;
+            return MediaTargetEvidenceKind.Hands;
         if (Contains(text, "arm", "swipe"))
-            return MediaTargetEvidenceKind.Arm;
+            return MediaTargetEvidenceKind.Arms;
         if (Contains(text, "hip"))
             return MediaTargetEvidenceKind.Hips;
         if (Contains(text, "core", "belly", "body"))
@@ -259,11 +259,11 @@ internal static partial class BeatFxDanceTargetResolver
         return kind switch
         {
             MediaTargetEvidenceKind.HeadFace or MediaTargetEvidenceKind.Face => "HeadFace",
-            MediaTargetEvidenceKind.Hand => "Hands",
-            MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.UpperBody => "UpperArms",
+            MediaTargetEvidenceKind.Hands => "Hands",
+            MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.UpperBody => "UpperArms",
             MediaTargetEvidenceKind.Body => "Core",
             MediaTargetEvidenceKind.Hips => "CoreHips",
-            MediaTargetEvidenceKind.Foot or MediaTargetEvidenceKind.Feet => "Feet",
+            MediaTargetEvidenceKind.Feet => "Feet",
             MediaTargetEvidenceKind.LowerBody => "LowerBody",
             MediaTargetEvidenceKind.BackgroundSafe or MediaTargetEvidenceKind.LowFrequencyEnergy => "Background",
             MediaTargetEvidenceKind.Tap => "ManualTap",
@@ -278,9 +278,9 @@ internal static partial class BeatFxDanceTargetResolver
         return kind switch
         {
             MediaTargetEvidenceKind.Face or MediaTargetEvidenceKind.HeadFace => 0.30,
-            MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.UpperBody => 0.40,
+            MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.UpperBody => 0.40,
             MediaTargetEvidenceKind.Body or MediaTargetEvidenceKind.Hips => 0.58,
-            MediaTargetEvidenceKind.Foot or MediaTargetEvidenceKind.Feet => 0.84,
+            MediaTargetEvidenceKind.Feet => 0.84,
             MediaTargetEvidenceKind.BackgroundSafe => 0.42,
             _ => 0.56
         };
@@ -293,9 +293,9 @@ internal static partial class BeatFxDanceTargetResolver
     private static double WidthFor(MediaTargetEvidenceKind kind) => kind switch
     {
         MediaTargetEvidenceKind.Face or MediaTargetEvidenceKind.HeadFace => 0.32,
-        MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.UpperBody => 0.52,
+        MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.UpperBody => 0.52,
         MediaTargetEvidenceKind.Body or MediaTargetEvidenceKind.Hips => 0.42,
-        MediaTargetEvidenceKind.Foot or MediaTargetEvidenceKind.Feet => 0.60,
+        MediaTargetEvidenceKind.Feet => 0.60,
         MediaTargetEvidenceKind.BackgroundSafe => 0.92,
         _ => 0.54
     };
@@ -303,9 +303,9 @@ internal static partial class BeatFxDanceTargetResolver
     private static double HeightFor(MediaTargetEvidenceKind kind) => kind switch
     {
         MediaTargetEvidenceKind.Face or MediaTargetEvidenceKind.HeadFace => 0.28,
-        MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.UpperBody => 0.34,
+        MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.UpperBody => 0.34,
         MediaTargetEvidenceKind.Body or MediaTargetEvidenceKind.Hips => 0.34,
-        MediaTargetEvidenceKind.Foot or MediaTargetEvidenceKind.Feet => 0.22,
+        MediaTargetEvidenceKind.Feet => 0.22,
         MediaTargetEvidenceKind.BackgroundSafe => 0.78,
         _ => 0.46
     };
@@ -313,9 +313,9 @@ internal static partial class BeatFxDanceTargetResolver
     private static double RadiusFor(MediaTargetEvidenceKind kind) => kind switch
     {
         MediaTargetEvidenceKind.Face or MediaTargetEvidenceKind.HeadFace => 0.18,
-        MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.UpperBody => 0.24,
+        MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.UpperBody => 0.24,
         MediaTargetEvidenceKind.Body or MediaTargetEvidenceKind.Hips => 0.22,
-        MediaTargetEvidenceKind.Foot or MediaTargetEvidenceKind.Feet => 0.18,
+        MediaTargetEvidenceKind.Feet => 0.18,
         MediaTargetEvidenceKind.BackgroundSafe => 0.42,
         _ => 0.24
     };
@@ -325,8 +325,8 @@ internal static partial class BeatFxDanceTargetResolver
     /// </summary>
     private static double DirectionWeight(MediaTargetEvidenceKind kind) => kind switch
     {
-        MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.UpperBody => 0.18,
-        MediaTargetEvidenceKind.Foot or MediaTargetEvidenceKind.Feet => 0.10,
+        MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.UpperBody => 0.18,
+        MediaTargetEvidenceKind.Feet => 0.10,
         MediaTargetEvidenceKind.Body or MediaTargetEvidenceKind.Hips => 0.08,
         _ => 0.04
     };

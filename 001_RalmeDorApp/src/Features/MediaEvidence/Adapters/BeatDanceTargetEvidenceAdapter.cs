@@ -97,7 +97,7 @@ internal static class BeatDanceTargetEvidenceAdapter
             RalmeDor.App.Features.BeatMusic.BeatMusicDanceTargetRegion.LowerBody => MediaTargetEvidenceKind.LowerBody,
             RalmeDor.App.Features.BeatMusic.BeatMusicDanceTargetRegion.UpperBody =>
                 move == RalmeDor.App.Features.BeatMusic.BeatMusicDanceMoveKind.ClapHit
-                    ? MediaTargetEvidenceKind.Hand
+                    ? MediaTargetEvidenceKind.Hands
                     : MediaTargetEvidenceKind.UpperBody,
             RalmeDor.App.Features.BeatMusic.BeatMusicDanceTargetRegion.Arms => MediaTargetEvidenceKind.Arms,
             RalmeDor.App.Features.BeatMusic.BeatMusicDanceTargetRegion.Background => MediaTargetEvidenceKind.Background,

@@ -83,7 +83,7 @@ internal sealed class SceneDirectorEvidenceAdapter
         MediaTargetEvidenceKind.Reflection => "Reflection suggestion",
         MediaTargetEvidenceKind.Window => "Window / door suggestion",
         MediaTargetEvidenceKind.Feet or MediaTargetEvidenceKind.Floor => "Foot / floor suggestion",
-        MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.Fingertips => "Hand / arm suggestion",
+        MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.Fingertips => "Hand / arm suggestion",
         MediaTargetEvidenceKind.Body or MediaTargetEvidenceKind.Shoulders or MediaTargetEvidenceKind.Torso => "Body suggestion",
         MediaTargetEvidenceKind.Background => "Background suggestion",
         MediaTargetEvidenceKind.Surface or MediaTargetEvidenceKind.Monitor or MediaTargetEvidenceKind.Screen => "Surface suggestion",
@@ -97,7 +97,7 @@ internal sealed class SceneDirectorEvidenceAdapter
         MediaTargetEvidenceKind.Reflection => "#A76BFF",
         MediaTargetEvidenceKind.Window => "#86E8C1",
         MediaTargetEvidenceKind.Feet or MediaTargetEvidenceKind.Floor => "#FFCB63",
-        MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.Fingertips => "#FF72D2",
+        MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.Fingertips => "#FF72D2",
         MediaTargetEvidenceKind.Body or MediaTargetEvidenceKind.Shoulders => "#00DFFF",
         MediaTargetEvidenceKind.Background => "#7550C8",
         _ => "#86E8C1"

@@ -142,8 +142,8 @@ internal static class SharedPoseTargetEvidenceAdapter
 
     private static void AddHands(MediaTargetEvidenceProfile profile, LocalPoseDetectionResult pose)
     {
-        AddLimb(profile, pose, LocalPoseKeypointKind.LeftWrist, LocalPoseKeypointKind.LeftElbow, MediaTargetEvidenceKind.Hand, "Left hand", "left-hand");
-        AddLimb(profile, pose, LocalPoseKeypointKind.RightWrist, LocalPoseKeypointKind.RightElbow, MediaTargetEvidenceKind.Hand, "Right hand", "right-hand");
+        AddLimb(profile, pose, LocalPoseKeypointKind.LeftWrist, LocalPoseKeypointKind.LeftElbow, MediaTargetEvidenceKind.Hands, "Left hand", "left-hand");
+        AddLimb(profile, pose, LocalPoseKeypointKind.RightWrist, LocalPoseKeypointKind.RightElbow, MediaTargetEvidenceKind.Hands, "Right hand", "right-hand");
     }
 
     private static void AddFeet(MediaTargetEvidenceProfile profile, LocalPoseDetectionResult pose)
