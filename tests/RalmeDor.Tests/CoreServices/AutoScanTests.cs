@@ -1,4 +1,5 @@
 using RalmeDor.Core.AutoScan;
+using RalmeDor.Core.Obdemex.Models;
 using Xunit;
 
 namespace RalmeDor.Tests.CoreServices;
@@ -22,7 +23,7 @@ public class AutoScanTests
     }
 
     [Fact]
-    public async Task FolderOfShortsBecomesBatch()
+    public async Task FolderOfShortsBecomesCards()
     {
         var root = NewRoot();
         Folder(root, "10",
@@ -48,6 +49,15 @@ public class AutoScanTests
         Assert.True(story.IsValid);
         Assert.Equal("a.mp4", Path.GetFileName(story.VideoPath));
         Assert.Single(story.VideoStory.Clips);
+
+        var cards = AutoScanCardFactory.CreateCards(batch);
+
+        Assert.Equal(2, cards.Count);
+        Assert.Equal("Did you know?", cards[0].HookText);
+        Assert.Equal("space,moon", cards[0].Tags);
+        Assert.Equal(new[] { "The moon drifts away.", "It has moonquakes." }, cards[0].Slides.Select(x => x.Text));
+        Assert.Equal(ObdemexCardKind.VideoStory, cards[1].Kind);
+        Assert.Empty(cards[1].Slides);
     }
 
     [Fact]
@@ -64,6 +74,7 @@ public class AutoScanTests
         Assert.All(batch.Shorts, s => Assert.False(s.IsValid));
         Assert.All(batch.Shorts, s => Assert.NotEmpty(s.Issues));
         Assert.Equal(0, batch.ValidCount);
+        Assert.Empty(AutoScanCardFactory.CreateCards(batch));
     }
 
     [Fact]
