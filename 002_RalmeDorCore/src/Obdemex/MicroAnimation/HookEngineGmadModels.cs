@@ -62,7 +62,6 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
         ReactToTarget,
         Reveal,
         SpeakWithHands,
-        Unknown,
         Wave,
         GlassBend,
         ParticleSwarm,
@@ -190,7 +189,8 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
         HeadTurn,
         InnerGlow,
         MouthMovement,
-        SmileChange
+        SmileChange,
+        Unknown = None
     }
 
     public enum GmadCueSemanticType
@@ -242,7 +242,6 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
         C,
         D,
         Escalation,
-        None,
         Transfer,
         AfterimageTail,
         Impact,
@@ -254,7 +253,8 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
         Ending,
         HookFirstHalf,
         PayoffTetsuo,
-        RevealTetsuo
+        RevealTetsuo,
+        None = Unknown
     }
 
     public enum GmadTargetConfidence

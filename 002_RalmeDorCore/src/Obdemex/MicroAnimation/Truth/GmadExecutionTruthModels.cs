@@ -43,7 +43,6 @@ public enum GmadExecutorAvailabilityState
     Available,
     FallbackOnly,
     Full,
-    None,
     Reduced,
     FamilyNotImplemented,
     DegradedExecutor,
@@ -56,7 +55,8 @@ public enum GmadExecutorAvailabilityState
     DedicatedAvailable,
     DedicatedVisibleExecutorActive,
     MetadataOnlyExecutorMissing,
-    GuardedFallbackOnly
+    GuardedFallbackOnly,
+    None = Unknown
 }
 
 /// <summary>
@@ -100,13 +100,13 @@ public enum GmadPreviewVisibilityState
     Blocked,
     NotVisibleInPreview,
     FallbackOnly,
-    None,
     StrongActionWindow,
     WeakActionWindow,
     HookOnly,
     Bounded,
     InPreviewWindow,
-    FallbackVisible
+    FallbackVisible,
+    None = Unknown
 }
 
 /// <summary>

@@ -36,7 +36,6 @@ public enum SceneDirectorOwnershipState
     AiAdoptedManual,
     AiConfirmedSuggestion,
     ImportedLegacyOverride,
-    Unspecified,
     UsableManual,
     UserCreatedManual,
     UserLockedManual,
@@ -47,7 +46,8 @@ public enum SceneDirectorOwnershipState
     Locked,
     Pinned,
     ProtectedManual,
-    Unknown
+    Unspecified = None,
+    Unknown = None
 }
 
 /// <summary>
