@@ -56,7 +56,7 @@ namespace RalmeDor.App.Features.SceneDirector
             var command = new CreateSceneDirectorTargetWithDraftEventCommand(
                 timeline,
                 target,
-                eventToCreate: null,
+                draftEvent: null,
                 BuildContext("Stage", $"Create target {target.Kind}"),
                 sessionController.SessionState.PlayheadSeconds,
                 sessionController.SessionState.ActiveMediaUnitId);

@@ -190,6 +190,7 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
         InnerGlow,
         MouthMovement,
         SmileChange,
+        Auto,
         Unknown = None
     }
 

@@ -78,7 +78,22 @@ public enum SceneSemanticIntentKind
     CreatureThreat,
     SacredPower,
     TechnologyWake,
-    TransitionFocus
+    TransitionFocus,
+    CalmAtmosphere,
+    CheckoutSuccess,
+    DeliverableReveal,
+    EmotionalRunnerInnocence,
+    GameEffectCandidate,
+    GlassTransparency,
+    LedScreenActive,
+    PetVideoCallback,
+    SubjectHighlight,
+    VideoEditorPreview,
+    CleanPromo,
+    FacePreserved,
+    SafeText,
+    TextZone,
+    UpperFaceProtected
 }
 
 /// <summary>

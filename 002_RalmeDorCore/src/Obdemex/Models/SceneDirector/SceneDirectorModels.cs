@@ -46,6 +46,15 @@ public enum SceneDirectorOwnershipState
     Locked,
     Pinned,
     ProtectedManual,
+    Accepted,
+    ConfirmedByUser,
+    Deleted,
+    Edited,
+    CustomLocked,
+    FineTunedFromGenerated,
+    LocalUntilApplied,
+    ProjectedUntilConflict,
+    SourceProtected,
     Unspecified = None,
     Unknown = None
 }
@@ -65,7 +74,8 @@ public enum SceneDirectorEventLockState
     Suggested,
     Editable,
     Finalized,
-    Protected
+    Protected,
+    DesignLocked
 }
 
 /// <summary>
@@ -200,7 +210,11 @@ public enum SceneDirectorEventSource
     ImportedHook,
     Authored,
     UserAccepted,
-    Preset
+    Preset,
+    RuleRecommended,
+    UserManual,
+    Ai,
+    Timeline
 }
 
 /// <summary>
@@ -248,7 +262,9 @@ public enum SceneDirectorPreviewQualityHint
     SimplifiedLocalPreview,
     SceneDirectorPreview,
     UseSimplifiedLivePreview,
-    Full
+    Full,
+    Fast,
+    Quality
 }
 
 /// <summary>
