@@ -85,7 +85,7 @@ public sealed class YouTubeRetentionHeuristics
 
         // A local action counts as backed only with visual detection, confidence above Medium and
         // no fallback. Any one gap costs 14 points.
-        if (localLiteral && (!snapshot.TargetBinding.UsedVisualDetection || snapshot.TargetBinding.Confidence <= MicroAnimationConfidence.Medium || snapshot.TargetBinding.UsedFallback))
+        if (localLiteral && (!snapshot.TargetBinding.UsedVisualDetection || snapshot.TargetBinding.Confidence <= GmadTargetConfidence.Medium || snapshot.TargetBinding.UsedFallback))
         {
             result.Score -= 14d;
             result.Lines.Add("A local literal action is selected without strong target proof. That is risky for mobile readability.");
