@@ -11,7 +11,6 @@ using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Models;
 using RalmeDor.Core.RenderEngineV2;
 using RalmeDor.Core.RenderEngineV2.Jobs;
-using RalmeDor.Core.RenderEngineV2.Layout;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.App.Render;

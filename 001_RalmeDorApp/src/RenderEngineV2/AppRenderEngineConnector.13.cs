@@ -15,22 +15,15 @@ using System.Threading.Tasks;
 using Serilog;
 using RalmeDor.App.Features.Captions;
 using RalmeDor.Core.Helpers;
-using RalmeDor.App.RenderEngineV2.LivePreview;
 using RalmeDor.App.RenderEngineV2.VideoStory;
-using RalmeDor.App.Services.ObdemexFx;
 using RalmeDor.App.Features.BeatMusic;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.Media.Sources;
-using RalmeDor.Core.Profiles;
 using RalmeDor.Core.RenderEngineV2.Media;
-using RalmeDor.Core.RenderEngineV2.Overlay;
-using RalmeDor.Core.RenderEngineV2.Rendering;
-using RalmeDor.Core.RenderEngineV2.Routers;
 using RalmeDor.Core.Services;
 using RalmeDor.Core.Services.TTS;
-using RalmeDor.Core.UI.Widgets.Canvas.Models;
 
 using MediaType = RalmeDor.Core.RenderEngineV2.Media.MediaType;
 

@@ -3,23 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Serilog;
-using RalmeDor.App.Old_Stuff;
 using RalmeDor.App.RenderEngineV2.VideoStory;
-using RalmeDor.Core.Configuration;
-using RalmeDor.Core.Constants;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
-using RalmeDor.Core.Onomatopoeia;
-using RalmeDor.Core.RenderEngineV2.Audio;
-using RalmeDor.Core.RenderEngineV2.Configuration;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.RenderEngineV2.Media;
-using RalmeDor.Core.RenderEngineV2.Pipeline;
-using RalmeDor.Core.RenderEngineV2.Transitions;
-using RalmeDor.Core.VideoBackgrounds.Models;
-using RalmeDor.Core.Visual.Animation;
-using RalmeDor.Core.Visual.Configuration;
-using VAnim = RalmeDor.Core.Visual.Animation;
 
 namespace RalmeDor.App.RenderEngineV2;
 

@@ -1,17 +1,12 @@
 using RalmeDor.App.RenderEngineV2.VideoStory;
-using RalmeDor.App.Services.VideoStory;
-using RalmeDor.Core.Obdemex.Defaults;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.RenderEngineV2.Media;
-using RalmeDor.Core.RenderEngineV2.Timeline;
 using RalmeDor.Core.RenderEngineV2.VideoStory;
 using RalmeDor.Core.RenderEngineV2.VideoStory.Metamorphosis;
 using RalmeDor.Core.Services.TTS;
-using RalmeDor.Runtime;
-using RalmeDor.RenderEngineV2;
     using System;
     using System.Collections.Generic;
     using System.IO;

@@ -8,17 +8,10 @@ using RalmeDor.Core.Models;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
-using RalmeDor.Core.Obdemex.Models.Card;
 using RalmeDor.Core.Obdemex.Enums;
 using RalmeDor.Core.Obdemex.Services;
-using RalmeDor.Core.Obdemex.Audio;
-using RalmeDor.Core.Obdemex.Narration;
-using RalmeDor.Core.Obdemex.Capabilities;
 using RalmeDor.Core.Obdemex;
-using RalmeDor.Core.Obdemex.Debugging;
 using RalmeDor.Core.Obdemex.HookEngine;
-using RalmeDor.App.Features.Editor.ViewModel;
-using RalmeDor.App.Services.VS;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 using Serilog;
 

@@ -1,4 +1,3 @@
-using RalmeDor.App.RenderEngineV2.Host;
 using System.IO;
 using System.Text.Json;
 using RalmeDor.Core.Obdemex.Models;
@@ -10,17 +9,12 @@ using NAudio.Wave.SampleProviders;
 
 using System.Windows;
 using Serilog;
-using RalmeDor.App.RenderEngineV2.Logging;
 using RalmeDor.App.RenderEngineV2.VideoStory;
-using RalmeDor.App.RenderEngine;
 using SysFile = System.IO.File;
-using RalmeDor.App.RenderEngineV2.Abstracts;
 using RalmeDor.Core.Obdemex;
 using Microsoft.Win32;
 using System.IO.Compression;
 using System.Net.NetworkInformation;
-using RalmeDor.App.Features.MotionDeck;
-using RalmeDor.Core.Obdemex.Utilities;
 using RalmeDor.App.Features.SceneDirector.Diagnostics;
 
 namespace RalmeDor.App.RenderEngineV2

@@ -1,7 +1,6 @@
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.RenderEngineV2.Assembler;
 using RalmeDor.Core.RenderEngineV2.Jobs;
-using RalmeDor.Core.RenderEngineV2.Scheduler.PriorityRules;
 using System;
 
 namespace RalmeDor.App.RenderEngineV2;

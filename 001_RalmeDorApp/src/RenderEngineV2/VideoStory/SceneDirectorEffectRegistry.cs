@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using RalmeDor.App.Effects.Gpu.D3D11;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
-using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector.Transitions;
 using RalmeDor.App.Effects.Gpu.VideoStory.Transitions;
 using RalmeDor.App.Features.BeatMusic.Brain;
 using RalmeDor.Core.RenderEngineV2.Effects;

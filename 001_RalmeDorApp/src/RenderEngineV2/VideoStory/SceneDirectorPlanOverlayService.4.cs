@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.App.Features.SceneDirector.Diagnostics;
-using RalmeDor.Core.Obdemex.Diagnostics;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.SceneDirector;
 using Serilog;

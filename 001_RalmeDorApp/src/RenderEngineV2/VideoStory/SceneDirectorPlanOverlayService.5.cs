@@ -1,17 +1,4 @@
-using RalmeDor.Core.Ambient.Models;
-using RalmeDor.Core.Aire.Models.Settings;
-using RalmeDor.Core.Aire.Services;
-using RalmeDor.Core.Director.Models;
-using RalmeDor.Core.Director.Services;
-using RalmeDor.Core.Obdemex.Models.AIS;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.Core.Obdemex.Services.AIS;
-using RalmeDor.Core.LLM.Models;
-using RalmeDor.Core.LLM.Services;
-using RalmeDor.Vision;
-using RalmeDor.Editor.Models;
-using RalmeDor.RenderEngine.VideoEffects;
-using RalmeDor.RenderEngine.VideoStory;
 using Serilog;
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using Serilog;
-using RalmeDor.Core.GPU;
-using RalmeDor.Core.RenderEngineV2.Decode;
 using SkiaSharp;
 using Vortice.Mathematics;
 using Vortice.Direct3D;

@@ -1,5 +1,4 @@
 using Serilog;
-using RalmeDor.App.Rendering.Graph;
 using RalmeDor.Core.Infrastructure;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Serilog;
 using SharpGen.Runtime;
-using RalmeDor.Core.Interop;
 using Vortice.Direct3D11;
 using RalmeDor.Core.Infrastructure;
 using System;

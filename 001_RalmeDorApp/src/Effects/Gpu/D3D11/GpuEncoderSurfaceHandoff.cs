@@ -6,7 +6,6 @@ using RalmeDor.Core.RenderEngineV2.NativeGpu;
 using RalmeDor.Core.RenderEngineV2.NativeGpu.Surfaces;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using static RalmeDor.Core.Interop.NativeDx;
 
 namespace RalmeDor.App.Effects.Gpu.D3D11;
 

@@ -1,10 +1,5 @@
 using System;
-using RalmeDor.App.Effects.Gpu.RenderEngineV2.Architecture.RenderGraph;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
-using RalmeDor.Core.Domain.Scene;
-using RalmeDor.Core.RenderEngineV2.Actors;
-using RalmeDor.Core.RenderEngineV2.Architecture.Contracts.Actors;
-using RalmeDor.Core.RenderEngineV2.Architecture.RenderGraph;
 
 namespace RalmeDor.App.Effects.Gpu.D3D11;
 

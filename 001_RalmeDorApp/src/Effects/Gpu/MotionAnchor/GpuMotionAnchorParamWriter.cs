@@ -1,4 +1,3 @@
-using RalmeDor.App.Effects.Gpu.MotionFx;
 using RalmeDor.Core.RenderEngineV2.Gpu;
 
 namespace RalmeDor.App.Effects.Gpu.MotionAnchor;

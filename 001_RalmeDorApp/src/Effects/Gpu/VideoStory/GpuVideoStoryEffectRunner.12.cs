@@ -1,13 +1,8 @@
 using System.Windows;
 using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using RalmeDor.App.Effects.Gpu.D3D11;
-using RalmeDor.App.Effects.Gpu.VideoStory.ProFx;
-using RalmeDor.App.Effects.Gpu.VideoStory.ProFx.KernelBlueprints;
-using RalmeDor.App.Effects.Gpu.VideoStory.ProFx.LayerGraph;
 using RalmeDor.App.Effects.Gpu.VideoStory.Transitions;
 using RalmeDor.App.RenderEngineV2.VideoStory;
-using RalmeDor.App.Services.Music.Config;
-using RalmeDor.App.Services.Music.Runtime;
 using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.RenderEngineV2.Frames;
@@ -16,7 +11,6 @@ using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.RenderEngineV2.Media;
 using RalmeDor.Core.RenderEngineV2.NativeGpu;
 using RalmeDor.Core.RenderEngineV2.NativeGpu.Surfaces;
-using RalmeDor.Core.RenderEngineV2.Processing;
 
 namespace RalmeDor.App.Effects.Gpu.VideoStory;
 

@@ -2,9 +2,7 @@ using Serilog;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Graph;
 using RalmeDor.Core.RenderEngineV2.Jobs;
-using RalmeDor.Core.RenderEngineV2.Normalization;
 using RalmeDor.App.Effects.Gpu.D3D11;
-using RalmeDor.App.Effects.Shaders.Story;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 

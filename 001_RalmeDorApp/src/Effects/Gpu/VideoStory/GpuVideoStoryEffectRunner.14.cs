@@ -5,7 +5,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using RalmeDor.App.Effects.Gpu.D3D11;
-using RalmeDor.Core.RenderEngineV2.Effects.VideoStory;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Gpu;
 using RalmeDor.Core.RenderEngineV2.Jobs;

@@ -2,18 +2,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using RalmeDor.Core.Settings;
 using System;
 using RalmeDor.App.Effects.Gpu.D3D11;
 using RalmeDor.App.Effects.Gpu.VideoStory.Transitions;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
-using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector.BeatPack;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Gpu;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using Serilog;
-using RalmeDor.Core.RenderEngineV2.Logging;
 using RalmeDor.Core.RenderEngineV2.Media;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 

@@ -1,5 +1,4 @@
 using RalmeDor.App.Effects.Gpu.D3D11;
-using RalmeDor.App.Effects.Gpu.VideoStory.Family;
 using RalmeDor.App.Effects.Gpu.VideoStory.Quality;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
 using RalmeDor.Core.Infrastructure;

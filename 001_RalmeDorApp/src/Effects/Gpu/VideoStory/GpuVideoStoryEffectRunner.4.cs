@@ -16,7 +16,6 @@ using RalmeDor.App.Effects.Gpu.D3D11;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 using RalmeDor.Core.Diagnostics;
-using RalmeDor.Core.Graph;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.Models;
 

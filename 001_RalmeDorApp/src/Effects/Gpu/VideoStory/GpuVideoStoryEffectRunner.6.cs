@@ -2,7 +2,6 @@ using RalmeDor.App.Effects.Gpu.D3D11;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.RenderEngineV2.Effects;
-using RalmeDor.Core.RenderEngineV2.Effects.VideoStory;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.RenderEngineV2.Media;

@@ -3,9 +3,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using RalmeDor.App.Effects.Gpu.Rendering;
-using RalmeDor.Core.VideoStory;
-using RalmeDor.Core.VideoStory.Showcase;
 
 namespace RalmeDor.App.Effects.Gpu.VideoStory;
 

@@ -4,10 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using RalmeDor.App.Effects.Gpu.D3D11;
-using RalmeDor.App.Effects.Gpu.Optional;
-using RalmeDor.App.Effects.Registry;
 using RalmeDor.App.Features.VisualEffects;
-using RalmeDor.App.Interop.Skia;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 

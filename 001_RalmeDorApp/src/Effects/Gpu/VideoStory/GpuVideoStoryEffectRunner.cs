@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using RalmeDor.App.Abstractions;
 using RalmeDor.App.Features.BeatMusic.Brain;
 using RalmeDor.App.Effects.Gpu.D3D11;
-using RalmeDor.App.Effects.Gpu.StoryShader;
-using RalmeDor.Core.RenderEngineV2.Effect;
 using RalmeDor.Core.RenderEngineV2.Jobs;
-using RalmeDor.Core.RenderEngineV2.Timeline;
 using Vortice.Direct3D11;
 using Vortice.Direct3D;
 

@@ -1,6 +1,5 @@
 using RalmeDor.App.Effects.Gpu.VideoStory.Transitions;
 using RalmeDor.App.Features.SceneDirector.Transitions;
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.RenderEngineV2.VideoStory.Transitions;

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using RalmeDor.App.Services.Rendering.Materials;
 
 namespace RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Serilog;
 using RalmeDor.App.Features.SceneDirector;
-using RalmeDor.App.Effects.Gpu.MotionFx;
 using RalmeDor.Core.Diagnostics;
 
 namespace RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;

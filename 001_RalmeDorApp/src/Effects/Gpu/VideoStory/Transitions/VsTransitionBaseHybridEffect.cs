@@ -9,7 +9,6 @@ using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Gpu;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.RenderEngineV2.Media;
-using RalmeDor.Core.Runtime.ShaderRuntime;
 
 namespace RalmeDor.App.Effects.Gpu.VideoStory.Transitions;
 

@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace RalmeDor.App.RenderEngineV2.VideoStory;
+
+/// <summary>
+/// Time-ordered effect plan of one video-story render: segments carrying an effect id, its
+/// parameters and the layers stacked on it, plus the beat times the plan was built from.
+/// </summary>
+public sealed class VideoStoryEffectPlan
+{
+    public List<VideoStoryEffectSegment> Segments { get; set; } = new();
+
+    public IReadOnlyList<VideoStoryEffectSegment> OrderedSegments =>
+        Segments.Where(x => x != null)
+            .OrderBy(x => x.StartSeconds)
+            .ThenBy(x => x.ExecutionOrder)
+            .ToList();
+
+    public Guid CardId { get; set; }
+    public double TotalDurationSeconds { get; set; }
+    public double Beat1Seconds { get; set; }
+    public double Beat2Seconds { get; set; }
+    public double Beat3Seconds { get; set; }
+    public bool BeatModeEnabled { get; set; }
+    public bool MetamorphosisEnabled { get; set; }
+    public string? DefaultMotionEffectId { get; set; }
+    public string? ActivationReason { get; set; }
+    public string? DeliveryPackId { get; set; }
+    public string? DeliveryPlanSummary { get; set; }
+    public bool DirectorTruthLocked { get; set; }
+    public string? OwnerChainSummary { get; set; }
+    public string? PlanSource { get; set; }
+    public string? PlanSummary { get; set; }
+    public string? PrimaryDeliveryClass { get; set; }
+    public int SceneBStageCount { get; set; }
+    public bool SequenceScaleReady { get; set; }
+    public string? TruthState { get; set; }
+
+    public void Add(VideoStoryEffectSegment segment)
+    {
+        if (segment == null)
+            return;
+
+        Segments.Add(segment);
+    }
+}
+
+/// <summary>
+/// One timed effect window of a video-story plan.
+/// </summary>
+public sealed class VideoStoryEffectSegment
+{
+    public string? Id { get; set; }
+    public VideoStoryEffectRole Role { get; set; }
+    public VideoStoryScenePhase Phase { get; set; }
+    public VideoStoryEffectOwnership Ownership { get; set; }
+    public double StartSeconds { get; set; }
+    public double EndSeconds { get; set; }
+    public double DurationSeconds => Math.Max(0, EndSeconds - StartSeconds);
+    public string EffectId { get; set; } = string.Empty;
+    public double FadeOutSeconds { get; set; }
+    public string? PrimaryPhaseKey { get; set; }
+    public string? SecondaryPhaseKey { get; set; }
+    public bool AllowClipOverride { get; set; }
+    public bool ProtectTransitionWindow { get; set; }
+    public bool AllowSuppression { get; set; }
+    public Dictionary<string, double>? EffectParams { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public List<VideoStoryEffectLayer> EffectLayers { get; set; } = new();
+    public string? TransitionPurposeSummary { get; set; }
+    public string? ExecutorSummary { get; set; }
+    public string? PhaseExplainabilitySummary { get; set; }
+    public double StartOffsetNormalized { get; set; }
+    public double EndOffsetNormalized { get; set; } = 1.0;
+    public double IntensityWeight { get; set; } = 1.0;
+    public int ExecutionOrder { get; set; }
+
+    public bool Contains(double timeSeconds) => timeSeconds >= StartSeconds && timeSeconds < EndSeconds;
+}
+
+/// <summary>
+/// An effect stacked on a segment, active over a normalized sub-range of it.
+/// </summary>
+public sealed class VideoStoryEffectLayer
+{
+    public string EffectId { get; set; } = string.Empty;
+    public StoryEffectFamilyRole Role { get; set; }
+    public Dictionary<string, double>? EffectParams { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public Dictionary<string, string>? StringMetadata { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    public double StartOffsetNormalized { get; set; }
+    public double EndOffsetNormalized { get; set; } = 1.0;
+    public double IntensityWeight { get; set; } = 1.0;
+    public int ExecutionOrder { get; set; }
+    public bool AllowSuppression { get; set; }
+    public bool IsSafetyLayer { get; set; }
+    public string? Notes { get; set; }
+
+    public VideoStoryEffectLayer Clone()
+    {
+        var copy = (VideoStoryEffectLayer)MemberwiseClone();
+        copy.EffectParams = EffectParams == null ? null : new Dictionary<string, double>(EffectParams, StringComparer.OrdinalIgnoreCase);
+        copy.StringMetadata = StringMetadata == null ? null : new Dictionary<string, string>(StringMetadata, StringComparer.OrdinalIgnoreCase);
+        return copy;
+    }
+}
