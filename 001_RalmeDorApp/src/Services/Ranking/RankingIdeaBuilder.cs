@@ -11,7 +11,7 @@ public sealed class RankingIdeaBuilder
     /// lines yield the same titles.
     /// </summary>
     private static readonly Regex PrefixRegex = new(
-        @"^\s*(#?\d+[\)\.\-:]?\s*)",
+        @"^\s*(#?\d+\s*[\)\.\-:]?\s*)",
         RegexOptions.Compiled);
 
     public void ApplyDraft(
