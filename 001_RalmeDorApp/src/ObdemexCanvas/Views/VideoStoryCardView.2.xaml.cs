@@ -24,13 +24,9 @@ using RalmeDor.Core.Obdemex.HookEngine;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.Infrastructure;
-using RalmeDor.Core.Media.Editing;
-using RalmeDor.Core.Media.Audio;
-using RalmeDor.Core.Media.Procedural;
 using RalmeDor.Core.Media.Sources;
 using RalmeDor.Core.Models;
 using RalmeDor.Core.Services;
-using RalmeDor.Core.Utils;
 using RalmeDor.App.UI;
 using RalmeDor.App.Features.Story.Preview;
 

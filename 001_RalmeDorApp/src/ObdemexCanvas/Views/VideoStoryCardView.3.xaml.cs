@@ -8,13 +8,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using RalmeDor.App.Interop;
-using RalmeDor.App.ObdemexCanvas.Converters;
 using RalmeDor.App.ObdemexCanvas.Preview.VideoStory;
 using RalmeDor.Core.Obdemex;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using Serilog;
-using RalmeDor.App.ObdemexCanvas.Infrastructure;
 using System.Windows.Documents;
 
 namespace RalmeDor.App.ObdemexCanvas.Views

@@ -12,16 +12,8 @@ using Forms = System.Windows.Forms;
 using SDrawingColor = System.Drawing.Color;
 using RalmeDor.App;
 using RalmeDor.App.ObdemexCanvas;
-using RalmeDor.App.Localization;
-using RalmeDor.App.Models;
 using RalmeDor.App.Services;
 using RalmeDor.App.Views;
-using RalmeDor.Core.Captioning;
-using RalmeDor.Core.Captioning.Models;
-using RalmeDor.Core.Projects;
-using RalmeDor.Core.Rendering;
-using RalmeDor.Core.Rendering.Recipes;
-using RalmeDor.Core.Voice;
 
 namespace RalmeDor.App.ObdemexCanvas.Views
 {

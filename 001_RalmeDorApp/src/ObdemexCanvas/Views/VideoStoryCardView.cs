@@ -10,26 +10,17 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using RalmeDor.Core.Helpers;
-using RalmeDor.Core.Obdemex.Audio;
-using RalmeDor.Core.Obdemex.Editing;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.HookEngine;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.Licensing;
-using RalmeDor.App.Features.Effects;
 using RalmeDor.App.Features.SceneDirector;
-using RalmeDor.App.HookEngine.Documents;
-using RalmeDor.App.HookEngine.ViewModels;
-using RalmeDor.App.ObdemexCanvas.VideoStory;
 using RalmeDor.App.ObdemexCanvas.Views.SceneDirector;
-using RalmeDor.App.Godmode;
 using RalmeDor.App.UI;
 using RalmeDor.Core.Services;
-using RalmeDor.Core.Services.PathResolution;
 using RalmeDor.App.ViewModels;
 using Microsoft.Win32;
 using RalmeDor.App.RenderEngineV2;
-using RalmeDor.Core.Obdemex.Rendering;
 using Serilog;
 using System.Globalization;
 using NAudio.Wave;
@@ -246,7 +237,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
 
                 _ambientPreviewOutput = new WaveOutEvent
                 {
-                    DesiredLatency = 80
+                    BufferMilliseconds = 40
                 };
                 _ambientPreviewOutput.Init(provider);
                 // When playback ends on its own, this handler releases the output and reader too.
