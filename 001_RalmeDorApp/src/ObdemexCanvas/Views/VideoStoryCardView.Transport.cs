@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Threading;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
+using DragDropEffects = System.Windows.DragDropEffects;
+using DragEventArgs = System.Windows.DragEventArgs;
+
+namespace RalmeDor.App.ObdemexCanvas.Views
+{
+    /// <summary>
+    /// Preview transport of the video-story card: the workspace's play, pause, stop, restart, clip
+    /// and mute controls, status text, clip drops and thumbnail warm-up.
+    /// </summary>
+    public partial class VideoStoryCardView
+    {
+        private void OnPlay(object sender, RoutedEventArgs e)
+        {
+            _ = PlaySelectedAsync();
+        }
+
+        private void OnPause(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                _previewController?.Pause();
+                _clipPlayer?.Pause();
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[VS_UI][PREVIEW_PAUSE_FAIL]");
+            }
+        }
+
+        private void OnStop(object sender, RoutedEventArgs e)
+        {
+            StopPreviewInternal("StopButton");
+        }
+
+        private void OnRestart(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (_previewController == null)
+                    return;
+
+                _ = InitializeClipPlayerAsync();
+                _previewController.Restart();
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[VS_UI][PREVIEW_RESTART_FAIL]");
+            }
+        }
+
+        private void OnPrevClip(object sender, RoutedEventArgs e) => StepClip(-1);
+
+        private void OnNextClip(object sender, RoutedEventArgs e) => StepClip(+1);
+
+        /// <summary>
+        /// Moves the selection one clip back or forward, clamped to the list; a running preview
+        /// continues with the newly selected clip.
+        /// </summary>
+        private void StepClip(int direction)
+        {
+            try
+            {
+                var story = Story;
+                if (_previewController == null || story?.Clips == null || story.Clips.Count == 0)
+                    return;
+
+                var wasPlaying = _previewController.IsPlaying;
+                var index = Math.Clamp(_previewController.CurrentClipIndex + direction, 0, story.Clips.Count - 1);
+                _selectedClip = story.Clips[index];
+                _previewController.SelectClipIndex(index);
+
+                if (wasPlaying)
+                    _previewController.Restart();
+                else
+                    UpdatePreviewStatusWithClipContext("Clip selected.");
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[VS_UI][PREVIEW_STEP_CLIP_FAIL] Direction={Direction}", direction);
+            }
+        }
+
+        private void OnMuteChecked(object sender, RoutedEventArgs e) => ApplyPreviewMute(true);
+
+        private void OnMuteUnchecked(object sender, RoutedEventArgs e) => ApplyPreviewMute(false);
+
+        /// <summary>
+        /// The mute state is stored on the story as PreviewWithAudio, which OnLoaded reads back.
+        /// </summary>
+        private void ApplyPreviewMute(bool muted)
+        {
+            try
+            {
+                _previewController?.SetMuted(muted);
+                if (Story?.Audio is { } audio)
+                    audio.PreviewWithAudio = !muted;
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[VS_UI][PREVIEW_MUTE_FAIL] Muted={Muted}", muted);
+            }
+        }
+
+        private void OnNlrsScrubValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            RefreshNlrsInspector();
+        }
+
+        /// <summary>
+        /// Loads the story into the preview controller and selects the clip chosen in the card,
+        /// or the first clip.
+        /// </summary>
+        private Task InitializeClipPlayerAsync()
+        {
+            var card = Card;
+            var story = Story;
+            if (_previewController == null || card == null || story == null)
+                return Task.CompletedTask;
+
+            _previewController.LoadCard(card.Id, story);
+            var index = _selectedClip != null && story.Clips != null ? story.Clips.IndexOf(_selectedClip) : -1;
+            _previewController.SelectClipIndex(Math.Max(0, index));
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Plays the selected clip from its start. suppressScrollIntoView is accepted for callers
+        /// that restore a position; the preview has no list to scroll.
+        /// </summary>
+        private async Task PlaySelectedAsync(bool suppressScrollIntoView = false)
+        {
+            try
+            {
+                var story = Story;
+                if (_previewController == null || story?.Clips == null || story.Clips.Count == 0)
+                {
+                    UpdatePreviewStatusWithClipContext("Add a clip to preview.");
+                    return;
+                }
+
+                await InitializeClipPlayerAsync().ConfigureAwait(true);
+                _generatedPreviewIsPlaying = false;
+                _previewController.Play();
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[VS_UI][PREVIEW_PLAY_FAIL]");
+                UpdatePreviewStatusWithClipContext("Preview failed to start.");
+            }
+        }
+
+        /// <summary>
+        /// Stops the clip preview and the generated preview; the reason only goes to the log.
+        /// </summary>
+        private void StopPreviewInternal(string reason)
+        {
+            try
+            {
+                _previewController?.Stop();
+                _clipPlayer?.Stop();
+                _generatedPreviewIsPlaying = false;
+                Log.Debug("[VS_UI][PREVIEW_STOP] Card={CardId} Reason={Reason}", Card?.Id, reason);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[VS_UI][PREVIEW_STOP_FAIL] Reason={Reason}", reason);
+            }
+        }
+
+        private void OnPreviewStatusChanged(string status)
+        {
+            try
+            {
+                if (Dispatcher.CheckAccess())
+                    UpdatePreviewStatusWithClipContext(status);
+                else
+                    Dispatcher.BeginInvoke(new Action(() => UpdatePreviewStatusWithClipContext(status)), DispatcherPriority.Background);
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Shows the message with the current clip position, e.g. "Ready. • Clip 2/4".
+        /// </summary>
+        private void UpdatePreviewStatusWithClipContext(string message)
+        {
+            try
+            {
+                if (PreviewStatusText == null)
+                    return;
+
+                var count = Story?.Clips?.Count ?? 0;
+                var index = _previewController?.CurrentClipIndex ?? 0;
+                PreviewStatusText.Text = count > 0
+                    ? $"{message} • Clip {Math.Clamp(index, 0, count - 1) + 1}/{count}"
+                    : message;
+            }
+            catch
+            {
+            }
+        }
+
+        private void OnDragOver(object sender, DragEventArgs e)
+        {
+            e.Effects = TryExtractDroppedVideoPaths(e).Count > 0 ? DragDropEffects.Copy : DragDropEffects.None;
+            e.Handled = true;
+        }
+
+        private async void OnDrop(object sender, DragEventArgs e)
+        {
+            try
+            {
+                e.Handled = true;
+                var paths = TryExtractDroppedVideoPaths(e);
+                if (paths.Count > 0)
+                    await ImportDroppedClipsAsBatchAsync(paths).ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[VS_UI][PREVIEW_DROP_FAIL]");
+            }
+        }
+
+        /// <summary>
+        /// Appends existing video files as clips in the given order, skipping files the story
+        /// already holds, then reloads the preview and warms their thumbnails.
+        /// </summary>
+        private async Task ImportDroppedClipsAsBatchAsync(IEnumerable<string> paths)
+        {
+            var story = Story;
+            if (story == null || paths == null)
+                return;
+
+            story.Clips ??= new ObservableCollection<VideoStoryClipData>();
+            var known = new HashSet<string>(story.Clips.Select(c => c.VideoPath ?? string.Empty), StringComparer.OrdinalIgnoreCase);
+            var added = 0;
+            foreach (var path in paths.Where(p => !string.IsNullOrWhiteSpace(p) && File.Exists(p)))
+            {
+                if (!known.Add(path))
+                    continue;
+
+                story.Clips.Add(new VideoStoryClipData
+                {
+                    VideoPath = path,
+                    DisplayName = Path.GetFileNameWithoutExtension(path),
+                    OrderIndex = story.Clips.Count
+                });
+                added++;
+            }
+
+            if (added == 0)
+                return;
+
+            _selectedClip ??= story.Clips.FirstOrDefault();
+            await InitializeClipPlayerAsync().ConfigureAwait(true);
+            UpdatePreviewStatusWithClipContext($"Added {added} clip(s).");
+            Log.Information("[VS_UI][CLIPS_IMPORTED] Card={CardId} Added={Added} Total={Total}", Card?.Id, added, story.Clips.Count);
+            await WarmupThumbnailsAsync().ConfigureAwait(true);
+        }
+
+        /// <summary>
+        /// Creates the cached thumbnails of all clips with an existing video, one after another;
+        /// a failing clip is logged and skipped.
+        /// </summary>
+        private async Task WarmupThumbnailsAsync()
+        {
+            var clips = Story?.Clips?.Where(c => c != null && c.HasValidVideoPath()).ToList();
+            if (clips == null || clips.Count == 0)
+                return;
+
+            foreach (var clip in clips)
+            {
+                try
+                {
+                    await _thumbnails.GetOrCreateAsync(clip.VideoPath, CancellationToken.None).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    Log.Debug(ex, "[VS_UI][THUMB_WARMUP_CLIP_FAIL] Path={Path}", clip.VideoPath);
+                }
+            }
+        }
+    }
+}
