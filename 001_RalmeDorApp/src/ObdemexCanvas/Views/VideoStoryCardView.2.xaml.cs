@@ -202,7 +202,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         /// plan's hash, compared case-insensitively; a missing hash never matches. Without a locked
         /// plan, only the freshness flag is checked.
         /// </summary>
-        private bool IsHookPreviewCurrent(Core.Obdemex.HookEngine.HookEngineState hook)
+        private bool IsHookPreviewCurrent(RalmeDor.Core.Obdemex.HookEngine.HookEngineState hook)
         {
             var plan = GetAppliedHookPlan();
             if (plan is null)

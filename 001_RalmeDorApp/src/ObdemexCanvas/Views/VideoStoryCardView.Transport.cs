@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -19,6 +20,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views
     /// </summary>
     public partial class VideoStoryCardView
     {
+        public event PropertyChangedEventHandler? PropertyChanged;
+
         private void OnPlay(object sender, RoutedEventArgs e)
         {
             _ = PlaySelectedAsync();
