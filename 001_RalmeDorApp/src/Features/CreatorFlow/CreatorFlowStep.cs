@@ -1,4 +1,3 @@
-using RalmeDor.App.Features.StoryRuntime;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.CreatorFlow;

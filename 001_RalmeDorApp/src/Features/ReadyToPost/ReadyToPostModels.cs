@@ -1,4 +1,3 @@
-using RalmeDor.App.Output.Optimization.Registry;
 
 namespace RalmeDor.App.Features.ReadyToPost;
 

@@ -1,4 +1,3 @@
-using RalmeDor.Core.Obdemex.Enums.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.Vision;
 using RalmeDor.Core.Media.Evidence;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using OpenCvSharp;
 using OpenCvSharp.Dnn;
-using RalmeDor.App.Features.Story.Motion;
-using RalmeDor.App.Services.Detection;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.Story.Detection;

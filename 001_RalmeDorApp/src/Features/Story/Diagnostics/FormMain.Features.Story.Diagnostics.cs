@@ -8,9 +8,7 @@ using RalmeDor.App.Features.Story.Preview;
 using RalmeDor.App.Features.Story.Reveal;
 using RalmeDor.App.Features.Story.Timing;
 using RalmeDor.Core.Obdemex.MicroAnimation;
-using RalmeDor.Core.Obdemex.MicroAnimation.Audit;
 using RalmeDor.Core.Obdemex.MicroAnimation.Detection;
-using RalmeDor.Core.Obdemex.MicroAnimation.Effects;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.Story.Diagnostics;

@@ -1,7 +1,5 @@
 using System.Windows;
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
-using RalmeDor.App.Services.Caption;
 using RalmeDor.App.Features.Story.Reveal;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 

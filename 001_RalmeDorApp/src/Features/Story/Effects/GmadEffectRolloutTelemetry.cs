@@ -1,4 +1,3 @@
-using RalmeDor.Core.Types;
 
 namespace RalmeDor.App.Features.Story.Effects
 {

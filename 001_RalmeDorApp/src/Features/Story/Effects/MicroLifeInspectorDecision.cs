@@ -1,4 +1,3 @@
-using RalmeDor.App.Services.VisualEffects;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.Story.Effects;

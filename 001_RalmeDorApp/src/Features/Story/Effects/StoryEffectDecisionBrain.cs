@@ -1,6 +1,4 @@
-using RalmeDor.App.Features.Story.Media;
 using RalmeDor.App.Features.Story.Reveal;
-using RalmeDor.App.Features.Story.Storyboard;
 using RalmeDor.App.Features.Story.Timing;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 

@@ -1,6 +1,4 @@
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
-using RalmeDor.Core.Narration.WordTiming;
 
 namespace RalmeDor.App.Features.Story.Reveal;
 

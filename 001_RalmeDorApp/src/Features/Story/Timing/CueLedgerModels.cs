@@ -1,8 +1,4 @@
-using RalmeDor.App.Features.Story.Director;
-using RalmeDor.App.Services.Caption;
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
-using RalmeDor.App.Services.VisualEffects;
 
 namespace RalmeDor.App.Features.Story.Timing;
 

@@ -1,7 +1,5 @@
 using RalmeDor.App.Features.SceneDirector.Workspace;
-using RalmeDor.App.Services.Story;
 using RalmeDor.App.ObdemexCanvas.Views.SceneDirector;
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.Story.Validation;

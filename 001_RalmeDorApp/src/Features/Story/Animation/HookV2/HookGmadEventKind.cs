@@ -1,6 +1,3 @@
-using RalmeDor.App.Features.Story.Director;
-using RalmeDor.App.Features.Story.GMAD;
-using RalmeDor.App.Features.Story.Motion;
 
 namespace RalmeDor.App.Features.Story.Animation.HookV2;
 

@@ -1,4 +1,3 @@
-using RalmeDor.App.Services.Narration;
 
 namespace RalmeDor.App.Features.Story.Integration.HookV2;
 
