@@ -45,11 +45,14 @@ public enum CreatorFlowStatusChipTone
     Neutral,
     Success,
     Warning,
-    Attention
+    Attention,
+    Ready,
+    Info
 }
 
 public enum CreatorFlowWizardMode
 {
     Expert,
-    Guided
+    Guided,
+    Suggested
 }

@@ -27,9 +27,9 @@ public sealed class StoryTimingCoach
         if (rules is null) throw new ArgumentNullException(nameof(rules));
 
         var warnings = new List<StoryTimingWarning>();
-        var trackA = plan.GetTrack(RevealRole.StartA);
-        var trackB = plan.GetTrack(RevealRole.MidB);
-        var trackC = plan.GetTrack(RevealRole.EndC);
+        var trackA = plan.GetTrack(RevealTrackKind.ImageA);
+        var trackB = plan.GetTrack(RevealTrackKind.ImageB);
+        var trackC = plan.GetTrack(RevealTrackKind.ImageC);
 
         // A-readable time is the total of every Full and Dominant window on track A, not only the
         // first one.

@@ -1,4 +1,5 @@
 using RalmeDor.App.Features.CreatorFlow;
+using RalmeDor.App.Features.CreatorRecipes;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
@@ -18,7 +19,7 @@ public static class StoryCardGuidanceActionResolver
         // preset.
         CreatorFlowSessionPersistence sessionPersistence = new();
         CreatorFlowPresetRegistry presetRegistry = new();
-        CreatorFlowPreset? preset = card is null ? null : presetRegistry.Resolve(sessionPersistence.GetPresetKey(card.Id));
+        CreatorRecipeDefinition? preset = card is null ? null : presetRegistry.Resolve(sessionPersistence.GetPresetKey(card.Id));
 
         StoryCardRecoverySnapshot recovery = new StoryCardRecoveryService().Build(card, story);
         // A critical recovery issue wins even over a missing style, and it maps its own action key

@@ -16,9 +16,9 @@ public sealed class StoryCardGuidanceBuilder
         var registry = new CreatorFlowPresetRegistry();
         // A null card gets no preset, so the flow starts at the Style step.
         var preset = card is null ? null : registry.Resolve(persistence.GetPresetKey(card.Id));
-        // The wizard result is computed but not read in this method; the call still runs for a
-        // null card because both arguments are passed through as null.
-        var legacy = new StoryCardWizardBuilder().Build(card, card?.VideoStory);
+        // The wizard state is computed but not read in this method; a null card gets the
+        // "open a Story Card first" state.
+        var legacy = new StoryCardWizardController().Build(card);
         var recovery = new StoryCardRecoveryService().Build(card, card?.VideoStory);
         var nextAction = StoryCardGuidanceActionResolver.Resolve(card);
         var snapshot = new CreatorFlowSnapshot

@@ -301,7 +301,7 @@ public sealed class StoryRevealIntegrationService
     /// <summary>
     /// A hook-applied Beat2 wins only when an applied authority plan resolves and the card holds a
     /// value above 0.01 s. Otherwise, Beat2 is the earliest window on track 1 that is not
-    /// Invisible, and the result is null if track 1 has no such window.
+    /// Hidden, and the result is null if track 1 has no such window.
     /// </summary>
     private static double? ResolveAuthoritativeBeat2(VideoStoryCardData story, RevealPlan revealPlan)
     {
@@ -313,7 +313,7 @@ public sealed class StoryRevealIntegrationService
         }
 
         var firstHinted = revealPlan?.GetTrack(1)?.Windows
-            .Where(w => w.State != RevealState.Invisible)
+            .Where(w => w.State != RevealState.Hidden)
             .OrderBy(w => w.StartSeconds)
             .FirstOrDefault();
 

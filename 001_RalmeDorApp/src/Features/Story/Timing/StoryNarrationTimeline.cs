@@ -158,3 +158,32 @@ public sealed class NarrationZoneExtractor
         };
     }
 }
+
+/// <summary>
+/// Narration cues and story zones laid over the resolved story length. The reveal, payoff and CTA
+/// starts are null until a zone extractor or a timing map sets them.
+/// </summary>
+public sealed class StoryNarrationTimeline
+{
+    public double TotalDurationSeconds { get; set; }
+    public List<NarrationCue> Cues { get; set; } = new();
+    public List<NarrationZone> Zones { get; set; } = new();
+    public double? RevealStartSeconds { get; set; }
+    public double? PayoffStartSeconds { get; set; }
+    public double? CtaStartSeconds { get; set; }
+
+    public NarrationZone? FindZone(StoryZoneType zoneType)
+    {
+        return Zones.FirstOrDefault(z => z.ZoneType == zoneType);
+    }
+
+    public double ResolveZoneStart(StoryZoneType zoneType, double fallbackSeconds)
+    {
+        return FindZone(zoneType)?.StartSeconds ?? fallbackSeconds;
+    }
+
+    public double ResolveZoneEnd(StoryZoneType zoneType, double fallbackSeconds)
+    {
+        return FindZone(zoneType)?.EndSeconds ?? fallbackSeconds;
+    }
+}
