@@ -37,7 +37,9 @@ public enum CreatorFlowSurface
     Preview,
     HookPlanner,
     BeatTiming,
-    Render
+    Render,
+    Voice,
+    Simulation
 }
 
 public enum CreatorFlowStatusChipTone

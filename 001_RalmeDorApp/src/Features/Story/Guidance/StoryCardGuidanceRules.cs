@@ -73,7 +73,7 @@ public static class StoryCardGuidanceRules
     public static bool UsesThreeImageFlow(VideoStoryCardData? story) =>
         !HasRawVideoSource(story, false) && GetRequiredVisualCount(story) >= 3;
 
-    public static int GetAvailableVisualCount(ObdemexCardData? card, VideoStoryCardData? story, bool requireExistingFiles)
+    public static int GetAvailableVisualCount(ObdemexCardData? card, VideoStoryCardData? story, bool requireExistingFiles = false)
     {
         // A video counts as exactly one visual regardless of images.
         if (HasVideoSource(card, story, requireExistingFiles))
@@ -258,7 +258,7 @@ public static class StoryCardGuidanceRules
     /// File existence is checked only when requireExistingFiles is true; otherwise a video
     /// extension on the path is enough.
     /// </summary>
-    public static bool HasVideoSource(ObdemexCardData? card, VideoStoryCardData? story, bool requireExistingFiles)
+    public static bool HasVideoSource(ObdemexCardData? card, VideoStoryCardData? story, bool requireExistingFiles = false)
     {
         if (HasRawVideoSource(story, requireExistingFiles))
             return true;
@@ -276,7 +276,7 @@ public static class StoryCardGuidanceRules
         return false;
     }
 
-    public static bool HasRawVideoSource(VideoStoryCardData? story, bool requireExistingFiles)
+    public static bool HasRawVideoSource(VideoStoryCardData? story, bool requireExistingFiles = false)
     {
         if (story is null)
             return false;
@@ -292,7 +292,7 @@ public static class StoryCardGuidanceRules
         }
     }
 
-    public static bool HasCustomNarrationAudio(VideoStoryCardData? story, bool requireExistingFiles)
+    public static bool HasCustomNarrationAudio(VideoStoryCardData? story, bool requireExistingFiles = false)
     {
         var path = story?.Audio?.CustomNarrationAudioPath;
         if (string.IsNullOrWhiteSpace(path))

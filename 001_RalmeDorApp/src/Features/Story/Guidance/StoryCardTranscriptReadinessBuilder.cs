@@ -69,7 +69,7 @@ public sealed class StoryCardTranscriptReadinessBuilder
             return result;
         }
 
-        var hasVideoSource = StoryCardGuidanceRules.HasVideoSource(card, story, remixFlowActive: false);
+        var hasVideoSource = StoryCardGuidanceRules.HasVideoSource(card, story, requireExistingFiles: false);
         var hasStoryText = StoryCardGuidanceRules.HasStoryText(story);
         var narrationReady = StoryCardGuidanceRules.HasNarrationReady(story);
 
