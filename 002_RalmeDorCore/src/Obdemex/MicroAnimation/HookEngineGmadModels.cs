@@ -62,7 +62,6 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
         ReactToTarget,
         Reveal,
         SpeakWithHands,
-        Unknown,
         Wave,
         GlassBend,
         ParticleSwarm,
@@ -190,7 +189,9 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
         HeadTurn,
         InnerGlow,
         MouthMovement,
-        SmileChange
+        SmileChange,
+        Auto,
+        Unknown = None
     }
 
     public enum GmadCueSemanticType
@@ -242,7 +243,6 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
         C,
         D,
         Escalation,
-        None,
         Transfer,
         AfterimageTail,
         Impact,
@@ -254,7 +254,8 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation
         Ending,
         HookFirstHalf,
         PayoffTetsuo,
-        RevealTetsuo
+        RevealTetsuo,
+        None = Unknown
     }
 
     public enum GmadTargetConfidence
