@@ -278,7 +278,7 @@ namespace RalmeDor.App.RenderEngineV2
             var mode = SceneDirectorBaseMotionModeHelper.Normalize(context.RenderVs.SceneDirectorBaseMotionMode);
             var effectParams = info.EffectParams ??= new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
 
-            SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(effectParams, mode, isVideoSource: false);
+            SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(effectParams, mode, videoSourceMode: false);
             effectParams["sceneDirectorFinalRenderBaseMotionModeApplied"] = 1.0;
             effectParams["sceneDirectorFinalRenderBaseMotionOff"] = mode == SceneDirectorBaseMotionMode.Off ? 1.0 : 0.0;
 
@@ -311,7 +311,7 @@ namespace RalmeDor.App.RenderEngineV2
             // When no story is given, or the story sets no mode, the Director mode is used.
             var mode = SceneDirectorBaseMotionModeHelper.Normalize(story?.SceneDirectorBaseMotionMode ?? SceneDirectorBaseMotionMode.Director);
             values["videoSourceMode"] = 1;
-            SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(values, mode, isVideoSource: true);
+            SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(values, mode, videoSourceMode: true);
             return values;
         }
 

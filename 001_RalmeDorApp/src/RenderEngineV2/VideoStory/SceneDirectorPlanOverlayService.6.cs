@@ -298,7 +298,7 @@ internal static partial class SceneDirectorPlanOverlayService
             segment.StartSeconds,
             segment.EndSeconds);
         // The spec is applied after the defaults above, so any key it writes overrides them.
-        transitionSpec.ApplyTo(values);
+        transitionSpec.ApplyTo(values, preview: false);
         segment.StringMetadata ??= new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var metadata = segment.StringMetadata;
         metadata["SceneDirectorTransitionAtomicClean"] = "true";

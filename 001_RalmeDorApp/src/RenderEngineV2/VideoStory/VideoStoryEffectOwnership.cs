@@ -14,7 +14,9 @@ public enum VideoStoryEffectOwnership
     ClipOverride,
     PayoffAccent,
     PreHookConfigured,
-    SafetyFallback
+    SafetyFallback,
+    Motion,
+    Reveal
 }
 
 public enum VideoStoryEffectRole
@@ -25,7 +27,8 @@ public enum VideoStoryEffectRole
     Transition,
     PayoffAccent,
     PreHook,
-    Payoff
+    Payoff,
+    PayoffBuild
 }
 
 /// <summary>

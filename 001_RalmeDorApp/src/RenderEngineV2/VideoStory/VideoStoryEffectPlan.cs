@@ -21,8 +21,14 @@ public sealed class VideoStoryEffectPlan
     public Guid CardId { get; set; }
     public double TotalDurationSeconds { get; set; }
     public double Beat1Seconds { get; set; }
-    public double Beat2Seconds { get; set; }
-    public double Beat3Seconds { get; set; }
+    public double? Beat2Seconds { get; set; }
+    public double? Beat3Seconds { get; set; }
+    public double? StoredBeat2Seconds { get; set; }
+    public double? StoredBeat3Seconds { get; set; }
+    public double? CompiledTransition1StartSeconds { get; set; }
+    public double? CompiledTransition1EndSeconds { get; set; }
+    public double? CompiledTransition2StartSeconds { get; set; }
+    public double? CompiledTransition2EndSeconds { get; set; }
     public bool BeatModeEnabled { get; set; }
     public bool MetamorphosisEnabled { get; set; }
     public string? DefaultMotionEffectId { get; set; }
@@ -37,6 +43,39 @@ public sealed class VideoStoryEffectPlan
     public int SceneBStageCount { get; set; }
     public bool SequenceScaleReady { get; set; }
     public string? TruthState { get; set; }
+    public string? PlanFingerprint { get; set; }
+    public string? StoryContractFingerprint { get; set; }
+    public string? CompiledTimelineFingerprint { get; set; }
+    public string? DiagnosticLogSummary { get; set; }
+    public string? DirectorExplainabilitySummary { get; set; }
+    public string? SequenceRoutingSummary { get; set; }
+    public string? HookPhasePlanSummary { get; set; }
+    public string? HookPrimaryFamily { get; set; }
+    public string? HookPrimaryType { get; set; }
+    public bool IsNlrs { get; set; }
+    public bool LegacySemanticFallbackUsed { get; set; }
+    public bool HasPayoffProtection { get; set; }
+    public string? GmadUiState { get; set; }
+    public string? GmadReadinessSummary { get; set; }
+    public string? GmadFallbackSummary { get; set; }
+    public string? GmadParityFingerprint { get; set; }
+    public string? GmadRenderProofSummary { get; set; }
+    public bool FilmicContractAvailable { get; set; }
+    public double FilmicConfidenceScore { get; set; }
+    public string? FilmicHookStrategy { get; set; }
+    public string? FilmicNodeSummary { get; set; }
+    public string? FilmicRelationSummary { get; set; }
+    public string? FilmicVisibilitySummary { get; set; }
+    public string? FilmicFocusGuidanceSummary { get; set; }
+    public string? FilmicRevealPolicySummary { get; set; }
+    public string? FilmicRevealOwnershipSummary { get; set; }
+    public string? FilmicProtectedZoneSummary { get; set; }
+    public int FilmicProtectedZoneCount { get; set; }
+    public int FilmicLateRevealZoneCount { get; set; }
+    public bool FilmicProtectLateRevealFromHook { get; set; }
+    public bool FilmicPreferReflectionCrosscheck { get; set; }
+    public bool FilmicPreferThresholdGuidance { get; set; }
+    public bool FilmicRequireReadableFinalLock { get; set; }
 
     public void Add(VideoStoryEffectSegment segment)
     {
@@ -76,7 +115,54 @@ public sealed class VideoStoryEffectSegment
     public double IntensityWeight { get; set; } = 1.0;
     public int ExecutionOrder { get; set; }
 
+    public Dictionary<string, string>? StringMetadata { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+
+    public bool HasEffectLayers => EffectLayers != null && EffectLayers.Count > 0;
+
+    public IReadOnlyList<VideoStoryEffectLayer> OrderedLayers =>
+        (EffectLayers ?? new List<VideoStoryEffectLayer>()).Where(x => x != null).OrderBy(x => x.ExecutionOrder).ToList();
+
+    public bool Overlaps(double startSeconds, double endSeconds) => StartSeconds < endSeconds && startSeconds < EndSeconds;
+
     public bool Contains(double timeSeconds) => timeSeconds >= StartSeconds && timeSeconds < EndSeconds;
+
+    /// <summary>
+    /// A segment without layers gets one base layer that carries its own effect and params, so
+    /// every segment renders through the layer model.
+    /// </summary>
+    public void EnsureLayerModel()
+    {
+        EffectLayers ??= new List<VideoStoryEffectLayer>();
+        if (EffectLayers.Count > 0 || string.IsNullOrWhiteSpace(EffectId))
+            return;
+
+        EffectLayers.Add(new VideoStoryEffectLayer
+        {
+            Role = StoryEffectFamilyRole.Base,
+            EffectId = EffectId,
+            EffectParams = EffectParams == null ? new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase) : new Dictionary<string, double>(EffectParams, StringComparer.OrdinalIgnoreCase),
+            StringMetadata = StringMetadata == null ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) : new Dictionary<string, string>(StringMetadata, StringComparer.OrdinalIgnoreCase),
+            StartOffsetNormalized = 0.0,
+            EndOffsetNormalized = 1.0,
+            IntensityWeight = 1.0,
+            ExecutionOrder = 0
+        });
+    }
+
+    /// <summary>
+    /// Deep copy limited to [start, end] of this segment; an empty overlap gives a copy whose end
+    /// equals its start.
+    /// </summary>
+    public VideoStoryEffectSegment CloneClipped(double start, double end)
+    {
+        var copy = (VideoStoryEffectSegment)MemberwiseClone();
+        copy.StartSeconds = Math.Max(StartSeconds, start);
+        copy.EndSeconds = Math.Max(copy.StartSeconds, Math.Min(EndSeconds, end));
+        copy.EffectParams = EffectParams == null ? null : new Dictionary<string, double>(EffectParams, StringComparer.OrdinalIgnoreCase);
+        copy.StringMetadata = StringMetadata == null ? null : new Dictionary<string, string>(StringMetadata, StringComparer.OrdinalIgnoreCase);
+        copy.EffectLayers = (EffectLayers ?? new List<VideoStoryEffectLayer>()).Where(x => x != null).Select(x => x.Clone()).ToList();
+        return copy;
+    }
 }
 
 /// <summary>

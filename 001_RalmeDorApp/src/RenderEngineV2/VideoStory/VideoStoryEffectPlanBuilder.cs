@@ -736,7 +736,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                 story,
                 authorityPlan,
                 masterTimelineSeconds,
-                persistSegmentExecutors: true);
+                renderPlan: true);
 
             return compileResult;
         }
@@ -3366,7 +3366,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                     ["BeatLabNoEffectSegmentDecode"] = beatLabCarrier ? 1.0 : 0.0
                 };
 
-                SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(effectParams, mode, applyBaseMotionDefaults: true);
+                SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(effectParams, mode, videoSourceMode: true);
 
                 var segment = new VideoStoryEffectSegment
                 {
@@ -3432,7 +3432,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                     ["BeatLabNoEffectSegmentDecode"] = beatLabCarrier ? 1.0 : 0.0
                 };
 
-                SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(effectParams, mode, applyBaseMotionDefaults: true);
+                SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(effectParams, mode, videoSourceMode: true);
 
                 plan.Add(new VideoStoryEffectSegment
                 {

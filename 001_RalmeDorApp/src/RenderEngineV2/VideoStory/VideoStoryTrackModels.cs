@@ -25,5 +25,6 @@ public enum BaseMotionFamily
     CreatureCorruption = 15,
     SacredCosmic = 16,
     TechWake = 17,
-    Presence = 18
+    Presence = 18,
+    Payoff = 19
 }

@@ -134,12 +134,12 @@ public static class VideoStoryDeliveryPlanBuilder
         {
             var phase = stage.Item1 switch
             {
-                HookDeliveryBuildStage.BuildStep1 => VideoStoryScenePhase.Build1Pulse,
-                HookDeliveryBuildStage.BuildStep2 => VideoStoryScenePhase.Build2Pulse,
+                HookDeliveryBuildStage.Build1 => VideoStoryScenePhase.Build1Pulse,
+                HookDeliveryBuildStage.Build2 => VideoStoryScenePhase.Build2Pulse,
                 _ => VideoStoryScenePhase.SceneB
             };
-            var role = stage.Item1 == HookDeliveryBuildStage.BuildStep1 ? VideoStoryEffectRole.PayoffBuild : VideoStoryEffectRole.Motion;
-            var note = stage.Item1 == HookDeliveryBuildStage.BuildStep1 ? "SceneB build read" : stage.Item1 == HookDeliveryBuildStage.BuildStep2 ? "SceneB pressure escalation" : "SceneB handoff build";
+            var role = stage.Item1 == HookDeliveryBuildStage.Build1 ? VideoStoryEffectRole.PayoffBuild : VideoStoryEffectRole.Motion;
+            var note = stage.Item1 == HookDeliveryBuildStage.Build1 ? "SceneB build read" : stage.Item1 == HookDeliveryBuildStage.Build2 ? "SceneB pressure escalation" : "SceneB handoff build";
             plan.Add(CreateMotionSegment(
                 story,
                 delivery,
@@ -238,7 +238,7 @@ public static class VideoStoryDeliveryPlanBuilder
             primaryKey,
             null,
             seed,
-            stage == HookDeliveryBuildStage.BuildStep2 ? 1.12d : 0.94d,
+            stage == HookDeliveryBuildStage.Build2 ? 1.12d : 0.94d,
             note);
     }
 
@@ -325,7 +325,7 @@ public static class VideoStoryMotionRoutingV2
             HookDeliveryPackId.SilentOutlineRescue => BaseMotionFamily.ShadowPresence,
             _ => deliveryClass switch
             {
-                HookDeliveryClass.PressureStrike when stage == HookDeliveryBuildStage.BuildStep2 => BaseMotionFamily.Pressure,
+                HookDeliveryClass.PressureStrike when stage == HookDeliveryBuildStage.Build2 => BaseMotionFamily.Pressure,
                 HookDeliveryClass.DepthPressure => BaseMotionFamily.Depth,
                 HookDeliveryClass.PresenceDrift => BaseMotionFamily.Presence,
                 HookDeliveryClass.ReflectionVow => BaseMotionFamily.Focus,

@@ -24,9 +24,9 @@ public sealed class VideoStorySceneBStagingPlanner
             var end = i == count - 1 ? handoffStart : buildStart + (slice * (i + 1));
             var stage = i switch
             {
-                0 => HookDeliveryBuildStage.BuildStep1,
-                1 => HookDeliveryBuildStage.BuildStep2,
-                _ => HookDeliveryBuildStage.BuildStep3
+                0 => HookDeliveryBuildStage.Build1,
+                1 => HookDeliveryBuildStage.Build2,
+                _ => HookDeliveryBuildStage.Build3
             };
             output.Add((stage, start, end));
         }
