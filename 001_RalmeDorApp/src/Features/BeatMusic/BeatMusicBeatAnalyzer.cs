@@ -1,3 +1,4 @@
+using System.IO;
 using NAudio.Wave;
 using Serilog;
 
@@ -55,7 +56,7 @@ public static class BeatMusicBeatAnalyzer
         long read = 0;
         while (read < maxSamples)
         {
-            var count = reader.Read(buffer, 0, buffer.Length);
+            var count = reader.Read(buffer.AsSpan(0, buffer.Length));
             if (count <= 0)
             {
                 break;

@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
 
 namespace RalmeDor.App.Features.BeatMusic

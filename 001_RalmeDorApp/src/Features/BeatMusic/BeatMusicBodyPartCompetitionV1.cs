@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.Core.Diagnostics;
 using Serilog;
 

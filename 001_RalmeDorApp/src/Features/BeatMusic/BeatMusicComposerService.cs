@@ -62,7 +62,7 @@ namespace RalmeDor.App.Features.BeatMusic
             // building matches beats to media and reads the slots.
             BuildSections(data, duration, drops);
             BuildMarkers(data, beats, drops);
-            BeatMusicMediaRoleAssigner.BuildMediaSlots(data, duration, beats);
+            BeatMusicBeatBrainCoordinator.BuildMediaSlots(data, duration, beats);
             BuildEffects(data, duration, beats, drops);
             EnsureVariants(data);
         }

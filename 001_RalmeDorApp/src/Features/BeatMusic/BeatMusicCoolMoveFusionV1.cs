@@ -1,3 +1,4 @@
+using System.IO;
 using Serilog;
 using RalmeDor.App.Features.BeatMusic.Brain;
 using RalmeDor.Core.Diagnostics;

@@ -1,33 +1,5 @@
 namespace RalmeDor.App.Features.BeatMusic;
 
-internal enum BeatMusicDanceMoveKind
-{
-    Hold,
-    StepSnap,
-    ChestHit,
-    FootStamp,
-    Spin,
-    Sway,
-    HairFlip,
-    PointLift,
-    Lean,
-    ArmSignature,
-    TorsoTwist,
-    MicroPause
-}
-
-internal enum BeatMusicDanceTargetRegion
-{
-    FullBody,
-    Hands,
-    Chest,
-    Core,
-    Torso,
-    Head,
-    Feet,
-    Arms
-}
-
 internal sealed record BeatMusicDanceMotionProfile(
     BeatMusicDanceMoveKind Kind,
     string DisplayName,

@@ -1,12 +1,9 @@
-using RalmeDor.App.Effects.EffectBuilder;
-using RalmeDor.App.ObdemexCanvas.Motion;
 using RalmeDor.Core.Obdemex.Models;
-using RalmeDor.Core.Obdemex.Models.Audio;
 
 namespace RalmeDor.App.Features.BeatMusic;
 
 /// <summary>
-/// Fallback is the last member, so a default value of this enum is ClapHit rather than Fallback.
+/// ClapHit is the first member, so a default value of this enum is ClapHit rather than Fallback.
 /// </summary>
 internal enum BeatMusicDanceMoveKind
 {
@@ -25,7 +22,49 @@ internal enum BeatMusicDanceMoveKind
     FootTap,
     StepHit,
     DirectionChange,
-    Fallback
+    Fallback,
+    Hold,
+    StepSnap,
+    ChestHit,
+    FootStamp,
+    Spin,
+    Sway,
+    HairFlip,
+    PointLift,
+    Lean,
+    ArmSignature,
+    TorsoTwist,
+    MicroPause,
+    BodyPopIsolation,
+    BounceStep,
+    Cat,
+    Clap,
+    EnergyLift,
+    HeadFocusPose,
+    HeadReadyPose,
+    HipBounce,
+    HipHop,
+    HipRollWave,
+    Jump,
+    JumpTakeoff,
+    KickStep,
+    PelvisCircle,
+    PrecisionMicroMove,
+    Refocus,
+    RhythmicSway,
+    ShuffleSlide,
+    Sidestep,
+    Slide,
+    SpinFlash,
+    StagePlant,
+    Step,
+    Twirl,
+    Wave,
+    WhipPan,
+    ZoomImpactFrame,
+    HipDrop,
+    ImpactDrop,
+    ChestDrop
 }
 
 /// <summary>
@@ -40,7 +79,17 @@ internal enum BeatMusicDanceTargetRegion
     Hips,
     LowerBody,
     Feet,
-    Background
+    Background,
+    FullBody,
+    Hands,
+    Chest,
+    Torso,
+    Head,
+    Body,
+    Pelvis,
+    Legs,
+    None,
+    Spine
 }
 
 /// <summary>
@@ -51,7 +100,9 @@ internal enum BeatMusicMovePeakSource
     Zone,
     Pose,
     Fusion,
-    Fallback
+    Fallback,
+    PoseCore,
+    PoseLimb
 }
 
 /// <summary>
@@ -71,5 +122,6 @@ internal enum BeatMusicMovePhraseStrategy
     CleanHighlight,
     FlowCut,
     HypeCut,
-    ImpactCut
+    ImpactCut,
+    SingleTakeCinematic
 }

@@ -75,8 +75,8 @@ internal static class BeatMusicEffectDirector
             .OrderBy(x => x.TimeSeconds)
             .ToList(), data, maxEffects).ToList();
 
-        var timed = BeatMusicCreatorTimingDirector.Apply(data, planned, duration, beats, drops);
-        var governed = BeatMusicEffectGovernor.Apply(data, timed, duration);
+        var timed = BeatMusicCreatorTimingDirector.Apply(data, planned, duration, beats, drops, false);
+        var governed = BeatMusicEffectGovernor.Apply(data, timed, duration, false);
         LogPlan(data, governed, suppressed, "BEAT_EFFECT_CREATOR_TIMING_OK");
         return governed;
     }
@@ -193,7 +193,7 @@ internal static class BeatMusicEffectDirector
     private static BeatMusicBeatMediaMatch BuildFallbackMatch(BeatMusicMediaSlot? slot, double beat)
     {
         if (slot is null)
-            return new BeatMusicBeatMediaMatch(beat, "Strong beat", "Fallback", "Shot", "Media", null, 0, false, 0.22, "Fallback beat with no media slot.");
+            return new BeatMusicBeatMediaMatch(beat, "Strong beat", "Fallback", "Shot", "Media", null, 0, false, 0.22, "Fallback beat with no media slot.", 0, 0);
 
         // Fallback confidence starts at 0.24 and is lifted by evidence, motion and impact but
         // lowered by boredom; e.g. evidence 1, motion 0.5, impact 0.5, boring 0 gives

@@ -139,7 +139,7 @@ internal static class BeatMusicPerformanceEffectPlanner
         // selection loop walked moments in planned-time order, not in the order these passes
         // leave.
         result = BeatMusicCreatorTimingDirector.Apply(data, result, duration, beats, drops, true).ToList();
-        result = BeatMusicEffectGovernor.Apply(data, result, duration, preservePlanIntent: true).ToList();
+        result = BeatMusicEffectGovernor.Apply(data, result, duration, performanceMode: true).ToList();
 
         LogDancePlan(data, result, choreography, suppressed, sourcePath, duration);
         return result.OrderBy(x => x.TimeSeconds).ToList();

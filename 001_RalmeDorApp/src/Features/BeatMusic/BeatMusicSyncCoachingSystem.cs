@@ -10,7 +10,9 @@ internal enum BeatMusicChoreographySyncMode
     MatchedSync,
     HalfTimeSync,
     LooseSync,
-    Mismatch
+    Mismatch,
+    Sync,
+    Accent
 }
 
 internal enum BeatMusicHighlightEditStrategy

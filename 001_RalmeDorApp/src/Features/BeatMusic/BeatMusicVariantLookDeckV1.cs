@@ -1,3 +1,4 @@
+using System.IO;
 using Serilog;
 using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
@@ -351,10 +352,10 @@ internal static class BeatMusicVariantLookDeckV1
             Kind: "Clip",
             SourcePath: sourcePath,
             StartSeconds: 0,
-            DurationSeconds: duration,
-            MotionStyle: false,
-            SourceStartSeconds: sourceStart,
-            SourceLabel: strategy.CreatorLabel,
+            EndSeconds: duration,
+            IsWeakSpot: false,
+            SourceOffsetSeconds: sourceStart,
+            Role: strategy.CreatorLabel,
             EvidenceScore: 0.96,
             EvidenceReason: $"VariantLookDeckV1 continuous source scene; no micro-cuts; no montage; reason={reason}; sourceStart={sourceStart:0.00}; profile={profile.Summary}.",
             AnchorX: 0.5,

@@ -1,3 +1,4 @@
+using System.IO;
 using Serilog;
 using RalmeDor.Core.Infrastructure;
 

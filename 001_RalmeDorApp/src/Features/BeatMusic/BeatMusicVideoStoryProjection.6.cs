@@ -5,9 +5,7 @@ using System.Linq;
 using RalmeDor.App;
 using RalmeDor.App.Features.BeatMusic.BeatFxPro;
 using RalmeDor.App.Features.BeatMusic.RenderSafety;
-using RalmeDor.App.Features.Obdemex;
 using RalmeDor.Core.Obdemex;
-using RalmeDor.Core.Obdemex.Models.Motion;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 
 namespace RalmeDor.App.Features.BeatMusic;

@@ -1,6 +1,5 @@
 using RalmeDor.App.Features.BeatMusic.BeatFxPro;
 using RalmeDor.App.Features.BeatMusic.RenderSafety;
-using RalmeDor.Core.FFmpeg.VideoStory.Compiler;
 using RalmeDor.Core.Obdemex;
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;

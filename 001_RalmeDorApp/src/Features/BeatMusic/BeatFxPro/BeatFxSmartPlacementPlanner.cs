@@ -1,3 +1,4 @@
+using System.IO;
 using System.Globalization;
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
 

@@ -1,5 +1,3 @@
-using RalmeDor.Core.Models.BeatMusic;
-using RalmeDor.Core.Services.BeatMusic;
 
 namespace RalmeDor.App.Features.BeatMusic.Brain;
 

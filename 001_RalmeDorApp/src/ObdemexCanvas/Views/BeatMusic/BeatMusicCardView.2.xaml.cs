@@ -10,7 +10,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using RalmeDor.App.Features.MotionPlate;
 using RalmeDor.App.ObdemexCanvas.Core;
 using RalmeDor.App.Features.BeatMusic;
 using RalmeDor.App.Features.BeatMusic.Brain;

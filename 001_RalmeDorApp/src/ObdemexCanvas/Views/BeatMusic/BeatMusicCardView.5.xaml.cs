@@ -1,12 +1,5 @@
 using NAudio.Wave;
 using Serilog;
-using RalmeDor.App.Managers;
-using RalmeDor.Core.Obdemex.BeatMusic.AudioAnalysis;
-using RalmeDor.Core.Obdemex.BeatMusic.Models;
-using RalmeDor.Core.Obdemex.BeatMusic.Orchestration;
-using RalmeDor.Core.Obdemex.BeatMusic.Services;
-using RalmeDor.Core.Obdemex.BeatMusic.Utilities;
-using RalmeDor.Core.Obdemex.Render;
 using RalmeDor.Core.Infrastructure;
 using System;
 using System.IO;

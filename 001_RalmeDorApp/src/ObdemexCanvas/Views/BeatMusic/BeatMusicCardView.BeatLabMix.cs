@@ -9,7 +9,6 @@ using OpenCvSharp;
 using SkiaSharp;
 using Serilog;
 using RalmeDor.App.RenderEngineV2;
-using RalmeDor.App.Video;
 using RalmeDor.App.UI;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.BeatMusic;

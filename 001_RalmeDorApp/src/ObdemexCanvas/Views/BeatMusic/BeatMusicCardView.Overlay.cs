@@ -12,13 +12,10 @@ using RalmeDor.App.Features.BeatMusic;
 using RalmeDor.App.Services;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Storage;
-using RalmeDor.Domain.Services;
-using RalmeDor.Domain.Services.Music;
 using SkiaSharp;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using RalmeDor.App.RenderEngineV2;
-using RalmeDor.App.Video;
 using RalmeDor.App.UI;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.BeatMusic;

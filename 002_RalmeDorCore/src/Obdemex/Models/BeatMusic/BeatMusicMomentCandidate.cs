@@ -14,26 +14,26 @@ public sealed class BeatMusicMomentCandidate
     public double SourceStartSeconds { get; init; }
     public double SourceEndSeconds { get; init; }
     public double BaseScore { get; init; }
-    public double ActionScore { get; init; }
-    public double DropScore { get; init; }
+    public double ActionScore { get; set; }
+    public double DropScore { get; set; }
     public double HookScore { get; init; }
     public double EndHitScore { get; init; }
-    public double LoopRisk { get; init; }
+    public double LoopRisk { get; set; }
     public double FlashRisk { get; init; }
     public double AnchorX { get; init; } = 0.5;
     public double AnchorY { get; init; } = 0.5;
-    public double MotionIntensity { get; init; }
-    public double ActionPeakSeconds { get; init; }
-    public string Reason { get; init; } = string.Empty;
-    public string SemanticKey { get; init; } = string.Empty;
-    public string SemanticBundle { get; init; } = string.Empty;
-    public string SemanticReason { get; init; } = string.Empty;
-    public double SemanticImpactScore { get; init; }
-    public double SemanticActionScore { get; init; }
-    public double SemanticSubjectScore { get; init; }
-    public double SemanticBoringScore { get; init; }
-    public double SemanticConfidence { get; init; }
-    public bool SemanticModelBacked { get; init; }
+    public double MotionIntensity { get; set; }
+    public double ActionPeakSeconds { get; set; }
+    public string Reason { get; set; } = string.Empty;
+    public string SemanticKey { get; set; } = string.Empty;
+    public string SemanticBundle { get; set; } = string.Empty;
+    public string SemanticReason { get; set; } = string.Empty;
+    public double SemanticImpactScore { get; set; }
+    public double SemanticActionScore { get; set; }
+    public double SemanticSubjectScore { get; set; }
+    public double SemanticBoringScore { get; set; }
+    public double SemanticConfidence { get; set; }
+    public bool SemanticModelBacked { get; set; }
 
     /// <summary>
     /// The score that fits the slot's role (hook, drop, end hit); other roles use the base score
