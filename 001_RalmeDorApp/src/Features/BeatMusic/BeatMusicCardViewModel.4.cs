@@ -661,6 +661,66 @@ public sealed partial class BeatMusicCardViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// Refreshes the card's media evidence in the background after new files arrive, then rebuilds
+    /// the plan under the plan gate. A newer call cancels an older scan; no existing file, no scan.
+    /// </summary>
+    private void QueueMediaEvidenceRefresh(string[] paths, string statusText)
+    {
+        var files = (paths ?? Array.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x) && File.Exists(x)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        if (files.Length == 0)
+        {
+            return;
+        }
+
+        var cts = new CancellationTokenSource();
+        var previous = Interlocked.Exchange(ref _mediaEvidenceCts, cts);
+        try
+        {
+            previous?.Cancel();
+            previous?.Dispose();
+        }
+        catch
+        {
+        }
+
+        RunOnUi(() =>
+        {
+            Data.LastEvidenceSummary = string.IsNullOrWhiteSpace(statusText) ? "Scanning media in background..." : statusText.Trim();
+            OnPropertyChanged(nameof(EvidenceSummaryText));
+        });
+
+        Task.Run(() =>
+        {
+            // The store scans every clip and image that has no evidence yet, so the new files are
+            // picked up there.
+            lock (_beatPlanGate)
+            {
+                cts.Token.ThrowIfCancellationRequested();
+                RefreshMediaEvidenceForPlan();
+                BeatMusicComposerService.RebuildPlan(Data);
+            }
+        }, cts.Token).ContinueWith(task =>
+        {
+            if (task.IsCanceled || cts.IsCancellationRequested)
+            {
+                return;
+            }
+
+            if (task.IsFaulted)
+            {
+                RuntimeLog.Warning(task.Exception, "[BEAT_CARD_MEDIA_EVIDENCE_FAIL] Card={CardId}", _card.Id);
+                return;
+            }
+
+            RunOnUi(() =>
+            {
+                SeedOptions();
+                NotifyAll();
+            });
+        }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+    }
+
+    /// <summary>
     /// Analysis, segment choice, evidence refresh and rebuild run together under the plan gate off
     /// the UI thread. The code after the await resumes on the captured context to invalidate
     /// previews and notify.

@@ -44,14 +44,5 @@ namespace RalmeDor.App.ObdemexCanvas.Views.BeatMusic
                 _beatLabTargetTrackPreparing = false;
             }
         }
-
-        private enum LivePreviewSourceKind
-        {
-            None,
-            MockPlaceholder,
-            InputImage,
-            InputVideo,
-            RenderedPreview
-        }
     }
 }
