@@ -125,4 +125,28 @@ public class GmadPipelineTests
 
         Assert.False(planner.Plan(story, extraction, new GmadResolvedAction(), new GmadTargetBinding(), 10).IsApproved);
     }
+
+    [Fact]
+    public void Narrative_timeline_follows_beat_markers_and_call_to_action()
+    {
+        var plain = GmadTimelineFactory.Create(Story("A quiet street.", "Nothing moved."), 10);
+        Assert.Equal(2.4, plain.FindZone(GmadNarrativeZone.Hook)!.EndSeconds, 3);
+        Assert.Equal(6.2, plain.RevealStartSeconds!.Value, 3);
+        Assert.Null(plain.FindZone(GmadNarrativeZone.Cta));
+        // A time on a shared edge belongs to the earlier zone.
+        Assert.Equal(GmadNarrativeZone.Hook, plain.ResolveZoneForTime(2.4));
+        Assert.Equal(GmadNarrativeZone.Unknown, plain.ResolveZoneForTime(-1));
+
+        var beats = Story("A quiet street.", "Follow for more.");
+        beats.BeatMarkersEnabled = true;
+        beats.Beat2StartSeconds = 4;
+        beats.Beat3StartSeconds = 5;
+        beats.StoryLines[1].DurationSeconds = 1;
+        var timeline = GmadTimelineFactory.Create(beats, 10);
+
+        Assert.Equal(4, timeline.RevealStartSeconds!.Value, 3);
+        Assert.Equal(5, timeline.PayoffStartSeconds!.Value, 3);
+        Assert.Equal(9, timeline.CtaStartSeconds!.Value, 3);
+        Assert.Equal(GmadNarrativeZone.Cta, timeline.ResolveZoneForTime(9.2));
+    }
 }
