@@ -17,7 +17,6 @@ public static class SceneDirectorUserAuthorityCore
     public const string UserFinalNumericKey = "sceneDirectorUserFinalAuthority";
     public const string ProvenanceSourceKey = "SceneDirectorProvenanceSource";
     public const string RestoreDeletedKey = "SceneDirectorRestoreDeletedUserEvent";
-    public const string RestoreDeletedNumericKey = "sceneDirectorRestoreDeletedUserEvent";
 
     public static bool IsUserFinal(SceneDirectorEventBase? sceneEvent)
     {
@@ -35,7 +34,7 @@ public static class SceneDirectorUserAuthorityCore
 
     /// <summary>
     /// Marks the event as a final user edit: a Hook event becomes Hybrid, an automatic ownership
-    /// becomes UserModifiedAuto, and user ownership states are kept as they are.
+    /// becomes UserModifiedAuto, an unset one UserCreated, and every other state is kept.
     /// </summary>
     public static void StampUserFinalAuthority(SceneDirectorEventBase? sceneEvent, string reason)
     {
@@ -58,11 +57,11 @@ public static class SceneDirectorUserAuthorityCore
 
         sceneEvent.OwnershipState = sceneEvent.OwnershipState switch
         {
-            SceneDirectorOwnershipState.UserCreated => SceneDirectorOwnershipState.UserCreated,
-            SceneDirectorOwnershipState.UserLocked => SceneDirectorOwnershipState.UserLocked,
-            SceneDirectorOwnershipState.AutoDisabledByUser => SceneDirectorOwnershipState.AutoDisabledByUser,
             SceneDirectorOwnershipState.None => SceneDirectorOwnershipState.UserCreated,
-            _ => SceneDirectorOwnershipState.UserModifiedAuto
+            SceneDirectorOwnershipState.AutoSuggested
+                or SceneDirectorOwnershipState.AutoAccepted
+                or SceneDirectorOwnershipState.HookOwned => SceneDirectorOwnershipState.UserModifiedAuto,
+            _ => sceneEvent.OwnershipState
         };
 
         sceneEvent.ProjectionStringMetadata[UserFinalKey] = "true";
