@@ -1,5 +1,3 @@
-using RalmeDor.App.Features.EditorCanvas.Overlays;
-using RalmeDor.App.Features.Media.Preview;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using DrawingBitmap = System.Drawing.Bitmap;

@@ -1,8 +1,4 @@
-using RalmeDor.App.Features.Story.Director;
 using RalmeDor.App.Features.Story.Validation;
-using RalmeDor.App.ObdemexCanvas.Motion;
-using RalmeDor.App.Story.Animatics;
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.SceneDirector.DirectorPolish;

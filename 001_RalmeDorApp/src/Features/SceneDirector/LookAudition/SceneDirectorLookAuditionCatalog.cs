@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using RalmeDor.App.Features.SceneDirector.Toys;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 
 namespace RalmeDor.App.Features.SceneDirector.LookAudition;

@@ -1,4 +1,3 @@
-using RalmeDor.App.Features.SceneDirector.Toys;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 
 namespace RalmeDor.App.Features.SceneDirector.LookAudition;

@@ -1,5 +1,4 @@
 using RalmeDor.App.Features.Story.Detection;
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.SceneDirector.LookAudition;

@@ -1,7 +1,6 @@
 using System.Drawing.Imaging;
 using System.Security.Cryptography;
 using Vortice.Direct3D11;
-using RalmeDor.Core.VideoStyle;
 
 namespace RalmeDor.App.Features.SceneDirector.LookAudition;
 

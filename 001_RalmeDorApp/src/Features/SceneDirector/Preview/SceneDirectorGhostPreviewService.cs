@@ -1,6 +1,5 @@
 using System;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.Core.Obdemex.Services.SceneDirector;
 
 namespace RalmeDor.App.Features.SceneDirector.Preview;
 

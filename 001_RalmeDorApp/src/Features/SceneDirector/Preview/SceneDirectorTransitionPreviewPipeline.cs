@@ -1,5 +1,4 @@
 using RalmeDor.App.Features.SceneDirector.Transitions;
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.SceneDirector.Preview;

@@ -1,7 +1,6 @@
 using RalmeDor.App.Features.SceneDirector.Preview;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 using RalmeDor.App.RenderEngineV2.VideoStory.Transitions;
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.SceneDirector.Transitions;

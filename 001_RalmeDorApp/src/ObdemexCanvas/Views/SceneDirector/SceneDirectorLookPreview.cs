@@ -2,7 +2,6 @@ using RalmeDor.App.Features.SceneDirector.LookAudition;
 using RalmeDor.App.Features.SceneDirector.Preview;
 using RalmeDor.App.Features.SceneDirector.Workspace;
 using RalmeDor.App.Features.Story.Detection;
-using RalmeDor.Core.Obdemex.Models.Animatics;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector;

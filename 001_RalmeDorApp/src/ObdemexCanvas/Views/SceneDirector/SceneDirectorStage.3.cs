@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SWCanvas = System.Windows.Controls.Canvas;
 using RalmeDor.App.Features.SceneDirector;
-using RalmeDor.App.ObdemexCanvas.ViewModels.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector;

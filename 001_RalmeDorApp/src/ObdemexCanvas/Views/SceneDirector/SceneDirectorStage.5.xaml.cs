@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using RalmeDor.App.Features.SceneDirector;
-using RalmeDor.App.Windows;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.SceneDirector;
 

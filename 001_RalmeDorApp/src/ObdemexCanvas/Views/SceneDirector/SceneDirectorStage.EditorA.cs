@@ -7,10 +7,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using RalmeDor.App.Features.SceneDirector;
-using RalmeDor.App.ObdemexCanvas.ViewModels;
-using RalmeDor.Core.Obdemex.Models.Audio;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.UIElements.Controls;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
 {

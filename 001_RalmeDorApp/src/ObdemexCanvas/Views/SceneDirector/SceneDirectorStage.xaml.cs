@@ -10,7 +10,6 @@ using WpfPanel = System.Windows.Controls.Panel;
 using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.Core.Obdemex.Models.Motion;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector;
 

@@ -1,9 +1,6 @@
 using Microsoft.Win32;
 using Serilog;
-using RalmeDor.App.Features.Audio.Music;
 using RalmeDor.App.Features.SceneDirector;
-using RalmeDor.App.Features.Youtube.Music;
-using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Components;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.VideoStory;

@@ -7,11 +7,9 @@ using RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.App.Features.SceneDirector.DirectorPolish;
 using RalmeDor.App.Features.SceneDirector.LookAudition;
-using RalmeDor.App.ObdemexCanvas.Services.SceneDirector;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
-using RalmeDor.Core.Utilities;
 using Serilog;
 
 public partial class SceneDirectorWindow

@@ -4,29 +4,15 @@ using CoreHorizontalAlignment = RalmeDor.Core.Obdemex.Models.SceneDirector.Scene
 using CoreVerticalAlignment = RalmeDor.Core.Obdemex.Models.SceneDirector.SceneDirectorFrameCoverageGraphLaneVerticalAlignment;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using RalmeDor.App.Features.Chat;
-using RalmeDor.App.Features.SceneControl;
-using RalmeDor.App.Features.SceneDirector.Location;
 using RalmeDor.App.Features.SceneDirector.Preview;
 using RalmeDor.App.Features.SceneDirector.LookAudition;
-using RalmeDor.App.Features.SceneDirector.Subtitles;
-using RalmeDor.App.Features.SceneDirector.Models;
-using RalmeDor.App.Features.SceneDirector.Phases;
-using RalmeDor.App.Features.SceneDirector.Progress;
-using RalmeDor.App.Features.SceneDirector.Workflow;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.App.Features.SceneDirector.Diagnostics;
-using RalmeDor.App.Features.SceneDirector.Inspector;
 using RalmeDor.Core;
-using RalmeDor.Core.Obdemex.Models.SceneDirector.Effects;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.Core.Features.SceneDirector.Phases;
 using SceneDirectorPhaseUiContract = RalmeDor.Core.Features.SceneDirector.Phases.SceneDirectorPhaseUiContract;
 using RalmeDor.Core.Obdemex.Services;
-using RalmeDor.Core.Obdemex.Services.SceneDirector;
-using RalmeDor.Core.Obdemex.Services.SceneDirector.Preview;
 using RalmeDor.Core.Obdemex.Storage;
-using RalmeDor.ObdemexCore;
 using Clipboard = System.Windows.Clipboard;
 using ComboBox = System.Windows.Controls.ComboBox;
 using DataFormats = System.Windows.DataFormats;
@@ -48,7 +34,6 @@ using ObdemexTimelinePanel = RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Scen
 using ObdemexStageDashboardPanel = RalmeDor.App.ObdemexCanvas.Views.SceneDirector.SceneDirectorStageDashboardDetachedWindow;
 using ObdemexEffectsPanel = RalmeDor.App.ObdemexCanvas.Views.SceneDirector.SceneDirectorEffectsDetachedWindow;
 using ObdemexDebugWindow = RalmeDor.App.ObdemexCanvas.Views.SceneDirector.SceneDirectorResolveInspectorWindow;
-using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Render;
 using Task = System.Threading.Tasks.Task;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector  {

@@ -13,7 +13,6 @@ using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.Obdemex.SceneDirector;
 using RalmeDor.Core.Obdemex.Services;
-using RalmeDor.Core.Utilities;
 using Serilog;
 
 public partial class SceneDirectorWindow
