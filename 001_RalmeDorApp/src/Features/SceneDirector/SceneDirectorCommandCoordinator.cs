@@ -4,6 +4,7 @@ using System.Linq;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.SceneDirector;
 using RalmeDor.Core.Infrastructure;
+using RalmeDor.Core.Infrastructure.Commands;
 using RalmeDor.Core.Infrastructure.Commands.SceneDirector;
 using Serilog;
 
@@ -56,7 +57,7 @@ namespace RalmeDor.App.Features.SceneDirector
             var command = new CreateSceneDirectorTargetWithDraftEventCommand(
                 timeline,
                 target,
-                eventToCreate: null,
+                draftEvent: null,
                 BuildContext("Stage", $"Create target {target.Kind}"),
                 sessionController.SessionState.PlayheadSeconds,
                 sessionController.SessionState.ActiveMediaUnitId);

@@ -287,7 +287,7 @@ public sealed partial class SceneDirectorEventOperationsService
                 return false;
 
             _selectionService.SelectEvent(_sessionController.SessionState.Selection, selectedEventId);
-            _sessionController.TouchSession(structureChanged: true);
+            _sessionController.TouchSession(isDirty: true);
             Log.Information(
                 "[SCENE_DIRECTOR_ATMOSPHERE_APPLY] CardId={CardId} EventId={EventId} ToyId={ToyId} Start={Start:F3} End={End:F3}",
                 _sessionController.SessionState.ActiveCardId ?? "<none>",

@@ -62,7 +62,7 @@ public sealed partial class SceneDirectorEventOperationsService
             // Both halves go in one upsert so the split is a single command. If it fails, neither
             // half is applied and the selection stays on the original clip.
             var events = new List<SceneDirectorEventBase> { left, right };
-            if (!_commandCoordinator.UpsertEvents(events, right.EventId, actionKey: "SoundTimeline", actionDetail: $"Split sound {selected.EventId:D}"))
+            if (!_commandCoordinator.UpsertEvents(events, right.EventId, source: "SoundTimeline", actionDetail: $"Split sound {selected.EventId:D}"))
             {
                 return false;
             }
@@ -229,8 +229,8 @@ public sealed partial class SceneDirectorEventOperationsService
     {
         if (!_commandCoordinator.UpsertEvent(
                 replacement,
-                actionKey: "SoundTimeline",
-                actionDetail: $"{detail} {selected.EventId:D}"))
+                source: "SoundTimeline",
+                detail: $"{detail} {selected.EventId:D}"))
         {
             return false;
         }

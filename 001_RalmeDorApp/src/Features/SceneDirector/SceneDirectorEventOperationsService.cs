@@ -414,7 +414,7 @@ namespace RalmeDor.App.Features.SceneDirector
                         : selectedEvent.EventId;
                 // The session is touched without a derived rebuild, then rebuilt explicitly once,
                 // so the rebuild is not run twice.
-                _sessionController.TouchSession(rebuildDerived: false);
+                _sessionController.TouchSession(isDirty: false);
                 _sessionController.RebuildDerivedState();
                 Log.Information(
                     "[SCENE_DIRECTOR_SOLO_TOGGLE] CardId={CardId} EventId={EventId} SoloEventId={SoloEventId}",
@@ -580,7 +580,7 @@ namespace RalmeDor.App.Features.SceneDirector
             }
 
             _selectionService.SelectEvent(_sessionController.SessionState.Selection, updatedSelected.EventId);
-            _sessionController.TouchSession(rebuildDerived: true);
+            _sessionController.TouchSession(isDirty: true);
             _sessionController.RebuildDerivedState();
             Log.Information(
                 "[SCENE_DIRECTOR_STACK_REORDER] CardId={CardId} EventId={EventId} SiblingId={SiblingId} NewStackOrder={NewStackOrder}",

@@ -98,7 +98,7 @@ namespace RalmeDor.App.Features.SceneDirector
             sessionController.SessionState.ProjectedPlan = SceneDirectorTimelineCloneUtility.CloneProjectedPlan(story.SceneDirectorProjectedPlan)
                 ?? new SceneDirectorProjectedPlan();
             sessionController.SessionState.CommittedSnapshot = SceneDirectorTimelineCloneUtility.CreateSnapshot(story, committedTimeline, committedAtUtc);
-            sessionController.TouchSession(toast: false);
+            sessionController.TouchSession(isDirty: false);
 
             string successMessage = warningCount > 0
                 ? $"Changes applied with {warningCount} warning(s). Save the project when you want to keep them on disk."
@@ -191,7 +191,7 @@ namespace RalmeDor.App.Features.SceneDirector
                 story.SceneDirector ?? new SceneDirectorTimeline(),
                 snapshot.SavedAtUtc);
             sessionController.SessionState.IsDirty = false;
-            sessionController.TouchSession(toast: false);
+            sessionController.TouchSession(isDirty: false);
             return true;
         }
 

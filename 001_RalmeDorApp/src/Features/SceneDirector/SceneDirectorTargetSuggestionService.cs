@@ -161,7 +161,7 @@ public sealed class SceneDirectorTargetSuggestionService
             MediaTargetEvidenceKind.Reflection => "Reflection suggestion",
             MediaTargetEvidenceKind.Window => "Window / door suggestion",
             MediaTargetEvidenceKind.FishBowl or MediaTargetEvidenceKind.Footprints => "Foot / floor suggestion",
-            MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.Wrist => "Hand / arm suggestion",
+            MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.Wrist => "Hand / arm suggestion",
             MediaTargetEvidenceKind.Body or MediaTargetEvidenceKind.Shoulders or MediaTargetEvidenceKind.Torso => "Body suggestion",
             MediaTargetEvidenceKind.Silhouette => "Background suggestion",
             MediaTargetEvidenceKind.Ground or MediaTargetEvidenceKind.GroundLine or MediaTargetEvidenceKind.Horizon => "Surface suggestion",
@@ -182,7 +182,7 @@ public sealed class SceneDirectorTargetSuggestionService
             MediaTargetEvidenceKind.Reflection => "#A76BFF",
             MediaTargetEvidenceKind.Window => "#86E8C1",
             MediaTargetEvidenceKind.FishBowl or MediaTargetEvidenceKind.Footprints => "#FFCB63",
-            MediaTargetEvidenceKind.Hand or MediaTargetEvidenceKind.Arm or MediaTargetEvidenceKind.Wrist => "#FF72D2",
+            MediaTargetEvidenceKind.Hands or MediaTargetEvidenceKind.Arms or MediaTargetEvidenceKind.Wrist => "#FF72D2",
             MediaTargetEvidenceKind.Body or MediaTargetEvidenceKind.Shoulders => "#00DFFF",
             MediaTargetEvidenceKind.Silhouette => "#7550C8",
             _ => "#86E8C1"

@@ -127,7 +127,7 @@ public sealed class StoryBehaviorExpander
                 behaviorEvent,
                 definition.SecondaryToyId ?? definition.PrimaryToyId,
                 definition.DisplayName,
-                amount: 1);
+                count: 1);
             foreach (var causeEvent in causeEvents)
             {
                 // Overwrites whatever group the service assigned, so the whole expansion moves and
@@ -148,7 +148,7 @@ public sealed class StoryBehaviorExpander
                 primaryLocal.ToyId ?? definition.PrimaryToyId,
                 primaryLocal.EffectId,
                 definition.AccentHex,
-                amount: 1);
+                maxEchoCount: 1);
             foreach (var echoEvent in echoEvents)
             {
                 echoEvent.GroupId = groupId;

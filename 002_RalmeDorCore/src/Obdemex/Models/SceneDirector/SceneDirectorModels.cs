@@ -65,7 +65,8 @@ public enum SceneDirectorEventLockState
     Suggested,
     Editable,
     Finalized,
-    Protected
+    Protected,
+    DesignLocked
 }
 
 /// <summary>
