@@ -91,7 +91,7 @@ namespace RalmeDor.App.RenderEngineV2
             // its summary becomes the last failure message.
             if (card.Kind == ObdemexCardKind.VideoStory)
             {
-                var readyResult = ExternalReadyToPostCheck.Evaluate(card);
+                var readyResult = new ReadyToPostCheckService().Evaluate(card);
                 if (readyResult.BlocksRender)
                 {
                     _lastRenderFailureUserMessage = readyResult.Summary;
@@ -177,7 +177,7 @@ namespace RalmeDor.App.RenderEngineV2
                 }
 
                 // start polling for progress (fire-and-forget)
-                StartProgressPolling(card, job.JobId, ct, waitForCompletion: false); // intentionally fire-and-forget
+                StartProgressPolling(card, job.JobId, ct, suppressProgressEvents: false); // intentionally fire-and-forget
                 return true;
             }
             catch (Exception ex)
@@ -272,7 +272,7 @@ namespace RalmeDor.App.RenderEngineV2
                 }
 
                 // start polling, and return when the EngineV2 job completes or polling loop ends
-                StartProgressPolling(card, job.JobId, ct, waitForCompletion: false);
+                StartProgressPolling(card, job.JobId, ct, suppressProgressEvents: false);
 
                 // Wait for job completion (completion source will be completed when polling sees job complete)
                 return await tcs.Task.ConfigureAwait(false);
@@ -626,7 +626,7 @@ namespace RalmeDor.App.RenderEngineV2
             // its id is still returned.
             try
             {
-                StartProgressPolling(card, job.JobId, ct, waitForCompletion: false);
+                StartProgressPolling(card, job.JobId, ct, suppressProgressEvents: false);
             }
             catch (Exception ex)
             {

@@ -24,7 +24,7 @@ public partial class AppRenderEngineConnector
             .Where(x => x != null && x.IsRenderable && x.HasExistingSourcePath())
             .OrderBy(x => x.OrderIndex)
             .ToList();
-        var sceneDirectorVisualOverride = IsSceneDirectorVisualOverridePlan(story, plan, beatMode: true);
+        var sceneDirectorVisualOverride = IsSceneDirectorVisualOverridePlan(story, plan, timelineBuildMode: true);
 
         // The SortedSet removes duplicate cut points. Segment edges at or beyond the head length
         // are dropped, so the windows always tile exactly 0..head. For example, head 3 with
@@ -455,7 +455,7 @@ public partial class AppRenderEngineConnector
             // overrides. Otherwise resolution falls through to the plan segment.
             if (planSegment == null || planSegment.AllowClipOverride)
             {
-                var fallbackId = ResolveFallbackForSegment(plan, planSegment, sceneDirectorOwner: false);
+                var fallbackId = ResolveFallbackForSegment(plan, planSegment, sceneDirectorOverride: false);
                 // The clip effect is normalized to an image-safe id, using the segment's fallback.
                 var normalizedClipEffectId = NormalizeVideoStoryImageSafeEffectId(clip!.EffectId, fallbackId);
                 return new ResolvedVideoStoryEffect

@@ -163,7 +163,7 @@ namespace RalmeDor.App.RenderEngineV2
             public RalmeDor.Core.Obdemex.HookEngine.HookPlan? AuthorityPlan { get; set; }
             public bool HookExecutionAuthority { get; set; }
             public bool DerivedBeatPlanFromHook { get; set; }
-            public (bool LockActive, string Reason) NlrsEligibility { get; set; }
+            public (bool Eligible, string Reason) NlrsEligibility { get; set; }
             public bool EffectiveBeatEnabled { get; set; }
             public bool BeatMode { get; set; }
             public bool SceneDirectorTimelineBuild { get; set; }

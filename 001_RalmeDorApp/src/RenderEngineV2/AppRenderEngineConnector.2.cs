@@ -310,8 +310,8 @@ namespace RalmeDor.App.RenderEngineV2
           // policy comes last.
           ApplyVideoStoryCaptionOutputSettings(card, job.OutputSettings);
           // V10.2.2E: Beat Music final-render GPU performance policy.
-          Features.BeatMusic.BeatMusicGpuPerformancePolicy.ApplyFinalRenderPolicy(card, job);
-          NativeGpuStoryVideoPerformancePolicy.ApplyFinalRenderPolicy(card, job, "VideoStoryFinalRender", allowEarlyBeatOneRampOverride: false);
+          BeatMusicGpuPerformancePolicy.ApplyFinalRenderPolicy(card, job);
+          NativeGpuStoryVideoPerformancePolicy.ApplyFinalRenderPolicy(card, job, "VideoStoryFinalRender", isPreviewJob: false);
         }
 
         private static void ApplyVideoStoryCaptionOutputSettings(ObdemexCardData card, Core.RenderEngineV2.Assembler.RenderOutputSettings outputSettings)

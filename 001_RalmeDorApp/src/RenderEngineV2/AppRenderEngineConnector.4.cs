@@ -37,7 +37,7 @@ namespace RalmeDor.App.RenderEngineV2
                 // window; the EffectParameterMap JSON below is still applied.
                 HookPlan resolvedHookPlan =
                     RalmeDor.App.Features.Story.Integration.HookV2.HookAuthorityStateResolver
-                        .ResolveAppliedAuthorityPlan(story, strictSelectedInstance: true);
+                        .ResolveAppliedAuthorityPlan(story, allowUpgrade: false);
                 bool hookAuthorityActive =
                     resolvedHookPlan?.HookAuthorityLocked == true &&
                     resolvedHookPlan.HookExecutionPlan != null;

@@ -766,13 +766,13 @@ namespace RalmeDor.App.RenderEngineV2
                     EffectId = "VS|PassThrough"
                 }
             };
-            // hasAnimatedMotion is false because the motion is already baked into the preview
-            // video.
+            // Not a preview job: the motion is already baked into the preview video that this final
+            // render hands off.
             NativeGpuStoryVideoPerformancePolicy.ApplyFinalRenderPolicy(
                 card,
                 job,
                 "SceneDirectorVerifiedPreviewHandoff",
-                hasAnimatedMotion: false);
+                isPreviewJob: false);
 
             Log.Information(
                 "[SD_VERIFIED_PREVIEW_RENDER_HANDOFF] Card={CardId} Preview={Preview} ProjectionEvents={ProjectionEvents} Duration={Duration:F3}s Audio={Audio}",

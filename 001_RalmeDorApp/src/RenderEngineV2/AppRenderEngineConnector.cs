@@ -296,7 +296,7 @@ namespace RalmeDor.App.RenderEngineV2
                     return;
                 }
 
-                var readyCheck = ExternalReadyToPostCheck.Evaluate(card);
+                var readyCheck = new ReadyToPostCheckService().Evaluate(card);
                 if (readyCheck.BlocksRender)
                 {
                     Log.Warning("[READY_TO_POST_RENDER_BLOCKED] CardId={CardId} Title={Title} Summary={Summary} Blockers={Blockers}", card.Id, readyCheck.Title, readyCheck.Summary, readyCheck.BlockerCount);
@@ -459,7 +459,7 @@ namespace RalmeDor.App.RenderEngineV2
         {
             // Use the shared resolver so Package-side save/check code sees the same
             // Hook Plan that the render path uses.
-            return HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(vs, allowHandoff: true);
+            return HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(vs, allowUpgrade: true);
         }
 
         private static bool HasAnyHookPlanCandidate(VideoStoryCardData? vs)
@@ -468,7 +468,7 @@ namespace RalmeDor.App.RenderEngineV2
             if (hook is null) return false;
 
             // Keep package-side no-plan detection authority aligned with resolver behavior.
-            if (HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(vs, allowHandoff: false) is not null)
+            if (HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(vs, allowUpgrade: false) is not null)
                 return true;
 
             // Suggestion presence alone is not authority-capable.
@@ -507,7 +507,7 @@ namespace RalmeDor.App.RenderEngineV2
             if (hook.AppliedPlan is null && !hook.Suggestions.Any())
                 return null;
 
-            var plan = HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(vs, allowHandoff: true);
+            var plan = HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(vs, allowUpgrade: true);
             if (plan is null)
                 return null;
 

@@ -1,6 +1,7 @@
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.RenderEngineV2.Assembler;
 using RalmeDor.Core.RenderEngineV2.Jobs;
+using static RalmeDor.Core.RenderEngineV2.Scheduler.PriorityRules;
 using System;
 
 namespace RalmeDor.App.RenderEngineV2;

@@ -14,6 +14,8 @@ public class PriorityRules
         Normal = 1,
         High = 2,
         Critical = 3,
+        SelectedCard,
+        Urgent,
     }
 
     /// <summary>
