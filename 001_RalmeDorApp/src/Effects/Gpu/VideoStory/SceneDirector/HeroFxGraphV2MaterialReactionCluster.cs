@@ -5,6 +5,69 @@ using System.Linq;
 
 namespace RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
 
+/// <summary>
+/// One reflective region that can carry glints. The hash is built from the clamped values, so two
+/// clusters that agree to four decimals fingerprint the same.
+/// </summary>
+internal sealed class HeroFxGraphV2MaterialReactionCluster
+{
+    public HeroFxGraphV2MaterialReactionCluster(
+        int id,
+        HeroFxGraphV2SupportPoint center,
+        HeroFxGraphV2MaterialClass materialClass,
+        HeroFxGraphV2MaterialClusterQuality quality,
+        float specularConfidence,
+        float highlightSharpness,
+        float brightnessStability,
+        float localSmoothness,
+        float overloadEligibility,
+        float reactionRadius)
+    {
+        Id = Math.Max(0, id);
+        Center = center;
+        MaterialClass = materialClass;
+        Quality = quality;
+        SpecularConfidence = Clamp01(specularConfidence);
+        HighlightSharpness = Clamp01(highlightSharpness);
+        BrightnessStability = Clamp01(brightnessStability);
+        LocalSmoothness = Clamp01(localSmoothness);
+        OverloadEligibility = Clamp01(overloadEligibility);
+        ReactionRadius = Clamp01(reactionRadius);
+        var culture = CultureInfo.InvariantCulture;
+        Hash = HeroFxGraphV2SupportBundleSnapshot.StableHash(string.Join(",",
+            Id.ToString(culture),
+            Center.Fingerprint(),
+            ((int)MaterialClass).ToString(culture),
+            ((int)Quality).ToString(culture),
+            SpecularConfidence.ToString("0.0000", culture),
+            HighlightSharpness.ToString("0.0000", culture),
+            BrightnessStability.ToString("0.0000", culture),
+            LocalSmoothness.ToString("0.0000", culture),
+            OverloadEligibility.ToString("0.0000", culture),
+            ReactionRadius.ToString("0.0000", culture)));
+    }
+
+    public int Id { get; }
+    public HeroFxGraphV2SupportPoint Center { get; }
+    public HeroFxGraphV2MaterialClass MaterialClass { get; }
+    public HeroFxGraphV2MaterialClusterQuality Quality { get; }
+    public float SpecularConfidence { get; }
+    public float HighlightSharpness { get; }
+    public float BrightnessStability { get; }
+    public float LocalSmoothness { get; }
+    public float OverloadEligibility { get; }
+    public float ReactionRadius { get; }
+    public double Hash { get; }
+    public bool IsUsable => Quality == HeroFxGraphV2MaterialClusterQuality.Usable || Quality == HeroFxGraphV2MaterialClusterQuality.Strong;
+    public bool IsStrong => Quality == HeroFxGraphV2MaterialClusterQuality.Strong;
+
+    private static float Clamp01(float value)
+    {
+        if (float.IsNaN(value) || float.IsInfinity(value)) return 0f;
+        return Math.Clamp(value, 0f, 1f);
+    }
+}
+
 internal sealed class HeroFxGraphV2MaterialGlintTimeline
 {
     public HeroFxGraphV2MaterialGlintTimeline(

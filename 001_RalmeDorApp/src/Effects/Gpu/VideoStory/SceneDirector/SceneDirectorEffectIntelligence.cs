@@ -1,4 +1,3 @@
-using RalmeDor.Core.Obdemex.Models.Gpu;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;

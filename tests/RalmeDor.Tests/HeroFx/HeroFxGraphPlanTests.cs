@@ -1,0 +1,106 @@
+using RalmeDor.Core.Obdemex.Models.SceneDirector;
+using RalmeDor.Core.Obdemex.SceneDirector;
+using Xunit;
+
+namespace RalmeDor.Tests.HeroFx;
+
+public class HeroFxGraphPlanTests
+{
+    /// <summary>
+    /// Projects a one-event timeline and turns its hero event into the values a render segment
+    /// carries: the event's params, the target geometry and, when given, the support-core evidence
+    /// counts that the runtime support maps leave behind.
+    /// </summary>
+    private static Dictionary<string, double> SegmentValues(string effectId, bool withRouteEvidence)
+    {
+        var target = new SceneDirectorTargetBinding { Kind = SceneDirectorTargetKind.Circle, XNorm = 0.4, YNorm = 0.55, RadiusNorm = 0.12 };
+        var timeline = new SceneDirectorTimeline();
+        timeline.UpsertTarget(target);
+        var hero = new SceneDirectorLocalEffectEvent
+        {
+            EffectId = effectId,
+            Source = SceneDirectorEventSource.User,
+            OwnershipState = SceneDirectorOwnershipState.UserCreated,
+            StartTimeSeconds = 1,
+            EndTimeSeconds = 2.5,
+            TargetBinding = target.Clone()
+        };
+        hero.NumericParams["Intensity"] = 0.8;
+        timeline.AddOrReplaceEvent(hero);
+
+        var projected = (SceneDirectorLocalEffectEvent)SceneDirectorRenderProjectionService.BuildCommitted(timeline).RenderEvents.Single();
+        var values = new Dictionary<string, double>(projected.NumericParams, StringComparer.OrdinalIgnoreCase)
+        {
+            ["centerX"] = projected.TargetBinding!.XNorm,
+            ["centerY"] = projected.TargetBinding.YNorm,
+            ["radius"] = projected.TargetBinding.RadiusNorm,
+            ["targetKind"] = 1
+        };
+        if (withRouteEvidence)
+        {
+            values["sdHeroFxEnergyRouteCount"] = 2;
+            values["sdHeroFxActiveArcCount"] = 3;
+        }
+
+        return values;
+    }
+
+    /// <summary>The same chain the ROI runtime layer builder runs for a segment.</summary>
+    private static object ResolveGraph(string? effectId, Dictionary<string, double> values)
+    {
+        var contract = HeroFxApp.Call("SceneDirectorEffectApplicationContractResolver", "Resolve", effectId, values, 1f, 0f, 0f, 0.12f)!;
+        var feed = HeroFxApp.Call("SceneDirectorEffectSupportFeedResolver", "Resolve", values, contract, 1f, 0f, 0f, 0.12f)!;
+        var scope = HeroFxApp.New("HeroFxGraphV2TargetScope", 1f, (float)values["centerX"], (float)values["centerY"], 0.12f, 0f, 0f);
+        return HeroFxApp.Call("HeroFxGraphV2Resolver", "ResolveAndWrite", effectId, values, contract, feed, scope)!;
+    }
+
+    private static List<(string Role, bool SafeFallback, List<string> DependsOn)> Passes(object plan)
+        => HeroFxApp.Get<System.Collections.IEnumerable>(plan, "Passes").Cast<object>()
+            .Select(p => (HeroFxApp.Get<object>(p, "Role").ToString()!,
+                          HeroFxApp.Get<bool>(p, "IsSafeFallback"),
+                          HeroFxApp.Get<System.Collections.IEnumerable>(p, "DependsOn").Cast<object>().Select(d => d.ToString()!).ToList()))
+            .ToList();
+
+    [Fact]
+    public void Hero_power_surge_on_a_timeline_event_plans_the_route_graph_in_dependency_order()
+    {
+        var values = SegmentValues("VS|SD.Local.PowerSurge", withRouteEvidence: true);
+
+        var plan = ResolveGraph("VS|SD.Local.PowerSurge", values);
+
+        Assert.Equal("PowerSurge", HeroFxApp.Get<object>(plan, "Family").ToString());
+        var passes = Passes(plan);
+        Assert.Equal(new[] { "Anchor", "Flow", "CoreEnergy", "FinalUnifier" }, passes.Select(p => p.Role));
+        // Every pass depends only on passes planned before it.
+        for (var i = 0; i < passes.Count; i++)
+        {
+            Assert.All(passes[i].DependsOn, d => Assert.Contains(d, passes.Take(i).Select(p => p.Role)));
+        }
+        Assert.True(HeroFxApp.Get<bool>(plan, "PassEvidenceComplete"));
+        Assert.DoesNotContain(passes, p => p.SafeFallback);
+        Assert.Equal(1001, values["sdHeroFxGraphPlannerCode"]);
+        Assert.Equal(4, values["sdHeroFxPassCount"]);
+        Assert.Equal(0, values["sdHeroFxSafePathMode"]);
+        Assert.Equal(1, values["sdHeroFxMultiPassValidationPassed"]);
+    }
+
+    [Fact]
+    public void Missing_route_evidence_or_an_unknown_effect_id_falls_back_to_a_minimal_safe_graph()
+    {
+        var noRoute = SegmentValues("VS|SD.Local.PowerSurge", withRouteEvidence: false);
+        var fallback = Passes(ResolveGraph("VS|SD.Local.PowerSurge", noRoute));
+
+        // No energy route: the anchor plus one tiny spark, nothing that crawls.
+        Assert.Equal(new[] { "Anchor", "CoreEnergy" }, fallback.Select(p => p.Role));
+        Assert.True(fallback[1].SafeFallback);
+        Assert.Equal(1, noRoute["sdHeroFxSafePathMode"]);
+        Assert.Equal(1, noRoute["sdHeroFxPassSafeFallbackCount"]);
+
+        var typo = SegmentValues("VS|SD.Local.PowerSurj", withRouteEvidence: true);
+        var unknownPlan = ResolveGraph("VS|SD.Local.PowerSurj", typo);
+
+        Assert.Equal("Unknown", HeroFxApp.Get<object>(unknownPlan, "Family").ToString());
+        Assert.Equal(new[] { "FinalUnifier" }, Passes(unknownPlan).Select(p => p.Role));
+        Assert.Equal(1099, typo["sdHeroFxGraphPlannerCode"]);
+    }
+}
