@@ -103,4 +103,35 @@ public class HeroFxGraphPlanTests
         Assert.Equal(new[] { "FinalUnifier" }, Passes(unknownPlan).Select(p => p.Role));
         Assert.Equal(1099, typo["sdHeroFxGraphPlannerCode"]);
     }
+    [Fact]
+    public void Beat_shockwave_event_is_stamped_with_the_local_core_surface_graph()
+    {
+        var target = new SceneDirectorTargetBinding { Kind = SceneDirectorTargetKind.Circle, XNorm = 0.5, YNorm = 0.6, RadiusNorm = 0.1 };
+        var timeline = new SceneDirectorTimeline();
+        timeline.UpsertTarget(target);
+        var beat = new SceneDirectorLocalEffectEvent
+        {
+            EffectId = "VS|SD.Beat.BodyBounce Shockwave",
+            StartTimeSeconds = 3,
+            EndTimeSeconds = 3.6,
+            TargetBinding = target.Clone()
+        };
+        beat.NumericParams["BeatFxStrengthTier"] = 1;
+        beat.NumericParams["radius"] = 0.1;
+        timeline.AddOrReplaceEvent(beat);
+        var projected = (SceneDirectorLocalEffectEvent)SceneDirectorRenderProjectionService.BuildCommitted(timeline).RenderEvents.Single();
+
+        Assert.True((bool)HeroFxApp.Call("HeroFxCoreProjectionStamp", "TryStamp", projected, "Test")!);
+
+        // Field, mask, displace, refract, light, grade and composite; no particles or debug asked for.
+        Assert.Equal(7, projected.NumericParams["HeroFxGraphEnabledPassCount"]);
+        Assert.Equal(0, projected.NumericParams["HeroFxPassParticleEnabled"]);
+        Assert.StartsWith("HFXA-", projected.StringParams["HeroFxGraphId"]);
+        Assert.Equal("MidControlled", projected.StringParams["HeroFxGraphQualityProfile"]);
+        Assert.Equal(1, projected.NumericParams["HeroFxGraphLocalOnly"]);
+        Assert.Equal("MasterF_TemporalReady_BeatAdoptionWave1", projected.StringParams["HeroFxCoreSystemsState"]);
+        Assert.Equal(100, projected.NumericParams["HeroFxCoreMasterAGateScore"]);
+        // The timeline's own event is left as authored.
+        Assert.DoesNotContain("HeroFxGraphId", ((SceneDirectorLocalEffectEvent)timeline.Events.Single()).StringParams.Keys);
+    }
 }
