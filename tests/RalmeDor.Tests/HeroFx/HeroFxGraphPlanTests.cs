@@ -80,7 +80,7 @@ public class HeroFxGraphPlanTests
         Assert.DoesNotContain(passes, p => p.SafeFallback);
         Assert.Equal(1001, values["sdHeroFxGraphPlannerCode"]);
         Assert.Equal(4, values["sdHeroFxPassCount"]);
-        Assert.Equal(0, values["sdHeroFxSafePathMode"]);
+        Assert.Equal(0, values["sdHeroFxPassSafeFallbackCount"]);
         Assert.Equal(1, values["sdHeroFxMultiPassValidationPassed"]);
     }
 
@@ -93,7 +93,6 @@ public class HeroFxGraphPlanTests
         // No energy route: the anchor plus one tiny spark, nothing that crawls.
         Assert.Equal(new[] { "Anchor", "CoreEnergy" }, fallback.Select(p => p.Role));
         Assert.True(fallback[1].SafeFallback);
-        Assert.Equal(1, noRoute["sdHeroFxSafePathMode"]);
         Assert.Equal(1, noRoute["sdHeroFxPassSafeFallbackCount"]);
 
         var typo = SegmentValues("VS|SD.Local.PowerSurj", withRouteEvidence: true);

@@ -19,14 +19,10 @@ internal static class HeroFxGraphV2ParamWriter
         }
 
         var intent = HeroFxGraphV2IntentProfileCatalog.Resolve(plan.Family);
-        bool safePath = plan.Passes.Any(p => p.IsSafeFallback);
         values["sdHeroFxGraphV2"] = 1d;
         values["sdHeroFxFamily"] = (int)plan.Family;
         values["sdHeroFxIntentJobCode"] = intent.JobCode;
         values["sdHeroFxPassCount"] = plan.Passes.Count;
-        values["sdHeroFxSafePathMode"] = safePath ? 1d : 0d;
-        values["sdHeroFxSafeGlintMode"] = safePath && plan.Family == HeroFxGraphV2EffectFamily.UnstableLight ? 1d : 0d;
-        values["sdHeroFxMaxAffectedPixelsPercent"] = intent.MaximumAreaPercent;
         values["sdHeroFxUserOwned"] = plan.UserOwned ? 1d : 0d;
         values["sdHeroFxRecipeCanOverwrite"] = plan.RecipeCanOverwrite ? 1d : 0d;
         values["sdHeroFxCacheEligible"] = plan.CacheEligible ? 1d : 0d;
