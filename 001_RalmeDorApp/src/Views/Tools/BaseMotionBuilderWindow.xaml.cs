@@ -218,7 +218,7 @@ namespace RalmeDor.App.Views.Tools
                     var args = FfmpegBaseMotionArgsBuilder.BuildArgs(req);
 
                     StatusText.Text = $"Running FFmpeg ({i + 1}/{count})...";
-                    var res = await FfmpegProcessRunner.RunAsync(ffmpeg, args, onStdOutLine: null, cancellationToken: cts.Token);
+                    var res = await FfmpegProcessRunner.RunAsync(ffmpeg, args, onStdErrLine: null, ct: cts.Token);
 
                     // An exit code alone is not trusted; the output file must also exist.
                     if (!res.Success || !File.Exists(outFile))
