@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.App.RenderEngineV2;
 using RalmeDor.App.TuningBridge.Contracts;
 using RalmeDor.Core.Obdemex.Models;
