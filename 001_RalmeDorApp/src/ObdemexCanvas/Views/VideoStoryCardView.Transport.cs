@@ -295,5 +295,55 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 }
             }
         }
+
+        private void OnPreviewRepairActionRequested(string actionKey) => RunRepairAction(actionKey, "Preview");
+
+        private void OnRecoveryRepairActionRequested(string actionKey) => RunRepairAction(actionKey, "Recovery");
+
+        /// <summary>
+        /// Carries out a repair action chosen in the preview workspace by its action key: open the
+        /// story editor, the images or voice tab, Scene Director, or request the render. Unknown
+        /// keys are only logged.
+        /// </summary>
+        private void RunRepairAction(string actionKey, string source)
+        {
+            try
+            {
+                switch ((actionKey ?? string.Empty).Trim().ToLowerInvariant())
+                {
+                    case "open_story":
+                    case "open_narration":
+                        OpenStoryEditorFromGuide();
+                        break;
+                    case "open_video_source":
+                    case "open_assets":
+                        SelectVisualGuideTab("Images");
+                        break;
+                    case "open_voice":
+                        SelectVisualGuideTab("Voice");
+                        break;
+                    case "open_preset":
+                        SelectVisualGuideTab("Story");
+                        PresetButton?.Focus();
+                        break;
+                    case "open_scene_director":
+                        OnOpenBeatMarkers(this, new RoutedEventArgs());
+                        break;
+                    case "ready_render":
+                        if (Card is { } card)
+                            RalmeDor.Core.Infrastructure.EngineEventBus.RaiseRenderRequested(card.Id);
+                        break;
+                    default:
+                        Log.Information("[VS_UI][REPAIR_ACTION_UNKNOWN] Source={Source} Key={Key}", source, actionKey);
+                        return;
+                }
+
+                Log.Information("[VS_UI][REPAIR_ACTION] Source={Source} Key={Key} Card={CardId}", source, actionKey, Card?.Id);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[VS_UI][REPAIR_ACTION_FAIL] Source={Source} Key={Key}", source, actionKey);
+            }
+        }
     }
 }
