@@ -66,7 +66,7 @@ namespace RalmeDor.App.RenderEngineV2
         /// the rest become Explanation. A missing folder, a missing file or an empty file leaves
         /// the story untouched, and errors are only logged.
         /// </summary>
-        private static void SyncNarrationFromSourceScript(ObdemexCardData card, VideoStoryCardData story)
+        internal static void SyncNarrationFromSourceScript(ObdemexCardData card, VideoStoryCardData story)
         {
             try
             {

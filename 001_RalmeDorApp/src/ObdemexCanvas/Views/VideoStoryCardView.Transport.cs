@@ -345,5 +345,24 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 Log.Warning(ex, "[VS_UI][REPAIR_ACTION_FAIL] Source={Source} Key={Key}", source, actionKey);
             }
         }
+
+        /// <summary>
+        /// Length of the user's own media when a story has no narration: the raw video source when
+        /// it is on, else the summed target lengths of the clips with an existing video. 0 means
+        /// unknown.
+        /// </summary>
+        private static double ResolveSceneDirectorManualMediaDurationSeconds(RalmeDor.Core.Obdemex.Models.ObdemexCardData card, VideoStoryCardData story)
+        {
+            if (story == null)
+                return 0d;
+
+            var raw = ResolveRawVideoSourceDurationSeconds(story);
+            if (raw > 0.05)
+                return raw;
+
+            return (story.Clips ?? new ObservableCollection<VideoStoryClipData>())
+                .Where(c => c != null && c.HasValidVideoPath() && c.HasValidTargetDuration())
+                .Sum(c => c.TargetDurationSeconds);
+        }
     }
 }

@@ -381,7 +381,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 step.Restart();
                 // Narration is synced from the source script before the snapshot is taken, so the
                 // snapshot reflects the current script.
-                SyncSceneDirectorNarrationFromSourceScript(card, story);
+                AppRenderEngineConnector.SyncNarrationFromSourceScript(card, story);
                 (string initialNarrationAudioPath, double initialNarrationDurationSeconds, bool narrationTruthCandidate) =
                     ResolveSceneDirectorNarrationSnapshot(card, story);
                 if (narrationTruthCandidate)
