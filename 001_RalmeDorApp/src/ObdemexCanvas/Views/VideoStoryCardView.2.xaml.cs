@@ -280,12 +280,12 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                         : Math.Max(plan.PreviewSeconds, 6);
 
                 var revealEligibility = StoryRevealIntegrationService.Shared.EvaluateEligibility(story, narrationDuration);
-                var revealSession = revealEligibility.Eligible
+                var revealSession = revealEligibility.IsEligible
                     ? StoryRevealIntegrationService.Shared.GetOrBuild(story, narrationDuration)
                     : null;
                 // The preview plan is built only when reveal is eligible and the session came back
                 // without one. The return value is not used here.
-                if (revealSession?.PreviewPlan == null && revealEligibility.Eligible)
+                if (revealSession?.PreviewPlan == null && revealEligibility.IsEligible)
                 {
                     VideoStoryPreviewPlanCompiler.BuildFullPreviewPlan(story, narrationDuration);
                 }
