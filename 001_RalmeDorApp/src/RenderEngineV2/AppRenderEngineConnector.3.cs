@@ -148,7 +148,7 @@ namespace RalmeDor.App.RenderEngineV2
             return previewPath;
         }
 
-        private static bool IsFullTimelinePreviewPath(string path)
+        internal static bool IsFullTimelinePreviewPath(string path)
         {
             if (string.IsNullOrWhiteSpace(path))
             {

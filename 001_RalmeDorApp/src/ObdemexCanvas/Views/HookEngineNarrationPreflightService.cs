@@ -107,7 +107,7 @@ public sealed class HookEngineNarrationPreflightService
         return (true, false, result.AudioPath, probed, result.FromCache ? "Reused cached narration." : "Narration ready.");
     }
 
-    private static bool TryResolveReusableNarrationAudio(
+    internal static bool TryResolveReusableNarrationAudio(
         VideoStoryCardData story,
         out string? audioPath,
         out double durationSeconds,

@@ -647,7 +647,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         /// code, message (case-insensitive) and criticality. A duplicate issue gets no new toast.
         /// All failures are swallowed.
         /// </summary>
-        private void AddIssue(string code, string message, string fix, bool isCritical)
+        private void AddIssue(string code, string message, string fix, bool isCritical = false)
         {
             try
             {

@@ -364,5 +364,14 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 .Where(c => c != null && c.HasValidVideoPath() && c.HasValidTargetDuration())
                 .Sum(c => c.TargetDurationSeconds);
         }
+
+        private static bool IsFullTimelinePreviewPath(string path) => RalmeDor.App.RenderEngineV2.AppRenderEngineConnector.IsFullTimelinePreviewPath(path);
+
+        private static bool TryResolveReusableNarrationAudio(VideoStoryCardData story, out string audioPath, out double durationSeconds)
+        {
+            var found = HookEngineNarrationPreflightService.TryResolveReusableNarrationAudio(story, out var path, out durationSeconds, out _);
+            audioPath = path ?? string.Empty;
+            return found;
+        }
     }
 }

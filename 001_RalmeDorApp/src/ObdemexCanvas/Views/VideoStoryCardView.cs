@@ -556,7 +556,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                         "VS_SCENE_DIRECTOR_TTS_NEEDS_SETUP",
                         "Voice preview is not configured yet.",
                         "You can keep working manually in Scene Director, or set the ElevenLabs key and default voice later.",
-                        includeInCount: true);
+                        isCritical: true);
                 }
                 else
                 {

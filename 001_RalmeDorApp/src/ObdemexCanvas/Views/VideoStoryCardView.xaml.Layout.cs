@@ -517,13 +517,13 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         {
             // On entering a slot, it is highlighted as active, and as accepting only when the
             // payload qualifies.
-            UpdateRevealVideoSlotDragState(sender as Border, HasRevealVideoDropPayload(e), isActive: true);
+            UpdateRevealVideoSlotDragState(sender as Border, HasRevealVideoDropPayload(e), active: true);
         }
 
         void OnRevealVideoSlotDragLeave(object sender, DragEventArgs e)
         {
             // On leaving a slot, its highlight is always cleared, whatever the payload was.
-            UpdateRevealVideoSlotDragState(sender as Border, false, isActive: false);
+            UpdateRevealVideoSlotDragState(sender as Border, false, active: false);
         }
 
         void OnRevealVideoSlotDragOver(object sender, DragEventArgs e)
@@ -535,7 +535,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 e.Handled = true;
                 // The slot state is refreshed on every DragOver. This keeps the highlight correct
                 // if the payload check starts giving a different result partway through the drag.
-                UpdateRevealVideoSlotDragState(sender as Border, allowed, isActive: true);
+                UpdateRevealVideoSlotDragState(sender as Border, allowed, active: true);
             }
             catch
             {
