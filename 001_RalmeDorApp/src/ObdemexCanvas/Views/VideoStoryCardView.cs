@@ -381,7 +381,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 step.Restart();
                 // Narration is synced from the source script before the snapshot is taken, so the
                 // snapshot reflects the current script.
-                SyncSceneDirectorNarrationFromSourceScript(card, story);
+                AppRenderEngineConnector.SyncNarrationFromSourceScript(card, story);
                 (string initialNarrationAudioPath, double initialNarrationDurationSeconds, bool narrationTruthCandidate) =
                     ResolveSceneDirectorNarrationSnapshot(card, story);
                 if (narrationTruthCandidate)
@@ -556,7 +556,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                         "VS_SCENE_DIRECTOR_TTS_NEEDS_SETUP",
                         "Voice preview is not configured yet.",
                         "You can keep working manually in Scene Director, or set the ElevenLabs key and default voice later.",
-                        includeInCount: true);
+                        isCritical: true);
                 }
                 else
                 {
