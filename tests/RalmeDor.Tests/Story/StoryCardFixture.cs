@@ -1,5 +1,6 @@
 using RalmeDor.Core.Obdemex.Enums;
 using RalmeDor.Core.Obdemex.HookEngine;
+using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.Tests.Story;
@@ -40,6 +41,11 @@ internal sealed class StoryCardFixture : IDisposable
         }
 
         return story;
+    }
+
+    public ObdemexCardData Card(int images, bool lockedHook = false, params (string Text, double Seconds)[] lines)
+    {
+        return new ObdemexCardData { Kind = ObdemexCardKind.VideoStory, VideoStory = Story(images, lockedHook, lines) };
     }
 
     public void Dispose()
