@@ -11,7 +11,7 @@ namespace RalmeDor.Tests.Story;
 /// The update check reads its manifest URL from the settings; a listener on 127.0.0.1 serves the
 /// manifest.
 /// </summary>
-[Collection("Settings")]
+[Collection("SettingsService.Current")]
 public class UpdateCheckTests
 {
     private static async Task<UpdateCheckResult> CheckAgainst(string manifestJson, bool startupCheck, bool force)
