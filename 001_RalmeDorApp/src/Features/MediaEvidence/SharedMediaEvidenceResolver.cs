@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.App.Features.SceneUnderstanding.Semantic;
 using RalmeDor.App.Features.Vision;
 using RalmeDor.Core.Obdemex.SceneUnderstanding;

@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.App.Features.VisualEffects;
 using RalmeDor.Core.Media.Evidence;
 using RalmeDor.Core.RenderEngineV2.Effects;

@@ -5,7 +5,7 @@ namespace RalmeDor.App.Features.MediaEvidence;
 /// the verdict and a short reason.
 /// </summary>
 internal sealed record SharedTargetReliabilitySnapshot(
-    double VisualSignal,
+    double VisualStrength,
     double LowSignalRisk,
     double FlashRisk,
     double MotionAnalyzerConfidence,

@@ -1,3 +1,4 @@
+using System.IO;
 using OpenCvSharp;
 using RalmeDor.Core.Obdemex.Vision;
 
@@ -49,7 +50,7 @@ internal sealed class VisualEvidenceOpenCvAnalyzer
             Cv2.Canny(blurred, edges, 46, 136, 3, false);
 
             Cv2.MeanStdDev(gray, out var mean, out var std);
-            Cv2.MinMaxLoc(gray, out var min, out var max);
+            Cv2.MinMaxLoc(gray, out double min, out double max);
             var lumaMean = mean.Val0 / 255d;
             var lumaStd = std.Val0 / 255d;
             var lumaRange = Clamp01((max - min) / 255d);

@@ -320,7 +320,7 @@ internal sealed class LocalPoseKeypointProvider : IDisposable
             return [NamedOnnxValue.CreateFromTensor(_inputName, tensor)];
         }
 
-        DenseTensor<float> f = FillTensor(rgb, _inputNchw, static v => v);
+        DenseTensor<float> f = FillTensor(rgb, _inputNchw, static v => (float)v);
         return [NamedOnnxValue.CreateFromTensor(_inputName, f)];
     }
 
@@ -655,7 +655,7 @@ internal sealed class LocalPoseKeypointProvider : IDisposable
             return [NamedOnnxValue.CreateFromTensor(_inputName, tensor)];
         }
 
-        DenseTensor<float> f = FillTensorFromRgba(rgba, width, height, transform, _inputNchw, static v => v);
+        DenseTensor<float> f = FillTensorFromRgba(rgba, width, height, transform, _inputNchw, static v => (float)v);
         return [NamedOnnxValue.CreateFromTensor(_inputName, f)];
     }
 

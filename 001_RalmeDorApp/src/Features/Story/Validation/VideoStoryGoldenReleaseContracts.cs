@@ -19,7 +19,19 @@ public enum VideoStoryGoldenCaseCategory
     CreatureFace,
     NonFaceObject,
     ScriptOnly,
-    WeakSourceGuarded
+    WeakSourceGuarded,
+    FighterEntranceSlide,
+    ClimbGripRelease,
+    DrivePushPullObject,
+    BombDropPunchThrough,
+    LaserCutOpen,
+    MultiImpactCloseCall,
+    FogBlackout,
+    AmbientBreath,
+    SabotageSuspectPeople,
+    HeadTurnFollow,
+    UnsupportedStateHint,
+    UnsupportedAncientGod
 }
 
 /// <summary>
