@@ -63,7 +63,7 @@ public sealed class StoryRevealIntegrationService
         // two branches differ only in the reason text.
         if (story.HookEngine?.AppliedPlan?.HookAuthorityLocked == true)
         {
-            var authorityPlan = HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(story, emitTrace: true);
+            var authorityPlan = HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(story, allowUpgrade: true);
             if (authorityPlan is null || authorityPlan.HookExecutionPlan is null)
             {
                 reason = "Hook authority is locked but no valid HookExecutionPlan is available. Ordered/NLRS fallback is blocked until a master plan is applied.";
@@ -355,7 +355,7 @@ public sealed class StoryRevealIntegrationService
     /// </summary>
     private static bool HasAppliedHookTiming(VideoStoryCardData story)
     {
-        var plan = HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(story, emitTrace: true);
+        var plan = HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(story, allowUpgrade: true);
         if (plan is null)
             return false;
 

@@ -16,7 +16,7 @@ public static class HookNlrsContractAdapter
         var snapshot = new HookNlrsContractSnapshot();
         var applied = HookAuthorityStateResolver.ResolveAppliedAuthorityPlan(
             story,
-            useAuthorityStateIfAvailable: true);
+            allowUpgrade: true);
         if (applied is null)
             return snapshot;
 
