@@ -5,8 +5,8 @@ using RalmeDor.Core.RenderEngineV2.Jobs;
 namespace RalmeDor.Core.RenderEngineV2.Effects;
 
 /// <summary>
-/// Each capability is a single bit, so combine them with |. The highest bit used is 1 &lt;&lt; 12,
-/// which is 4096, so a new flag starts at 1 &lt;&lt; 13.
+/// Each capability is a single bit, so combine them with |. The highest bit used is 1 &lt;&lt; 18,
+/// so a new flag starts at 1 &lt;&lt; 19.
 /// </summary>
 [Flags]
 public enum EffectCapabilityFlags
@@ -24,5 +24,11 @@ public enum EffectCapabilityFlags
     MobileSafe = 1 << 9,
     TabletSafe = 1 << 10,
     ShaderDataContext = 1 << 11,
-    ProtectionTexture = 1 << 12
+    ProtectionTexture = 1 << 12,
+    Motion = 1 << 13,
+    Bounded = 1 << 14,
+    VisualOnly = 1 << 15,
+    Volumetric = 1 << 16,
+    Atmosphere = 1 << 17,
+    Protection = 1 << 18
 }
