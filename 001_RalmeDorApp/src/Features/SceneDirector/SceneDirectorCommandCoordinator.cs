@@ -4,6 +4,7 @@ using System.Linq;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.SceneDirector;
 using RalmeDor.Core.Infrastructure;
+using RalmeDor.Core.Infrastructure.Commands;
 using RalmeDor.Core.Infrastructure.Commands.SceneDirector;
 using Serilog;
 
