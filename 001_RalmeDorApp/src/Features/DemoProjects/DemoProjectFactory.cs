@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Text;
 using RalmeDor.App.Features.CreatorRecipes;
@@ -118,7 +119,7 @@ public sealed class DemoProjectFactory
 
         // The recipe is applied after VideoStory and Slides are set, so it sees the complete card.
         // A failed apply is only logged and the card is still returned.
-        var applyResult = _recipeApplyService.Apply(card, recipe);
+        var applyResult = _recipeApplyService.Apply(card, recipe, null);
         if (!applyResult.Success)
         {
             Serilog.Log.Warning("[DEMO_PROJECT_RECIPE_APPLY_SKIPPED] Demo={DemoKey} Recipe={RecipeKey} Message={Message}", definition.Key, definition.RecipeKey, applyResult.Message);

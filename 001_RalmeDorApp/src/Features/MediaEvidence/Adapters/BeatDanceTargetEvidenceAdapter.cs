@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.Core.Media.Evidence;
 
 namespace RalmeDor.App.Features.MediaEvidence.Adapters;
