@@ -402,6 +402,23 @@ public sealed partial class BeatMusicCardViewModel : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// Builds the target track for the next preview; force rebuilds it even for the same file.
+    /// True when the preview now has a track with samples.
+    /// </summary>
+    public async Task<bool> PrepareBeatLabNextTargetTrackAsync(string? previewPath, bool force, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        if (force)
+        {
+            _beatLabTargetTrackPath = string.Empty;
+        }
+
+        await PrepareBeatLabTargetTrackAsync(previewPath).ConfigureAwait(true);
+        return string.Equals(_beatLabTargetTrackPath, previewPath, StringComparison.OrdinalIgnoreCase)
+            && (_beatLabTargetTrack?.Samples.Count ?? 0) > 0;
+    }
+
+    /// <summary>
     /// Negative times count as 0. Changes under 0.045 s are ignored, which stops marker rebuilds
     /// and notifications on every small playback tick.
     /// </summary>

@@ -493,7 +493,7 @@ public partial class BeatMusicCardView : UserControl
             else
             {
                 // With no carrier on disk, the card shows the visual input instead.
-                LoadVisualInputFallback(allowVersu: false);
+                LoadVisualInputFallback(autoPlay: false);
             }
         }
         catch (Exception ex)
@@ -501,12 +501,12 @@ public partial class BeatMusicCardView : UserControl
             Log.Debug(ex, "[BEAT_LIVE_PREVIEW_REBOUND_FAIL]");
             // A rebind failure takes the same fallback, so the card is never left with a
             // half-bound player.
-            LoadVisualInputFallback(allowVersu: false);
+            LoadVisualInputFallback(autoPlay: false);
         }
 
         // Runs even when rebinding failed, so the stale state and message always appear after an
         // edit.
-        Model.MarkPreviewStale(message, clearPreviewPaths: false);
+        Model.MarkPreviewStale(message, clearPath: false);
         UpdateLivePreviewPlaceholder();
     }
 
@@ -530,7 +530,7 @@ public partial class BeatMusicCardView : UserControl
 
     private void RebindBeatLabVisibleCarrier(string carrier)
     {
-        LoadLivePreview(carrier, resetToStart: false);
+        LoadLivePreview(carrier, autoPlay: false);
         AssignRemixDeckSource(carrier);
         // Rewound and paused so an edited draft is never played automatically.
         RemixDeckMedia.Position = TimeSpan.Zero;
@@ -554,7 +554,7 @@ public partial class BeatMusicCardView : UserControl
             GlobalCardStorage.Register(card);
             UiFeedback.Toast(toast);
             // "Beat Lab" is the variant name when none is selected.
-            await BuildBeatLabMixPreviewAsync(card, Model.Data.SelectedVariant ?? "Beat Lab", toast);
+            await RunSerializedVariantPreviewBuildAsync(card, Model.Data.SelectedVariant ?? "Beat Lab", toast);
         }
         catch (Exception ex)
         {
