@@ -1,0 +1,90 @@
+using RalmeDor.App.Features.BeatMusic;
+using RalmeDor.Core.Obdemex.Models.BeatMusic;
+using Xunit;
+
+namespace RalmeDor.Tests.BeatMusic;
+
+public class BeatLabHandoffTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("beat-lab-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private string WriteHypePreviewWithAutoFx()
+    {
+        var preview = Path.Combine(_dir, "hype.mp4");
+        File.WriteAllBytes(preview, new byte[16]);
+        File.WriteAllText(Path.Combine(_dir, "hype.auto_fx.json"), """
+        {
+          "VariantName": "Variant A",
+          "EffectCount": 2,
+          "Effects": [
+            { "Name": "Beat Zoom", "EffectId": "VS|SD.Beat.Zoom", "TimeSeconds": 1.5, "DurationSeconds": 0.3, "Intensity": 0.9, "Target": "Core" },
+            { "Name": "Clean Pose Glow", "EffectId": "VS|SD.Beat.PoseGlow", "TimeSeconds": 3.0, "DurationSeconds": 0.4, "Intensity": 0.7, "Target": "Core" }
+          ]
+        }
+        """);
+        return preview;
+    }
+
+    private static BeatMusicCardData CardWithUserHero(string preview)
+    {
+        var data = BeatMusicCardData.CreateDefault();
+        var hero = (BeatMusicEffectChip)BeatApp.Call("BeatMusicUserHeroEffectGuard", "MarkUserOwned",
+            new BeatMusicEffectChip("Impact Flash", 2.0) { EffectId = "VS|SD.Beat.Flash" }, "Variant A", preview)!;
+        data.EffectChips.Add(hero);
+        return data;
+    }
+
+    [Fact]
+    public void Entering_beat_lab_with_auto_fx_imports_the_manifest_and_keeps_the_users_hero_effect()
+    {
+        var preview = WriteHypePreviewWithAutoFx();
+        var data = CardWithUserHero(preview);
+
+        var result = (BeatLabVariantEntryResult)BeatApp.Call("BeatMusicVariantAutoFxBeatLabHandoff", "Apply",
+            data, "variant a", preview, BeatLabVariantEntryMode.WithAutoFx)!;
+
+        // HYPE never takes a pose glow, so one of the two manifest effects is imported.
+        Assert.Equal("Variant A", result.VariantName);
+        Assert.Equal(1, result.ImportedAutoFxCount);
+        Assert.Equal(new[] { "Beat Zoom", "Impact Flash" }, data.EffectChips.Select(x => x.Name));
+        Assert.All(data.EffectChips, x => Assert.True(x.IsUserOwned));
+        Assert.True(data.BeatLabSelectedVariantAutoFxExpected);
+        Assert.Equal(2, data.BeatLabSelectedVariantAutoFxExpectedCount);
+        Assert.False(data.BeatLabSelectedVariantAutoFxUserCleared);
+    }
+
+    [Fact]
+    public void Entering_without_auto_fx_keeps_only_the_users_effects_and_records_the_choice()
+    {
+        var preview = WriteHypePreviewWithAutoFx();
+        var data = CardWithUserHero(preview);
+        BeatApp.Call("BeatMusicVariantAutoFxBeatLabHandoff", "Apply", data, "Variant A", preview, BeatLabVariantEntryMode.WithAutoFx);
+
+        BeatApp.Call("BeatMusicVariantAutoFxBeatLabHandoff", "Apply", data, "Variant A", preview, BeatLabVariantEntryMode.WithoutAutoFx);
+
+        Assert.Equal("Impact Flash", Assert.Single(data.EffectChips).Name);
+        Assert.True(data.BeatLabSelectedVariantAutoFxUserCleared);
+        Assert.Equal(0, data.BeatLabSelectedVariantAutoFxExpectedCount);
+    }
+
+    [Fact]
+    public void A_plan_rebuild_keeps_hero_effects_and_drops_a_generated_copy_of_them()
+    {
+        var data = CardWithUserHero(Path.Combine(_dir, "none.mp4"));
+        var captured = (IReadOnlyList<BeatMusicEffectChip>)BeatApp.Call("BeatMusicUserHeroEffectGuard", "Capture", data)!;
+        var generated = new List<BeatMusicEffectChip>
+        {
+            new("Punch", "VS|SD.Beat.Punch", 2.0, 0.28, 1.0, "#FFB45E"),
+            data.EffectChips[0] with { Intensity = 0.1 },
+            new("Hold", "VS|SD.Beat.Hold", 0.5, 0.46, 0.6, "#77F0B7")
+        };
+
+        var merged = (IReadOnlyList<BeatMusicEffectChip>)BeatApp.Call("BeatMusicUserHeroEffectGuard", "Merge", generated, captured, "test")!;
+
+        // The hero comes back once with its own settings, and at equal times it sorts first.
+        Assert.Equal(new[] { "Hold", "Impact Flash", "Punch" }, merged.Select(x => x.Name));
+        Assert.Equal(data.EffectChips[0].Intensity, merged.Single(x => x.Name == "Impact Flash").Intensity);
+    }
+}
