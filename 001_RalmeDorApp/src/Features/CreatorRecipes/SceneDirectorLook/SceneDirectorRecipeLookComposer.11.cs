@@ -8,6 +8,16 @@ public sealed partial class SceneDirectorRecipeLookComposer
 {
     private sealed partial record RecipeTransitionSlot
     {
+        private double pzs = EndY;
+        private double pzt = AngleDegrees;
+        private double pzu = Intensity;
+        private double pzv = DurationSeconds;
+        private double pzw = FadeOutSeconds;
+        private bool pzx = DynamicEvidence;
+        private double pzy = EvidenceScore;
+        private double pzz = RetentionPressure;
+        private string qaa = EvidenceReason;
+
         /// <summary>
         /// These properties are init-only, so a slot cannot change after it is built; adjust one
         /// with a "with" expression, which makes a copy.

@@ -192,24 +192,4 @@ private static readonly Serilog.ILogger SemanticRecipeLog = Serilog.Log.ForConte
         double Intensity,
         double Spread,
         double DurationSeconds);
-
-    internal sealed partial record RecipeEffectMoment(
-        string ToyId,
-        string EffectId,
-        string Label,
-        string Reason,
-        double NodePhase,
-        double NodeDurationSeconds,
-        string TargetToyId,
-        SceneDirectorTargetKind TargetKind,
-        double X,
-        double Y,
-        double Width,
-        double Height,
-        double Radius,
-        double AnchorX,
-        double AnchorY,
-        SceneDirectorRecipeSmartTargetShape SmartShape,
-        string SmartShapeReason,
-        SceneDirectorEffectLayerRecipe LayerRecipe);
 }

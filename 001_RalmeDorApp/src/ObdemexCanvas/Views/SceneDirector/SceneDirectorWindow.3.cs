@@ -13,9 +13,9 @@ public partial class SceneDirectorWindow
 {
     private sealed partial record PendingRecipeLookApply
     {
-        public bool FillEmptySpotsOnly { get; init; }
-        public bool StartedFromOffer { get; init; }
-        public DateTime QueuedUtc { get; init; }
+        public bool FillEmptySpotsOnly { get; init; } = FillEmptySpotsOnly;
+        public bool StartedFromOffer { get; init; } = StartedFromOffer;
+        public DateTime QueuedUtc { get; init; } = QueuedUtc;
     }
 
     /// <summary>

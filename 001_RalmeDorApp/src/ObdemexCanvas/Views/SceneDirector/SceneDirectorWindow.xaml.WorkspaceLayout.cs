@@ -11,13 +11,13 @@ using ItemsControl = System.Windows.Controls.ItemsControl;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector;
 
-public partial class SceneDirectorWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+public partial class SceneDirectorWindow : Window
 {
     /// <summary>
     /// A recipe look waiting to be applied, carrying its strength, whether only empty spots are
     /// filled, whether an offer started it, and when it was queued.
     /// </summary>
-    private sealed record PendingRecipeLookApply(
+    private sealed partial record PendingRecipeLookApply(
         string RecipeKey,
         SceneDirectorRecipeLookStrength Strength,
         bool FillEmptySpotsOnly,
