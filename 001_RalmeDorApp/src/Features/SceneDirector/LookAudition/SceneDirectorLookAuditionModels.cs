@@ -15,7 +15,8 @@ public enum SceneDirectorLookPreviewMode
 {
     Auto,
     WholeScene,
-    SelectedTarget
+    SelectedTarget,
+    CurrentShot
 }
 
 /// <summary>

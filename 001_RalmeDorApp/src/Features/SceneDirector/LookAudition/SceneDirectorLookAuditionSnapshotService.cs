@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 

@@ -29,8 +29,8 @@ public sealed class SceneDirectorLookPreviewTrustService
                 "VIDEO SOURCE",
                 "VIDEO",
                 "The tile uses the available video source as an audition reference, not a final render pass.",
-                CanApply: true,
-                CanExportPreview: false);
+                IsReliableSource: true,
+                IsFinalRenderTruth: false);
         }
 
         if (snapshot.UsedTargetCrop)
@@ -40,8 +40,8 @@ public sealed class SceneDirectorLookPreviewTrustService
                 "AREA + SIM FX",
                 "SIM FX",
                 "This uses the selected area. The preview tile is only a quick audition, not the final render.",
-                CanApply: true,
-                CanExportPreview: false);
+                IsReliableSource: true,
+                IsFinalRenderTruth: false);
         }
 
         return new SceneDirectorLookPreviewTrustInfo(
@@ -49,7 +49,7 @@ public sealed class SceneDirectorLookPreviewTrustService
             "SHOT + SIM FX",
             "SIM FX",
             "This uses the current shot. The effect overlay is for audition only until final render.",
-            CanApply: true,
-            CanExportPreview: false);
+            IsReliableSource: true,
+            IsFinalRenderTruth: false);
     }
 }

@@ -13,7 +13,8 @@ public enum SceneDirectorBackgroundPreviewState
     Ready,
     Preparing,
     Outdated,
-    Failed
+    Failed,
+    Empty
 }
 
 public enum SceneDirectorPreviewQualityProfileKind

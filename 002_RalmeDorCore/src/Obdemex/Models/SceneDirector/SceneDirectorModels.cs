@@ -249,7 +249,9 @@ public enum SceneDirectorPreviewQualityHint
     SimplifiedLocalPreview,
     SceneDirectorPreview,
     UseSimplifiedLivePreview,
-    Full
+    Full,
+    Fast,
+    Quality
 }
 
 /// <summary>
