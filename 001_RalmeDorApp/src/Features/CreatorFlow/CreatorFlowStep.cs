@@ -1,4 +1,3 @@
-using RalmeDor.App.Features.StoryRuntime;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.CreatorFlow;
@@ -38,7 +37,9 @@ public enum CreatorFlowSurface
     Preview,
     HookPlanner,
     BeatTiming,
-    Render
+    Render,
+    Voice,
+    Simulation
 }
 
 public enum CreatorFlowStatusChipTone
@@ -46,11 +47,14 @@ public enum CreatorFlowStatusChipTone
     Neutral,
     Success,
     Warning,
-    Attention
+    Attention,
+    Ready,
+    Info
 }
 
 public enum CreatorFlowWizardMode
 {
     Expert,
-    Guided
+    Guided,
+    Suggested
 }

@@ -36,7 +36,6 @@ public enum SceneDirectorOwnershipState
     AiAdoptedManual,
     AiConfirmedSuggestion,
     ImportedLegacyOverride,
-    Unspecified,
     UsableManual,
     UserCreatedManual,
     UserLockedManual,
@@ -47,7 +46,17 @@ public enum SceneDirectorOwnershipState
     Locked,
     Pinned,
     ProtectedManual,
-    Unknown
+    Accepted,
+    ConfirmedByUser,
+    Deleted,
+    Edited,
+    CustomLocked,
+    FineTunedFromGenerated,
+    LocalUntilApplied,
+    ProjectedUntilConflict,
+    SourceProtected,
+    Unspecified = None,
+    Unknown = None
 }
 
 /// <summary>
@@ -201,7 +210,11 @@ public enum SceneDirectorEventSource
     ImportedHook,
     Authored,
     UserAccepted,
-    Preset
+    Preset,
+    RuleRecommended,
+    UserManual,
+    Ai,
+    Timeline
 }
 
 /// <summary>
