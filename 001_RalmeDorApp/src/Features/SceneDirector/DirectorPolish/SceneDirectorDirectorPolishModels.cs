@@ -1,4 +1,3 @@
-using RalmeDor.App.Features.Story.Validation;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
 namespace RalmeDor.App.Features.SceneDirector.DirectorPolish;
