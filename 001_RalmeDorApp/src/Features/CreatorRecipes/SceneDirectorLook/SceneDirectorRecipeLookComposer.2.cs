@@ -1,4 +1,5 @@
 using RalmeDor.App.Features.SceneDirector;
+using RalmeDor.App.Features.SceneDirector.Rendering;
 using RalmeDor.Core.Obdemex.Vision;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using Serilog;

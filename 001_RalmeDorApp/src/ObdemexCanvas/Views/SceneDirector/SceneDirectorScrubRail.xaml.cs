@@ -16,6 +16,7 @@ using MediaBrushes = System.Windows.Media.Brushes;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
 using RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook;
 using RalmeDor.App.Features.SceneDirector;
+using RalmeDor.App.Features.SceneDirector.Audio;
 using RalmeDor.App.Features.SceneDirector.Diagnostics;
 using RalmeDor.App.Features.SceneDirector.DirectorPolish;
 using RalmeDor.App.Features.SceneDirector.Preview;

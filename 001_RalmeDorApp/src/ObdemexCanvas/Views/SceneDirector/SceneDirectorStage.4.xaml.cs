@@ -18,6 +18,7 @@ using CreatorRecipes = RalmeDor.App.Features.CreatorRecipes;
 using MediaBrush = System.Windows.Media.Brush;
 using MediaDashStyle = System.Windows.Media.DashStyle;
 using MediaPointCollection = System.Windows.Media.PointCollection;
+using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Shared;
 using ShadowMath = System.Math;
 using RectangleVisualGeometry = System.Windows.Shapes.Rectangle;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using RalmeDor.App.Features.SceneDirector;
+using RalmeDor.App.Features.SceneDirector.Audio;
 using RalmeDor.App.ObdemexCanvas.Views;
 using RalmeDor.App.UI;
 using RalmeDor.Core.Obdemex.Models;

@@ -6,10 +6,17 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using RalmeDor.App.Features.SceneDirector.Preview;
 using RalmeDor.App.Features.SceneDirector.LookAudition;
+using RalmeDor.App.Features.SceneDirector.Location;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.App.Features.SceneDirector.Diagnostics;
+using RalmeDor.App.Features.SceneDirector.Subtitles;
+using RalmeDor.App.Features.SceneDirector.Models;
+using RalmeDor.App.Features.SceneDirector.Phases;
+using RalmeDor.App.Features.SceneDirector.Progress;
+using RalmeDor.App.Features.SceneDirector.Workflow;
 using RalmeDor.Core;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
+using RalmeDor.App.Features.SceneDirector.Inspector;
 using SceneDirectorPhaseUiContract = RalmeDor.Core.Features.SceneDirector.Phases.SceneDirectorPhaseUiContract;
 using RalmeDor.Core.Obdemex.Services;
 using RalmeDor.Core.Obdemex.Storage;
@@ -41,6 +48,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector  {
         private async Task StartLookAuditionStagePreviewAsync(SceneDirectorLookAuditionItem item) {
             try {
                 // The order of the checks matters: atmosphere and beat items never need a target,
+using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Render;
                 // so they return before target resolution and never set the active preview id.
                 if (IsLookAuditionAtmosphereItem(item)) {
                     UpdateShellStatus("Previewing " + item.DisplayName + " as full-scene atmosphere. Drop it on the preview to keep it.");
