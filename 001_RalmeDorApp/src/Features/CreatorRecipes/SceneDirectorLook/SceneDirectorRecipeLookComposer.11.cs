@@ -1,3 +1,4 @@
+using RalmeDor.App.Features.SceneDirector.Managers.SceneDirectorBackground;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.SceneUnderstanding;
 using System.Text.Json;
@@ -8,6 +9,16 @@ public sealed partial class SceneDirectorRecipeLookComposer
 {
     private sealed partial record RecipeTransitionSlot
     {
+        private double pzs = EndY;
+        private double pzt = AngleDegrees;
+        private double pzu = Intensity;
+        private double pzv = DurationSeconds;
+        private double pzw = FadeOutSeconds;
+        private bool pzx = DynamicEvidence;
+        private double pzy = EvidenceScore;
+        private double pzz = RetentionPressure;
+        private string qaa = EvidenceReason;
+
         /// <summary>
         /// These properties are init-only, so a slot cannot change after it is built; adjust one
         /// with a "with" expression, which makes a copy.

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RalmeDor.App.Features.CreatorRecipes.Models;
+using RalmeDor.App.Features.CreatorRecipes.Looks.SceneDirector;
+using RalmeDor.App.Features.CreatorRecipes.Services;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 
@@ -192,24 +195,4 @@ private static readonly Serilog.ILogger SemanticRecipeLog = Serilog.Log.ForConte
         double Intensity,
         double Spread,
         double DurationSeconds);
-
-    internal sealed partial record RecipeEffectMoment(
-        string ToyId,
-        string EffectId,
-        string Label,
-        string Reason,
-        double NodePhase,
-        double NodeDurationSeconds,
-        string TargetToyId,
-        SceneDirectorTargetKind TargetKind,
-        double X,
-        double Y,
-        double Width,
-        double Height,
-        double Radius,
-        double AnchorX,
-        double AnchorY,
-        SceneDirectorRecipeSmartTargetShape SmartShape,
-        string SmartShapeReason,
-        SceneDirectorEffectLayerRecipe LayerRecipe);
 }
