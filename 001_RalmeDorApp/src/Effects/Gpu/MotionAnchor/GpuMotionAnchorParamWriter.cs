@@ -1,3 +1,4 @@
+using RalmeDor.App.Effects.Gpu.MotionFx;
 using RalmeDor.Core.RenderEngineV2.Gpu;
 
 namespace RalmeDor.App.Effects.Gpu.MotionAnchor;
