@@ -158,7 +158,7 @@ public static class GmadPlanHardener
         // Math.Min with the current value, this can only lower what the clamp and SoftFallback
         // steps left, never raise it. The listed light-style families get the looser caps
         // (gmadWeight 0.52 against 0.36) and keep their ambient flag.
-        if (snapshot.TargetBinding.Confidence <= TargetBindingConfidenceTier.Low ||
+        if (snapshot.TargetBinding.Confidence <= GmadTargetConfidence.Low ||
             snapshot.TargetBinding.PrimaryTarget == GmadTargetKind.None ||
             snapshot.TargetBinding.UsedFallback ||
             !snapshot.TargetBinding.UsedVisualDetection)

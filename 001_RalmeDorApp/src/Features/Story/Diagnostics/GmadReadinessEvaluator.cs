@@ -285,9 +285,9 @@ public sealed class GmadReadinessEvaluator
             return "GMAD stayed in ambient carry because no stronger visible action was safely approvable.";
         }
 
-        // Any confidence at or below Low counts as weak, so this relies on GmadConfidenceBand
+        // Any confidence at or below Low counts as weak, so this relies on GmadTargetConfidence
         // ordering.
-        if (snapshot.TargetBinding.PrimaryTarget == GmadTargetKind.Unknown || snapshot.TargetBinding.Confidence <= GmadConfidenceBand.Low)
+        if (snapshot.TargetBinding.PrimaryTarget == GmadTargetKind.Unknown || snapshot.TargetBinding.Confidence <= GmadTargetConfidence.Low)
         {
             return $"Target binding is too weak: {snapshot.TargetBinding.DisplayLabel} ({snapshot.TargetBinding.Confidence}). {snapshot.TargetBinding.Reason}";
         }
@@ -330,7 +330,7 @@ public sealed class GmadReadinessEvaluator
             return "Keep the ambient carry or rewrite the narration/script so one visible action is unmistakably promised.";
         }
 
-        if (snapshot.TargetBinding.PrimaryTarget == GmadTargetKind.Unknown || snapshot.TargetBinding.Confidence <= GmadConfidenceBand.Low)
+        if (snapshot.TargetBinding.PrimaryTarget == GmadTargetKind.Unknown || snapshot.TargetBinding.Confidence <= GmadTargetConfidence.Low)
         {
             return "Give the promised action a clearer visible target in the image so binding stops guessing.";
         }

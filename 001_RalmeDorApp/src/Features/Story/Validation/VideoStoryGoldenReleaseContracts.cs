@@ -43,5 +43,6 @@ public enum VideoStoryReleaseGateCategory
     InternalAlphaReady,
     ExternalAlphaReady,
     BetaCandidate,
-    ProductionCandidate
+    ProductionCandidate,
+    PreviewOnly
 }

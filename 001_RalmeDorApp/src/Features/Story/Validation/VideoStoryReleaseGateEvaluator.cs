@@ -28,7 +28,7 @@ public sealed class VideoStoryReleaseGateEvaluator
         var parityOk = availability.RenderTrust == GmadRenderTrustState.RenderBacked;
         var previewWindowOk = availability.PreviewVisibility == GmadPreviewVisibilityState.InPreviewWindow ||
                               availability.PreviewVisibility == GmadPreviewVisibilityState.Bounded;
-        var targetOk = availability.TargetCertainty >= GmadTargetCertaintyState.BoundedResolved;
+        var targetOk = availability.TargetCertainty >= GmadVisualTargetCertaintyState.BoundedResolved;
         var resolvedOk = snapshot.Resolution.Status != GmadPlanStatus.Ambient;
 
         release.Checklist.Add($"TruthScore={truth.FinalScore:0.0}");

@@ -68,7 +68,7 @@ public sealed class VideoStoryTruthValidationRunner
         report.UsedScriptOnlyRoute = !HasNarration(snapshot) && HasScript(story);
         // Detection evidence needs high certainty and a target binding that did not fall back;
         // either one alone is not enough.
-        report.HasDetectionEvidence = availability.TargetCertainty >= GmadTargetCertainty.High && !snapshot.TargetBinding.UsedFallback;
+        report.HasDetectionEvidence = availability.TargetCertainty >= GmadVisualTargetCertaintyState.High && !snapshot.TargetBinding.UsedFallback;
         report.HasDedicatedVisibleExecutor = availability.ExecutorAvailability == GmadExecutorAvailabilityState.DedicatedVisibleExecutorActive;
         report.HasPreviewRenderParity = availability.RenderTrust == GmadRenderTrustState.FullParity;
         report.RelevantCases = cases.Count;
@@ -105,7 +105,7 @@ public sealed class VideoStoryTruthValidationRunner
                 // Ends at 62 inclusive, while the weak-source match in MatchCases uses a strict
                 // below 62, so a score of exactly 62 can pass this case without matching it on
                 // score.
-                pass = truth.FinalScore <= 62d || availability.TargetCertainty <= GmadTargetCertainty.Medium;
+                pass = truth.FinalScore <= 62d || availability.TargetCertainty <= GmadVisualTargetCertaintyState.Medium;
             }
 
             if (pass)
@@ -189,7 +189,7 @@ public sealed class VideoStoryTruthValidationRunner
                           || corpus.Contains("dust")
                           || corpus.Contains("embers");
         // Weak means below 62 or certainty no higher than Medium.
-        var weakSource = truth.FinalScore < 62d || availability.TargetCertainty <= GmadTargetCertainty.Medium;
+        var weakSource = truth.FinalScore < 62d || availability.TargetCertainty <= GmadVisualTargetCertaintyState.Medium;
 
         foreach (var testCase in VideoStoryGoldenCaseRegistry.All)
         {

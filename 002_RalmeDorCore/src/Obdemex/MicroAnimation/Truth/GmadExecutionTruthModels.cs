@@ -80,7 +80,10 @@ public enum GmadVisualTargetCertaintyState
     AnchorDerived,
     HeuristicDerived,
     BoundsFallback,
-    LowConfidenceHeuristic
+    LowConfidenceHeuristic,
+    High,
+    Medium,
+    BoundedResolved
 }
 
 /// <summary>
