@@ -43,8 +43,7 @@ namespace RalmeDor.App.Features.Vision
                 var evidence = resolver.AnalyzeMedia(
                     node.SourcePath,
                     sequenceIndex,
-                    BuildSemanticStoryText(context),
-                    includeLocalVideoFrames: false);
+                    BuildSemanticStoryText(context));
                 // A fallback map is always created, so every non-null node gets a VisualEvidence
                 // value and is counted in the summary as a non-real node.
                 var map = evidence.Visual ?? EmptyVisual(node.SourcePath, sequenceIndex, "SharedVisualEvidenceMissing");
