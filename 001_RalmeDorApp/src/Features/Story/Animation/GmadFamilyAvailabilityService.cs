@@ -45,7 +45,7 @@ namespace RalmeDor.App.Features.Story.Animation
             // Renderable needs approved timing, an executor and some target. Preview coverage and
             // parity do not affect it.
             availability.IsRenderable = snapshot.Timing.IsApproved &&
-                                        availability.ExecutorAvailability != GmadExecutorAvailabilityState.NoExecutor &&
+                                        availability.ExecutorAvailability != GmadExecutorAvailabilityState.Unavailable &&
                                         availability.TargetCertainty != GmadVisualTargetCertaintyState.NoTarget;
             availability.Reason = BuildReason(snapshot, availability);
             availability.Summary =
@@ -203,7 +203,7 @@ namespace RalmeDor.App.Features.Story.Animation
                 return snapshot.Timing.VetoReason;
             }
 
-            if (availability.ExecutorAvailability == GmadExecutorAvailabilityState.NoExecutor)
+            if (availability.ExecutorAvailability == GmadExecutorAvailabilityState.Unavailable)
             {
                 return "The selected family has no visible executor in the current runtime.";
             }
