@@ -36,8 +36,8 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                 reason = "Frame is null.";
                 return false;
             }
-            if (frame.Metadata.PixelFormat != NativeGpuSurfacePixelFormat.BGRA8 &&
-                frame.Metadata.PixelFormat != NativeGpuSurfacePixelFormat.RGBA8)
+            if (frame.Metadata.PixelFormat != NativeGpuSurfacePixelFormat.Bgra8 &&
+                frame.Metadata.PixelFormat != NativeGpuSurfacePixelFormat.Rgba8)
             {
                 reason = $"Only RGBA8/BGRA8 readback is supported by this bridge; got {frame.Metadata.PixelFormat}.";
                 return false;
@@ -53,7 +53,7 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
             // Checks the texture itself as well as the metadata, because the readback helpers size
             // their buffers from the metadata width and height.
             var desc = texture.Description;
-            var expectedFormat = frame.Metadata.PixelFormat == NativeGpuSurfacePixelFormat.BGRA8
+            var expectedFormat = frame.Metadata.PixelFormat == NativeGpuSurfacePixelFormat.Bgra8
                 ? Format.B8G8R8A8_UNorm
                 : Format.R8G8B8A8_UNorm;
             if (desc.Format != expectedFormat)
@@ -86,7 +86,7 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
             // The null-forgiving operator relies on CanReadback having just resolved the same
             // resource to a non-null texture.
             var texture = ResolveTexture(frame.NativeResource)!;
-            if (frame.Metadata.PixelFormat == NativeGpuSurfacePixelFormat.BGRA8)
+            if (frame.Metadata.PixelFormat == NativeGpuSurfacePixelFormat.Bgra8)
             {
                 var pixels = GpuTextureUtils.ReadBackBgraFromBgraTexture(
                     _executor.Device,

@@ -435,11 +435,11 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                         ? GpuFramePacket.FromNativeSurfaceWithCpuBoundary(
                             cpuBoundary,
                             nativeReference,
-                            ownsSurface: true,
+                            ownsGpuFrame: true,
                             "SurfaceChain.PacketNoPassesPreferredEncoderSurfaceWithCpuBoundary",
                             "No-pass packet preserved the existing CPU boundary for FFmpeg fallback while keeping the encoder-ready surface.",
-                            includeCpuBoundary: true)
-                        : GpuFramePacket.FromNativeSurface(nativeReference, ownsSurface: true, "SurfaceChain.PacketNoPassesPreferredEncoderSurface");
+                            gpuFrameMatchesCpuFrame: true)
+                        : GpuFramePacket.FromNativeSurface(nativeReference, ownsGpuFrame: true, "SurfaceChain.PacketNoPassesPreferredEncoderSurface");
                     // The same preferred frame is referenced twice: once as the packet's native
                     // surface and once as its preferred encoder surface. Each reference is created
                     // separately so the two can be released independently.
@@ -455,22 +455,22 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                     // leaves the source packet's texture alive.
                     var gpuReference = CloneHandleReference(sourcePacket, timestamp, debugName);
                     return cpuBoundary is null
-                        ? GpuFramePacket.FromGpu(gpuReference, ownsGpuResource: false, "SurfaceChain.PacketNoPasses")
+                        ? GpuFramePacket.FromGpu(gpuReference, ownsGpuFrame: false, "SurfaceChain.PacketNoPasses")
                         : GpuFramePacket.FromBoth(
                             cpuBoundary,
                             gpuReference,
-                            ownsGpuResource: false,
+                            ownsGpuFrame: false,
                             "SurfaceChain.PacketNoPassesGpuWithCpuBoundary",
                             "No-pass packet preserved the existing CPU boundary for FFmpeg fallback.",
-                            includeCpuBoundary: true);
+                            gpuFrameMatchesCpuFrame: true);
                 }
 
                 if (sourcePacket.NativeSurfaceFrame is { IsGpuResident: true })
                 {
                     var nativeReference = sourcePacket.NativeSurfaceFrame.CreateReference("SurfaceChain.PacketNoPassesNativeSurface");
                     return cpuBoundary is null
-                        ? GpuFramePacket.FromNativeSurface(nativeReference, ownsSurface: true, "SurfaceChain.PacketNoPassesNativeSurface")
-                        : GpuFramePacket.FromNativeSurfaceWithCpuBoundary(cpuBoundary, nativeReference, ownsSurface: true, "SurfaceChain.PacketNoPassesNativeSurfaceWithCpuBoundary", "No-pass packet preserved the existing CPU boundary for FFmpeg fallback while keeping the native surface.", includeCpuBoundary: true);
+                        ? GpuFramePacket.FromNativeSurface(nativeReference, ownsGpuFrame: true, "SurfaceChain.PacketNoPassesNativeSurface")
+                        : GpuFramePacket.FromNativeSurfaceWithCpuBoundary(cpuBoundary, nativeReference, ownsGpuFrame: true, "SurfaceChain.PacketNoPassesNativeSurfaceWithCpuBoundary", "No-pass packet preserved the existing CPU boundary for FFmpeg fallback while keeping the native surface.", gpuFrameMatchesCpuFrame: true);
                 }
 
                 // Last resort. Throws if no fallback bytes were given or they do not match
@@ -570,7 +570,7 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                             sourcePacket.SourceStage,
                             debugName,
                             passes.Count);
-                        packet = GpuFramePacket.FromGpu(gpuHandle, ownsGpuResource: true, "SurfaceChain.GpuInputResidentOnly");
+                        packet = GpuFramePacket.FromGpu(gpuHandle, ownsGpuFrame: true, "SurfaceChain.GpuInputResidentOnly");
                     }
                     else
                     {
@@ -584,7 +584,7 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                         packet = GpuFramePacket.FromBoth(
                             new RenderEngineV2.Frames.RawFrame(legacyCpuBoundary, width, height, "rgba", timestamp),
                             gpuHandle,
-                            ownsGpuResource: true,
+                            ownsGpuFrame: true,
                             "SurfaceChain.GpuInputResidentWithEncodeBoundary",
                             "Legacy CPU boundary exists, but native encode should prefer the resident D3D11 surface.",
                             true);
@@ -639,7 +639,7 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                         timestamp,
                         string.IsNullOrWhiteSpace(debugName) ? "SurfaceChain.NoPassesGpuUpload" : debugName,
                         ownsNativeResource: true,
-                        includeCpuBoundary: false);
+                        gpuFrameMatchesCpuFrame: false);
                     // After the handle owns the texture, the local is cleared, so a later failure
                     // in the catch block cannot dispose a texture the handle still refers to.
                     texture = null;
@@ -647,10 +647,10 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                     var packet = GpuFramePacket.FromBoth(
                         new RenderEngineV2.Frames.RawFrame(inputRgba, width, height, "rgba", timestamp),
                         handle,
-                        ownsGpuResource: true,
+                        ownsGpuFrame: true,
                         "SurfaceChain.NoPassesGpuUploadWithCpuBoundary",
                         "No-pass surface upload preserved the existing RGBA boundary so FFmpeg rawvideo fallback can encode safely.",
-                        includeCpuBoundary: true);
+                        gpuFrameMatchesCpuFrame: true);
 
                     // ownedTexture remains usable for the hand-off after the local is cleared;
                     // only ownership moved, not the reference.
@@ -1260,7 +1260,7 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                         timestamp,
                         string.IsNullOrWhiteSpace(debugName) ? "HeroFxSurfaceGraphOriginalSource" : debugName,
                         ownsNativeResource: false,
-                        includeCpuBoundary: true);
+                        gpuFrameMatchesCpuFrame: true);
                     // The packet does not own the source texture. Disposing it leaves the upstream
                     // or upload owner in charge.
                     ownsNativeResource = false;
@@ -2265,11 +2265,11 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                 retained = null;
 
                 GpuFramePacket packet = cpuBoundary is null
-                    ? GpuFramePacket.FromGpu(handle, ownsGpuResource: true, debugName + ".GpuResidentOnly")
+                    ? GpuFramePacket.FromGpu(handle, ownsGpuFrame: true, debugName + ".GpuResidentOnly")
                     : GpuFramePacket.FromBoth(
                         cpuBoundary,
                         handle,
-                        ownsGpuResource: true,
+                        ownsGpuFrame: true,
                         debugName + ".GpuResidentWithCpuBoundary",
                         "Static source still provides a CPU boundary for preview/legacy consumers; native final output should consume the copied resident D3D11 surface.",
                         true);
@@ -2980,14 +2980,14 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                 GpuFramePacket packet;
                 if (legacyCpuBoundary is null)
                 {
-                    packet = GpuFramePacket.FromGpu(gpuHandle, ownsGpuResource: true, "Transition.DualGpuPacket");
+                    packet = GpuFramePacket.FromGpu(gpuHandle, ownsGpuFrame: true, "Transition.DualGpuPacket");
                 }
                 else
                 {
                     packet = GpuFramePacket.FromBoth(
                         new RenderEngineV2.Frames.RawFrame(legacyCpuBoundary, width, height, "rgba", timestamp),
                         gpuHandle,
-                        ownsGpuResource: true,
+                        ownsGpuFrame: true,
                         "Transition.DualGpuPacketWithCpuBoundary",
                         "Transition preview/current fallback requested CPU pixels while preserving the GPU packet.",
                         true);

@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using Serilog;
 using RalmeDor.Core.RenderEngineV2.Gpu;
 using Vortice.Direct3D11;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 using Vortice.DXGI;
 
 namespace RalmeDor.App.Effects.Gpu.D3D11;
