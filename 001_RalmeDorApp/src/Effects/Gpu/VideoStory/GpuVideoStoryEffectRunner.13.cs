@@ -10,7 +10,6 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory;
 
 public static partial class GpuVideoStoryEffectRunner
 {
-    private static readonly ILogger Log = Serilog.Log.ForContext(typeof(GpuVideoStoryEffectRunner));
     private static readonly HeroFxProSupportMapTextureCoordinator DirectionalWindProTextureCoordinator = new(null, null);
     private static readonly HeroFxProSupportMapTextureCoordinator FrostLensProTextureCoordinator = new(null, null);
     private static readonly HeroFxProSupportMapTextureCoordinator HeatHazeProTextureCoordinator = new(null, null);
