@@ -4,19 +4,19 @@ using CoreHorizontalAlignment = RalmeDor.Core.Obdemex.Models.SceneDirector.Scene
 using CoreVerticalAlignment = RalmeDor.Core.Obdemex.Models.SceneDirector.SceneDirectorFrameCoverageGraphLaneVerticalAlignment;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using RalmeDor.App.Features.SceneDirector.Location;
 using RalmeDor.App.Features.SceneDirector.Preview;
 using RalmeDor.App.Features.SceneDirector.LookAudition;
-using RalmeDor.App.Features.SceneDirector.Location;
-using RalmeDor.App.Features.SceneDirector;
-using RalmeDor.App.Features.SceneDirector.Diagnostics;
 using RalmeDor.App.Features.SceneDirector.Subtitles;
 using RalmeDor.App.Features.SceneDirector.Models;
 using RalmeDor.App.Features.SceneDirector.Phases;
 using RalmeDor.App.Features.SceneDirector.Progress;
 using RalmeDor.App.Features.SceneDirector.Workflow;
+using RalmeDor.App.Features.SceneDirector;
+using RalmeDor.App.Features.SceneDirector.Diagnostics;
+using RalmeDor.App.Features.SceneDirector.Inspector;
 using RalmeDor.Core;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.App.Features.SceneDirector.Inspector;
 using SceneDirectorPhaseUiContract = RalmeDor.Core.Features.SceneDirector.Phases.SceneDirectorPhaseUiContract;
 using RalmeDor.Core.Obdemex.Services;
 using RalmeDor.Core.Obdemex.Storage;
@@ -41,6 +41,7 @@ using ObdemexTimelinePanel = RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Scen
 using ObdemexStageDashboardPanel = RalmeDor.App.ObdemexCanvas.Views.SceneDirector.SceneDirectorStageDashboardDetachedWindow;
 using ObdemexEffectsPanel = RalmeDor.App.ObdemexCanvas.Views.SceneDirector.SceneDirectorEffectsDetachedWindow;
 using ObdemexDebugWindow = RalmeDor.App.ObdemexCanvas.Views.SceneDirector.SceneDirectorResolveInspectorWindow;
+using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Render;
 using Task = System.Threading.Tasks.Task;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector  {
@@ -48,7 +49,6 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector  {
         private async Task StartLookAuditionStagePreviewAsync(SceneDirectorLookAuditionItem item) {
             try {
                 // The order of the checks matters: atmosphere and beat items never need a target,
-using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Render;
                 // so they return before target resolution and never set the active preview id.
                 if (IsLookAuditionAtmosphereItem(item)) {
                     UpdateShellStatus("Previewing " + item.DisplayName + " as full-scene atmosphere. Drop it on the preview to keep it.");
