@@ -1,26 +1,16 @@
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Serilog;
-using RalmeDor.App.Infrastructure.Http;
-using RalmeDor.App.Licensing;
-using RalmeDor.App.RenderEngineV2.DirectX;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 using RalmeDor.Core;
-using RalmeDor.Core.Audio;
 using RalmeDor.Core.RenderEngineV2;
-using RalmeDor.Core.RenderEngineV2.Animations;
-using RalmeDor.Core.RenderEngineV2.Audio;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.RenderEngineV2.Media;
-using RalmeDor.Core.RenderEngineV2.Telemetry;
 using RalmeDor.Core.Obdemex.Enums;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
-using RalmeDor.Core.Obdemex.Models.VideoStory.Transitions;
 using RalmeDor.Core.Obdemex.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.Core.Obdemex.Models.SceneDirector.VisualEvents;
-using RalmeDor.ObdemexCompute.Pipelines;
 using Svg.Skia;
 using SkiaSharp;
 using System;
@@ -288,7 +278,7 @@ namespace RalmeDor.App.RenderEngineV2
             var mode = SceneDirectorBaseMotionModeHelper.Normalize(context.RenderVs.SceneDirectorBaseMotionMode);
             var effectParams = info.EffectParams ??= new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
 
-            SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(effectParams, mode, isVideoSource: false);
+            SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(effectParams, mode, videoSourceMode: false);
             effectParams["sceneDirectorFinalRenderBaseMotionModeApplied"] = 1.0;
             effectParams["sceneDirectorFinalRenderBaseMotionOff"] = mode == SceneDirectorBaseMotionMode.Off ? 1.0 : 0.0;
 
@@ -321,7 +311,7 @@ namespace RalmeDor.App.RenderEngineV2
             // When no story is given, or the story sets no mode, the Director mode is used.
             var mode = SceneDirectorBaseMotionModeHelper.Normalize(story?.SceneDirectorBaseMotionMode ?? SceneDirectorBaseMotionMode.Director);
             values["videoSourceMode"] = 1;
-            SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(values, mode, isVideoSource: true);
+            SceneDirectorBaseMotionModeHelper.ApplyToEffectParams(values, mode, videoSourceMode: true);
             return values;
         }
 
