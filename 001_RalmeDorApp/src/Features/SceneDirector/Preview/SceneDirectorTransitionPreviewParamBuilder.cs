@@ -127,7 +127,7 @@ public static class SceneDirectorTransitionPreviewParamBuilder
             transition.StartTimeSeconds + duration,
             true,
             frameRate);
-        transitionSpec.ApplyTo(values, overwrite: true);
+        transitionSpec.ApplyTo(values, preview: true);
         // Packs the spec hash into the 1000–900999 range so it can travel as a double.
         values["fcTransitionSpecHashNumeric"] = StableHashAsPositiveNumber(transitionSpec.SpecHash);
 
