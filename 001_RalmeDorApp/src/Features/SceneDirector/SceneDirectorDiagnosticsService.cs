@@ -78,22 +78,22 @@ public sealed class SceneDirectorDiagnosticsService
         var compactFlags = BuildFlags(validation, gate, hasPreviewSurface, hasHookPlan, hasPendingApply, overrideActive, projectionPresent, freshBasePreview, helperSuggestionCount);
 
         return new SceneDirectorDiagnosticsSummary(
-            CreatorHeadline: creatorHeadline,
-            CreatorDetail: creatorDetail,
-            CompactFlags: compactFlags,
-            IsBlocked: gate.IsBlocked,
-            EmptyState: emptyState,
+            Headline: creatorHeadline,
+            Detail: creatorDetail,
+            Flags: compactFlags,
+            HasErrors: gate.IsBlocked,
+            IsEmptyState: emptyState,
             HasPreviewSurface: hasPreviewSurface,
             HasHookPlan: hasHookPlan,
-            HasUnsavedWork: hasPendingApply,
+            HasPendingApply: hasPendingApply,
             OverrideActive: overrideActive,
             HelperSuggestionCount: helperSuggestionCount,
-            HookMergeSuggestionCount: hookMergeSuggestionCount,
+            HookSuggestionCount: hookMergeSuggestionCount,
             RenderEventCount: renderEventCount,
-            ReleaseFlags: gate.CompactFlags,
-            MicroRenderEventCount: stressReport.MicroRenderEvents,
+            GateFlags: gate.CompactFlags,
+            MicroRenderWindowCount: stressReport.MicroRenderEvents,
             DuplicateRenderEventCount: stressReport.DuplicateRenderEvents,
-            OverlappingTargetEventCount: stressReport.OverlappingTargetEvents,
+            OverlapWarningCount: stressReport.OverlappingTargetEvents,
             ParityAligned: parityReport.IsAligned,
             OrphanTargetCount: stressReport.OrphanTargetCount);
     }

@@ -62,7 +62,7 @@ public sealed partial class SceneDirectorEventOperationsService
             // Both halves go in one upsert so the split is a single command. If it fails, neither
             // half is applied and the selection stays on the original clip.
             var events = new List<SceneDirectorEventBase> { left, right };
-            if (!_commandCoordinator.UpsertEvents(events, right.EventId, source: "SoundTimeline", actionDetail: $"Split sound {selected.EventId:D}"))
+            if (!_commandCoordinator.UpsertEvents(events, right.EventId, source: "SoundTimeline", detail: $"Split sound {selected.EventId:D}"))
             {
                 return false;
             }
@@ -522,8 +522,8 @@ public sealed partial class SceneDirectorEventOperationsService
             if (!_commandCoordinator.UpsertEvents(
                     events,
                     pastedPrimaryEventId,
-                    actionKey: "Clipboard",
-                    actionDetail: $"Paste {_clipboardService.Count} Scene Director item(s)"))
+                    source: "Clipboard",
+                    detail: $"Paste {_clipboardService.Count} Scene Director item(s)"))
             {
                 return false;
             }

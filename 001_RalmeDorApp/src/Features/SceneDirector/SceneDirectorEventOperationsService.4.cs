@@ -262,8 +262,8 @@ public sealed partial class SceneDirectorEventOperationsService
                 _sessionController.ActiveTimeline,
                 target,
                 selected,
-                effectId,
                 toyId,
+                effectId,
                 beatType,
                 2);
 

@@ -251,4 +251,120 @@ public sealed partial class SceneDirectorEventOperationsService
         double duration = Math.Max(MinimumDirectEventDurationSeconds, double.IsFinite(durationSeconds) ? durationSeconds : 0d);
         ApplyTimeRangeInsideSession(sceneEvent, sceneEvent.StartTimeSeconds, sceneEvent.StartTimeSeconds + duration);
     }
+
+    /// <summary>
+    /// The selected target, or else the target of the selected effect or behavior.
+    /// </summary>
+    private SceneDirectorTargetBinding? ResolveTarget()
+    {
+        var timeline = _sessionController.ActiveTimeline;
+        if (timeline != null &&
+            _sessionController.SessionState.Selection.SelectedTargetId is Guid targetId &&
+            timeline.FindTarget(targetId) is { } selectedTarget)
+        {
+            return selectedTarget;
+        }
+
+        return ResolveSelectedVisibleEvent() switch
+        {
+            SceneDirectorLocalEffectEvent local => local.TargetBinding,
+            SceneDirectorBehaviorEvent behavior => behavior.TargetBinding,
+            _ => null
+        };
+    }
+
+    /// <summary>
+    /// An event already on the timeline keeps its place in the stack; a new one goes on top.
+    /// </summary>
+    private int ResolveStackOrder(SceneDirectorEventBase sceneEvent, Guid targetId)
+    {
+        var existing = _sessionController.ActiveTimeline?.FindEvent(sceneEvent.EventId);
+        return existing != null && IsEventBoundToTarget(existing, targetId)
+            ? existing.StackOrder
+            : ResolveNextStackOrder(targetId);
+    }
+
+    /// <summary>
+    /// The look an echo repeats: the selected effect's own toy, a behavior's primary toy, or the
+    /// reveal pulse that cause chains also fall back to. The third value is the accent colour.
+    /// </summary>
+    private (string EffectId, string ToyId, string AccentHex) ResolveEchoSeed(SceneDirectorEventBase selected)
+    {
+        SceneToyDefinition? toy = selected switch
+        {
+            SceneDirectorLocalEffectEvent local when !string.IsNullOrWhiteSpace(local.ToyId) => _toyCatalog.Find(local.ToyId),
+            SceneDirectorBehaviorEvent behavior => _toyCatalog.Find(_behaviorCatalog.Find(behavior.BehaviorId)?.PrimaryToyId),
+            _ => null
+        };
+
+        if (selected is SceneDirectorLocalEffectEvent selectedLocal && !string.IsNullOrWhiteSpace(selectedLocal.EffectId))
+        {
+            string accent = selectedLocal.StringParams.TryGetValue("AccentHex", out string? raw) && !string.IsNullOrWhiteSpace(raw)
+                ? raw
+                : toy?.AccentHex ?? "#47DEFF";
+            return (selectedLocal.EffectId, selectedLocal.ToyId ?? toy?.ToyId ?? string.Empty, accent);
+        }
+
+        if (selected is SceneDirectorBehaviorEvent selectedBehavior && toy != null)
+        {
+            return (toy.EffectId, toy.ToyId, _behaviorCatalog.Find(selectedBehavior.BehaviorId)?.AccentHex ?? toy.AccentHex);
+        }
+
+        toy ??= _toyCatalog.Find("RevealPulse");
+        return (toy?.EffectId ?? SceneDirectorEffectIds.LocalRevealPulse, toy?.ToyId ?? "RevealPulse", toy?.AccentHex ?? "#47DEFF");
+    }
+
+    /// <summary>
+    /// A full-frame beat effect from the toy catalog, starting at the playhead and lasting the
+    /// toy's beat length.
+    /// </summary>
+    private SceneDirectorLocalEffectEvent BuildBeatLocalEffect(string toyId)
+    {
+        SceneToyDefinition toy = _toyCatalog.Find(toyId)
+                                 ?? throw new InvalidOperationException($"Unknown beat toy '{toyId}'.");
+        double start = ClampToDuration(_sessionController.SessionState.PlayheadSeconds);
+        var local = new SceneDirectorLocalEffectEvent
+        {
+            Label = toy.DefaultLabel,
+            MediaUnitId = _sessionController.SessionState.ActiveMediaUnitId,
+            StartTimeSeconds = start,
+            EndTimeSeconds = start + ResolveBeatDurationSeconds(toy.NumericDefaults),
+            StackOrder = ResolveNextBeatSceneStackOrder()
+        };
+        _toyCatalog.Apply(local, toy);
+        StampBeatFullFrameSceneEvent(local, toy.ToyId);
+        EnsureUserControlled(local, true);
+        local.Touch();
+        return local;
+    }
+
+    /// <summary>
+    /// A beat placed on a raw-video segment belongs to the same media unit as that segment.
+    /// </summary>
+    private void MirrorPrimaryAssignment(SceneDirectorVideoEvent referenceVideo, SceneDirectorLocalEffectEvent local)
+    {
+        local.MediaUnitId = referenceVideo.MediaUnitId ?? _sessionController.SessionState.ActiveMediaUnitId;
+    }
+
+    private bool UpdateSelected(SceneDirectorEventBase replacement, string detail)
+    {
+        MarkEventAsUserEdited(replacement, contentChanged: true);
+        replacement.Touch();
+        if (!_commandCoordinator.UpsertEvent(replacement, "Inspector", detail + " " + replacement.EventId.ToString("D")))
+        {
+            return false;
+        }
+
+        _selectionService.SelectEvent(_sessionController.SessionState.Selection, replacement.EventId);
+        return true;
+    }
+
+    /// <summary>
+    /// Commits a set of new events as one undo step and selects the given one.
+    /// </summary>
+    private bool UpsertProductionEvents(IReadOnlyList<SceneDirectorEventBase> events, Guid selectedEventId, string source, string detail)
+    {
+        return events != null && events.Count > 0 &&
+               _commandCoordinator.UpsertEvents(events, selectedEventId, source, detail);
+    }
 }

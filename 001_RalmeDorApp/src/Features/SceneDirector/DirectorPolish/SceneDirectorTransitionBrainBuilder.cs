@@ -15,7 +15,7 @@ public sealed class SceneDirectorTransitionBrainBuilder
             return SceneDirectorTransitionBrainSummary.Empty;
 
         var duration = ResolveDuration(controller, story);
-        var boundarySlots = SceneDirectorBoundarySlotService.BuildSlots(story, threshold: 0.82, duration)
+        var boundarySlots = SceneDirectorBoundarySlotService.BuildSlots(story, requestedWindowSeconds: 0.82, duration)
             .OrderBy(x => x.BoundaryTimeSeconds)
             .ToList();
 
@@ -77,9 +77,9 @@ public sealed class SceneDirectorTransitionBrainBuilder
             BoundaryLabel: BuildBoundaryLabel(slot),
             TimeLabel: FormatSeconds(slot.BoundaryTimeSeconds),
             RecommendationLabel: hasTransition ? "Covered" : recommendation,
-            RecommendedEffectId: effectId,
-            RecommendedDirection: direction,
-            RecommendedDurationLabel: $"{duration:0.0}s",
+            EffectId: effectId,
+            DirectionHint: direction,
+            DurationLabel: $"{duration:0.0}s",
             StrengthLabel: strength,
             BoundaryTimeSeconds: slot.BoundaryTimeSeconds,
             StartSeconds: slot.StartSeconds,

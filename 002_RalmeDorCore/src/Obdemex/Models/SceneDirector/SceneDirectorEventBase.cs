@@ -79,4 +79,12 @@ public abstract class SceneDirectorEventBase
     {
         UpdatedAtUtc = DateTime.UtcNow;
     }
+
+    /// <summary>
+    /// A deep copy with the same id, through the clone utility.
+    /// </summary>
+    public SceneDirectorEventBase Clone()
+    {
+        return RalmeDor.Core.Obdemex.SceneDirector.SceneDirectorEventCloneUtility.Clone(this);
+    }
 }
