@@ -8,10 +8,10 @@ public class HeroFxGraphPlanTests
 {
     /// <summary>
     /// Projects a one-event timeline and turns its hero event into the values a render segment
-    /// carries: the event's params, the target geometry and, when given, the support-core evidence
-    /// counts that the runtime support maps leave behind.
+    /// carries: the event's params, the target geometry and, when a frame is given, the evidence
+    /// its support maps yield (as the runtime writes it before the graph is resolved).
     /// </summary>
-    private static Dictionary<string, double> SegmentValues(string effectId, bool withRouteEvidence)
+    private static Dictionary<string, double> SegmentValues(string effectId, byte[]? frame)
     {
         var target = new SceneDirectorTargetBinding { Kind = SceneDirectorTargetKind.Circle, XNorm = 0.4, YNorm = 0.55, RadiusNorm = 0.12 };
         var timeline = new SceneDirectorTimeline();
@@ -36,13 +36,36 @@ public class HeroFxGraphPlanTests
             ["radius"] = projected.TargetBinding.RadiusNorm,
             ["targetKind"] = 1
         };
-        if (withRouteEvidence)
+        if (frame != null)
         {
-            values["sdHeroFxEnergyRouteCount"] = 2;
-            values["sdHeroFxActiveArcCount"] = 3;
+            var scope = HeroFxApp.New("HeroFxGraphV2TargetScope", 1f, 0.4f, 0.55f, 0.12f, 0f, 0f);
+            var bundle = HeroFxApp.Call("HeroFxGraphV2SupportMapGenerator", "BuildFromRgba", frame, FrameSize, FrameSize, scope, "event", "target", 1, 0d, 384)!;
+            var family = Enum.Parse(HeroFxApp.Type("HeroFxGraphV2EffectFamily"), "PowerSurge");
+            var snapshot = HeroFxApp.Call("HeroFxGraphV2SupportMapCoreV2", "BuildSnapshot", bundle, scope, family)!;
+            HeroFxApp.Call("HeroFxGraphV2SupportEvidenceParamWriter", "Write", values, snapshot, true);
         }
 
         return values;
+    }
+
+    private const int FrameSize = 128;
+
+    /// <summary>A dark frame, with a bright diagonal line crossing the target when asked.</summary>
+    private static byte[] Frame(bool brightLine)
+    {
+        var rgba = new byte[FrameSize * FrameSize * 4];
+        for (var y = 0; y < FrameSize; y++)
+        {
+            for (var x = 0; x < FrameSize; x++)
+            {
+                var o = (y * FrameSize + x) * 4;
+                var onLine = brightLine && Math.Abs((x - 51) - (y - 70)) <= 1;
+                rgba[o] = rgba[o + 1] = rgba[o + 2] = onLine ? (byte)250 : (byte)40;
+                rgba[o + 3] = 255;
+            }
+        }
+
+        return rgba;
     }
 
     /// <summary>The same chain the ROI runtime layer builder runs for a segment.</summary>
@@ -64,13 +87,14 @@ public class HeroFxGraphPlanTests
     [Fact]
     public void Hero_power_surge_on_a_timeline_event_plans_the_route_graph_in_dependency_order()
     {
-        var values = SegmentValues("VS|SD.Local.PowerSurge", withRouteEvidence: true);
+        var values = SegmentValues("VS|SD.Local.PowerSurge", Frame(brightLine: true));
 
         var plan = ResolveGraph("VS|SD.Local.PowerSurge", values);
 
         Assert.Equal("PowerSurge", HeroFxApp.Get<object>(plan, "Family").ToString());
         var passes = Passes(plan);
-        Assert.Equal(new[] { "Anchor", "Flow", "CoreEnergy", "FinalUnifier" }, passes.Select(p => p.Role));
+        // The bright line is both an energy route and a specular highlight, so material spill joins.
+        Assert.Equal(new[] { "Anchor", "Flow", "CoreEnergy", "MaterialReaction", "FinalUnifier" }, passes.Select(p => p.Role));
         // Every pass depends only on passes planned before it.
         for (var i = 0; i < passes.Count; i++)
         {
@@ -79,7 +103,8 @@ public class HeroFxGraphPlanTests
         Assert.True(HeroFxApp.Get<bool>(plan, "PassEvidenceComplete"));
         Assert.DoesNotContain(passes, p => p.SafeFallback);
         Assert.Equal(1001, values["sdHeroFxGraphPlannerCode"]);
-        Assert.Equal(4, values["sdHeroFxPassCount"]);
+        Assert.Equal(5, values["sdHeroFxPassCount"]);
+        Assert.True(values["sdHeroFxActiveArcCount"] >= 1);
         Assert.Equal(0, values["sdHeroFxPassSafeFallbackCount"]);
         Assert.Equal(1, values["sdHeroFxMultiPassValidationPassed"]);
     }
@@ -87,21 +112,22 @@ public class HeroFxGraphPlanTests
     [Fact]
     public void Missing_route_evidence_or_an_unknown_effect_id_falls_back_to_a_minimal_safe_graph()
     {
-        var noRoute = SegmentValues("VS|SD.Local.PowerSurge", withRouteEvidence: false);
+        var noRoute = SegmentValues("VS|SD.Local.PowerSurge", Frame(brightLine: false));
         var fallback = Passes(ResolveGraph("VS|SD.Local.PowerSurge", noRoute));
 
-        // No energy route: the anchor plus one tiny spark, nothing that crawls.
+        // A flat frame has no energy route: the anchor plus one tiny spark, nothing that crawls.
         Assert.Equal(new[] { "Anchor", "CoreEnergy" }, fallback.Select(p => p.Role));
         Assert.True(fallback[1].SafeFallback);
         Assert.Equal(1, noRoute["sdHeroFxPassSafeFallbackCount"]);
 
-        var typo = SegmentValues("VS|SD.Local.PowerSurj", withRouteEvidence: true);
+        var typo = SegmentValues("VS|SD.Local.PowerSurj", Frame(brightLine: true));
         var unknownPlan = ResolveGraph("VS|SD.Local.PowerSurj", typo);
 
         Assert.Equal("Unknown", HeroFxApp.Get<object>(unknownPlan, "Family").ToString());
         Assert.Equal(new[] { "FinalUnifier" }, Passes(unknownPlan).Select(p => p.Role));
         Assert.Equal(1099, typo["sdHeroFxGraphPlannerCode"]);
     }
+
     [Fact]
     public void Beat_shockwave_event_is_stamped_with_the_local_core_surface_graph()
     {
