@@ -37,11 +37,11 @@ internal static class HeroFxProMaterialBindingSetBuilder
             MaterialAtlas = string.IsNullOrWhiteSpace(materialAtlasPath)
                 ? null
                 : MaterialTextureRef.FromPath(
-                    semanticRole: "HeroFx.MaterialAtlas",
+                    id: "HeroFx.MaterialAtlas",
                     path: materialAtlasPath,
                     required: contract?.NeedsTextureAtlas == true,
-                    displayName: "HeroFX Material Atlas",
-                    logicalId: "atlas:" + materialAtlasPath.ToLowerInvariant()),
+                    debugLabel: "HeroFX Material Atlas",
+                    cacheKey: "atlas:" + materialAtlasPath.ToLowerInvariant()),
             MissingPolicy = missingPolicy,
             // Current legacy fallback is intentional until the baked shared/master textures
             // are rebuilt or explicitly replaced by per-effect per-emotion material packs.
