@@ -345,7 +345,12 @@ internal sealed class HeroFxLocalFieldContractV1
         HeroFxEventParams.Stamp(local, "HeroFxDisplacementMagnitude", DisplacementMagnitude);
         HeroFxEventParams.Stamp(local, "HeroFxRefractionScale", RefractionScale);
         HeroFxEventParams.Stamp(local, "HeroFxAffectedPixelsPctTarget", AffectedPixelsPctTarget);
-        HeroFxEventParams.Stamp(local, "BeatFxAnchorShockwaveVisiblePctTarget", AffectedPixelsPctTarget);
+        // An authored shockwave coverage target is the user's and stays; otherwise the field's
+        // target becomes the coverage the graph sizes its mask pass by.
+        if (double.IsNaN(HeroFxEventParams.Read(local, "BeatFxAnchorShockwaveVisiblePctTarget", double.NaN)))
+        {
+            HeroFxEventParams.Stamp(local, "BeatFxAnchorShockwaveVisiblePctTarget", AffectedPixelsPctTarget);
+        }
         HeroFxEventParams.Stamp(local, "HeroFxLocalOnly", LocalOnly ? 1.0 : 0.0);
         HeroFxEventParams.Stamp(local, "HeroFxGlobalWarpDisabled", GlobalWarpDisabled ? 1.0 : 0.0);
     }
