@@ -123,13 +123,13 @@ public partial class VideoStoryGmadPanel : UserControl
             return;
         }
 
-        // Availability is always evaluated as before the reveal, whatever point the session is at.
+        // The panel shows the preview plan, so availability is never evaluated as a render plan.
         var availability = _availability.Evaluate(
             story,
             session,
             session?.PreviewPlan,
             snapshot,
-            isAtOrAfterReveal: false);
+            isRenderPlan: false);
 
         ApplySnapshotState(snapshot, availability);
         ApplyOverrideUi(story);
