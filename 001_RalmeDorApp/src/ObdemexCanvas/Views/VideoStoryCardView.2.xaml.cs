@@ -563,7 +563,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
 
                 window.ShowDialog();
 
-                var appliedAuthority = HookAuthorityStateResolver.HasAppliedAuthorityPlan(story, allowLegacyV2: true);
+                var appliedAuthority = HookAuthorityStateResolver.HasAppliedAuthorityPlan(story, allowUpgrade: true);
                 var appliedPlan = GetAppliedHookPlan();
                 var hasRenderablePlan = appliedPlan is not null;
 
