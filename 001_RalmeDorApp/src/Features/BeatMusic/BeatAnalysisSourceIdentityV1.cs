@@ -16,8 +16,8 @@ internal static class BeatAnalysisSourceIdentityV1
     private const string SidecarSuffix = ".beat-source.json";
     private static readonly ConcurrentDictionary<string, AliasRecord> Aliases = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>One piece of the derived timeline and the parent window it plays.</summary>
-    internal sealed record SourceAliasSegment(string ParentPath, double ParentStartSeconds, double DurationSeconds, double ChildStartSeconds);
+    /// <summary>One piece of the derived timeline, the parent window it plays and its place in the order.</summary>
+    internal sealed record SourceAliasSegment(string ParentPath, double ParentStartSeconds, double DurationSeconds, double ChildStartSeconds, int Ordinal);
 
     private sealed record AliasRecord(List<SourceAliasSegment> Segments, double LogicalDurationSeconds);
 
@@ -43,7 +43,7 @@ internal static class BeatAnalysisSourceIdentityV1
                 continue;
             }
 
-            segments.Add(new SourceAliasSegment(window.SourcePath, Math.Max(0, window.SourceStartSeconds), Math.Round(length, 3), Math.Round(child, 3)));
+            segments.Add(new SourceAliasSegment(window.SourcePath, Math.Max(0, window.SourceStartSeconds), Math.Round(length, 3), Math.Round(child, 3), segments.Count));
             child += length;
         }
 

@@ -34,11 +34,11 @@ internal sealed record BeatMusicDanceMoment(
     public double PeakQuality { get; init; }
     public double PoseConfidence { get; init; }
     public double MotionReadability { get; init; }
-    public double CoolnessScore { get; init; }
+    public double CoolnessScore { get; set; }
     public double BodyIsolationScore { get; init; }
     public double HandProofScore { get; init; }
     public double BodyPartPriorityScore { get; init; }
-    public BeatMusicMovePhase MovePhase { get; init; }
+    public BeatMusicMovePhase MovePhase { get; set; }
 
     public bool IsPoseBacked => PeakSource is BeatMusicMovePeakSource.PoseCore or BeatMusicMovePeakSource.PoseLimb;
     /// <summary>
