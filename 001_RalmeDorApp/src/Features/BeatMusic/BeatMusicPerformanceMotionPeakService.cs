@@ -164,7 +164,7 @@ internal static class BeatMusicPerformanceMotionPeakService
     {
         try
         {
-            var profile = SharedMediaEvidenceResolver.Shared.AnalyzeMedia(videoPath, 0, tracking: null, useShotDetectionFallback: false).TargetEvidence;
+            var profile = SharedMediaEvidenceResolver.Shared.AnalyzeMedia(videoPath, 0, storyText: null, forceRefresh: false).TargetEvidence;
             // A null profile gives an empty list, which lets Detect move on to frame comparison.
             return profile?.Events
                 .Where(x => x.Kind == MediaTargetEvidenceKind.MotionPeak || x.Kind == MediaTargetEvidenceKind.PerformerDynamics || x.Kind == MediaTargetEvidenceKind.ChoreographyEnergy)
