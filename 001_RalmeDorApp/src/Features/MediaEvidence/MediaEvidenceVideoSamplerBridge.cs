@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook;
 using RalmeDor.Core.Obdemex.Vision;
 using RalmeDor.Core.Media.Evidence;

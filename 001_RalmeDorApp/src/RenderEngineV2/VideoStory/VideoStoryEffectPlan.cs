@@ -8,7 +8,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory;
 /// Time-ordered effect plan of one video-story render: segments carrying an effect id, its
 /// parameters and the layers stacked on it, plus the beat times the plan was built from.
 /// </summary>
-public sealed class VideoStoryEffectPlan
+public sealed partial class VideoStoryEffectPlan
 {
     public List<VideoStoryEffectSegment> Segments { get; set; } = new();
 
