@@ -16,15 +16,15 @@ internal sealed class LocalSemanticSceneProbe
     private static readonly (SceneSemanticPrompt Prompt, string[] Keywords)[] PromptBank =
     {
         (Prompt("glowing_artifact", "a glowing artifact in focus", SceneSemanticIntentKind.GlowingArtifactFocus), new[] { "glow", "artifact", "crystal", "relic", "orb", "amulet" }),
-        (Prompt("energy_source", "a bright energy source", SceneSemanticIntentKind.EnergySource), new[] { "energy", "power", "lightning", "electric", "reactor", "core" }),
+        (Prompt("energy_source", "a bright energy source", SceneSemanticIntentKind.EnergySource), new[] { "energy", "power", "lightning", "electric", "reactor" }),
         (Prompt("dark_threat", "a dark threatening scene", SceneSemanticIntentKind.DarkThreat), new[] { "dark", "shadow", "threat", "danger", "fear", "night" }),
         (Prompt("creature_threat", "a creature or monster", SceneSemanticIntentKind.CreatureThreat), new[] { "monster", "creature", "beast", "dragon", "predator", "shark" }),
         (Prompt("discovery_reveal", "a discovery being revealed", SceneSemanticIntentKind.DiscoveryReveal), new[] { "discover", "found", "reveal", "secret", "hidden", "mystery" }),
         (Prompt("ancient_technology", "ancient technology", SceneSemanticIntentKind.AncientTechnology), new[] { "ancient", "ruins", "temple", "pyramid", "machine", "civilization" }),
-        (Prompt("science_space", "space and science", SceneSemanticIntentKind.ScienceSpace), new[] { "space", "planet", "star", "galaxy", "nasa", "scientist" }),
+        (Prompt("science_space", "space and science", SceneSemanticIntentKind.ScienceSpace), new[] { "space", "planet", "stars", "galaxy", "nasa", "scientist" }),
         (Prompt("sacred_power", "a sacred place of power", SceneSemanticIntentKind.SacredPower), new[] { "sacred", "holy", "god", "divine", "ritual", "altar" }),
         (Prompt("action_battle", "an action or battle scene", SceneSemanticIntentKind.ActionBattle), new[] { "battle", "fight", "war", "attack", "explosion", "chase" }),
-        (Prompt("calm_atmosphere", "a calm quiet atmosphere", SceneSemanticIntentKind.CalmAtmosphere), new[] { "calm", "quiet", "peaceful", "gentle", "soft", "relax" }),
+        (Prompt("calm_atmosphere", "a calm quiet atmosphere", SceneSemanticIntentKind.CalmAtmosphere), new[] { "calm", "quiet", "peaceful", "gentle", "relax" }),
         (Prompt("subject_highlight", "one clear subject", SceneSemanticIntentKind.SubjectHighlight), new[] { "he", "she", "man", "woman", "person", "dog", "cat" }),
         (Prompt("safe_text", "clean space for text", SceneSemanticIntentKind.SafeText), Array.Empty<string>()),
         (Prompt("clean_promo", "a clean product shot", SceneSemanticIntentKind.CleanPromo), new[] { "product", "sale", "offer", "buy", "shop", "price" })
@@ -74,9 +74,10 @@ internal sealed class LocalSemanticSceneProbe
                 continue;
             }
 
-            // Each keyword counts once, matched as a word prefix ("glowing" matches "glow"); the
-            // first hit gives 0.34 and each further distinct keyword adds 0.14.
-            var hits = keywords.Count(keyword => words.Any(word => word.StartsWith(keyword, StringComparison.Ordinal)));
+            // Each keyword counts once. Keywords of four letters or more also match as a word prefix
+            // ("glowing" matches "glow"), shorter ones only as whole words; the first hit gives
+            // 0.34 and each further distinct keyword adds 0.14.
+            var hits = keywords.Count(keyword => words.Any(word => word == keyword || (keyword.Length >= 4 && word.StartsWith(keyword, StringComparison.Ordinal))));
             if (hits > 0)
             {
                 result.AddOrBoost(prompt, 0.34 + (hits - 1) * 0.14, "text");
