@@ -36,6 +36,8 @@ namespace RalmeDor.Core.Obdemex.SceneDirector
                     return CloneAudio(audio);
                 case SceneDirectorVideoEvent video:
                     return CloneVideo(video);
+                case SceneDirectorModifierAttachmentEvent modifier:
+                    return CloneModifier(modifier);
                 default:
                     throw new NotSupportedException($"Unsupported Scene Director event type '{source.GetType().FullName}'.");
             }
@@ -76,7 +78,9 @@ namespace RalmeDor.Core.Obdemex.SceneDirector
                 NumericParams = new Dictionary<string, double>(source.NumericParams),
                 StringParams = new Dictionary<string, string>(source.StringParams),
                 PreviewMode = source.PreviewMode,
-                UsesSimplifiedLivePreview = source.UsesSimplifiedLivePreview
+                UsesSimplifiedLivePreview = source.UsesSimplifiedLivePreview,
+                AdjustmentStack = source.AdjustmentStack.Clone(),
+                ParentEventId = source.ParentEventId
             };
 
         /// <summary>
@@ -176,6 +180,41 @@ namespace RalmeDor.Core.Obdemex.SceneDirector
                 SourceDurationSeconds = source.SourceDurationSeconds,
                 TrackIndex = source.TrackIndex,
                 IsPrimaryRawVideoSource = source.IsPrimaryRawVideoSource
+            };
+
+        /// <summary>
+        /// Same base-field rules as CloneLocal. FilterLayer goes through its own Clone and stays
+        /// null when null.
+        /// </summary>
+        private static SceneDirectorModifierAttachmentEvent CloneModifier(SceneDirectorModifierAttachmentEvent source)
+            => new()
+            {
+                EventId = source.EventId,
+                Kind = source.Kind,
+                Source = source.Source,
+                LockState = source.LockState,
+                OwnershipState = source.OwnershipState,
+                IsEnabled = source.IsEnabled,
+                StartTimeSeconds = source.StartTimeSeconds,
+                EndTimeSeconds = source.EndTimeSeconds,
+                StackOrder = source.StackOrder,
+                Label = source.Label,
+                Notes = source.Notes,
+                MediaUnitId = source.MediaUnitId,
+                GroupId = source.GroupId,
+                ProjectionNumericMetadata = new Dictionary<string, double>(source.ProjectionNumericMetadata, StringComparer.OrdinalIgnoreCase),
+                ProjectionStringMetadata = new Dictionary<string, string>(source.ProjectionStringMetadata, StringComparer.OrdinalIgnoreCase),
+                CreatedAtUtc = source.CreatedAtUtc,
+                UpdatedAtUtc = source.UpdatedAtUtc,
+                ParentEventId = source.ParentEventId,
+                HostVideoEventId = source.HostVideoEventId,
+                ToyId = source.ToyId,
+                FilterLayer = source.FilterLayer?.Clone(),
+                UsageRole = source.UsageRole,
+                StickToVideo = source.StickToVideo,
+                SeedSource = source.SeedSource,
+                OrderPolicy = source.OrderPolicy,
+                ManualOrderLocked = source.ManualOrderLocked
             };
 
         /// <summary>

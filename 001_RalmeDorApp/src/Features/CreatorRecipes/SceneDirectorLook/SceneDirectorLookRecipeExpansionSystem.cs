@@ -9,7 +9,8 @@ internal enum SceneDirectorRecipeEffectRole
     Reveal,
     Attention,
     Dust,
-    LocalLight
+    LocalLight,
+    Texture
 }
 
 internal enum SceneDirectorRecipeEffectFamily
@@ -17,7 +18,10 @@ internal enum SceneDirectorRecipeEffectFamily
     Energy,
     Depth,
     Focus,
-    Atmosphere
+    Atmosphere,
+    Impact,
+    Motion,
+    Overlay
 }
 
 /// <summary>
@@ -28,7 +32,8 @@ public enum SceneDirectorRecipeLookStrength
 {
     Subtle = 0,
     Balanced = 1,
-    Bold = 2
+    Bold = 2,
+    Standard = 3
 }
 
 /// <summary>

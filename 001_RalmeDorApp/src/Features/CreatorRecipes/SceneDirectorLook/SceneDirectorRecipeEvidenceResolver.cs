@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.App.Features.MediaEvidence;
 using RalmeDor.App.Features.MediaEvidence.Adapters;
 using RalmeDor.App.Features.SceneDirector;
@@ -35,10 +36,10 @@ internal sealed class SceneDirectorRecipeEvidenceResolver
         else
         {
             // Video files analyse only the node's time span; any other extension is treated as a
-            // still image. Face mesh is off in both cases.
+            // still image.
             var media = IsVideo(path)
-                ? _shared.AnalyzeVideoSegment(path, nodeIndex, node.StartSeconds, node.EndSeconds, includeMediaPipeFaceMesh: false)
-                : _shared.AnalyzeMedia(path, nodeIndex, includeMediaPipeFaceMesh: false);
+                ? _shared.AnalyzeVideoSegment(path, nodeIndex, node.StartSeconds, node.EndSeconds)
+                : _shared.AnalyzeMedia(path, nodeIndex);
             visual = _adapter.ToVisualEvidence(media, nodeIndex);
         }
         // A negative node index is clamped to 0. The adapter's NodeKey is kept if it set one, and

@@ -1,4 +1,3 @@
-using RalmeDor.App.Features.SceneDirector.Managers.SceneDirectorBackground;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.SceneUnderstanding;
 using System.Text.Json;

@@ -1,5 +1,4 @@
 using RalmeDor.App.Features.SceneDirector;
-using RalmeDor.App.Features.SceneDirector.Rendering;
 using RalmeDor.Core.Obdemex.Vision;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using Serilog;
@@ -782,7 +781,7 @@ public sealed partial class SceneDirectorRecipeLookComposer
                         region,
                         support,
                         semanticDecision.Key),
-                    Reason = BuildDynamicReason(capability, region, budget, options.Strength, isHeroNode) +
+                    Reason = BuildDynamicReason(capability, region, visualEvidence, options.Strength, isHeroNode) +
                              BuildSupportReasonSuffix(support) +
                              BuildSemanticReasonSuffix(semanticDecision.Key, semanticDecision.Bundle, semanticDecision.Score) +
                              " " + storyDecision.Reason

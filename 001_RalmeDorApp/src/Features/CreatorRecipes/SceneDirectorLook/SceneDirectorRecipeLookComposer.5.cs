@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using RalmeDor.App.Features.SceneDirector;
-using RalmeDor.App.Features.SceneDirector.Visual;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.Vision;
 using Serilog;

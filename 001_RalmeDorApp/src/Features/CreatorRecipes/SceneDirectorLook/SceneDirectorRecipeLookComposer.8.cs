@@ -69,7 +69,7 @@ public sealed partial class SceneDirectorRecipeLookComposer
                || (!string.IsNullOrWhiteSpace(capability.ToyId) && effectId.IndexOf(capability.ToyId, StringComparison.OrdinalIgnoreCase) >= 0);
     }
 
-    private static (bool PrimaryMatched, bool SupportMatched, string IntentKey, string BundleKey, double SemanticScore)
+    private static (bool IsPrimary, bool IsSupport, string Key, string Bundle, double Score)
         ResolveSemanticFlags(SceneDirectorRecipeEffectCapability capability, RalmeDor.Core.Obdemex.SceneUnderstanding.SceneSemanticProbeResult semantic)
     {
         // Each of the top five scores is ranked by fit × score × weight. Weight is floored at 0.05

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RalmeDor.App.Features.CreatorRecipes.Models;
-using RalmeDor.App.Features.CreatorRecipes.Looks.SceneDirector;
-using RalmeDor.App.Features.CreatorRecipes.Services;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 

@@ -236,7 +236,7 @@ public sealed partial class SceneDirectorRecipeLookComposer
             // clashes with a manual edit, and every skip counts toward SkippedConflicts.
             foreach (var moment in plannedEffectsAfterClean)
             {
-                if (HasManualConflict(timeline, moment.StartSeconds, moment.EndSeconds, includeZones: false, fillEmptyOnly: options.FillEmptySpotsOnly))
+                if (HasManualConflict(timeline, moment.StartSeconds, moment.EndSeconds, includeTransitions: false, fillEmptyOnly: options.FillEmptySpotsOnly))
                 {
                     result.SkippedConflicts++;
                     continue;

@@ -15,6 +15,7 @@ namespace RalmeDor.Core.Obdemex.Models.SceneDirector;
 [JsonDerivedType(typeof(SceneDirectorBehaviorEvent), typeDiscriminator: "behavior")]
 [JsonDerivedType(typeof(SceneDirectorAudioEvent), typeDiscriminator: "audio")]
 [JsonDerivedType(typeof(SceneDirectorVideoEvent), typeDiscriminator: "video")]
+[JsonDerivedType(typeof(SceneDirectorModifierAttachmentEvent), typeDiscriminator: "modifier-attachment")]
 public abstract class SceneDirectorEventBase
 {
     /// <summary>

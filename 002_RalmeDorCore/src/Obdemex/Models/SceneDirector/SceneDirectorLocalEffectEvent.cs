@@ -1,5 +1,6 @@
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
+using System;
 using System.Collections.Generic;
 
 namespace RalmeDor.Core.Obdemex.Models.SceneDirector;
@@ -24,6 +25,13 @@ public sealed class SceneDirectorLocalEffectEvent : SceneDirectorEventBase
     public bool UsesSimplifiedLivePreview { get; set; } = true;
     
     public SceneDirectorTargetBinding? TargetBinding { get; set; }
+
+    public SceneDirectorAdjustmentStack AdjustmentStack { get; set; } = new();
+
+    /// <summary>
+    /// The video segment a beat effect is attached to, when it has one.
+    /// </summary>
+    public Guid? ParentEventId { get; set; }
 
     public SceneDirectorLocalEffectEvent()
     {

@@ -60,7 +60,7 @@ public enum SceneDirectorOwnershipState
 }
 
 /// <summary>
-/// None is 0 and means no lock. Locked, SystemProtected and UserLocked are separate values, not
+/// None is 0 and means no lock; Unlocked is the same value. Locked, SystemProtected and UserLocked are separate values, not
 /// flags, so they cannot be combined.
 /// </summary>
 public enum SceneDirectorEventLockState
@@ -70,12 +70,12 @@ public enum SceneDirectorEventLockState
     SystemProtected,
     UserLocked,
     AutoEditable,
-    Unlocked,
     Suggested,
     Editable,
     Finalized,
     Protected,
-    DesignLocked
+    DesignLocked,
+    Unlocked = None
 }
 
 /// <summary>
@@ -162,7 +162,8 @@ public enum SceneDirectorEventKind
     Video,
     ScriptBeat,
     VideoSource,
-    AudioDispatch
+    AudioDispatch,
+    ModifierAttachment
 }
 
 /// <summary>
