@@ -61,4 +61,23 @@ public static class SceneDirectorUserAuthorityGate
         Log.Debug("[SCENE_DIRECTOR_TARGET_AUTHORITY] CardId={CardId} EventId={EventId} Reason={Reason}",
             cardId ?? "<none>", sceneEvent.EventId, reason);
     }
+
+    /// <summary>
+    /// Carries the event's user authority into the render params, so the effect side keeps a user
+    /// edit (and its target) away from recipes and caches.
+    /// </summary>
+    public static void StampRenderProofParams(
+        SceneDirectorEventBase? sceneEvent,
+        SceneDirectorTargetBinding? target,
+        Dictionary<string, double>? values)
+    {
+        if (sceneEvent == null || values == null)
+        {
+            return;
+        }
+
+        bool userFinal = IsUserAuthorityEvent(sceneEvent);
+        values[SceneDirectorUserAuthorityCore.UserFinalNumericKey] = userFinal ? 1d : 0d;
+        values["sceneDirectorUserTargetAuthority"] = userFinal && target != null ? 1d : 0d;
+    }
 }
