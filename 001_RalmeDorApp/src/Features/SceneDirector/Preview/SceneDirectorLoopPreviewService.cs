@@ -17,7 +17,7 @@ public sealed class SceneDirectorLoopPreviewService
     /// <summary>
     /// A non-null event takes precedence, and target is then ignored. Only a null session throws.
     /// </summary>
-    public (double StartSeconds, double EndSeconds) ResolveLoopRange(
+    public (double PreviewStartTimeSeconds, double PreviewEndTimeSeconds) ResolveLoopRange(
         SceneDirectorSessionState session,
         SceneDirectorEventBase? sceneEvent,
         SceneDirectorTargetBinding? target)

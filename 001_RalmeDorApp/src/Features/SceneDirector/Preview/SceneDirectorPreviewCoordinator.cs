@@ -730,7 +730,7 @@ namespace RalmeDor.App.Features.SceneDirector.Preview
 
             _auditionService.Stop(session.Audition);
             session.Preview.ClearVisiblePreview(NormalizeReason(reason));
-            _sessionController.TouchSession(countsAsPendingEdit: false);
+            _sessionController.TouchSession(isDirty: false);
             NotifyPreviewStateChanged(reason);
         }
 
@@ -999,7 +999,7 @@ namespace RalmeDor.App.Features.SceneDirector.Preview
             // The ROI-normalized target drives the hints and range, while TargetId and the stored
             // binding come from the target passed in.
             var normalizedTarget = roiPreviewService.Normalize(target) ?? target;
-            var range = loopPreviewService.ResolveLoopRange(session, eventModel: null, targetBinding: normalizedTarget);
+            var range = loopPreviewService.ResolveLoopRange(session, sceneEvent: null, target: normalizedTarget);
 
             var preview = new SceneDirectorPreviewState
             {
@@ -1766,9 +1766,9 @@ namespace RalmeDor.App.Features.SceneDirector.Preview
             preview!.RenderedPreviewHeight = renderedPreview!.Height;
             preview!.RenderedPreviewFrameRate = renderedPreview!.FrameRate;
             // The quality label is inferred from the frames, not from the active profile. For
-            // example, 720 px wide or 24 fps labels Audit, while 480 px at 15 fps labels Fast.
+            // example, 720 px wide or 24 fps labels Quality, while 480 px at 15 fps labels Fast.
             var appliedProfileKind = renderedPreview.Width >= 700 || renderedPreview.FrameRate >= 20d
-                ? SceneDirectorPreviewQualityProfileKind.Audit
+                ? SceneDirectorPreviewQualityProfileKind.Quality
                 : SceneDirectorPreviewQualityProfileKind.Fast;
             var appliedProfile = SceneDirectorPreviewQualityProfile.Resolve(appliedProfileKind);
             preview!.RenderedPreviewRenderStatus = fromCache
@@ -1778,7 +1778,7 @@ namespace RalmeDor.App.Features.SceneDirector.Preview
             preview!.PreviewSupportHint = preview!.RenderedPreviewRenderStatus;
             SceneDirectorEffectParityAudit.StampPreview(
                 preview,
-                previewKind: "LocalEffect",
+                kind: "LocalEffect",
                 effectId: renderedPreview.EffectId,
                 renderKey: renderedPreview.RenderKey,
                 frameCount: renderedPreview.FrameCount,
@@ -2675,7 +2675,7 @@ namespace RalmeDor.App.Features.SceneDirector.Preview
             preview!.PreviewSupportHint = preview!.TransitionPreviewRenderStatus;
             SceneDirectorEffectParityAudit.StampPreview(
                 preview,
-                previewKind: "Transition",
+                kind: "Transition",
                 effectId: renderedPreview.EffectId,
                 renderKey: renderedPreview.RenderKey,
                 frameCount: renderedPreview.FrameCount,
