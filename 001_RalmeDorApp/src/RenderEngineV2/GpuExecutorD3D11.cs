@@ -26,10 +26,10 @@ public class GpuExecutorD3D11 : IGpuExecutor
         rgba[3] = 255;
 
         return Task.FromResult(new RawFrame(
-            Data: rgba,
-            Width: 1,
-            Height: 1,
-            PixelFormat: "rgba",
-            Timestamp: TimeSpan.Zero));
+            data: rgba,
+            width: 1,
+            height: 1,
+            pixelFormat: "rgba",
+            timestamp: TimeSpan.Zero));
     }
 }

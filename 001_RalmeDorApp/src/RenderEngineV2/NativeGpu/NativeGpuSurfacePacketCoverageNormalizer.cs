@@ -259,7 +259,7 @@ internal static class NativeGpuSurfacePacketCoverageNormalizer
             var surface = source.PreferredEncoderSurfaceFrame.CreateReference(stage + ".PreferredEncoderSurface.Frame" + frameIndex);
             var packet = cpuBoundary == null
                 ? GpuFramePacket.FromNativeSurface(surface, ownsGpuFrame: true, sourceStage: stage + ".Frame" + frameIndex)
-                : GpuFramePacket.FromNativeSurfaceWithCpuBoundary(cpuBoundary, surface, ownsGpuFrame: true, sourceStage: stage + ".Frame" + frameIndex + ".WithCpuBoundary", note: "Tail-held GPU surface preserved the existing CPU boundary for fallback assemblers.", keepCpuFrame: true);
+                : GpuFramePacket.FromNativeSurfaceWithCpuBoundary(cpuBoundary, surface, ownsGpuFrame: true, sourceStage: stage + ".Frame" + frameIndex + ".WithCpuBoundary", cpuMaterializationReason: "Tail-held GPU surface preserved the existing CPU boundary for fallback assemblers.");
             // The clone gets a second, separate reference for the preferred encoder surface, so it
             // carries one reference as its packet surface and another as its preferred encoder
             // surface.
@@ -272,7 +272,7 @@ internal static class NativeGpuSurfacePacketCoverageNormalizer
             var surface = source.NativeSurfaceFrame.CreateReference(stage + ".NativeSurface.Frame" + frameIndex);
             return cpuBoundary == null
                 ? GpuFramePacket.FromNativeSurface(surface, ownsGpuFrame: true, sourceStage: stage + ".Frame" + frameIndex)
-                : GpuFramePacket.FromNativeSurfaceWithCpuBoundary(cpuBoundary, surface, ownsGpuFrame: true, sourceStage: stage + ".Frame" + frameIndex + ".NativeWithCpuBoundary", note: "Tail-held native surface preserved the existing CPU boundary for fallback assemblers.", keepCpuFrame: true);
+                : GpuFramePacket.FromNativeSurfaceWithCpuBoundary(cpuBoundary, surface, ownsGpuFrame: true, sourceStage: stage + ".Frame" + frameIndex + ".NativeWithCpuBoundary", cpuMaterializationReason: "Tail-held native surface preserved the existing CPU boundary for fallback assemblers.");
         }
 
         if (source.GpuFrame?.IsGpuResident == true)
@@ -280,7 +280,7 @@ internal static class NativeGpuSurfacePacketCoverageNormalizer
             // The plain GPU frame is shared with ownsGpuFrame false, so the clone does not own it.
             return cpuBoundary == null
                 ? GpuFramePacket.FromGpu(source.GpuFrame, ownsGpuFrame: false, sourceStage: stage + ".Frame" + frameIndex)
-                : GpuFramePacket.FromBoth(cpuBoundary, source.GpuFrame, ownsGpuFrame: false, sourceStage: stage + ".Frame" + frameIndex + ".GpuWithCpuBoundary", note: "Tail-held GPU frame preserved the existing CPU boundary for fallback assemblers.", keepCpuFrame: true);
+                : GpuFramePacket.FromBoth(cpuBoundary, source.GpuFrame, ownsGpuFrame: false, sourceStage: stage + ".Frame" + frameIndex + ".GpuWithCpuBoundary", cpuMaterializationReason: "Tail-held GPU frame preserved the existing CPU boundary for fallback assemblers.");
         }
 
         // Reached when last no longer has any GPU-resident resource, which stops the render.

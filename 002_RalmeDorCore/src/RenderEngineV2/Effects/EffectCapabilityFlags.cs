@@ -30,5 +30,16 @@ public enum EffectCapabilityFlags
     VisualOnly = 1 << 15,
     Volumetric = 1 << 16,
     Atmosphere = 1 << 17,
-    Protection = 1 << 18
+    Protection = 1 << 18,
+    SupportsTransitionPair = 1 << 19,
+    SupportsBadgeText = 1 << 20,
+    SupportsDecorativeOverlay = 1 << 21,
+    SupportsDynamicParams = 1 << 22,
+    SupportsImageOnlyFallback = 1 << 23,
+    SupportsGpuRendering = 1 << 24,
+    SupportsMediaSafeSingleSource = 1 << 25,
+    SupportsAmbientMotion = 1 << 26,
+    SupportsSecondaryAmbientMotion = 1 << 27,
+    SupportsPremiumHeroMotion = 1 << 28,
+    SupportsBeatMotion = 1 << 29
 }

@@ -250,7 +250,7 @@ internal static class MediaFoundationReflectionUtils
 
         // The wrapper takes ownership of the caller's reference, so the caller must not release
         // the pointer separately.
-        return new MediaFoundationComObject(nativePointer, shortName, ownsReference: true);
+        return new MediaFoundationComObject(nativePointer, shortName, ownsPointer: true);
     }
 
     public static bool TryDispose(object? value)
