@@ -15,5 +15,8 @@ internal static class TestAppData
     {
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+        // SettingsService fixes its folder once, when the type is first used: fix it here, before
+        // a test that points the data folder elsewhere for a while can be the first user.
+        RuntimeHelpers.RunClassConstructor(typeof(RalmeDor.Core.Services.SettingsService).TypeHandle);
     }
 }

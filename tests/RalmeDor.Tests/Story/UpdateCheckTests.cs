@@ -42,6 +42,8 @@ public class UpdateCheckTests
         {
             settings.UpdateManifestUrl = previousUrl;
             settings.CheckForUpdatesOnStartup = previousStartup;
+            // The check saves without waiting; this save queues behind it, so no write lands later.
+            await settings.SaveAsync();
         }
     }
 
