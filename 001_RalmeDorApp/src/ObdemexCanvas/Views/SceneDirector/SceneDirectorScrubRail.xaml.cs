@@ -13,6 +13,7 @@ using System.Windows.Threading;
 using Serilog;
 using MediaBrush = System.Windows.Media.Brush;
 using MediaBrushes = System.Windows.Media.Brushes;
+using DataFormats = System.Windows.DataFormats;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
 using RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook;
 using RalmeDor.App.Features.SceneDirector;
@@ -852,7 +853,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
 
             SelectEventOnTimeline(eventId, sceneEvent);
             if (sceneEvent != null)
-                _sessionController?.SetPlayheadSeconds(sceneEvent.StartTimeSeconds, persist: true);
+                _sessionController?.SetPlayheadSeconds(sceneEvent.StartTimeSeconds);
             FinishTimelineMenuAction("Event selected.");
         }
 
@@ -1032,7 +1033,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 return;
 
             _selectionService.SelectEvent(_sessionController.SessionState.Selection, eventId);
-            _ = _sessionController.TouchSession(persist: false);
+            _sessionController.TouchSession(isDirty: false);
         }
 
         /// <summary>
@@ -1184,8 +1185,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 }
             }
 
-            _sessionController.TouchSession(persist: false);
-            _sessionController.SetPlayheadSeconds(sceneEvent.StartTimeSeconds, persist: false);
+            _sessionController.TouchSession(isDirty: false);
+            _sessionController.SetPlayheadSeconds(sceneEvent.StartTimeSeconds);
 
             var localX = e.GetPosition(element).X;
             var elementWidth = Math.Max(1.0, element.ActualWidth);
@@ -1637,9 +1638,9 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                     sceneEvent))
             {
                 _selectionService.SelectEvent(_sessionController.SessionState.Selection, eventId);
-                _ = _sessionController.TouchSession(persist: false);
+                _sessionController.TouchSession(isDirty: false);
                 if (sceneEvent != null)
-                    _sessionController.SetPlayheadSeconds(sceneEvent.StartTimeSeconds, persist: true);
+                    _sessionController.SetPlayheadSeconds(sceneEvent.StartTimeSeconds);
                 RefreshScrub();
                 NotifyScrubStateChanged(allowThrottle: true);
             }
@@ -1655,7 +1656,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
             CancelTimelineHoverPreview("Timeline span context menu opened.");
             var sceneEvent = _sessionController.FindVisibleEvent(eventId);
             if (sceneEvent != null)
-                _sessionController.SetPlayheadSeconds(sceneEvent.StartTimeSeconds, persist: false);
+                _sessionController.SetPlayheadSeconds(sceneEvent.StartTimeSeconds);
             SelectEventOnTimeline(eventId, sceneEvent);
             RefreshScrub();
             NotifyScrubStateChanged(allowThrottle: false);
@@ -1954,7 +1955,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
             if (_sessionController == null)
                 return;
 
-            _sessionController.SetPlayheadSeconds(0.0, persist: true);
+            _sessionController.SetPlayheadSeconds(0.0);
             _lastScrubMoveSeconds = double.NaN;
             RefreshScrub();
             NotifyScrubStateChanged(allowThrottle: false);
@@ -2029,7 +2030,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 return;
 
             _lastScrubMoveSeconds = seconds;
-            _sessionController.SetPlayheadSeconds(seconds, persist: refreshWholeRail);
+            _sessionController.SetPlayheadSeconds(seconds);
 
             if (refreshWholeRail)
             {
