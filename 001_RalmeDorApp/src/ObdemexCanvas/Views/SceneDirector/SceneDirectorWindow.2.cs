@@ -3,6 +3,7 @@ using Serilog;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
+using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Components;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using System;
 using System.Collections.Generic;

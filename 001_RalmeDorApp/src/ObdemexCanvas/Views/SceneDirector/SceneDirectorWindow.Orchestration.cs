@@ -7,6 +7,8 @@ using System.Windows.Input;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.App.Features.SceneDirector.DirectorPolish;
 using RalmeDor.App.Features.SceneDirector.Preview;
+using RalmeDor.App.Features.SceneDirector.Sequencing;
+using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.LookAudition;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using MessageBox = System.Windows.MessageBox;
 

@@ -1,5 +1,6 @@
 using System;
 using RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook;
+using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.LookAudition;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using Serilog;

@@ -20,6 +20,7 @@ using Serilog;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.App.Features.SceneDirector.LookAudition;
 using RalmeDor.App.Features.SceneDirector.Preview;
+using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.LookAudition;
 using RalmeDor.Core.Config;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
