@@ -197,8 +197,7 @@ internal static class NativeGpuSurfacePacketCoverageNormalizer
                 surface,
                 ownsGpuFrame: true,
                 sourceStage: "NativeSurfaceNormalizer.CpuRgbaUpload",
-                note: "CPU-only frame was uploaded once to keep the Native GPU surface stream continuous.",
-                keepCpuFrame: true);
+                cpuMaterializationReason: "CPU-only frame was uploaded once to keep the Native GPU surface stream continuous.");
 
             // Prepare a pure NV12 encoder surface for these pure-GPU packets.
             var texture = VorticeD3D11Factory.TryWrapTexture2D(surface.NativeResource);

@@ -1,6 +1,7 @@
 using RalmeDor.Core.RenderEngineV2.Gpu;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using System.IO;
 using Serilog;
 
 namespace RalmeDor.App.RenderEngineV2.NativeGpu.MediaFoundation;

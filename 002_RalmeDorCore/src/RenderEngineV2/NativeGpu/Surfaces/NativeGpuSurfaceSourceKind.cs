@@ -12,5 +12,6 @@ public enum NativeGpuSurfaceSourceKind
     EffectGraph = 3,
     PreviewCache = 4,
     EncoderInput = 5,
-    FallbackReadback = 6
+    FallbackReadback = 6,
+    EncoderReference = 7
 }
