@@ -65,9 +65,8 @@ internal static class BeatGpuZoneMotionAnalyzerV3
                 srvCurr,
                 sampler,
                 constantBuffer: null,
-                targetWidth: ZoneCount,
-                targetHeight: 1,
-                clearFirst: true);
+                width: ZoneCount,
+                height: 1);
 
             byte[] pixels = GpuTextureUtils.ReadBackRgbaFromRgbaTexture(executor.Device, executor.Context, cache, zones, ZoneCount, 1);
             sample = BuildSample(timeSeconds, pixels);
