@@ -571,7 +571,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                     null);
             }
 
-            return (narrated.AudioPath, narrated.NarrationDurationSeconds, narrated.TimingMap);
+            return (narrated.AudioPath, narrated.DurationSeconds, narrated.TimingMap);
         }
 
         /// <summary>
