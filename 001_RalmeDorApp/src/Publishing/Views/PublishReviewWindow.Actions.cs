@@ -456,6 +456,31 @@ public partial class PublishReviewWindow : Window
 
     private void OnOpenYouTubeTesterDiscordClick(object sender, RoutedEventArgs e) => OpenUrl(YouTubeTesterDiscordInviteUrl);
 
+    // --- Captions ---
+
+    private async void OnReburnCaptionsClick(object sender, RoutedEventArgs e)
+    {
+        var draft = TryGetDraft();
+        if (draft is null) return;
+        BtnReburnCaptions.IsEnabled = false;
+        TxtCaptionStatus.Text = "Re-burning captions...";
+        try
+        {
+            var ok = await new RalmeDor.App.Features.Captions.CaptionReburnService()
+                .ReburnAsync(draft.OutputVideoPath, draft.CaptionsPath ?? string.Empty, null!);
+            TxtCaptionStatus.Text = ok ? "Captions re-burned into the video." : "Captions could not be re-burned.";
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "[PUBLISH_REVIEW_REBURN_FAIL] Video={Video}", draft.OutputVideoPath);
+            TxtCaptionStatus.Text = "Captions could not be re-burned: " + ex.Message;
+        }
+        finally
+        {
+            BtnReburnCaptions.IsEnabled = true;
+        }
+    }
+
     // --- Copy-ready text ---
 
     private void CopyDraftText(Func<PublishDraft, string> build, string what)
