@@ -1,0 +1,67 @@
+using RalmeDor.App.Features.SceneDirector;
+using RalmeDor.Core.Obdemex.Models.SceneDirector;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
+using Xunit;
+
+namespace RalmeDor.Tests.SceneDirectorApp;
+
+public class SceneDirectorEventOperationsTests
+{
+    private static (SceneDirectorSessionController Session, SceneDirectorCommandCoordinator Commands, SceneDirectorEventOperationsService Operations) Open()
+    {
+        var session = new SceneDirectorSessionController();
+        session.Open(new VideoStoryCardData(), "card-1", "unit-1", 10.0);
+        var selection = new SceneDirectorSelectionService();
+        var commands = new SceneDirectorCommandCoordinator();
+        commands.Attach(Guid.NewGuid(), session, selection);
+        var toys = new SceneToyCatalog();
+        var behaviors = new StoryBehaviorCatalog();
+        var causeChain = new SceneDirectorCauseChainService(toys);
+        var echoes = new SceneDirectorEchoPlanner();
+        var operations = new SceneDirectorEventOperationsService(
+            session, selection, commands, toys, behaviors,
+            new StoryBehaviorExpander(behaviors, toys, causeChain, echoes),
+            causeChain, echoes, new SceneDirectorMutationService(), new SceneDirectorClipboardService());
+        return (session, commands, operations);
+    }
+
+    [Fact]
+    public void BeatEffectIsPlacedMovedRestyledDeletedAndUndone()
+    {
+        var (session, commands, operations) = Open();
+        session.SessionState.PlayheadSeconds = 2.0;
+
+        Assert.True(operations.ApplyBeatEffectToScene("BeatPunch"));
+        var beat = Assert.Single(session.ActiveTimeline!.Events.OfType<SceneDirectorLocalEffectEvent>());
+        Assert.Equal(2.0, beat.StartTimeSeconds, 3);
+        Assert.Equal(beat.EventId, session.SessionState.Selection.SelectedEventId);
+
+        Assert.True(operations.SetSelectedEventTimeRangeSeconds(4.0, 4.5));
+        Assert.True(operations.SetSelectedLocalEffectStyle("ember"));
+        var edited = (SceneDirectorLocalEffectEvent)session.ActiveTimeline.FindEvent(beat.EventId)!;
+        Assert.Equal(4.0, edited.StartTimeSeconds, 3);
+        Assert.Equal("ember", edited.StringParams["StylePresetId"]);
+
+        Assert.True(commands.DeleteSelection());
+        Assert.Null(session.ActiveTimeline.FindEvent(beat.EventId));
+        Assert.True(commands.Undo());
+        Assert.Equal("ember", ((SceneDirectorLocalEffectEvent)session.ActiveTimeline.FindEvent(beat.EventId)!).StringParams["StylePresetId"]);
+        Assert.True(commands.Undo());
+        Assert.False(((SceneDirectorLocalEffectEvent)session.ActiveTimeline.FindEvent(beat.EventId)!).StringParams.ContainsKey("StylePresetId"));
+    }
+
+    [Fact]
+    public void AnUnknownToyAndARangePastTheEndAreHandledWithoutLeavingTheTimeline()
+    {
+        var (session, _, operations) = Open();
+
+        Assert.False(operations.ApplyBeatEffectToScene("NoSuchToy"));
+        Assert.Empty(session.ActiveTimeline!.Events);
+
+        Assert.True(operations.ApplyBeatEffectToScene("BeatFlash"));
+        Assert.True(operations.SetSelectedEventTimeRangeSeconds(9.9, 14.0));
+        var beat = Assert.Single(session.ActiveTimeline.Events);
+        Assert.True(beat.EndTimeSeconds <= 10.0 + 1e-9);
+        Assert.True(beat.StartTimeSeconds < beat.EndTimeSeconds);
+    }
+}
