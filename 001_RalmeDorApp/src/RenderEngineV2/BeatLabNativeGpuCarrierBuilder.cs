@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.IO;
 using RalmeDor.Core;
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
+using RalmeDor.App.Features.BeatMusic;
 using RalmeDor.App.Features.BeatMusic.GpuAnalysis;
 using RalmeDor.App.RenderEngineV2.NativeGpu;
 using RalmeDor.App.RenderEngineV2.NativeGpu.MediaFoundation;
@@ -98,7 +100,7 @@ internal static class BeatLabNativeGpuCarrierBuilder
 
     private static async IAsyncEnumerable<RalmeDor.Core.RenderEngineV2.Gpu.GpuFramePacket> ReadPacketsAsync(IReadOnlyList<BeatNativeGpuCarrierSegmentPlan> plans, int width, int height, int fps, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct)
     {
-        using var decoder = new D3D11NativeGpuVideoSurfaceDecoder();
+        var decoder = new D3D11NativeGpuVideoSurfaceDecoder();
         using var converter = new RalmeDor.App.Effects.Gpu.D3D11.D3D11GpuRgbaToNv12EncoderSurfaceConverter(RalmeDor.App.Effects.Gpu.D3D11.GpuD3D11SharedContext.Instance.Executor);
         long globalFrame = 0;
         var duration = TimeSpan.FromSeconds(1.0 / Math.Max(1, fps));

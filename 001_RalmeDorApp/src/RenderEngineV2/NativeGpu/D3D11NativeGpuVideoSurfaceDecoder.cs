@@ -1,3 +1,4 @@
+using System.IO;
 using RalmeDor.App.Effects.Gpu.D3D11;
 using RalmeDor.App.RenderEngineV2.NativeGpu.MediaFoundation;
 using RalmeDor.Core.RenderEngineV2.NativeGpu.VideoInput;

@@ -51,6 +51,25 @@ internal static class NativeHlslCompiler
         return CompleteCompile(hr, codeBlob, errorBlob, sourcePath);
     }
 
+    public static byte[] CompileSourceToBytes(string source, string sourceName, string entryPoint, string profile)
+    {
+        if (string.IsNullOrWhiteSpace(source)) throw new ArgumentNullException(nameof(source));
+        if (string.IsNullOrWhiteSpace(entryPoint)) throw new ArgumentNullException(nameof(entryPoint));
+        if (string.IsNullOrWhiteSpace(profile)) throw new ArgumentNullException(nameof(profile));
+
+        var bytes = Encoding.UTF8.GetBytes(source);
+        var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+        try
+        {
+            var hr = D3DCompile(handle.AddrOfPinnedObject(), (nuint)bytes.Length, sourceName ?? string.Empty, IntPtr.Zero, IntPtr.Zero, entryPoint, profile, DefaultCompileFlags, 0, out var codeBlob, out var errorBlob);
+            return CompleteCompile(hr, codeBlob, errorBlob, sourceName ?? "inline");
+        }
+        finally
+        {
+            handle.Free();
+        }
+    }
+
     private static byte[] CompleteCompile(int hr, IntPtr codeBlob, IntPtr errorBlob, string sourceName)
     {
         // The error blob is always read and released first, even on success, where it may hold
