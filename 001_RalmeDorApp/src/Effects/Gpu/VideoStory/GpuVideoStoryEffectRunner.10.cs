@@ -56,8 +56,8 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                 width,
                 height,
                 probeSource,
-                sourceMask: null,
-                forceRecompute: forceRecompute);
+                textureSet: null,
+                finalQuality: forceRecompute);
         }
 
         private static bool IsMotionShaderDataCandidate(string effectId)
@@ -144,8 +144,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                 width,
                 height,
                 values,
-                maxSideOverride: 4096,
-                isPreview: false);
+                maxSamples: 4096);
 
             // On failure, fallback flags are written and no defaults are seeded, so eligible
             // effects keep whatever params they already had.
@@ -416,8 +415,8 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
 
         private static bool IsMotionStackOwner(string ownerEffectId, string slideEffectId)
         {
-            bool motionOwner = IsCineMotionCarrier(ownerEffectId)
-                            || IsCineMotionCarrier(slideEffectId)
+            bool motionOwner = IsClassicMotionCarrier(ownerEffectId)
+                            || IsClassicMotionCarrier(slideEffectId)
                             || string.Equals(ownerEffectId, "VS|Motion.Stack", StringComparison.OrdinalIgnoreCase)
                             || string.Equals(slideEffectId, "VS|Motion.Stack", StringComparison.OrdinalIgnoreCase);
             return motionOwner;
@@ -471,12 +470,12 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
             contract = BuildContractEnvelope(layerParams, layer, spec);
             cb = GpuStoryCbV2.Build(
                 w, h,
-                timeNorm: motionT,
+                progress: motionT,
                 intensity: layerIntensity,
                 fade: fade,
                 seed: seed,
-                timeSec: (float)t,
-                paramSet: paramSet,
+                time: (float)t,
+                p: paramSet,
                 contract: contract);
         }
 

@@ -219,7 +219,7 @@ public static partial class GpuVideoStoryEffectRunner
     }
 
     private static bool IsColorFormat(NativeGpuSurfacePixelFormat format)
-        => format is NativeGpuSurfacePixelFormat.R8G8B8A8Unorm or NativeGpuSurfacePixelFormat.B8G8R8A8Unorm;
+        => format is NativeGpuSurfacePixelFormat.Rgba8 or NativeGpuSurfacePixelFormat.Bgra8;
 
     private static bool IsColorFormat(string? format)
     {
@@ -491,7 +491,7 @@ public static partial class GpuVideoStoryEffectRunner
             bool preferBeatFirstClassProFx = ShouldPreferBeatFirstClassProFxSurfacePath(plan, probeSource, w, h);
             if (preferBeatFirstClassProFx)
             {
-                if (TryBuildGpuProFxGraphPasses(plan, w, h, fps, t, seed, probeSource, passes.Count, out IReadOnlyList<GpuKernelSurfacePass> beatGraphPasses))
+                if (TryBuildGpuProFxGraphPasses(plan, w, h, fps, t, seed, probeSource, passes.Count, out List<GpuKernelSurfacePass> beatGraphPasses))
                 {
                     passes.AddRange(beatGraphPasses);
                     continue;
@@ -517,7 +517,7 @@ public static partial class GpuVideoStoryEffectRunner
                     beatLegacyParams,
                     out byte[] beatLegacyCb,
                     out float _,
-                    out StoryShaderContractEnvelope? _);
+                    out StoryShaderContractEnvelope _);
 
                 GpuKernelSurfacePass beatLegacyPass = CreateHeroFxMultiPassSurfacePass(
                     plan,
@@ -533,13 +533,13 @@ public static partial class GpuVideoStoryEffectRunner
 
             // For all other plans, the order is the hero graph, then the ProFx graph, then the
             // generic single pass. The first path that succeeds wins.
-            if (TryBuildHeroFxCoreSurfaceGraphPasses(plan, w, h, fps, t, seed, probeSource, passes.Count, out IReadOnlyList<GpuKernelSurfacePass> heroPasses))
+            if (TryBuildHeroFxCoreSurfaceGraphPasses(plan, w, h, fps, t, seed, probeSource, passes.Count, out List<GpuKernelSurfacePass> heroPasses))
             {
                 passes.AddRange(heroPasses);
                 continue;
             }
 
-            if (TryBuildGpuProFxGraphPasses(plan, w, h, fps, t, seed, probeSource, passes.Count, out IReadOnlyList<GpuKernelSurfacePass> proFxPasses))
+            if (TryBuildGpuProFxGraphPasses(plan, w, h, fps, t, seed, probeSource, passes.Count, out List<GpuKernelSurfacePass> proFxPasses))
             {
                 passes.AddRange(proFxPasses);
                 continue;
@@ -558,7 +558,7 @@ public static partial class GpuVideoStoryEffectRunner
                 plan.LayerParams,
                 out byte[] cb,
                 out float _,
-                out StoryShaderContractEnvelope? _);
+                out StoryShaderContractEnvelope _);
 
             GpuKernelSurfacePass stackPass = CreateHeroFxMultiPassSurfacePass(
                 plan,

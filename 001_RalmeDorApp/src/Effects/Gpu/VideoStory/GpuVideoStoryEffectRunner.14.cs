@@ -149,7 +149,7 @@ public static partial class GpuVideoStoryEffectRunner
             var (freq, speed, depth, alpha, stability, jitter, bend, amplitude) =
                 paramProvider(progress, defaultIntensityEffective, fade, seed, (float)t, (float)fps);
 
-            var cb = GpuStoryCbV1.Build((uint)w, (uint)h, progress, defaultIntensityEffective, fade, seed, (float)t,
+            var cb = GpuStoryCbV1.Build(w, h, progress, defaultIntensityEffective, fade, seed, (float)t,
                 freq, speed, depth, alpha, stability, jitter, bend, amplitude);
 
             // The output reuses the source timestamp but gets a new container indexed by position.

@@ -555,11 +555,11 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                     composed,
                     "radius",
                     Get(composed, "targetRadius", 0.12));
-                // Video sources (videoSourceMode above 0.5) use the identity-guard profile; stills
-                // use the photo ambient profile.
+                // Video sources (videoSourceMode above 0.5) use the raw-video profile; stills use the
+                // image story profile.
                 var sourceProfile = Get(composed, "videoSourceMode", 0.0) > 0.5
-                    ? SceneDirectorEffectSourceProfile.IdentityGuardRgb
-                    : SceneDirectorEffectSourceProfile.PhotoAmbientRgb;
+                    ? SceneDirectorEffectSourceProfile.RawVideo
+                    : SceneDirectorEffectSourceProfile.ImageStory;
                 var lightweightIntelligence = SceneDirectorLightweightIntelligenceEstimator.Estimate(
                     spec.EffectId,
                     composed,

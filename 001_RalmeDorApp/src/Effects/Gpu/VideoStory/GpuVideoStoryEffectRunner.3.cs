@@ -35,11 +35,11 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                 // Event id comes from layer metadata: "SceneDirectorEventId" first, then
                 // "EventId", and only then a stable id built from effect id and time window. The
                 // fallback is computed even when metadata supplies a value.
-                var eventId = ReadMeta(plan.Layer?.StringMetadata, "SceneDirectorEventId", ReadMeta(plan.Layer?.StringMetadata, "EventId", StableTextId(plan.Spec.EffectId, plan.StartSec, plan.EndSec)));
+                var eventId = ReadStringMeta(plan.Layer?.StringMetadata, "SceneDirectorEventId", ReadStringMeta(plan.Layer?.StringMetadata, "EventId", StableHeroFxTextId(plan.Spec.EffectId, plan.StartSec, plan.EndSec)));
                 // Same precedence as the event id. A target hash from metadata wins over one
                 // derived from the current scope, so a stored hash stays the same even if the
                 // scope values change.
-                var targetHash = ReadMeta(plan.Layer?.StringMetadata, "SceneDirectorTargetHash", ReadMeta(plan.Layer?.StringMetadata, "TargetHash", BuildDirectionalWindTargetHash(values, target)));
+                var targetHash = ReadStringMeta(plan.Layer?.StringMetadata, "SceneDirectorTargetHash", ReadStringMeta(plan.Layer?.StringMetadata, "TargetHash", BuildDirectionalWindTargetHash(values, target)));
                 // Revision is rounded and floored at 1. For example, 0.4 rounds to 0 and becomes
                 // 1, and 2.6 becomes 3. The scene-director key is read before the plain key.
                 var targetRevision = (int)Math.Round(Get(values, "sceneDirectorTargetRevision", Get(values, "targetRevision", 1)));
@@ -67,9 +67,9 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                 // These diagnostics are written back into the layer parameters. They are set only
                 // after bindings were built without an exception.
                 values["sdDirectionalWindProMaterialPassReady"] = 1d;
-                values["sdDirectionalWindProMaterialBindingHash"] = StableNumericHash(bindings.DebugLabel);
+                values["sdDirectionalWindProMaterialBindingHash"] = StableHeroFxV2Hash(bindings.DebugLabel);
                 values["sdDirectionalWindProTextureSetConfidence"] = generatedMaps.Confidence;
-                values["sdDirectionalWindProTextureSetHash"] = StableNumericHash(generatedMaps.DiagnosticHash);
+                values["sdDirectionalWindProTextureSetHash"] = StableHeroFxV2Hash(generatedMaps.DiagnosticHash);
                 // Throttled per event, target hash and probe source, so each distinct combination
                 // logs at most once per 10 seconds.
                 if (LogThrottle.ShouldLog($"SD_DIRECTIONAL_WIND_PRO_BINDING_READY|{eventId}|{targetHash}|{probeSource}", TimeSpan.FromSeconds(10), out var suppressed))
@@ -109,7 +109,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                 var target = BuildDirectionalWindTargetScope(values);
                 // A blank slide id falls back to a stable id over the window 0 to duration, using
                 // the effect id or else the kernel suffix.
-                var eventId = string.IsNullOrWhiteSpace(slide.Id) ? StableTextId(slide.EffectId ?? kernelSuffix, 0, slide.DurationSeconds) : slide.Id;
+                var eventId = string.IsNullOrWhiteSpace(slide.Id) ? StableHeroFxTextId(slide.EffectId ?? kernelSuffix, 0, slide.DurationSeconds) : slide.Id;
                 // Unlike the plan overload, no metadata is consulted here. The hash is always
                 // derived from the scope.
                 var targetHash = BuildDirectionalWindTargetHash(values, target);
@@ -131,9 +131,9 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                     finalBackend,
                     sharedContext);
                 values["sdDirectionalWindProMaterialPassReady"] = 1d;
-                values["sdDirectionalWindProMaterialBindingHash"] = StableNumericHash(bindings.DebugLabel);
+                values["sdDirectionalWindProMaterialBindingHash"] = StableHeroFxV2Hash(bindings.DebugLabel);
                 values["sdDirectionalWindProTextureSetConfidence"] = generatedMaps.Confidence;
-                values["sdDirectionalWindProTextureSetHash"] = StableNumericHash(generatedMaps.DiagnosticHash);
+                values["sdDirectionalWindProTextureSetHash"] = StableHeroFxV2Hash(generatedMaps.DiagnosticHash);
                 if (LogThrottle.ShouldLog($"SD_DIRECTIONAL_WIND_PRO_BINDING_READY|{eventId}|{targetHash}|{probeSource}", TimeSpan.FromSeconds(10), out var suppressed))
                 {
                     Log.Information("[SD_DIRECTIONAL_WIND_PRO_BINDING_READY] Source={Source} Event={EventId} TargetHash={TargetHash} Size={W}x{H} MapHash={MapHash} Confidence={Confidence:0.###} Slots=t1,t2,t3,t4,t7 Owner=SceneDirector Render=Executor",

@@ -98,32 +98,32 @@ public static partial class GpuVideoStoryEffectRunner
         // passes read the field surface.
         graphPasses.Add(BuildHeroFxGraphPass(
             "VS.SD.HeroFx.AnchorField.ps", coreCb, plan.Spec.EffectId, activeSequenceStart + 0, 1,
-            "Field", useBaseSrv: true, useFieldSrv: false,
-            suppressImpactReticle: true, suppressProtection: false));
+            "Field", readsOriginal: true, readsField: false,
+            writesField: true, readsSubjectMask: false));
         // The subject mask pass is the only one that binds the material atlas.
         graphPasses.Add(BuildHeroFxGraphPass(
             "VS.SD.HeroFx.SubjectOcclusionMask.ps", coreCb, plan.Spec.EffectId, activeSequenceStart + 1, 2,
-            "SubjectMask", useBaseSrv: false, useFieldSrv: true,
-            suppressImpactReticle: true, suppressProtection: false, bindsMaterialAtlas: true));
+            "SubjectMask", readsOriginal: false, readsField: true,
+            writesField: true, readsSubjectMask: false, writesSubjectMask: true));
         graphPasses.Add(BuildHeroFxGraphPass(
             "VS.SD.HeroFx.LocalDisplace.ps", coreCb, plan.Spec.EffectId, activeSequenceStart + 2, 3,
-            "Displace", useBaseSrv: false, useFieldSrv: true,
-            suppressImpactReticle: false, suppressProtection: true));
+            "Displace", readsOriginal: false, readsField: true,
+            writesField: false, readsSubjectMask: true));
         graphPasses.Add(BuildHeroFxGraphPass(
             "VS.SD.HeroFx.RefractionLight.ps", coreCb, plan.Spec.EffectId, activeSequenceStart + 3, 4,
-            "RefractLight", useBaseSrv: false, useFieldSrv: true,
-            suppressImpactReticle: false, suppressProtection: true));
+            "RefractLight", readsOriginal: false, readsField: true,
+            writesField: false, readsSubjectMask: true));
         graphPasses.Add(BuildHeroFxGraphPass(
             "VS.SD.HeroFx.ParticleGrade.ps", coreCb, plan.Spec.EffectId, activeSequenceStart + 4, 6,
-            "ParticleGrade", useBaseSrv: false, useFieldSrv: true,
-            suppressImpactReticle: false, suppressProtection: true));
+            "ParticleGrade", readsOriginal: false, readsField: true,
+            writesField: false, readsSubjectMask: true));
         graphPasses.Add(BuildHeroFxTemporalGraphPass(
             "VS.SD.HeroFx.TemporalAccum.ps", coreCb, plan, source,
             width, height, timeSeconds, fps, activeSequenceStart + 5));
         graphPasses.Add(BuildHeroFxGraphPass(
             "VS.SD.HeroFx.Composite.ps", coreCb, plan.Spec.EffectId, activeSequenceStart + 6, 8,
-            "Composite", useBaseSrv: false, useFieldSrv: true,
-            suppressImpactReticle: false, suppressProtection: true));
+            "Composite", readsOriginal: false, readsField: true,
+            writesField: false, readsSubjectMask: true));
 
         // The proof stamps run after all passes are added so that they record the final pass count
         // (7). Each stamp overwrites HeroFxSurfaceGraphPassCount with the same value.
@@ -413,8 +413,8 @@ public static partial class GpuVideoStoryEffectRunner
         var historyKey = BuildHeroFxTemporalHistoryKey(plan, source, width, height, temporal);
         var pass = BuildHeroFxGraphPass(
             kernelSuffix, cb, effectId, index, 7, "TemporalAccum",
-            useBaseSrv: false, useFieldSrv: true,
-            suppressImpactReticle: false, suppressProtection: true);
+            readsOriginal: false, readsField: true,
+            writesField: false, readsSubjectMask: true);
         // When temporal buffering is disabled, the pass still runs in sequence slot +5 but without
         // history, so the pass count stays at 7.
         if (!temporal.TemporalEnabled)

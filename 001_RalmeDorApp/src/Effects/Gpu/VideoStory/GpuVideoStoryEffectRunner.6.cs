@@ -29,23 +29,23 @@ public static partial class GpuVideoStoryEffectRunner
         TryEnsureHeroFxRuntimeCompiledKernel(kernelSuffix);
 
         var pass = new GpuKernelSurfacePass(
-            KernelSuffix: kernelSuffix,
-            ConstantBufferData: cb,
-            Label: "HeroFXC:" + label + ":" + effectId,
-            Ordinal: index,
-            GraphStageOrdinal: role,
-            GraphRole: role,
-            GraphTransform: StableHeroFxSurfaceGraphHash(effectId, label, index),
-            TransparencyPreserved: true,
-            RequiresSingleDispatch: true);
+            kernelFileSuffix: kernelSuffix,
+            constantBufferData: cb,
+            debugLabel: "HeroFXC:" + label + ":" + effectId,
+            heroFxPassIndex: index,
+            heroFxPassRole: role,
+            heroFxOutputKind: role,
+            heroFxOutputContractHash: StableHeroFxSurfaceGraphHash(effectId, label, index),
+            heroFxSemanticOutput: true,
+            requiresSurfaceChain: true);
 
         return pass.WithHeroFxSurfaceGraph(
-            role: role,
-            readsOriginal: readsOriginal,
-            readsField: readsField,
-            writesField: writesField,
-            readsSubjectMask: readsSubjectMask,
-            writesSubjectMask: writesSubjectMask);
+            passKind: role,
+            readsOriginalSource: readsOriginal,
+            readsFieldSurface: readsField,
+            writesFieldSurface: writesField,
+            readsSubjectMaskSurface: readsSubjectMask,
+            writesSubjectMaskSurface: writesSubjectMask);
     }
 
     private static string GetString(
@@ -102,14 +102,14 @@ public static partial class GpuVideoStoryEffectRunner
 
         if (slide.PrimarySource is VideoMediaSource vid)
         {
-            var nativeGpuFrames = await TryDecodeNativeGpuVideoSourceFramesAsync(
+            var nativeGpuFrames = await TryGetBeatLabGpuVideoSourceFramesAsync(
                 gpu,
                 vid,
                 slide,
                 job,
                 targetFrameCount,
-                ct,
-                "LayerStackVideoSource").ConfigureAwait(false);
+                "LayerStackVideoSource",
+                ct).ConfigureAwait(false);
 
             // Null or an empty list both count as a failed native decode. The code then falls
             // through to the required-GPU check and the CPU decode paths.
@@ -215,14 +215,14 @@ public static partial class GpuVideoStoryEffectRunner
             float offsetSeconds = (float)(i / fps);
 
             frames.Add(new FrameContainer(
-                Index: i,
-                Total: frameCount,
-                Data: new RawFrame(
-                    Data: baseRgba,
-                    Width: width,
-                    Height: height,
-                    Format: "rgba",
-                    Timestamp: TimeSpan.FromSeconds(offsetSeconds))));
+                index: i,
+                total: frameCount,
+                frame: new RawFrame(
+                    data: baseRgba,
+                    width: width,
+                    height: height,
+                    pixelFormat: "rgba",
+                    timestamp: TimeSpan.FromSeconds(offsetSeconds))));
         }
 
         return frames;
@@ -259,14 +259,14 @@ public static partial class GpuVideoStoryEffectRunner
                 ct);
 
             frames.Add(new FrameContainer(
-                Index: i,
-                Total: frameCount,
-                Data: new RawFrame(
-                    Data: rgba,
-                    Width: width,
-                    Height: height,
-                    Format: "rgba",
-                    Timestamp: TimeSpan.FromSeconds(offsetSeconds))));
+                index: i,
+                total: frameCount,
+                frame: new RawFrame(
+                    data: rgba,
+                    width: width,
+                    height: height,
+                    pixelFormat: "rgba",
+                    timestamp: TimeSpan.FromSeconds(offsetSeconds))));
         }
 
         return frames;

@@ -47,9 +47,9 @@ public static partial class GpuVideoStoryEffectRunner
                 surface.Metadata.Height);
         }
 
-        // A readback boundary is always created, so CPU materialisation is possible later as an
-        // encoder fallback.
-        return GpuFramePacket.FromNativeSurface(surface, createReadbackBoundary: true, sourceStage: effectiveSourceStage);
+        // The packet owns the surface; CPU materialisation stays possible later as an encoder
+        // fallback.
+        return GpuFramePacket.FromNativeSurface(surface, ownsGpuFrame: true, sourceStage: effectiveSourceStage);
     }
 
     private static bool IsBeatVariantRealFxLowResPreview(RenderJob job)
@@ -156,8 +156,8 @@ private static bool IsBeatPreviewProFxParityJob(RenderJob job)
         }
         // Only 8-bit RGBA or BGRA surfaces can carry colour; NV12 and other formats are rejected
         // along with their actual format name.
-        if (surface.Metadata.PixelFormat != NativeGpuSurfacePixelFormat.Bgra8Unorm &&
-            surface.Metadata.PixelFormat != NativeGpuSurfacePixelFormat.Rgba8Unorm)
+        if (surface.Metadata.PixelFormat != NativeGpuSurfacePixelFormat.Bgra8 &&
+            surface.Metadata.PixelFormat != NativeGpuSurfacePixelFormat.Rgba8)
         {
             reason = "ExpectedRgbaOrBgraColorSurface Actual=" + surface.Metadata.PixelFormat;
             return false;
@@ -415,7 +415,7 @@ private static bool IsBeatPreviewProFxParityJob(RenderJob job)
             return false;
         }
 
-        var anchorTracking = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0d));
+        var anchorTracking = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0d));
         var builtCount = 0;
         var skippedCount = 0;
         var budget = ResolveGpuProFxStageBudget(plan, graph, fps);
@@ -476,7 +476,7 @@ private static bool IsBeatPreviewProFxParityJob(RenderJob job)
         plan.LayerParams["gpuProFxFirstClassGraph"] = IsFirstClassBeatProFxGraph(graph) ? 1d : 0d;
         // Unlike the per-stage proScore, this takes the larger of raw confidence and 0.85×tracking
         // without clamping raw confidence first, then clamps the total.
-        plan.LayerParams["gpuProFxGraphProScore"] = Clamp01(
+        plan.LayerParams["gpuProFxGraphProScore"] = Clamp01Video(
             Math.Max(Get(plan.LayerParams, "gpuMotionAnchorConfidence", graph.RequiresMotionAnchor ? 0d : 1d), anchorTracking * 0.85d) * 0.44d +
             Get(plan.LayerParams, "gpuMotionAnchorMotionEnergy", 0d) * 0.30d +
             Get(plan.LayerParams, "gpuMotionAnchorDetailEnergy", graph.RequiresMotionAnchor ? 0d : 0.25d) * 0.14d +
@@ -543,11 +543,11 @@ private static bool IsBeatPreviewProFxParityJob(RenderJob job)
         pass = new GpuKernelSurfacePass(
             stageSpec.KernelSuffix,
             constants,
-            PassLabel: $"ProFX:{graph.Name}:{stage.Role}:{stageSpec.EffectId}",
-            SourceOrderIndex: activeSequenceIndex,
-            StackRole: (int)stage.Role,
-            DebugPassId: (int)stage.Role,
-            SceneStateHash: StableGpuProFxHash(graph.Name, stageSpec.EffectId, activeSequenceIndex));
+            debugLabel: $"ProFX:{graph.Name}:{stage.Role}:{stageSpec.EffectId}",
+            heroFxPassIndex: activeSequenceIndex,
+            heroFxPassRole: (int)stage.Role,
+            heroFxOutputKind: (int)stage.Role,
+            heroFxOutputContractHash: StableGpuProFxHash(graph.Name, stageSpec.EffectId, activeSequenceIndex));
 
         if (IsGpuTemporalHistoryStage(stage))
         {
@@ -610,9 +610,9 @@ private static bool IsBeatPreviewProFxParityJob(RenderJob job)
         double fps)
     {
         var durationSec = Math.Max(0.0, plan.EndSec - plan.StartSec);
-        var tracking = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0d));
-        var confidence = Math.Max(Clamp01(Get(plan.LayerParams, "gpuMotionAnchorConfidence", graph.RequiresMotionAnchor ? 0d : 1d)), tracking * 0.85d);
-        var motionEnergy = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorMotionEnergy", 0d));
+        var tracking = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0d));
+        var confidence = Math.Max(Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorConfidence", graph.RequiresMotionAnchor ? 0d : 1d)), tracking * 0.85d);
+        var motionEnergy = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorMotionEnergy", 0d));
         var budget = graph.Stages.Length;
 
         // Very short layers get fewer stages: under 0.18 s allows at most 2, and under 0.32 s
@@ -665,9 +665,9 @@ private static bool IsBeatPreviewProFxParityJob(RenderJob job)
         }
 
         var layerWeight = Get(plan.LayerParams, "shaderLayerIntensityWeight", plan.Layer.IntensityWeight);
-        var tracking = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0d));
-        var confidence = Math.Max(Clamp01(Get(plan.LayerParams, "gpuMotionAnchorConfidence", graph.RequiresMotionAnchor ? 0d : 1d)), tracking * 0.85d);
-        var motionEnergy = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorMotionEnergy", 0d));
+        var tracking = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0d));
+        var confidence = Math.Max(Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorConfidence", graph.RequiresMotionAnchor ? 0d : 1d)), tracking * 0.85d);
+        var motionEnergy = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorMotionEnergy", 0d));
         var defaultEnergy = stage.WeightScale *
                             Math.Max(0.1d, layerWeight) *
                             (0.68d + confidence * 0.20d + motionEnergy * 0.16d + tracking * 0.16d);
@@ -697,13 +697,13 @@ private static bool IsBeatPreviewProFxParityJob(RenderJob job)
         // This works on a case-insensitive copy, so stage-specific edits never reach
         // plan.LayerParams.
         var p = new Dictionary<string, double>(plan.LayerParams, StringComparer.OrdinalIgnoreCase);
-        var motionEnergy = Clamp01(Get(p, "gpuMotionAnchorMotionEnergy", 0d));
-        var trackingQuality = Clamp01(Get(p, "gpuMotionAnchorTrackingQuality", 0d));
-        var confidenceQuality = Math.Max(Clamp01(Get(p, "gpuMotionAnchorConfidence", graph.RequiresMotionAnchor ? 0d : 1d)), trackingQuality * 0.85d);
-        var detailEnergy = Clamp01(Get(p, "gpuMotionAnchorDetailEnergy", graph.RequiresMotionAnchor ? 0d : 0.25d));
+        var motionEnergy = Clamp01Video(Get(p, "gpuMotionAnchorMotionEnergy", 0d));
+        var trackingQuality = Clamp01Video(Get(p, "gpuMotionAnchorTrackingQuality", 0d));
+        var confidenceQuality = Math.Max(Clamp01Video(Get(p, "gpuMotionAnchorConfidence", graph.RequiresMotionAnchor ? 0d : 1d)), trackingQuality * 0.85d);
+        var detailEnergy = Clamp01Video(Get(p, "gpuMotionAnchorDetailEnergy", graph.RequiresMotionAnchor ? 0d : 0.25d));
         // proScore weights are 0.44 + 0.30 + 0.14 + 0.12 = 1.0. The inputs are clamped to [0,1],
         // so for example c=0.5, m=0.2, d=0.25, t=0.3 gives 0.22+0.06+0.035+0.036 = 0.351.
-        var proScore = Clamp01(
+        var proScore = Clamp01Video(
             confidenceQuality * 0.44d +
             motionEnergy * 0.30d +
             detailEnergy * 0.14d +

@@ -126,8 +126,8 @@ public static partial class GpuVideoStoryEffectRunner
             return Get(plan.LayerParams, "gpuTemporalHistoryForce", 0) > 0.5;
         }
 
-        var motion = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorMotionEnergy", 0));
-        var tracking = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0));
+        var motion = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorMotionEnergy", 0));
+        var tracking = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0));
         // Either beat parameter can trigger history; the larger of BeatFxStrength and paramA is
         // used.
         var beat = Math.Max(Get(plan.LayerParams, "BeatFxStrength", 0), Get(plan.LayerParams, "paramA", 0));
@@ -144,11 +144,11 @@ public static partial class GpuVideoStoryEffectRunner
 
     private static GpuProFxGraphStage BuildGpuTemporalHistoryStage(StackLayerRuntimePlan plan, GpuProFxGraphDefinition graph)
     {
-        var motion = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorMotionEnergy", 0));
-        var tracking = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0));
+        var motion = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorMotionEnergy", 0));
+        var tracking = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorTrackingQuality", 0));
         // Without a supplied confidence, anchor-free graphs assume 0.55 while anchor-required
         // graphs assume 0.
-        var confidence = Clamp01(Get(plan.LayerParams, "gpuMotionAnchorConfidence", graph.RequiresMotionAnchor ? 0.0 : 0.55));
+        var confidence = Clamp01Video(Get(plan.LayerParams, "gpuMotionAnchorConfidence", graph.RequiresMotionAnchor ? 0.0 : 0.55));
         // High tracking quality can stand in for a low confidence value, at 85% weight.
         var effective = Math.Max(confidence, tracking * 0.85);
         // Strength stays between 0.20 and 0.78. Example: motion 0.5, tracking 0.5, confidence 0
@@ -194,12 +194,12 @@ public static partial class GpuVideoStoryEffectRunner
 
     private static double ResolveGpuTemporalHistoryStrength(Dictionary<string, double> p)
     {
-        var motion = Clamp01(Get(p, "gpuMotionAnchorMotionEnergy", 0));
-        var tracking = Clamp01(Get(p, "gpuMotionAnchorTrackingQuality", 0));
-        var confidence = Math.Max(Clamp01(Get(p, "gpuMotionAnchorConfidence", 0)), tracking * 0.85);
+        var motion = Clamp01Video(Get(p, "gpuMotionAnchorMotionEnergy", 0));
+        var tracking = Clamp01Video(Get(p, "gpuMotionAnchorTrackingQuality", 0));
+        var confidence = Math.Max(Clamp01Video(Get(p, "gpuMotionAnchorConfidence", 0)), tracking * 0.85);
         // An intensity weight of 2.25 or more saturates this term; the default of 1.0 contributes
         // 0.444 * 0.12, about 0.053.
-        var weightStrength = Clamp01(Get(p, "shaderLayerIntensityWeight", 1.0) / 2.25);
+        var weightStrength = Clamp01Video(Get(p, "shaderLayerIntensityWeight", 1.0) / 2.25);
 
         // Kept within 0.16 to 0.80. With all inputs zero and the default weight the result is 0.18
         // + 0.053, about 0.233.
@@ -208,8 +208,8 @@ public static partial class GpuVideoStoryEffectRunner
 
     private static double ResolveGpuTemporalHistoryDecay(Dictionary<string, double> p)
     {
-        var motion = Clamp01(Get(p, "gpuMotionAnchorMotionEnergy", 0));
-        var tracking = Clamp01(Get(p, "gpuMotionAnchorTrackingQuality", 0));
+        var motion = Clamp01Video(Get(p, "gpuMotionAnchorMotionEnergy", 0));
+        var tracking = Clamp01Video(Get(p, "gpuMotionAnchorTrackingQuality", 0));
         // Frame rates below 24, including zero or negative values, are treated as 24.
         var fps = Math.Max(24d, Get(p, "fps", 30d));
         // At 59 fps and above, each frame covers less time, so decay is lowered by 0.08 to keep

@@ -695,8 +695,8 @@ public static partial class GpuVideoStoryEffectRunner
             ResolveBlendMode(layerParams, spec),
             (int)layer.Role,
             layer.ExecutionOrder,
-            (float)Clamp01(Get(layerParams, "shaderWindowStartNormalized", layer.StartOffsetNormalized)),
-            (float)Clamp01(Get(layerParams, "shaderWindowEndNormalized", layer.EndOffsetNormalized)),
+            (float)Clamp01Video(Get(layerParams, "shaderWindowStartNormalized", layer.StartOffsetNormalized)),
+            (float)Clamp01Video(Get(layerParams, "shaderWindowEndNormalized", layer.EndOffsetNormalized)),
             (float)Math.Clamp(Get(layerParams, "shaderLayerIntensityWeight", layer.IntensityWeight), 0.0, 4.0),
             (float)Get(layerParams, "shaderLayerFlags", layer.LayerFlags));
     }

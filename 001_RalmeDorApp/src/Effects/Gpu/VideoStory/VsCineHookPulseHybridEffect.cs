@@ -50,8 +50,8 @@ public sealed class VsCineHookPulseHybridEffect : ISlideEffect
                 slide,
                 job,
                 cancellationToken,
-                postFx: 0.42f,
-                paramBuilder: (progress, intensity, fade, seed, time, fps) =>
+                defaultIntensity: 0.42f,
+                paramProvider: (progress, intensity, fade, seed, time, fps) =>
                 {
                     // Pattern for every line below: a null EffectParams or a missing key gives the
                     // built-in default. The result is then narrowed to float.

@@ -43,8 +43,8 @@ public sealed class VsCinePayoffLockHybridEffect : ISlideEffect
                 slide,
                 job,
                 cancellationToken,
-                postFx: 1.12f,
-                paramBuilder: (progress, intensity, fade, seed, time, fps) =>
+                defaultIntensity: 1.12f,
+                paramProvider: (progress, intensity, fade, seed, time, fps) =>
                 {
                     // When EffectParams is null or the key is absent, the literal default is used.
                     // Every value is narrowed to float.

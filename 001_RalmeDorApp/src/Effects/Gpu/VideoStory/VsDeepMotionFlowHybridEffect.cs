@@ -46,8 +46,8 @@ public sealed class VsDeepMotionFlowHybridEffect : ISlideEffect
                 slide,
                 job,
                 cancellationToken,
-                postFx: 1.12f,
-                paramBuilder: (progress, intensity, fade, seed, time, fps) =>
+                defaultIntensity: 1.12f,
+                paramProvider: (progress, intensity, fade, seed, time, fps) =>
                 {
                     // When EffectParams is null or the key is missing, the default is used. The
                     // value is narrowed to float.

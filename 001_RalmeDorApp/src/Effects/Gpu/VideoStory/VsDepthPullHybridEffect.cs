@@ -66,8 +66,8 @@ public sealed class VsDepthPullHybridEffect : ISlideEffect, IGpuAcceleratedSlide
                 slide,
                 job,
                 cancellationToken,
-                postFx: 0.92f,
-                paramBuilder: (progress, intensity, fade, seed, time, fps) =>
+                defaultIntensity: 0.92f,
+                paramProvider: (progress, intensity, fade, seed, time, fps) =>
                 {
                     // When EffectParams is null or the key is absent, the default is used. Each
                     // value is narrowed to float.

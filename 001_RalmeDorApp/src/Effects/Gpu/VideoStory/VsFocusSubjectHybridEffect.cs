@@ -44,8 +44,8 @@ public sealed class VsFocusSubjectHybridEffect : ISlideEffect
                 slide,
                 job,
                 cancellationToken,
-                postFx: 1f,
-                paramBuilder: (progress, intensity, fade, seed, time, fps) =>
+                defaultIntensity: 1f,
+                paramProvider: (progress, intensity, fade, seed, time, fps) =>
                 {
                     // When EffectParams is null or the key is missing, the default is used. The
                     // value is narrowed to float.

@@ -51,8 +51,8 @@ public sealed class VsPayoffPresenceShockHybridEffect : ISlideEffect
         {
             return await GpuVideoStoryEffectRunner.RunSingleAsyncV2(
                 _gpu, KernelSuffix, slide, job, cancellationToken,
-                paddingScale: 1.12f,
-                paramBuilder: (p, i, f, s, t, fps) =>
+                defaultIntensity: 1.12f,
+                paramProvider: (p, i, f, s, t, fps) =>
                 {
                     // Each parameter falls back to its default when EffectParams is null or lacks
                     // the key, so an empty dictionary gives the shader all the defaults shown

@@ -65,11 +65,11 @@ public sealed class VsShadowDelayHybridEffect : ISlideEffect, IGpuAcceleratedSli
             // thrown while the inner fallback itself is being recorded or rendered.
             try
             {
-                return await GpuVideoStoryEffectRunner.RunDualTemporalAsync(
-                    _gpu, KernelSuffix, slide, job, cancellationToken,
-                    paddingScale: 0.8f,
-                    minFrames: 10,
-                    paramBuilder: (p, i, f, s, t, fps) =>
+                return await GpuVideoStoryEffectRunner.TryRunDualAsync(
+                    _gpu, slide, job, KernelSuffix, cancellationToken,
+                    defaultIntensity: 0.8f,
+                    defaultDelayFrames: 10,
+                    paramProvider: (p, i, f, s, t, fps) =>
                     {
                         var ghost = (float)(slide.EffectParams is not null && slide.EffectParams.TryGetValue("ghost", out var gv) ? gv : 1.0);
                         // Only the first slot carries data (ghost, default 1.0); the remaining

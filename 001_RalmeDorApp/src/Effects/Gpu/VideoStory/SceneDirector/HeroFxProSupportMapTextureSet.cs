@@ -93,4 +93,11 @@ internal sealed class HeroFxProSupportMapTextureCoordinator
 
     public HeroFxProSupportMapTextureSet ResolveForImage(byte[] rgba, int width, int height, HeroFxGraphV2TargetScope scope, string eventId, string targetHash, int targetRevision, string? effectId)
         => HeroFxProSupportMapTextureSet.FromBundle(_images.Resolve(rgba, width, height, scope, eventId, targetHash, targetRevision), effectId);
+
+    /// <summary>
+    /// A video frame's maps are cached per refresh window of its continuity plan, so they are
+    /// rebuilt from the current frame once per window and reused by the frames inside it.
+    /// </summary>
+    public HeroFxProSupportMapTextureSet ResolveForVideoFrame(byte[] rgba, int width, int height, HeroFxGraphV2TargetScope scope, string eventId, string targetHash, int targetRevision, string? effectId, AmbientVideoContinuityPlan continuity)
+        => ResolveForImage(rgba, width, height, scope, eventId, targetHash + "|" + continuity?.ContinuityKey, targetRevision, effectId);
 }

@@ -105,8 +105,8 @@ public sealed class VsTransitionCineThreeStageHybridEffect : ISlideEffect
         targetRevealDelay = Clamp01(Math.Min(targetRevealDelay, fcTargetRevealDelay));
         targetRevealGamma = fcTargetRevealGamma;
 
-        TransitionMotionLayerSettings srcMotion = VsTransitionMotionLayerRenderer.FromEffectParams(slide.EffectParams, isTarget: false);
-        TransitionMotionLayerSettings dstMotion = VsTransitionMotionLayerRenderer.FromEffectParams(slide.EffectParams, isTarget: true);
+        TransitionMotionLayerSettings srcMotion = VsTransitionMotionLayerRenderer.FromEffectParams(slide.EffectParams, targetLayer: false);
+        TransitionMotionLayerSettings dstMotion = VsTransitionMotionLayerRenderer.FromEffectParams(slide.EffectParams, targetLayer: true);
 
         var frames = new List<FrameContainer>(frameCount);
 
