@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using RalmeDor.App.Effects.Gpu.D3D11;
 using RalmeDor.App.Effects.Gpu.MotionAnchor;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
@@ -21,6 +22,23 @@ public static partial class GpuVideoStoryEffectRunner
     private static bool Contains(string text, string part)
         => !string.IsNullOrEmpty(text) && !string.IsNullOrEmpty(part) &&
            text.Contains(part, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// A still slide with its base motion and no effect layers: the same frames an effect would
+    /// start from, one per output frame of the slide.
+    /// </summary>
+    public static Task<IReadOnlyList<FrameContainer>> RenderBaseMotionOnlyAsync(
+        GpuPixelKernelExecutor gpu,
+        SlideRenderInfo slide,
+        RenderJob job,
+        CancellationToken ct)
+    {
+        if (job?.OutputSettings is null)
+            throw new InvalidOperationException("[VS_GPU_ERROR] OutputSettings missing.");
+
+        int frameCount = Math.Max(1, (int)Math.Round(job.OutputSettings.FrameRate * slide.DurationSeconds));
+        return GetFramesOrSynthesizeImageAsync(gpu, slide, job, frameCount, ct);
+    }
 
     /// <summary>
     /// The base-motion constant buffer of one frame: the layer's base-motion settings, steered to

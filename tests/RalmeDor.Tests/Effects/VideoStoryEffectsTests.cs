@@ -1,0 +1,95 @@
+using RalmeDor.App.Effects.Gpu.VideoStory;
+using RalmeDor.App.Effects.Gpu.VideoStory.Quality;
+using RalmeDor.App.Effects.Gpu.VideoStory.Transitions;
+using RalmeDor.Core.RenderEngineV2.Assembler;
+using RalmeDor.Core.RenderEngineV2.Jobs;
+using RalmeDor.Core.RenderEngineV2.Media;
+using Xunit;
+
+namespace RalmeDor.Tests.Effects;
+
+public class VideoStoryEffectsTests
+{
+    // A transition needs two stills; a video as the second source is refused before any work.
+    [Fact]
+    public async Task Transition_WithVideoAsSecondSource_IsRefused()
+    {
+        var effect = new VsTransitionRevealTearMorphHybridEffect(null);
+        var slide = new SlideRenderInfo
+        {
+            DurationSeconds = 1.0,
+            PrimarySource = new ImageMediaSource("a", "a.png"),
+            SecondarySource = new VideoMediaSource("b", "b.mp4")
+        };
+        var job = new RenderJob { OutputSettings = new RenderOutputSettings { Width = 64, Height = 64, FrameRate = 30 } };
+
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => effect.RenderAsync(slide, job));
+        Assert.Contains("VS_TRANSITION_INVALID_SOURCE", ex.Message);
+    }
+
+    [Fact]
+    public void AmbientContinuity_VideoFramesShareMapsWithinARefreshWindow()
+    {
+        var values = new Dictionary<string, double> { ["videoSourceMode"] = 1, ["sdAmbientVideoRefreshSeconds"] = 0.5 };
+
+        var a = AmbientVideoContinuityPlanner.Resolve("VS|SD.Ambient.FrostLens", values, "DynamicFrame", 0.10);
+        var b = AmbientVideoContinuityPlanner.Resolve("VS|SD.Ambient.FrostLens", values, "DynamicFrame", 0.45);
+        var c = AmbientVideoContinuityPlanner.Resolve("VS|SD.Ambient.FrostLens", values, "DynamicFrame", 0.55);
+        var preview = AmbientVideoContinuityPlanner.Resolve("VS|SD.Ambient.FrostLens", values, "FastPreview", 0.55);
+
+        Assert.True(a.IsVideoFrame);
+        Assert.Equal(a.ContinuityKey, b.ContinuityKey);
+        Assert.NotEqual(b.ContinuityKey, c.ContinuityKey);
+        Assert.Equal(1.0, preview.RefreshIntervalSeconds, 3);
+        Assert.Equal(0, preview.RefreshWindow);
+    }
+
+    [Theory]
+    [InlineData("VS|SD.Ambient.FrostLens", "StaticSourceImage", "StillImageSource")]
+    [InlineData("VS|SD.Local.RevealPulse", "DynamicFrame", "NotAmbient")]
+    public void AmbientContinuity_StillsAndLocalEffectsHaveNoWindows(string effectId, string source, string reason)
+    {
+        var plan = AmbientVideoContinuityPlanner.Resolve(effectId, new Dictionary<string, double> { ["videoSourceMode"] = 1 }, source, 2.0);
+
+        Assert.False(plan.IsVideoFrame);
+        Assert.Equal(reason, plan.Reason);
+    }
+
+    [Fact]
+    public void ParamSanitizer_HoldsMotionGeometryToTheContract()
+    {
+        var contract = new StoryEffectQualityContract("VS|Motion.CineAnchorFlow", StoryEffectQualityTier.Standard, StoryEffectCostClass.Light,
+            localOnly: true, intensityCeiling: 1f, radiusCeiling: 0.30f, secondaryRadiusCeiling: 0.20f, maxBackgroundInfluence: 0.10f, blendAlphaCeiling: 1f, falloff: 0.5f);
+        var raw = new StoryShaderParamSet(float.NaN, 1f, 1f, 0f, 0f, 1.4f, -0.2f, 0.9f, 0.5f, 0.5f, 0.9f, 0.6f, 0.05f, 0.6f, 0f, 0f);
+
+        var motion = StoryEffectParamSanitizer.Apply("VS|Motion.CineAnchorFlow", raw, contract);
+        var other = StoryEffectParamSanitizer.Apply("VS|Payoff.PresenceShock", raw, contract);
+
+        Assert.Equal(0f, motion.A);
+        Assert.Equal((1f, 0f, 0.30f, 0.20f), (motion.F, motion.G, motion.H, motion.K));
+        Assert.Equal((0.10f, 0.05f, 0.10f), (motion.L, motion.M, motion.N));
+        Assert.Equal((0f, 1.4f, 0.9f, 0.6f), (other.A, other.F, other.H, other.L));
+    }
+
+    [Fact]
+    public void ImageMotion_StartsOnTheStillAndMovesByTheEnd()
+    {
+        const int w = 8, h = 8;
+        var still = new byte[w * h * 4];
+        for (int i = 0; i < still.Length; i += 4) { still[i] = (byte)(i / 4 * 4); still[i + 3] = 255; }
+
+        var first = VsImageMotionSynthesizer.Synthesize(still, w, h, 0f, 2f, 1f, 90);
+        var last = VsImageMotionSynthesizer.Synthesize(still, w, h, 2f, 2f, 1f, 90);
+
+        Assert.Equal(still, first);
+        Assert.NotEqual(still, last);
+        Assert.Throws<ArgumentException>(() => VsImageMotionSynthesizer.Synthesize(new byte[16], w, h, 0f, 2f, 1f, 0));
+    }
+
+    [Fact]
+    public void DelayFrames_ComeFromSecondsAtTheOutputRateAndNeverDropBelowOne()
+    {
+        Assert.Equal(15, VideoStoryTimepointResolver.ResolveDelayFrames(new Dictionary<string, double> { ["delaySec"] = 0.25 }, 60, 10));
+        Assert.Equal(1, VideoStoryTimepointResolver.ResolveDelayFrames(new Dictionary<string, double> { ["delayFrames"] = 0 }, 30, 10));
+    }
+}
