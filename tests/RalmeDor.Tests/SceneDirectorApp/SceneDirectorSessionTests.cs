@@ -43,6 +43,8 @@ public class SceneDirectorSessionTests
     {
         var (session, commands, _) = Open();
         var effect = Effect();
+        // The undo history is the program's shared stack, so earlier tests may have left entries on it.
+        int depth = commands.GetHistoryState().UndoDepth;
 
         Assert.True(commands.UpsertEvent(effect, "Test", "Add effect"));
         Assert.True(SceneDirectorUserAuthorityCore.IsUserFinal(session.ActiveTimeline!.FindEvent(effect.EventId)));
@@ -56,7 +58,7 @@ public class SceneDirectorSessionTests
         Assert.Equal(2.0, session.ActiveTimeline.FindEvent(effect.EventId)!.StartTimeSeconds, 3);
         Assert.True(commands.Undo());
         Assert.Null(session.ActiveTimeline.FindEvent(effect.EventId));
-        Assert.False(commands.Undo());
+        Assert.Equal(depth, commands.GetHistoryState().UndoDepth);
         Assert.True(commands.Redo());
         Assert.NotNull(session.ActiveTimeline.FindEvent(effect.EventId));
     }
