@@ -81,4 +81,20 @@ public class SceneDirectorSessionTests
 
         Assert.False(new SceneDirectorSaveService().Save(story, new SceneDirectorSessionController()).Ok);
     }
+
+    [Fact]
+    public void SaveIsBlockedByAnEffectWithoutAnIdAndLeavesTheSessionDirty()
+    {
+        var (session, commands, story) = Open();
+        var effect = Effect();
+        effect.EffectId = "";
+        commands.UpsertEvent(effect, "Test", "Add effect");
+
+        var result = new SceneDirectorSaveService().Save(story, session);
+
+        Assert.False(result.Ok);
+        Assert.Contains("SCENE_DIRECTOR_LOCAL_EFFECT_ID_MISSING", result.Message);
+        Assert.True(session.SessionState.IsDirty);
+        Assert.Same(session.ActiveTimeline, story.SceneDirector);
+    }
 }
