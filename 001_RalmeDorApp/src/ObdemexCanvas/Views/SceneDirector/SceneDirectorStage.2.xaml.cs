@@ -158,7 +158,7 @@ public partial class SceneDirectorStage : UserControl
         if (target is not null)
         {
             _selectionService.SelectTarget(_sessionController.SessionState.Selection, target.TargetId);
-            _sessionController.TouchSession(save: false);
+            _sessionController.TouchSession(isDirty: false);
             RefreshStage();
         }
 
@@ -336,7 +336,7 @@ public partial class SceneDirectorStage : UserControl
                 if (_sessionController is not null)
                 {
                     _sessionController.SessionState.PlaybackState = SceneDirectorPlaybackState.Playing;
-                    _sessionController.TouchSession();
+                    _sessionController.TouchSession(false);
                 }
             }
             catch (Exception ex)
@@ -460,7 +460,7 @@ public partial class SceneDirectorStage : UserControl
         // not whether it opened.
         if (mediaSource is null || !mediaSource.Exists() || !mediaSource.IsVideo)
         {
-            ReloadMediaSource(mediaSource, rebuildTransitionPreview: true);
+            ReloadMediaSource(mediaSource, forceReload: true);
             return mediaSource is not null && mediaSource.Exists();
         }
 

@@ -57,7 +57,7 @@ public partial class SceneDirectorStage : UserControl
                     if (_sessionController != null)
                     {
                         _sessionController.SessionState.PlaybackState = SceneDirectorPlaybackState.Playing;
-                        _sessionController.TouchSession();
+                        _sessionController.TouchSession(false);
                     }
                 }
                 else
@@ -98,7 +98,7 @@ public partial class SceneDirectorStage : UserControl
                         // state matches the frozen frame.
                         _sessionController.SetPlayheadSeconds(target.TotalSeconds, true);
                         _sessionController.SessionState.PlaybackState = SceneDirectorPlaybackState.Paused;
-                        _sessionController.TouchSession();
+                        _sessionController.TouchSession(false);
                     }
                     UpdateTransitionPreviewPlaybackFrame();
                     RefreshStage();
@@ -277,8 +277,8 @@ public partial class SceneDirectorStage : UserControl
             return new SceneDirectorStagePasteLocation(
                 xNorm,
                 yNorm,
-                HasStageLocation: true,
-                PlayheadSeconds: _sessionController?.SessionState.PlayheadSeconds ?? 0d);
+                isOverStage: true,
+                playheadSeconds: _sessionController?.SessionState.PlayheadSeconds ?? 0d);
         }
 
         if (_hasLastStagePointerNorm)
@@ -286,8 +286,8 @@ public partial class SceneDirectorStage : UserControl
             return new SceneDirectorStagePasteLocation(
                 _lastStagePointerXNorm,
                 _lastStagePointerYNorm,
-                HasStageLocation: true,
-                PlayheadSeconds: _sessionController?.SessionState.PlayheadSeconds ?? 0d);
+                isOverStage: true,
+                playheadSeconds: _sessionController?.SessionState.PlayheadSeconds ?? 0d);
         }
 
         return null;

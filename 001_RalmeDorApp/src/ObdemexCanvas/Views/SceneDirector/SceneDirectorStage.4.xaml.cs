@@ -153,12 +153,12 @@ public partial class SceneDirectorStage : UserControl
                 var proxySource = new SceneDirectorMediaSource(
                     proxyPath,
                     string.IsNullOrWhiteSpace(displayLabel) ? "playable video preview" : displayLabel + " · playable preview",
-                    isVideoOverride: true,
+                    isVideo: true,
                     isPreviewProxy: true);
 
                 ConfigureMedia(proxySource);
                 RefreshStage();
-                NotifyStageStateChanged(applyTargetTransform: false);
+                NotifyStageStateChanged();
             });
         }
         catch (Exception error)

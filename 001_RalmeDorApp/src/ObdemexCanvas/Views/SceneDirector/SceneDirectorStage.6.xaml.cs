@@ -452,7 +452,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
 
             Log.Debug("[SCENE_DIRECTOR_STAGE_ATTACH] CardId={CardId} MediaPath={MediaPath}", _sessionController.SessionState.ActiveCardId, mediaSource?.Path ?? "<none>");
 
-            ReloadMediaSource(mediaSource, logReload: false);
+            ReloadMediaSource(mediaSource);
             RefreshStage();
         }
 

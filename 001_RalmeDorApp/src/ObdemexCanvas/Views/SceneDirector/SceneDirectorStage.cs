@@ -376,7 +376,7 @@ public partial class SceneDirectorStage : UserControl
         if (changed)
         {
             RefreshStage();
-            NotifyStageStateChanged(triggerPreview: true);
+            NotifyStageStateChanged(allowThrottle: false);
         }
 
         // Marked handled even when nothing changed, so the click does not reach the canvas below
@@ -492,7 +492,7 @@ public partial class SceneDirectorStage : UserControl
         // Selection, dirty mark and derived-state rebuild come after both upserts so they see the
         // new field and event.
         _selectionService.SelectTarget(_sessionController.SessionState.Selection, target.TargetId);
-        _sessionController.TouchSession(markDirty: true);
+        _sessionController.TouchSession(isDirty: true);
         _sessionController.RebuildDerivedState();
     }
 
@@ -527,7 +527,7 @@ public partial class SceneDirectorStage : UserControl
         }
 
         _selectionService.SelectTarget(_sessionController.SessionState.Selection, target.TargetId);
-        _sessionController.TouchSession(markDirty: true);
+        _sessionController.TouchSession(isDirty: true);
         _sessionController.RebuildDerivedState();
     }
 

@@ -365,9 +365,9 @@ public partial class SceneDirectorStage : UserControl
 				return;
 			}
 			_selectionService.SelectEvent(_sessionController.SessionState.Selection, eventId);
-			_sessionController.TouchSession();
+			_sessionController.TouchSession(false);
 			RefreshStage();
-			NotifyStageStateChanged(forceRuntimeSync: true);
+			NotifyStageStateChanged(allowThrottle: false);
 			e.Handled = true;
 		}
 	}
@@ -385,9 +385,9 @@ public partial class SceneDirectorStage : UserControl
 			return;
 		}
 		_selectionService.SelectMoodField(_sessionController.SessionState.Selection, fieldId);
-		_sessionController.TouchSession();
+		_sessionController.TouchSession(false);
 		RefreshStage();
-		NotifyStageStateChanged(forceRuntimeSync: true);
+		NotifyStageStateChanged(allowThrottle: false);
 		e.Handled = true;
 	}
 
@@ -402,9 +402,9 @@ public partial class SceneDirectorStage : UserControl
 			return;
 		}
 		_selectionService.SelectAttentionField(_sessionController.SessionState.Selection, fieldId);
-		_sessionController.TouchSession();
+		_sessionController.TouchSession(false);
 		RefreshStage();
-		NotifyStageStateChanged(forceRuntimeSync: true);
+		NotifyStageStateChanged(allowThrottle: false);
 		e.Handled = true;
 	}
 
@@ -419,9 +419,9 @@ public partial class SceneDirectorStage : UserControl
 			return;
 		}
 		_selectionService.SelectEvent(_sessionController.SessionState.Selection, eventId);
-		_sessionController.TouchSession();
+		_sessionController.TouchSession(false);
 		RefreshStage();
-		NotifyStageStateChanged(forceRuntimeSync: true);
+		NotifyStageStateChanged(allowThrottle: false);
 		e.Handled = true;
 	}
 
@@ -462,7 +462,7 @@ public partial class SceneDirectorStage : UserControl
 		{
 			// Failure logging is throttled to once per 1200 ticks of the shared diagnostic
 			// timestamp, so repeated hovers cannot flood the log.
-			if (ShouldRaiseStateChanged(ref _lastMediaDiagnosticTicks, 1200L))
+			if (ShouldRaiseStateChanged(ref _lastMediaDiagnosticTicks, 1200))
 			{
 				Log.Debug(exception, "[SCENE_DIRECTOR_STAGE_HOOK_AUDITION_FAIL] CardId={CardId} EventId={EventId}", _sessionController.SessionState.ActiveCardId, eventId);
 			}
@@ -498,7 +498,7 @@ public partial class SceneDirectorStage : UserControl
 		targetBinding.TargetId = Guid.NewGuid();
 		targetBinding.Label = tag.DisplayLabel;
 		UpsertAndSelectTarget(targetBinding);
-		NotifyStageStateChanged(forceRuntimeSync: true);
+		NotifyStageStateChanged(allowThrottle: false);
 		e.Handled = true;
 	}
 

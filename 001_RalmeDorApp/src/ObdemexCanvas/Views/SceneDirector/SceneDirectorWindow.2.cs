@@ -3,7 +3,6 @@ using Serilog;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Components;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using System;
 using System.Collections.Generic;
@@ -641,7 +640,7 @@ public partial class SceneDirectorWindow
         var sw = Stopwatch.StartNew();
         _sessionController.EnsureDerivedStateCurrent(reason);
         _previewCoordinator.SyncTimelineMutationState(reason);
-        StageControl.SyncMediaToSessionPlayhead(forceReload: false);
+        StageControl.SyncMediaToSessionPlayhead(force: false);
         StageControl.RefreshStage();
         ScrubRailControl.RefreshScrub();
         RefreshInspectorPanels();

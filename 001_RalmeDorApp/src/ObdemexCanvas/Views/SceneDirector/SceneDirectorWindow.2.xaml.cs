@@ -159,7 +159,7 @@ public partial class SceneDirectorWindow
             }
             CaptureInteractiveSnapshot();
             RefreshOnboardingOverlay();
-            UpdateFinalBaseMotionButton();
+            ApplyBaseMotionButtonVisualState();
             UpdatePreviewQualityButton();
             UpdateShellStatus(null);
             InitializeWorkspaceLayout();
@@ -188,7 +188,7 @@ public partial class SceneDirectorWindow
     void AttachInspectorControl(SceneDirectorInspector inspector)
     {
         inspector.Attach(_sessionController, _selectionService, _commandCoordinator, _eventOperationsService, _previewCoordinator, _toyCatalog, _behaviorCatalog, _moodPaintService, _attentionFieldService, _dragEvolveService, _diagnosticsService, _recoveryService, _parityVerifier);
-        inspector.InspectorStatusChanged += OnInspectorStatusChanged;
+        inspector.InspectorStatusChanged += HandleInspectorStatusChanged;
         inspector.MoodStageAuthoringRequested += OnInspectorMoodStageAuthoringRequested;
         inspector.AttentionStageAuthoringRequested += OnInspectorAttentionStageAuthoringRequested;
         inspector.RefreshInspector();
@@ -199,7 +199,7 @@ public partial class SceneDirectorWindow
     /// </summary>
     void DetachInspectorControl(SceneDirectorInspector inspector)
     {
-        inspector.InspectorStatusChanged -= OnInspectorStatusChanged;
+        inspector.InspectorStatusChanged -= HandleInspectorStatusChanged;
         inspector.MoodStageAuthoringRequested -= OnInspectorMoodStageAuthoringRequested;
         inspector.AttentionStageAuthoringRequested -= OnInspectorAttentionStageAuthoringRequested;
     }

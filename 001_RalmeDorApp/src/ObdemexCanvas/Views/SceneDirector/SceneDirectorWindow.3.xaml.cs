@@ -528,7 +528,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
             // An idle job manager with no base-motion refresh running has nothing left to wait
             // for, so this counts as ready. Otherwise a queued recipe would never resume, because
             // only a Ready state change triggers the resume.
-            return _backgroundPreviewJobManager.Snapshot.State == SceneDirectorBackgroundPreviewState.Idle &&
+            return _backgroundPreviewJobManager.Snapshot.State == SceneDirectorBackgroundPreviewState.Empty &&
                    !_baseMotionPreviewRefreshActive;
         }
 

@@ -142,7 +142,7 @@ public partial class SceneDirectorWindow
         {
             RecipeLookStatusText.Text = alreadyApplied
                 ? "You can refresh, undo or reset only the recipe-made layer. Manual edits stay safe."
-                : "Best for " + profile.BestFor + ". Obvovo places a first pass of effects and transitions you can still edit.";
+                : "Best for " + recipe.BestFor + ". Obvovo places a first pass of effects and transitions you can still edit.";
         }
 
         if (RecipeLookSummaryText is not null)

@@ -7,9 +7,8 @@ using System.Windows.Input;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.App.Features.SceneDirector.DirectorPolish;
 using RalmeDor.App.Features.SceneDirector.Preview;
-using RalmeDor.App.Features.SceneDirector.Sequencing;
-using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.LookAudition;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
+using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.LookAudition;
 using MessageBox = System.Windows.MessageBox;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector;
@@ -177,7 +176,7 @@ public partial class SceneDirectorWindow
         var startSeconds = zone.StartSeconds + Math.Min(0.12, zone.DurationSeconds * 0.25);
         // The status message shows the clamped value returned here, not the requested one, because
         // the controller may adjust it.
-        var clampedSeconds = _sessionController.SetPlayheadSeconds(startSeconds, pause: true);
+        var clampedSeconds = _sessionController.SetPlayheadSeconds(startSeconds);
 
         RefreshAfterPlayhead(
             "Script beat jump",
@@ -195,8 +194,7 @@ public partial class SceneDirectorWindow
             slot.BoundaryTimeSeconds - 0.040);
 
         _sessionController.SetPlayheadSeconds(
-            seconds,
-            pause: true);
+            seconds);
 
         RefreshAfterPlayhead(
             "Transition boundary jump",
@@ -233,7 +231,7 @@ public partial class SceneDirectorWindow
         _selectionService.SelectTarget(_sessionController.SessionState.Selection, target.TargetId);
         // This is called with touch: false, because a selection change is recorded without marking
         // the session as touched.
-        _sessionController.TouchSession(touch: false);
+        _sessionController.TouchSession(false);
 
         RefreshAfterSelection(
             "Shortcut target navigation",
@@ -335,7 +333,7 @@ public partial class SceneDirectorWindow
 
                 if (RecipeLookOpenOffer?.Visibility == Visibility.Visible)
                 {
-                    HideCreatorRecipeLookOffer(resetState: true);
+                    HideCreatorRecipeLookOffer(true);
                     e.Handled = true;
                     UpdateShellStatus("Recipe look prompt closed.");
                     return;

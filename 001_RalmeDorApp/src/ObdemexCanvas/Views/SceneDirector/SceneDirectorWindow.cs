@@ -210,7 +210,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
 
             StageControl.ClearRenderedPreviewLayerForMotionSwap("Base motion preview swapped to " + modeLabel);
             _previewCoordinator.SyncBaseMotionPreviewSwapState("Base motion preview swapped to " + modeLabel);
-            StageControl.RefreshForPlayheadChange(forceMediaSeek: true);
+            StageControl.RefreshForPlayheadChange(forceMediaSync: true);
             RefreshInteractiveViews();
 
             // An unconfirmed reload still leaves the new preview saved on the story. Returning
@@ -254,7 +254,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 "Preparing preview…",
                 "You can already place and edit effects. Obvovo will swap the live preview in when it is ready.",
                 SceneDirectorStagePreviewStatusKind.Preparing);
-            UpdateFinalBaseMotionButton();
+            ApplyBaseMotionButtonVisualState();
             UpdateShellStatus("Preparing " + SceneDirectorBaseMotionModeHelper.GetLabel(mode) + " preview… You can keep editing while it updates.");
         }
 
@@ -267,7 +267,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 fromCache ? "Preview loaded from cache" : "Preview ready",
                 "The live Scene Director preview is ready. Your events stayed in place.",
                 SceneDirectorStagePreviewStatusKind.Ready);
-            UpdateFinalBaseMotionButton();
+            ApplyBaseMotionButtonVisualState();
             UpdateShellStatus(fromCache ? "Preview loaded from cache." : "Preview ready.");
             // Fire-and-forget. After 950 ms the pill is hidden only if no new refresh became
             // active in the meantime, so a fresh "Preparing" pill is not cleared.
@@ -301,7 +301,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                     ? "The last good stage surface was kept. Try again after changing fewer things at once."
                     : message,
                 SceneDirectorStagePreviewStatusKind.Failed);
-            UpdateFinalBaseMotionButton();
+            ApplyBaseMotionButtonVisualState();
             UpdateShellStatus(message);
         }
 
@@ -615,7 +615,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
             // origin.
             _recipeLookDismissedThisSession = false;
             _recipeLookApplyStartedFromOffer = false;
-            HideCreatorRecipeLookOffer(markDismissed: false);
+            HideCreatorRecipeLookOffer(false);
             if (RecipeLookStrengthFlyout is not null)
             {
                 RecipeLookStrengthFlyout.IsOpen = false;
@@ -625,7 +625,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 BaseMotionFlyout.IsOpen = false;
             }
             PopulateRecipeLookStyleSelector(ResolveActiveCreatorRecipe()?.Key);
-            UpdateCreatorRecipeLookUi(adoptRecipeStyleDefaultFromRecipe: true);
+            UpdateCreatorRecipeLookUi(true);
             SetCreatorRecipeLookPanelVisible(true);
             UpdateShellStatus("Choose a recipe look. Manual Scene Director edits stay protected.");
         }
@@ -642,7 +642,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 _card.Metadata["creatorRecipeSceneDirectorLookDismissedKey"] = recipe.Key;
             }
 
-            HideCreatorRecipeLookOffer(markDismissed: false);
+            HideCreatorRecipeLookOffer(false);
             HideCreatorRecipeLookPanel();
             UpdateShellStatus("Recipe look hidden. Use the Recipe look button any time to bring it back.");
         }
@@ -716,11 +716,11 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 }
 
                 _recipeLookDismissedThisSession = false;
-                HideCreatorRecipeLookOffer(markDismissed: false);
+                HideCreatorRecipeLookOffer(false);
                 bool adoptRecipeDefaultAfterApply = false;
                 _recipeLookApplyStartedFromOffer = false;
                 RefreshAfterMutation("Creator recipe look", result.Message);
-                UpdateCreatorRecipeLookUi(adoptRecipeStyleDefaultFromRecipe: adoptRecipeDefaultAfterApply);
+                UpdateCreatorRecipeLookUi(adoptRecipeDefaultAfterApply);
                 // A preview refresh is requested only when the composer changed the base motion
                 // mode. The old mode is passed along with the new one.
                 if (beforeMotionMode != result.BaseMotionMode)
@@ -761,14 +761,14 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 CaptureRecipeLookUndo(recipe, "before resetting recipe look");
                 SceneDirectorRecipeLookResult result = _recipeLookComposer.Reset(_card, _story, timeline, recipe);
                 RefreshAfterMutation("Reset recipe look", result.Message);
-                UpdateCreatorRecipeLookUi(adoptRecipeStyleDefaultFromRecipe: true);
+                UpdateCreatorRecipeLookUi(true);
                 UpdateShellStatus(result.Message + " Use Undo if you want it back.");
             }
             catch (Exception ex)
             {
                 Log.Warning(ex, "[CREATOR_RECIPE_SD_LOOK_RESET_CLICK_FAIL] CardId={CardId}", _cardId);
                 UpdateShellStatus("Recipe look reset failed. Manual edits were not intentionally changed.");
-                UpdateCreatorRecipeLookUi(adoptRecipeStyleDefaultFromRecipe: true);
+                UpdateCreatorRecipeLookUi(true);
             }
         }
 
@@ -779,7 +779,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 if (_lastRecipeLookUndo is null)
                 {
                     UpdateShellStatus("Nothing to undo for the recipe look yet.");
-                    UpdateCreatorRecipeLookUi(adoptRecipeStyleDefaultFromRecipe: true);
+                    UpdateCreatorRecipeLookUi(true);
                     return;
                 }
 
@@ -798,14 +798,14 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 // to undo.
                 _lastRecipeLookUndo = null;
                 RefreshAfterMutation("Undo recipe look", message);
-                UpdateCreatorRecipeLookUi(adoptRecipeStyleDefaultFromRecipe: true);
+                UpdateCreatorRecipeLookUi(true);
                 UpdateShellStatus(message);
             }
             catch (Exception ex)
             {
                 Log.Warning(ex, "[CREATOR_RECIPE_SD_LOOK_UNDO_FAIL] CardId={CardId}", _cardId);
                 UpdateShellStatus("Recipe look undo could not restore the previous layer.");
-                UpdateCreatorRecipeLookUi(adoptRecipeStyleDefaultFromRecipe: true);
+                UpdateCreatorRecipeLookUi(true);
             }
         }
     }

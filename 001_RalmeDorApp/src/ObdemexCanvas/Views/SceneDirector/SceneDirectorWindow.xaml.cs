@@ -111,7 +111,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 StageControl?.SetBackgroundPreviewStatus(
                     started ? "Atmosphere preview ready" : "Atmosphere preview is queued",
                     started ? "Scene look is ready. The clean motion preview stayed untouched." : "You can still edit the atmosphere in the timeline.",
-                    started ? SceneDirectorStagePreviewStatusKind.Ready : SceneDirectorStagePreviewStatusKind.Stale);
+                    started ? SceneDirectorStagePreviewStatusKind.Ready : SceneDirectorStagePreviewStatusKind.Outdated);
                 // The returned task is not awaited, so the status clears later without holding up
                 // this method. Failures use a longer delay (4200 ms) than a queued preview (3200
                 // ms) or a ready one (2400 ms), so error text stays readable longer.
@@ -316,8 +316,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
             StageControl?.SetBackgroundPreviewStatus(
                 cacheHit ? "Loading cached preview…" : "Preparing preview…",
                 previousVisibleLabel + " stays usable while the live preview is prepared. You can already apply recipes and edit events.",
-                cacheHit ? SceneDirectorStagePreviewStatusKind.Stale : SceneDirectorStagePreviewStatusKind.Preparing);
-            UpdateBaseMotionRefreshStatusPill(cacheHit ? "Loading preview cache…" : "Preparing preview…", keepVisible: true);
+                cacheHit ? SceneDirectorStagePreviewStatusKind.Outdated : SceneDirectorStagePreviewStatusKind.Preparing);
+            UpdateBaseMotionRefreshStatusPill(cacheHit ? "Loading preview cache…" : "Preparing preview…", visible: true);
             UpdateShellStatus(cacheHit
                 ? "Loading the cached Scene Director preview. You can keep editing."
                 : "Preparing the Scene Director preview in the background. You can keep editing.");
@@ -503,8 +503,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                     timingMapPath,
                     mode,
                     inputFingerprint,
-                    keepRawOriginalAudioFlag: true,
-                    refreshVersion: version)
+                    fromCache: true,
+                    version: version)
                 .ConfigureAwait(true);
 
             // When activation fails or is superseded, the refresh UI is left as it is. A newer

@@ -69,7 +69,7 @@ public partial class SceneDirectorStage
         // replaces the selection the lookup may depend on.
         _targetEditRestoreEventId = ResolveTargetEditRestoreEventId(tag.TargetId);
         _selectionService.SelectTarget(_sessionController.SessionState.Selection, tag.TargetId);
-        _sessionController.TouchSession();
+        _sessionController.TouchSession(false);
 
         if (CanEditStageSurface())
         {
@@ -224,7 +224,7 @@ public partial class SceneDirectorStage
                 _selectionService.SelectTarget(_sessionController.SessionState.Selection, targetId);
             }
 
-            _sessionController.TouchSession();
+            _sessionController.TouchSession(false);
             RefreshStage();
             NotifyStageStateChanged();
             e.Handled = true;
@@ -233,7 +233,7 @@ public partial class SceneDirectorStage
 
         _targetEditRestoreEventId = ResolveTargetEditRestoreEventId(targetId);
         _selectionService.SelectTarget(_sessionController.SessionState.Selection, targetId);
-        _sessionController.TouchSession();
+        _sessionController.TouchSession(false);
 
         if (CanEditStageSurface())
         {
@@ -278,7 +278,7 @@ public partial class SceneDirectorStage
 
         _targetEditRestoreEventId = ResolveTargetEditRestoreEventId(handleTag.TargetId);
         _selectionService.SelectTarget(_sessionController.SessionState.Selection, handleTag.TargetId);
-        _sessionController.TouchSession();
+        _sessionController.TouchSession(false);
 
         if (CanEditStageSurface())
         {
