@@ -90,17 +90,9 @@ public partial class SceneDirectorWindow
         RefreshPreviewSurface();
     }
 
-    private void OnInspectorMoodStageAuthoringRequested(string moodId)
-    {
-        StageControl?.ArmMoodAuthoring(moodId);
-        UpdateShellStatus("Mood armed. Place or pick a target on the preview to paint it.");
-    }
+    private void OnInspectorMoodStageAuthoringRequested(string moodId) => StageControl?.ArmMoodAuthoring(moodId);
 
-    private void OnInspectorAttentionStageAuthoringRequested(string attentionId)
-    {
-        StageControl?.ArmAttentionAuthoring(attentionId);
-        UpdateShellStatus("Attention field armed. Place or pick a target on the preview to apply it.");
-    }
+    private void OnInspectorAttentionStageAuthoringRequested(string attentionId) => StageControl?.ArmAttentionAuthoring(attentionId);
 
     /// <summary>
     /// Redraws every view from the current session without syncing the preview coordinator.
