@@ -1,5 +1,6 @@
 using System.Globalization;
 using RalmeDor.App.Features.BeatMusic.BeatFxPro;
+using RalmeDor.App.RenderEngineV2.VideoStory;
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 
@@ -149,6 +150,42 @@ internal static class BeatVariantVisualContract
             Math.Max(0, selected - locals.Count),
             outside,
             durationSeconds);
+    }
+
+    /// <summary>
+    /// A layer that the scene director put on a carrier as a visual: a "VS|SD." effect, or one
+    /// flagged as visual owner or carrier bridge. Empty and pass-through layers never count.
+    /// </summary>
+    public static bool IsDirectorVisualLayer(VideoStoryEffectLayer? layer)
+    {
+        if (layer is null || string.IsNullOrWhiteSpace(layer.EffectId) || VideoStoryEffectCatalog.IsPassThrough(layer.EffectId))
+        {
+            return false;
+        }
+
+        return layer.EffectId.StartsWith("VS|SD.", StringComparison.OrdinalIgnoreCase)
+            || (layer.EffectParams != null && layer.EffectParams.TryGetValue("sceneDirectorVisualOwner", out var owner) && owner >= 0.5)
+            || (layer.EffectParams != null && layer.EffectParams.TryGetValue("sceneDirectorLayerCarrierBridge", out var bridge) && bridge >= 0.5);
+    }
+
+    /// <summary>
+    /// Owner of a stack that mixes several director families: the neutral owner, so the carrier
+    /// does not take the first layer's look while every layer still renders its own effect.
+    /// Without a neutral owner the effect most layers share owns the stack.
+    /// </summary>
+    public static string? ResolveNeutralStackOwner(IReadOnlyList<VideoStoryEffectLayer> layers, string? neutralOwnerEffectId)
+    {
+        if (!string.IsNullOrWhiteSpace(neutralOwnerEffectId))
+        {
+            return neutralOwnerEffectId;
+        }
+
+        return layers?
+            .Where(IsDirectorVisualLayer)
+            .GroupBy(x => x.EffectId, StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(x => x.Count())
+            .Select(x => x.Key)
+            .FirstOrDefault();
     }
 
     private static double ResolveIntensityCeiling(string variant) => variant switch

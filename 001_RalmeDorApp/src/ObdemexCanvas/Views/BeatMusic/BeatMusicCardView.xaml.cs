@@ -700,7 +700,7 @@ public partial class BeatMusicCardView : UserControl
                 return BeatMusicSilentAnalysisFactory.Create(Model.Data, audioDuration);
             }
 
-            var evidence = SharedMediaEvidenceResolver.Shared.AnalyzeMedia(musicPath, sourceAssetId: 0, sourceFingerprint: null, regenerateAudioArtifacts: false);
+            var evidence = SharedMediaEvidenceResolver.Shared.AnalyzeMedia(musicPath, 0, storyText: null, forceRefresh: false);
             // Shared media evidence is preferred; when it has no audio part, the standalone beat
             // analyzer is used.
             return evidence.Audio == null
