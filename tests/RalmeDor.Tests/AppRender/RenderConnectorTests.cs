@@ -149,6 +149,26 @@ public class RenderConnectorTests : IDisposable
         Assert.Equal((1080, 1920), (job.OutputSettings.Width, job.OutputSettings.Height));
     }
 
+    // A beat card renders through the video-story path: the projection writes the card's video
+    // story from the beat plan, and the job is relabelled as a video story over the song.
+    [Fact]
+    public void JobForABeatCard_RendersItsProjectedVideoStory()
+    {
+        var data = RalmeDor.Core.Obdemex.Models.BeatMusic.BeatMusicCardData.CreateDefault();
+        data.MusicAudioPath = RalmeDor.Tests.BeatMusic.BeatApp.WriteClickTrack(Path.Combine(_root, "song.wav"), 120, 20);
+        data.ClipPaths.Add(Touch("dance.mp4"));
+        var card = new ObdemexCardData { Kind = ObdemexCardKind.BeatMusic, Title = "Beat", BeatMusic = data };
+
+        var job = BuildJob(card);
+
+        Assert.Equal((ObdemexCardKind.VideoStory, ObdemexCardKind.BeatMusic), (job.CardKind, card.Kind));
+        Assert.True(card.VideoStory.BeatMarkersEnabled);
+        Assert.Equal(card.VideoStory.StoryEndSeconds, job.Slides.Sum(s => s.DurationSeconds), 3);
+        Assert.All(job.Slides, s => Assert.Equal(data.ClipPaths[0], s.PrimarySource!.PhysicalPath));
+        Assert.True(job.EnableAmbient);
+        Assert.Equal(card.VideoStory.Audio.AmbientAudioPath, job.AmbientAudioPath);
+    }
+
     private static RenderJob BuildJob(ObdemexCardData card)
     {
         var method = typeof(AppRenderEngineConnector).GetMethod("BuildJobFromCard", BindingFlags.NonPublic | BindingFlags.Instance)!;
