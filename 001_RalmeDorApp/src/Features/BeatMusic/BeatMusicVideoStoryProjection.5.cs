@@ -347,7 +347,7 @@ namespace RalmeDor.App.Features.BeatMusic
             {
                 HasCommittedSceneDirectorState = true,
                 ContractLocked = true,
-                TruthOwner = SceneTruthOwner.SceneDirectorTimeline,
+                TruthOwner = SceneTruthOwner.Timeline,
                 LastCommittedAtUtc = projectedPlan.GeneratedAtUtc,
                 CommittedTimelineRevision = timeline.Revision,
                 CommitSource = "BeatMusicCard",

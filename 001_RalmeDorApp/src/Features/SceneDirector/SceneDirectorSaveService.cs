@@ -334,7 +334,7 @@ namespace RalmeDor.App.Features.SceneDirector
                 HasProjection(projection) ||
                 story.SceneDirectorCommittedSnapshot != null;
             story.SceneDirectorCommitState.ContractLocked = story.SceneDirectorCommitState.HasCommittedSceneDirectorState;
-            story.SceneDirectorCommitState.TruthOwner = SceneTruthOwner.CommittedProjection;
+            story.SceneDirectorCommitState.TruthOwner = SceneTruthOwner.Timeline;
             story.SceneDirectorCommitState.LastCommittedAtUtc = committedAtUtc ?? DateTime.UtcNow;
             story.SceneDirectorCommitState.CommittedTimelineRevision = Math.Max(0, committedRevision);
             story.SceneDirectorCommitState.CommitSource = commitSource ?? string.Empty;

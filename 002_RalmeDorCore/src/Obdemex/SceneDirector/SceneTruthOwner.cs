@@ -13,10 +13,8 @@ public enum SceneTruthOwner
     ProjectPersistence = 4,
     Recovery = 5,
     LegacyPersistence = 6,
-    SceneDirectorTimeline = 7,
-    CommittedProjection = 8,
-    Timeline = 9,
-    TimelineCameraAuthority = 10,
-    TimelineShotContractAuthority = 11,
-    TimelineStructureCarrierOnly = 12
+    Timeline = 7,
+    TimelineCameraAuthority = 8,
+    TimelineShotContractAuthority = 9,
+    TimelineStructureCarrierOnly = 10
 }
