@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using RalmeDor.App.InputG;
+using RalmeDor.App.RenderEngineV2;
 using RalmeDor.Core.Licensing;
 using RalmeDor.Core.RenderEngineV2;
 using RalmeDor.Core.Services;
@@ -27,6 +28,8 @@ namespace RalmeDor.App
             LicenseService.Instance.Initialize();
             GlobalShortcutGate.Install();
             RenderEngineBootstrap.Initialize();
+            GpuRenderStartup.Initialize();
+            _ = AppRenderEngineConnector.Instance;
 
             var main = new MainWindow();
             MainWindow = main;

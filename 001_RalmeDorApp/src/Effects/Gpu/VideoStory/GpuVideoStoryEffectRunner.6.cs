@@ -195,7 +195,7 @@ public static partial class GpuVideoStoryEffectRunner
             seed,
             ct);
     }
-    private static IReadOnlyList<FrameContainer> BuildStaticImageFrames(
+    internal static IReadOnlyList<FrameContainer> BuildStaticImageFrames(
         byte[] baseRgba,
         int width,
         int height,
