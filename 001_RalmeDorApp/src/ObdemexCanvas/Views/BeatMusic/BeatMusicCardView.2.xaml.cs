@@ -660,7 +660,7 @@ public partial class BeatMusicCardView
     private void OnRemixFavoritePreviewClick(object sender, RoutedEventArgs e)
     {
         e.Handled = true;
-        // The favourite path travels in the button's CommandParameter. A null, non-string or blank
+        // The favourite id travels in the button's CommandParameter. A null, non-string or blank
         // value does nothing.
         if ((sender as Button)?.CommandParameter is not string favoritePath || string.IsNullOrWhiteSpace(favoritePath))
         {
