@@ -183,6 +183,37 @@ public partial class BeatMusicCardView
         }
     }
 
+    /// <summary>
+    /// A ready variant tile opens in Beat Lab after the entry choice: with its Auto-FX stack,
+    /// without it, or straight to the final render.
+    /// </summary>
+    private void OnVariantTileOpenBeatLabClick(object sender, RoutedEventArgs e)
+    {
+        e.Handled = true;
+        if ((sender as FrameworkElement)?.DataContext is not BeatMusicVariantPreviewTileViewModel tile || !tile.HasPreview || !File.Exists(tile.PreviewPath))
+        {
+            UiFeedback.Toast("Select a ready version first, then open Beat Lab.");
+            return;
+        }
+
+        Model.HasVariantAutoFxManifest(tile.PreviewPath, tile.Name, out var autoFxCount, out var autoFxSummary);
+        var mode = BeatLabVariantEntryDialog.Ask(Window.GetWindow(this), tile.Name, autoFxCount, autoFxSummary);
+        if (mode == BeatLabVariantEntryMode.Cancel)
+        {
+            return;
+        }
+
+        var entry = Model.ApplyVariantBeatLabEntry(tile.Name, tile.PreviewPath, mode);
+        Log.Information("[BEAT_LAB_VARIANT_ENTRY] Variant={Variant} Mode={Mode} ImportedAutoFx={Imported}", entry.VariantName, mode, entry.ImportedAutoFxCount);
+        if (mode == BeatLabVariantEntryMode.DirectRender)
+        {
+            StartBeatRenderRequest();
+            return;
+        }
+
+        ShowRemixDeck(tile.PreviewPath);
+    }
+
     private void ToggleBeatLabWorkspaceMaximized()
     {
         if (_isBeatLabWorkspaceMaximized)
