@@ -28,6 +28,7 @@ public static class GpuRenderStartup
         try
         {
             var gpu = new GpuPixelKernelExecutor(GpuD3D11SharedContext.Instance.Executor, new GpuKernelRegistry());
+            VideoStoryEffectRegistry.RegisterAll(gpu);
             SceneDirectorEffectRegistry.RegisterAll(gpu);
             GmadEffectRegistry.RegisterAll(gpu);
             NativeGpuVideoSurfaceDecodeRouter.Register(new D3D11NativeGpuVideoSurfaceDecoder());
