@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows;
 using RalmeDor.App.InputG;
+using RalmeDor.App.ObdemexCanvas.Controllers;
 using RalmeDor.App.RenderEngineV2;
 using RalmeDor.Core.Licensing;
 using RalmeDor.Core.RenderEngineV2;
@@ -27,6 +28,7 @@ namespace RalmeDor.App
 
             LicenseService.Instance.Initialize();
             GlobalShortcutGate.Install();
+            ObdemexCardFocusEffectController.Initialize();
             RenderEngineBootstrap.Initialize();
             GpuRenderStartup.Initialize();
             _ = AppRenderEngineConnector.Instance;
