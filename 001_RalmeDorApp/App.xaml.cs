@@ -4,6 +4,7 @@ using System.Windows;
 using RalmeDor.App.InputG;
 using RalmeDor.App.ObdemexCanvas.Controllers;
 using RalmeDor.App.RenderEngineV2;
+using RalmeDor.App.TuningBridge;
 using RalmeDor.Core.Licensing;
 using RalmeDor.Core.RenderEngineV2;
 using RalmeDor.Core.Services;
@@ -13,7 +14,7 @@ namespace RalmeDor.App
 {
     /// <summary>
     /// Program start: settings first (they name the logs folder), then logging, licence, keyboard
-    /// shortcuts and the render engine, then the main window and, when the settings ask for it,
+    /// shortcuts, the render engine and the tuning bridge's local pipe, then the main window and, when the settings ask for it,
     /// the update check.
     /// </summary>
     public partial class App : Application
@@ -32,6 +33,7 @@ namespace RalmeDor.App
             RenderEngineBootstrap.Initialize();
             GpuRenderStartup.Initialize();
             _ = AppRenderEngineConnector.Instance;
+            StartTuningBridge();
 
             var main = new MainWindow();
             MainWindow = main;
@@ -47,6 +49,20 @@ namespace RalmeDor.App
             Log.CloseAndFlush();
             base.OnExit(e);
         }
+
+        /// <summary>
+        /// A blank pipe name gives the server's default name.
+        /// </summary>
+        private static void StartTuningBridge()
+        {
+            var state = new RuntimeTuningState();
+            var diagnostics = new DiagnosticEventPublisher();
+            var router = new TuningCommandRouter(state, diagnostics, new ActiveCardSnapshotBuilder(state, diagnostics), new PreviewRequestHandler(diagnostics), string.Empty);
+            _tuningBridge = new TuningBridgeServer(string.Empty, router, diagnostics);
+            _tuningBridge.Start();
+        }
+
+        private static TuningBridgeServer? _tuningBridge;
 
         private static void ConfigureLogging(string? logsFolder)
         {
