@@ -92,4 +92,34 @@ public class VideoStoryEffectsTests
         Assert.Equal(15, VideoStoryTimepointResolver.ResolveDelayFrames(new Dictionary<string, double> { ["delaySec"] = 0.25 }, 60, 10));
         Assert.Equal(1, VideoStoryTimepointResolver.ResolveDelayFrames(new Dictionary<string, double> { ["delayFrames"] = 0 }, 30, 10));
     }
+
+    // The CPU transition compositor: a dominance-locked transition ends on the exact target frame,
+    // mid-way the frame holds both slides, and a frame of the wrong size is refused.
+    [Fact]
+    public void CpuCompositor_EndsOnTarget_MixesMidway_RefusesWrongSize()
+    {
+        var compose = typeof(VsTransitionCpuMode).Assembly
+            .GetType("RalmeDor.App.Effects.Gpu.VideoStory.Transitions.VsTransitionCpuCompositor", throwOnError: true)!
+            .GetMethod("Compose")!;
+        const int w = 16, h = 16;
+        var src = new byte[w * h * 4];
+        var dst = Enumerable.Repeat((byte)255, w * h * 4).ToArray();
+        byte[] Run(byte[] from, float progress)
+        {
+            try
+            {
+                return (byte[])compose.Invoke(null, new object[] { from, dst, w, h, progress, 1f, 0f, 7, VsTransitionCpuMode.RealitySliceTear, 1f, 0f, 0f, 0f, 1f })!;
+            }
+            catch (System.Reflection.TargetInvocationException ex)
+            {
+                throw ex.InnerException!;
+            }
+        }
+
+        Assert.Equal(dst, Run(src, 0.99f));
+        var mid = Run(src, 0.5f);
+        Assert.NotEqual(dst, mid);
+        Assert.NotEqual(src, mid);
+        Assert.Throws<ArgumentException>(() => Run(new byte[8], 0.5f));
+    }
 }
