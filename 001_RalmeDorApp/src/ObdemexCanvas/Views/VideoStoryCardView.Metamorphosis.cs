@@ -122,19 +122,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         }
 
         private static void UpdateMetamorphosisSlotDragState(Border? border, bool valid, bool active)
-        {
-            if (border is null)
-            {
-                return;
-            }
-
-            border.BorderBrush = active && valid
-                ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#6EF1D3"))
-                : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#284B6A"));
-            border.Background = active && valid
-                ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#183754"))
-                : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#142133"));
-        }
+            => UpdateRevealVideoSlotDragState(border, valid, active);
 
         /// <summary>
         /// Walks up the visual tree from the event source to tell whether a drop landed on an

@@ -117,6 +117,18 @@ internal readonly record struct HeroFxBeatConsumerLookV1(double FieldRadius, dou
     /// <summary>
     /// Tier 1 keeps the look; tier 2 grows every strength by about half, tier 0 shrinks it.
     /// </summary>
+    public void Stamp(SceneDirectorLocalEffectEvent local)
+    {
+        HeroFxEventParams.Stamp(local, "HeroFxFieldRadius", FieldRadius);
+        HeroFxEventParams.Stamp(local, "HeroFxFieldWidth", FieldWidth);
+        HeroFxEventParams.Stamp(local, "HeroFxDisplacementMagnitude", Displacement);
+        HeroFxEventParams.Stamp(local, "HeroFxRefractionScale", Refraction);
+        HeroFxEventParams.Stamp(local, "HeroFxAffectedPixelsPctTarget", VisiblePctTarget);
+        HeroFxEventParams.Stamp(local, "HeroFxMaterialWeight", MaterialWeight);
+        HeroFxEventParams.Stamp(local, "HeroFxMaterialParticleWeight", ParticleWeight);
+        HeroFxEventParams.Stamp(local, "HeroFxTemporalStrength", TemporalStrength);
+    }
+
     public HeroFxBeatConsumerLookV1 Scaled(double tier)
     {
         double s = 0.55 + Math.Clamp(tier, 0.0, 2.0) * 0.45;
@@ -143,28 +155,22 @@ internal sealed class HeroFxBeatAdoptionWave1Profile
         Enabled = enabled;
         Family = family;
         ProfileId = enabled ? "HFXW1-" + family : string.Empty;
-        FieldRadius = look.FieldRadius;
-        FieldWidth = look.FieldWidth;
-        Displacement = look.Displacement;
-        Refraction = look.Refraction;
-        VisiblePctTarget = look.VisiblePctTarget;
-        MaterialWeight = look.MaterialWeight;
-        ParticleWeight = look.ParticleWeight;
-        TemporalStrength = look.TemporalStrength;
+        Look = look;
     }
 
     public bool Enabled { get; }
     public HeroFxBeatAdoptionFamilyV1 Family { get; }
     public string ProfileId { get; }
     public bool ProofOnly => true;
-    public double FieldRadius { get; }
-    public double FieldWidth { get; }
-    public double Displacement { get; }
-    public double Refraction { get; }
-    public double VisiblePctTarget { get; }
-    public double MaterialWeight { get; }
-    public double ParticleWeight { get; }
-    public double TemporalStrength { get; }
+    public HeroFxBeatConsumerLookV1 Look { get; }
+    public double FieldRadius => Look.FieldRadius;
+    public double FieldWidth => Look.FieldWidth;
+    public double Displacement => Look.Displacement;
+    public double Refraction => Look.Refraction;
+    public double VisiblePctTarget => Look.VisiblePctTarget;
+    public double MaterialWeight => Look.MaterialWeight;
+    public double ParticleWeight => Look.ParticleWeight;
+    public double TemporalStrength => Look.TemporalStrength;
 
     public static HeroFxBeatAdoptionWave1Profile Build(SceneDirectorLocalEffectEvent local, HeroFxAnchorTargetContractV2 anchor)
     {
@@ -182,14 +188,7 @@ internal sealed class HeroFxBeatAdoptionWave1Profile
         HeroFxEventParams.StampString(local, "HeroFxConsumerFamily", Family.ToString());
         HeroFxEventParams.StampString(local, "HeroFxAdoptionProfileId", ProfileId);
         HeroFxEventParams.Stamp(local, "HeroFxConsumerFamilyId", (int)Family);
-        HeroFxEventParams.Stamp(local, "HeroFxFieldRadius", FieldRadius);
-        HeroFxEventParams.Stamp(local, "HeroFxFieldWidth", FieldWidth);
-        HeroFxEventParams.Stamp(local, "HeroFxDisplacementMagnitude", Displacement);
-        HeroFxEventParams.Stamp(local, "HeroFxRefractionScale", Refraction);
-        HeroFxEventParams.Stamp(local, "HeroFxAffectedPixelsPctTarget", VisiblePctTarget);
-        HeroFxEventParams.Stamp(local, "HeroFxMaterialWeight", MaterialWeight);
-        HeroFxEventParams.Stamp(local, "HeroFxMaterialParticleWeight", ParticleWeight);
-        HeroFxEventParams.Stamp(local, "HeroFxTemporalStrength", TemporalStrength);
+        Look.Stamp(local);
     }
 }
 
@@ -204,28 +203,22 @@ internal sealed class HeroFxBeatAdoptionWave2Profile
         Enabled = enabled;
         Family = family;
         ProfileId = enabled ? "HFXPB-" + family : string.Empty;
-        FieldRadius = look.FieldRadius;
-        FieldWidth = look.FieldWidth;
-        Displacement = look.Displacement;
-        Refraction = look.Refraction;
-        VisiblePctTarget = look.VisiblePctTarget;
-        MaterialWeight = look.MaterialWeight;
-        ParticleWeight = look.ParticleWeight;
-        TemporalStrength = look.TemporalStrength;
+        Look = look;
         ShapeMode = (int)family;
     }
 
     public bool Enabled { get; }
     public HeroFxBeatAdoptionFamilyV1 Family { get; }
     public string ProfileId { get; }
-    public double FieldRadius { get; }
-    public double FieldWidth { get; }
-    public double Displacement { get; }
-    public double Refraction { get; }
-    public double VisiblePctTarget { get; }
-    public double MaterialWeight { get; }
-    public double ParticleWeight { get; }
-    public double TemporalStrength { get; }
+    public HeroFxBeatConsumerLookV1 Look { get; }
+    public double FieldRadius => Look.FieldRadius;
+    public double FieldWidth => Look.FieldWidth;
+    public double Displacement => Look.Displacement;
+    public double Refraction => Look.Refraction;
+    public double VisiblePctTarget => Look.VisiblePctTarget;
+    public double MaterialWeight => Look.MaterialWeight;
+    public double ParticleWeight => Look.ParticleWeight;
+    public double TemporalStrength => Look.TemporalStrength;
     public double ShapeMode { get; }
 
     public static HeroFxBeatAdoptionWave2Profile Build(SceneDirectorLocalEffectEvent local, HeroFxBeatAdoptionWave1Profile wave1)
@@ -247,14 +240,7 @@ internal sealed class HeroFxBeatAdoptionWave2Profile
         HeroFxEventParams.StampString(local, "HeroFxAdoptionProfileId", ProfileId);
         HeroFxEventParams.Stamp(local, "HeroFxConsumerFamilyId", (int)Family);
         HeroFxEventParams.Stamp(local, "HeroFxConsumerShapeMode", ShapeMode);
-        HeroFxEventParams.Stamp(local, "HeroFxFieldRadius", FieldRadius);
-        HeroFxEventParams.Stamp(local, "HeroFxFieldWidth", FieldWidth);
-        HeroFxEventParams.Stamp(local, "HeroFxDisplacementMagnitude", Displacement);
-        HeroFxEventParams.Stamp(local, "HeroFxRefractionScale", Refraction);
-        HeroFxEventParams.Stamp(local, "HeroFxAffectedPixelsPctTarget", VisiblePctTarget);
-        HeroFxEventParams.Stamp(local, "HeroFxMaterialWeight", MaterialWeight);
-        HeroFxEventParams.Stamp(local, "HeroFxMaterialParticleWeight", ParticleWeight);
-        HeroFxEventParams.Stamp(local, "HeroFxTemporalStrength", TemporalStrength);
+        Look.Stamp(local);
     }
 }
 
