@@ -12,7 +12,7 @@ namespace RalmeDor.App.Publishing.Services;
 /// <summary>
 /// Exports a complete local upload pack for finished Obvovo videos.
 /// </summary>
-public sealed class PublishPackExportService
+public sealed partial class PublishPackExportService
 {
     /// <summary>
     /// Holds no per-call state here, so one extractor is shared by every export this service runs.

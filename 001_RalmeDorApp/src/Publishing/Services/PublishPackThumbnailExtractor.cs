@@ -15,7 +15,7 @@ namespace RalmeDor.App.Publishing.Services;
 /// user-selected images are unavailable. These files are not Obvovo's preview frames
 /// and are not the cover source used for YouTube upload.
 /// </summary>
-public sealed class PublishPackThumbnailExtractor
+public sealed partial class PublishPackThumbnailExtractor
 {
     /// <summary>
     /// Final cap on returned candidates. The manual cover is added first, so it is always kept when

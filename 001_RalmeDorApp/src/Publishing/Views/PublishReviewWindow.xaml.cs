@@ -351,4 +351,40 @@ public partial class PublishReviewWindow : Window
             PopulateRelatedVideoCombo(Array.Empty<YouTubeVideoOption>());
         }
     }
+
+    // --- TikTok connection (its controls stay hidden while ApplyEarlyAccessPublishSurface hides them) ---
+
+    private async void OnConnectTikTokClick(object sender, RoutedEventArgs e)
+    {
+        var connection = await RefreshTikTokConnectionAsync().ConfigureAwait(true);
+        if (connection is not null && connection.ConnectionHealthState != ConnectionHealthState.Connected)
+        {
+            MessageBox.Show(this, connection.LastHealthMessage, "TikTok", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+    }
+
+    private async void OnRefreshTikTokClick(object sender, RoutedEventArgs e)
+        => await RefreshTikTokConnectionAsync().ConfigureAwait(true);
+
+    /// <summary>
+    /// The connection service keeps no TikTok access on this PC, so disconnecting only reads its state again.
+    /// </summary>
+    private async void OnDisconnectTikTokClick(object sender, RoutedEventArgs e)
+        => await RefreshTikTokConnectionAsync().ConfigureAwait(true);
+
+    private async Task<TikTokConnection?> RefreshTikTokConnectionAsync()
+    {
+        try
+        {
+            var connection = await _tikTokConnectionService.CheckConnectionHealthAsync(CancellationToken.None).ConfigureAwait(true);
+            ApplyTikTokConnectionUi(connection);
+            UpdateDerivedUi();
+            return connection;
+        }
+        catch (Exception ex)
+        {
+            Serilog.Log.Warning(ex, "[PUBLISH_REVIEW_TIKTOK_CHECK_FAIL]");
+            return null;
+        }
+    }
 }
