@@ -31,6 +31,8 @@ public class StoryPreviewFreshnessTests
         Assert.Contains("重新导出前", fresh.TrustText);
         Assert.Equal("Stale", stale.FreshnessBadge);
         Assert.Equal("#F59E0B", stale.TrustAccentBrush);
+        Assert.Equal("open_preview", Assert.Single(fresh.Actions).ActionKey);
+        Assert.Equal("rebuild_preview", Assert.Single(stale.Actions).ActionKey);
     }
 
     [Fact]
@@ -48,6 +50,9 @@ public class StoryPreviewFreshnessTests
         Assert.Equal("Mixed", none.FreshnessBadge);
         Assert.Contains("先生成一次预览", none.RepairText);
         Assert.Contains("预览时长 9.0 秒，和现在的 12.0 秒不一致", mismatch.RepairText);
+        Assert.Equal("rebuild_preview", Assert.Single(none.Actions).ActionKey);
+        var unplanned = fx.Card(3, lockedHook: false, ("One line of story.", 3.0));
+        Assert.Equal("open_hook", Assert.Single(service.Build(unplanned, unplanned.VideoStory, null).Actions).ActionKey);
     }
 
     [Fact]

@@ -735,6 +735,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
 
                 UpdateAmbientUi();
                 UpdateCustomNarrationUi();
+                SyncCaptionUi();
                 var story = Story;
                 if (story?.Audio is not null && story.Audio.EnableAmbient)
                 {
@@ -800,6 +801,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 // The initial preview is queued at Loaded priority and never renders. It shows
                 // only files that already exist.
                 _ = Dispatcher.BeginInvoke(new Action(() => _ = RefreshGeneratedPreviewSurfaceAsync("Loaded", allowHookPreviewRender: false)), DispatcherPriority.Loaded);
+                RefreshNlrsInspector();
 
                 Log.Information("[VS_UI][LOADED] Card={CardId}", Card?.Id);
             }

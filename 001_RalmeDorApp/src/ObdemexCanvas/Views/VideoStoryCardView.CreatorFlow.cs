@@ -5,7 +5,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using RalmeDor.App.Features.CreatorFlow;
+using RalmeDor.App.Features.CreatorRecipes;
+using RalmeDor.App.ObdemexCanvas.Views.Components.Guidance;
 using RalmeDor.Core.Obdemex.HookEngine;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
@@ -31,8 +34,11 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 _lastCreatorFlowSignature = string.Empty;
                 _lastWizardSignature = string.Empty;
                 _lastReadyToPostSignature = string.Empty;
+                _lastCreatorRecipeUndo = null;
                 RefreshCreatorFlowV1();
                 RefreshReadyToPostCheckV1();
+                SyncCaptionUi();
+                RefreshNlrsInspector();
             };
         }
 
@@ -146,6 +152,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                     PresetButton.ToolTip = preset?.Title ?? _creatorFlowSnapshot.NextAction.Title;
                 if (WizardModeButton != null)
                     WizardModeButton.ToolTip = _wizardState.Header;
+                if (WizardRail != null)
+                    WizardRail.Items = _wizardState.Steps;
                 if (WizardGuideButton != null)
                 {
                     WizardGuideButton.Content = string.IsNullOrWhiteSpace(_wizardState.PrimaryButtonText) ? "Guide" : _wizardState.PrimaryButtonText;
@@ -205,6 +213,94 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 _wizardController.ClearExactPreference(card);
             }
             _lastWizardSignature = string.Empty;
+        }
+
+        /// <summary>
+        /// A step chosen on the wizard rail becomes the guide's exact step.
+        /// </summary>
+        private void OnWizardRailStepRequested(object? sender, WizardProgressRailStepRequestedEventArgs e)
+        {
+            _wizardController.FocusStep(Card, e.Step.Key);
+            _lastWizardSignature = string.Empty;
+            RefreshCreatorFlowV1();
+        }
+
+        /// <summary>
+        /// Opens the recipe menu under the clicked button: every creator recipe, the chosen one
+        /// checked, and an undo entry while the last applied recipe can still be undone.
+        /// </summary>
+        private void OnOpenCreatorRecipes(object sender, RoutedEventArgs e)
+        {
+            var card = Card;
+            if (card == null || sender is not Button button) return;
+
+            var current = _creatorFlowSessions.GetPresetKey(card.Id);
+            var menu = new ContextMenu { PlacementTarget = button, Placement = PlacementMode.Bottom };
+            foreach (var recipe in _creatorRecipeRegistry.GetAll())
+            {
+                var item = new MenuItem
+                {
+                    Header = recipe.Title,
+                    ToolTip = recipe.Subtitle,
+                    IsChecked = string.Equals(recipe.Key, current, StringComparison.OrdinalIgnoreCase)
+                };
+                item.Click += (_, _) => ApplyCreatorRecipe(recipe);
+                menu.Items.Add(item);
+            }
+
+            if (_lastCreatorRecipeUndo is { } undo)
+            {
+                menu.Items.Add(new Separator());
+                var undoItem = new MenuItem { Header = "Undo " + undo.RecipeTitle };
+                undoItem.Click += (_, _) => UndoCreatorRecipe();
+                menu.Items.Add(undoItem);
+            }
+
+            menu.IsOpen = true;
+        }
+
+        /// <summary>
+        /// The recipe becomes the card's style preset; its undo state is kept for the undo entry.
+        /// </summary>
+        private void ApplyCreatorRecipe(CreatorRecipeDefinition recipe)
+        {
+            var card = Card;
+            if (card == null) return;
+
+            var result = _creatorRecipeApplyService.Apply(card, recipe, _creatorFlowSessions.GetPresetKey(card.Id));
+            _creatorRecipeNotice = result.Message;
+            if (result.Success)
+            {
+                _creatorFlowSessions.SetPresetKey(card.Id, recipe.Key);
+                _lastCreatorRecipeUndo = result.UndoState;
+            }
+            Log.Information("[VS_UI][RECIPE_APPLY] Card={CardId} Recipe={Recipe} Success={Success}", card.Id, recipe.Key, result.Success);
+            AfterCreatorRecipeChange();
+        }
+
+        private void UndoCreatorRecipe()
+        {
+            var card = Card;
+            var undo = _lastCreatorRecipeUndo;
+            if (card == null || !_creatorRecipeApplyService.Undo(card, undo)) return;
+
+            _creatorFlowSessions.SetPresetKey(card.Id, undo!.PreviousPresetKey);
+            _lastCreatorRecipeUndo = null;
+            _creatorRecipeNotice = undo.RecipeTitle + " was undone.";
+            Log.Information("[VS_UI][RECIPE_UNDO] Card={CardId} Recipe={Recipe}", card.Id, undo.RecipeTitle);
+            AfterCreatorRecipeChange();
+        }
+
+        private void AfterCreatorRecipeChange()
+        {
+            if (RecipeSpotlightButton != null)
+                RecipeSpotlightButton.ToolTip = _creatorRecipeNotice;
+            SyncCaptionUi();
+            _lastCreatorFlowSignature = string.Empty;
+            _lastReadyToPostSignature = string.Empty;
+            RefreshCreatorFlowV1();
+            RefreshReadyToPostCheckV1();
+            RefreshNlrsInspector();
         }
 
         private void OnGuideStateLoaded(object sender, RoutedEventArgs e)

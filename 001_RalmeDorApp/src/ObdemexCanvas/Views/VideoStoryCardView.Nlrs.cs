@@ -63,6 +63,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 var currentSeconds = Math.Clamp(slider?.Value ?? 0d, 0d, _nlrsScrubMaximum);
 
                 var snapshot = _nlrsInspectorBuilder.Build(story, session, currentSeconds, eligibility.IsEligible, eligibility.Reason);
+                RefreshStatusPanels(story, session);
 
                 NlrsStatusTitle = snapshot.StatusTitle;
                 NlrsStatusDetail = snapshot.StatusDetail;
@@ -100,6 +101,19 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             {
                 Log.Warning(ex, "[VS_UI][NLRS_REFRESH_FAIL] Card={CardId}", Card?.Id);
             }
+        }
+
+        /// <summary>
+        /// The status and summary panels read the same reveal session as the inspector; the
+        /// recovery list shows what the saved card has lost.
+        /// </summary>
+        private void RefreshStatusPanels(RalmeDor.Core.Obdemex.Models.VideoStory.VideoStoryCardData? story, StoryRevealSessionState? session)
+        {
+            if (PreviewWorkspace == null)
+                return;
+            InlineSystemStatusPanel.RefreshFromStory(story, session);
+            InlineExecutionSummaryPanel.RefreshFromStory(story, session);
+            InlineRepairActionList.SetIssues(_recoveryService.Build(Card, story).Issues);
         }
 
         private static void Replace<T>(System.Collections.ObjectModel.ObservableCollection<T> target, System.Collections.Generic.IEnumerable<T>? items)

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using RalmeDor.App.Features.Story.Guidance;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using DragDropEffects = System.Windows.DragDropEffects;
 using DragEventArgs = System.Windows.DragEventArgs;
@@ -22,9 +23,29 @@ namespace RalmeDor.App.ObdemexCanvas.Views
     {
         public event PropertyChangedEventHandler? PropertyChanged;
 
-        private void OnPlay(object sender, RoutedEventArgs e)
+        private async void OnPlay(object sender, RoutedEventArgs e)
         {
-            _ = PlaySelectedAsync();
+            try
+            {
+                if (await TryPlayGeneratedPreviewFirstAsync(restart: false).ConfigureAwait(true))
+                    return;
+                await PlaySelectedAsync().ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[VS_UI][PREVIEW_PLAY_FAIL]");
+            }
+        }
+
+        /// <summary>
+        /// The generated preview is played when there is one, and for a story without clips, which
+        /// has nothing else to play; false leaves the clip preview to the caller.
+        /// </summary>
+        private async Task<bool> TryPlayGeneratedPreviewFirstAsync(bool restart)
+        {
+            if ((Story?.Clips?.Count ?? 0) > 0 && !TryResolveGeneratedPreviewPath(out _, out _))
+                return false;
+            return await TryPlayGeneratedPreviewAsync(restart).ConfigureAwait(true);
         }
 
         private void OnPause(object sender, RoutedEventArgs e)
@@ -45,10 +66,12 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             StopPreviewInternal("StopButton");
         }
 
-        private void OnRestart(object sender, RoutedEventArgs e)
+        private async void OnRestart(object sender, RoutedEventArgs e)
         {
             try
             {
+                if (await TryPlayGeneratedPreviewFirstAsync(restart: true).ConfigureAwait(true))
+                    return;
                 if (_previewController == null)
                     return;
 
@@ -302,36 +325,50 @@ namespace RalmeDor.App.ObdemexCanvas.Views
 
         /// <summary>
         /// Carries out a repair action chosen in the preview workspace by its action key: open the
-        /// story editor, the images or voice tab, Scene Director, or request the render. Unknown
-        /// keys are only logged.
+        /// story editor, a workspace tab, Scene Director, Hook Engine or settings, rebuild or play
+        /// the generated preview, or request the render. Unknown keys are only logged.
         /// </summary>
         private void RunRepairAction(string actionKey, string source)
         {
             try
             {
-                switch ((actionKey ?? string.Empty).Trim().ToLowerInvariant())
+                switch (StoryCardRepairRoutes.Resolve(actionKey))
                 {
-                    case "open_story":
-                    case "open_narration":
+                    case StoryCardRepairRoute.StoryEditor:
                         OpenStoryEditorFromGuide();
                         break;
-                    case "open_video_source":
-                    case "open_assets":
+                    case StoryCardRepairRoute.ImagesTab:
                         SelectVisualGuideTab("Images");
                         break;
-                    case "open_voice":
+                    case StoryCardRepairRoute.VoiceTab:
                         SelectVisualGuideTab("Voice");
                         break;
-                    case "open_preset":
+                    case StoryCardRepairRoute.Preset:
                         SelectVisualGuideTab("Story");
                         PresetButton?.Focus();
                         break;
-                    case "open_scene_director":
+                    case StoryCardRepairRoute.Captions:
+                        SelectVisualGuideTab("Voice");
+                        CaptionBurnInCheckBox?.Focus();
+                        break;
+                    case StoryCardRepairRoute.SceneDirector:
                         OnOpenBeatMarkers(this, new RoutedEventArgs());
                         break;
-                    case "ready_render":
+                    case StoryCardRepairRoute.HookEngine:
+                        OnOpenHookEngine(this, new RoutedEventArgs());
+                        break;
+                    case StoryCardRepairRoute.RebuildPreview:
+                        _ = RebuildGeneratedPreviewAsync();
+                        break;
+                    case StoryCardRepairRoute.PlayPreview:
+                        _ = TryPlayGeneratedPreviewAsync(restart: true);
+                        break;
+                    case StoryCardRepairRoute.Render:
                         if (Card is { } card)
                             RalmeDor.Core.Infrastructure.EngineEventBus.RaiseRenderRequested(card.Id);
+                        break;
+                    case StoryCardRepairRoute.Settings:
+                        RalmeDor.App.QoL.Actions.OpenSettingsWindowV1.Execute("StoryCardRepair");
                         break;
                     default:
                         Log.Information("[VS_UI][REPAIR_ACTION_UNKNOWN] Source={Source} Key={Key}", source, actionKey);
@@ -344,6 +381,15 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             {
                 Log.Warning(ex, "[VS_UI][REPAIR_ACTION_FAIL] Source={Source} Key={Key}", source, actionKey);
             }
+        }
+
+        /// <summary>
+        /// Renders the full generated preview again and shows it paused in the preview surface.
+        /// </summary>
+        private async Task RebuildGeneratedPreviewAsync()
+        {
+            if (await EnsureHookPreviewExistsAsync("RepairAction", fullPreview: true).ConfigureAwait(true))
+                await RefreshGeneratedPreviewSurfaceAsync("RepairAction", allowHookPreviewRender: false).ConfigureAwait(true);
         }
 
         /// <summary>

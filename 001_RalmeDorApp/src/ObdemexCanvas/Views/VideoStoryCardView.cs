@@ -557,6 +557,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                         "Voice preview is not configured yet.",
                         "You can keep working manually in Scene Director, or set the ElevenLabs key and default voice later.",
                         isCritical: true);
+                    RalmeDor.App.Views.Dialogs.TTSSetupOverlay.ShowForText(BuildNarrationText(story));
                 }
                 else
                 {

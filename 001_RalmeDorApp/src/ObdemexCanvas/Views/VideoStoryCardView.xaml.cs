@@ -653,5 +653,50 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             {
             }
         }
+
+        /// <summary>
+        /// Shows the story's caption settings, creating the defaults when the story has none; the
+        /// suppress flag keeps the change handlers from writing them straight back.
+        /// </summary>
+        private void SyncCaptionUi()
+        {
+            var story = Story;
+            if (story == null || CaptionBurnInCheckBox == null) return;
+
+            var captions = story.EnsureCaptions();
+            _suppressCaptionUiEvents = true;
+            CaptionBurnInCheckBox.IsChecked = captions.BurnInEnabled;
+            CaptionSafeZoneCheckBox.IsChecked = captions.SafeZoneGuardEnabled;
+            CaptionGlossaryTextBox.Text = captions.KeepWordsCsv;
+            _suppressCaptionUiEvents = false;
+        }
+
+        private void OnCaptionOptionChanged(object sender, RoutedEventArgs e)
+        {
+            var story = Story;
+            if (_suppressCaptionUiEvents || story == null) return;
+
+            var captions = story.EnsureCaptions();
+            captions.BurnInEnabled = CaptionBurnInCheckBox.IsChecked == true;
+            captions.SafeZoneGuardEnabled = CaptionSafeZoneCheckBox.IsChecked == true;
+            RefreshReadyToPostCheckV1();
+        }
+
+        /// <summary>
+        /// The keep-words are stored normalized once editing ends, and the box shows the stored
+        /// form.
+        /// </summary>
+        private void OnCaptionGlossaryLostFocus(object sender, RoutedEventArgs e)
+        {
+            var story = Story;
+            if (_suppressCaptionUiEvents || story == null) return;
+
+            var captions = story.EnsureCaptions();
+            captions.KeepWordsCsv = VideoStoryCaptionSettings.NormalizeKeepWordsCsv(CaptionGlossaryTextBox.Text);
+            _suppressCaptionUiEvents = true;
+            CaptionGlossaryTextBox.Text = captions.KeepWordsCsv;
+            _suppressCaptionUiEvents = false;
+            RefreshReadyToPostCheckV1();
+        }
     }
 }

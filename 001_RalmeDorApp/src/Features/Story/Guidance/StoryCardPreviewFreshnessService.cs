@@ -27,7 +27,25 @@ namespace RalmeDor.App.Features.Story.Guidance
             // The accent is the green hex colour for Fresh, amber for Stale and sky blue for
             // Mixed. It is parsed into a brush by the summary panel.
             var accent = badge == "Fresh" ? "#22C55E" : (badge == "Stale" ? "#F59E0B" : "#38BDF8");
-            return new StoryCardPreviewTrustSnapshot("预览是最新", freshness, "影响画面的安排", CleanupTone(StoryExecutionRowBuilder.BuildTrustDisplayText(row)), "内容变化", change, badge, accent, repair, true);
+            return new StoryCardPreviewTrustSnapshot("预览是最新", freshness, "影响画面的安排", CleanupTone(StoryExecutionRowBuilder.BuildTrustDisplayText(row)), "内容变化", change, badge, accent, repair, true)
+            {
+                Actions = new[] { BuildAction(card, story, badge) }
+            };
+        }
+
+        /// <summary>
+        /// A fresh preview is reviewed; otherwise a video-source card goes to Scene Director, a
+        /// story with a locked hook plan rebuilds its preview and one without plans its hook first.
+        /// </summary>
+        private static StoryCardRepairAction BuildAction(ObdemexCardData card, VideoStoryCardData story, string badge)
+        {
+            if (badge == "Fresh")
+                return new StoryCardRepairAction { Glyph = "▷", Title = "Review preview", Detail = "The preview matches the current opening.", ActionKey = "open_preview", IsPrimary = true };
+            if (StoryCardGuidanceRules.HasVideoSource(card, story))
+                return new StoryCardRepairAction { Glyph = "✦", Title = "Open Scene Director", Detail = "Refresh the Scene Director preview of the video.", ActionKey = "open_scene_director", IsPrimary = true };
+            if (StoryCardGuidanceRules.HasHookPlan(story))
+                return new StoryCardRepairAction { Glyph = "↺", Title = "Rebuild preview", Detail = "Render the preview again from the locked opening.", ActionKey = "rebuild_preview", IsPrimary = true };
+            return new StoryCardRepairAction { Glyph = "✦", Title = "Plan the hook", Detail = "Lock an opening in Hook Engine before the preview can be built.", ActionKey = "open_hook", IsPrimary = true };
         }
 
         private static string Cleanup(string? value) => StoryExecutionRowFormatter.TidyUserFacingText(value);
