@@ -39,6 +39,7 @@ namespace RalmeDor.App
                     OpenMediaBrowserPanel("startup_restore");
             };
             Closing += OnWindowClosing;
+            AttachRenderFinishedPrompt();
         }
 
         /// <summary>

@@ -107,4 +107,121 @@ namespace Google.Apis.YouTube.v3.Data
         [JsonProperty("publicStatsViewable")]
         public virtual bool? PublicStatsViewable { get; set; }
     }
+
+    public class ThumbnailSetResponse : IDirectResponseSchema
+    {
+        [JsonProperty("etag")]
+        public virtual string ETag { get; set; }
+    }
+
+    public class Caption : IDirectResponseSchema
+    {
+        [JsonProperty("id")]
+        public virtual string Id { get; set; }
+
+        [JsonProperty("snippet")]
+        public virtual CaptionSnippet Snippet { get; set; }
+
+        [JsonProperty("etag")]
+        public virtual string ETag { get; set; }
+    }
+
+    public class CaptionSnippet
+    {
+        [JsonProperty("videoId")]
+        public virtual string VideoId { get; set; }
+
+        [JsonProperty("language")]
+        public virtual string Language { get; set; }
+
+        [JsonProperty("name")]
+        public virtual string Name { get; set; }
+    }
+
+    public class PlaylistItem : IDirectResponseSchema
+    {
+        [JsonProperty("id")]
+        public virtual string Id { get; set; }
+
+        [JsonProperty("snippet")]
+        public virtual PlaylistItemSnippet Snippet { get; set; }
+
+        [JsonProperty("etag")]
+        public virtual string ETag { get; set; }
+    }
+
+    public class PlaylistItemSnippet
+    {
+        [JsonProperty("playlistId")]
+        public virtual string PlaylistId { get; set; }
+
+        [JsonProperty("resourceId")]
+        public virtual ResourceId ResourceId { get; set; }
+    }
+
+    public class ResourceId
+    {
+        [JsonProperty("kind")]
+        public virtual string Kind { get; set; }
+
+        [JsonProperty("videoId")]
+        public virtual string VideoId { get; set; }
+    }
+
+    public class Playlist : IDirectResponseSchema
+    {
+        [JsonProperty("id")]
+        public virtual string Id { get; set; }
+
+        [JsonProperty("snippet")]
+        public virtual PlaylistSnippet Snippet { get; set; }
+
+        [JsonProperty("etag")]
+        public virtual string ETag { get; set; }
+    }
+
+    public class PlaylistSnippet
+    {
+        [JsonProperty("title")]
+        public virtual string Title { get; set; }
+    }
+
+    public class PlaylistListResponse : IDirectResponseSchema
+    {
+        [JsonProperty("items")]
+        public virtual IList<Playlist> Items { get; set; }
+
+        [JsonProperty("etag")]
+        public virtual string ETag { get; set; }
+    }
+
+    public class VideoCategory : IDirectResponseSchema
+    {
+        [JsonProperty("id")]
+        public virtual string Id { get; set; }
+
+        [JsonProperty("snippet")]
+        public virtual VideoCategorySnippet Snippet { get; set; }
+
+        [JsonProperty("etag")]
+        public virtual string ETag { get; set; }
+    }
+
+    public class VideoCategorySnippet
+    {
+        [JsonProperty("title")]
+        public virtual string Title { get; set; }
+
+        [JsonProperty("assignable")]
+        public virtual bool? Assignable { get; set; }
+    }
+
+    public class VideoCategoryListResponse : IDirectResponseSchema
+    {
+        [JsonProperty("items")]
+        public virtual IList<VideoCategory> Items { get; set; }
+
+        [JsonProperty("etag")]
+        public virtual string ETag { get; set; }
+    }
 }

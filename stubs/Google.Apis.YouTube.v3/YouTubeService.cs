@@ -1,5 +1,6 @@
 // Stand-in for the Google.Apis.YouTube.v3 package (YouTubeService), which no registry here serves.
-// Only the members the project calls: the service, its scopes, Channels.List and Videos.Insert.
+// Only the members the project calls: the service, its scopes, Channels.List, Videos.Insert,
+// Thumbnails.Set, Captions.Insert, PlaylistItems.Insert, Playlists.List and VideoCategories.List.
 // Requests run through the real Google.Apis client library; the base address comes from
 // BaseClientService.Initializer.BaseUri, so the service can be pointed at any server.
 using System.Collections.Generic;
@@ -20,6 +21,11 @@ namespace Google.Apis.YouTube.v3
         {
             Channels = new ChannelsResource(this);
             Videos = new VideosResource(this);
+            Thumbnails = new ThumbnailsResource(this);
+            Captions = new CaptionsResource(this);
+            PlaylistItems = new PlaylistItemsResource(this);
+            Playlists = new PlaylistsResource(this);
+            VideoCategories = new VideoCategoriesResource(this);
             BaseUri = GetEffectiveUri(BaseUriOverride, "https://youtube.googleapis.com/");
             BatchUri = GetEffectiveUri(null, "https://youtube.googleapis.com/batch");
         }
@@ -49,5 +55,15 @@ namespace Google.Apis.YouTube.v3
         public virtual ChannelsResource Channels { get; }
 
         public virtual VideosResource Videos { get; }
+
+        public virtual ThumbnailsResource Thumbnails { get; }
+
+        public virtual CaptionsResource Captions { get; }
+
+        public virtual PlaylistItemsResource PlaylistItems { get; }
+
+        public virtual PlaylistsResource Playlists { get; }
+
+        public virtual VideoCategoriesResource VideoCategories { get; }
     }
 }

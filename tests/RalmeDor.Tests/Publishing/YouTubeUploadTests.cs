@@ -13,8 +13,9 @@ namespace RalmeDor.Tests.Publishing;
 
 /// <summary>
 /// A small YouTube Data API server on 127.0.0.1 that speaks the resumable upload protocol: the
-/// first POST carries the video metadata and gets a session address, the PUT to that address
-/// carries the bytes and gets the stored video back.
+/// first POST carries the metadata (video, cover or caption track) and gets a session address, the
+/// PUT to that address carries the bytes and gets the stored resource back. It also answers the
+/// playlist item insert and the playlist and category lists.
 /// </summary>
 internal sealed class LocalYouTubeServer : IDisposable
 {
@@ -38,6 +39,12 @@ internal sealed class LocalYouTubeServer : IDisposable
     public string? InitiateQuery { get; private set; }
     public JsonDocument? Metadata { get; private set; }
     public MemoryStream Received { get; } = new();
+    public string? ThumbnailQuery { get; private set; }
+    public MemoryStream Thumbnail { get; } = new();
+    public JsonDocument? CaptionMetadata { get; private set; }
+    public MemoryStream Caption { get; } = new();
+    public JsonDocument? PlaylistItem { get; private set; }
+    public List<string> ListRequests { get; } = new();
 
     private async Task LoopAsync()
     {
@@ -81,6 +88,56 @@ internal sealed class LocalYouTubeServer : IDisposable
             return;
         }
 
+        if (req.HttpMethod == "POST" && req.Url!.AbsolutePath == "/upload/youtube/v3/thumbnails/set")
+        {
+            ThumbnailQuery = req.Url.Query;
+            ctx.Response.Headers["Location"] = BaseUri + "upload/session/thumbnail";
+            return;
+        }
+
+        if (req.HttpMethod == "PUT" && req.Url!.AbsolutePath == "/upload/session/thumbnail")
+        {
+            body.CopyTo(Thumbnail);
+            Write(ctx, "{\"items\":[{\"default\":{\"url\":\"https://i.example/vid42.jpg\"}}]}");
+            return;
+        }
+
+        if (req.HttpMethod == "POST" && req.Url!.AbsolutePath == "/upload/youtube/v3/captions")
+        {
+            CaptionMetadata = JsonDocument.Parse(new StreamReader(body).ReadToEnd());
+            ctx.Response.Headers["Location"] = BaseUri + "upload/session/caption";
+            return;
+        }
+
+        if (req.HttpMethod == "PUT" && req.Url!.AbsolutePath == "/upload/session/caption")
+        {
+            body.CopyTo(Caption);
+            Write(ctx, "{\"id\":\"cap1\"}");
+            return;
+        }
+
+        if (req.HttpMethod == "POST" && req.Url!.AbsolutePath == "/youtube/v3/playlistItems")
+        {
+            PlaylistItem = JsonDocument.Parse(new StreamReader(body).ReadToEnd());
+            Write(ctx, "{\"id\":\"item1\"}");
+            return;
+        }
+
+        if (req.HttpMethod == "GET" && req.Url!.AbsolutePath == "/youtube/v3/playlists")
+        {
+            ListRequests.Add(req.Url.PathAndQuery);
+            Write(ctx, "{\"items\":[{\"id\":\"PL1\",\"snippet\":{\"title\":\"Cat facts\"}}]}");
+            return;
+        }
+
+        if (req.HttpMethod == "GET" && req.Url!.AbsolutePath == "/youtube/v3/videoCategories")
+        {
+            ListRequests.Add(req.Url.PathAndQuery);
+            Write(ctx, "{\"items\":[{\"id\":\"15\",\"snippet\":{\"title\":\"Pets & Animals\",\"assignable\":true}}," +
+                "{\"id\":\"18\",\"snippet\":{\"title\":\"Short Movies\",\"assignable\":false}}]}");
+            return;
+        }
+
         ctx.Response.StatusCode = 404;
     }
 
@@ -103,6 +160,7 @@ public class YouTubeUploadTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "ytup-" + Guid.NewGuid().ToString("N"));
     private readonly LocalYouTubeServer _server = new();
+    private string? _preparedCover;
 
     public YouTubeUploadTests() => Directory.CreateDirectory(_root);
 
@@ -110,6 +168,7 @@ public class YouTubeUploadTests : IDisposable
     {
         _server.Dispose();
         try { Directory.Delete(_root, true); } catch { }
+        if (_preparedCover != null) try { File.Delete(_preparedCover); } catch { }
     }
 
     private PublishDraft MakeDraft()
@@ -193,5 +252,66 @@ public class YouTubeUploadTests : IDisposable
         Assert.StartsWith("YouTube upload failed:", ex.Message);
         Assert.Equal(0, _server.Received.Length);
         Assert.Null(draft.LastSuccessfulUploadUtc);
+    }
+
+    /// <summary>
+    /// System.Drawing does not run on Linux, so the cover is laid where the preprocessor keeps a
+    /// cover it has already prepared for this source (path, size and write time).
+    /// </summary>
+    private byte[] LayPreparedCover(string source)
+    {
+        var info = new FileInfo(source);
+        var key = $"{source}|{info.Length}|{info.LastWriteTimeUtc.Ticks}|1280x720|ytjpeg";
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(Encoding.UTF8.GetBytes(key)))[..12].ToLowerInvariant();
+        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "RalmeDor", "PublishThumbnails")).FullName;
+        var jpeg = new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
+        _preparedCover = Path.Combine(dir, $"yt_thumbnail_{hash}_1280x720.jpg");
+        File.WriteAllBytes(_preparedCover, jpeg);
+        return jpeg;
+    }
+
+    [Fact]
+    public async Task Upload_sets_the_prepared_cover_uploads_the_captions_and_adds_to_the_playlist()
+    {
+        var draft = MakeDraft();
+        draft.ThumbnailPath = Path.Combine(_root, "cover.png");
+        File.WriteAllBytes(draft.ThumbnailPath, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+        var preparedCover = LayPreparedCover(draft.ThumbnailPath);
+        draft.CaptionsPath = Path.Combine(_root, "final.srt");
+        File.WriteAllText(draft.CaptionsPath, "1\n00:00:00,000 --> 00:00:01,500\nCats purr\n");
+        draft.SelectedPlaylistId = "PL1";
+        draft.SelectedPlaylistTitle = "Cat facts";
+
+        using var service = Service();
+        var result = await Uploader().UploadDraftAsync(service, draft, null, CancellationToken.None);
+
+        Assert.Contains("videoId=vid42", _server.ThumbnailQuery);
+        Assert.Equal(preparedCover, _server.Thumbnail.ToArray());
+        var caption = _server.CaptionMetadata!.RootElement.GetProperty("snippet");
+        Assert.Equal("vid42", caption.GetProperty("videoId").GetString());
+        Assert.Equal("de", caption.GetProperty("language").GetString());
+        Assert.Equal(File.ReadAllBytes(draft.CaptionsPath), _server.Caption.ToArray());
+        var item = _server.PlaylistItem!.RootElement.GetProperty("snippet");
+        Assert.Equal("PL1", item.GetProperty("playlistId").GetString());
+        Assert.Equal("vid42", item.GetProperty("resourceId").GetProperty("videoId").GetString());
+
+        Assert.True(result.ThumbnailUploaded);
+        Assert.True(result.CaptionsUploaded);
+        Assert.True(result.PlaylistAdded);
+        Assert.Equal("Cat facts", result.PlaylistTitle);
+        Assert.Empty(result.Warnings);
+        Assert.Null(result.StudioTask);
+    }
+
+    [Fact]
+    public async Task Options_list_the_assignable_categories_and_the_channels_playlists()
+    {
+        using var service = Service();
+        var options = await Uploader().LoadPublishOptionsAsync(service, CancellationToken.None);
+
+        Assert.Equal("15", Assert.Single(options.Categories).Id);
+        var playlist = Assert.Single(options.Playlists);
+        Assert.Equal(("PL1", "Cat facts"), (playlist.Id, playlist.Title));
+        Assert.Contains(_server.ListRequests, q => q.StartsWith("/youtube/v3/playlists?") && q.Contains("mine=true"));
     }
 }

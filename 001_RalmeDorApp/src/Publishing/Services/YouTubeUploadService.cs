@@ -20,7 +20,8 @@ namespace RalmeDor.App.Publishing.Services;
 public sealed class YouTubeUploadService
 {
     /// <summary>
-    /// YouTube's assignable video categories (ids as the Data API defines them).
+    /// YouTube's assignable video categories (ids as the Data API defines them), offered when the
+    /// channel's category list comes back empty.
     /// </summary>
     private static readonly (string Id, string Title)[] AssignableCategories =
     [
@@ -49,19 +50,49 @@ public sealed class YouTubeUploadService
     }
 
     /// <summary>
-    /// Categories are the fixed assignable list; playlists and related videos are not read from
-    /// the channel, so both lists stay empty.
+    /// Reads the choices through the active channel's stored sign-in.
     /// </summary>
-    public Task<YouTubePublishOptions> LoadPublishOptionsAsync(CancellationToken ct)
+    public async Task<YouTubePublishOptions> LoadPublishOptionsAsync(CancellationToken ct)
     {
-        ct.ThrowIfCancellationRequested();
-        return Task.FromResult(new YouTubePublishOptions
+        using var service = await _connectionService.GetAuthorizedServiceAsync(ct).ConfigureAwait(false);
+        return await LoadPublishOptionsAsync(service, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Categories are the assignable ones YouTube lists (for region US, whose ids the fixed list
+    /// holds) and playlists are the channel's own (first 50); related videos are not read, so that
+    /// list stays empty.
+    /// </summary>
+    public async Task<YouTubePublishOptions> LoadPublishOptionsAsync(YouTubeService service, CancellationToken ct)
+    {
+        if (service is null) throw new ArgumentNullException(nameof(service));
+
+        var categoriesRequest = service.VideoCategories.List("snippet");
+        categoriesRequest.RegionCode = "US";
+        var categoryList = await categoriesRequest.ExecuteAsync(ct).ConfigureAwait(false);
+        var categories = (categoryList.Items ?? new List<VideoCategory>())
+            .Where(x => x.Snippet?.Assignable == true && !string.IsNullOrWhiteSpace(x.Id))
+            .Select(x => new YouTubeCategoryOption { Id = x.Id, Title = x.Snippet.Title ?? x.Id })
+            .ToList();
+        if (categories.Count == 0)
+            categories = AssignableCategories.Select(x => new YouTubeCategoryOption { Id = x.Id, Title = x.Title }).ToList();
+
+        var playlistsRequest = service.Playlists.List("snippet");
+        playlistsRequest.Mine = true;
+        playlistsRequest.MaxResults = 50;
+        var playlistList = await playlistsRequest.ExecuteAsync(ct).ConfigureAwait(false);
+        var playlists = (playlistList.Items ?? new List<Playlist>())
+            .Where(x => !string.IsNullOrWhiteSpace(x.Id))
+            .Select(x => new YouTubePlaylistOption { Id = x.Id, Title = x.Snippet?.Title ?? x.Id })
+            .ToList();
+
+        return new YouTubePublishOptions
         {
-            Categories = AssignableCategories.Select(x => new YouTubeCategoryOption { Id = x.Id, Title = x.Title }).ToList(),
-            Playlists = new List<YouTubePlaylistOption>(),
+            Categories = categories,
+            Playlists = playlists,
             RelatedVideoCandidates = new List<YouTubeVideoOption>(),
             StatusMessage = string.Empty
-        });
+        };
     }
 
     /// <summary>
@@ -76,9 +107,10 @@ public sealed class YouTubeUploadService
     }
 
     /// <summary>
-    /// Sends the final MP4 with its title, description, tags and status as one resumable upload.
-    /// On success the draft records the upload; on failure it is left unchanged and the error is
-    /// thrown.
+    /// Sends the final MP4 with its title, description, tags and status as one resumable upload,
+    /// then sets the cover, uploads the captions and adds the video to the chosen playlist. On
+    /// success the draft records the upload; if the video fails it is left unchanged and the error
+    /// is thrown, while a failed cover, caption or playlist step becomes a warning.
     /// </summary>
     public async Task<PublishResult> UploadDraftAsync(YouTubeService service, PublishDraft draft, Action<PublishProgressInfo>? progress, CancellationToken ct)
     {
@@ -115,7 +147,10 @@ public sealed class YouTubeUploadService
             throw new InvalidOperationException("YouTube upload failed: YouTube returned no video id.");
 
         Report(progress, 0.97, "Processing on YouTube");
-        var result = BuildResult(draft, uploaded);
+        var thumbnailUploaded = await TrySetThumbnailAsync(service, draft, uploaded.Id, ct).ConfigureAwait(false);
+        var captionsUploaded = await TryInsertCaptionsAsync(service, draft, uploaded.Id, ct).ConfigureAwait(false);
+        var playlistAdded = await TryAddToPlaylistAsync(service, draft, uploaded.Id, ct).ConfigureAwait(false);
+        var result = BuildResult(draft, uploaded, thumbnailUploaded, captionsUploaded, playlistAdded);
         draft.LastSuccessfulUploadUtc = DateTime.UtcNow;
         draft.LastUploadError = null;
         draft.LastUploadSummary = "Uploaded to YouTube: " + result.FinalUrl;
@@ -124,9 +159,91 @@ public sealed class YouTubeUploadService
         return result;
     }
 
+    /// <summary>
+    /// The cover is prepared as a YouTube-safe 1280x720 JPG first.
+    /// </summary>
+    private static async Task<bool> TrySetThumbnailAsync(YouTubeService service, PublishDraft draft, string videoId, CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(draft.ThumbnailPath) || !File.Exists(draft.ThumbnailPath))
+            return false;
+        try
+        {
+            var prepared = YouTubeThumbnailPreprocessor.PrepareForYouTubeUpload(draft.ThumbnailPath);
+            await using var stream = File.OpenRead(prepared.UploadPath);
+            var outcome = await service.Thumbnails.Set(videoId, stream, "image/jpeg").UploadAsync(ct).ConfigureAwait(false);
+            if (outcome.Status != UploadStatus.Completed)
+                throw new InvalidOperationException(outcome.Exception?.Message ?? "the upload did not finish", outcome.Exception);
+            Log.Information("[PUBLISH_YT_THUMBNAIL_OK] VideoId={VideoId} Cover={Cover}", videoId, prepared.UploadPath);
+            return true;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Log.Warning(ex, "[PUBLISH_YT_THUMBNAIL_FAIL] VideoId={VideoId} Cover={Cover}", videoId, draft.ThumbnailPath);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The SRT is sent when there is one, else the VTT, as a published track in the video language.
+    /// </summary>
+    private static async Task<bool> TryInsertCaptionsAsync(YouTubeService service, PublishDraft draft, string videoId, CancellationToken ct)
+    {
+        var captionsPath = !string.IsNullOrWhiteSpace(draft.CaptionsPath) && File.Exists(draft.CaptionsPath)
+            ? draft.CaptionsPath
+            : !string.IsNullOrWhiteSpace(draft.VttCaptionsPath) && File.Exists(draft.VttCaptionsPath) ? draft.VttCaptionsPath : null;
+        if (!draft.UploadCaptions || captionsPath is null)
+            return false;
+        try
+        {
+            var caption = new Caption
+            {
+                Snippet = new CaptionSnippet { VideoId = videoId, Language = ResolveLanguage(draft), Name = string.Empty }
+            };
+            await using var stream = File.OpenRead(captionsPath);
+            var outcome = await service.Captions.Insert(caption, "snippet", stream, "application/octet-stream").UploadAsync(ct).ConfigureAwait(false);
+            if (outcome.Status != UploadStatus.Completed)
+                throw new InvalidOperationException(outcome.Exception?.Message ?? "the upload did not finish", outcome.Exception);
+            Log.Information("[PUBLISH_YT_CAPTIONS_OK] VideoId={VideoId} Captions={Captions}", videoId, captionsPath);
+            return true;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Log.Warning(ex, "[PUBLISH_YT_CAPTIONS_FAIL] VideoId={VideoId} Captions={Captions}", videoId, captionsPath);
+            return false;
+        }
+    }
+
+    private static async Task<bool> TryAddToPlaylistAsync(YouTubeService service, PublishDraft draft, string videoId, CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(draft.SelectedPlaylistId))
+            return false;
+        try
+        {
+            var item = new PlaylistItem
+            {
+                Snippet = new PlaylistItemSnippet
+                {
+                    PlaylistId = draft.SelectedPlaylistId.Trim(),
+                    ResourceId = new ResourceId { Kind = "youtube#video", VideoId = videoId }
+                }
+            };
+            await service.PlaylistItems.Insert(item, "snippet").ExecuteAsync(ct).ConfigureAwait(false);
+            Log.Information("[PUBLISH_YT_PLAYLIST_OK] VideoId={VideoId} Playlist={Playlist}", videoId, draft.SelectedPlaylistId);
+            return true;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            Log.Warning(ex, "[PUBLISH_YT_PLAYLIST_FAIL] VideoId={VideoId} Playlist={Playlist}", videoId, draft.SelectedPlaylistId);
+            return false;
+        }
+    }
+
+    private static string ResolveLanguage(PublishDraft draft)
+        => string.IsNullOrWhiteSpace(draft.SelectedLanguage) ? "en" : draft.SelectedLanguage!.Trim();
+
     private static Video BuildVideo(PublishDraft draft)
     {
-        var language = string.IsNullOrWhiteSpace(draft.SelectedLanguage) ? "en" : draft.SelectedLanguage!.Trim();
+        var language = ResolveLanguage(draft);
         var audioLanguage = string.IsNullOrWhiteSpace(draft.SelectedAudioLanguage) ? language : draft.SelectedAudioLanguage!.Trim();
         var scheduled = draft.ScheduledPublishAtUtc.HasValue;
         var status = new VideoStatus
@@ -162,10 +279,10 @@ public sealed class YouTubeUploadService
     }
 
     /// <summary>
-    /// Covers, captions and playlists are not sent with the video; each one the draft asks for
-    /// becomes a warning and a YouTube Studio task.
+    /// Each cover, caption or playlist step the draft asks for that did not go through becomes a
+    /// warning and a YouTube Studio task.
     /// </summary>
-    private static PublishResult BuildResult(PublishDraft draft, Video uploaded)
+    private static PublishResult BuildResult(PublishDraft draft, Video uploaded, bool thumbnailUploaded, bool captionsUploaded, bool playlistAdded)
     {
         var result = new PublishResult
         {
@@ -174,23 +291,29 @@ public sealed class YouTubeUploadService
             FinalUrl = "https://youtube.com/shorts/" + uploaded.Id,
             FinalVisibility = draft.ScheduledPublishAtUtc.HasValue
                 ? "scheduled for " + draft.ScheduledPublishAtUtc.Value.ToLocalTime().ToString("dd MMM HH:mm", CultureInfo.InvariantCulture)
-                : uploaded.Status?.PrivacyStatus ?? NormalizeVisibility(draft.SelectedVisibility)
+                : uploaded.Status?.PrivacyStatus ?? NormalizeVisibility(draft.SelectedVisibility),
+            ThumbnailUploaded = thumbnailUploaded,
+            CaptionsUploaded = captionsUploaded,
+            PlaylistAdded = playlistAdded,
+            PlaylistTitle = playlistAdded
+                ? (string.IsNullOrWhiteSpace(draft.SelectedPlaylistTitle) ? draft.SelectedPlaylistId : draft.SelectedPlaylistTitle)
+                : null
         };
 
         var studioTasks = new List<string>();
-        if (!string.IsNullOrWhiteSpace(draft.ThumbnailPath) && File.Exists(draft.ThumbnailPath))
+        if (!thumbnailUploaded && !string.IsNullOrWhiteSpace(draft.ThumbnailPath) && File.Exists(draft.ThumbnailPath))
         {
             result.Warnings.Add("The cover was not uploaded. Set it in YouTube Studio.");
             studioTasks.Add("set the cover");
         }
         var hasCaptions = (!string.IsNullOrWhiteSpace(draft.CaptionsPath) && File.Exists(draft.CaptionsPath))
             || (!string.IsNullOrWhiteSpace(draft.VttCaptionsPath) && File.Exists(draft.VttCaptionsPath));
-        if (draft.UploadCaptions && hasCaptions)
+        if (!captionsUploaded && draft.UploadCaptions && hasCaptions)
         {
             result.Warnings.Add("Captions were not uploaded. Add the caption file in YouTube Studio.");
             studioTasks.Add("add the captions");
         }
-        if (!string.IsNullOrWhiteSpace(draft.SelectedPlaylistId))
+        if (!playlistAdded && !string.IsNullOrWhiteSpace(draft.SelectedPlaylistId))
         {
             result.Warnings.Add("The video was not added to the playlist. Add it in YouTube Studio.");
             studioTasks.Add("add it to the playlist");

@@ -467,7 +467,8 @@ public partial class PublishReviewWindow : Window
         try
         {
             var ok = await new RalmeDor.App.Features.Captions.CaptionReburnService()
-                .ReburnAsync(draft.OutputVideoPath, draft.CaptionsPath ?? string.Empty, null!);
+                .ReburnAsync(draft.OutputVideoPath, draft.CaptionsPath ?? string.Empty,
+                    RalmeDor.Core.Obdemex.Storage.GlobalCardStorage.Get(draft.CardId)?.VideoStory?.Captions);
             TxtCaptionStatus.Text = ok ? "Captions re-burned into the video." : "Captions could not be re-burned.";
         }
         catch (Exception ex)

@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using RalmeDor.Core.Services;
 using Serilog;
 
 namespace RalmeDor.App.Services.ElevenLabs;
@@ -14,16 +15,17 @@ namespace RalmeDor.App.Services.ElevenLabs;
 /// This is intentionally a curated "smart dropdown" source, not a full voice library browser.
 ///
 /// First tries ElevenLabs Voice Search:
-///   GET https://api.elevenlabs.io/v1/voices/search?page_size=10
+///   GET {ElevenLabsApiBaseUrl}/v1/voices/search?page_size=10
 ///
 /// If search returns nothing or fails, falls back to:
-///   GET https://api.elevenlabs.io/v1/voices
+///   GET {ElevenLabsApiBaseUrl}/v1/voices
+///
+/// The base address comes from the settings, as for the text-to-speech requests.
 /// </summary>
 public sealed class ElevenLabsVoiceCatalogService
 {
     private static readonly ILogger Logger = Log.ForContext<ElevenLabsVoiceCatalogService>();
-    private static readonly Uri SearchVoicesUri = new("https://api.elevenlabs.io/v1/voices/search?page_size=10");
-    private static readonly Uri LegacyVoicesUri = new("https://api.elevenlabs.io/v1/voices");
+    private const string DefaultBaseUrl = "https://api.elevenlabs.io";
 
     public async Task<IReadOnlyList<ElevenLabsVoiceOption>> LoadTopVoicesAsync(
         string apiKey,
@@ -36,6 +38,10 @@ public sealed class ElevenLabsVoiceCatalogService
         // Caller limits outside 1..10 are pulled into range, e.g. 0 becomes 1 and 25 becomes 10,
         // matching the page_size of 10 in the search URI.
         var safeLimit = Math.Clamp(limit, 1, 10);
+        var configured = SettingsService.Current?.ElevenLabsApiBaseUrl;
+        var baseUri = new Uri((string.IsNullOrWhiteSpace(configured) ? DefaultBaseUrl : configured.Trim()).TrimEnd('/') + "/");
+        var searchVoicesUri = new Uri(baseUri, "v1/voices/search?page_size=10");
+        var legacyVoicesUri = new Uri(baseUri, "v1/voices");
         // One client per call carries the key header for both the search request and the fallback
         // request, and is disposed when the call returns.
         using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(18) };
@@ -43,7 +49,7 @@ public sealed class ElevenLabsVoiceCatalogService
 
         // An HTTP failure and an empty list both come back as zero items, so either one triggers
         // the fallback; cancellation and network exceptions are not caught and skip it.
-        var searchResults = await TryLoadFromEndpointAsync(client, SearchVoicesUri, safeLimit, cancellationToken)
+        var searchResults = await TryLoadFromEndpointAsync(client, searchVoicesUri, safeLimit, cancellationToken)
             .ConfigureAwait(false);
 
         // The fallback runs only when search yields no usable voice; a partial search result is
@@ -53,7 +59,7 @@ public sealed class ElevenLabsVoiceCatalogService
 
         Logger.Information("[ELEVENLABS_VOICE_CATALOG_FALLBACK] Search endpoint returned no voices. Trying legacy voices endpoint.");
 
-        return await TryLoadFromEndpointAsync(client, LegacyVoicesUri, safeLimit, cancellationToken)
+        return await TryLoadFromEndpointAsync(client, legacyVoicesUri, safeLimit, cancellationToken)
             .ConfigureAwait(false);
     }
 

@@ -44,12 +44,17 @@ public sealed class RenderResultReviewContextBuilder
             return null;
         }
 
-        // A missing draft is created here. Either way the card id and output path are written onto
-        // the draft, so a passed-in draft is changed and always points at this render.
+        // A missing draft is created here, with a new id and the caption sidecars that the
+        // subtitle assembler wrote next to the output (same name, .srt/.vtt) when they exist.
+        // Either way the card id and output path are written onto the draft, so a passed-in draft
+        // is changed and always points at this render.
         draft ??= new PublishDraft
         {
+            DraftId = Guid.NewGuid(),
             CardId = card.Id,
-            OutputVideoPath = fullOutputPath
+            OutputVideoPath = fullOutputPath,
+            CaptionsPath = ExistingOrNull(Path.ChangeExtension(fullOutputPath, ".srt")),
+            VttCaptionsPath = ExistingOrNull(Path.ChangeExtension(fullOutputPath, ".vtt"))
         };
 
         draft.CardId = card.Id;
