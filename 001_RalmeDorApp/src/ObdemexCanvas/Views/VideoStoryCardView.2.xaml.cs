@@ -556,7 +556,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             {
                 story.HookEngine ??= new HookEngineState();
 
-                var window = new VideoStoryHookEngineWindow(card)
+                var window = new VideoStoryHookEngineWindow(card, TryPrepareNarrationWithTimingAsync)
                 {
                     Owner = Window.GetWindow(this)
                 };

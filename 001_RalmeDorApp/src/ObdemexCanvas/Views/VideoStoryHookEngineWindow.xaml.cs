@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
+using RalmeDor.Core.Obdemex.HookEngine;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
@@ -10,7 +12,9 @@ namespace RalmeDor.App.ObdemexCanvas.Views
     {
         private readonly ObdemexCardData _card;
 
-        public VideoStoryHookEngineWindow(ObdemexCardData card)
+        public VideoStoryHookEngineWindow(
+            ObdemexCardData card,
+            Func<Guid, VideoStoryCardData, Task<(string AudioPath, double Duration, NarrationTimingMap? Timing)>>? prepareNarrationAsync = null)
         {
             _card = card ?? throw new ArgumentNullException(nameof(card));
             // The panel binds into VideoStory.HookEngine, so both are created here if absent,
@@ -24,7 +28,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             DataContext = _card;
             PanelHost.Content = new VideoStoryHookEnginePanel
             {
-                DataContext = _card
+                DataContext = _card,
+                PrepareNarrationAsync = prepareNarrationAsync
             };
             SetBeginnerMode(true);
         }

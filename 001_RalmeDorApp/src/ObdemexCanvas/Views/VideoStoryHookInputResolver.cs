@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using RalmeDor.App.Features.Vision;
+using RalmeDor.Core.Obdemex.Enums;
+using RalmeDor.Core.Obdemex.HookEngine;
 using RalmeDor.Core.Obdemex.HookEngine.Filmic;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
@@ -47,6 +50,69 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 .Where(x => x != null && x.HasExistingSourcePath())
                 .OrderBy(x => x.OrderIndex)
                 .ToList();
+        }
+
+        /// <summary>
+        /// The input of one hook run: the card's engine settings, its story nodes and media units,
+        /// the narration lines, audio, duration and timing map, and the visual evidence of the
+        /// nodes. The hook line is the line marked Hook, else the first line.
+        /// </summary>
+        public static HookEngineContext BuildHookEngineContext(
+            ObdemexCardData card,
+            VideoStoryCardData story,
+            string audioPath,
+            double audioDurationSeconds,
+            NarrationTimingMap? timing)
+        {
+            var state = story.HookEngine ?? new HookEngineState();
+            var lines = story.GetNarrationLines()
+                .Select(x => (x.Role, Text: (x.Text ?? string.Empty).Trim()))
+                .Where(x => x.Text.Length > 0)
+                .ToList();
+            var hookIndex = Math.Max(0, lines.FindIndex(x => x.Role == VideoStoryLineRole.Hook));
+            var context = new HookEngineContext
+            {
+                CardId = card?.Id ?? Guid.Empty,
+                HookMode = state.Mode,
+                IntensityPreference = state.IntensityPreference,
+                EnableMicroLife = state.MicroLifeEnabled,
+                KeepManualTiming = state.KeepManualTiming,
+                KeepManualRevealStructure = state.KeepManualRevealStructure,
+                AvoidHardCuts = state.AvoidHardCuts,
+                LockHookType = state.LockHookType,
+                LockedHookType = state.LockedHookType,
+                UseStoryTimingUnitV1 = state.UseStoryTimingUnitV1,
+                VisualStoryNodes = ResolveStoryNodes(card, story).ToList(),
+                StoryMediaUnits = ResolvePreferredAdaptiveStoryMediaUnits(card, story).ToList(),
+                StoryImagePaths = story.GetOrderedStillImagePaths(requireExistingFile: true).ToList(),
+                HookLineText = lines.Count > 0 ? lines[hookIndex].Text : string.Empty,
+                FullStoryText = string.Join(" ", lines.Where((_, i) => i != hookIndex).Select(x => x.Text)),
+                StoryLineTexts = lines.Select(x => x.Text).ToList(),
+                VoiceoverPath = audioPath ?? string.Empty,
+                AudioDurationSeconds = Math.Max(0, audioDurationSeconds),
+                ExistingBeat1Seconds = story.Beat1StartSeconds > 0.05 ? story.Beat1StartSeconds : null,
+                ExistingBeat2Seconds = story.Beat2StartSeconds,
+                ExistingBeat3Seconds = story.Beat3StartSeconds,
+                NarrationTiming = timing,
+                NarrationTimingSourceSummary = timing?.TimingSourceSummary ?? string.Empty
+            };
+            return RealVisualEvidenceBuilder.Enrich(context);
+        }
+
+        /// <summary>
+        /// Puts a run's suggestions on the story with the engine's own pick selected. The plan
+        /// applied from an earlier run is dropped, so closing the window applies the new choice.
+        /// </summary>
+        public static void ApplyHookRunResult(HookEngineState state, HookRunResult result)
+        {
+            state.Suggestions = result.Suggestions.ToList();
+            var selected = state.Suggestions.FindIndex(x => ReferenceEquals(x.Plan, result.SelectedPlan));
+            state.SelectedSuggestionIndex = selected >= 0 ? selected : state.Suggestions.Count > 0 ? 0 : -1;
+            state.LastPlanHash = state.SelectedSuggestionIndex >= 0
+                ? state.Suggestions[state.SelectedSuggestionIndex].Plan.PlanHash ?? string.Empty
+                : string.Empty;
+            state.AppliedPlan = null;
+            state.LastRunUtc = DateTime.UtcNow;
         }
 
         public static (string ops, string spark, string vision) ResolveHookImageTriplet(

@@ -1,4 +1,5 @@
 using System;
+using RalmeDor.App.Features.Story.Integration;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using Serilog;
 
@@ -7,7 +8,9 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
     /// <summary>
     /// One entry point for the plans that previews and renders use: the effect plan of the card,
     /// with the committed Scene Director events merged in and the render gate applied, so a
-    /// preview and the final render see the same plan.
+    /// preview and the final render see the same plan. A story the reveal session takes
+    /// (ShouldUseNlrs) gets its plan through the reveal mappers, which keep it on the session as
+    /// its preview or render plan.
     /// </summary>
     public static class VideoStoryPreviewPlanCompiler
     {
@@ -34,7 +37,12 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
         private static VideoStoryEffectPlan Compile(VideoStoryCardData? story, double masterTimelineSeconds, bool renderPlan, string mode)
         {
             story ??= new VideoStoryCardData();
-            VideoStoryEffectPlan plan = VideoStoryEffectPlanBuilder.Build(story, masterTimelineSeconds);
+            var reveal = StoryRevealIntegrationService.Shared;
+            VideoStoryEffectPlan plan = !reveal.ShouldUseNlrs(story, masterTimelineSeconds)
+                ? VideoStoryEffectPlanBuilder.Build(story, masterTimelineSeconds)
+                : renderPlan
+                    ? StoryRevealRenderMapper.Map(story, reveal.GetOrBuild(story, masterTimelineSeconds), masterTimelineSeconds)
+                    : StoryRevealPreviewMapper.MapInternal(story, reveal.GetOrBuild(story, masterTimelineSeconds), masterTimelineSeconds, forRender: false);
             bool overlayApplied = SceneDirectorPlanOverlayService.TryApply(story, plan, renderPlan);
             VideoStoryRenderGate.Apply(story, plan, renderPlan, mode);
             Log.Debug(

@@ -3,10 +3,16 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using RalmeDor.App.Features.Story.Detection;
 using RalmeDor.App.Features.Story.Diagnostics;
 using RalmeDor.App.Features.Story.Integration.HookV2;
 using RalmeDor.App.Features.Story.Reveal;
 using RalmeDor.App.Features.Story.Timing;
+using RalmeDor.Core.Obdemex.MicroAnimation;
+using RalmeDor.Core.Obdemex.MicroAnimation.CueExtraction;
+using RalmeDor.Core.Obdemex.MicroAnimation.Resolution;
+using RalmeDor.Core.Obdemex.MicroAnimation.Targeting;
+using RalmeDor.Core.Obdemex.MicroAnimation.Timing;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using Serilog;
 
@@ -25,6 +31,10 @@ public sealed class StoryRevealIntegrationService
     private readonly RevealPlanner _revealPlanner = new();
     private readonly PayoffLeakProtector _payoffLeakProtector = new();
     private readonly StoryTimingCoach _timingCoach = new();
+    private readonly GmadCueExtractor _gmadCueExtractor = new();
+    private readonly GmadActionResolver _gmadResolver = new();
+    private readonly GmadTargetBinder _gmadTargetBinder = new();
+    private readonly GmadActionTimingPlanner _gmadTimingPlanner = new();
 
     public bool ShouldUseNlrs(VideoStoryCardData story, double totalDurationSeconds)
     {
@@ -180,11 +190,16 @@ public sealed class StoryRevealIntegrationService
                 AuthoritativeBeat2Seconds = ResolveAuthoritativeBeat2(story, revealPlan),
                 AuthoritativeBeat3Seconds = ResolveAuthoritativeBeat3(story, timeline, revealPlan),
                 CtaPassiveStartSeconds = timeline.CtaStartSeconds,
+                // Preview and render each get their own snapshot of the same plan.
+                GmadPlanSnapshot = BuildGmadPlanSnapshot(story, resolvedDuration, hookNlrsContract),
+                PreviewGmadPlanSnapshot = BuildGmadPlanSnapshot(story, resolvedDuration, hookNlrsContract),
+                RenderGmadPlanSnapshot = BuildGmadPlanSnapshot(story, resolvedDuration, hookNlrsContract),
                 CreatedUtc = DateTime.UtcNow,
                 LastAccessUtc = DateTime.UtcNow
             };
             // Built after the object initializer because it reads the fields assigned there.
             newState.ActivationSummary = BuildActivationSummary(newState);
+            newState.GmadSummary = newState.GmadPlanSnapshot.BuildSummary();
 
             Log.Information(
                 "[VS_ORDERED_PLAN_BUILT] Eligible={Eligible} Fingerprint={Fingerprint} Duration={Duration:F3} Zones={Zones} Tracks={Tracks} Warnings={Warnings} Beat2={Beat2} Beat3={Beat3} HookStrategy={HookStrategy} HookDecisiveness={HookDecisiveness:F2} AuthorityLocked={AuthorityLocked} Authority={Authority} Reason={Reason}",
@@ -246,6 +261,40 @@ public sealed class StoryRevealIntegrationService
         state.UsesDerivedBeatStructure = !story.BeatMarkersEnabled && HasUsableBeatStructure(story);
         state.SuggestedBeat1Seconds = ResolveSuggestedBeat1Seconds(story, resolvedDuration);
         return state;
+    }
+
+    /// <summary>
+    /// The card's GMAD plan: narration cues, the resolved action, its target (bound to the
+    /// regions detected in the zone's story image) and its timing, with the hook contract's
+    /// reading attached.
+    /// </summary>
+    private GmadPlanSnapshot BuildGmadPlanSnapshot(VideoStoryCardData story, double totalDurationSeconds, HookNlrsContractSnapshot hook)
+    {
+        var settings = story.Gmad ?? GmadCardSettings.CreateDefaults();
+        var extraction = _gmadCueExtractor.Extract(story, totalDurationSeconds);
+        var resolution = _gmadResolver.Resolve(extraction, settings);
+        var detection = resolution.HasSelectedAction ? VisualTargetAvailabilityService.Shared.Detect(story, resolution) : null;
+        var binding = _gmadTargetBinder.Bind(story, extraction, resolution, detection);
+        var timing = _gmadTimingPlanner.Plan(story, extraction, resolution, binding, totalDurationSeconds, settings);
+        return new GmadPlanSnapshot
+        {
+            Settings = settings,
+            Extraction = extraction,
+            Resolution = resolution,
+            TargetBinding = binding,
+            Timing = timing,
+            HookStrategyFamily = hook.StrategyFamilyLabel,
+            HookActionSummary = hook.ActionContractSummary,
+            HookRiskSummary = hook.RiskSummary,
+            HookTargetSummary = hook.TargetWishSummary,
+            HookForbiddenSummary = string.Join(" \u0095 ", hook.ForbiddenInterpretations.Take(3)),
+            HookConfidenceScore = hook.ConfidenceScore,
+            HookDecisivenessScore = hook.DecisivenessScore,
+            HookAuthorityLocked = hook.HookAuthorityLocked,
+            ForbidDownstreamFallback = hook.ForbidDownstreamFallback,
+            ForbidDownstreamReinterpretation = hook.ForbidDownstreamReinterpretation,
+            HookAuthoritySummary = hook.HookAuthoritySummary
+        };
     }
 
     /// <summary>
