@@ -1,3 +1,4 @@
+using RalmeDor.App.Features.Story.Integration;
 using RalmeDor.App.RenderEngineV2.VideoStory;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.SceneDirector;
@@ -23,6 +24,30 @@ public class VideoStoryPreviewPlanCompilerTests
         Assert.NotEmpty(render.Segments);
         Assert.Equal(Shape(render), Shape(preview));
         Assert.Contains("RenderGateErrors=0", render.PlanSummary);
+    }
+
+    // A story the reveal session takes is planned through the reveal mappers: the card view's
+    // preview build fills the session's preview plan, the render build its render plan.
+    [Fact]
+    public void RevealStory_PlansThroughTheRevealSession()
+    {
+        using var fixture = new StoryCardFixture();
+        var story = fixture.Story(3, false, ("A ship vanished at sea.", 2.0), ("Then the radio woke up.", 2.5), ("Finally the wreck was found.", 2.5));
+        story.BeatMarkersEnabled = true;
+        var session = StoryRevealIntegrationService.Shared.GetOrBuild(story, 7.0);
+        Assert.Null(session.PreviewPlan);
+
+        var preview = VideoStoryPreviewPlanCompiler.BuildFullPreviewPlan(story, 7.0);
+        var render = VideoStoryPreviewPlanCompiler.BuildFullRenderPlan(story, 7.0);
+
+        Assert.Same(preview, session.PreviewPlan);
+        Assert.Same(render, session.RenderPlan);
+        Assert.True(preview.IsNlrs && render.IsNlrs);
+        Assert.All(preview.Segments, s => Assert.Equal(1, s.EffectParams!["NLRS_V2"]));
+        Assert.Equal(Shape(render), Shape(preview));
+        Assert.Contains("RenderGateErrors=0", render.PlanSummary);
+        story.BeatMarkersEnabled = false;
+        Assert.False(VideoStoryPreviewPlanCompiler.BuildFullPreviewPlan(story, 7.0).IsNlrs);
     }
 
     // A committed Scene Director effect on a story without structure carriers: the preview still

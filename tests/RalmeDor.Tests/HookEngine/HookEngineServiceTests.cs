@@ -58,6 +58,13 @@ public class HookEngineServiceTests
     {
         var context = new HookEngineContext { CardId = Guid.NewGuid(), HookLineText = hookLine, FullStoryText = story, AudioDurationSeconds = 9.0, KeepManualTiming = false };
         context.NarrationTiming = new NarrationTimingAnalysisService().Analyze(new NarrationTimingAnalysisRequest { SourceText = hookLine + " " + story, DurationSeconds = 9.0 });
+        return Plan(context);
+    }
+
+    internal static (HookEngineContext Context, HookTimingDescriptor Timing, HookActionContract Contract, HookScoreSet Scores, SceneUnderstandingPlan ScenePlan)
+        Plan(HookEngineContext context)
+    {
+        var (hookLine, story) = (context.HookLineText, context.FullStoryText);
         var (i1, i2, i3) = (Image(0.45, 0.5, 0.5), Image(0.5, 0.55, 0.45), Image(0.55, 0.62, 0.3));
         var (h1, h2, h3) = (Heuristics(0.62, 0.58), Heuristics(0.5, 0.66), Heuristics(0.3, 0.72));
         var narrative = new HookNarrativeAnalyzer().Analyze(hookLine, story);

@@ -1,5 +1,7 @@
 using RalmeDor.App.Features.Story.Integration;
+using RalmeDor.App.Features.Story.Diagnostics;
 using RalmeDor.App.Features.Story.Reveal;
+using RalmeDor.Core.Obdemex.MicroAnimation;
 using Xunit;
 
 namespace RalmeDor.Tests.Story;
@@ -33,6 +35,31 @@ public class StoryRevealSessionTests
         Assert.Equal(10.02, first.ResolvedDurationSeconds, 3);
         Assert.Equal(1.102, first.SuggestedBeat1Seconds!.Value, 3);
         Assert.Contains("PayoffProtected=True", first.ActivationSummary);
+    }
+
+    [Fact]
+    public void Session_carries_the_gmad_plan_for_preview_and_render()
+    {
+        using var fx = new StoryCardFixture();
+        var story = fx.Story(3, lockedHook: false, ("The old mirror in the hallway cracked.", 3.0), ("Then her reflection blinked!", 3.0), ("Follow for part 2.", 2.0));
+        story.BeatMarkersEnabled = true;
+        story.StoryLines[0].Role = RalmeDor.Core.Obdemex.Enums.VideoStoryLineRole.Hook;
+
+        var state = StoryRevealIntegrationService.Shared.GetOrBuild(story, 10.0);
+
+        var snapshots = new[] { state.GmadPlanSnapshot, state.PreviewGmadPlanSnapshot, state.RenderGmadPlanSnapshot };
+        Assert.Equal(3, snapshots.Distinct().Count());
+        foreach (var snapshot in snapshots)
+        {
+            Assert.Equal(new[] { GmadActionFamily.CrackSpread, GmadActionFamily.EyeBlink }, snapshot.Extraction.Cues.Select(x => x.Family));
+            Assert.Equal(GmadPlanStatus.Selected, snapshot.Resolution.Status);
+            Assert.Equal(GmadActionFamily.CrackSpread, snapshot.Resolution.PrimaryFamily);
+            Assert.Equal(GmadTargetKind.Reflection, snapshot.TargetBinding.PrimaryTarget);
+            Assert.True(snapshot.IsActionable);
+            Assert.InRange(snapshot.Timing.PeakSeconds, snapshot.Timing.StartSeconds, snapshot.Timing.EndSeconds);
+        }
+        Assert.Equal(GmadParityVerifier.BuildFingerprint(state.PreviewGmadPlanSnapshot, null), GmadParityVerifier.BuildFingerprint(state.RenderGmadPlanSnapshot, null));
+        Assert.Contains("Family=CrackSpread", state.GmadSummary);
     }
 
     [Fact]
