@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using RalmeDor.App.Features.BeatMusic;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.Obdemex.Enums;
 using RalmeDor.Core.Obdemex.Models;
@@ -19,12 +21,29 @@ namespace RalmeDor.App.RenderEngineV2
 {
     /// <summary>
     /// Preview entry points of the views: each builds a short job for the card, renders it into
-    /// the temp preview folder without card progress events, and returns the file path.
+    /// the temp preview folder (a beat variant into its variant cache) without card progress
+    /// events, and returns the file path.
     /// </summary>
     public partial class AppRenderEngineConnector
     {
         private const int PreviewWidth = 540;
         private const int PreviewHeight = 960;
+
+        private static readonly JsonSerializerOptions VariantCopyJsonOptions = new()
+        {
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver
+            {
+                Modifiers =
+                {
+                    info =>
+                    {
+                        if (info.Type != typeof(BeatMusicCardData)) return;
+                        foreach (JsonPropertyInfo property in info.Properties.Where(x => x.Name == nameof(BeatMusicCardData.EffectChips)))
+                            property.ShouldSerialize = (_, _) => false;
+                    }
+                }
+            }
+        };
 
         public async Task<string> RenderVideoStoryPreviewAsync(ObdemexCardData card, bool fullPreview, double headSeconds, CancellationToken ct = default)
         {
@@ -79,7 +98,9 @@ namespace RalmeDor.App.RenderEngineV2
 
         /// <summary>
         /// Renders one variant on a copy of the beat data whose clip windows are moved for that
-        /// variant; the card keeps its own data.
+        /// variant and whose Auto-FX the variant director builds; the card keeps its own data.
+        /// The preview goes to the variant cache with its Auto-FX manifest beside it, and the
+        /// card's preview state for the variant records it.
         /// </summary>
         public async Task<string> RenderBeatMusicVariantPreviewAsync(ObdemexCardData card, string variantName, int width, int height, CancellationToken ct = default)
         {
@@ -87,12 +108,19 @@ namespace RalmeDor.App.RenderEngineV2
                 throw new ArgumentException("[BEAT_VARIANT_PREVIEW_NO_DATA] The card has no beat music data.", nameof(card));
 
             BeatMusicCardData original = card.BeatMusic;
+            string fingerprint = BeatMusicVariantPreviewCacheManager.BuildFingerprint(original, variantName);
+            string finalPath = BeatMusicVariantPreviewCacheManager.GetVariantPreviewPath(card.Id, fingerprint, variantName);
+            string pendingPath = BeatMusicVariantPreviewCacheManager.GetPendingVariantPreviewPath(finalPath);
             RenderJob job;
+            BeatMusicVariantAutoFxPlan plan;
             try
             {
-                BeatMusicCardData copy = JsonSerializer.Deserialize<BeatMusicCardData>(JsonSerializer.Serialize(original))!;
+                // Effect chips are immutable records that JSON cannot rebuild, so the copy shares them.
+                BeatMusicCardData copy = JsonSerializer.Deserialize<BeatMusicCardData>(JsonSerializer.Serialize(original, VariantCopyJsonOptions), VariantCopyJsonOptions)!;
+                copy.EffectChips = (original.EffectChips ?? new List<BeatMusicEffectChip>()).ToList();
                 copy.SelectedVariant = variantName;
                 ApplyVariantPreviewMediaDiversity(copy, variantName);
+                plan = BeatMusicVariantAutoFxDirector.ApplyToPreviewData(copy, variantName, copy.EffectiveShortDurationSeconds());
                 card.BeatMusic = copy;
                 job = BuildJobFromCard(card);
             }
@@ -102,8 +130,28 @@ namespace RalmeDor.App.RenderEngineV2
             }
 
             job.NativeGpuBeatVariantName = variantName ?? string.Empty;
-            job.OutputSettings = BuildPreviewOutputSettings(CreatePreviewFolder("BeatMusicPreview", card.Id), width, height, "variant_");
-            return await RunPreviewJobAsync(card, job, "BeatMusicVariantPreview", ct).ConfigureAwait(false);
+            string cacheFolder = Path.GetDirectoryName(pendingPath)!;
+            Directory.CreateDirectory(cacheFolder);
+            job.OutputSettings = BuildPreviewOutputSettings(cacheFolder, width, height);
+            job.OutputSettings.OutputPath = pendingPath;
+            await RunPreviewJobAsync(card, job, "BeatMusicVariantPreview", ct).ConfigureAwait(false);
+
+            string previewPath = BeatMusicVariantPreviewCacheManager.PublishVariantPreviewAtomically(card.Id, variantName, pendingPath, finalPath);
+            BeatMusicVariantAutoFxManifestStore.Write(card.Id, previewPath, plan);
+            original.EnsureFixDeckDefaults();
+            BeatMusicVariantPreviewState? state = original.VariantPreviewStates.FirstOrDefault(x => string.Equals(x.Name, plan.VariantName, StringComparison.OrdinalIgnoreCase));
+            if (state != null)
+            {
+                state.IsReady = true;
+                state.IsBuilding = false;
+                state.Status = BeatMusicVariantStrategy.Resolve(plan.VariantName).ReadyCopy;
+                state.PreviewPath = previewPath;
+                state.Fingerprint = fingerprint;
+                state.CacheFolder = Path.GetDirectoryName(previewPath) ?? string.Empty;
+                state.BuiltAtUtc = DateTime.UtcNow;
+            }
+
+            return previewPath;
         }
 
         public Task<string> RenderBeatMusicBeatLabFastPreviewAsync(ObdemexCardData card, string variantName, int width, int height, CancellationToken ct = default)

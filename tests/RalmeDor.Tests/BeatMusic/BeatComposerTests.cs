@@ -65,6 +65,20 @@ public class BeatComposerTests : IDisposable
         Assert.NotEqual(fx, data.EffectRerollSeed);
     }
 
+    // The composer's "Faster cuts" choice rebuilds the plan with more, shorter media slots.
+    [Fact]
+    public void A_quick_fix_choice_rebuilds_the_plan()
+    {
+        var data = AnalyzedCard();
+        var (slots, cutDensity) = (data.MediaSlots.Count, data.CutDensityBoost);
+
+        BeatApp.Call("BeatMusicComposerService", "ApplyQuickFix", data, "Faster cuts");
+
+        Assert.True(data.CutDensityBoost > cutDensity);
+        Assert.True(data.MediaSlots.Count > slots);
+        Assert.Equal(30, data.MediaSlots.Max(x => x.EndSeconds), 1);
+    }
+
     [Fact]
     public void A_beat_lab_hero_effect_survives_a_plan_rebuild()
     {

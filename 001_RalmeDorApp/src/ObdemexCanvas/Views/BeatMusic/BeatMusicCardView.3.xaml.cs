@@ -510,6 +510,7 @@ public partial class BeatMusicCardView : UserControl
             shellGrid.Children.Add(_beatRenderCancelPanel);
         }
 
+        HookBeatRenderCancelEvents();
         _beatRenderCancelPanel.Visibility = Visibility.Visible;
         _beatRenderCancelPanel.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)));
     }

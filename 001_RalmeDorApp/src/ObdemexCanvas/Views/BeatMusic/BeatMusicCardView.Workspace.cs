@@ -40,6 +40,7 @@ public partial class BeatMusicCardView
             CancelVariantPreviewDeckBuild();
             EndVariantPreviewPlaybackHold();
             _beatMapPlaybackTimer.Stop();
+            UnhookBeatRenderCancelEvents();
         };
     }
 
@@ -64,6 +65,7 @@ public partial class BeatMusicCardView
         BeatCardShell.DataContext = _model;
         RemixDeckRoot.DataContext = _model;
         RestoreBeatOverlaySizes();
+        TryLoadExistingPreview();
         UpdateLivePreviewPlaceholder();
         Log.Information("[BEAT_CARD_VIEW_BOUND] Card={CardId}", card.Id);
     }
@@ -184,8 +186,8 @@ public partial class BeatMusicCardView
     }
 
     /// <summary>
-    /// A ready variant tile opens in Beat Lab after the entry choice: with its Auto-FX stack,
-    /// without it, or straight to the final render.
+    /// A ready variant tile is selected, then opens in Beat Lab after the entry choice: with its
+    /// Auto-FX stack, without it, or straight to the final render.
     /// </summary>
     private void OnVariantTileOpenBeatLabClick(object sender, RoutedEventArgs e)
     {
@@ -196,6 +198,7 @@ public partial class BeatMusicCardView
             return;
         }
 
+        Model.SelectVariantPreview(tile);
         Model.HasVariantAutoFxManifest(tile.PreviewPath, tile.Name, out var autoFxCount, out var autoFxSummary);
         var mode = BeatLabVariantEntryDialog.Ask(Window.GetWindow(this), tile.Name, autoFxCount, autoFxSummary);
         if (mode == BeatLabVariantEntryMode.Cancel)
@@ -203,6 +206,7 @@ public partial class BeatMusicCardView
             return;
         }
 
+        Model.HideVariantOverlay();
         var entry = Model.ApplyVariantBeatLabEntry(tile.Name, tile.PreviewPath, mode);
         Log.Information("[BEAT_LAB_VARIANT_ENTRY] Variant={Variant} Mode={Mode} ImportedAutoFx={Imported}", entry.VariantName, mode, entry.ImportedAutoFxCount);
         if (mode == BeatLabVariantEntryMode.DirectRender)
