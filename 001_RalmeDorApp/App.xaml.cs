@@ -1,10 +1,13 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using System.Windows;
+using RalmeDor.App.Features.AutoScan;
 using RalmeDor.App.InputG;
 using RalmeDor.App.ObdemexCanvas.Controllers;
 using RalmeDor.App.RenderEngineV2;
 using RalmeDor.App.TuningBridge;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.Licensing;
 using RalmeDor.Core.RenderEngineV2;
 using RalmeDor.Core.Services;
@@ -14,8 +17,9 @@ namespace RalmeDor.App
 {
     /// <summary>
     /// Program start: settings first (they name the logs folder), then logging, licence, keyboard
-    /// shortcuts, the render engine and the tuning bridge's local pipe, then the main window and, when the settings ask for it,
-    /// the update check.
+    /// shortcuts, the render watchdog, the render engine, the GPU check and the GPU side, the tuning
+    /// bridge's local pipe, then the main window, AutoScan when the settings enable it and, when the
+    /// settings ask for it, the update check.
     /// </summary>
     public partial class App : Application
     {
@@ -30,7 +34,9 @@ namespace RalmeDor.App
             LicenseService.Instance.Initialize();
             GlobalShortcutGate.Install();
             ObdemexCardFocusEffectController.Initialize();
+            RenderWatchdog.Initialize();
             RenderEngineBootstrap.Initialize();
+            GpuCapabilityCheck.Run();
             GpuRenderStartup.Initialize();
             _ = AppRenderEngineConnector.Instance;
             StartTuningBridge();
@@ -39,6 +45,9 @@ namespace RalmeDor.App
             MainWindow = main;
             main.Show();
 
+            _autoScan = new AutoScanStartup(LicenseService.Instance);
+            _ = StartAutoScanAsync(_autoScan);
+
             if (SettingsService.Current.CheckForUpdatesOnStartup)
                 _ = main.CheckForUpdatesAsync(forceCheck: false);
         }
@@ -46,6 +55,7 @@ namespace RalmeDor.App
         protected override void OnExit(ExitEventArgs e)
         {
             Log.Information("[APP_EXIT] Code={Code}", e.ApplicationExitCode);
+            _autoScan?.Dispose();
             Log.CloseAndFlush();
             base.OnExit(e);
         }
@@ -63,6 +73,19 @@ namespace RalmeDor.App
         }
 
         private static TuningBridgeServer? _tuningBridge;
+        private static AutoScanStartup? _autoScan;
+
+        private static async Task StartAutoScanAsync(AutoScanStartup autoScan)
+        {
+            try
+            {
+                await autoScan.StartAsync(SettingsService.Current);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "[APP_AUTOSCAN_START_FAIL]");
+            }
+        }
 
         private static void ConfigureLogging(string? logsFolder)
         {

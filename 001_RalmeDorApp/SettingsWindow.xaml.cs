@@ -103,6 +103,8 @@ namespace RalmeDor.App
             PathsView.OutputFolderTextBox.Text = s.OutputFolder;
             PathsView.LogsFolderTextBox.Text = s.LogsFolder;
             PathsView.AutoScanRootTextBox.Text = s.AutoScanRootFolder ?? string.Empty;
+            PathsView.AutoScanEnabledCheckBox.IsChecked = s.AutoScanEnabled;
+            PathsView.AutoScanPreferJsonCheckBox.IsChecked = s.AutoScanPreferJson;
             PathsView.ScriptFileTextBox.Text = s.ScriptFile;
 
             RenderingView.ResolutionTextBox.Text = s.DefaultResolution;
@@ -166,6 +168,8 @@ namespace RalmeDor.App
             s.OutputFolder = PathsView.OutputFolderTextBox.Text.Trim();
             s.LogsFolder = PathsView.LogsFolderTextBox.Text.Trim();
             s.AutoScanRootFolder = PathsView.AutoScanRootTextBox.Text.Trim();
+            s.AutoScanEnabled = PathsView.AutoScanEnabledCheckBox.IsChecked == true;
+            s.AutoScanPreferJson = PathsView.AutoScanPreferJsonCheckBox.IsChecked == true;
             s.ScriptFile = PathsView.ScriptFileTextBox.Text.Trim();
 
             s.DefaultResolution = $"{w}x{h}";

@@ -4,10 +4,12 @@ using System.Windows;
 using System.Windows.Controls;
 using RalmeDor.App.Features.EarlyAccess;
 using RalmeDor.App.ObdemexCanvas.Context;
+using RalmeDor.App.ObdemexCanvas.Controllers;
 using RalmeDor.App.UI;
 using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.Licensing;
 using RalmeDor.Core.Obdemex.Models;
+using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.Obdemex.Storage;
 using ILogger = Serilog.ILogger;
 
@@ -15,8 +17,8 @@ namespace RalmeDor.App.ObdemexCanvas
 {
     /// <summary>
     /// The card canvas of the main window: creates cards, follows focus and edit mode through one
-    /// shared context hub, and lays out a view for every card in storage (ObdemexCanvasHost.Views).
-    /// The canvas is in overview while no card is in edit mode.
+    /// shared context hub, and places a view for every card in storage at the card's position and
+    /// size (ObdemexCanvasHost.Views). The canvas is in overview while no card is in edit mode.
     /// </summary>
     public sealed partial class ObdemexCanvasHost : UserControl
     {
@@ -25,7 +27,7 @@ namespace RalmeDor.App.ObdemexCanvas
         public static ObdemexCanvasHost? Instance { get; private set; }
 
         private readonly ObdemexCanvasContextHub _context = new();
-        private readonly WrapPanel _cardPanel = new() { Margin = new Thickness(12) };
+        private readonly Canvas _cardCanvas = new() { Margin = new Thickness(12) };
 
         public ObdemexCanvasHost()
         {
@@ -33,7 +35,7 @@ namespace RalmeDor.App.ObdemexCanvas
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
-                Content = _cardPanel
+                Content = _cardCanvas
             };
 
             _context.Focus.FocusChanged += OnFocusChanged;
@@ -76,7 +78,7 @@ namespace RalmeDor.App.ObdemexCanvas
         /// </summary>
         public ObdemexCardData? SpawnCard(ObdemexCardKind kind, string entryPoint, bool focus)
         {
-            if (!IsCreationAllowed(kind))
+            if (!EarlyAccessFeatureFlags.AllowsCardCreation(kind))
             {
                 Log.Information("[CANVAS_SPAWN_BLOCKED] Kind={Kind} EntryPoint={EntryPoint} Reason=EarlyAccess", kind, entryPoint);
                 UiFeedback.SetStatus($"{kind} cards are not available in this Early Access build.", autoRevertSeconds: 3);
@@ -95,6 +97,11 @@ namespace RalmeDor.App.ObdemexCanvas
                 Kind = kind,
                 Title = $"{kind} {GlobalCardStorage.GetAll().Count() + 1}"
             };
+            if (kind == ObdemexCardKind.VideoStory)
+            {
+                data.VideoStory = new VideoStoryCardData();
+                VideoStoryMigration.Normalize(data.VideoStory);
+            }
             GlobalCardStorage.Register(data);
 
             if (focus)
@@ -107,17 +114,10 @@ namespace RalmeDor.App.ObdemexCanvas
             return data;
         }
 
-        private static bool IsCreationAllowed(ObdemexCardKind kind) => kind switch
-        {
-            ObdemexCardKind.Standard => EarlyAccessFeatureFlags.AllowStandardCardCreation,
-            ObdemexCardKind.Ranking => EarlyAccessFeatureFlags.AllowRankingCardCreation,
-            ObdemexCardKind.BeatMusic => EarlyAccessFeatureFlags.AllowBeatMusicCardCreation,
-            _ => true
-        };
-
         /// <summary>
         /// Focus on the canvas is the app's focused card: storage remembers it for Ctrl+Enter and
-        /// the dock tools, and the stage events tell the listeners.
+        /// the dock tools, and the stage events tell the listeners. Clearing focus lifts the dimming
+        /// of the other cards.
         /// </summary>
         private void OnFocusChanged(Guid? cardId)
         {
@@ -126,10 +126,14 @@ namespace RalmeDor.App.ObdemexCanvas
                 GlobalCardStorage.SetFocusedCard(cardId.Value);
                 EngineEventBus.RaiseStageFocusChanged(cardId.Value);
             }
-            else if (GlobalCardStorage.GetCurrentlyFocusedCardId() is Guid previous)
+            else
             {
-                GlobalCardStorage.ClearFocusIfMatching(previous);
-                EngineEventBus.RaiseStageIdle();
+                RunOnUi(ObdemexCardFocusEffectController.ClearAll);
+                if (GlobalCardStorage.GetCurrentlyFocusedCardId() is Guid previous)
+                {
+                    GlobalCardStorage.ClearFocusIfMatching(previous);
+                    EngineEventBus.RaiseStageIdle();
+                }
             }
         }
 

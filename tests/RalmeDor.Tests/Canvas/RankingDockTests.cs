@@ -46,7 +46,7 @@ public class RankingDockTests
     {
         var dock = RankingDockContext.Instance;
         var ranking = Attach();
-        dock.AttachCard(new ObdemexCardData { Kind = ObdemexCardKind.Facts });
+        dock.AttachCard(new ObdemexCardData { Kind = ObdemexCardKind.Standard });
         Assert.Same(ranking, dock.ActiveCard);
 
         dock.SetTitleColor("ff0000");

@@ -32,7 +32,7 @@ public class RankingPreflightTests
         var validator = new RankingPreflightValidator();
         var provider = new BasicSourceProvider();
 
-        var facts = await validator.PreflightAsync(new ObdemexCardData { Kind = ObdemexCardKind.Facts }, provider, CancellationToken.None);
+        var facts = await validator.PreflightAsync(new ObdemexCardData { Kind = ObdemexCardKind.Standard }, provider, CancellationToken.None);
         var empty = await validator.PreflightAsync(RankingCard(), provider, CancellationToken.None);
         var still = await validator.PreflightAsync(
             RankingCard(new RankingSlot { RankNumber = 1, State = RankingSlot.RankingSlotState.Ready, SourcePathOrUrl = Path.Combine(TestAppData.Root, "missing.png") }),

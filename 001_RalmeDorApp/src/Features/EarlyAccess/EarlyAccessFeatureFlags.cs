@@ -19,4 +19,15 @@ internal static class EarlyAccessFeatureFlags
     public const bool AllowBeatMusicCardCreation = true;
     public const bool AllowBeatMusicCardRender = true;
     public const bool AllowTikTokPublish = false;
+
+    /// <summary>
+    /// Whether this build creates cards of the kind; kinds without a flag are open.
+    /// </summary>
+    public static bool AllowsCardCreation(RalmeDor.Core.Obdemex.Models.ObdemexCardKind kind) => kind switch
+    {
+        RalmeDor.Core.Obdemex.Models.ObdemexCardKind.Standard => AllowStandardCardCreation,
+        RalmeDor.Core.Obdemex.Models.ObdemexCardKind.Ranking => AllowRankingCardCreation,
+        RalmeDor.Core.Obdemex.Models.ObdemexCardKind.BeatMusic => AllowBeatMusicCardCreation,
+        _ => true
+    };
 }

@@ -82,6 +82,8 @@ namespace RalmeDor.App.ObdemexCanvas.Controllers
                 // card with data ends up active.
                 cardData.IsActive = isActive;
 
+                // A held opacity animation from edit-mode staging would hide the value set here.
+                view.BeginAnimation(UIElement.OpacityProperty, null);
                 if (isActive)
                 {
                     view.Opacity = 1.0;
@@ -109,6 +111,7 @@ namespace RalmeDor.App.ObdemexCanvas.Controllers
             // This resets visuals directly, without animation, and keeps every registration.
             foreach (var view in _registered.Values)
             {
+                view.BeginAnimation(UIElement.OpacityProperty, null);
                 view.Opacity = 1;
                 view.Effect = null;
 

@@ -121,7 +121,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 }
             }), System.Windows.Threading.DispatcherPriority.Loaded);
 
-            // This handler is attached before OnLoaded, so it runs first for Facts cards.
+            // This handler is attached before OnLoaded, so it runs first for facts (Standard) cards.
             // EnsureKindRouted guards itself with _kindRoutedOnce, so the second call from
             // OnLoaded does nothing.
             Loaded += (a, __) =>
@@ -129,7 +129,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 try
                 {
                     if (this.Data == null) return;
-                    if (this.Data.Kind != ObdemexCardKind.Facts) return;
+                    if (this.Data.Kind != ObdemexCardKind.Standard) return;
                     this.EnsureKindRouted();
                     _ = this._standardEffectsPanel;
                 }
@@ -239,8 +239,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                     this.RefreshStageUxHints(enabled);
                 }
 
-                // Only Facts cards carry the effects panel, so other kinds skip it.
-                if (this.Data?.Kind == ObdemexCardKind.Facts)
+                // Only facts (Standard) cards carry the effects panel, so other kinds skip it.
+                if (this.Data?.Kind == ObdemexCardKind.Standard)
                 {
                     var panel = this._standardEffectsPanel?.EffectPanelRoot;
                     if (panel != null)
@@ -1249,8 +1249,9 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                     !this.CardStage.IsHitTestVisible &&
                     e.ClickCount == 1)
                 {
-                    // Ctrl+click adds the card to or removes it from the selection. A plain click
-                    // makes it the only selected card.
+                    // The clicked card takes focus. Ctrl+click adds the card to or removes it from
+                    // the selection. A plain click makes it the only selected card.
+                    this.TriggerFocus();
                     if ((Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
                     {
                         RenderSelectionService.Toggle(this.Data);

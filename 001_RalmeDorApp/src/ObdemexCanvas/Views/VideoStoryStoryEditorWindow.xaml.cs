@@ -1,7 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
+using RalmeDor.App.QoL.Actions;
 using RalmeDor.Core.Obdemex.Enums;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 
@@ -9,9 +11,9 @@ namespace RalmeDor.App.ObdemexCanvas.Views
 {
     /// <summary>
     /// Dialog that edits a copy of the story lines (role and text). Nothing reaches the story until
-    /// the caller, after Save, calls SaveIntoStory.
+    /// the caller, after Save, calls SaveIntoStory. Ctrl+S saves as the Save button does.
     /// </summary>
-    public partial class VideoStoryStoryEditorWindow : Window
+    public partial class VideoStoryStoryEditorWindow : Window, IQoLSaveTargetV1
     {
         private readonly ObservableCollection<LineRow> _lines = new();
 
@@ -75,6 +77,12 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         private void OnSaveClick(object sender, RoutedEventArgs e)
         {
             DialogResult = true;
+        }
+
+        public Task<bool> TrySaveAsync(string source)
+        {
+            DialogResult = true;
+            return Task.FromResult(true);
         }
 
         internal sealed class LineRow

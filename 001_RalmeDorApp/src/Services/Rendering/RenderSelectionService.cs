@@ -14,6 +14,11 @@ public static class RenderSelectionService
     private static readonly object _sync = new();
     private static readonly List<Guid> _selected = new();
 
+    /// <summary>
+    /// Raised after every call that may change the selection, outside the lock.
+    /// </summary>
+    public static event Action? Changed;
+
     public static bool IsSelected(ObdemexCardData? card)
     {
         if (card == null) return false;
@@ -31,6 +36,7 @@ public static class RenderSelectionService
             if (!_selected.Remove(card.Id))
                 _selected.Add(card.Id);
         }
+        Changed?.Invoke();
     }
 
     /// <summary>
@@ -44,11 +50,13 @@ public static class RenderSelectionService
             if (card != null && card.Id != Guid.Empty)
                 _selected.Add(card.Id);
         }
+        Changed?.Invoke();
     }
 
     public static void Clear()
     {
         lock (_sync) _selected.Clear();
+        Changed?.Invoke();
     }
 
     /// <summary>
@@ -71,12 +79,12 @@ public static class RenderSelectionService
         lock (_sync)
         {
             _selected.Clear();
-            if (ids == null) return;
-            foreach (var id in ids)
+            foreach (var id in ids ?? Enumerable.Empty<Guid>())
             {
                 if (id != Guid.Empty && !_selected.Contains(id))
                     _selected.Add(id);
             }
         }
+        Changed?.Invoke();
     }
 }

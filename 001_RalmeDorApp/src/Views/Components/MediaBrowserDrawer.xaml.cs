@@ -60,7 +60,16 @@ namespace RalmeDor.App.Views.Components
             FilterCombo.ItemsSource = Enum.GetValues(typeof(MediaFilterKind));
             FilterCombo.SelectedItem = MediaFilterKind.All;
             Loaded += (_, _) => Reload();
+            // The media folder watcher raises on a pool thread; the list reloads on the UI thread.
+            Loaded += (_, _) =>
+            {
+                WatcherService.Instance.OnMediaChanged -= OnMediaChanged;
+                WatcherService.Instance.OnMediaChanged += OnMediaChanged;
+            };
+            Unloaded += (_, _) => WatcherService.Instance.OnMediaChanged -= OnMediaChanged;
         }
+
+        private void OnMediaChanged() => Dispatcher.BeginInvoke(new Action(Reload));
 
         public void SetDockedState(bool docked)
         {

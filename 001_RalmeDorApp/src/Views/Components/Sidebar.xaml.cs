@@ -48,6 +48,40 @@ namespace RalmeDor.App.Views.Components
                 this.CreateRankingCardButton.Visibility = System.Windows.Visibility.Collapsed;
                 this.CreateRankingCardButton.IsEnabled = false;
             }
+
+            foreach (var demo in new RalmeDor.App.Features.DemoProjects.DemoProjectFactory().GetAvailableDemos())
+            {
+                var item = new MenuItem { Header = demo.Title };
+                var key = demo.Key;
+                item.Click += (_, e) => { e.Handled = true; OpenDemoProject(key); };
+                this.DemoProjectsMenuItem.Items.Add(item);
+            }
+        }
+
+        /// <summary>
+        /// Registers an editable copy of the demo as a new video story card; the licence decides
+        /// as for any new card.
+        /// </summary>
+        private void OpenDemoProject(string demoKey)
+        {
+            try
+            {
+                if (!RalmeDor.Core.Licensing.LicenseService.Instance.CanCreateNewCard(out var reason))
+                {
+                    Serilog.Log.Warning("[SIDEBAR][DEMO_BLOCKED] Demo={Demo} Reason={Reason}", demoKey, reason);
+                    RalmeDor.App.UI.UiFeedback.Toast(reason);
+                    return;
+                }
+
+                var card = new RalmeDor.App.Features.DemoProjects.DemoProjectFactory().CreateEditableCopy(demoKey);
+                RalmeDor.Core.Obdemex.Storage.GlobalCardStorage.Register(card);
+                Serilog.Log.Information("[SIDEBAR][DEMO_OPEN] Demo={Demo} Card={CardId} Folder={Folder}", demoKey, card.Id, card.SourceFolder);
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error(ex, "[SIDEBAR][DEMO_OPEN_FAIL] Demo={Demo}", demoKey);
+                RalmeDor.App.UI.UiFeedback.Toast("The demo project could not be copied.");
+            }
         }
 
         private void OnCreateStandardCardClick(object sender, RoutedEventArgs e)

@@ -1,8 +1,14 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
+using RalmeDor.Core.Services;
 
 namespace RalmeDor.App.Views.Dialogs;
 
+/// <summary>
+/// Asks for the ElevenLabs API key when text to speech needs setup. Activate saves the key and
+/// opens the voice preview for the text; Cancel closes the overlay.
+/// </summary>
 public partial class TTSSetupOverlay : UserControl
 {
     private readonly string _initialText;
@@ -12,12 +18,31 @@ public partial class TTSSetupOverlay : UserControl
         InitializeComponent();
         _initialText = initialText ?? string.Empty;
         Loaded += OnLoaded;
+        BtnActivate.Click += OnActivateClick;
+        BtnCancel.Click += OnCloseClick;
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
-        if (FindName("InputTextBox") is TextBox tb)
-            tb.Text = _initialText;
+        ApiKeyInput.Text = SettingsService.Current.ElevenLabsApiKey ?? string.Empty;
+    }
+
+    /// <summary>
+    /// The key is saved before the preview opens, since the preview reads it from the settings.
+    /// </summary>
+    private async void OnActivateClick(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            SettingsService.Current.ElevenLabsApiKey = ApiKeyInput.Text.Trim();
+            await SettingsService.Current.SaveAsync();
+            Close();
+            new TTSPreviewDialog(_initialText) { Owner = Application.Current.MainWindow }.Show();
+        }
+        catch (Exception ex)
+        {
+            LoggerService.LogError("TTSSetupOverlay", "Saving the API key or opening the preview failed.", ex);
+        }
     }
 
     public static void ShowForText(string text)

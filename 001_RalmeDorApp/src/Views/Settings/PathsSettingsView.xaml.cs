@@ -21,6 +21,8 @@ public partial class PathsSettingsView : UserControl
     public TextBox LogsFolderTextBox => txtLogsFolder;
     public TextBox AutoScanRootTextBox => txtAutoScanRoot;
     public TextBox ScriptFileTextBox => txtScriptFile;
+    public CheckBox AutoScanEnabledCheckBox => chkAutoScanEnabled;
+    public CheckBox AutoScanPreferJsonCheckBox => chkAutoScanPreferJson;
 
     /// <summary>
     /// Buttons pair with text boxes by name only; no handler is attached here, so the hosting

@@ -10,8 +10,6 @@ public enum ObdemexCardKind
     VideoStory = 2,
     BeatMusic = 3,
     Video = 4,
-    Audio = 5,
-    Facts = 6,
     Text = 7,
     RankingBox = 8,
     ProgressBar = 9,

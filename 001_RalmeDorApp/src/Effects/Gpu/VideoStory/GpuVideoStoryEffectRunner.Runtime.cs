@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.App.Effects.Gpu.MotionAnchor;
 using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
 using RalmeDor.App.Effects.Gpu.VideoStory.Transitions;
@@ -118,7 +119,7 @@ public static partial class GpuVideoStoryEffectRunner
         out IReadOnlyList<FrameContainer> frames)
     {
         frames = null;
-        if (gpu == null || !GpuCapability.IsAvailable || job?.OutputSettings == null || baseRgba == null)
+        if (gpu == null || !GpuCapabilityCheck.HasHardwareSupport || job?.OutputSettings == null || baseRgba == null)
             return false;
 
         int width = job.OutputSettings.Width;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Jobs;
@@ -29,7 +30,7 @@ public sealed class VsCineAnchorFlowHybridEffect : ISlideEffect
     {
         // Without an executor or GPU support, rendering goes straight to pass-through without an
         // attempt, even on native GPU preview paths.
-        if (_gpu == null || !GpuCapability.IsAvailable)
+        if (_gpu == null || !GpuCapabilityCheck.HasHardwareSupport)
         {
             return await _cpuFallback.RenderAsync(slide, job, cancellationToken).ConfigureAwait(false);
         }

@@ -1,5 +1,6 @@
 using Serilog;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Jobs;
@@ -32,10 +33,10 @@ public sealed class VsCineHookPulseHybridEffect : ISlideEffect
 
     public async Task<IReadOnlyList<FrameContainer>> RenderAsync(SlideRenderInfo slide, RenderJob job, CancellationToken cancellationToken = default)
     {
-        // GpuCapability is checked on every render, not only in the constructor. A GPU that
+        // GpuCapabilityCheck is read on every render, not only in the constructor. A GPU that
         // becomes unavailable later is still routed to the CPU pass-through. This path writes no
         // log entry.
-        if (_gpu == null || !GpuCapability.IsAvailable)
+        if (_gpu == null || !GpuCapabilityCheck.HasHardwareSupport)
         {
             return await _cpuFallback.RenderAsync(slide, job, cancellationToken).ConfigureAwait(false);
         }

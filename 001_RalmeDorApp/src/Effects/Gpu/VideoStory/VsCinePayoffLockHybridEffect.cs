@@ -1,5 +1,6 @@
 using Serilog;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Jobs;
@@ -28,7 +29,7 @@ public sealed class VsCinePayoffLockHybridEffect : ISlideEffect
     {
         // This is checked on every render. When the GPU is absent or reported unavailable, the CPU
         // pass-through runs and no log entry is written.
-        if (_gpu == null || !GpuCapability.IsAvailable)
+        if (_gpu == null || !GpuCapabilityCheck.HasHardwareSupport)
         {
             return await _cpuFallback.RenderAsync(slide, job, cancellationToken).ConfigureAwait(false);
         }

@@ -1,5 +1,6 @@
 using Serilog;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Jobs;
@@ -28,7 +29,7 @@ public sealed class VsDeepMotionFlowHybridEffect : ISlideEffect
     {
         // When there is no executor or the GPU is reported unavailable, the pass-through runs
         // without compiling the shader and without logging.
-        if (_gpu == null || !GpuCapability.IsAvailable)
+        if (_gpu == null || !GpuCapabilityCheck.HasHardwareSupport)
         {
             return await _cpuFallback.RenderAsync(slide, job, cancellationToken).ConfigureAwait(false);
         }

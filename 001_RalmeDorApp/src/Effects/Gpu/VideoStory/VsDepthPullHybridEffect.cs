@@ -1,5 +1,6 @@
 using Serilog;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Gpu;
@@ -36,7 +37,7 @@ public sealed class VsDepthPullHybridEffect : ISlideEffect, IGpuAcceleratedSlide
     /// This uses the same condition as the early return in RenderAsync, so the reported
     /// availability matches the path actually taken.
     /// </summary>
-    public bool IsGpuExecutorAvailable => _gpu != null && GpuCapability.IsAvailable;
+    public bool IsGpuExecutorAvailable => _gpu != null && GpuCapabilityCheck.HasHardwareSupport;
 
     /// <summary>
     /// This must describe _cpuFallback, which resolves "VS|PassThrough".
@@ -47,7 +48,7 @@ public sealed class VsDepthPullHybridEffect : ISlideEffect, IGpuAcceleratedSlide
     {
         // The result is checked on every render, so a GPU that is lost after construction still
         // falls back.
-        if (_gpu == null || !GpuCapability.IsAvailable)
+        if (_gpu == null || !GpuCapabilityCheck.HasHardwareSupport)
         {
             // The fallback is recorded on the job's GPU island before rendering, with index 0 and
             // a fixed reason, so it shows up as an unavailability rather than an error.

@@ -1,5 +1,6 @@
 using Serilog;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Jobs;
@@ -28,7 +29,7 @@ public sealed class VsFocusSubjectHybridEffect : ISlideEffect
     {
         // This is checked on every render. Unlike the failure path, this branch logs at
         // Information level.
-        if (_gpu == null || !GpuCapability.IsAvailable)
+        if (_gpu == null || !GpuCapabilityCheck.HasHardwareSupport)
         {
             Log.Information("[VS_FOCUSSUBJECT][CPU_FALLBACK] Reason=GPU unavailable");
             return await _cpuFallback.RenderAsync(slide, job, cancellationToken).ConfigureAwait(false);

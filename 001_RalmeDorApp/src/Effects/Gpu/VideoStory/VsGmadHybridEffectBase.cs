@@ -1,5 +1,6 @@
 using Serilog;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.App.Effects.Gpu.VideoStory.MicroAnimation;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
@@ -39,13 +40,13 @@ public abstract class VsGmadHybridEffectBase : ISlideEffect, IGpuAcceleratedSlid
 
     public string GpuKernelName => KernelSuffix;
 
-    public bool IsGpuExecutorAvailable => _gpu != null && GpuCapability.IsAvailable;
+    public bool IsGpuExecutorAvailable => _gpu != null && GpuCapabilityCheck.HasHardwareSupport;
 
     public string CpuFallbackBehavior => "PassThrough";
 
     public async Task<IReadOnlyList<FrameContainer>> RenderAsync(SlideRenderInfo slide, RenderJob job, CancellationToken cancellationToken = default)
     {
-        if (_gpu == null || !GpuCapability.IsAvailable)
+        if (_gpu == null || !GpuCapabilityCheck.HasHardwareSupport)
         {
             job.GpuEffectIsland.MarkCpuFallback(0, slide, "GPU unavailable or disabled.");
             Log.Information("[{Tag}][CPU_FALLBACK] Reason=GPU unavailable", LogTag);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Jobs;
@@ -31,7 +32,7 @@ public sealed class VsPayoffPresenceShockHybridEffect : ISlideEffect
 
     public async Task<IReadOnlyList<FrameContainer>> RenderAsync(SlideRenderInfo slide, RenderJob job, CancellationToken cancellationToken = default)
     {
-        if (_gpu is null || !GpuCapability.IsAvailable)
+        if (_gpu is null || !GpuCapabilityCheck.HasHardwareSupport)
         {
             Log.Information("[VS_PRESENCE_SHOCK][CPU_FALLBACK] Reason=GPU unavailable");
             return await _cpuFallback.RenderAsync(slide, job, cancellationToken).ConfigureAwait(false);

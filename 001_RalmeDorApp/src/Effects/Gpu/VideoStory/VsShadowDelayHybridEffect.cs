@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Gpu;
@@ -29,7 +30,7 @@ public sealed class VsShadowDelayHybridEffect : ISlideEffect, IGpuAcceleratedSli
 
     public string GpuBackendName => "D3D11/HLSL";
     public string GpuKernelName => KernelSuffix;
-    public bool IsGpuExecutorAvailable => _gpu is not null && GpuCapability.IsAvailable;
+    public bool IsGpuExecutorAvailable => _gpu is not null && GpuCapabilityCheck.HasHardwareSupport;
     public string CpuFallbackBehavior => "PassThrough";
 
     private sealed class PassThroughFallback : ISlideEffect
@@ -44,7 +45,7 @@ public sealed class VsShadowDelayHybridEffect : ISlideEffect, IGpuAcceleratedSli
 
     public async Task<IReadOnlyList<FrameContainer>> RenderAsync(SlideRenderInfo slide, RenderJob job, CancellationToken cancellationToken = default)
     {
-        if (_gpu is null || !GpuCapability.IsAvailable)
+        if (_gpu is null || !GpuCapabilityCheck.HasHardwareSupport)
         {
             job.GpuEffectIsland.MarkCpuFallback(0, slide, "GPU unavailable or disabled.");
             Log.Information("[VS_SHADOWDELAY][CPU_FALLBACK] Reason=GPU unavailable");

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Gpu;
@@ -41,7 +42,7 @@ public abstract class VsTransitionBaseHybridEffect : ISlideEffect, IGpuAccelerat
 
     public string GpuBackendName => "D3D11/HLSL";
     public string GpuKernelName => KernelSuffix;
-    public bool IsGpuExecutorAvailable => _gpu != null && GpuCapability.IsAvailable;
+    public bool IsGpuExecutorAvailable => _gpu != null && GpuCapabilityCheck.HasHardwareSupport;
     public string CpuFallbackBehavior => CpuMode.ToString();
 
     public Task<IReadOnlyList<FrameContainer>> RenderAsync(SlideRenderInfo slide, RenderJob job, CancellationToken cancellationToken = default)
@@ -105,7 +106,7 @@ public abstract class VsTransitionBaseHybridEffect : ISlideEffect, IGpuAccelerat
         // The legacy key monotonicReveal is read only when forceCpuMonotonic is absent.
         bool acceptanceForceCpu = Get(slide.EffectParams, "forceCpuMonotonic", Get(slide.EffectParams, "monotonicReveal", 0.0)) >= 0.5;
 
-        bool usedGpu = !acceptanceForceCpu && _gpu != null && GpuCapability.IsAvailable;
+        bool usedGpu = !acceptanceForceCpu && _gpu != null && GpuCapabilityCheck.HasHardwareSupport;
         if (!usedGpu)
         {
             string why = acceptanceForceCpu
@@ -281,7 +282,7 @@ public abstract class VsTransitionBaseHybridEffect : ISlideEffect, IGpuAccelerat
             // A CPU-composed frame is uploaded as a GPU packet whenever the GPU is available,
             // including after a kernel failure, so downstream stages get a uniform packet frame
             // when possible.
-            if (_gpu != null && GpuCapability.IsAvailable)
+            if (_gpu != null && GpuCapabilityCheck.HasHardwareSupport)
             {
                 try
                 {

@@ -1,4 +1,5 @@
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Gpu;
@@ -110,7 +111,7 @@ public sealed class VsTransitionCineThreeStageHybridEffect : ISlideEffect
 
         var frames = new List<FrameContainer>(frameCount);
 
-        bool hasGpu = _gpu != null && GpuCapability.IsAvailable;
+        bool hasGpu = _gpu != null && GpuCapabilityCheck.HasHardwareSupport;
         bool gpuDisabled = false;
 
         Log.Information(
@@ -248,7 +249,7 @@ public sealed class VsTransitionCineThreeStageHybridEffect : ISlideEffect
             var raw = new RawFrame(outRgba, width, height, "rgba", timestamp);
             // Packet conversion is attempted whenever a GPU exists, even after the kernel path was
             // disabled. A packet failure only drops that frame to a raw CPU frame.
-            if (_gpu != null && GpuCapability.IsAvailable)
+            if (_gpu != null && GpuCapabilityCheck.HasHardwareSupport)
             {
                 try
                 {

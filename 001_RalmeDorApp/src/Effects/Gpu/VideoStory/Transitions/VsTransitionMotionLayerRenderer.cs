@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 
 namespace RalmeDor.App.Effects.Gpu.VideoStory.Transitions;
 
@@ -144,7 +145,7 @@ internal static class VsTransitionMotionLayerRenderer
         // The 0.0001 threshold treats tiny float intensities as no motion and skips all work.
         if (settings.Intensity <= 0.0001f) return baseRgba;
 
-        if (gpu != null && GpuCapability.IsAvailable)
+        if (gpu != null && GpuCapabilityCheck.HasHardwareSupport)
         {
             try
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using RalmeDor.App.Effects.Gpu.D3D11;
+using RalmeDor.Core.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Effects;
 using RalmeDor.Core.RenderEngineV2.Frames;
 using RalmeDor.Core.RenderEngineV2.Jobs;
@@ -106,7 +107,7 @@ public sealed class VsTransitionSingularityShearHybridEffect : ISlideEffect
         var targetMotion = VsTransitionMotionLayerRenderer.FromEffectParams(slide.EffectParams, targetLayer: true);
 
         var frames = new List<FrameContainer>(frameCount);
-        bool useGpu = _gpu != null && GpuCapability.IsAvailable;
+        bool useGpu = _gpu != null && GpuCapabilityCheck.HasHardwareSupport;
         // Once set, every later frame uses the CPU compositor, so one failure does not retry the
         // GPU on each frame.
         bool gpuRuntimeFallback = false;
@@ -300,7 +301,7 @@ public sealed class VsTransitionSingularityShearHybridEffect : ISlideEffect
 
             // A failed packet wrap only logs at debug and falls back to a raw CPU frame for that
             // frame.
-            if (_gpu != null && GpuCapability.IsAvailable)
+            if (_gpu != null && GpuCapabilityCheck.HasHardwareSupport)
             {
                 try
                 {
