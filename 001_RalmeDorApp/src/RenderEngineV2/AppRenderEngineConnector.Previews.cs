@@ -143,7 +143,7 @@ namespace RalmeDor.App.RenderEngineV2
         /// Enqueues the job, waits for the engine to finish it and returns its output path; a
         /// job that does not complete throws with the engine's state.
         /// </summary>
-        private async Task<string> RunPreviewJobAsync(ObdemexCardData card, RenderJob job, string route, CancellationToken ct)
+        internal async Task<string> RunPreviewJobAsync(ObdemexCardData card, RenderJob job, string route, CancellationToken ct)
         {
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             _jobCompletions[job.JobId] = tcs;

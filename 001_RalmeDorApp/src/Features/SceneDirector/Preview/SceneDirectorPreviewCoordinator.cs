@@ -1991,6 +1991,12 @@ namespace RalmeDor.App.Features.SceneDirector.Preview
             return Math.Clamp(duration, 0.45d, 1.60d);
         }
 
+        /// <summary>
+        /// True while a preview request is still being prepared; a preview that is only shown
+        /// does not count.
+        /// </summary>
+        public bool HasActivePreview => _sessionController?.SessionState.Preview?.IsBusy == true;
+
         public SceneDirectorPreviewQualityProfileKind QualityProfileKind => _qualityProfileKind;
 
         public SceneDirectorPreviewQualityProfile ActiveQualityProfile =>

@@ -226,7 +226,7 @@ public partial class SceneDirectorStage
         SceneDirectorStagePreviewStatusKind kind = SceneDirectorStagePreviewStatusKind.Ready,
         bool allowWhilePreviewActive = true)
     {
-        if (!allowWhilePreviewActive && _sessionController?.SessionState.Preview.HasVisiblePreview == true)
+        if (!allowWhilePreviewActive && _previewCoordinator?.HasActivePreview == true)
         {
             return;
         }

@@ -189,7 +189,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
             await Task.Delay(delayMilliseconds).ConfigureAwait(true);
             // If another preview became active during the delay, its status is left alone instead
             // of being overwritten with "ready".
-            if (_sessionController.SessionState.Preview.HasVisiblePreview) return;
+            if (_previewCoordinator.HasActivePreview) return;
 
             Dispatcher?.BeginInvoke(new Action(() =>
             {
