@@ -64,4 +64,29 @@ public class SceneDirectorEventOperationsTests
         Assert.True(beat.EndTimeSeconds <= 10.0 + 1e-9);
         Assert.True(beat.StartTimeSeconds < beat.EndTimeSeconds);
     }
+
+    // The inspector's behaviour buttons: a catalog behaviour applied to the selected effect on a
+    // picked target adds its events and selects one of them; undo takes them off again.
+    [Fact]
+    public void InspectorBehaviourIsAppliedToTheSelectedEventAndUndone()
+    {
+        var (session, commands, operations) = Open();
+        session.SessionState.PlayheadSeconds = 2.0;
+        var target = session.UpsertTarget(new SceneDirectorTargetBinding { Kind = SceneDirectorTargetKind.Circle, XNorm = 0.4, YNorm = 0.6, RadiusNorm = 0.12 });
+        new SceneDirectorSelectionService().SelectTarget(session.SessionState.Selection, target.TargetId);
+        Assert.True(operations.ApplyToyToSelection("RevealPulse"));
+        var beat = Assert.Single(session.ActiveTimeline!.Events);
+        Assert.Equal(beat.EventId, session.SessionState.Selection.SelectedEventId);
+        var behavior = new StoryBehaviorCatalog().GetInspectorDefinitions().First();
+
+        Assert.True(operations.ApplyBehaviorToSelection(behavior.BehaviorId));
+        var added = session.ActiveTimeline.Events.Where(x => x.EventId != beat.EventId).ToList();
+        Assert.NotEmpty(added);
+        Assert.Contains(added, x => x.EventId == session.SessionState.Selection.SelectedEventId);
+
+        while (session.ActiveTimeline.Events.Count > 1)
+            Assert.True(commands.Undo());
+        Assert.Equal(beat.EventId, Assert.Single(session.ActiveTimeline.Events).EventId);
+        Assert.False(operations.ApplyBehaviorToSelection("NoSuchBehaviour"));
+    }
 }
