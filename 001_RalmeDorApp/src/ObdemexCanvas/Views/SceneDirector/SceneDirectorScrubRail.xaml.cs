@@ -2115,9 +2115,11 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 return;
 
             DrawBaseRail(width);
+            DrawScriptBeatZones(width);
             DrawLoopWindow(width);
             DrawTimePaintWindow(width);
             DrawTicks(width);
+            DrawTransitionBoundarySlots(width);
             DrawEventSpans(width);
             DrawPlayhead(width, height);
         }

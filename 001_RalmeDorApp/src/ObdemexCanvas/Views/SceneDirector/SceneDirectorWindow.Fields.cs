@@ -129,10 +129,19 @@ public partial class SceneDirectorWindow
             return;
         }
 
-        if (_sessionController.SessionState.PlaybackState != SceneDirectorPlaybackState.Playing)
+        // Sound starts from the playhead when playback starts and follows the stage until
+        // playback stops.
+        var playing = _sessionController.SessionState.PlaybackState == SceneDirectorPlaybackState.Playing;
+        if (!playing)
         {
             ScrubRailControl?.StopTimelineAudioPreview();
         }
+        else if (!_timelineAudioPreviewFollowsStage)
+        {
+            ScrubRailControl?.PlayTimelineAudioFromPlayhead();
+        }
+
+        _timelineAudioPreviewFollowsStage = playing;
     }
 
     private async void RenderSelectedEventProbeAfterQualityChangeAsync(string reason, bool showStatus)
@@ -169,6 +178,61 @@ public partial class SceneDirectorWindow
         ForceCloseWithoutPrompt(true);
         var editor = new VideoStoryStoryEditorWindow(_story) { Owner = owner };
         editor.ShowDialog();
+    }
+
+    private void OnSuggestionsToggleClick(object sender, RoutedEventArgs e)
+    {
+        var visible = _sessionController.ToggleSuggestionVisibility();
+        StageControl.RefreshStage();
+        ScrubRailControl.RefreshScrub();
+        UpdateShellStatus(visible ? "Story suggestions are visible." : "Story suggestions hidden.");
+    }
+
+    /// <summary>
+    /// Opens the base-motion choices, the current mode checked.
+    /// </summary>
+    private void OnFinalBaseMotionButtonClick(object sender, RoutedEventArgs e)
+    {
+        var current = SceneDirectorBaseMotionModeHelper.Resolve(_story);
+        var options = new StackPanel { Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x1A, 0x1F, 0x33)) };
+        foreach (var mode in new[]
+                 {
+                     SceneDirectorBaseMotionMode.Off,
+                     SceneDirectorBaseMotionMode.Smooth,
+                     SceneDirectorBaseMotionMode.Cinematic,
+                     SceneDirectorBaseMotionMode.MaxImpact,
+                     SceneDirectorBaseMotionMode.DeepMotion
+                 })
+        {
+            var check = new TextBlock { Text = "✓", Width = 16 };
+            var option = new Button
+            {
+                Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { check, new TextBlock { Text = SceneDirectorBaseMotionModeHelper.GetLabel(mode) } } },
+                ToolTip = SceneDirectorBaseMotionModeHelper.GetDescription(mode)
+            };
+            ApplyBaseMotionOptionVisual(option, check, mode == current);
+            option.Click += (_, _) => SelectBaseMotionMode(mode);
+            options.Children.Add(option);
+        }
+
+        RecipeLookStrengthFlyout.IsOpen = false;
+        BaseMotionFlyout.Child = options;
+        BaseMotionFlyout.IsOpen = !BaseMotionFlyout.IsOpen;
+    }
+
+    private void SelectBaseMotionMode(SceneDirectorBaseMotionMode mode)
+    {
+        BaseMotionFlyout.IsOpen = false;
+        var previous = SceneDirectorBaseMotionModeHelper.Resolve(_story);
+        if (previous == mode)
+        {
+            return;
+        }
+
+        _story.SceneDirectorBaseMotionMode = mode;
+        RequestBaseMotionPreviewRefresh(mode, previous);
+        FinalBaseMotionButton.Content = BuildBaseMotionButtonLabel(mode);
+        ApplyBaseMotionButtonVisualState();
     }
 
     private static void ApplyBaseMotionOptionVisual(Button option, TextBlock check, bool selected)

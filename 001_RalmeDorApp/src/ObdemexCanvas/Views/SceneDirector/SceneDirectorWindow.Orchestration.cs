@@ -92,6 +92,9 @@ public partial class SceneDirectorWindow
 
     private void HandleStageStateChanged()
     {
+        SyncTimelineAudioPreviewWithStagePlayback(
+            forceImmediate: _sessionController.SessionState.PlaybackState == SceneDirectorPlaybackState.Playing);
+
         // The checks run from broadest to narrowest. A timeline mutation already covers playhead
         // and selection, so the first match wins. The final fallback redraws only the stage.
         if (HasTimelineMutation())
