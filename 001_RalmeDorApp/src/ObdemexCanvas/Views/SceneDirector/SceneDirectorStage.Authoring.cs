@@ -218,7 +218,7 @@ public partial class SceneDirectorStage
 
     /// <summary>
     /// Shows the background preview state in the stage's lower-left corner. With
-    /// allowWhilePreviewActive false the message is dropped while a preview is visible.
+    /// allowWhilePreviewActive false the message is dropped while a preview is being prepared.
     /// </summary>
     public void SetBackgroundPreviewStatus(
         string title,
