@@ -261,6 +261,8 @@ namespace RalmeDor.App.RenderEngineV2
                 //  - audio:
                 //      - Ambient OFF: voice padded to totalDur
                 //      - Ambient ON: voice padded + ambient loop ducked under voice (amix)
+                //      - both end in [aout], resampled there to start at zero; FFmpeg takes no
+                //        -af for a stream that comes out of -filter_complex
                 // -------------------------
                 // Fit + center on a 1080x1920 canvas.
                 string common = $"scale=1080:1920:force_original_aspect_ratio=decrease,pad=1080:1920:(ow-iw)/2:(oh-ih)/2";
@@ -288,7 +290,7 @@ namespace RalmeDor.App.RenderEngineV2
                     filter =
                         $"[1:a]aresample=48000,apad=pad_dur={durStr}[vox];" +
                         $"[2:a]aresample=48000,volume={ambDbStr}dB[amb];" +
-                        $"[amb][vox]amix=inputs=2:duration=longest:dropout_transition=0[aout]";
+                        $"[amb][vox]amix=inputs=2:duration=longest:dropout_transition=0,aresample=async=1:first_pts=0[aout]";
 
                     // The clip and the ambient file are looped without end and the output is cut
                     // by -t, so for example a 4 s clip under 11.5 s of narration gives 11.5 s of
@@ -310,7 +312,6 @@ namespace RalmeDor.App.RenderEngineV2
                         // GOP / keyframe alignment with audio boundaries
                         $"-g {gop} -keyint_min {gop} -sc_threshold 0 " +
                         $"-x264-params keyint={gop}:min-keyint={gop}:scenecut=0:open-gop=0:bframes=0:force-cfr=1 " +
-                        $"-af aresample=async=1:first_pts=0 " +
                         $"-c:a aac -profile:a aac_low -b:a 192k -ar 48000 -ac 2 " +
                         // MP4 metadata cleanup for deterministic outputs
                         $"-movflags +faststart -use_editlist 0 " +
@@ -323,7 +324,7 @@ namespace RalmeDor.App.RenderEngineV2
                     // Without ambient the voice is padded with silence, so the audio track still
                     // reaches totalDur when the clip is longer than the narration.
                     filter =
-                        $"[1:a]aresample=48000,apad=pad_dur={durStr}[aout]";
+                        $"[1:a]aresample=48000,apad=pad_dur={durStr},aresample=async=1:first_pts=0[aout]";
 
                     args =
                         $"-y -hide_banner -loglevel error -stats " +
@@ -341,7 +342,6 @@ namespace RalmeDor.App.RenderEngineV2
                         // GOP / keyframe alignment with audio boundaries
                         $"-g {gop} -keyint_min {gop} -sc_threshold 0 " +
                         $"-x264-params keyint={gop}:min-keyint={gop}:scenecut=0:open-gop=0:bframes=0:force-cfr=1 " +
-                        $"-af aresample=async=1:first_pts=0 " +
                         $"-c:a aac -profile:a aac_low -b:a 192k -ar 48000 -ac 2 " +
                         // MP4 metadata cleanup for deterministic outputs
                         $"-movflags +faststart -use_editlist 0 " +
@@ -458,6 +458,9 @@ namespace RalmeDor.App.RenderEngineV2
                 {
                     Log.Warning(ex, "[EVENTBUS_RAISE_FAIL] Event=CardRenderSucceeded Card={CardId}", card.Id);
                 }
+                // As on the engine routes, the final output follows completion; this inline
+                // render has no engine job, so it goes out under an id of its own.
+                TryRaiseFinalOutputReady(card, Guid.NewGuid());
                 // True only after ffmpeg exits with code 0 and no cancel was requested.
                 return true;
             }

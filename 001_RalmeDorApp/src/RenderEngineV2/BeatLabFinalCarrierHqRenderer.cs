@@ -18,7 +18,8 @@ namespace RalmeDor.App.RenderEngineV2;
 /// Final carrier of a Beat Lab selected mix at output size: the source windows of the variant
 /// picked in Beat Lab are cut, scaled and joined by FFmpeg into one silent MP4 under
 /// Temp/BeatMusicFinalCarrier, and recorded on the card as its final carrier. The summary names
-/// the CPU source-window build, which is what the carrier lock accepts as a final carrier.
+/// the CPU source-window build, which is what the carrier lock accepts as a final carrier; with
+/// OBVOVO_BEATLAB_NATIVE_CARRIER=1 the native GPU build is tried first and names itself.
 /// </summary>
 internal static class BeatLabFinalCarrierHqRenderer
 {
@@ -68,6 +69,17 @@ internal static class BeatLabFinalCarrierHqRenderer
 
         string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Temp", "BeatMusicFinalCarrier", cardId.ToString("N"));
         string outputPath = Path.Combine(folder, $"final_carrier_{width}x{height}_{fps}fps.mp4");
+
+        // The native D3D11 surface carrier is tried first only where the carrier lock accepts it
+        // (OBVOVO_BEATLAB_NATIVE_CARRIER=1); when it fails, or Direct3D is absent, FFmpeg builds
+        // the carrier below.
+        if (string.Equals(Environment.GetEnvironmentVariable("OBVOVO_BEATLAB_NATIVE_CARRIER"), "1", StringComparison.OrdinalIgnoreCase))
+        {
+            if (BeatLabNativeGpuCarrierBuilder.TryBuildNativeCarrier(data, usable, outputPath, width, height, fps, out var nativeReason))
+                return true;
+            Log.Information("[BEAT_LAB_FINAL_CARRIER_NATIVE_FALLBACK] Card={CardId} Reason={Reason} Action=FfmpegBuild", cardId, nativeReason);
+        }
+
         try
         {
             Directory.CreateDirectory(folder);

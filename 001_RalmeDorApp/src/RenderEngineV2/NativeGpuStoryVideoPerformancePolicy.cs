@@ -9,8 +9,8 @@ internal static class NativeGpuStoryVideoPerformancePolicy
     public static void ApplyFinalRenderPolicy(ObdemexCardData? card, RenderJob? job, string contractSource = "VideoStoryFinalRender", bool isPreviewJob = false)
     {
         if (card == null || job == null) return;
-        // Only video cards with a story are affected.
-        if (card.Kind != ObdemexCardKind.Video || card.VideoStory == null) return;
+        // Only video-story cards that carry a story are affected.
+        if (card.Kind != ObdemexCardKind.VideoStory || card.VideoStory == null) return;
         // Jobs already on the beat-card main path are left unchanged.
         if (job.NativeGpuBeatCardMainPathRequired) return;
 

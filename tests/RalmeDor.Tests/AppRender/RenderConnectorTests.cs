@@ -1,4 +1,6 @@
+using System.Globalization;
 using RalmeDor.App.RenderEngineV2;
+using RalmeDor.Core.Infrastructure;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using Xunit;
@@ -7,46 +9,60 @@ namespace RalmeDor.Tests.AppRender;
 
 /// <summary>
 /// The render connector as the program runs it: EnqueueCardRenderAsync checks the card, the
-/// licence (the local trial of a fresh data folder) and the render tools, then renders.
+/// licence (the local trial of a fresh data folder) and the render tools, then renders through
+/// the installed FFmpeg and FFprobe.
 /// </summary>
 [Collection("LocalAppData")]
 public class RenderConnectorTests : IDisposable
 {
-    private readonly ConnectorTestHost _host = new();
+    private ConnectorTestHost _host = new();
 
     public void Dispose() => _host.Dispose();
 
+    // A 2 s clip under 3.5 s of narration.
     private ObdemexCardData ClipCard(string title)
     {
-        var clip = _host.Touch("clip.mp4");
+        var clip = _host.MakeMedia("clip.mp4", "testsrc=duration=2:size=320x240:rate=25");
         var story = new VideoStoryCardData();
-        story.Clips.Add(new VideoStoryClipData { VideoPath = clip, TargetDurationSeconds = 4 });
+        story.Clips.Add(new VideoStoryClipData { VideoPath = clip, TargetDurationSeconds = 2 });
         story.StoryLines.Add(new VideoStoryLineData { Text = "The door was never locked.", OrderIndex = 0, DurationSeconds = 3 });
         story.Audio.UseCustomNarrationAudio = true;
-        story.Audio.CustomNarrationAudioPath = _host.Touch("voice.wav");
+        story.Audio.CustomNarrationAudioPath = _host.MakeMedia("voice.wav", "sine=frequency=440:duration=3.5");
         return new ObdemexCardData { Kind = ObdemexCardKind.VideoStory, Title = title, VideoPath = clip, VideoStory = story };
     }
 
-    private static Task<bool> RenderAsync(ObdemexCardData card)
-        => AppRenderEngineConnector.Instance.EnqueueCardRenderAsync(card);
+    // A minute bounds the render, so a wrong length fails the test instead of encoding for hours.
+    private static async Task<bool> RenderAsync(ObdemexCardData card)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(1));
+        return await AppRenderEngineConnector.Instance.EnqueueCardRenderAsync(card, timeout.Token);
+    }
 
     [Fact]
     public async Task ClipStory_RendersThroughFfmpegOverTheNarrationLength()
     {
         var card = ClipCard("Night shift");
+        var ready = new List<(Guid Card, string Output)>();
+        Action<Guid, Guid, string> onReady = (cardId, _, output) => ready.Add((cardId, output));
+        EngineEventBus.CardRenderFinalOutputReady += onReady;
+        try
+        {
+            Assert.True(await RenderAsync(card));
+        }
+        finally
+        {
+            EngineEventBus.CardRenderFinalOutputReady -= onReady;
+        }
 
-        Assert.True(await RenderAsync(card));
-
-        var args = File.ReadAllLines(_host.ArgsFile);
         var expectedOut = Path.Combine(_host.Root, "out", "Night shift_" + card.Id.ToString("N")[..8] + ".mp4");
         Assert.Equal(expectedOut, card.OutputPath);
-        Assert.Equal(expectedOut, args[^1]);
-        // The 4 s clip loops under 11.5 s of narration, at the 30 fps that a zero setting falls back to.
-        Assert.Equal(new[] { "-stream_loop", "-1", "-i", Path.Combine(_host.Root, "clip.mp4") }, args.Skip(5).Take(4));
-        Assert.Equal("11.5", args[Array.IndexOf(args, "-t") + 1]);
-        Assert.Equal("30", args[Array.IndexOf(args, "-r") + 1]);
-        Assert.Equal("60", args[Array.IndexOf(args, "-g") + 1]);
-        Assert.Equal("[1:a]aresample=48000,apad=pad_dur=11.5[aout]", args[Array.IndexOf(args, "-filter_complex") + 1]);
+        Assert.Contains((card.Id, expectedOut), ready);
+        // The clip loops under the whole narration, at the 30 fps that a zero setting falls back
+        // to, with the voice as an AAC track.
+        var streams = ConnectorTestHost.Probe(expectedOut, "stream=codec_type,codec_name,r_frame_rate");
+        Assert.Equal(new[] { "codec_name=h264", "codec_type=video", "r_frame_rate=30/1", "codec_name=aac", "codec_type=audio", "r_frame_rate=0/0" }, streams);
+        var duration = double.Parse(ConnectorTestHost.Probe(expectedOut, "format=duration")[0]["duration=".Length..], CultureInfo.InvariantCulture);
+        Assert.InRange(duration, 3.4, 3.7);
     }
 
     // Ambient switched on with a file that is not there: the render goes on with the voice alone.
@@ -59,14 +75,15 @@ public class RenderConnectorTests : IDisposable
 
         Assert.True(await RenderAsync(card));
 
-        var args = File.ReadAllLines(_host.ArgsFile);
-        Assert.Equal(2, args.Count(a => a == "-i"));
-        Assert.DoesNotContain(args, a => a.Contains("amix"));
+        Assert.Contains("codec_type=audio", ConnectorTestHost.Probe(card.OutputPath, "stream=codec_type"));
     }
 
+    // The scripted FFmpeg tells whether it was started for a render.
     [Fact]
     public async Task ClipStoryWhoseClipFileIsGone_FailsWithoutStartingFfmpeg()
     {
+        _host.Dispose();
+        _host = new ConnectorTestHost(scriptedTools: true);
         var card = ClipCard("Gone");
         File.Delete(card.VideoStory.Clips[0].VideoPath);
 
@@ -92,6 +109,8 @@ public class RenderConnectorTests : IDisposable
         Assert.Equal(new[] { "One\n\nTwo\n\nThree", null, null }, job.Slides.Select(s => s.Text));
         Assert.Equal(Path.Combine(_host.Root, "out", "Three images_" + card.Id.ToString("N")[..8] + ".mp4"), job.OutputSettings.OutputPath);
         Assert.Equal((1080, 1920), (job.OutputSettings.Width, job.OutputSettings.Height));
+        // The story-video GPU policy takes the story card the program creates.
+        Assert.True(job.NativeGpuStoryVideoAdoptionRequired);
     }
 
 }

@@ -130,19 +130,22 @@ public class MediaLoader
             return null;
         }
 
-        var args = $"-v error -select_streams a:0 -show_entries stream=duration,channels,sample_rate -of default=noprint_wrappers=1:nokey=1 \"{path}\"";
+        // ffprobe prints the fields in its own order (sample_rate, channels, duration), not in the
+        // order they are asked for, so each line keeps its key and is read by it.
+        var args = $"-v error -select_streams a:0 -show_entries stream=duration,channels,sample_rate -of default=noprint_wrappers=1 \"{path}\"";
         var output = await RunFfprobeAsync(args, ct).ConfigureAwait(false);
 
         if (string.IsNullOrWhiteSpace(output)) return null;
 
         var lines = output.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
         if (lines.Length < 3) return null;
+        string Field(string key) => lines.FirstOrDefault(l => l.StartsWith(key + "=", StringComparison.Ordinal))?[(key.Length + 1)..] ?? string.Empty;
 
         // An unparsable duration becomes zero instead of failing. Channels fall back to 2 and the
         // sample rate to 44100.
-        var duration = ParseDouble(lines[0]);
-        if (!int.TryParse(lines[1], out var channels)) channels = 2;
-        if (!int.TryParse(lines[2], out var sampleRate)) sampleRate = 44100;
+        var duration = ParseDouble(Field("duration"));
+        if (!int.TryParse(Field("channels"), out var channels)) channels = 2;
+        if (!int.TryParse(Field("sample_rate"), out var sampleRate)) sampleRate = 44100;
 
         return new AudioTrackInfo
         {

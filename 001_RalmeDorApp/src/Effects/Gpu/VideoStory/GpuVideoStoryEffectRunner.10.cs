@@ -56,8 +56,30 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                 width,
                 height,
                 probeSource,
-                textureSet: null,
-                finalQuality: forceRecompute);
+                sourceMask: null,
+                forceRecompute: forceRecompute);
+        }
+
+        /// <summary>
+        /// The motion stamp's form of the slide context build. Without forceRecompute a slide that
+        /// already carries a stamped context keeps it; otherwise the context is built again, at
+        /// final quality, since only passes outside Preview and Fast force it. The source mask is
+        /// the support-map set the context reads (none for a motion stamp).
+        /// </summary>
+        private static void BuildSharedShaderDataContextForSlide(
+            SlideRenderInfo slide,
+            string effectId,
+            byte[] sourceRgba,
+            int width,
+            int height,
+            string probeSource,
+            bool forceRecompute,
+            HeroFxProSupportMapTextureSet? sourceMask)
+        {
+            if (!forceRecompute && slide?.EffectParams?.ContainsKey("sharedShaderDataReady") == true)
+                return;
+
+            BuildSharedShaderDataContextForSlide(slide, effectId, sourceRgba, width, height, probeSource, sourceMask, finalQuality: forceRecompute);
         }
 
         private static bool IsMotionShaderDataCandidate(string effectId)
