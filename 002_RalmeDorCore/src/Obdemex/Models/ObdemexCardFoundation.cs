@@ -9,7 +9,6 @@ public enum ObdemexCardKind
     Ranking = 1,
     VideoStory = 2,
     BeatMusic = 3,
-    Video = 4,
     Text = 7,
     RankingBox = 8,
     ProgressBar = 9,
