@@ -24,10 +24,16 @@ public partial class VideoStoryCardData
     public ObservableCollection<string> AdditionalImagePaths { get; set; } = new();
     public List<LyricLine> LyricLines { get; set; } = new();
 
-    // Legacy three-image layout (start, middle, end) kept for older cards.
-    public string? ImageStartPath { get; set; }
-    public string? ImageMidPath { get; set; }
-    public string? ImageEndPath { get; set; }
+    // Three-image layout (start, middle, end): older cards store their own; otherwise the first,
+    // second and third ordered stills (hook, build and payoff).
+    private string? _imageStartPath;
+    private string? _imageMidPath;
+    private string? _imageEndPath;
+    public string? ImageStartPath { get => _imageStartPath ?? GetOrderedStillOrNull(0); set => _imageStartPath = value; }
+    public string? ImageMidPath { get => _imageMidPath ?? GetOrderedStillOrNull(1); set => _imageMidPath = value; }
+    public string? ImageEndPath { get => _imageEndPath ?? GetOrderedStillOrNull(2); set => _imageEndPath = value; }
+
+    private string? GetOrderedStillOrNull(int index) => GetOrderedStillImagePaths(includeFallback: false).ElementAtOrDefault(index);
 
     public string? BackgroundVideoPath { get; set; }
     public string? FirstFramePreviewPath { get; set; }
@@ -217,7 +223,7 @@ public partial class VideoStoryCardData
         IEnumerable<string?> source = OrderedStillImagePaths ?? Enumerable.Empty<string>();
         if (!source.Any(p => !string.IsNullOrWhiteSpace(p)) && includeFallback)
         {
-            source = new[] { ImageStartPath, ImageMidPath, ImageEndPath }
+            source = new[] { _imageStartPath, _imageMidPath, _imageEndPath }
                 .Concat(AdditionalImagePaths ?? Enumerable.Empty<string>());
         }
 
