@@ -8,6 +8,7 @@ using RalmeDor.App.ObdemexCanvas.Controllers;
 using RalmeDor.App.RenderEngineV2;
 using RalmeDor.App.TuningBridge;
 using RalmeDor.Core.Diagnostics;
+using RalmeDor.Core.Helpers;
 using RalmeDor.Core.Licensing;
 using RalmeDor.Core.RenderEngineV2;
 using RalmeDor.Core.Services;
@@ -17,9 +18,10 @@ namespace RalmeDor.App
 {
     /// <summary>
     /// Program start: settings first (they name the logs folder), then logging, licence, keyboard
-    /// shortcuts, the render watchdog, the render engine, the GPU check and the GPU side, the tuning
-    /// bridge's local pipe, then the main window, AutoScan when the settings enable it and, when the
-    /// settings ask for it, the update check.
+    /// shortcuts, the render watchdog, the render engine, the GPU check and the GPU side, the FFmpeg
+    /// lookup (not awaited; audio probes use the path it finds), the tuning bridge's local pipe, then
+    /// the main window, AutoScan when the settings enable it and, when the settings ask for it, the
+    /// update check.
     /// </summary>
     public partial class App : Application
     {
@@ -39,6 +41,7 @@ namespace RalmeDor.App
             GpuCapabilityCheck.Run();
             GpuRenderStartup.Initialize();
             _ = AppRenderEngineConnector.Instance;
+            _ = FfmpegHelper.CheckStatusAsync();
             StartTuningBridge();
 
             var main = new MainWindow();

@@ -1,9 +1,12 @@
+using RalmeDor.App.Features.DemoProjects;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using RalmeDor.Core.RenderEngineV2.VideoStory.Metamorphosis;
 using Xunit;
 
 namespace RalmeDor.Tests.RenderEngine;
 
+// A demo copy is written under the local app data folder, which the connector tests move.
+[Collection("LocalAppData")]
 public class MetamorphosisPlannerTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "meta-" + Guid.NewGuid().ToString("N"));
@@ -24,17 +27,16 @@ public class MetamorphosisPlannerTests : IDisposable
             return path;
         }
 
-        return new VideoStoryCardData
+        var story = new VideoStoryCardData
         {
             MetamorphosisEnabled = true,
             BeatMarkersEnabled = true,
             StoryEndSeconds = 10,
             Beat2StartSeconds = beat2,
-            Beat3StartSeconds = beat3,
-            ImageStartPath = Image("a"),
-            ImageMidPath = Image("b"),
-            ImageEndPath = Image("c")
+            Beat3StartSeconds = beat3
         };
+        story.SetOrderedStillImagePaths(new[] { Image("a"), Image("b"), Image("c") });
+        return story;
     }
 
     [Fact]
@@ -65,5 +67,24 @@ public class MetamorphosisPlannerTests : IDisposable
         Assert.False(plan.Enabled);
         Assert.StartsWith("Beat order invalid", reason);
         Assert.Equal(reason, plan.DisabledReason);
+    }
+
+    // The demo copy as the sidebar opens it (beats 6.0 s and 12.2 s, end 17.8 s) holds its images
+    // only as ordered stills; without a third still the end image is missing.
+    [Fact]
+    public void Demo_copy_morphs_through_its_first_three_stills()
+    {
+        var bundle = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Assets", "DemoProjects", "dark_mystery_fact")).FullName;
+        foreach (var image in new[] { "demo_01.png", "demo_02.png", "demo_03.png" })
+            File.WriteAllBytes(Path.Combine(bundle, image), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+        var story = new DemoProjectFactory().CreateEditableCopy("dark_mystery_fact").VideoStory;
+        var stills = story.GetOrderedStillImagePaths();
+
+        Assert.True(MetamorphosisPlanner.TryBuild(story, out var plan, out var reason), reason);
+        Assert.Equal(stills.Take(3), new[] { plan.StartImagePath, plan.MidImagePath, plan.EndImagePath });
+
+        story.SetOrderedStillImagePaths(stills.Take(2));
+        Assert.False(MetamorphosisPlanner.TryBuild(story, out _, out reason));
+        Assert.StartsWith("End image missing/invalid", reason);
     }
 }

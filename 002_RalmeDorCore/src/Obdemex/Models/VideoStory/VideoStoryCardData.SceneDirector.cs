@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.SceneDirector;
 
@@ -45,6 +47,38 @@ public partial class VideoStoryCardData
         SceneDirectorProjectedAtUtc = null;
         SceneDirectorRenderOverrideEnabled = false;
         SceneDirectorProjectionSummary = reason ?? string.Empty;
+    }
+
+    /// <summary>
+    /// One video unit per Scene Director video event that carries the raw video source (the primary
+    /// flag or RawVideoSource="true" metadata), in timeline order, each playing the event's source
+    /// window. Disabled events only with includeDisabled.
+    /// </summary>
+    private List<StoryMediaUnit> GetSceneBackedRawVideoMediaUnits(bool requireFile, bool includeDisabled)
+    {
+        var units = new List<StoryMediaUnit>();
+        var videos = (SceneDirector?.Events ?? Enumerable.Empty<SceneDirectorEventBase>())
+            .OfType<SceneDirectorVideoEvent>()
+            .Where(x => (includeDisabled || x.IsEnabled)
+                && (x.IsPrimaryRawVideoSource
+                    || (x.ProjectionStringMetadata.TryGetValue("RawVideoSource", out var flag)
+                        && string.Equals(flag, "true", StringComparison.OrdinalIgnoreCase))))
+            .OrderBy(x => x.StartTimeSeconds);
+        foreach (var video in videos)
+        {
+            if (requireFile && !File.Exists(video.SourcePath))
+            {
+                continue;
+            }
+
+            var unit = CreateVideoUnit(video.SourcePath, units.Count);
+            unit.SegmentStartSeconds = video.SourceInSeconds;
+            unit.SegmentEndSeconds = video.SourceOutSeconds;
+            unit.SourceDurationSeconds = video.SourceDurationSeconds;
+            units.Add(unit);
+        }
+
+        return units;
     }
 
     /// <summary>

@@ -344,29 +344,39 @@ public partial class VideoStoryCardData
     }
 
     /// <summary>
-    /// True when raw video mode is on and a source path exists. includeSceneBacked also accepts a
-    /// card whose only video is the primary video sequence.
+    /// True when raw video mode or the primary video sequence is on and a source path exists.
+    /// includeSceneBacked does not change the answer; it chooses the units that
+    /// GetRawVideoSourceMediaUnits returns.
     /// </summary>
     public bool HasRawVideoSource(bool requireFile = false, bool includeSceneBacked = false)
     {
-        bool enabled = RawVideoSourceEnabled || (includeSceneBacked && PrimaryVideoSequenceEnabled);
+        bool enabled = RawVideoSourceEnabled || PrimaryVideoSequenceEnabled;
         return enabled && GetRawVideoSourcePath(requireFile) != null;
     }
 
-    /// <summary>One video unit per primary video (or the background video when there is none).</summary>
+    /// <summary>
+    /// With includeSceneBacked, one unit per Scene Director raw video event, playing that event's
+    /// source window; otherwise, or when there is no such event, one video unit per primary video
+    /// (or the background video when there is none).
+    /// </summary>
     public IReadOnlyList<StoryMediaUnit> GetRawVideoSourceMediaUnits(
         bool requireFile = false,
         bool includeSceneBacked = false,
         bool includeDisabled = false,
         bool prepareForRender = false)
     {
+        var units = includeSceneBacked ? GetSceneBackedRawVideoMediaUnits(requireFile, includeDisabled) : new List<StoryMediaUnit>();
+        if (units.Count > 0)
+        {
+            return units;
+        }
+
         var paths = GetOrderedPrimaryVideoPaths(true).ToList();
         if (paths.Count == 0 && !string.IsNullOrWhiteSpace(BackgroundVideoPath))
         {
             paths.Add(BackgroundVideoPath);
         }
 
-        var units = new List<StoryMediaUnit>();
         foreach (var path in paths)
         {
             if (requireFile && !File.Exists(path))
