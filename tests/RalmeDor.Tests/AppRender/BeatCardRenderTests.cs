@@ -35,7 +35,27 @@ public class BeatCardRenderTests : IDisposable
     // CreateVariants, then the Render button's projection, registration and render request. A
     // 30 s target over a 20 s song leaves the segment SetMusic sets.
     [Fact]
-    public async Task BeatCardWithTwoClips_RendersTheShortWithItsSong()
+    public Task BeatCardWithTwoClips_RendersTheShortWithItsSong()
+        => RenderAndCheckAsync(data =>
+        {
+            data.ClipPaths.Add(_host.MakeMedia("one.mp4", "testsrc=duration=10:size=360x640:rate=30,format=yuv420p"));
+            data.ClipPaths.Add(_host.MakeMedia("two.mp4", "testsrc2=duration=10:size=360x640:rate=30,format=yuv420p"));
+            return "ClipImportCommitted";
+        });
+
+    // One clip, then four coloured stills (AddClips, then AddImages): the stills reach the short as
+    // video segments beside the clip.
+    [Fact]
+    public Task BeatCardWithAClipAndStills_RendersTheShortWithItsSong()
+        => RenderAndCheckAsync(data =>
+        {
+            data.ClipPaths.Add(_host.MakeMedia("one.mp4", "testsrc=duration=10:size=360x640:rate=30,format=yuv420p"));
+            foreach (var colour in new[] { "red", "green", "blue", "yellow" })
+                data.ImagePaths.Add(_host.MakeMedia(colour + ".png", $"color=c={colour}:size=1080x1920:d=0.04"));
+            return "ImageImportCommitted";
+        });
+
+    private async Task RenderAndCheckAsync(Func<BeatMusicCardData, string> addMedia)
     {
         GpuRenderStartup.Initialize();
         var data = BeatMusicCardData.CreateDefault();
@@ -43,10 +63,9 @@ public class BeatCardRenderTests : IDisposable
         var song = BeatApp.WriteClickTrack(Path.Combine(_host.Root, "song.wav"), 120, 20);
         (data.MusicAudioPath, data.AudioDurationSeconds, data.MusicSegmentEndSeconds) = (song, 20, 20);
         data.MarkExplicitMusicAudio();
-        data.ClipPaths.Add(_host.MakeMedia("one.mp4", "testsrc=duration=10:size=360x640:rate=30,format=yuv420p"));
-        data.ClipPaths.Add(_host.MakeMedia("two.mp4", "testsrc2=duration=10:size=360x640:rate=30,format=yuv420p"));
+        var import = addMedia(data);
         BeatApp.Call("BeatMusicFlowModeService", "NormalizeForCurrentInputs", data);
-        data.SealBeatVisualSourceIdentity("ClipImportCommitted");
+        data.SealBeatVisualSourceIdentity(import);
         BeatApp.Call("BeatMusicComposerService", "ApplyAnalysis", data, Analyze(song));
         BeatApp.Call("Brain.BeatMusicMediaEvidenceStore", "Refresh", data, false);
         BeatApp.Call("BeatMusicComposerService", "RebuildPlan", data);

@@ -1,6 +1,8 @@
 using System.IO;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using RalmeDor.Core.Helpers;
+using RalmeDor.Core.Services;
 using RalmeDor.App.Features.BeatMusic.BeatFxPro;
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
 using Serilog;
@@ -9,8 +11,9 @@ namespace RalmeDor.App.Features.BeatMusic.RenderSafety;
 
 /// <summary>
 /// Turns the card's plan into a render package: the music segment cut to its own WAV, one
-/// prepared slot per planned media slot (clips play their source window in place, images stay
-/// stills), the beat FX events, and the warnings and failures found on the way. The package is
+/// prepared slot per planned media slot (clips play their source window in place, images whose
+/// file exists are looped into a video segment, or stay stills when FFmpeg cannot make it), the
+/// beat FX events, and the warnings and failures found on the way. The package is
 /// written as JSON into the card's debug folder.
 /// </summary>
 internal static class BeatMusicRenderMaterializer
@@ -52,27 +55,30 @@ internal static class BeatMusicRenderMaterializer
             var isClip = slot.Kind.Equals("Clip", StringComparison.OrdinalIgnoreCase) || BeatMusicComposerService.IsVideoPath(slot.SourcePath ?? string.Empty);
             var sourceIn = isClip ? Math.Max(0, slot.SourceOffsetSeconds) : 0;
             var segmentId = StableGuid(cardId, index, slot.SourcePath ?? string.Empty, sourceIn).ToString();
+            var prepared = !isClip && exists ? TryPrepareStillAsVideo(slot.SourcePath!, end - start, Path.Combine(folder, $"beat_still_{index:000}.mp4"), warnings) : string.Empty;
+            var isVideo = isClip || prepared.Length > 0;
             slots.Add(new BeatMusicPreparedMediaSlot(
                 slot.Label,
                 isClip ? "Clip" : "Image",
                 slot.SourcePath ?? string.Empty,
-                string.Empty,
+                prepared,
                 Math.Round(start, 3),
                 Math.Round(end, 3),
                 Math.Round(sourceIn, 3),
                 Math.Round(sourceIn + (end - start), 3),
                 slot.Role,
                 exists ? "Ready" : "Missing",
-                isClip ? "Clip plays its source window in place." : "Still image.")
+                isClip ? "Clip plays its source window in place." : isVideo ? "Still looped into a video segment." : "Still image.")
             {
                 OriginalKind = isClip ? "Clip" : "Image",
-                RenderKind = isClip ? "Video" : "Image",
-                PreparedAsVideo = isClip && exists,
+                RenderKind = isVideo ? "Video" : "Image",
+                PreparedAsVideo = isVideo && exists,
                 SourceOffsetApplied = isClip,
-                RawVideoSegmentId = isClip ? segmentId : string.Empty,
-                MediaUnitId = isClip ? "BeatMedia:" + segmentId : string.Empty,
-                GroupId = isClip ? "BeatGroup:" + segmentId : string.Empty,
-                VideoBindingState = isClip && exists ? "Bound" : "NotVideo",
+                RawVideoSegmentId = isVideo ? segmentId : string.Empty,
+                MediaUnitId = isVideo ? "BeatMedia:" + segmentId : string.Empty,
+                GroupId = isVideo ? "BeatGroup:" + segmentId : string.Empty,
+                VideoBindingState = isVideo && exists ? "Bound" : "NotVideo",
+                StructureCarrierPath = prepared.Length > 0 ? slot.SourcePath! : string.Empty,
                 ClipMotionIntensity = slot.ClipMotionIntensity,
                 ClipActionPeakSeconds = slot.ClipActionPeakSeconds,
                 ClipDropAlignmentConfidence = slot.ClipDropAlignmentConfidence,
@@ -159,6 +165,36 @@ internal static class BeatMusicRenderMaterializer
             Log.Warning(ex, "[BEAT_RENDER_AUDIO_CUT_FAIL] Source={Source}", Path.GetFileName(sourcePath));
             return false;
         }
+    }
+
+    /// <summary>
+    /// Loops the still into an H.264 file cover-fitted to the 1080x1920 output at the settings'
+    /// frame rate, one frame longer than the slot so that a slide cut at the slot end still has a
+    /// frame. Returns the file, or an empty string after a warning when FFmpeg is missing or fails.
+    /// </summary>
+    private static string TryPrepareStillAsVideo(string stillPath, double seconds, string outputPath, List<BeatMusicRenderPackageMessage> warnings)
+    {
+        var fps = SettingsService.Current.Fps > 0 ? SettingsService.Current.Fps : 30;
+        var frames = (int)Math.Ceiling(seconds * fps) + 1;
+        var args = $"-y -hide_banner -loglevel error -loop 1 -framerate {fps} -i \"{stillPath}\" -frames:v {frames} " +
+            $"-vf \"scale=1080:1920:force_original_aspect_ratio=increase,crop=1080:1920,setsar=1,format=yuv420p\" -c:v libx264 -preset veryfast -an \"{outputPath}\"";
+        try
+        {
+            var ffmpeg = FfmpegHelper.GetResolvedFfmpegPath() ?? SettingsService.Current.FfmpegPath;
+            var result = FfmpegProcessRunner.RunAsync(ffmpeg, args, _ => { }, CancellationToken.None).GetAwaiter().GetResult();
+            if (result.Success && File.Exists(outputPath))
+            {
+                return outputPath;
+            }
+
+            warnings.Add(new BeatMusicRenderPackageMessage("StillVideoFallback", $"{Path.GetFileName(stillPath)} stays a still: FFmpeg exited with {result.ExitCode}. {result.StdErr.Trim()}"));
+        }
+        catch (Exception ex)
+        {
+            warnings.Add(new BeatMusicRenderPackageMessage("StillVideoFallback", $"{Path.GetFileName(stillPath)} stays a still: {ex.GetType().Name}: {ex.Message}"));
+        }
+
+        return string.Empty;
     }
 
     private static Guid StableGuid(Guid cardId, int index, string path, double sourceIn)
