@@ -21,10 +21,10 @@ public class BeatRenderPackageTests : IDisposable
         return JsonSerializer.SerializeToElement(BeatApp.Call("RenderSafety.BeatMusicRenderMaterializer", "Materialize", Guid.NewGuid(), data));
     }
 
-    // A still is looped into a video one frame longer than its slot; an FFmpeg that writes
-    // nothing leaves it a still, with a warning.
+    // A still is looped into a video one frame longer than its slot; a still that no decoder
+    // reads, or an FFmpeg that writes nothing, leaves it a still, with a warning.
     [Fact]
-    public void A_still_slot_becomes_a_video_segment_or_stays_a_still_when_ffmpeg_writes_nothing()
+    public void A_still_slot_becomes_a_video_segment_or_stays_a_still_when_ffmpeg_cannot_make_it()
     {
         var still = _host.MakeMedia("red.png", "color=c=red:size=360x640:d=0.04");
 
@@ -33,9 +33,14 @@ public class BeatRenderPackageTests : IDisposable
         var duration = double.Parse(ConnectorTestHost.Probe(slot.GetProperty("PreparedPath").GetString()!, "format=duration")[0]["duration=".Length..], CultureInfo.InvariantCulture);
         Assert.True(duration >= 2.51 + 1.0 / 30 - 0.001, $"{duration}");
 
+        AssertStaysAStill(Materialize(_host.Touch("unreadable.png")));
         using var broken = new ConnectorTestHost(scriptedTools: true);
-        var package = Materialize(still);
-        slot = package.GetProperty("MediaSlots")[0];
+        AssertStaysAStill(Materialize(still));
+    }
+
+    private static void AssertStaysAStill(JsonElement package)
+    {
+        var slot = package.GetProperty("MediaSlots")[0];
         Assert.Equal(("Image", false, ""), (slot.GetProperty("RenderKind").GetString(), slot.GetProperty("PreparedAsVideo").GetBoolean(), slot.GetProperty("PreparedPath").GetString()));
         Assert.Contains(package.GetProperty("Warnings").EnumerateArray(), w => w.GetProperty("Code").GetString() == "StillVideoFallback");
     }

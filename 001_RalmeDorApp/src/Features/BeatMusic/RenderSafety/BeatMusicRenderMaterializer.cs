@@ -176,8 +176,8 @@ internal static class BeatMusicRenderMaterializer
     {
         var fps = SettingsService.Current.Fps > 0 ? SettingsService.Current.Fps : 30;
         var frames = (int)Math.Ceiling(seconds * fps) + 1;
-        var args = $"-y -hide_banner -loglevel error -loop 1 -framerate {fps} -i \"{stillPath}\" -frames:v {frames} " +
-            $"-vf \"scale=1080:1920:force_original_aspect_ratio=increase,crop=1080:1920,setsar=1,format=yuv420p\" -c:v libx264 -preset veryfast -an \"{outputPath}\"";
+        var args = $"-y -hide_banner -loglevel error -framerate {fps} -i \"{stillPath}\" -frames:v {frames} " +
+            $"-vf \"loop=loop=-1:size=1,scale=1080:1920:force_original_aspect_ratio=increase,crop=1080:1920,setsar=1,format=yuv420p\" -c:v libx264 -preset veryfast -an \"{outputPath}\"";
         try
         {
             var ffmpeg = FfmpegHelper.GetResolvedFfmpegPath() ?? SettingsService.Current.FfmpegPath;
