@@ -36,19 +36,7 @@ public class LocalEffectPreviewRenderTests : IDisposable
             await ffmpeg.WaitForExitAsync();
         var story = new VideoStoryCardData { SceneDirectorBasePreviewPath = basePreview, SceneDirectorBasePreviewFresh = true };
 
-        var session = new SceneDirectorSessionController();
-        session.Open(story, "card-1", "unit-1", 4.0);
-        var selection = new SceneDirectorSelectionService();
-        var commands = new SceneDirectorCommandCoordinator();
-        commands.Attach(Guid.NewGuid(), session, selection);
-        var toys = new SceneToyCatalog();
-        var behaviors = new StoryBehaviorCatalog();
-        var causeChain = new SceneDirectorCauseChainService(toys);
-        var echoes = new SceneDirectorEchoPlanner();
-        var operations = new SceneDirectorEventOperationsService(
-            session, selection, commands, toys, behaviors,
-            new StoryBehaviorExpander(behaviors, toys, causeChain, echoes),
-            causeChain, echoes, new SceneDirectorMutationService(), new SceneDirectorClipboardService());
+        var (session, _, operations) = SceneDirectorEventOperationsTests.Open(story, 4.0);
         var coordinator = new SceneDirectorPreviewCoordinator(new SceneDirectorPreviewCache(), new SceneDirectorPreviewInvalidationService());
         coordinator.Attach(session, new SceneDirectorAuditionService());
 

@@ -7,10 +7,10 @@ namespace RalmeDor.Tests.SceneDirectorApp;
 
 public class SceneDirectorEventOperationsTests
 {
-    private static (SceneDirectorSessionController Session, SceneDirectorCommandCoordinator Commands, SceneDirectorEventOperationsService Operations) Open()
+    internal static (SceneDirectorSessionController Session, SceneDirectorCommandCoordinator Commands, SceneDirectorEventOperationsService Operations) Open(VideoStoryCardData? story = null, double durationSeconds = 10.0)
     {
         var session = new SceneDirectorSessionController();
-        session.Open(new VideoStoryCardData(), "card-1", "unit-1", 10.0);
+        session.Open(story ?? new VideoStoryCardData(), "card-1", "unit-1", durationSeconds);
         var selection = new SceneDirectorSelectionService();
         var commands = new SceneDirectorCommandCoordinator();
         commands.Attach(Guid.NewGuid(), session, selection);
