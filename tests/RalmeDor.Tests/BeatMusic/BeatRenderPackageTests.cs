@@ -22,9 +22,10 @@ public class BeatRenderPackageTests : IDisposable
     }
 
     // A still is looped into a video one frame longer than its slot; a still that no decoder
-    // reads, or an FFmpeg that writes nothing, leaves it a still, with a warning.
+    // reads (FFmpeg gives up on it rather than reading it for ever), or an FFmpeg that writes
+    // nothing, leaves it a still, with a warning.
     [Fact]
-    public void A_still_slot_becomes_a_video_segment_or_stays_a_still_when_ffmpeg_cannot_make_it()
+    public async Task A_still_slot_becomes_a_video_segment_or_stays_a_still_when_ffmpeg_cannot_make_it()
     {
         var still = _host.MakeMedia("red.png", "color=c=red:size=360x640:d=0.04");
 
@@ -33,7 +34,7 @@ public class BeatRenderPackageTests : IDisposable
         var duration = double.Parse(ConnectorTestHost.Probe(slot.GetProperty("PreparedPath").GetString()!, "format=duration")[0]["duration=".Length..], CultureInfo.InvariantCulture);
         Assert.True(duration >= 2.51 + 1.0 / 30 - 0.001, $"{duration}");
 
-        AssertStaysAStill(Materialize(_host.Touch("unreadable.png")));
+        AssertStaysAStill(await Task.Run(() => Materialize(_host.Touch("unreadable.png"))).WaitAsync(TimeSpan.FromMinutes(1)));
         using var broken = new ConnectorTestHost(scriptedTools: true);
         AssertStaysAStill(Materialize(still));
     }
