@@ -36,10 +36,18 @@ internal static class D3D11VideoProcessorNv12Bridge
         try
         {
             // When both sides are NV12, a plain resource copy is enough and the video processor is
-            // skipped. CopyResource needs matching dimensions and format, and any mismatch
-            // surfaces through the catch below.
+            // skipped. CopyResource needs matching dimensions and layout, so a mismatch is
+            // reported as a failure here.
             if (source.Description.Format == Format.NV12)
             {
+                var sourceDesc = source.Description;
+                var targetDesc = targetNv12.Description;
+                if (sourceDesc.Width != targetDesc.Width || sourceDesc.Height != targetDesc.Height || sourceDesc.MipLevels != targetDesc.MipLevels || sourceDesc.ArraySize != targetDesc.ArraySize || sourceDesc.SampleDescription.Count != targetDesc.SampleDescription.Count)
+                {
+                    reason = "NV12 source and target differ in size or layout. Source=" + sourceDesc.Width + "x" + sourceDesc.Height + " Target=" + targetDesc.Width + "x" + targetDesc.Height + ".";
+                    return false;
+                }
+
                 executor.Context.CopyResource(targetNv12, source);
                 reason = "NV12 source copied without color conversion.";
                 return true;
@@ -204,9 +212,17 @@ internal static class D3D11VideoProcessorNv12Bridge
         };
 
         preparedLease = VorticeD3D11Factory.CreateTexture2D(device, copyDesc);
-        // CopyResource requires matching size and array layout. A source with several mips or
-        // slices can fail here, and the exception surfaces to TryConvert's catch.
-        context.CopyResource(preparedLease, source);
+        // Only mip 0 of the selected slice is taken, so the single-subresource copy always matches.
+        // A multisampled source is resolved instead of copied.
+        uint sourceSubresource = (uint)(NormalizeInputArraySlice(desc, sourceSubresourceIndex) * Math.Max(1, (int)desc.MipLevels));
+        if (desc.SampleDescription.Count > 1)
+        {
+            context.ResolveSubresource(preparedLease, 0, source, sourceSubresource, desc.Format);
+        }
+        else
+        {
+            context.CopySubresourceRegion(preparedLease, 0, 0, 0, 0, source, sourceSubresource);
+        }
         context.Flush();
         return preparedLease;
     }
