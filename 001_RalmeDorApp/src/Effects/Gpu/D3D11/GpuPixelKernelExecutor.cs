@@ -1208,6 +1208,12 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
 
                 LogHeroFxMultiEmitterComposite(debugName, plannedEmitters, startedEmitters, completedEmitters, hasCurrent, width, height);
 
+                if (!hasCurrent && originalSourceTexture is not null && CanCopyTexture(originalSourceTexture, current.Texture))
+                {
+                    _executor.Context.CopyResource(current.Texture, originalSourceTexture);
+                    hasCurrent = true;
+                }
+
                 var outputTexture = hasCurrent ? current.Texture : originalSourceTexture;
                 byte[]? legacyCpuBoundary = null;
                 if (includeLegacyCpuBoundaryFrame)
@@ -1222,7 +1228,8 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                         height);
                 }
 
-                // If no pass wrote the chain, there is no output surface to keep. The packet then
+                // If no pass wrote the chain and the source could not be copied into a ping-pong
+                // surface, there is no output surface to keep. The packet then
                 // points at the source texture, and both ping-pong surfaces return to the cache in
                 // finally.
                 retainedOutput = hasCurrent ? current : null;
@@ -1652,13 +1659,13 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
         }
 
         /// <summary>
-        /// Resolves any texture for NV12 conversion, preferring the encoder surface, then GpuFrame,
-        /// then NativeSurfaceFrame. The texture is borrowed and never disposed here.
+        /// Resolves any texture for NV12 conversion, preferring GpuFrame, then NativeSurfaceFrame,
+        /// then the encoder surface. The texture is borrowed and never disposed here.
         /// </summary>
         private static bool TryResolveD3D11Texture(RenderEngineV2.Gpu.GpuFramePacket packet, out ID3D11Texture2D texture)
         {
             texture = null!;
-            var native = packet.PreferredEncoderSurfaceFrame?.NativeResource ?? packet.GpuFrame?.NativeResource ?? packet.NativeSurfaceFrame?.NativeResource;
+            var native = packet.GpuFrame?.NativeResource ?? packet.NativeSurfaceFrame?.NativeResource ?? packet.PreferredEncoderSurfaceFrame?.NativeResource;
             if (native is ID3D11Texture2D direct)
             {
                 texture = direct;
@@ -1792,10 +1799,10 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
                 // Slot 7 gets the sanitized intensity with a floor of 0.05. An old intensity of
                 // 0.02 becomes 0.05 here, but stays 0.02 in slot 1.
                 WriteFloat(normalized32, 7, Math.Max(0.05f, SafeIntensity(ReadFloat(constantBufferData, 1))));
-                // The old slots 2 and 3 land in v2 slots 13 and 14, clamped to 0..1. NaN falls
-                // back to 0.5, and 1.7 becomes 1.0.
-                WriteFloat(normalized32, 13, Clamp01OrDefault(ReadFloat(constantBufferData, 2), 0.5f));
-                WriteFloat(normalized32, 14, Clamp01OrDefault(ReadFloat(constantBufferData, 3), 0.5f));
+                // The old slots 2 and 3 land in v2 slots 12 and 13 (ParamF and ParamG), clamped to
+                // 0..1. NaN falls back to 0.5, and 1.7 becomes 1.0.
+                WriteFloat(normalized32, 12, Clamp01OrDefault(ReadFloat(constantBufferData, 2), 0.5f));
+                WriteFloat(normalized32, 13, Clamp01OrDefault(ReadFloat(constantBufferData, 3), 0.5f));
                 Log.Warning("[GPU_CB_LEGACY32_REBASED] Kernel={Kernel} Provided=32 Normalized=160 Mapping=OldEffectParamsToStoryCbV2 ParamA=Intensity Center=ParamF/ParamG", kernelFileSuffix);
                 return normalized32;
             }
