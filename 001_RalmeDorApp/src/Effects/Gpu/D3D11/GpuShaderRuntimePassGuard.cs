@@ -135,6 +135,7 @@ internal static class GpuShaderRuntimePassGuard
                 var prop = type.GetProperty(propertyName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
                 var value = prop?.GetValue(view);
                 var ptr = TryReadNativePointer(value);
+                (value as IDisposable)?.Dispose();
                 if (ptr != IntPtr.Zero) return ptr;
             }
         }
