@@ -83,17 +83,18 @@ internal static class GpuImageMotionDepthProfileEstimator
         // pixelArea below depends on this count.
         for (var sy = 1; sy < sampleGrid - 1; sy++)
         {
-            // The clamp to 1..height-2 keeps the up and down neighbours in bounds. For example,
+            // The clamp to 1..height-2 keeps samples off the border when the image is tall enough,
+            // and the neighbour reads below are clamped to the image. For example,
             // with height 1080 and sy 1, (1.5*1080)/64 is 25.3, which rounds to row 25.
-            var y = Math.Clamp((int)Math.Round((sy + 0.5) * height / sampleGrid), 1, height - 2);
+            var y = Math.Min(Math.Clamp((int)Math.Round((sy + 0.5) * height / sampleGrid), 1, Math.Max(1, height - 2)), height - 1);
             for (var sx = 1; sx < sampleGrid - 1; sx++)
             {
-                var x = Math.Clamp((int)Math.Round((sx + 0.5) * width / sampleGrid), 1, width - 2);
+                var x = Math.Min(Math.Clamp((int)Math.Round((sx + 0.5) * width / sampleGrid), 1, Math.Max(1, width - 2)), width - 1);
                 var center = Luma(rgba, width, x, y);
-                var left = Luma(rgba, width, x - 1, y);
-                var right = Luma(rgba, width, x + 1, y);
-                var up = Luma(rgba, width, x, y - 1);
-                var down = Luma(rgba, width, x, y + 1);
+                var left = Luma(rgba, width, Math.Max(0, x - 1), y);
+                var right = Luma(rgba, width, Math.Min(width - 1, x + 1), y);
+                var up = Luma(rgba, width, x, Math.Max(0, y - 1));
+                var down = Luma(rgba, width, x, Math.Min(height - 1, y + 1));
                 var edgeX = Math.Abs(right - left);
                 var edgeY = Math.Abs(down - up);
                 var edge = edgeX + edgeY;
