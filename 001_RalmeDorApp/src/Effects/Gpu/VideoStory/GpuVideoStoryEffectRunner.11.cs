@@ -466,6 +466,10 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                     }
                 }
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
                 MarkHeroFxMultiPassFallbackNotTrusted(plans, "VideoOrDynamicFrameChain", ex.Message);
