@@ -311,7 +311,7 @@ public static partial class GpuVideoStoryEffectRunner
             ? (float)Get(p, "baseMotionIntensity", defaultIntensity)
             : 0.0f;
 
-        if (selectorSuppressed)
+        if (!allowUnderlay)
         {
             rawIntensity = 0.0f;
         }
