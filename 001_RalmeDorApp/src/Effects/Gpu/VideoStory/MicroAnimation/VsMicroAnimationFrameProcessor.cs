@@ -99,8 +99,8 @@ public static class VsMicroAnimationFrameProcessor
         {
             for (var x = rect.X0; x <= rect.X1; x++)
             {
-                var nx = (x - cx) / rx;
-                var ny = (y - cy) / ry;
+                var nx = (x - cx) / (rx / 2.0);
+                var ny = (y - cy) / (ry / 2.0);
                 if (Math.Abs(nx) > 1.0 || Math.Abs(ny) > 1.0) continue;
 
                 var mask = FeatherMask(nx, ny);
@@ -135,8 +135,8 @@ public static class VsMicroAnimationFrameProcessor
         {
             for (var x = rect.X0; x <= rect.X1; x++)
             {
-                var nx = (x - cx) / rx;
-                var ny = (y - cy) / ry;
+                var nx = (x - cx) / (rx / 2.0);
+                var ny = (y - cy) / (ry / 2.0);
                 if (Math.Abs(nx) > 1.0 || Math.Abs(ny) > 1.0) continue;
 
                 var mask = FeatherMask(nx, ny);
@@ -169,8 +169,8 @@ public static class VsMicroAnimationFrameProcessor
         {
             for (var x = rect.X0; x <= rect.X1; x++)
             {
-                var nx = (x - cx) / rx;
-                var ny = (y - cy) / ry;
+                var nx = (x - cx) / (rx / 2.0);
+                var ny = (y - cy) / (ry / 2.0);
                 if (Math.Abs(nx) > 1.0 || Math.Abs(ny) > 1.0) continue;
 
                 var mask = FeatherMask(nx, ny);
@@ -203,8 +203,8 @@ public static class VsMicroAnimationFrameProcessor
         {
             for (var x = rect.X0; x <= rect.X1; x++)
             {
-                var nx = (x - cx) / rx;
-                var ny = (y - cy) / ry;
+                var nx = (x - cx) / (rx / 2.0);
+                var ny = (y - cy) / (ry / 2.0);
                 if (Math.Abs(nx) > 1.0 || Math.Abs(ny) > 1.0) continue;
 
                 var mask = FeatherMask(nx, ny);
@@ -245,8 +245,8 @@ public static class VsMicroAnimationFrameProcessor
         {
             for (var x = rect.X0; x <= rect.X1; x++)
             {
-                var nx = (x - cx) / rx;
-                var ny = (y - cy) / ry;
+                var nx = (x - cx) / (rx / 2.0);
+                var ny = (y - cy) / (ry / 2.0);
                 if (Math.Abs(nx) > 1.0 || Math.Abs(ny) > 1.0) continue;
 
                 var mask = FeatherMask(nx, ny);
