@@ -226,11 +226,11 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector
             SceneDirectorEffectSupportFeed feed)
         {
             // Target geometry is read here from values, not passed in, so it must already be
-            // stored under one of these keys. Each read is clamped to 0–1.
+            // stored under one of these keys. Each read except the kind is clamped to 0–1.
             var radius = ReadAny01(values, 0.16f, "radius", "targetRadius", "sceneDirectorTargetRadius");
             var width = ReadAny01(values, 0f, "targetWidth", "sceneDirectorTargetWidth");
             var height = ReadAny01(values, 0f, "targetHeight", "sceneDirectorTargetHeight");
-            var kind = ReadAny01(values, width > 0.001f && height > 0.001f ? 2f : 1f, "targetKind", "sceneDirectorTargetKind");
+            var kind = ReadAnyFinite(values, width > 0.001f && height > 0.001f ? 2f : 1f, "targetKind", "sceneDirectorTargetKind");
             var centerX = ReadAny01(values, 0.5f, "centerX");
             var centerY = ReadAny01(values, 0.5f, "centerY");
             var targetScope = new HeroFxGraphV2TargetScope(kind, centerX, centerY, radius, width, height);
@@ -284,6 +284,22 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector
                 fields.Structure * 0.22f +
                 fields.EnergyPath * 0.10f +
                 fields.LayerSeparation * 0.08f);
+        }
+
+        private static float ReadAnyFinite(Dictionary<string, double> values, float fallback, params string[] keys)
+        {
+            if (values is not null)
+            {
+                foreach (var key in keys)
+                {
+                    if (!string.IsNullOrWhiteSpace(key) && values.TryGetValue(key, out var value) && double.IsFinite(value))
+                    {
+                        return (float)value;
+                    }
+                }
+            }
+
+            return fallback;
         }
 
         /// <summary>
