@@ -104,6 +104,11 @@ internal static class SceneDirectorLocalShaderParamBuilder
         values["sceneDirectorFullFrame"] = 1d;
         values["centerX"] = 0.5d;
         values["centerY"] = 0.5d;
+        foreach (string anchorKey in new[] { "HeroFxAnchorX", "AnchorTargetV2X", "BeatFxAnchorX", "HeroFxAnchorY", "AnchorTargetV2Y", "BeatFxAnchorY", "HeroFxAnchorRadius", "AnchorTargetV2Radius" })
+        {
+            values.Remove(anchorKey);
+        }
+
         return values;
     }
 
