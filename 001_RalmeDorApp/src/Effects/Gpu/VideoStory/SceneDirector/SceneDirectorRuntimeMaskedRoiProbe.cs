@@ -387,7 +387,7 @@ internal static class SceneDirectorRgbaIntelligenceProbe
         }
 
         // These values are normalized scene coordinates. 0,0 is top-left.
-        var targetKind = Read01(values, "targetKind", Read01(values, "sceneDirectorTargetKind", 0f));
+        var targetKind = values.TryGetValue("targetKind", out var kind) ? (float)kind : values.TryGetValue("sceneDirectorTargetKind", out var directorKind) ? (float)directorKind : 0f;
         var centerX = Read01(values, "centerX", Read01(values, "sceneDirectorTargetX", 0.5f));
         var centerY = Read01(values, "centerY", Read01(values, "sceneDirectorTargetY", 0.5f));
         var radius = Math.Clamp(Read01(values, "radius", Read01(values, "sceneDirectorTargetRadius", 0.14f)), 0.035f, 0.58f);
