@@ -74,7 +74,10 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory.Transitions
 
             if (mode == VsTransitionCpuMode.DimensionalTearMorph)
             {
-                return ComposeDimensionalTearMorph(srcRgba, dstRgba, width, height, resolvedProgress, intensity, fade, seed);
+                var torn = ComposeDimensionalTearMorph(srcRgba, dstRgba, width, height, resolvedProgress, intensity, fade, seed);
+                if (progress >= 0.999f)
+                    Buffer.BlockCopy(dstRgba, 0, torn, 0, needed);
+                return torn;
             }
 
             // Split-plane geometry: NEW = x < split, OLD = x >= split.
