@@ -119,7 +119,7 @@ internal static class VsTransitionMotionLayerRenderer
             secondaryY: (float)Get(p, "targetSecondaryY", Get(p, "anchorY", 0.5)),
             secondaryRadius: (float)Get(p, "targetSecondaryRadius", Get(p, "baseMotionRadius", 0.22)),
             particleAmount: (float)Get(p, "targetParticleAmount", Get(p, "particleAmount", 0.0)),
-            lightPulseAmount: (float)Get(p, "targetLightPulseAmount", Get(p, "pulseAmount", 0.0)),
+            lightPulseAmount: (float)Get(p, "targetLightPulseAmount", Get(p, "pulseAmount", Get(p, "lightPulseAmount", 0.0))),
             shadowAmount: (float)Get(p, "targetShadowAmount", Get(p, "shadowAmount", 0.0)),
             sourceDrift: (float)Get(p, "targetSourceDrift", Get(p, "sourceDrift", 0.0)),
             destDrift: (float)Get(p, "targetDestDrift", Get(p, "destDrift", 0.0)));
