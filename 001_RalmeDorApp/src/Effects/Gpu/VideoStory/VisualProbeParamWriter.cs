@@ -46,10 +46,6 @@ internal static class VisualProbeParamWriter
             return;
         }
 
-        // Runs before the alias copies so its Max floors land on the visualProbe keys first;
-        // CopyIfMissing then leaves those keys alone.
-        TrySeedFirstClassBeatSceneWideEvidence(effectId, values);
-
         // Each call fills the canonical visualProbe key from the first alias present, in argument
         // order: hookVisual, then sdProbe, then the bare name. An existing canonical value is
         // never overwritten.
@@ -64,6 +60,10 @@ internal static class VisualProbeParamWriter
         CopyIfMissing(values, "visualProbeFeatureSupport", "hookVisualFeatureSupport", "sdProbeFeatureSupport", "featureSupport");
         CopyIfMissing(values, "visualProbeDominantDirectionX", "hookVisualDirectionX", "sdProbeDominantDirectionX", "dominantDirectionX");
         CopyIfMissing(values, "visualProbeDominantDirectionY", "hookVisualDirectionY", "sdProbeDominantDirectionY", "dominantDirectionY");
+
+        // Runs after the alias copies so copied values are kept and its Max floors only raise
+        // lower ones.
+        TrySeedFirstClassBeatSceneWideEvidence(effectId, values);
 
         double edge = Read01(values, "visualProbeEdgeEnergy", 0.34);
         double bright = Read01(values, "visualProbeBrightLineScore", 0.22);
@@ -84,6 +84,8 @@ internal static class VisualProbeParamWriter
         values["visualProbeDepthSupport"] = Clamp01(dark * 0.46 + luma * 0.24 + edge * 0.2 + feature * 0.1);
         values["visualProbeTransitionSupport"] = Clamp01(edge * 0.34 + flow * 0.24 + luma * 0.18 + feature * 0.16 + dark * 0.08);
         values["visualProbeAtmosphereSupport"] = Clamp01(dark * 0.24 + flow * 0.24 + edge * 0.18 + luma * 0.16 + feature * 0.18);
+        // Reapplies the first-class floors so the derived supports never drop below them.
+        TrySeedFirstClassBeatSceneWideEvidence(effectId, values);
         // Only seeds the flag when absent, so a 1 written by WriteUniversalProbeTo or the
         // first-class seeding is kept.
         if (!values.ContainsKey("visualProbeRealImageAnalysis"))
