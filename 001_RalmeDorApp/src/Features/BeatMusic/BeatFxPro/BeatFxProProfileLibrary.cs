@@ -56,10 +56,10 @@ internal static class BeatFxProProfileLibrary
         var chromaticWeight = isClip ? Lerp(0.72, 0.34, clipMotion) : 1.0;
         var vignetteWeight = isClip ? Lerp(1.08, 0.96, clipMotion) : 1.0;
 
-        // Shake is scaled by the chromatic weight and blur by the shake weight; the per-channel
-        // weights are crossed here, so changing one weight moves a different output.
-        var shake = ResolveShake(family, style) * intensity * chromaticWeight;
-        var blur = ResolveBlur(family, style) * intensity * blurWeight * shakeWeight;
+        // Shake is scaled by the shake weight and blur by the blur weight; each per-channel
+        // weight moves only its own output.
+        var shake = ResolveShake(family, style) * intensity * shakeWeight;
+        var blur = ResolveBlur(family, style) * intensity * blurWeight;
         var flash = ResolveFlash(family, style) * intensity * flashWeight;
         var chromatic = ResolveChromatic(family, style) * intensity * (isClip ? 0.78 : 1.0);
         var vignette = ResolveVignette(family, style) * intensity;
