@@ -203,9 +203,9 @@ internal static class BeatLabSelectedMixCarrierLock
 
     private static double ResolveDurationSeconds(BeatMusicCardData data, string carrierPath)
     {
-        // Any stored duration above 0.25 s is returned even if it belongs to another path; Arm and
+        // A stored duration above 0.25 s is returned only when it belongs to this same path; Arm and
         // TryApply call this only after their own same-path check fails.
-        if (data.BeatLabLockedCarrierDurationSeconds > 0.25)
+        if (data.BeatLabLockedCarrierDurationSeconds > 0.25 && string.Equals(data.BeatLabLockedCarrierPath, carrierPath, StringComparison.OrdinalIgnoreCase))
         {
             Log.Information(
                 "[BEAT_LAB_SELECTED_MIX_LOCK_DURATION_GPU_SAFE_V1] Carrier={Carrier} Duration={Duration:0.000} Source=ExistingCarrierDuration PoseTrackBuild=false",
