@@ -19,6 +19,7 @@ internal static class BeatLabTargetTrackBuilder
 
     private static readonly ILogger Log = Serilog.Log.ForContext(typeof(BeatLabTargetTrackBuilder));
     private static readonly Dictionary<string, BeatLabTargetTrack> TrackCache = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Queue<string> TrackCacheOrder = new();
     private static readonly object TrackBuildSync = new();
     private static readonly string[] V25CoreTargets =
     [
@@ -303,6 +304,7 @@ internal static class BeatLabTargetTrackBuilder
 
         // Only completed builds are stored; the cache is trimmed right after insertion so it never
         // holds more than 32 entries between builds.
+        if (!TrackCache.ContainsKey(cacheKey)) TrackCacheOrder.Enqueue(cacheKey);
         TrackCache[cacheKey] = track;
         TrimTrackCache();
         Log.Information(
@@ -391,12 +393,11 @@ internal static class BeatLabTargetTrackBuilder
 
     private static void TrimTrackCache()
     {
-        // Eviction removes the first keys as enumerated until 32 remain; Dictionary enumeration
-        // order is not guaranteed to be insertion order.
+        // Eviction removes the oldest inserted keys until 32 remain.
         if (TrackCache.Count <= 32) return;
-        foreach (var stale in TrackCache.Keys.Take(Math.Max(0, TrackCache.Count - 32)).ToList())
+        while (TrackCache.Count > 32 && TrackCacheOrder.Count > 0)
         {
-            TrackCache.Remove(stale);
+            TrackCache.Remove(TrackCacheOrder.Dequeue());
         }
     }
 
