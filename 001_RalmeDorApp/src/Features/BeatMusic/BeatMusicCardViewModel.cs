@@ -388,6 +388,11 @@ public sealed partial class BeatMusicCardViewModel : INotifyPropertyChanged
         // context, which the control-layer refresh and PropertyChanged need.
         BeatLabTargetTrack track = await Task.Run(() => BeatLabTargetTrackBuilder.Build(previewPath))
             .ConfigureAwait(true);
+        if (!string.Equals(_beatLabTargetTrackPath, previewPath, StringComparison.OrdinalIgnoreCase))
+        {
+            return;
+        }
+
         _beatLabTargetTrack = track;
         // A new track starts at time 0, so markers aren't resolved at a time from the previous
         // preview.
