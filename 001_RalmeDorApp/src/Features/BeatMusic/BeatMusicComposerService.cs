@@ -22,9 +22,9 @@ namespace RalmeDor.App.Features.BeatMusic
             // At least one second, so a zero or negative duration from analysis never reaches the
             // planner.
             data.AudioDurationSeconds = Math.Max(1, result.DurationSeconds);
-            // Beat markers are capped at 320 and drop and energy markers at 32; times more than
-            // 0.1 s past the audio end are discarded.
-            data.BeatMarkersSeconds = CleanTimes(result.BeatMarkersSeconds, data.AudioDurationSeconds, 320);
+            // Beat markers are kept in full and drop and energy markers are capped at 32; times
+            // more than 0.1 s past the audio end are discarded.
+            data.BeatMarkersSeconds = CleanTimes(result.BeatMarkersSeconds, data.AudioDurationSeconds, int.MaxValue);
             data.DropMarkersSeconds = CleanTimes(result.DropMarkersSeconds, data.AudioDurationSeconds, 32);
             data.HighEnergyMarkersSeconds = CleanTimes(result.HighEnergyMarkersSeconds, data.AudioDurationSeconds, 32);
             data.IsAnalyzed = true;
