@@ -208,6 +208,7 @@ internal static class BeatMusicDanceMomentAnalyzer
                 }
                 finally
                 {
+                    capture.Dispose();
                     TryDeleteTempCaptureCopy(tempCapturePath);
                 }
             }
@@ -416,8 +417,8 @@ internal static class BeatMusicDanceMomentAnalyzer
 
     private static BeatMusicDanceMoment Moment(
         DanceMotionSample sample,
-        double strength,
         double confidence,
+        double strength,
         BeatMusicDanceMoveKind kind,
         string reason,
         BeatMusicDanceTargetRegion region,
