@@ -45,7 +45,11 @@ internal static class BeatMusicPerformanceMotionPeakService
 
         // Data bridge only: publish accepted motion observations as shared evidence.
         // This must not replace the runtime proxy; it just stops other systems from re-guessing motion.
-        PublishSharedMotionPeakEvidence(videoPath, safeDuration, peaks);
+        var observedPeaks = peaks.Where(x => x.Reason?.StartsWith("Fallback ", StringComparison.Ordinal) != true).ToList();
+        if (observedPeaks.Count > 0)
+        {
+            PublishSharedMotionPeakEvidence(videoPath, safeDuration, observedPeaks);
+        }
         lock (Cache)
         {
             Cache[key] = peaks;
