@@ -60,8 +60,9 @@ namespace RalmeDor.App.Features.BeatMusic
                 if (endTimeSeconds < startTimeSeconds + 0.1d)
                 {
                     // Keeps the centre at least 80 ms from either segment edge so the 0.12 s
-                    // window stays inside the clip.
-                    var center = Math.Clamp(beatEvent.PeakTimeSeconds, segmentStart + 0.08d, segmentEnd - 0.08d);
+                    // window stays inside the clip. A segment shorter than 0.16 s uses its middle.
+                    var segmentMiddle = (segmentStart + segmentEnd) / 2d;
+                    var center = Math.Clamp(beatEvent.PeakTimeSeconds, Math.Min(segmentStart + 0.08d, segmentMiddle), Math.Max(segmentEnd - 0.08d, segmentMiddle));
                     // The window starts 50 ms before the centre, but never before the segment
                     // start.
                     startTimeSeconds = Math.Max(segmentStart, center - 0.05d);
