@@ -93,7 +93,7 @@ internal static class BeatVariantPreviewInflightGate
             // ExecutionAndPublication ensures the factory starts at most once even if several
             // threads read Value together.
             var created = new InflightEntry(
-                new Lazy<Task<string>>(() => factory(ct), LazyThreadSafetyMode.ExecutionAndPublication));
+                new Lazy<Task<string>>(async () => await factory(ct).ConfigureAwait(false), LazyThreadSafetyMode.ExecutionAndPublication));
 
             // V8 invariant: an inflight entry is registered before the factory returns.
             // This makes the gate robust even when the first await is on a path that
