@@ -246,7 +246,7 @@ internal static class BeatVariantProductPolishSummary
             "scenepop" or "vignetteslam" or "shadowpop" => "Focus",
             "glitchtear" or "chromaticsplit" => "Chroma",
             "directionalsmear" or "armswipetrail" or "hipcolortrail" => "Motion",
-            "colortrail" or "neontrace" or "colortrailpro" => "Trace",
+            "colortrail" or "neontrace" or "colortrailpro" or "echotrail" => "Trace",
             "colorpulse" or "punch" or "flash" or "beatpunch" or "freezehit" or "framechop" or "impactflash" => "Impact",
             "dropslam" => "Drop",
             "bodybounceslam" or "cleanposeglow" or "footstepspark" or "coreorbitglow" => "Dance",
