@@ -497,8 +497,8 @@ internal static class BeatMusicDistributionPlanner
             // ±0.125 s.
             var seeded = ((StableSeed(rhythmSeed, i) % 1000) / 999.0 - 0.5) * ideal * jitter;
             // The target is kept at least minGap after the previous boundary and 0.55 s before the
-            // end, so no slot collapses to a sliver.
-            var target = Math.Clamp((i * ideal) + seeded, result[^1] + minGap, duration - 0.55);
+            // end, so no slot collapses to a sliver; when both cannot hold, the end margin wins.
+            var target = Math.Min(Math.Max((i * ideal) + seeded, result[^1] + minGap), duration - 0.55);
             // Snaps to the nearest beat that still respects minGap and sits more than 0.45 s
             // before the end. With no such beat FirstOrDefault yields 0, which can never be a
             // valid boundary here, so 0 is read as "no beat" and the unsnapped target is used.
@@ -1108,7 +1108,7 @@ internal static class BeatMusicDistributionPlanner
         {
             var start = boundaries[i];
             var end = boundaries[i + 1];
-            planned.Add(new PlannedSlot(i, start, end, ResolvePerformanceRole(data, sceneMode, i, planned.Count, (start + end) * 0.5, duration)));
+            planned.Add(new PlannedSlot(i, start, end, ResolvePerformanceRole(data, sceneMode, i, boundaries.Count - 1, (start + end) * 0.5, duration)));
         }
 
         // If no clip passes the pool filters, every non-blank clip is used. If that is empty too,
