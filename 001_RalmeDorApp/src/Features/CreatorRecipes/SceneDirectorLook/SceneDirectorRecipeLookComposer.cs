@@ -179,6 +179,11 @@ public sealed partial class SceneDirectorRecipeLookComposer
             return SceneDirectorRecipeLookResult.Fail(failure);
         }
 
+        if (card == null)
+        {
+            return SceneDirectorRecipeLookResult.Fail("Recipe look needs an active Story Card.");
+        }
+
         // A missing options object falls back to the defaults instead of failing.
         if (options == null)
         {
@@ -194,6 +199,10 @@ public sealed partial class SceneDirectorRecipeLookComposer
             AppliedUtc = DateTime.UtcNow,
         };
 
+        var eventsBefore = timeline.Events.ToList();
+        var targetsBefore = timeline.Targets.ToList();
+        var baseMotionModeBefore = story.SceneDirectorBaseMotionMode;
+        var videoSourceFinalRenderBefore = story.SceneDirectorVideoSourceBaseMotionFinalRenderEnabled;
         try
         {
             var userSelectedBaseMotionMode = SceneDirectorBaseMotionModeHelper.Normalize(story.SceneDirectorBaseMotionMode);
@@ -303,9 +312,14 @@ public sealed partial class SceneDirectorRecipeLookComposer
         }
         catch (Exception ex)
         {
-            // Card and recipe may be null in this handler's context, so both are read with
-            // null-conditional access.
             Log.Warning(ex, "[CREATOR_RECIPE_SD_LOOK_APPLY_FAIL] CardId={CardId} Recipe={Recipe}", card?.Id, recipe?.Key);
+            // The timeline and the story's motion mode are put back as they were before the apply.
+            timeline.Events.Clear();
+            foreach (var sceneEvent in eventsBefore) timeline.Events.Add(sceneEvent);
+            timeline.Targets.Clear();
+            foreach (var target in targetsBefore) timeline.Targets.Add(target);
+            story.SceneDirectorBaseMotionMode = baseMotionModeBefore;
+            story.SceneDirectorVideoSourceBaseMotionFinalRenderEnabled = videoSourceFinalRenderBefore;
             return SceneDirectorRecipeLookResult.Fail("Recipe look could not be placed. Your current edit was not intentionally changed.");
         }
     }
