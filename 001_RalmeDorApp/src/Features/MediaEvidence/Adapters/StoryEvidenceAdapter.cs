@@ -112,7 +112,8 @@ internal static class StoryVisualTargetEvidenceAdapter
         VisualTargetKind.Reflection => MediaTargetEvidenceKind.Reflection,
         VisualTargetKind.Light => MediaTargetEvidenceKind.Light,
         VisualTargetKind.Window => MediaTargetEvidenceKind.Window,
-        VisualTargetKind.Hand or VisualTargetKind.Fingers or VisualTargetKind.Wrist => MediaTargetEvidenceKind.Surface,
+        VisualTargetKind.Hand or VisualTargetKind.Wrist => MediaTargetEvidenceKind.Hands,
+        VisualTargetKind.Fingers => MediaTargetEvidenceKind.Fingertips,
         _ => MediaTargetEvidenceKind.Region
     };
 }
