@@ -32,10 +32,13 @@ internal sealed class MediaEvidenceVideoSamplerBridge
         var end = endSeconds > start + 0.05 ? endSeconds : profile.DurationSeconds;
         _motion.Enrich(profile, videoPath, start, end);
         var visual = _sampler.AnalyzeSegment(videoPath, nodeIndex, start, end);
-        return FillFromVisual(profile, visual);
+        return FillFromVisual(profile, visual, (start + end) * 0.5);
     }
 
     private VideoEvidenceProfile FillFromVisual(VideoEvidenceProfile profile, VisualEvidenceMap? visual)
+        => FillFromVisual(profile, visual, profile.DurationSeconds * 0.5);
+
+    private VideoEvidenceProfile FillFromVisual(VideoEvidenceProfile profile, VisualEvidenceMap? visual, double sampleTimeSeconds)
     {
         var scores = _scores.Build(visual, null);
         profile.RepresentativeVisualEvidence = visual;
@@ -43,12 +46,12 @@ internal sealed class MediaEvidenceVideoSamplerBridge
         // Keeps whichever is larger, the motion value Enrich already wrote or the score derived
         // from visual evidence, so the sampled visual never lowers a measured motion peak.
         profile.AverageMotionPotential = Math.Max(profile.AverageMotionPotential, scores.MotionPotentialScore);
-        // Only one representative sample is recorded, placed at the clip midpoint; a 10 s clip
-        // gives a single candidate at 5 s, and a zero duration gives 0.
-        profile.BestFrameTimeCandidates.Add(profile.DurationSeconds * 0.5);
+        // Only one representative sample is recorded, placed at the midpoint of the analyzed range;
+        // a whole 10 s clip gives a single candidate at 5 s, and a zero duration gives 0.
+        profile.BestFrameTimeCandidates.Add(sampleTimeSeconds);
         profile.SampledFrames.Add(new VideoEvidenceSampleFrame
         {
-            TimeSeconds = profile.DurationSeconds * 0.5,
+            TimeSeconds = sampleTimeSeconds,
             VisualStrength = scores.VisualStrengthScore,
             MotionPotential = scores.MotionPotentialScore,
             FlashRisk = scores.FlashRiskScore
