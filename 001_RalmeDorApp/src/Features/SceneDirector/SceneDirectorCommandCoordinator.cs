@@ -207,10 +207,9 @@ namespace RalmeDor.App.Features.SceneDirector
             {
                 GetCommandStack().ExecuteCommand(new CompositeCommand(commands, "SceneDirector.PasteEvents", source, detail));
             }
-            // With no explicit selection the last replacement in the input list is selected, even
-            // if that entry was null and was filtered out. The indexing relies on the list having
-            // been checked as non-empty.
-            Guid selectionTarget = selectedEventId != Guid.Empty ? selectedEventId : replacements[^1].EventId;
+            // With no explicit selection the last non-null replacement in the input list is
+            // selected. The lookup relies on at least one command having been built.
+            Guid selectionTarget = selectedEventId != Guid.Empty ? selectedEventId : replacements.Last(static x => x != null).EventId;
             selectionService.SelectEvent(sessionController.SessionState.Selection, selectionTarget);
             FinalizeMutation(isDirty: true, sanitizeSelection: true);
             return true;
