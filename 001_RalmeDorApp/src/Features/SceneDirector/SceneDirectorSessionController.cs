@@ -873,7 +873,6 @@ public sealed class SceneDirectorSessionController
 
         var events = GetTimelineEventsForTarget(targetId)
             .Where(x => !SceneDirectorAmbientLayerRules.IsAtmosphereLane(x))
-            .Where(IsEventNearStagePlayhead)
             .ToList();
         if (events.Count == 0)
             return false;
