@@ -65,12 +65,12 @@ public static class GmadDiagnosticPanelMerger
         }
         else
         {
-            // This branch reads TruthScore.FinalScore without a null check, so an actionable
-            // readiness is expected to carry a truth score.
+            // An actionable readiness may carry no truth score; it then reads as 0, as in the
+            // counts text.
             panel.Actions.Insert(0, new StoryDiagnosticActionItem
             {
                 Kind = StoryDiagnosticActionKind.ValidateAssets,
-                PriorityText = $"GMAD Ready • Truth {readiness.TruthScore.FinalScore:0.0}",
+                PriorityText = $"GMAD Ready • Truth {(readiness.TruthScore?.FinalScore ?? 0d):0.0}",
                 Title = "Micro-animation contract is actionable",
                 ActionText = string.IsNullOrWhiteSpace(readiness.NextActionText) ? "Preview once, then render with confidence." : readiness.NextActionText,
                 WhyText = string.IsNullOrWhiteSpace(readiness.DetailText) ? "GMAD approved the cue → target → timing chain." : readiness.DetailText,
