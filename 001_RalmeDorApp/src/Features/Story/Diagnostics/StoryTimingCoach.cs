@@ -162,9 +162,8 @@ public sealed class StoryTimingCoach
                 ? "Render can proceed, but the creator should correct the highlighted timing weaknesses first."
                 : "Render is timing-ready. Preview and render can be trusted.";
 
-        // Taken from the unsorted list, so this is the first warning added, not the top-ranked
-        // one.
-        string nextBestAction = warnings.FirstOrDefault()?.SuggestedFix ?? "No urgent timing correction is required.";
+        // Taken from the sorted list, so this is the top-ranked warning.
+        string nextBestAction = plan.Warnings.FirstOrDefault()?.SuggestedFix ?? "No urgent timing correction is required.";
 
         return new StoryTimingQualityReport
         {
