@@ -41,11 +41,10 @@ namespace RalmeDor.App.Features.Story.Guidance
             var hasClip = Clean(story.BackgroundVideoPath).Length > 0;
             var hasLyrics = story.LyricLines != null && story.LyricLines.Any(l => Clean(l.Text).Length > 0);
 
-            // Checked before the Finished case: a clip combined with an image, or a clip with no
-            // lyrics, resolves to Preview. Finished is reached only with a clip, lyrics and no
-            // image. The Features branch cannot be reached, because a clip always matches one of
-            // the two earlier conditions.
-            if (hasClip && (hasImage || !hasLyrics))
+            // Checked before the Finished case: a clip with no lyrics resolves to Preview.
+            // Finished is reached with a clip and lyrics. The Features branch cannot be reached,
+            // because a clip always matches one of the two earlier conditions.
+            if (hasClip && !hasLyrics)
                 return StoryCardWizardStep.Preview;
 
             if (hasClip && hasLyrics)
