@@ -442,7 +442,7 @@ namespace RalmeDor.App.Features.Story.Preview
             // The clamp order matters because each clamp uses the already-clamped previous
             // boundary as its lower bound. The hook end is held to at least 0.3s, unless the total
             // itself is shorter, so the first zone is not empty.
-            hookEnd = Math.Clamp(hookEnd, 0.3, total);
+            hookEnd = Math.Clamp(hookEnd, Math.Min(0.3, total), total);
             buildEnd = Math.Clamp(buildEnd, hookEnd, total);
             payoffStart = Math.Clamp(payoffStart, buildEnd, total);
             ctaStart = Math.Clamp(ctaStart, payoffStart, total);
