@@ -76,8 +76,8 @@ public sealed class NarrationZoneExtractor
             .FirstOrDefault();
         if (ctaCue is not null)
         {
-            // The CTA is held between the payoff start and the end of the story.
-            ctaStartSeconds = Math.Clamp(ctaCue.StartSeconds, payoffStartSeconds, totalDurationSeconds);
+            // The CTA is held between the payoff start and the end of the story, or at the payoff start if that is later.
+            ctaStartSeconds = Math.Clamp(ctaCue.StartSeconds, payoffStartSeconds, Math.Max(payoffStartSeconds, totalDurationSeconds));
         }
 
         if (ctaStartSeconds.HasValue && ctaStartSeconds.Value < payoffStartSeconds)
