@@ -322,11 +322,10 @@ namespace RalmeDor.App.Features.Vision
                 context.VisualEvidenceHints["visual.secondary.x"] = Clamp01(best.RecommendedSecondaryX);
                 context.VisualEvidenceHints["visual.secondary.y"] = Clamp01(best.RecommendedSecondaryY);
                 context.VisualEvidenceHints["visual.radius"] = Clamp01(best.RecommendedRadius);
-                // The index is divided by the count of real maps minus one, not by the total node
-                // count, so it can exceed 1 and then clamps to 1. Example: real maps at node
-                // indices 0 and 4 give 4 / 1 = 4, which clamps to 1; with a single real map the
-                // divisor is 1.
-                context.VisualEvidenceHints["visual.best.nodeIndex"] = Clamp01(best.NodeIndex / Math.Max(1, realMaps.Count - 1d));
+                // The index is divided by the total map count minus one, not by the count of real
+                // maps, so the last node maps to 1. Example: five nodes with real maps at node
+                // indices 0 and 4 give 4 / 4 = 1; with a single map the divisor is 1.
+                context.VisualEvidenceHints["visual.best.nodeIndex"] = Clamp01(best.NodeIndex / Math.Max(1, maps.Count - 1d));
             }
         }
 
