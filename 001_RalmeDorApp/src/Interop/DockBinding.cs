@@ -95,8 +95,12 @@ namespace RalmeDor.App.Interop
             SizeChangedEventHandler? sizeChanged = (_, __) => SnapToEdge();
             // Showing again is paired with a snap because main may have moved or resized while
             // floating was hidden.
+            var floatingClosed = false;
+            EventHandler? floatingClosedHandler = (_, __) => floatingClosed = true;
             EventHandler? stateChanged = (_, __) =>
             {
+                // A closed window can no longer be hidden or shown
+                if (floatingClosed) return;
                 // When main minimizes, hide floating; when restored, show
                 if (main.WindowState == WindowState.Minimized)
                     floating.Hide();
@@ -118,6 +122,7 @@ namespace RalmeDor.App.Interop
             main.SizeChanged += sizeChanged;
             main.StateChanged += stateChanged;
             main.Closed += closed;
+            floating.Closed += floatingClosedHandler;
 
             // Initial snap
             SnapToEdge();
@@ -129,6 +134,7 @@ namespace RalmeDor.App.Interop
                 main.SizeChanged -= sizeChanged;
                 main.StateChanged -= stateChanged;
                 main.Closed -= closed;
+                floating.Closed -= floatingClosedHandler;
             });
         }
     }
