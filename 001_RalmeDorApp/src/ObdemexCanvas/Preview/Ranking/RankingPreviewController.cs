@@ -54,10 +54,10 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.Ranking
                 _playbackCts = new CancellationTokenSource();
                 IsPlaying = true;
                 _playhead.IsPlaying = true;
-                _playbackDriving = true; // [RC_PLAYBACK_DRIVING]
+                _playbackDriving = false; // [RC_PLAYBACK_DRIVING]
             }
 
-            Log.Information("[RC_PLAYBACK_START] PlaybackDriving=True"); // [RC_LOG]
+            Log.Information("[RC_PLAYBACK_START] PlaybackDriving=False"); // [RC_LOG]
         }
 
         private CancellationTokenSource? _cts; // [RC_CANCELLATION]
@@ -189,13 +189,14 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.Ranking
                 StatusChanged?.Invoke("Download cancelled.");
                 Log.Information("[RANKING_PREVIEW] Download cancelled. Rank={Rank}", slot.RankNumber);
                 slot.State = RankingSlot.RankingSlotState.Cancelled;
-                // Cancellation marks the slot Cancelled and rethrows. Other errors leave the state
-                // as Downloading and also rethrow.
+                // Cancellation marks the slot Cancelled and rethrows. Other errors mark the
+                // slot Failed and also rethrow.
                 throw;
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "[RANKING_PREVIEW][DOWNLOAD_ERROR] Rank={Rank}", slot.RankNumber);
+                slot.State = RankingSlot.RankingSlotState.Failed;
                 StatusChanged?.Invoke("Download error.");
                 throw;
             }
@@ -529,7 +530,9 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.Ranking
             _playhead.IsPlaying = true;
 
             // Timer de reloj (sin reiniciar el reproductor).
-            _playbackPositionTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
+            _playbackPositionTimer = new System.Windows.Threading.DispatcherTimer(
+                System.Windows.Threading.DispatcherPriority.Background,
+                System.Windows.Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher)
             {
                 Interval = TimeSpan.FromMilliseconds(50),
             };
