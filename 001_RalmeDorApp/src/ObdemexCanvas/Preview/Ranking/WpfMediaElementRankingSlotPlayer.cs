@@ -96,12 +96,14 @@ public sealed class WpfMediaElementRankingSlotPlayer : IRankingSlotPlayer
         // Continuations run asynchronously, so completing this from a timer tick or a media event
         // does not run the awaiting caller inline on the UI thread.
         var tcs = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        lock (_gate) { _activePlayTcs = tcs; }
 
         await _media.Dispatcher.InvokeAsync(async () =>
         {
             token.ThrowIfCancellationRequested();
 
-            await LoadAndOpenAsync(localPath, token).ConfigureAwait(true);
+            try { await LoadAndOpenAsync(localPath, token).ConfigureAwait(true); }
+            catch (Exception ex) { tcs.TrySetException(ex); return; }
 
             var start = TimeSpan.FromSeconds(Math.Max(0, trimStartSeconds));
             TrySetPosition(start);
@@ -143,15 +145,15 @@ public sealed class WpfMediaElementRankingSlotPlayer : IRankingSlotPlayer
                         // read before the media has a duration cannot end the segment early.
                         if (_media.NaturalDuration.HasTimeSpan && _media.Position >= trimEnd)
                         {
-                            Stop();
                             tcs.TrySetResult(null);
+                            Stop();
                         }
                     }
                     catch (Exception ex)
                     {
                         Log.Error(ex, "[RANKING_PLAYER_TRIMWATCHER_FAIL] EndSeconds={End}", trimEndSeconds);
-                        Stop();
                         tcs.TrySetException(ex);
+                        Stop();
                     }
                 };
                 _trimTimer.Start();
@@ -168,8 +170,8 @@ public sealed class WpfMediaElementRankingSlotPlayer : IRankingSlotPlayer
             {
                 try
                 {
-                    Stop();
                     tcs.TrySetCanceled(token);
+                    Stop();
                 }
                 catch (Exception ex)
                 {
@@ -300,13 +302,23 @@ public sealed class WpfMediaElementRankingSlotPlayer : IRankingSlotPlayer
         var openedTcs = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         RoutedEventHandler? opened = null;
+        EventHandler<ExceptionRoutedEventArgs>? failed = null;
         opened = (_, __) =>
         {
             _media.MediaOpened -= opened;
+            _media.MediaFailed -= failed;
             openedTcs.TrySetResult(null);
+        };
+        failed = (_, e) =>
+        {
+            _media.MediaOpened -= opened;
+            _media.MediaFailed -= failed;
+            openedTcs.TrySetException(e.ErrorException
+                ?? new InvalidOperationException("MediaElement.MediaFailed without exception."));
         };
 
         _media.MediaOpened += opened;
+        _media.MediaFailed += failed;
 
         // The source is cleared first so that setting the same path again still reloads the file
         // and raises MediaOpened.
@@ -326,7 +338,7 @@ public sealed class WpfMediaElementRankingSlotPlayer : IRankingSlotPlayer
                 {
                     _media.Dispatcher.Invoke(() =>
                     {
-                        try { _media.MediaOpened -= opened; _media.Stop(); } catch { }
+                        try { _media.MediaOpened -= opened; _media.MediaFailed -= failed; _media.Stop(); } catch { }
                     });
                 }
                 catch (Exception ex)
