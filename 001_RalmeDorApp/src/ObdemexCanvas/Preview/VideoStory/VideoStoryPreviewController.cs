@@ -27,6 +27,7 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.VideoStory
         private bool _mute = true;
         private bool _isPlaying;
         private bool _loopPreviewAllowed;
+        private bool _resumeOnPlay;
 
         private static Serilog.ILogger Log
         {
@@ -51,6 +52,7 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.VideoStory
                 if (index < 0) index = 0;
                 if (index >= _card.Clips.Count) index = _card.Clips.Count - 1;
                 _clipIndex = index;
+                _resumeOnPlay = false;
                 // Only moves the index and resets the playhead; playback of the new clip is not
                 // started here.
                 Playhead.CurrentTimeSeconds = 0;
@@ -71,6 +73,7 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.VideoStory
             lock (_gate)
             {
                 _player = player;
+                _resumeOnPlay = false;
                 // Unsubscribing first keeps a player passed twice from getting duplicate handlers.
                 _player.MediaEnded -= OnMediaEnded;
                 _player.MediaFailed -= OnMediaFailed;
@@ -94,6 +97,7 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.VideoStory
                 _cardId = cardId;
                 _card = card;
                 _clipIndex = 0;
+                _resumeOnPlay = false;
                 Playhead.CurrentTimeSeconds = 0;
                 Playhead.DurationSeconds = 0;
                 Playhead.IsPlaying = false;
@@ -123,6 +127,22 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.VideoStory
                 if (_player == null) throw new InvalidOperationException("Preview player not set. Fix: call SetPlayer(...) first.");
                 if (_card == null) throw new InvalidOperationException("No VideoStory card loaded. Fix: call LoadCard(card) first.");
 
+                if (_resumeOnPlay)
+                {
+                    _resumeOnPlay = false;
+                    _isPlaying = true;
+                    Playhead.IsPlaying = true;
+                    EnsurePositionTimer_NoLock();
+                    _player.Play();
+                    return;
+                }
+
+                if (_card.Clips != null && _clipIndex >= _card.Clips.Count)
+                {
+                    _clipIndex = 0;
+                    Playhead.CurrentTimeSeconds = 0;
+                }
+
                 // Cancels any earlier run before the new token is made, so stale loads from a
                 // previous play end.
                 CancelCts_NoLock();
@@ -145,6 +165,7 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.VideoStory
                 if (!_isPlaying) return;
                 _isPlaying = false;
                 Playhead.IsPlaying = false;
+                _resumeOnPlay = true;
 
                 _player?.Pause();
                 StopPositionTimer_NoLock();
@@ -161,6 +182,7 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.VideoStory
                 Playhead.IsPlaying = false;
                 // Stop always rewinds to the first clip, which is what Restart relies on.
                 _clipIndex = 0;
+                _resumeOnPlay = false;
                 Playhead.CurrentTimeSeconds = 0;
 
                 CancelCts_NoLock();
@@ -302,8 +324,8 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.VideoStory
                 }
 
                 _clipIndex++;
-                // After the last clip, playback ends but the index stays past the end until Stop
-                // or a new card resets it.
+                // After the last clip, playback ends but the index stays past the end until Play,
+                // Stop or a new card resets it.
                 if (_card.Clips == null || _clipIndex >= _card.Clips.Count)
                 {
                     Log.Information("[VS_PREVIEW_END_REACHED] Stop=True");
