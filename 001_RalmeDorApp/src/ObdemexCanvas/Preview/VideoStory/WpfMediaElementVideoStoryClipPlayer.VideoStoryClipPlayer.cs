@@ -81,6 +81,10 @@ public sealed class WpfMediaElementVideoStoryClipPlayer : IVideoStoryClipPlayer
             }
         };
         _posTimer.Start();
+        // The timer runs only while the element is in the tree, so a discarded element is not
+        // kept alive by the dispatcher.
+        _media.Loaded += (_, _) => _posTimer.Start();
+        _media.Unloaded += (_, _) => _posTimer.Stop();
 
         // Handlers attached here live for the player's lifetime, separately from the per-call
         // handlers in SetSourceAsync.
