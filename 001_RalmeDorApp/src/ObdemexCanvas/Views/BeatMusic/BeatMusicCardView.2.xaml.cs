@@ -358,11 +358,19 @@ public partial class BeatMusicCardView
 
     private void OnLivePreviewMediaFailed(object sender, ExceptionRoutedEventArgs e)
     {
+        var failedKind = _livePreviewSourceKind;
         StopBeatMapPulse();
         BeatPreviewMedia.Source = null;
         _livePreviewCurrentPath = null;
         _livePreviewSourceKind = LivePreviewSourceKind.None;
-        LoadVisualInputFallback(autoPlay: false);
+        if (failedKind == LivePreviewSourceKind.InputVideo)
+        {
+            ResetToMockPreviewPlaceholder();
+        }
+        else
+        {
+            LoadVisualInputFallback(autoPlay: false);
+        }
         UiFeedback.Toast("Preview could not play. Rebuild it in Beat Lab.");
         Log.Warning(e.ErrorException, "[BEAT_LIVE_PREVIEW_MEDIA_FAILED]");
     }
