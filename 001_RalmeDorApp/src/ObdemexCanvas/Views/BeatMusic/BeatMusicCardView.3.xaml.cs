@@ -89,6 +89,7 @@ public partial class BeatMusicCardView : UserControl
     /// </summary>
     private void OnRemixDeckMediaEnded(object sender, RoutedEventArgs e)
     {
+        RemixDeckMedia.Stop();
         RemixDeckMedia.Position = TimeSpan.Zero;
         EndVariantPreviewPlaybackHold();
         UpdateBeatLabTargetOverlayTime(0);
