@@ -110,5 +110,9 @@ public partial class BeatMusicCardView
             }, DispatcherPriority.Background);
             Log.Error(ex, "[BEAT_LAB_MIX_FAIL] Card={CardId} Generation={Generation} Reason={Reason}", card.Id, generation, reason);
         }
+        finally
+        {
+            await Dispatcher.InvokeAsync(() => SetRemixDeckBusy(false), DispatcherPriority.Background);
+        }
     }
 }
