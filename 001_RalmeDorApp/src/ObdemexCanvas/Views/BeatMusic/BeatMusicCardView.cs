@@ -407,7 +407,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.BeatMusic
                 }, DispatcherPriority.Normal);
                 if (wasPlaying && resumeAt > 0.1)
                 {
-                    resumeAt = Math.Max(0, resumeAt - (resumeMs / 1000d));
+                    resumeAt = Math.Max(0, resumeMs / 1000d);
                 }
 
                 var prefs = BeatVideoPreferences.Load();
