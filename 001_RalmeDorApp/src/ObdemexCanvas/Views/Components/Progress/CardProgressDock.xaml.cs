@@ -160,6 +160,7 @@ public partial class CardProgressDock : UserControl
             // without an exact 1.0.
             if (renderProgress >= 0.999)
             {
+                _activeSinceUtc = null;
                 ApplyVisualState(1, string.IsNullOrWhiteSpace(renderStage) ? "Completed" : renderStage.Trim(), "Render complete", "Last job finished", "✓ Prepare   ✓ Render   ✓ Encode   ✓ Publish");
                 return;
             }
