@@ -144,10 +144,13 @@ public sealed class HookEngineNarrationPreflightService
         }
 
         // Only the first existing path, in line order, is reused; if the lines point at different
-        // files, the others are dropped and overwritten by the persist step.
+        // files, the others are dropped and overwritten by the persist step. A saved but inactive
+        // custom narration file left on the lines is never reused, so speech is generated again.
+        var inactiveCustomPath = story.Audio?.UseCustomNarrationAudio == true ? null : story.Audio?.CustomNarrationAudioPath;
         var cachedPath = story.GetNarrationLines()
             .Select(x => x.VoiceAudioPath)
-            .Where(x => !string.IsNullOrWhiteSpace(x) && File.Exists(x!))
+            .Where(x => !string.IsNullOrWhiteSpace(x) && File.Exists(x!) &&
+                        !string.Equals(x, inactiveCustomPath, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault();
 
