@@ -135,14 +135,14 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 else
                 {
                     TextBox.Visibility =
-                        expanded
+                        expanded && _textSystemEnabled
                         ? Visibility.Visible
                         : Visibility.Hidden;
 
-                    // Here the TextBox is editable only while expanded and is click-through
-                    // otherwise.
-                    TextBox.IsReadOnly = !expanded;
-                    TextBox.IsHitTestVisible = expanded;
+                    // Here the TextBox is editable only while expanded with the text system
+                    // enabled, and is click-through otherwise.
+                    TextBox.IsReadOnly = !(expanded && _textSystemEnabled);
+                    TextBox.IsHitTestVisible = expanded && _textSystemEnabled;
                 }
             }
 
