@@ -482,7 +482,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
                 return;
             }
 
-            bool ok = _eventOperationsService?.NudgeSelectedEventIntensity(TransitionAuthoringExactToleranceSeconds) == true;
+            bool ok = _eventOperationsService?.NudgeSelectedEventIntensity(0.1) == true;
             FinalizeQuickAction(ok ? "Strength increased." : "Strength cannot be changed here.");
         }
 
