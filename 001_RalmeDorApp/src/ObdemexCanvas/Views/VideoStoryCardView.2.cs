@@ -682,8 +682,8 @@ public partial class VideoStoryCardView : UserControl
     /// <summary>
     /// Removes then reinserts; an insertIndex past fromIndex is shifted down by one because the
     /// removal moved later items left. Example: list A,B,C,D, move 0 to slot 3 removes A (B,C,D), 3
-    /// becomes 2, giving B,C,A,D. int.MaxValue means "after the last item" and skips the shift's
-    /// effect by first becoming the post-removal count.
+    /// becomes 2, giving B,C,A,D. int.MaxValue means "after the last item" and first becomes the
+    /// pre-removal count, which the shift brings to the end.
     /// </summary>
     private static System.Collections.Generic.IEnumerable<string> MoveOrderedVideoNode(VideoStoryCardData? story, int fromIndex, int insertIndex)
     {
@@ -698,7 +698,7 @@ public partial class VideoStoryCardView : UserControl
 
         if (insertIndex == int.MaxValue)
         {
-            insertIndex = list.Count;
+            insertIndex = list.Count + 1;
         }
 
         // This shift is what keeps a drop on the gap after an item landing there rather than one
