@@ -57,7 +57,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 To = 1.0,
                 Duration = TimeSpan.FromMilliseconds(320),
                 AutoReverse = true,
-                RepeatBehavior = new RepeatBehavior(2)
+                RepeatBehavior = new RepeatBehavior(2),
+                FillBehavior = FillBehavior.Stop
             });
 
             var timer = new DispatcherTimer
