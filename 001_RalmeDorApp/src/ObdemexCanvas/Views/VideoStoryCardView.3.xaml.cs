@@ -28,7 +28,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         {
             try
             {
-                if (Visibility != Visibility.Visible)
+                if (!IsVisible)
                 {
                     OnCreatorRoadmapCardVisibilityChanged(false);
                     var story = Story;
