@@ -241,11 +241,11 @@ public partial class VideoStoryGmadPanel : UserControl
             if (PreferWeakerFallbackCheckBox is not null)
                 PreferWeakerFallbackCheckBox.IsChecked = settings.PreferWeakerFallback;
 
-            // A stored scale of zero or below shows as 1x, so an unset or invalid value never
-            // displays a 0x slider. Assigning Value here raises ValueChanged, which the
+            // A stored scale below zero shows as 1x, so an invalid value never displays a
+            // negative slider. Assigning Value here raises ValueChanged, which the
             // _updatingControls flag keeps from writing back.
             if (ManualIntensitySlider is not null)
-                ManualIntensitySlider.Value = settings.ManualIntensityScale <= 0d
+                ManualIntensitySlider.Value = settings.ManualIntensityScale < 0d
                     ? 1d
                     : settings.ManualIntensityScale;
 
