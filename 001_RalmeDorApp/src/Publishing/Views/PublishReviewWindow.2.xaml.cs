@@ -424,9 +424,14 @@ public partial class PublishReviewWindow : Window
         }
 
         var timeText = TxtScheduleTime?.Text?.Trim() ?? string.Empty;
-        // TimeSpan.TryParse with the invariant culture accepts "18:30" and also plain "7", which
-        // parses as seven days; the date is then shifted by that span rather than rejected.
-        if (!TimeSpan.TryParse(timeText, CultureInfo.InvariantCulture, out var time))
+        // A bare number such as "7" is read as an hour of the day; anything else goes through
+        // TimeSpan.TryParse with the invariant culture, which accepts "18:30".
+        TimeSpan time;
+        if (int.TryParse(timeText, NumberStyles.None, CultureInfo.InvariantCulture, out var hour))
+        {
+            time = TimeSpan.FromHours(hour);
+        }
+        else if (!TimeSpan.TryParse(timeText, CultureInfo.InvariantCulture, out time))
         {
             // An unparsable time falls back to 18:30 local, the same default HydrateDraftUi shows
             // when the draft has no scheduled or suggested time, so a bad entry still schedules
