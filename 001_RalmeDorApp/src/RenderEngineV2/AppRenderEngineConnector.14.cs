@@ -453,7 +453,8 @@ public partial class AppRenderEngineConnector
 
             // The clip wins only when no segment covers the window or the segment allows
             // overrides. Otherwise resolution falls through to the plan segment.
-            if (planSegment == null || planSegment.AllowClipOverride)
+            if ((planSegment == null || planSegment.AllowClipOverride)
+                && !(IsHookExecutionSource(plan) && !hasMeaningfulManualClipOverride))
             {
                 var fallbackId = ResolveFallbackForSegment(plan, planSegment, sceneDirectorOverride: false);
                 // The clip effect is normalized to an image-safe id, using the segment's fallback.
