@@ -475,8 +475,7 @@ namespace RalmeDor.App.RenderEngineV2
 
             // Scene boundaries drive image timing here. The slide lasts until the next boundary,
             // at least 1 ms. For example, a cursor at 4.2 with the next boundary at 6.0 gives 1.8.
-            // On the last boundary the 3 s default remains, and the master-length cap below does
-            // not apply to it.
+            // On the last boundary the 3 s default remains, capped by the master time left.
             if (context.TimelineBuildMode && context.UseImageSources && context.BeatImageBoundaries != null && context.BeatImageBoundaries.Count > 1)
             {
                 // This repeats the forward-only advance, so the duration uses the same boundary
@@ -490,6 +489,14 @@ namespace RalmeDor.App.RenderEngineV2
                 if (state.BeatImageBoundaryIndex < context.BeatImageBoundaries.Count - 1)
                 {
                     durationEstimate = Math.Max(0.001, context.BeatImageBoundaries[state.BeatImageBoundaryIndex + 1] - state.CursorSec);
+                }
+                else
+                {
+                    double remainingTail = context.MasterTimelineSeconds - state.CursorSec;
+                    if (remainingTail < durationEstimate)
+                    {
+                        durationEstimate = Math.Max(0.001, remainingTail);
+                    }
                 }
             }
             else
