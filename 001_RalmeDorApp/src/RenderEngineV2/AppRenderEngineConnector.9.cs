@@ -132,9 +132,8 @@ public partial class AppRenderEngineConnector
 			context.UseImageSources = context.AdaptiveVideoUnits.Count <= 0;
 			// The adaptive unit lists are recomputed from the render overlay and replace the
 			// earlier ones only when this pass finds units. Video source mode is then derived from
-			// direct video alone, without the card-video-slide check used in
-			// InitializeVideoStoryInputs.
-			context.VideoSourceMode = renderVs.HasRawVideoSource(includeSceneBacked: true) && context.AdaptiveVideoUnits.Count > 0;
+			// direct video or card video slides, as in InitializeVideoStoryInputs.
+			context.VideoSourceMode = (renderVs.HasRawVideoSource(includeSceneBacked: true) && context.AdaptiveVideoUnits.Count > 0) || context.AdaptiveVideoUnits.Any((StoryMediaUnit x) => string.Equals(x.OriginSummary, "CardVideoSlide", StringComparison.OrdinalIgnoreCase));
 		}
 		// The video-source authority is applied again because the recomputed units may change the
 		// summed clip length or switch the mode on.
