@@ -2901,7 +2901,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                 explicitTransitionEffectId,
                 fallbackTransitionEffectId);
 
-            if (!string.IsNullOrWhiteSpace(explicitTransition)
+            if (!string.IsNullOrWhiteSpace(explicitTransitionEffectId)
                 && explicitTransition.StartsWith("VS|Transition.", StringComparison.OrdinalIgnoreCase)
                 && EffectRegistry.TryResolve(explicitTransition, out _))
             {
