@@ -59,7 +59,7 @@ internal static class VideoStoryRenderGate
         NormalizeMicroSlices(plan, report);
         // ValidatePlan sets WasBlocked from the errors found so far. Issues added later by the
         // active-path checks and the release gate count toward blocking only because
-        // ValidateContractParity recomputes WasBlocked on its issue-raising paths.
+        // ValidateContractParity recomputes WasBlocked on every path.
         ValidatePlan(plan, orderedImageCount, report);
         // The after contract is rebuilt from the same plan, so it reflects anything that changed
         // the plan since the before contract was built.
@@ -675,11 +675,12 @@ internal static class VideoStoryRenderGate
         int transitionCount = after?.TransitionCount ?? 0;
 
         // The parity states form a ladder, and the first state that applies wins. Without an
-        // override or a projected plan, the Hook-only path is accepted with no issue and
-        // WasBlocked is not recomputed.
+        // override or a projected plan, the Hook-only path is accepted with no issue of its own,
+        // and WasBlocked is recomputed from the errors found so far.
         if (!renderOverrideEnabled && !projectedPlanAttached)
         {
             report.ContractParityState = "HookOnly";
+            report.WasBlocked = report.ErrorCount > 0;
             return;
         }
 
