@@ -41,9 +41,11 @@ namespace RalmeDor.App.Services.Ranking
                 // Fixed at 1 so text size does not depend on the monitor's DPI scaling.
                 const double ppd = 1d;
                 FormattedText titleText = BuildText(title, titleBrush, 72, FontWeights.Bold, ppd);
-                // Long titles wrap within 900 px; there is no height limit, so many lines can run
-                // past the 220 px frame into the subtitle.
+                // Long titles wrap within 900 px and are cut with an ellipsis above the subtitle
+                // line at y=250.
                 titleText.MaxTextWidth = 900;
+                titleText.MaxTextHeight = 250 - 92;
+                titleText.Trimming = TextTrimming.CharacterEllipsis;
                 titleText.TextAlignment = TextAlignment.Left;
                 dc.DrawText(titleText, new System.Windows.Point(96, 92));
                 if (!string.IsNullOrWhiteSpace(subtitle))
