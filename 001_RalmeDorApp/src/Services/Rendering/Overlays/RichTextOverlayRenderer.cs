@@ -54,14 +54,14 @@ public static class RichTextOverlayRenderer
             // overflows.
             for (int attempt = 0; attempt < 10; attempt++)
             {
-                lines = LayoutLines(segments, typeface, fontSize, innerW);
+                lines = LayoutLines(segments, typeface, fontSize, fontSize / baseFont, innerW);
                 double maxH = lines.Sum(l => l.Height);
                 if (maxH <= innerH) break;
                 fontSize *= 0.9;
                 if (fontSize < 48.0)
                 {
                     fontSize = 48.0;
-                    lines = LayoutLines(segments, typeface, fontSize, innerW);
+                    lines = LayoutLines(segments, typeface, fontSize, fontSize / baseFont, innerW);
                     break;
                 }
             }
@@ -112,7 +112,7 @@ public static class RichTextOverlayRenderer
     /// line's first fragment is always kept. A single word wider than maxWidth therefore overflows
     /// rather than being split.
     /// </summary>
-    private static List<Line> LayoutLines(List<Seg> segments, Typeface defaultTypeface, double fontSize, double maxWidth)
+    private static List<Line> LayoutLines(List<Seg> segments, Typeface defaultTypeface, double fontSize, double scale, double maxWidth)
     {
         var tokens = Tokenize(segments);
         var lines = new List<Line>();
@@ -124,13 +124,13 @@ public static class RichTextOverlayRenderer
             {
                 // An empty line gets a space fragment so that it still has a height and blank
                 // lines keep their vertical spacing.
-                if (current.Fragments.Count == 0) current.AddFragment(MakeFragment(" ", tok, defaultTypeface, fontSize));
+                if (current.Fragments.Count == 0) current.AddFragment(MakeFragment(" ", tok, defaultTypeface, fontSize, scale));
                 lines.Add(current);
                 current = new Line();
                 continue;
             }
 
-            var frag = MakeFragment(tok.Text, tok, defaultTypeface, fontSize);
+            var frag = MakeFragment(tok.Text, tok, defaultTypeface, fontSize, scale);
 
             // Zero-width fragments are dropped so they never count as a line's first fragment.
             if (frag.Width <= 0) continue;
@@ -184,13 +184,13 @@ public static class RichTextOverlayRenderer
 
     private readonly record struct Fragment(string Text, Brush Brush, Typeface Typeface, double FontSize, double Width, double Height);
 
-    private static Fragment MakeFragment(string text, Token token, Typeface defaultTypeface, double fontSize)
+    private static Fragment MakeFragment(string text, Token token, Typeface defaultTypeface, double fontSize, double scale)
     {
         var brush = token.Brush ?? Brushes.White;
         var typeface = token.Typeface ?? defaultTypeface;
-        // A token with a positive font size of its own keeps it and is not shrunk by the fit loop.
-        // Only tokens with no size follow fontSize.
-        var size = token.FontSize > 0 ? token.FontSize : fontSize;
+        // A token with a positive font size of its own is shrunk by the fit loop's scale, keeping
+        // the sizes relative to each other. Only tokens with no size use fontSize.
+        var size = token.FontSize > 0 ? token.FontSize * scale : fontSize;
         var ft = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
             typeface, size, brush, 1.0);
         return new Fragment(
@@ -339,7 +339,7 @@ public static class RichTextOverlayRenderer
             var typeface = new Typeface(family, style, weight, FontStretches.Normal);
             var size = run.FontSize;
             // A missing run size falls back to doc.FontSize. A Seg therefore usually carries a
-            // positive size, which then overrides the fitted size in MakeFragment.
+            // positive size, which MakeFragment shrinks by the fit loop's scale.
             if (double.IsNaN(size) || size <= 0) size = doc.FontSize;
             segs.Add(new Seg { Text = text, Brush = brush, Typeface = typeface, FontSize = size });
             return;
