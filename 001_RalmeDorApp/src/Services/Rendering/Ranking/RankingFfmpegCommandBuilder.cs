@@ -106,6 +106,7 @@ public static class RankingFfmpegCommandBuilder
                 // Scale up to cover and then crop, so every segment has the exact output size that
                 // concat requires.
                 filter.Append('[').Append(i).Append(":v]")
+                      .Append("trim=end_frame=1,")
                       .Append("scale=")
                       .Append(s.Width).Append(':')
                       .Append(s.Height)
@@ -120,6 +121,8 @@ public static class RankingFfmpegCommandBuilder
                       .Append("x='iw/2-(iw/zoom/2)':")
                       .Append("y='ih/2-(ih/zoom/2)':")
                       .Append("d=").Append(frames).Append(':')
+                      .Append("fps=")
+                      .Append(s.Fps.ToString("0.###", CultureInfo.InvariantCulture)).Append(':')
                       .Append("s=")
                       .Append(s.Width).Append('x').Append(s.Height).Append(',')
                       .Append("fps=")
