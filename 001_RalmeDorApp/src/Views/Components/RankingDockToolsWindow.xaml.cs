@@ -58,12 +58,9 @@ public partial class RankingDockToolsWindow : Window
 
                 UpdateActiveCardHint();
 
-                // Subscribed on every load and never removed, so the singleton context keeps this
-                // window alive after close and calls it again.
-                RankingDockContext.Instance.ActiveCardChanged += (_, _) =>
-                {
-                    UpdateActiveCardHint();
-                };
+                // Removed before adding so a reload keeps one subscription; Closed removes it.
+                RankingDockContext.Instance.ActiveCardChanged -= OnActiveCardChanged;
+                RankingDockContext.Instance.ActiveCardChanged += OnActiveCardChanged;
 
                 Logger.Information("[RANKING_DOCK_WINDOW] Loaded. Tabs built and docking restored.");
             }
@@ -77,13 +74,21 @@ public partial class RankingDockToolsWindow : Window
         // the save.
         Closed += async (_, _) =>
         {
+            // Released before saving, so a new window can always be created and is never cleared here.
+            if (ReferenceEquals(_instance, this))
+            {
+                _instance = null;
+            }
+
+            RankingDockContext.Instance.ActiveCardChanged -= OnActiveCardChanged;
+
             try
             {
                 _dockBinding?.Dispose();
                 _dockBinding = null;
 
                 // ConfigureAwait(false) means the code after this await may run off the UI thread;
-                // only the static field and the logger are touched there.
+                // only the logger is touched there.
                 await PersistDockingAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -91,10 +96,13 @@ public partial class RankingDockToolsWindow : Window
                 Logger.Error(ex, "[RANKING_DOCK_WINDOW_CLOSE_FAIL] Fix: verify settings save path.");
             }
 
-            // Reset even if saving failed, so a new window can always be created.
-            _instance = null;
             Logger.Information("[RANKING_DOCK_WINDOW] Closed and instance released.");
         };
+    }
+
+    private void OnActiveCardChanged(object sender, EventArgs e)
+    {
+        UpdateActiveCardHint();
     }
 
     /// <summary>
