@@ -99,7 +99,14 @@ namespace RalmeDor.Core.Helpers
                         stderr.AppendLine(line);
                         // The callback runs on a pool thread, once per stderr line, in the order
                         // the lines arrive.
-                        onStdErrLine?.Invoke(line);
+                        try
+                        {
+                            onStdErrLine?.Invoke(line);
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Warning(ex, "[FFMPEG_RUN_STDERR_CALLBACK_FAIL]");
+                        }
                     }
                 }, ct);
 
