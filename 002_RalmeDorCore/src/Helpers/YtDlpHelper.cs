@@ -291,7 +291,12 @@ namespace RalmeDor.Core.Helpers
                     if (p == null) return null;
 
                     // Waits at most 3 seconds.
-                    p.WaitForExit(3000);
+                    if (!p.WaitForExit(3000))
+                    {
+                        // The executable was found and launched but is slow to answer.
+                        try { p.Kill(true); } catch { }
+                        return exe;
+                    }
                     if (p.ExitCode == 0)
                         return exe;
                 }
