@@ -37,15 +37,17 @@ namespace RalmeDor.Core.Infrastructure.Commands
                 return;
             }
 
+            int done = 0;
             try
             {
-                // A child that throws stops the remaining children, but the ones already run are
-                // not rolled back and _executed stays false, so Undo then does nothing.
+                // A child that throws stops the remaining children; the ones already run are
+                // rolled back in reverse and the failure is passed on to the caller.
                 EngineLog.Info($"Executing CompositeCommand: {_name}", ("CommandCount", _commands.Count));
 
                 foreach (var cmd in _commands)
                 {
                     cmd.Execute();
+                    done++;
                 }
 
                 _executed = true;
@@ -54,6 +56,11 @@ namespace RalmeDor.Core.Infrastructure.Commands
             catch (Exception ex)
             {
                 EngineLog.Error("CompositeCommand execution failed", ("Exception", ex.Message), ("Name", _name));
+                for (int i = done - 1; i >= 0; i--)
+                {
+                    _commands[i].Undo();
+                }
+                throw;
             }
         }
 
