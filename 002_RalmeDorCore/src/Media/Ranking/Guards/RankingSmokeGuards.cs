@@ -184,6 +184,9 @@ namespace RalmeDor.Core.Media.Ranking.Guards
 
                 await Task.Delay(500, ct).ConfigureAwait(false);
 
+                if (DateTime.UtcNow - lastProgressUtc > stallTimeout)
+                    throw new TimeoutException($"[RC_SMOKE_STALL] Output did not grow for {stallTimeout}");
+
                 // The stall clock keeps running while the file is absent, so a file that never
                 // appears also times out.
                 if (!File.Exists(outputPath)) continue;
