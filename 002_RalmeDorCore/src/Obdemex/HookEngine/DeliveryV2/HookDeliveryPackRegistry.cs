@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace RalmeDor.Core.Obdemex.HookEngine.DeliveryV2;
 
@@ -96,7 +97,7 @@ public static class HookDeliveryPackSelector
         var text = ((context?.FullStoryText ?? string.Empty) + " " + (context?.HookLineText ?? string.Empty) + " " + (narrative?.FullStoryText ?? string.Empty) + " " + (contract?.PrimarySceneReading ?? string.Empty)).ToLowerInvariant();
 
         // The ocean keywords are checked first and win over any strategy family.
-        if (text.Contains("ocean") || text.Contains("sea") || text.Contains("boat") || text.Contains("water") || text.Contains("whale") || text.Contains("creature under"))
+        if (text.Contains("ocean") || Regex.IsMatch(text, @"\bseas?\b") || text.Contains("boat") || text.Contains("water") || text.Contains("whale") || text.Contains("creature under"))
             return HookDeliveryPackId.OceanThreatPack;
 
         // A null contract maps to Unknown and falls through to GiantRevealPack, like any unlisted
