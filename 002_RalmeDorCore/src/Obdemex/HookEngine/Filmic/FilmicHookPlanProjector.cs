@@ -146,12 +146,12 @@ public sealed class FilmicHookPlanProjector
             AddUnique(plan.ForbiddenInterpretations, "Do not convert hint-only opening nodes into early confirmations.");
         }
 
-        if (nodes.Any(x => x.VisualTargets.ReflectionRegion != null))
+        if (nodes.Any(x => x.VisualTargets?.ReflectionRegion != null))
         {
             AddUnique(plan.ForbiddenInterpretations, "Do not let reflection behavior become the only primary read too early.");
         }
 
-        if (nodes.Any(x => x.VisualTargets.DoorwayThresholdRegion != null))
+        if (nodes.Any(x => x.VisualTargets?.DoorwayThresholdRegion != null))
         {
             AddUnique(plan.ForbiddenInterpretations, "Do not leak threshold answers before the viewer feels the pull.");
         }
@@ -185,9 +185,9 @@ public sealed class FilmicHookPlanProjector
         }
 
         // When there are no protected zones, the second argument is the current value, so the bias
-        // stays as it is; otherwise it is lifted to at least 0.28. ProtectedZones is dereferenced
-        // here without the null guard used in Apply.
-        plan.TargetPresenceBias = Math.Max(plan.TargetPresenceBias, contract.ProtectedZones.Count > 0 ? 0.28 : plan.TargetPresenceBias);
+        // stays as it is; otherwise it is lifted to at least 0.28. A null ProtectedZones counts as
+        // no protected zones, as in Apply.
+        plan.TargetPresenceBias = Math.Max(plan.TargetPresenceBias, (contract.ProtectedZones?.Count ?? 0) > 0 ? 0.28 : plan.TargetPresenceBias);
     }
 
     private static NormalizedRegion? PickAnchor(VisualStoryNode? node, params FilmicTargetRegionKind[] preferred)
@@ -212,8 +212,9 @@ public sealed class FilmicHookPlanProjector
     private static string BuildZoneSummary(FilmicDecisionContract contract, IReadOnlyList<VisualStoryNode> nodes)
     {
         var fragments = new List<string>();
-        foreach (var zone in contract.ProtectedZones.Take(4))
-            fragments.Add(zone.Kind.ToString());
+        if (contract.ProtectedZones != null)
+            foreach (var zone in contract.ProtectedZones.Take(4))
+                fragments.Add(zone.Kind.ToString());
         // Only the first four late-lock regions are listed, although FilmicLateRevealZoneCount
         // counts all of them.
         foreach (var item in nodes.SelectMany(x => x.RevealGovernance?.ForbiddenEarlyRevealRegions ?? new List<NormalizedRegion>()).Take(4))
