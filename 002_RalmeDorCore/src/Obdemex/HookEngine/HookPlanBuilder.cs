@@ -157,9 +157,9 @@ namespace RalmeDor.Core.Obdemex.HookEngine
             HookStrategyFamily family = strategyFamily ?? authority?.PrimaryFamily ?? contract?.PrimaryFamily ?? HookStrategyFamily.Unknown;
             HookPlan plan = BuildBase(context, scores, timing, hookType, contract, family, authority);
             // The lock is applied after BuildBase and before the presets. The strategy preset
-            // below still assigns the transition and pre-hook durations itself, and
-            // ApplyDeliveryPreset and ApplyNarrativeWindows check HookAuthorityLocked before
-            // touching beats.
+            // below assigns its own transition and pre-hook durations, so the lock is applied
+            // again after it, and ApplyDeliveryPreset and ApplyNarrativeWindows check
+            // HookAuthorityLocked before touching beats.
             ApplyAuthorityLock(plan, authority, hookType, family);
 
             HookOceanThreatAnalysis analysis = HookOceanThreatAnalyzer.AnalyzeText(HookOceanThreatAnalyzer.BuildCombinedText(context));
@@ -167,6 +167,7 @@ namespace RalmeDor.Core.Obdemex.HookEngine
             double oceanScore = analysis.Score;
 
             ApplyStrategyPreset(plan, family, context, scores, timing, contract, scalar, ocean, oceanScore);
+            ApplyAuthorityLock(plan, authority, hookType, family);
             ApplyDeliveryPreset(plan, contract?.DeliveryContract, timing);
             ApplyNarrativeWindows(plan, context, timing, contract, analysis);
             HookTimingFusionAdvisor.ApplyNarrationTimingWindows(plan, context, timing, authority);
