@@ -197,8 +197,8 @@ public static class GmadTimelineFactory
                     var ctaCandidate = lastLine.DurationSeconds > 0.01d
                         ? Math.Max(0d, totalDurationSeconds - lastLine.DurationSeconds)
                         : totalDurationSeconds * 0.86d;
-                    // The CTA never starts before the payoff.
-                    ctaStart = Math.Clamp(ctaCandidate, payoffStart, totalDurationSeconds);
+                    // The CTA starts no earlier than the payoff, capped at the end.
+                    ctaStart = Math.Clamp(ctaCandidate, Math.Min(payoffStart, totalDurationSeconds), totalDurationSeconds);
                 }
             }
         }
