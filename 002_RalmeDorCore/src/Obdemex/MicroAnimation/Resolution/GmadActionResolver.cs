@@ -311,6 +311,8 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation.Resolution
                 };
             }
 
+            var remapRequired = authority.RemapRequired ||
+                authorityTruthState == RalmeDor.Core.Obdemex.HookEngine.DeliveryV2.HookDeliveryTruthState.RemapRequired;
             var result = new GmadResolvedAction
             {
                 Status = GmadPlanStatus.Selected,
@@ -318,13 +320,13 @@ namespace RalmeDor.Core.Obdemex.MicroAnimation.Resolution
                 PrimaryScore = Math.Round(selected.Score + ScoreAuthorityFit(selected, authority), 3),
                 PrimaryCue = selected.AnchorCue,
                 Zone = selected.Zone,
-                ResolutionReason = authority.RemapRequired
+                ResolutionReason = remapRequired
                     ? $"Hook authority remapped GMAD to {authority.PreferredPrimaryFamily} for visible execution."
                     : $"Hook authority locked GMAD family to {authority.PreferredPrimaryFamily}.",
                 HookAuthorityLocked = authority.HookAuthorityLocked,
                 SelectedByAuthority = true,
                 AuthoritySummary = authority.Summary,
-                AuthorityExecutionState = authority.RemapRequired ? "RemapRequired" : "Executable"
+                AuthorityExecutionState = remapRequired ? "RemapRequired" : "Executable"
             };
 
             // The authority support skips the score and zone thresholds used on the normal path.
