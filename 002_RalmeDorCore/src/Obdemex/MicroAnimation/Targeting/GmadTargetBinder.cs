@@ -43,7 +43,7 @@ public sealed class GmadTargetBinder
             {
                 return new GmadTargetBinding
                 {
-                    PrimaryTarget = MapBack(lockedCandidate.Kind),
+                    PrimaryTarget = preferredTarget,
                     SecondaryTarget = GmadTargetKind.Unknown,
                     AnchorX = lockedCandidate.CenterX,
                     AnchorY = lockedCandidate.CenterY,
