@@ -114,6 +114,15 @@ public sealed class GmadActionTimingPlanner
         var cueMid = resolution.PrimaryCue?.MidSeconds ?? ResolveZonePeak(window, resolution.PrimaryFamily);
 
         cueStart = Math.Clamp(cueStart, window.StartSeconds, window.EndSeconds);
+        if (cueStart + 0.05 > window.EndSeconds)
+        {
+            return new GmadTimingPlan
+            {
+                IsApproved = false,
+                Zone = targetZone,
+                VetoReason = "Narration cue starts too close to the end of its window for a readable GMAD action."
+            };
+        }
         // The end is kept at least 0.05 s after the clamped cue start, so a cue that ends before
         // it starts still gives a span of positive length.
         cueEnd = Math.Clamp(cueEnd, cueStart + 0.05, window.EndSeconds);
@@ -145,11 +154,11 @@ public sealed class GmadActionTimingPlanner
 
             // For sustained families the peak falls no earlier than 52% into the span. It also
             // stays 0.05 s inside both edges, so the rise and the settle each keep some time.
-            peak = Math.Clamp(Math.Max(cueMid, start + (end - start) * 0.52), start + 0.05, end - 0.05);
+            peak = Math.Clamp(Math.Max(cueMid, start + (end - start) * 0.52), start + 0.05, Math.Max(start + 0.05, end - 0.05));
         }
         else
         {
-            peak = Math.Clamp(cueMid, window.StartSeconds + 0.05, window.EndSeconds - 0.05);
+            peak = Math.Clamp(cueMid, window.StartSeconds + 0.05, Math.Max(window.StartSeconds + 0.05, window.EndSeconds - 0.05));
             // For a burst, the times are built outward from the peak. For EyeBlink with its peak
             // at 2.0, the start is 2.0 - 0.08 - 0.14 = 1.78 and the end is 2.0 + 0.18 + 0.16 =
             // 2.34, which is 0.56 s, exactly its minimum.
