@@ -62,9 +62,9 @@ public static class SceneDirectorRenderProjectionService
             TryAddProjectedEvent(plan, sceneEvent, "Committed");
         }
 
-        // Committed events are not filtered for support, unlike Build. Any committed event,
-        // including audio, disabled ones or hidden hook events, can suppress a field fallback.
-        AddProjectedFieldFallbacks(plan, timeline, committedEvents);
+        // Committed events are filtered for support, as in Build. Audio, disabled ones or hidden
+        // hook events cannot suppress a field fallback.
+        AddProjectedFieldFallbacks(plan, timeline, BuildFieldFallbackSupportEvents(committedEvents));
         return plan;
     }
 
