@@ -1235,8 +1235,7 @@ public sealed partial class SceneUnderstandingController
 
     /// <summary>
     /// PayoffProtection is forbidden through Build2, which leaves it available from Handoff onward.
-    /// At Peak and Payoff, threshold-light tension is forbidden unless the primary family is
-    /// ReflectionMismatch.
+    /// At Peak and Payoff, threshold-light tension is forbidden unless it is the primary family.
     /// </summary>
     private static ForbiddenFamilyMatrix BuildForbiddenFamiliesForRole(ScenePhaseRole role, HookStrategyFamily primary, ForbiddenFamilyMatrix global)
     {
@@ -1248,7 +1247,7 @@ public sealed partial class SceneUnderstandingController
 
         if (role is ScenePhaseRole.Peak or ScenePhaseRole.Payoff)
         {
-            if (primary != HookStrategyFamily.ReflectionMismatch)
+            if (primary != HookStrategyFamily.ThresholdLightTension)
             {
                 matrix.Add(HookStrategyFamily.ThresholdLightTension, "Threshold-light tension may not replace the late climax owner unless it is the primary reading.");
             }
