@@ -304,22 +304,51 @@ namespace RalmeDor.Core.RenderEngineV2.Scheduler
                 // also pauses a job still waiting for a slot.
                 if (!CanStartJobNow(job))
                 {
-                    PublishStatus(job.JobId, RenderJobState.Pending, message: "Waiting · preview playback has priority");
+                    PublishWaitingStatus(job.JobId, "Waiting · preview playback has priority");
                     await Task.Delay(160, token).ConfigureAwait(false);
                     continue;
                 }
 
                 if (_limiter.TryAcquireWorker(workerType))
                 {
+                    bool cancelled;
+                    lock (_statusSync)
+                    {
+                        cancelled = IsJobCancelled(job.JobId);
+                        if (!cancelled)
+                            PublishStatus(job.JobId, RenderJobState.Running, message: $"Starting · {job.SchedulerClass}");
+                    }
+                    if (cancelled)
+                    {
+                        _limiter.ReleaseWorker(workerType);
+                        throw new OperationCanceledException();
+                    }
                     GpuResourceRuntimeCounters.SchedulerWorkerAcquired(workerType);
                     return true;
                 }
 
                 GpuResourceRuntimeCounters.SchedulerWorkerWait(workerType);
-                PublishStatus(job.JobId, RenderJobState.Pending, message: $"Waiting for {label} slot");
+                PublishWaitingStatus(job.JobId, $"Waiting for {label} slot");
                 // Draft previews retry more slowly, 120 ms against 50 ms, leaving slots to other
                 // classes.
                 await Task.Delay(job.SchedulerClass == RenderJobSchedulerClass.DraftPreview ? 120 : 50, token).ConfigureAwait(false);
+            }
+        }
+
+        private bool IsJobCancelled(Guid jobId)
+        {
+            lock (_statusSync)
+                return _statusMap.TryGetValue(jobId, out RenderJobStatus status) &&
+                       status.State == RenderJobState.Cancelled;
+        }
+
+        private void PublishWaitingStatus(Guid jobId, string message)
+        {
+            lock (_statusSync)
+            {
+                if (IsJobCancelled(jobId))
+                    throw new OperationCanceledException();
+                PublishStatus(jobId, RenderJobState.Pending, message: message);
             }
         }
 
