@@ -189,10 +189,10 @@ namespace RalmeDor.Core.Services
             try
             {
                 EnsureDirectories();
-                // Audio is limited to *.mp3 and output to *.srt, but every top-level temp file is
+                // Audio is limited to *.mp3 and output to empty *.srt, but every top-level temp file is
                 // checked regardless of type.
                 var allFiles = Directory.GetFiles(AudioCache, "*.mp3")
-                    .Concat(Directory.GetFiles(OutputFolder, "*.srt"))
+                    .Concat(Directory.GetFiles(OutputFolder, "*.srt").Where(f => new FileInfo(f).Length == 0))
                     .Concat(Directory.GetFiles(TempFolder))
                     .ToList();
 
