@@ -151,8 +151,9 @@ public static Result Preprocess(string text)
             return string.Empty;
         }
 
-        // Accept 25 as 25% if user passes whole numbers.
-        if (val > 1.0 && val <= 100.0)
+        // Accept 25 as 25% if user passes whole numbers. Speed is a multiplier, so a value such
+        // as 1.08 stays as it is and only a value above 10 reads as a percentage.
+        if (val > (key == "speed" ? 10.0 : 1.0) && val <= 100.0)
             val = val / 100.0;
 
         voice ??= new TtsVoiceSettingsOverride();
