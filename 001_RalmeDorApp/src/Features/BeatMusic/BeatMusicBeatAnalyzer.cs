@@ -36,7 +36,7 @@ public static class BeatMusicBeatAnalyzer
                 StrongBeatCount = Math.Max(1, peaks.Count),
                 DropCount = Math.Max(1, Math.Min(8, drops.Count)),
                 DurationSeconds = duration,
-                BeatMarkersSeconds = peaks.Select(p => p.TimeSeconds).Take(256).ToList(),
+                BeatMarkersSeconds = peaks.Select(p => p.TimeSeconds).ToList(),
                 DropMarkersSeconds = drops.Select(p => p.TimeSeconds).Take(16).ToList(),
                 HighEnergyMarkersSeconds = PickHighEnergyWindows(energy, secondsPerBucket).Take(16).ToList()
             };
