@@ -25,11 +25,18 @@ namespace RalmeDor.App.Views.Tools.Ranking
         {
             InitializeComponent();
 
-            Loaded += (_, _) => Refresh("loaded");
-            // The handler on the shared singleton context is never removed, so the context keeps
-            // this drawer alive for the life of the app.
-            _ctx.ActiveCardChanged += (_, _) => Refresh("activeCardChanged");
+            // The handler on the shared singleton context is held only while the drawer is loaded,
+            // so a closed dock window's drawer is released.
+            Loaded += (_, _) =>
+            {
+                _ctx.ActiveCardChanged -= OnActiveCardChanged;
+                _ctx.ActiveCardChanged += OnActiveCardChanged;
+                Refresh("loaded");
+            };
+            Unloaded += (_, _) => _ctx.ActiveCardChanged -= OnActiveCardChanged;
         }
+
+        private void OnActiveCardChanged(object? sender, EventArgs e) => Refresh("activeCardChanged");
 
         private void Refresh(string reason)
         {

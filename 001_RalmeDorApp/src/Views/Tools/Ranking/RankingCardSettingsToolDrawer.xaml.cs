@@ -24,9 +24,21 @@ namespace RalmeDor.App.Views.Tools.Ranking
         {
             InitializeComponent();
 
-            Loaded += (_, _) => Refresh("loaded");
-            _ctx.ActiveCardChanged += (_, _) => Refresh("activeCardChanged");
-            _ctx.CardStateChanged += (_, _) => Refresh("cardStateChanged");
+            // The handlers on the shared singleton context are held only while the drawer is
+            // loaded, so a closed dock window's drawer is released.
+            Loaded += (_, _) =>
+            {
+                _ctx.ActiveCardChanged -= OnActiveCardChanged;
+                _ctx.CardStateChanged -= OnCardStateChanged;
+                _ctx.ActiveCardChanged += OnActiveCardChanged;
+                _ctx.CardStateChanged += OnCardStateChanged;
+                Refresh("loaded");
+            };
+            Unloaded += (_, _) =>
+            {
+                _ctx.ActiveCardChanged -= OnActiveCardChanged;
+                _ctx.CardStateChanged -= OnCardStateChanged;
+            };
 
             // Each toggle writes to the context only when the user changes it; the flag blocks the
             // echo while Refresh loads state from the card.
@@ -39,6 +51,9 @@ namespace RalmeDor.App.Views.Tools.Ranking
             EditableToggle.Checked += (_, _) => { if (!_suppressToggleWrites) _ctx.SetIsEditable(true); };
             EditableToggle.Unchecked += (_, _) => { if (!_suppressToggleWrites) _ctx.SetIsEditable(false); };
         }
+
+        private void OnActiveCardChanged(object? sender, EventArgs e) => Refresh("activeCardChanged");
+        private void OnCardStateChanged(object? sender, EventArgs e) => Refresh("cardStateChanged");
 
         /// <summary>
         /// Set only while Refresh assigns IsChecked; without it, loading a card would write its own

@@ -27,10 +27,25 @@ namespace RalmeDor.App.Views.Tools.Ranking
         {
             InitializeComponent();
 
-            Loaded += (_, _) => Refresh("loaded");
-            _ctx.ActiveCardChanged += (_, _) => Refresh("activeCardChanged");
-            _ctx.CardStateChanged += (_, _) => Refresh("cardStateChanged");
+            // The handlers on the shared singleton context are held only while the drawer is
+            // loaded, so a closed dock window's drawer is released.
+            Loaded += (_, _) =>
+            {
+                _ctx.ActiveCardChanged -= OnActiveCardChanged;
+                _ctx.CardStateChanged -= OnCardStateChanged;
+                _ctx.ActiveCardChanged += OnActiveCardChanged;
+                _ctx.CardStateChanged += OnCardStateChanged;
+                Refresh("loaded");
+            };
+            Unloaded += (_, _) =>
+            {
+                _ctx.ActiveCardChanged -= OnActiveCardChanged;
+                _ctx.CardStateChanged -= OnCardStateChanged;
+            };
         }
+
+        private void OnActiveCardChanged(object? sender, EventArgs e) => Refresh("activeCardChanged");
+        private void OnCardStateChanged(object? sender, EventArgs e) => Refresh("cardStateChanged");
 
         private void Refresh(string reason)
         {
