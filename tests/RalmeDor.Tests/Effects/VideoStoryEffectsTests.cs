@@ -122,4 +122,62 @@ public class VideoStoryEffectsTests
         Assert.NotEqual(src, mid);
         Assert.Throws<ArgumentException>(() => Run(new byte[8], 0.5f));
     }
+
+    // Without the dominance lock, the dimensional tear still ends on the exact target frame.
+    [Fact]
+    public void CpuCompositor_DimensionalTearEndsOnTarget()
+    {
+        const int w = 16, h = 16;
+        var dst = Enumerable.Repeat((byte)255, w * h * 4).ToArray();
+
+        var last = (byte[])CallApp("Transitions.VsTransitionCpuCompositor", "Compose",
+            new byte[w * h * 4], dst, w, h, 1f, 1f, 1f, 7, VsTransitionCpuMode.DimensionalTearMorph, 0f, 0f, 0f, 0f, 1f)!;
+
+        Assert.Equal(dst, last);
+    }
+
+    [Fact]
+    public void DepthProfile_EstimatesAOnePixelHighImage()
+    {
+        Assert.NotNull(CallApp("GpuImageMotionDepthProfileEstimator", "Estimate", new byte[4 * 4], 4, 1, "test"));
+    }
+
+    // A measured alias value is kept over the first-class floor, and the derived supports keep it.
+    [Fact]
+    public void VisualProbe_FirstClassBeatKeepsMeasuredValuesAndFloors()
+    {
+        var values = new Dictionary<string, double> { ["hookVisualEdgeEnergy"] = 0.9 };
+
+        CallApp("VisualProbeParamWriter", "SeedUniversalDefaults", "VS|Beat.BeatZoom", values);
+
+        Assert.Equal(0.9, values["visualProbeEdgeEnergy"], 3);
+        Assert.True(values["visualProbeEnergySupport"] >= 0.58);
+    }
+
+    [Fact]
+    public void BaseMotion_StaysOffForAnEffectThatDisablesTheUnderlay()
+    {
+        var slide = new SlideRenderInfo
+        {
+            EffectId = "VS|ReflectionDrift",
+            EffectParams = new Dictionary<string, double> { ["baseMotionSelectorActive"] = 1, ["baseMotionPrimaryFamily"] = 3 }
+        };
+
+        Assert.Equal(0f, (float)CallApp("GpuVideoStoryEffectRunner", "ResolveBaseMotionIntensity", slide)!);
+    }
+
+    private static object? CallApp(string typeName, string method, params object?[] args)
+    {
+        var target = typeof(VsTransitionCpuMode).Assembly
+            .GetType("RalmeDor.App.Effects.Gpu.VideoStory." + typeName, throwOnError: true)!
+            .GetMethod(method, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        try
+        {
+            return target.Invoke(null, args);
+        }
+        catch (System.Reflection.TargetInvocationException ex)
+        {
+            throw ex.InnerException!;
+        }
+    }
 }
