@@ -1,6 +1,7 @@
 using RalmeDor.App.Features.BeatMusic;
 using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
+using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.VideoStory;
 using Xunit;
 
@@ -90,6 +91,52 @@ public class BeatComposerTests : IDisposable
         BeatApp.Call("BeatMusicComposerService", "RebuildPlan", data);
 
         Assert.Single(data.EffectChips, x => x.UserPlacementId == hero.UserPlacementId);
+    }
+
+    [Fact]
+    public void A_long_song_keeps_its_late_beats()
+    {
+        var wav = BeatApp.WriteClickTrack(Path.Combine(_dir, "long.wav"), 120, 200, 16000);
+        var data = BeatMusicCardData.CreateDefault();
+        data.MusicAudioPath = wav;
+
+        BeatApp.Call("BeatMusicComposerService", "ApplyAnalysis", data, BeatMusicBeatAnalyzer.Analyze(wav, 30));
+
+        Assert.True(data.BeatMarkersSeconds.Max() > 190);
+    }
+
+    [Fact]
+    public void A_four_second_song_is_still_cut_into_slots()
+    {
+        var wav = BeatApp.WriteClickTrack(Path.Combine(_dir, "short.wav"), 120, 4);
+        var data = BeatMusicCardData.CreateDefault();
+        data.MusicAudioPath = wav;
+        foreach (var name in new[] { "a.png", "b.png" })
+        {
+            var path = Path.Combine(_dir, name);
+            File.WriteAllBytes(path, new byte[64]);
+            data.ImagePaths.Add(path);
+        }
+
+        BeatApp.Call("BeatMusicComposerService", "ApplyAnalysis", data, BeatMusicBeatAnalyzer.Analyze(wav, 4));
+
+        Assert.Equal(4, data.MediaSlots.Max(x => x.EndSeconds), 1);
+    }
+
+    [Fact]
+    public void A_beat_effect_on_a_very_short_video_segment_stays_inside_it()
+    {
+        var eventType = typeof(BeatMusicBeatAnalyzer).Assembly.GetType("RalmeDor.App.Features.BeatMusic.BeatFxPro.BeatFxProEvent", throwOnError: true)!;
+        var ctor = eventType.GetConstructors().Single(c => c.GetParameters().Length > 1);
+        var times = new Dictionary<string, double> { ["StartTimeSeconds"] = 3.0, ["PeakTimeSeconds"] = 3.1, ["EndTimeSeconds"] = 3.2 };
+        var beat = ctor.Invoke(ctor.GetParameters()
+            .Select(p => p.ParameterType == typeof(string) ? "" : p.ParameterType == typeof(Guid) ? Guid.NewGuid() : (object)times.GetValueOrDefault(p.Name!))
+            .ToArray());
+        var segment = new SceneDirectorVideoEvent { StartTimeSeconds = 2.0, EndTimeSeconds = 2.13 };
+
+        var local = (SceneDirectorLocalEffectEvent)BeatApp.Call("BeatMusicVideoStoryProjection", "CreateLocalBeatEvent", beat, 0, null, null, segment)!;
+
+        Assert.InRange(local.StartTimeSeconds, 2.0, 2.13);
     }
 
     [Fact]

@@ -43,6 +43,18 @@ public class BeatVariantPreviewTests : IDisposable
     }
 
     [Fact]
+    public async Task A_preview_build_that_throws_at_once_does_not_block_the_next_one()
+    {
+        var cardId = Guid.NewGuid();
+        Func<CancellationToken, Task<string>> failing = _ => throw new InvalidOperationException("no source");
+        Func<CancellationToken, Task<string>> working = _ => Task.FromResult("preview.mp4");
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => (Task<string>)BeatApp.Call("BeatVariantPreviewInflightGate", "RunOrJoinAsync", cardId, "fp", "Variant A", failing, CancellationToken.None)!);
+
+        Assert.Equal("preview.mp4", await (Task<string>)BeatApp.Call("BeatVariantPreviewInflightGate", "RunOrJoinAsync", cardId, "fp", "Variant A", working, CancellationToken.None)!);
+    }
+
+    [Fact]
     public async Task Variant_preview_leaves_its_auto_fx_manifest_and_beat_lab_keeps_the_tiles_effects()
     {
         var wav = BeatApp.WriteClickTrack(Path.Combine(_host.Root, "song.wav"), 120, 12);

@@ -69,6 +69,18 @@ public class RecipeLookComposerTests : IDisposable
     }
 
     [Fact]
+    public void ApplyWithoutACardIsRefusedAndLeavesTheTimelineAlone()
+    {
+        var story = new VideoStoryCardData { SceneDirectorBasePreviewTimingMapPath = WriteTimingMap() };
+        var timeline = new SceneDirectorTimeline();
+
+        var result = new SceneDirectorRecipeLookComposer().Apply(null!, story, timeline, 9, new CreatorRecipeRegistry().Resolve("dark_mystery_fact")!, new SceneDirectorRecipeLookOptions());
+
+        Assert.False(result.Ok);
+        Assert.Empty(timeline.Events);
+    }
+
+    [Fact]
     public void ApplyWithoutTimingIsRefusedAndLeavesTheTimelineAlone()
     {
         var story = new VideoStoryCardData { SceneDirectorBasePreviewTimingMapPath = Path.Combine(_folder, "missing.timing.json") };
