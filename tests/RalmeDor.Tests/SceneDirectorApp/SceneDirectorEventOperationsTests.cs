@@ -65,6 +65,19 @@ public class SceneDirectorEventOperationsTests
         Assert.True(beat.StartTimeSeconds < beat.EndTimeSeconds);
     }
 
+    [Fact]
+    public void PastedEventsEndingInANullAreAddedAndTheLastRealOneIsSelected()
+    {
+        var (session, commands, _) = Open();
+        var first = new SceneDirectorLocalEffectEvent { EffectId = "BeatPunch", StartTimeSeconds = 1.0, EndTimeSeconds = 1.5 };
+        var second = new SceneDirectorLocalEffectEvent { EffectId = "BeatFlash", StartTimeSeconds = 3.0, EndTimeSeconds = 3.5 };
+
+        Assert.True(commands.UpsertEvents(new SceneDirectorEventBase[] { first, second, null! }, Guid.Empty, "Test", "Paste"));
+
+        Assert.Equal(2, session.ActiveTimeline!.Events.Count);
+        Assert.Equal(second.EventId, session.SessionState.Selection.SelectedEventId);
+    }
+
     // The inspector's behaviour buttons: a catalog behaviour applied to the selected effect on a
     // picked target adds its events and selects one of them; undo takes them off again.
     [Fact]

@@ -95,6 +95,19 @@ public class StoryRevealPlanTests
         Assert.Equal(1, report.BlockingCount);
     }
 
+    [Fact]
+    public void Three_second_story_with_a_cta_cue_holds_the_cta_at_the_payoff()
+    {
+        using var fx = new StoryCardFixture();
+        var story = fx.Story(3, lockedHook: false, Lines);
+        var cta = new NarrationCue { SemanticType = CueSemanticType.CtaMarker, StartSeconds = 2.5, EndSeconds = 3.0 };
+
+        var timeline = new NarrationZoneExtractor().Extract(story, 3.0, new[] { cta });
+
+        Assert.True(timeline.CtaStartSeconds >= timeline.PayoffStartSeconds);
+        Assert.DoesNotContain(timeline.Zones, z => z.ZoneType == StoryZoneType.Cta);
+    }
+
     private static ImageRevealTrack Track(int index, params (double Start, double End, RevealState State)[] windows)
     {
         var track = new ImageRevealTrack { Index = index };
