@@ -52,6 +52,41 @@ public class NarrationPreflightTests
     }
 
     [Fact]
+    public async Task Own_narration_audio_left_on_the_lines_is_not_reused_once_switched_off()
+    {
+        var folder = Directory.CreateTempSubdirectory("ralmedor-narration-").FullName;
+        var wav = Path.Combine(folder, "voice.wav");
+        using (var p = Process.Start(new ProcessStartInfo("/usr/bin/ffmpeg", $"-v error -y -f lavfi -i sine=frequency=440:duration=3 \"{wav}\"") { RedirectStandardError = true })!)
+        {
+            p.WaitForExit();
+        }
+
+        var story = new VideoStoryCardData();
+        story.StoryLines.Add(new VideoStoryLineData { Text = "The door was open.", OrderIndex = 0, VoiceAudioPath = wav });
+        story.Audio.UseCustomNarrationAudio = false;
+        story.Audio.CustomNarrationAudioPath = wav;
+        var settings = SettingsService.Current;
+        var previous = settings.FfmpegPath;
+        settings.FfmpegPath = "/usr/bin/ffmpeg";
+        FfmpegHelper.ResetCachedStatus();
+        try
+        {
+            Assert.True(await FfmpegHelper.EnsureAvailableAsync());
+
+            var result = await new HookEngineNarrationPreflightService().EnsureNarrationAsync(story, CancellationToken.None);
+
+            Assert.NotEqual(wav, result.AudioPath);
+            Assert.True(result.NeedsSetup, result.Message);
+        }
+        finally
+        {
+            settings.FfmpegPath = previous;
+            FfmpegHelper.ResetCachedStatus();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
     public async Task A_story_without_text_or_own_audio_is_refused_before_any_voice_is_made()
     {
         var story = new VideoStoryCardData();
