@@ -50,6 +50,19 @@ public class VideoStoryPreviewPlanCompilerTests
         Assert.False(VideoStoryPreviewPlanCompiler.BuildFullPreviewPlan(story, 7.0).IsNlrs);
     }
 
+    // A plain story without ordered images fails the final render contract, so its render stops
+    // like any other blocked gate.
+    [Fact]
+    public void PlainStoryWithoutImages_BlocksTheRender()
+    {
+        using var fixture = new StoryCardFixture();
+        var story = fixture.Story(0, false, ("One", 3));
+
+        var ex = Assert.Throws<InvalidOperationException>(() => VideoStoryPreviewPlanCompiler.BuildFullRenderPlan(story, 3.0));
+
+        Assert.Contains("SCENE_DIRECTOR_RENDER_GATE_BLOCKED", ex.Message);
+    }
+
     // A committed Scene Director effect on a story without structure carriers: the preview still
     // shows the event, the final render refuses to run.
     [Fact]

@@ -58,6 +58,36 @@ public class RankingRenderCommandTests : IDisposable
         Assert.EndsWith($"\"{Path.Combine(_dir, "out.mp4")}\"", args);
     }
 
+    // Two 2.5 s stills: the second one is on screen in the second half of the video.
+    [Fact]
+    public void Each_still_lasts_its_own_duration_in_the_rendered_video()
+    {
+        var red = Path.Combine(_dir, "red.png");
+        var blue = Path.Combine(_dir, "blue.png");
+        Ffmpeg($"-f lavfi -i color=c=red:s=32x32 -frames:v 1 \"{red}\"");
+        Ffmpeg($"-f lavfi -i color=c=blue:s=32x32 -frames:v 1 \"{blue}\"");
+        var settings = Settings();
+        settings.Width = 64;
+        settings.Height = 64;
+
+        // The FFmpeg 5.1 installed here reads the graph's closing ';' as an empty filter.
+        Ffmpeg(RankingFfmpegCommandBuilder.BuildFfmpegArgs(Plan(red, blue), settings).Replace("[vout];\"", "[vout]\""));
+        var pixel = Ffmpeg($"-ss 4 -i \"{settings.OutputPath}\" -frames:v 1 -f rawvideo -pix_fmt rgb24 -");
+
+        Assert.True(pixel[2] > 200 && pixel[0] < 50, $"RGB at 4 s: {pixel[0]},{pixel[1]},{pixel[2]}");
+    }
+
+    private static byte[] Ffmpeg(string args)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo("/usr/bin/ffmpeg", "-v error -y " + args) { RedirectStandardOutput = true, RedirectStandardError = true };
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var ms = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(ms);
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, p.StandardError.ReadToEnd());
+        return ms.ToArray();
+    }
+
     [Fact]
     public void A_picture_deleted_after_planning_stops_the_command_with_its_code()
     {
