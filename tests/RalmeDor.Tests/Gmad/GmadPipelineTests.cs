@@ -85,6 +85,21 @@ public class GmadPipelineTests
     }
 
     [Fact]
+    public void Resolver_reports_a_remap_when_the_truth_gate_requires_one()
+    {
+        var extraction = new GmadCueExtractor().Extract(Story("The mirror cracked."), 8);
+        var remapped = new GmadActionResolver().Resolve(extraction, null, new GmadAuthorityDirective
+        {
+            HookAuthorityLocked = true,
+            PreferredPrimaryFamily = GmadActionFamily.CrackSpread,
+            TruthState = HookDeliveryTruthState.Executable
+        });
+
+        Assert.Equal(GmadPlanStatus.Selected, remapped.Status);
+        Assert.Equal("RemapRequired", remapped.AuthorityExecutionState);
+    }
+
+    [Fact]
     public void Binder_prefers_a_detected_region_and_maps_it_back()
     {
         var story = Story("Then she blinked.");
@@ -109,6 +124,25 @@ public class GmadPipelineTests
     }
 
     [Fact]
+    public void Binder_keeps_the_locked_target_when_only_a_broader_region_is_detected()
+    {
+        var story = Story("Then she blinked.");
+        var extraction = new GmadCueExtractor().Extract(story, 6);
+        var resolution = new GmadActionResolver().Resolve(extraction, new GmadCardSettings { PreferUnderAnimation = false });
+        var detection = new VisualTargetDetectionSnapshot
+        {
+            Candidates = { new VisualTargetCandidate { Kind = VisualTargetKind.Face, Confidence = 0.9, X = 0.3, Y = 0.2, Width = 0.4, Height = 0.4, SourceProvider = "test" } }
+        };
+        var authority = new GmadAuthorityDirective { HookAuthorityLocked = true, PreferredPrimaryTarget = GmadTargetKind.Eyes };
+
+        var binding = new GmadTargetBinder().Bind(story, extraction, resolution, detection, authority);
+
+        Assert.True(binding.BoundByAuthority);
+        Assert.Equal(GmadTargetKind.Eyes, binding.PrimaryTarget);
+        Assert.Equal(0.5, binding.AnchorX, 3);
+    }
+
+    [Fact]
     public void Timing_law_vetoes_unbound_targets_and_heavy_cta_payoffs()
     {
         var story = Story("Horns grew from her head.", "Subscribe for more.");
@@ -124,6 +158,29 @@ public class GmadPipelineTests
         Assert.False(planner.Plan(story, extraction, cta, new GmadTargetBinding { Confidence = GmadTargetConfidence.High }, 10).IsApproved);
 
         Assert.False(planner.Plan(story, extraction, new GmadResolvedAction(), new GmadTargetBinding(), 10).IsApproved);
+    }
+
+    [Fact]
+    public void Timing_law_refuses_cues_that_leave_no_room_in_their_window()
+    {
+        var story = Story("Then she blinked.");
+        var planner = new GmadActionTimingPlanner();
+        var bound = new GmadTargetBinding { Confidence = GmadTargetConfidence.High };
+        GmadExtractionResult Window(double start, double end) => new()
+        {
+            Timeline = new GmadNarrativeTimeline { Zones = { new GmadZoneWindow { Zone = GmadNarrativeZone.Reveal, StartSeconds = start, EndSeconds = end } } }
+        };
+        var blink = new GmadResolvedAction { Status = GmadPlanStatus.Selected, PrimaryFamily = GmadActionFamily.EyeBlink, Zone = GmadNarrativeZone.Reveal };
+        var late = new GmadResolvedAction
+        {
+            Status = GmadPlanStatus.Selected,
+            PrimaryFamily = GmadActionFamily.EyeBlink,
+            Zone = GmadNarrativeZone.Reveal,
+            PrimaryCue = new GmadCue { StartSeconds = 7, EndSeconds = 7.5 }
+        };
+
+        Assert.False(planner.Plan(story, Window(5, 5.08), blink, bound, 10).IsApproved);
+        Assert.False(planner.Plan(story, Window(5, 6), late, bound, 10).IsApproved);
     }
 
     [Fact]
@@ -148,5 +205,8 @@ public class GmadPipelineTests
         Assert.Equal(5, timeline.PayoffStartSeconds!.Value, 3);
         Assert.Equal(9, timeline.CtaStartSeconds!.Value, 3);
         Assert.Equal(GmadNarrativeZone.Cta, timeline.ResolveZoneForTime(9.2));
+
+        var shortClip = GmadTimelineFactory.Create(Story("A quiet street.", "Follow for more."), 3);
+        Assert.Equal(3, shortClip.CtaStartSeconds!.Value, 3);
     }
 }

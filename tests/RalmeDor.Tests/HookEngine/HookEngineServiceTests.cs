@@ -114,6 +114,10 @@ public class HookEngineServiceTests
         var delivery = HookDeliveryPackSelector.BuildContract(new HookEngineContext(), new HookNarrativeDescriptor(), weak, new HookScoreSet());
         Assert.Equal(HookDeliveryPackId.ReflectionDreadPack, delivery.DeliveryPackId);
         Assert.Equal(HookDeliveryTruthState.Rejected, delivery.TruthState);
+
+        var reflection = new HookActionContract { PrimaryFamily = HookStrategyFamily.ReflectionMismatch };
+        var season = new HookEngineContext { FullStoryText = "Every season she searched the mirror for her double." };
+        Assert.Equal(HookDeliveryPackId.ReflectionDreadPack, HookDeliveryPackSelector.SelectPack(season, new HookNarrativeDescriptor(), reflection, new HookScoreSet()));
     }
 
     [Fact]

@@ -78,6 +78,23 @@ public class SceneDirectorTimelineTests
     }
 
     [Fact]
+    public void Committed_projection_keeps_field_fallbacks_that_only_a_disabled_event_matches()
+    {
+        var timeline = new SceneDirectorTimeline();
+        var target = Target();
+        var disabled = Local(target, 4, 6);
+        disabled.ToyId = "OminousPulse";
+        disabled.IsEnabled = false;
+        timeline.AddOrReplaceEvent(disabled);
+        timeline.UpsertMoodField(new SceneDirectorMoodField { MoodId = "dread", FallbackToyId = "OminousPulse", StartTimeSeconds = 4, EndTimeSeconds = 6, TargetBinding = target.Clone() });
+
+        var plan = SceneDirectorRenderProjectionService.BuildCommitted(timeline);
+
+        var fallback = Assert.IsType<SceneDirectorLocalEffectEvent>(Assert.Single(plan.RenderEvents));
+        Assert.Equal("MoodField", fallback.StringParams["SceneDirectorFieldOrigin"]);
+    }
+
+    [Fact]
     public void Merge_suppresses_hooks_that_clash_with_user_events_and_projection_follows_it()
     {
         var timeline = new SceneDirectorTimeline();
