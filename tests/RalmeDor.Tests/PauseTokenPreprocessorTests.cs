@@ -18,6 +18,15 @@ public class PauseTokenPreprocessorTests
     }
 
     [Fact]
+    public void Speed_above_one_stays_a_multiplier()
+    {
+        var r = StoryTtsDirectivePreprocessor.Preprocess("[speed 1.08] Go!");
+
+        Assert.Equal(1.08, r.VoiceSettingsOverride!.Speed);
+        Assert.Equal("Go!", r.TtsText.Trim());
+    }
+
+    [Fact]
     public void Text_without_tokens_passes_unchanged()
     {
         var r = PauseTokenPreprocessor.Preprocess("  plain  ");

@@ -34,4 +34,17 @@ public class BaseMotionArgsTests
         request.InputImagePath = " ";
         Assert.Throws<ArgumentException>(() => FfmpegBaseMotionArgsBuilder.BuildArgs(request));
     }
+
+    // A throwing stderr callback must not stop the stderr reader, or a chatty child blocks on a
+    // full pipe and the run never ends.
+    [Fact]
+    public async Task RunAsync_Finishes_WhenStdErrCallbackThrows()
+    {
+        var run = FfmpegProcessRunner.RunAsync("/bin/sh", "-c \"seq 1 50000 >&2\"", _ => throw new InvalidOperationException("callback"), CancellationToken.None);
+
+        var result = await run.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.True(result.Success);
+        Assert.Contains("50000", result.StdErr);
+    }
 }

@@ -42,6 +42,27 @@ public class CommandStackTests
         Assert.Equal((2, 0), stack.GetStateInfo());
     }
 
+    private sealed class FailingCommand : ICommand
+    {
+        public string Name => "Fail";
+        public EngineCommandContext Context { get; } = new(Guid.NewGuid(), "Test");
+        public void Execute() => throw new InvalidOperationException("fail");
+        public void Undo() { }
+    }
+
+    [Fact]
+    public void CompositeWithFailingChildRollsBackAndIsNotRecorded()
+    {
+        var items = new List<string>();
+        var stack = new CommandStack();
+
+        Assert.Throws<InvalidOperationException>(() =>
+            stack.ExecuteCommand(new CompositeCommand(new ICommand[] { new AppendCommand(items, "a"), new FailingCommand() }, "a+fail")));
+
+        Assert.Empty(items);
+        Assert.Equal((0, 0), stack.GetStateInfo());
+    }
+
     [Fact]
     public void NewCommandClearsRedoAndEmptyStackRefuses()
     {

@@ -1,3 +1,4 @@
+using RalmeDor.Core.Media.Ranking.Guards;
 using RalmeDor.Core.Media.Ranking.Preflight;
 using RalmeDor.Core.Media.Sources;
 using RalmeDor.Core.Obdemex.Models;
@@ -55,5 +56,14 @@ public class RankingPreflightTests
         Assert.False(result.IsSuccess);
         Assert.Equal(PreflightErrorCode.InvalidMedia, result.Error!.Code);
         Assert.Equal(SourceRef.FromLocalFile(missing).StableId, result.Error.StableId);
+    }
+
+    [Fact]
+    public async Task StallGuardTimesOutWhenOutputNeverAppears()
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        await Assert.ThrowsAsync<TimeoutException>(() =>
+            RankingSmokeGuards.EnsureNotHangingAsync(Path.Combine(TestAppData.Root, "never.mp4"), TimeSpan.FromSeconds(1), cts.Token));
     }
 }

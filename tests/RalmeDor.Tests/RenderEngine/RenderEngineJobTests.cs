@@ -1,8 +1,10 @@
+using RalmeDor.Core.Helpers;
 using RalmeDor.Core.RenderEngineV2;
 using RalmeDor.Core.RenderEngineV2.Assembler;
 using RalmeDor.Core.RenderEngineV2.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Jobs;
 using RalmeDor.Core.RenderEngineV2.Scheduler;
+using RalmeDor.Core.Services;
 using Xunit;
 
 namespace RalmeDor.Tests.RenderEngine;
@@ -97,6 +99,34 @@ public class RenderEngineJobTests : IDisposable
         Assert.Equal(RenderJobState.Cancelled, status!.State);
         Assert.Null(job.StartedUtc);
         Assert.Null(await engine.GetJobStatusAsync(Guid.Empty));
+    }
+
+    [Fact]
+    public async Task Job_waiting_for_a_gpu_slot_can_be_cancelled()
+    {
+        var limiter = new WorkerLimiter(new WorkerQuota { MaxCpuWorkers = 2, MaxGpuWorkers = 1, MaxTtsWorkers = 4 });
+        var engine = new RalmeDor.Core.RenderEngineV2.RenderEngine(new RenderScheduler(limiter, new PriorityRules()), new ConfigProvider());
+        Assert.True(limiter.TryAcquireWorker("GPU"));
+        var previous = SettingsService.Current.FfmpegPath;
+        SettingsService.Current.FfmpegPath = "/usr/bin/ffmpeg";
+        FfmpegHelper.ResetCachedStatus();
+        try
+        {
+            var id = await engine.EnqueueJobAsync(NewJob(1080, 1920));
+            await WaitForAsync(engine, id, s => s.Message == "Waiting for GPU slot");
+            await engine.CancelJobAsync(id);
+            await Task.Delay(200);
+            limiter.ReleaseWorker("GPU");
+            await Task.Delay(500);
+
+            Assert.Equal(RenderJobState.Cancelled, (await engine.GetJobStatusAsync(id))!.State);
+            Assert.True(limiter.TryAcquireWorker("GPU"));
+        }
+        finally
+        {
+            SettingsService.Current.FfmpegPath = previous;
+            FfmpegHelper.ResetCachedStatus();
+        }
     }
 
     private sealed class ConfigProvider : IRenderEngineConfigProvider
