@@ -256,10 +256,10 @@ internal static class D3D11VideoProcessorNv12Bridge
     private static object CreateContentDescription(Assembly asm, ID3D11Texture2D source, ID3D11Texture2D target)
     {
         object desc = Activator.CreateInstance(asm.GetType("Vortice.Direct3D11.VideoProcessorContentDescription") ?? throw new InvalidOperationException("VideoProcessorContentDescription missing."));
-        Set(desc, "InputWidth", (uint)source.Description.Width);
-        Set(desc, "InputHeight", (uint)source.Description.Height);
-        Set(desc, "OutputWidth", (uint)target.Description.Width);
-        Set(desc, "OutputHeight", (uint)target.Description.Height);
+        Set(desc, "InputWidth", source.Description.Width);
+        Set(desc, "InputHeight", source.Description.Height);
+        Set(desc, "OutputWidth", target.Description.Width);
+        Set(desc, "OutputHeight", target.Description.Height);
         // Members that the loaded library does not expose are skipped silently by Set, SetEnum and
         // SetRational.
         SetEnum(desc, "InputFrameFormat", "Progressive");

@@ -57,8 +57,8 @@ public sealed class GpuInputTextureUploader
         long expected = (long)width * height * 4L;
         if (rgba.Length != expected)
         {
-            Log.Error("[GPU_INPUT_INVALID] RGBA length mismatch. Got={Got} Expected={Expected} (WxH={W}x{H})", (long)rgba.Length, (long)expected, width, height);
-            throw new ArgumentException($"[GPU_INPUT_INVALID] RGBA length mismatch. Got={(long)rgba.Length} Expected={(long)expected} (WxH={width}x{height})", nameof(rgba));
+            Log.Error("[GPU_INPUT_INVALID] RGBA length mismatch. Got={Got} Expected={Expected} (WxH={W}x{H})", (long)rgba.Length, expected, width, height);
+            throw new ArgumentException($"[GPU_INPUT_INVALID] RGBA length mismatch. Got={(long)rgba.Length} Expected={expected} (WxH={width}x{height})", nameof(rgba));
         }
 
         // Sanity warn: first 16 bytes all zero
@@ -143,7 +143,7 @@ public sealed class GpuInputTextureUploader
         long expected = (long)width * height * 4L;
         if (rgba.Length != expected)
         {
-            throw new ArgumentException($"[GPU_INPUT_INVALID] RGBA length mismatch. Got={(long)rgba.Length} Expected={(long)expected} (WxH={width}x{height})", nameof(rgba));
+            throw new ArgumentException($"[GPU_INPUT_INVALID] RGBA length mismatch. Got={(long)rgba.Length} Expected={expected} (WxH={width}x{height})", nameof(rgba));
         }
 
         int rowPitch = checked(width * 4);

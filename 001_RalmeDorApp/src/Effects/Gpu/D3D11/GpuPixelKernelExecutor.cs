@@ -858,7 +858,7 @@ namespace RalmeDor.App.Effects.Gpu.D3D11
             ValidateSingleInput(fallbackRgba ?? Array.Empty<byte>(), width, height, boundary);
             // Reached only after validation, so the array is non-null and exactly width*height*4
             // bytes. The timestamp is zero because callers use only Data.
-            return new RenderEngineV2.Frames.RawFrame((byte[])fallbackRgba!, width, height, "rgba", TimeSpan.Zero);
+            return new RenderEngineV2.Frames.RawFrame(fallbackRgba!, width, height, "rgba", TimeSpan.Zero);
         }
 
         private static void TryAttachPreferredEncoderSurface(GpuFramePacket? packet, ID3D11Texture2D? texture, int width, int height, TimeSpan timestamp, TimeSpan duration, long frameIndex, string? debugName)

@@ -188,7 +188,7 @@ internal sealed class GpuRgbaToPackedNv12Converter
     {
         var values = new[]
         {
-            (float)width, (float)height, (float)packedHeight, 0f,
+            width, height, packedHeight, 0f,
             0f, 0f, 0f, 0f,
         };
 

@@ -86,7 +86,7 @@ public static partial class GpuVideoStoryEffectRunner
         // delay above 232 is capped at 240, so lookups for it can fail and fall back to the
         // current frame.
         var ring = new TemporalRgbaRingBuffer(Math.Max(2, Math.Min(240, delayFrames + 8)), frameBytes);
-        var seed = (float)ResolveSeed(p, 1337);
+        var seed = ResolveSeed(p, 1337);
         var output = new List<FrameContainer>(inputFrames.Count);
         var runDualLogKey = "VS:GpuRunDual:" + kernelSuffix;
         var runDualWindow = TimeSpan.FromSeconds(60);

@@ -235,11 +235,11 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
 
             var outFrames = new List<FrameContainer>(frames.Count);
 
-            var kS = "VS:GpuRunSingle:" + kernelSuffix;
-            var wS = TimeSpan.FromSeconds(60);
-            if (LogThrottle.ShouldLog(kS, wS, out int suppS))
+            var runSingleLogKey = "VS:GpuRunSingle:" + kernelSuffix;
+            var runSingleWindow = TimeSpan.FromSeconds(60);
+            if (LogThrottle.ShouldLog(runSingleLogKey, runSingleWindow, out int suppressedRunSingle))
             {
-                if (suppS > 0) Log.Information("[GPU_LOG_THROTTLE_SUMMARY] Key={Key} Suppressed={Suppressed} WindowSec={WindowSec}", kS, suppS, wS.TotalSeconds);
+                if (suppressedRunSingle > 0) Log.Information("[GPU_LOG_THROTTLE_SUMMARY] Key={Key} Suppressed={Suppressed} WindowSec={WindowSec}", runSingleLogKey, suppressedRunSingle, runSingleWindow.TotalSeconds);
                 Log.Debug("[VS_GPU_RUN_SINGLE] Kernel={Kernel} Frames={Frames} Window={S:F3}-{E:F3} FadeOut={F:F3}",
                     kernelSuffix, frames.Count, start, end, fadeOut);
             }

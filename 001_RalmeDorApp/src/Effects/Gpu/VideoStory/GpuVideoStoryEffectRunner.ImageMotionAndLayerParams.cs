@@ -126,7 +126,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
             return true;
         }
 
-        private static GpuImageMotionDepthProfile TryEstimateCategoryGImageMotionProfile(
+        private static GpuImageMotionDepthProfile TryEstimateImageMotionDepthProfile(
             SlideRenderInfo slide,
             byte[] sourceRgba,
             int width,
@@ -135,7 +135,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
         {
             // Returns null both when the slide opts out and when the estimate is not usable, so
             // callers only need a null check.
-            if (!ShouldUseCategoryGImageMotion(slide) || sourceRgba == null)
+            if (!ShouldUseImageMotionDepth(slide) || sourceRgba == null)
                 return null;
 
             var profile = GpuImageMotionDepthProfileEstimator.Estimate(
@@ -146,7 +146,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
             return profile.IsUsable ? profile : null;
         }
 
-        private static bool ShouldUseCategoryGImageMotion(SlideRenderInfo slide)
+        private static bool ShouldUseImageMotionDepth(SlideRenderInfo slide)
         {
             if (slide?.EffectParams == null)
                 return false;
@@ -166,13 +166,13 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                    IsMotionStackOwner(slide.EffectId, slide.EffectId);
         }
 
-        private static void ApplyCategoryGImageMotionProfileToPlans(
+        private static void ApplyImageMotionDepthProfileToPlans(
             List<StackLayerRuntimePlan> plans,
             GpuImageMotionDepthProfile profile,
             string source)
         {
             // This does nothing unless the profile is usable, so callers can pass the
-            // possibly-null result of TryEstimateCategoryGImageMotionProfile directly.
+            // possibly-null result of TryEstimateImageMotionDepthProfile directly.
             if (plans == null ||
                 plans.Count == 0 ||
                 profile == null ||
@@ -184,16 +184,16 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
             int applied = 0;
             foreach (var plan in plans)
             {
-                // Only layers whose effect id passes ShouldFeedCategoryGImageMotion are
+                // Only layers whose effect id passes ShouldFeedImageMotionDepth are
                 // overwritten. Their centerX/centerY/radius are replaced by the detected subject.
                 if (plan?.LayerParams == null ||
                     plan.Spec == null ||
-                    !ShouldFeedCategoryGImageMotion(plan.Spec.EffectId))
+                    !ShouldFeedImageMotionDepth(plan.Spec.EffectId))
                 {
                     continue;
                 }
 
-                ApplyCategoryGProfileValues(plan.LayerParams, profile);
+                ApplyImageMotionDepthProfileValues(plan.LayerParams, profile);
                 applied++;
             }
 
@@ -236,7 +236,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
             }
         }
 
-        private static bool ShouldFeedCategoryGImageMotion(string effectId)
+        private static bool ShouldFeedImageMotionDepth(string effectId)
         {
             if (string.IsNullOrWhiteSpace(effectId))
                 return false;
@@ -249,7 +249,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                    string.Equals(effectId, "VS|SD.Local.AttentionSweep", StringComparison.OrdinalIgnoreCase);
         }
 
-        private static void ApplyCategoryGProfileValues(
+        private static void ApplyImageMotionDepthProfileValues(
             Dictionary<string, double> values,
             GpuImageMotionDepthProfile profile)
         {
@@ -347,15 +347,15 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
 
             // Only the three known suffixes map to a shader source; any other suffix is left
             // uncompiled here.
-            var asmPath = kernelSuffix switch
+            var shaderSourcePath = kernelSuffix switch
             {
                 BaseMotionKernelSuffix => "VS.BaseMotion.hlsl",
                 DeepMotionKernelSuffix => "VS.BaseMotion.DeepMotion.hlsl",
                 "VS.DeepMotionFlow.ps" => "VS.DeepMotionFlow.hlsl",
                 _ => null,
             };
-            if (!string.IsNullOrWhiteSpace(asmPath))
-                RuntimePixelShaderCompiler.EnsureCompiled(kernelSuffix, asmPath!);
+            if (!string.IsNullOrWhiteSpace(shaderSourcePath))
+                RuntimePixelShaderCompiler.EnsureCompiled(kernelSuffix, shaderSourcePath!);
         }
 
         public static async Task<IReadOnlyList<FrameContainer>> RunSingleAsyncV2(GpuPixelKernelExecutor gpu, string kernelSuffix, SlideRenderInfo slide, RenderJob job, CancellationToken ct, float defaultIntensity, Func<float, float, float, float, float, float, StoryShaderParamSet> paramProvider)

@@ -22,7 +22,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
     {
         private static readonly ILogger Log = Serilog.Log.ForContext(typeof(GpuVideoStoryEffectRunner));
 
-        // v2.2.4: Motion contract fields, including BaseMotion/Legacy Motion params that already live in EffectParams.
+        // Motion contract fields, including BaseMotion/Legacy Motion params that already live in EffectParams.
 
         private static void StampSharedShaderDataContextForMotion(
             SlideRenderInfo slide,
@@ -41,7 +41,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                 return;
             }
 
-            // v2.3.8.1.5.5: live runtime frames can reuse the last RawFrame.Data
+            // Live runtime frames can reuse the last RawFrame.Data
             // when a caller does not resize/copy on every tick. SharedShaderDataContext
             // is single-slide runtime state, so each live GPU pass must restamp it.
             // Fast Preview already creates its preview context before effect params are
@@ -115,7 +115,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
             SharedShaderDataContextDiagnostics.Stamp(values, context);
         }
 
-        // v2.3.7.10.3: Runtime masked-ROI probe for the active GPU kernel path.
+        // Runtime masked-ROI probe for the active GPU kernel path.
         // This intentionally runs on the actually-executed RGBA frame right before
         // GPU pass execution, so visual-probe diagnostics reflect rendered frames
         // rather than only the original thumbnail/bitmap source.
@@ -253,7 +253,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
 
         private static void TryEnsureRuntimeCompiledKernel(StackExecutableSpec spec)
         {
-            // v2.4.5: All SceneDirector Beat V2 FX are resolved first through
+            // All SceneDirector Beat V2 FX are resolved first through
             // the emitted runtime-source table; do not compile tiny single-effect stubs for those IDs.
             TryEnsureSceneDirectorBeatRuntimeCompiledKernel(spec.KernelSuffix);
 
@@ -422,7 +422,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
             if (Get(values, "sceneDirectorVideoSourceFinalBaseMotion", 0.0) > 0.5) return true;
             if (Get(values, "sceneDirectorCarrierPreservedHookMotion", 0.0) > 0.5) return true;
 
-            // v2.3.8.1.5.5: Video Source should use the same BaseMotion underlay as other V1 FX.
+            // Video Source should use the same BaseMotion underlay as other V1 FX.
             // If the user explicitly chooses a motion/cartoon/parallax source, restore the base camera motion
             // below the selected carrier, matching effects such as Hidden Fires.
             bool videoSource = Get(values, "videoSourceMode", 0.0) > 0.5;
@@ -437,11 +437,10 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
 
         private static bool IsMotionStackOwner(string ownerEffectId, string slideEffectId)
         {
-            bool motionOwner = IsClassicMotionCarrier(ownerEffectId)
+            return IsClassicMotionCarrier(ownerEffectId)
                             || IsClassicMotionCarrier(slideEffectId)
                             || string.Equals(ownerEffectId, "VS|Motion.Stack", StringComparison.OrdinalIgnoreCase)
                             || string.Equals(slideEffectId, "VS|Motion.Stack", StringComparison.OrdinalIgnoreCase);
-            return motionOwner;
         }
 
         private static void BuildLayerPass(
@@ -581,7 +580,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
             if (!carrierOwner && !flowInStack)
                 return originalOwner;
 
-            // BD25 HeroFxGraph V2: Deep Motion camera ownership is BaseMotion-only.
+            // HeroFxGraph V2: Deep Motion camera ownership is BaseMotion-only.
             // Do not let classic Cine flow effects continue even as de-emphasized support signals.
             const string effective = "VS|BaseMotion.DeepMotion";
             string key = $"DEEP_MOTION_EFFECTIVE_CARRIER|{slide.Id}|{originalOwner}|{source}";
@@ -636,7 +635,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
 
         private static bool ShouldTakeGpuResidentNv12ProofSample(int frameIndex, int frameCount)
         {
-            // BD8 proof samples stay on the per-frame pure-GPU path only.
+            // Proof samples stay on the per-frame pure-GPU path only.
             // Whole-clip GPU-chain rendering still needs a dedicated multi-frame GPU chain implementation.
             return false;
         }

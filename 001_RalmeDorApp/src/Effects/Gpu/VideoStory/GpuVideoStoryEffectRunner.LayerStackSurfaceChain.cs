@@ -115,8 +115,8 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                 // are built, because the per-frame loop reads them through the plans and the base
                 // motion buffer.
                 EnsureRuntimeMaskedRoiProbeForAllPlans(plans, source, width, height, "StaticSourceImage");
-                var imageProfile = TryEstimateCategoryGImageMotionProfile(slide, source, width, height, "StaticSourceImage");
-                ApplyCategoryGImageMotionProfileToPlans(plans, imageProfile, "StaticSourceImage");
+                var imageProfile = TryEstimateImageMotionDepthProfile(slide, source, width, height, "StaticSourceImage");
+                ApplyImageMotionDepthProfileToPlans(plans, imageProfile, "StaticSourceImage");
 
                 var perFramePasses = new List<IReadOnlyList<GpuKernelSurfacePass>>(frameCount);
                 var timestamps = new List<TimeSpan>(frameCount);
@@ -125,10 +125,9 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                 {
                     ct.ThrowIfCancellationRequested();
                     float t = (float)(i / fps);
-                    double tDouble = t;
                     // Progress runs 0..1 across the slide; a single frame uses 1 so it shows the
                     // end state, e.g. 75 frames gives frame 37 a progress of 0.5.
-                    float localProgress = frameCount <= 1 ? 1f : (float)i / (float)(frameCount - 1);
+                    float localProgress = frameCount <= 1 ? 1f : (float)i / (frameCount - 1);
                     var passes = new List<GpuKernelSurfacePass>(plans.Count + 1);
                     if (baseMotionIntensity > 0.0001f)
                     {
@@ -138,7 +137,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
                         baseMotionFrames++;
                     }
 
-                    var activePasses = BuildActiveSurfacePasses(plans, width, height, fps, tDouble, seed, source, "StaticSourceImage");
+                    var activePasses = BuildActiveSurfacePasses(plans, width, height, fps, t, seed, source, "StaticSourceImage");
                     if (activePasses.Count > 0)
                     {
                         passes.AddRange(activePasses);
@@ -353,13 +352,12 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory
 
                     }
 
-                    float floatT = (float)t;
-                    float localProgress = mutableFrames.Count <= 1 ? 1f : (float)i / (float)(mutableFrames.Count - 1);
+                    float localProgress = mutableFrames.Count <= 1 ? 1f : (float)i / (mutableFrames.Count - 1);
 
                     var passes = new List<GpuKernelSurfacePass>(plans.Count + (baseMotionUnderlayEnabled ? 1 : 0));
                     if (baseMotionUnderlayEnabled)
                     {
-                        var baseBytes = BuildBaseMotionConstantBuffer(slide, job, seed, baseMotionIntensity, localProgress, floatT);
+                        var baseBytes = BuildBaseMotionConstantBuffer(slide, job, seed, baseMotionIntensity, localProgress, (float)t);
                         string baseKernel = ResolveBaseMotionKernelSuffix(slide);
                         passes.Add(new GpuKernelSurfacePass(baseKernel, baseBytes, "VS|BaseMotion"));
                         baseMotionPasses++;

@@ -360,7 +360,7 @@ private static bool IsBeatPreviewProFxParityJob(RenderJob job)
         // using the frame's own width and height.
         if (!hasRgbaFrame && hasGpuPacket)
         {
-            // BEAT_LAB_NO_CPU_BOUNDARY_TRUTH_V1: بعد GPU SourcePlateMaterial resolve
+            // بعد GPU SourcePlateMaterial resolve
             // دیگر فریم CPU RGBA برای هر فریم وجود ندارد؛ فقط بسته GPU packet است.
             // در چنین حالت اجبار به فریم CPU سبب skip کامل GPU NV12 میشد و Stack
             // به کپی RGBA→NV12 CPU میافتاد. این حالت همچنان GPU-first است چون

@@ -19,8 +19,8 @@ public static partial class GpuVideoStoryEffectRunner
         if (plan?.LayerParams == null)
             return false;
 
-        var resolved = ResolveGpuProFxGraphByEffectCategoryD(plan.Spec?.EffectId)
-                       ?? ResolveGpuProFxGraphByEffectCategoryD(plan.Layer?.EffectId);
+        var resolved = ResolveGpuProFxGraphByEffectId(plan.Spec?.EffectId)
+                       ?? ResolveGpuProFxGraphByEffectId(plan.Layer?.EffectId);
         if (resolved is null)
             return false;
 

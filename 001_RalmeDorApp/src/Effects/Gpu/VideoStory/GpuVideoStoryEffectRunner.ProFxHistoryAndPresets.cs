@@ -8,7 +8,6 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory;
 
 public static partial class GpuVideoStoryEffectRunner
 {
-    // METODE: double StableGpuProFxHash(string, string, int)
     private static double StableGpuProFxHash(string text, string suffix, int offset)
     {
         // Deterministic hash of text then suffix, folded into [0, 1) with six decimal steps; the
@@ -23,9 +22,9 @@ public static partial class GpuVideoStoryEffectRunner
 
         // The suffix uses multiplier 37 instead of 31 so that moving characters between text and
         // suffix changes the result.
-        foreach (var suffixText in suffix ?? string.Empty)
+        foreach (var c in suffix ?? string.Empty)
         {
-            hash = unchecked((hash * 37) + suffixText);
+            hash = unchecked((hash * 37) + c);
         }
 
         // Math.Abs is applied after the modulo, so int.MinValue can never reach it; the remainder
@@ -434,7 +433,7 @@ public static partial class GpuVideoStoryEffectRunner
         return string.Join(" > ", parts);
     }
 
-    private static GpuProFxGraphDefinition ResolveGpuProFxGraphByEffectCategoryD(string effectId)
+    private static GpuProFxGraphDefinition ResolveGpuProFxGraphByEffectId(string effectId)
     {
         if (string.IsNullOrWhiteSpace(effectId))
         {

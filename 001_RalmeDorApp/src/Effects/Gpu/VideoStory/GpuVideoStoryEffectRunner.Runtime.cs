@@ -78,7 +78,7 @@ public static partial class GpuVideoStoryEffectRunner
         if (usable)
         {
             var depth = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-            ApplyCategoryGProfileValues(depth, profile);
+            ApplyImageMotionDepthProfileValues(depth, profile);
             paramSet = paramSet.WithExtended(
                 (float)depth["paramQ"],
                 (float)depth["paramR"],
@@ -127,7 +127,7 @@ public static partial class GpuVideoStoryEffectRunner
         double fps = job.OutputSettings.FrameRate > 0 ? job.OutputSettings.FrameRate : 30.0;
         try
         {
-            var profile = TryEstimateCategoryGImageMotionProfile(slide, baseRgba, width, height, "ImageBaseMotion");
+            var profile = TryEstimateImageMotionDepthProfile(slide, baseRgba, width, height, "ImageBaseMotion");
             string kernelSuffix = ResolveBaseMotionKernelSuffix(slide);
             var constantBuffers = new List<byte[]>(frameCount);
             for (int i = 0; i < frameCount; i++)

@@ -33,11 +33,11 @@ public static partial class GpuVideoStoryEffectRunner
 
         Dictionary<string, double>? p = slide?.EffectParams;
         if (p == null) return false;
-        return (p.TryGetValue("BeatVariantPreviewAutoFx", out double x) && x > 0.5) ||
-               (p.TryGetValue("BeatVariantLookDeckV1", out double y) && y > 0.5) ||
-               (p.TryGetValue("BeatVariantContinuousLooksNoCuts", out double z) && z > 0.5) ||
-               (p.TryGetValue("BeatPreviewDeckV2RealFxPreview", out double z2) && z2 > 0.5) ||
-               (p.TryGetValue("VariantAutoFxPreview", out double z3) && z3 > 0.5);
+        return (p.TryGetValue("BeatVariantPreviewAutoFx", out double autoFx) && autoFx > 0.5) ||
+               (p.TryGetValue("BeatVariantLookDeckV1", out double lookDeck) && lookDeck > 0.5) ||
+               (p.TryGetValue("BeatVariantContinuousLooksNoCuts", out double continuousLooks) && continuousLooks > 0.5) ||
+               (p.TryGetValue("BeatPreviewDeckV2RealFxPreview", out double deckRealFx) && deckRealFx > 0.5) ||
+               (p.TryGetValue("VariantAutoFxPreview", out double variantAutoFx) && variantAutoFx > 0.5);
     }
 
     private static GpuFramePacket RunEffectPassesFromBestAvailableInput(
@@ -634,7 +634,7 @@ public static partial class GpuVideoStoryEffectRunner
 
             EnsureSingleEffectVisualProbe(slide, source, w, h, "StaticSourceImage");
             StampSharedShaderDataContextForMotion(slide, slide.EffectId ?? kernelSuffix, source, w, h, "StaticSourceImage");
-            GpuImageMotionDepthProfile motionDepthProfile = TryEstimateCategoryGImageMotionProfile(slide, source, w, h, "StaticSourceImage");
+            GpuImageMotionDepthProfile motionDepthProfile = TryEstimateImageMotionDepthProfile(slide, source, w, h, "StaticSourceImage");
 
             var chainedPasses = new List<IReadOnlyList<GpuKernelSurfacePass>>(total);
             var fxTimes = new List<TimeSpan>(total);

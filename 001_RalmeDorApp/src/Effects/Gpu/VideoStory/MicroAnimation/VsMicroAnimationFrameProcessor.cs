@@ -310,16 +310,16 @@ public static class VsMicroAnimationFrameProcessor
         var p11 = SampleNearest(data, width, height, x1, y1);
 
         return new Pixel(
-            ClampByte(Bi(p00.R, p10.R, p01.R, p11.R, tx, ty)),
-            ClampByte(Bi(p00.G, p10.G, p01.G, p11.G, tx, ty)),
-            ClampByte(Bi(p00.B, p10.B, p01.B, p11.B, tx, ty)),
-            ClampByte(Bi(p00.A, p10.A, p01.A, p11.A, tx, ty)));
+            ClampByte(BilinearMix(p00.R, p10.R, p01.R, p11.R, tx, ty)),
+            ClampByte(BilinearMix(p00.G, p10.G, p01.G, p11.G, tx, ty)),
+            ClampByte(BilinearMix(p00.B, p10.B, p01.B, p11.B, tx, ty)),
+            ClampByte(BilinearMix(p00.A, p10.A, p01.A, p11.A, tx, ty)));
     }
 
     /// <summary>
     /// Bilinear mix. With tx = ty = 0.5 the result is the average of the four pixels.
     /// </summary>
-    private static double Bi(byte c00, byte c10, byte c01, byte c11, double tx, double ty)
+    private static double BilinearMix(byte c00, byte c10, byte c01, byte c11, double tx, double ty)
     {
         var top = c00 + ((c10 - c00) * tx);
         var bottom = c01 + ((c11 - c01) * tx);

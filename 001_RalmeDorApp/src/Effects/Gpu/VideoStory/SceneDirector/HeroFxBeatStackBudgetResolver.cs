@@ -97,7 +97,7 @@ internal static class HeroFxBeatStackBudgetResolver
         var dispScale = priorityScale * BudgetScale(totalDisplacement, DisplacementBudget, family, HeroFxBeatAdoptionFamilyV1.Shockwave, HeroFxBeatAdoptionFamilyV1.Impact);
         var refrScale = priorityScale * BudgetScale(totalRefraction, RefractionBudget, family, HeroFxBeatAdoptionFamilyV1.Shockwave, HeroFxBeatAdoptionFamilyV1.Impact, HeroFxBeatAdoptionFamilyV1.Energy);
         // Material sums compete for 3.20, with Spark and Energy protected at a floor of 0.82.
-        var materialScale = priorityScale * BudgetScale(totalMaterial, 3.20, family, HeroFxBeatAdoptionFamilyV1.Spark, HeroFxBeatAdoptionFamilyV1.Energy);
+        var materialScale = priorityScale * BudgetScale(totalMaterial, MaterialBudget, family, HeroFxBeatAdoptionFamilyV1.Spark, HeroFxBeatAdoptionFamilyV1.Energy);
         var particleScale = priorityScale * BudgetScale(totalParticles, ParticleBudget, family, HeroFxBeatAdoptionFamilyV1.Spark);
         var temporalScale = ResolveTemporalScale(family, priorityScale) * BudgetScale(totalTemporal, TemporalBudget, family, HeroFxBeatAdoptionFamilyV1.Trail, HeroFxBeatAdoptionFamilyV1.Glow);
 

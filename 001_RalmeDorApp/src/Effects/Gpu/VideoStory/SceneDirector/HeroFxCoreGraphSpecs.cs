@@ -240,7 +240,7 @@ internal static class HeroFxCoreProjectionStamp
             double gate = EstimateMasterAGateScore(anchor, field, graph);
             local.NumericParams["HeroFxCoreMasterAGateScore"] = gate;
 
-            // MASTER C / GATE C: executable surface graph scaffold.
+            // Executable surface graph scaffold.
             local.NumericParams["HeroFxMasterC"] = 1.0;
             local.NumericParams["HeroFxMasterCProjected"] = 1.0;
             local.NumericParams["HeroFxSurfaceGraphRuntimePlanned"] = 1.0;
@@ -251,7 +251,7 @@ internal static class HeroFxCoreProjectionStamp
             local.NumericParams["HeroFxCompositePassExecutedPlanned"] = 1.0;
             local.NumericParams["HeroFxZeroProtectionBypassedForField"] = 1.0;
             local.NumericParams["HeroFxPreviewFinalParity"] = 1.0;
-            // MASTER D / GATE D: material profile + atlas wave 1.
+            // Material profile + atlas wave 1.
             local.NumericParams["HeroFxMasterD"] = 1.0;
             local.NumericParams["HeroFxMaterialAtlasBoundPlanned"] = 1.0;
             // Max with the existing value means a stored count above 3 is kept and never lowered
@@ -268,7 +268,7 @@ internal static class HeroFxCoreProjectionStamp
             foreach (KeyValuePair<string, double> item in local.NumericParams.Where(x => x.Key.StartsWith("HeroFx", StringComparison.OrdinalIgnoreCase)).ToList())
                 local.ProjectionNumericMetadata[item.Key] = item.Value;
 
-            // MASTER E / GATE E: subject-aware bounds + temporal buffers.
+            // Subject-aware bounds + temporal buffers.
             local.NumericParams["HeroFxSubjectOcclusionGateScore"] = EstimateSubjectOcclusionGateScore(subject);
             local.ProjectionNumericMetadata["HeroFxSubjectOcclusionGateScore"] = local.NumericParams["HeroFxSubjectOcclusionGateScore"];
             // The temporal score only ever rises: an earlier, higher stored score survives a lower

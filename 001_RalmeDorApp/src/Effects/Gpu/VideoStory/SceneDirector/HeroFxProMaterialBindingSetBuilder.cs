@@ -29,7 +29,7 @@ internal static class HeroFxProMaterialBindingSetBuilder
         // Null textureSet or shaderContext never throws here: map slots become null, shared-shader
         // strings become empty and the readiness flags become false, so callers can pass partial
         // inputs.
-        var bindings = new MaterialBindingSet
+        return new MaterialBindingSet
         {
             DepthHint = textureSet?.DepthHint,
             SupportPacked = textureSet?.SupportPacked,
@@ -55,8 +55,6 @@ internal static class HeroFxProMaterialBindingSetBuilder
             SharedShaderProtectionReady = shaderContext?.ProtectionReady ?? false,
             SharedShaderSourcePreserving = shaderContext?.SourcePreserving ?? false
         };
-
-        return bindings;
     }
 
     /// <summary>

@@ -768,7 +768,7 @@ internal static class SceneDirectorLocalShaderParamBuilder
                 // A 12-point track with almost no energy still reports 0.105 path energy, so the
                 // trail is not treated as empty.
                 pathEnergy = Math.Max(pathEnergy, liveRenderPose.PathPoints >= 12 ? 0.105f : 0f);
-                pathPoints = Math.Max(pathPoints, (float)liveRenderPose.PathPoints);
+                pathPoints = Math.Max(pathPoints, liveRenderPose.PathPoints);
                 trailLength = Math.Max(trailLength, (float)liveRenderPose.PathEnergy);
                 particleTrailBeatBurst = Math.Max(particleTrailBeatBurst, (float)liveRenderPose.Impact);
             }

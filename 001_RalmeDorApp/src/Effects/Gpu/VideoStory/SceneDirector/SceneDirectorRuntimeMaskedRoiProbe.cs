@@ -131,7 +131,7 @@ internal static class SceneDirectorRgbaIntelligenceProbe
         // The sample budget is never below 512. The stride is chosen so about that many points
         // fall on the grid; a 1000x1000 region with 4096 samples gives step 15.
         var target = Math.Max(512, maxSamples);
-        var step = Math.Max(1, (int)Math.Sqrt((double)(regionWidth * regionHeight) / Math.Max(1d, target)));
+        var step = Math.Max(1, (int)Math.Sqrt((regionWidth * regionHeight) / Math.Max(1d, target)));
         var minLuma = 1f;
         var maxLuma = 0f;
         var sum = 0f;

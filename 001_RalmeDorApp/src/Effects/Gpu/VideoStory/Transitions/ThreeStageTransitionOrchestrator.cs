@@ -66,7 +66,7 @@ public sealed class ThreeStageTransitionContract
 
         // With the defaults 0.28, 0.46 and 0.26 the sum is already 1, so the shares pass through
         // unchanged.
-        var contract = new ThreeStageTransitionContract
+        return new ThreeStageTransitionContract
         {
             PressureShare = pressureShare / totalShare,
             GateShare = gateShare / totalShare,
@@ -89,8 +89,6 @@ public sealed class ThreeStageTransitionContract
             HardCommitLock = GetAny(p, 1.0, "stageCommitLock", "fcCommitLock", "transitionHardCommitLock", "sceneArcTransitionHardCommitLock") >= 0.5,
             HandoffPurpose = (TransitionHandoffPurposeKind)(int)Math.Round(GetAny(p, 0.0, "stageHandoffPurpose", "sceneArcTransitionHandoffPurpose"))
         };
-
-        return contract;
     }
 }
 
@@ -461,7 +459,7 @@ internal static class TransitionVisualEvidenceHelper
     /// </summary>
     private static Dictionary<string, double> BuildProbeValues(IReadOnlyDictionary<string, double> values, bool targetLayer)
     {
-        var result = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)
+        return new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase)
         {
             ["targetKind"] = 1d,
             ["radius"] = GetAny(
@@ -477,8 +475,6 @@ internal static class TransitionVisualEvidenceHelper
                 0.50,
                 targetLayer ? ["secondaryY", "targetY"] : ["anchorY", "centerY"])
         };
-
-        return result;
     }
 
     private static double GetAny(IReadOnlyDictionary<string, double> values, double fallback, string[] keys)

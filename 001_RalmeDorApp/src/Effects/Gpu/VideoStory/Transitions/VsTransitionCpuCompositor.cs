@@ -242,7 +242,7 @@ namespace RalmeDor.App.Effects.Gpu.VideoStory.Transitions
 
                         for (int x = s0; x <= s1; x++)
                         {
-                            float denom = (float)(x - s0) / (float)den;
+                            float denom = (float)(x - s0) / den;
 
                             // Smooth blend plus "ink" feeling.
                             float t = denom * denom * (3f - 2f * denom);
