@@ -654,7 +654,7 @@ internal static class BeatLabTargetTrackBuilder
             // The sampler rate is derived from the sample count so it returns exactly one frame
             // per time, e.g. 121 times over 10 s gives 12 fps; duration is floored at 0.25 s to
             // avoid a huge rate.
-            var gpuFps = times.Count > 1 ? (double)(times.Count - 1) / Math.Max(0.25, duration) : 12.0;
+            var gpuFps = times.Count > 1 ? (times.Count - 1) / Math.Max(0.25, duration) : 12.0;
             if (!BeatGpuTinyFrameSamplerV2.TryReadRgbaFrames(
                     previewPath, GpuPoseFrameWidth, GpuPoseFrameHeight, gpuFps,
                     Math.Max(0, sourceStartSeconds), times.Count,

@@ -62,7 +62,7 @@ public sealed partial class BeatMusicCardViewModel : INotifyPropertyChanged
     public void AddClips(string[] paths)
     {
         var clearedOldSourceState = PrepareForClipImport(paths);
-        // v35: clip identity changed, so Beat Music must re-ask Flow whether these clips have audible beat work.
+        // Clip identity changed, so Beat Music must re-ask Flow whether these clips have audible beat work.
         Data.ResetBeatAudioDecisionForNewClips(BeatMusicClipAudioService.BuildClipDecisionFingerprint(Data.ClipPaths));
         BeatMusicFlowModeService.NormalizeForCurrentInputs(Data);
         SchedulePlanRebuild("Clips added. Updating beat plan...", 80);
@@ -112,7 +112,7 @@ public sealed partial class BeatMusicCardViewModel : INotifyPropertyChanged
         // rebuild, so the rebuilt plan uses the new segment.
         UpdateSegmentFromSelectedMoment();
         RefreshMediaEvidenceForPlan();
-        // v27: Evidence BPM is better on full songs. Rebuild once after real media evidence is known.
+        // Evidence BPM is better on full songs. Rebuild once after real media evidence is known.
         BeatMusicComposerService.RebuildPlan(Data);
         InvalidateVariantPreviewCache("Beat analysis changed the plan. Build the four previews again.", true);
         Data.LastQuickFix = $"Best {Math.Round(Data.EffectiveShortDurationSeconds())}s moment selected: {SegmentText}.";

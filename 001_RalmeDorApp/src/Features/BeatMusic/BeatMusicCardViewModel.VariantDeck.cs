@@ -28,7 +28,7 @@ namespace RalmeDor.App.Features.BeatMusic
                 // A target longer than the audio shrinks to the audio length, so the start clamp
                 // range below is never negative.
                 target = Math.Min(target, duration);
-                start = global::System.Math.Clamp(start, 0, Math.Max(0, duration - target));
+                start = Math.Clamp(start, 0, Math.Max(0, duration - target));
                 var end = start + target;
 
                 if (Data.EndOnBeat && Data.BeatMarkersSeconds.Count > 0)
@@ -43,11 +43,11 @@ namespace RalmeDor.App.Features.BeatMusic
                     {
                         // The lower bound of target keeps end - target at zero or above, so the
                         // start clamp that follows never pushes the window past the snapped end.
-                        end = global::System.Math.Clamp(
+                        end = Math.Clamp(
                             snapped,
                             target,
                             duration);
-                        start = global::System.Math.Clamp(
+                        start = Math.Clamp(
                             end - target,
                             0,
                             Math.Max(0, duration - target));

@@ -14,7 +14,7 @@ using RalmeDor.Core.Obdemex.Models.VideoStory;
 namespace RalmeDor.App.Features.BeatMusic;
 
 /// <summary>
-/// BeatFxPro v5: projects V2 Music Sync / Energy Reactive plans into Scene Director Live Effects.
+/// BeatFxPro: projects V2 Music Sync / Energy Reactive plans into Scene Director Live Effects.
 /// </summary>
 internal static partial class BeatMusicVideoStoryProjection
 {

@@ -82,11 +82,9 @@ namespace RalmeDor.App.Features.BeatMusic
                         .OrderBy(x => x.StartTimeSeconds)
                         .Select(x =>
                         {
-                            Guid eventId = x.EventId;
-
                             return new
                             {
-                                EventId = eventId,
+                                EventId = x.EventId,
                                 Label = x.Label,
                                 EffectId = x.EffectId,
                                 ToyId = x.ToyId,

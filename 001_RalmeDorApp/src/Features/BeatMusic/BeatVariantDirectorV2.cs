@@ -114,10 +114,10 @@ internal static class BeatVariantDirectorV2
             // Must stay in step with the combo multiplier in ResolveDynamicBudget, or the budget
             // stops matching the combos actually placed.
             var comboSize = profile.VariantName == "Variant A" ? 4 : profile.VariantName == "Variant D" ? 3 : 2;
-            foreach (var name2 in profile.DropCombo.Take(comboSize))
+            foreach (var comboName in profile.DropCombo.Take(comboSize))
             {
                 if (AddIfRoom(result,
-                        Make(data, profile, strategy, name2, anchor + offset, duration,
+                        Make(data, profile, strategy, comboName, anchor + offset, duration,
                             tempo.IsSlow && profile.VariantName == "Variant A" ? 1.34 : 1.18,
                             "DropHighEnergyCombo",
                             combo: true),

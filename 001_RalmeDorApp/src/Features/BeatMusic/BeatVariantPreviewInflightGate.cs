@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace RalmeDor.App.Features.BeatMusic;
 
 /// <summary>
-/// V8 single-flight gate for variant preview renders.
+/// Single-flight gate for variant preview renders.
 ///
 /// Purpose:
 /// - Multiple Card UI signals / async continuations can request the same variant preview
@@ -95,7 +95,7 @@ internal static class BeatVariantPreviewInflightGate
             var created = new InflightEntry(
                 new Lazy<Task<string>>(async () => await factory(ct).ConfigureAwait(false), LazyThreadSafetyMode.ExecutionAndPublication));
 
-            // V8 invariant: an inflight entry is registered before the factory returns.
+            // Invariant: an inflight entry is registered before the factory returns.
             // This makes the gate robust even when the first await is on a path that
             // can later call RunOrJoinAsync again for the same output.
             InflightEntry entry = Inflight.GetOrAdd(key, created);

@@ -4,10 +4,10 @@ using RalmeDor.Core.Obdemex.Models.BeatMusic;
 namespace RalmeDor.App.Features.BeatMusic;
 
 /// <summary>
-/// Wave13 UI/product polish helper for 4-variant auto-FX.
+/// UI/product polish helper for 4-variant auto-FX.
 ///
 /// This deliberately does not invent a new effect engine.
-/// It re-labels already-selected V8 First-Class effects into a short product
+/// It re-labels already-selected First-Class effects into a short product
 /// summary that can be displayed on cards/toasts without opening a debug editor.
 /// </summary>
 internal sealed class BeatVariantProductPolishProof

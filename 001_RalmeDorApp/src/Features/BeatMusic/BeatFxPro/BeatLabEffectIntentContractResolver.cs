@@ -7,7 +7,7 @@ using RalmeDor.Core.Obdemex.Models.BeatMusic;
 namespace RalmeDor.App.Features.BeatMusic.BeatFxPro;
 
 /// <summary>
-/// Phase 22B: normalizes the exact Beat Lab Hero Effect intent that a user selected.
+/// Normalizes the exact Beat Lab Hero Effect intent that a user selected.
 ///
 /// The Beat Lab UI is the source of truth.  Body Region and Effect Duration must never
 /// silently decide a different anchor.  The planner may add composition/support layers,
@@ -255,7 +255,7 @@ internal static class BeatLabEffectIntentContractResolver
             first.Equals("Balanced", StringComparison.OrdinalIgnoreCase))
             return "Mid";
 
-        // Support legacy/compact Reason text emitted earlier in Phase 22B UI glue.
+        // Support legacy/compact Reason text emitted by earlier UI glue.
         if (raw.Contains("UserStrength=High", StringComparison.OrdinalIgnoreCase)) return "High";
         if (raw.Contains("UserStrength=Low", StringComparison.OrdinalIgnoreCase)) return "Low";
         return "Mid";

@@ -134,7 +134,7 @@ public sealed partial class SceneDirectorRecipeLookComposer
         double baseScore,
         SceneDirectorRecipeEffectCapability capability,
         SceneSemanticProbeResult semantic,
-        (bool OfferActivationTrigger, bool OfferActionSurgeTrigger, string Reason, string Evidence, double Score) semanticFlags,
+        (bool IsPrimary, bool IsSupport, string Key, string Bundle, double Score) semanticFlags,
         SceneDirectorRecipeLookStrength strength)
     {
         // Below 0.50 confidence, or with no useful signal, the score passes through unchanged and
@@ -164,11 +164,11 @@ public sealed partial class SceneDirectorRecipeLookComposer
             score -= strength == SceneDirectorRecipeLookStrength.Subtle ? 0.12 : 0.24;
         }
 
-        if (semanticFlags.OfferActivationTrigger)
+        if (semanticFlags.IsPrimary)
         {
             score += semanticFlags.Score * 0.08;
         }
-        if (semanticFlags.OfferActionSurgeTrigger)
+        if (semanticFlags.IsSupport)
         {
             score += semanticFlags.Score * 0.06;
         }
@@ -510,9 +510,9 @@ public sealed partial class SceneDirectorRecipeLookComposer
         {
             score -= budget.FamilyCooldownPenalty;
         }
-        if (perNode.TryGetValue(candidate.NodeIndex, out int nodeCount2) && nodeCount2 > 0)
+        if (perNode.TryGetValue(candidate.NodeIndex, out int nodePickCount) && nodePickCount > 0)
         {
-            score -= budget.SameNodePenalty * nodeCount2;
+            score -= budget.SameNodePenalty * nodePickCount;
         }
         if (perFamily.TryGetValue(candidate.Capability.Family, out int familyCount) && familyCount > 0)
         {

@@ -737,7 +737,7 @@ public sealed partial class SceneDirectorRecipeLookComposer
                         visualEvidence.FeatureSupport * 0.10 +
                         visualEvidence.DarkPocketScore * 0.06 +
                         storyDecision.SubjectAttachment * 0.04,
-                        RecipeTransitionCleanPaddingBeforeSeconds,
+                        0.08,
                         0.88),
                     DurationSeconds = duration,
                     Score = Clamp01(score + storyDecision.StoryScore * 0.16 - storyDecision.DeadZoneRisk * 0.10),

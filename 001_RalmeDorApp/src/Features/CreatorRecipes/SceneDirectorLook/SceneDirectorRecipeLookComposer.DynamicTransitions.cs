@@ -11,7 +11,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
 {
     public sealed partial class SceneDirectorRecipeLookComposer
     {
-        private static (double ActionScore, double DynamicScore, double FitScore, double SafetyScore) ScoreCandidate(
+        private static (double DynamicScore, double VisualScore, double FitScore, double SafetyScore) ScoreCandidate(
             string recipeKey,
             SceneDirectorRecipeEffectCapability capability,
             VisualEvidenceRegion region,
@@ -29,14 +29,14 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             // The raw score is left unclamped until the return. The dynamic score below is built
             // from this unclamped value, so large capability weights can push it past 1 before the
             // final clamp.
-            double score = confidence * RecipeTransitionCleanMinimumEffectSeconds +
+            double score = confidence * 0.22d +
                            fit * 0.28d +
                            full.BrightLineScore * capability.BrightLineWeight +
                            full.DarkPocketScore * capability.DarkPocketWeight +
                            full.EdgeEnergy * capability.EdgeWeight +
                            full.FlowScore * capability.FlowWeight +
                            full.DetailDensity * capability.DetailWeight +
-                           full.FeatureSupport * RecipeTransitionCleanPaddingBeforeSeconds +
+                           full.FeatureSupport * 0.08d +
                            full.ColorEnergy * 0.04d;
 
             if (region?.Kind == VisualEvidenceRegionKind.Safe)
@@ -46,7 +46,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
 
             if (heroKind.HasValue && region?.Kind == heroKind.Value)
             {
-                score += RecipeTransitionCleanPaddingBeforeSeconds;
+                score += 0.08d;
             }
 
             if (isPayoffNode)
@@ -57,19 +57,19 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             var semanticFit = ScoreSemanticFit(capability, semantic);
             var supportFit = SceneDirectorRecipeSupportBridge.ScoreRoleSupport(capability, support);
             var fitScore = Clamp01(ResolveRecipeFit(recipeKey, capability, strength) +
-                                   semanticFit * RecipeTransitionCleanMinimumEffectSeconds +
+                                   semanticFit * 0.22d +
                                    supportFit * 0.10d);
             var shorts = SceneDirectorRecipeShortsEnergyBudget.Resolve(strength);
             var clarityScore = shorts.ScoreFocusClarity(full);
             // Highlight risk lowers safety by up to 0.30. Attention roles get a small fixed bonus,
             // and the result is clamped to 0..1.
             var safetyScore = Clamp01(1d - full.HighlightRisk * 0.30d +
-                                      (capability.Role == SceneDirectorRecipeEffectRole.Attention ? RecipeTransitionCleanPaddingBeforeSeconds : 0d));
+                                      (capability.Role == SceneDirectorRecipeEffectRole.Attention ? 0.08d : 0d));
             var actionEvidence = shorts.ScoreActionEvidence(full);
             var deadZone = shorts.ScoreDeadZone(full);
             var actionScore = strength == SceneDirectorRecipeLookStrength.Bold
-                ? actionEvidence * 0.34d + capability.ActionWeight + budget.ActionBias + shorts.RetentionPressure * RecipeTransitionCleanPaddingBeforeSeconds
-                : capability.ActionWeight * RecipeTransitionCleanMinimumEffectSeconds + actionEvidence * RecipeTransitionCleanPaddingBeforeSeconds + budget.ActionBias;
+                ? actionEvidence * 0.34d + capability.ActionWeight + budget.ActionBias + shorts.RetentionPressure * 0.08d
+                : capability.ActionWeight * 0.22d + actionEvidence * 0.08d + budget.ActionBias;
             // Dead-zone frames, where little is happening, only reward the roles that can fill
             // empty space: Texture, Atmosphere and Reveal.
             if (deadZone > 0.48d && capability.Role is SceneDirectorRecipeEffectRole.Texture or SceneDirectorRecipeEffectRole.Atmosphere or SceneDirectorRecipeEffectRole.Reveal)
@@ -88,7 +88,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             // at or above it. The weight per unit of shortfall depends on whether the mode is
             // Bold.
             var clarityPenalty = clarityScore < shorts.FocusClarityFloor
-                ? -(shorts.FocusClarityFloor - clarityScore) * (strength == SceneDirectorRecipeLookStrength.Bold ? RecipeTransitionCleanPaddingBeforeSeconds : 0.14d)
+                ? -(shorts.FocusClarityFloor - clarityScore) * (strength == SceneDirectorRecipeLookStrength.Bold ? 0.08d : 0.14d)
                 : 0d;
             var dynamicScore = score * 0.38d +
                                fitScore * 0.18d +
@@ -108,12 +108,12 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
 
             if (weakEvidence)
             {
-                dynamicScore -= strength == SceneDirectorRecipeLookStrength.Bold ? 0.03d : RecipeTransitionCleanPaddingAfterSeconds;
+                dynamicScore -= strength == SceneDirectorRecipeLookStrength.Bold ? 0.03d : 0.12d;
             }
 
             if (IsPowerSurgeRole(capability) && full.BrightLineScore < 0.18d && full.FlowScore < 0.30d)
             {
-                dynamicScore -= RecipeTransitionCleanMinimumEffectSeconds;
+                dynamicScore -= 0.22d;
             }
 
             // A Reveal that is not on a payoff node is pushed down in Subtle mode, keeping reveals
@@ -246,8 +246,8 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             // evidence 0.5 gives 0.92 + 0.05 = 0.97.
             return strength switch
             {
-                SceneDirectorRecipeLookStrength.Subtle => Clamp(0.82d + evidenceScore * RecipeTransitionCleanPaddingBeforeSeconds, 0.76d, 0.96d),
-                SceneDirectorRecipeLookStrength.Bold => Clamp(1.02d + evidenceScore * 0.18d + shorts.RetentionPressure * RecipeTransitionCleanPaddingBeforeSeconds, 1.02d, 1.30d),
+                SceneDirectorRecipeLookStrength.Subtle => Clamp(0.82d + evidenceScore * 0.08d, 0.76d, 0.96d),
+                SceneDirectorRecipeLookStrength.Bold => Clamp(1.02d + evidenceScore * 0.18d + shorts.RetentionPressure * 0.08d, 1.02d, 1.30d),
                 _ => Clamp(0.92d + evidenceScore * 0.1d, 0.88d, 1.12d)
             };
         }
@@ -497,7 +497,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             SceneDirectorRecipeLookStrength strength,
             IReadOnlyList<RecipeTransitionSlot> slots)
         {
-            var sourceEnergy = Clamp01(source.BrightLineScore * 0.28d + source.EdgeEnergy * 0.28d + source.FlowScore * 0.26d + source.DetailDensity * RecipeTransitionCleanPaddingBeforeSeconds);
+            var sourceEnergy = Clamp01(source.BrightLineScore * 0.28d + source.EdgeEnergy * 0.28d + source.FlowScore * 0.26d + source.DetailDensity * 0.08d);
             var targetRelease = Clamp01(target.FeatureSupport * 0.42d + target.BrightLineScore * 0.18d + target.LumaRange * 0.16d + target.Confidence * 0.18d);
             // This is the brightness jump across the cut, with a quarter of each side's luma range
             // added to its mean. A big jump favours the Gate effect.
@@ -505,12 +505,12 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             var score = 0.42d;
             if (string.Equals(spec.EffectId, "VS|Transition.SD.DiagonalTear", StringComparison.OrdinalIgnoreCase))
             {
-                score += sourceEnergy * 0.18d + Math.Max(source.DetailDensity, target.DetailDensity) * RecipeTransitionCleanPaddingBeforeSeconds + Math.Max(source.FlowScore, target.FlowScore) * 0.10d;
+                score += sourceEnergy * 0.18d + Math.Max(source.DetailDensity, target.DetailDensity) * 0.08d + Math.Max(source.FlowScore, target.FlowScore) * 0.10d;
             }
 
             if (string.Equals(spec.EffectId, "VS|Transition.SD.Gate", StringComparison.OrdinalIgnoreCase))
             {
-                score += targetRelease * 0.18d + target.DarkPocketScore * RecipeTransitionCleanPaddingBeforeSeconds + targetContrast * 0.10d;
+                score += targetRelease * 0.18d + target.DarkPocketScore * 0.08d + targetContrast * 0.10d;
             }
 
             if (string.Equals(spec.EffectId, "VS|Transition.SD.ForwardPush", StringComparison.OrdinalIgnoreCase))
@@ -522,7 +522,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             // previous slot. This spreads effects across the whole clip.
             if (slots.Any(x => string.Equals(x.EffectId, spec.EffectId, StringComparison.OrdinalIgnoreCase)))
             {
-                score -= RecipeTransitionCleanPaddingBeforeSeconds;
+                score -= 0.08d;
             }
 
             if (strength == SceneDirectorRecipeLookStrength.Bold)
@@ -542,15 +542,15 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             var target = targetEvidence?.FullFrame ?? VisualEvidenceSnapshot.Empty("MissingVisualEvidence");
             var sourceAction = shorts.ScoreActionEvidence(source);
             var targetRelease = shorts.ScoreActionEvidence(target);
-            var targetSupport = Clamp01(target.FeatureSupport * 0.40d + target.BrightLineScore * RecipeTransitionCleanMinimumEffectSeconds + target.LumaRange * 0.16d + target.Confidence * RecipeTransitionCleanMinimumEffectSeconds);
+            var targetSupport = Clamp01(target.FeatureSupport * 0.40d + target.BrightLineScore * 0.22d + target.LumaRange * 0.16d + target.Confidence * 0.22d);
             // This contrast measure uses 0.30 of the luma range, not the 0.25 used in
             // ScoreTransitionSpec, so the two contrast values are not interchangeable.
             var contrast = Math.Abs(target.LumaMean + target.LumaRange * 0.30d - (source.LumaMean + source.LumaRange * 0.30d));
             return Clamp01(
-                sourceAction * RecipeTransitionCleanMinimumEffectSeconds +
+                sourceAction * 0.22d +
                 targetRelease * 0.28d +
                 targetSupport * 0.28d +
-                contrast * RecipeTransitionCleanPaddingAfterSeconds +
+                contrast * 0.12d +
                 shorts.RetentionPressure * 0.10d);
         }
 
@@ -581,7 +581,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
                 // Only Bold mode stretches the gesture toward the frame edges, to make the sweep
                 // wider. Weak evidence has already returned to the spec path above, so weak
                 // boundaries are never stretched.
-                var projected = ProjectGestureTowardEdges(startX, startY, endX, endY, RecipeTransitionCleanPaddingBeforeSeconds);
+                var projected = ProjectGestureTowardEdges(startX, startY, endX, endY, 0.08d);
                 startX = projected.StartX;
                 startY = projected.StartY;
                 endX = projected.EndX;

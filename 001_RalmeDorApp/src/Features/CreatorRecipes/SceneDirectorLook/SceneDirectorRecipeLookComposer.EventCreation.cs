@@ -391,10 +391,9 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
                 return moments;
             }
 
-            var resolvedProfile = SceneDirectorRecipeLookProfile.Resolve(recipe.Key);
             // Dynamic, candidate-based moments take priority. The fixed node plan below is used
             // only when none are produced.
-            IReadOnlyList<RecipeEffectMoment> dynamicMoments = BuildDynamicEffectMoments(map, totalDurationSeconds, recipe, options, resolvedProfile);
+            IReadOnlyList<RecipeEffectMoment> dynamicMoments = BuildDynamicEffectMoments(map, totalDurationSeconds, recipe, options, profile);
             if (dynamicMoments.Count > 0)
             {
                 return dynamicMoments;
@@ -429,7 +428,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
                     end = Math.Min(node.EndSeconds, start + 0.18);
                 }
 
-                SceneDirectorEffectLayerRecipe retryableRecipe = SceneDirectorEffectRecipePlanner.Plan(
+                SceneDirectorEffectLayerRecipe layerRecipe = SceneDirectorEffectRecipePlanner.Plan(
                     recipe.Key,
                     options.Strength,
                     spec.EffectId,
@@ -452,8 +451,8 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
                     spec.EffectId,
                     spec.Label,
                     spec.Reason,
-                    retryableRecipe.PlannedStartSeconds,
-                    retryableRecipe.PlannedEndSeconds,
+                    layerRecipe.PlannedStartSeconds,
+                    layerRecipe.PlannedEndSeconds,
                     node.Token,
                     spec.TargetKind,
                     spec.X,
@@ -465,7 +464,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
                     spec.Spread,
                     SceneDirectorRecipeSmartTargetShape.None,
                     string.Empty,
-                    retryableRecipe));
+                    layerRecipe));
             }
 
             return moments;

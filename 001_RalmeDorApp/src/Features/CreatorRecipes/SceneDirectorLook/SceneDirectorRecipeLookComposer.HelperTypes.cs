@@ -8,29 +8,29 @@ public sealed partial class SceneDirectorRecipeLookComposer
 {
     private sealed partial record RecipeTransitionSlot
     {
-        private double pzs = EndY;
-        private double pzt = AngleDegrees;
-        private double pzu = Intensity;
-        private double pzv = DurationSeconds;
-        private double pzw = FadeOutSeconds;
-        private bool pzx = DynamicEvidence;
-        private double pzy = EvidenceScore;
-        private double pzz = RetentionPressure;
-        private string qaa = EvidenceReason;
+        private double _endY = EndY;
+        private double _angleDegrees = AngleDegrees;
+        private double _intensity = Intensity;
+        private double _durationSeconds = DurationSeconds;
+        private double _fadeOutSeconds = FadeOutSeconds;
+        private bool _dynamicEvidence = DynamicEvidence;
+        private double _evidenceScore = EvidenceScore;
+        private double _retentionPressure = RetentionPressure;
+        private string _evidenceReason = EvidenceReason;
 
         /// <summary>
         /// These properties are init-only, so a slot cannot change after it is built; adjust one
         /// with a "with" expression, which makes a copy.
         /// </summary>
-        public double EndY { get => pzs; init => pzs = value; }
-        public double AngleDegrees { get => pzt; init => pzt = value; }
-        public double Intensity { get => pzu; init => pzu = value; }
-        public double DurationSeconds { get => pzv; init => pzv = value; }
-        public double FadeOutSeconds { get => pzw; init => pzw = value; }
-        public bool DynamicEvidence { get => pzx; init => pzx = value; }
-        public double EvidenceScore { get => pzy; init => pzy = value; }
-        public double RetentionPressure { get => pzz; init => pzz = value; }
-        public string EvidenceReason { get => qaa; init => qaa = value; }
+        public double EndY { get => _endY; init => _endY = value; }
+        public double AngleDegrees { get => _angleDegrees; init => _angleDegrees = value; }
+        public double Intensity { get => _intensity; init => _intensity = value; }
+        public double DurationSeconds { get => _durationSeconds; init => _durationSeconds = value; }
+        public double FadeOutSeconds { get => _fadeOutSeconds; init => _fadeOutSeconds = value; }
+        public bool DynamicEvidence { get => _dynamicEvidence; init => _dynamicEvidence = value; }
+        public double EvidenceScore { get => _evidenceScore; init => _evidenceScore = value; }
+        public double RetentionPressure { get => _retentionPressure; init => _retentionPressure = value; }
+        public string EvidenceReason { get => _evidenceReason; init => _evidenceReason = value; }
     }
 
     /// <summary>

@@ -356,54 +356,52 @@ public sealed partial class SceneDirectorRecipeLookComposer
         // Matching works the same way as for effects: trimmed, case-insensitive, and null or
         // unknown keys go to the default transitions. Strength plays no part here either.
         var normalized = (recipeKey ?? string.Empty).Trim().ToLowerInvariant();
-        // Some start or end positions use the clean padding constants instead of a literal value,
-        // so changing those constants moves these transitions as well.
         return normalized switch
         {
             "dark_mystery_fact" =>
             [
-                Transition("VS|Transition.SD.Gate", "Narrow mystery gate", "gate-in", "center-in", "narrow", 0.50d, RecipeTransitionCleanPaddingAfterSeconds, 0.50d, 0.88d, 90d, 1.00d, 1.46d, 0.18d),
-                Transition("VS|Transition.SD.DiagonalTear", "Cold diagonal tear", "diagonal-tear", "upper-right", "slash", RecipeTransitionCleanPaddingBeforeSeconds, 0.18d, 0.92d, 0.82d, 42d, 0.98d, 1.34d, 0.16d),
-                Transition("VS|Transition.SD.Gate", "Answer gate", "gate-out", "vertical-squeeze", "reveal", 0.50d, 0.92d, 0.50d, RecipeTransitionCleanPaddingBeforeSeconds, -90d, 1.06d, 1.58d, 0.18d)
+                Transition("VS|Transition.SD.Gate", "Narrow mystery gate", "gate-in", "center-in", "narrow", 0.50d, 0.12d, 0.50d, 0.88d, 90d, 1.00d, 1.46d, 0.18d),
+                Transition("VS|Transition.SD.DiagonalTear", "Cold diagonal tear", "diagonal-tear", "upper-right", "slash", 0.08d, 0.18d, 0.92d, 0.82d, 42d, 0.98d, 1.34d, 0.16d),
+                Transition("VS|Transition.SD.Gate", "Answer gate", "gate-out", "vertical-squeeze", "reveal", 0.50d, 0.92d, 0.50d, 0.08d, -90d, 1.06d, 1.58d, 0.18d)
             ],
             "top5_countdown" =>
             [
-                Transition("VS|Transition.SD.ForwardPush", "Forward count push", "push-right", "right", "count", RecipeTransitionCleanPaddingBeforeSeconds, 0.50d, 0.92d, 0.50d, 0d, 0.92d, 0.98d, 0.14d),
-                Transition("VS|Transition.SD.ForwardPush", "Upward ranking push", "push-up", "up", "count", 0.50d, 0.88d, 0.50d, RecipeTransitionCleanPaddingAfterSeconds, -90d, 0.88d, 0.92d, 0.14d),
-                Transition("VS|Transition.SD.ForwardPush", "Reverse count push", "push-left", "left", "count", 0.92d, 0.50d, RecipeTransitionCleanPaddingBeforeSeconds, 0.50d, 180d, 0.90d, 0.98d, 0.14d),
-                Transition("VS|Transition.SD.Gate", "Number one gate", "gate-in", "center", "payoff", RecipeTransitionCleanPaddingAfterSeconds, 0.50d, 0.88d, 0.50d, 0d, 1.02d, 1.14d, 0.16d)
+                Transition("VS|Transition.SD.ForwardPush", "Forward count push", "push-right", "right", "count", 0.08d, 0.50d, 0.92d, 0.50d, 0d, 0.92d, 0.98d, 0.14d),
+                Transition("VS|Transition.SD.ForwardPush", "Upward ranking push", "push-up", "up", "count", 0.50d, 0.88d, 0.50d, 0.12d, -90d, 0.88d, 0.92d, 0.14d),
+                Transition("VS|Transition.SD.ForwardPush", "Reverse count push", "push-left", "left", "count", 0.92d, 0.50d, 0.08d, 0.50d, 180d, 0.90d, 0.98d, 0.14d),
+                Transition("VS|Transition.SD.Gate", "Number one gate", "gate-in", "center", "payoff", 0.12d, 0.50d, 0.88d, 0.50d, 0d, 1.02d, 1.14d, 0.16d)
             ],
             "history_reveal" =>
             [
                 Transition("VS|Transition.SD.Gate", "Archive gate", "gate-in", "vertical", "archive", 0.50d, 0.10d, 0.50d, 0.90d, 90d, 0.86d, 1.22d, 0.16d),
                 Transition("VS|Transition.SD.ForwardPush", "Evidence push", "push-right", "right", "proof", 0.10d, 0.50d, 0.90d, 0.50d, 0d, 0.82d, 1.04d, 0.14d),
-                Transition("VS|Transition.SD.DiagonalTear", "Historical tear", "diagonal-tear", "lower-left", "aged", RecipeTransitionCleanPaddingAfterSeconds, 0.82d, 0.88d, 0.18d, -42d, 0.90d, 1.24d, 0.16d)
+                Transition("VS|Transition.SD.DiagonalTear", "Historical tear", "diagonal-tear", "lower-left", "aged", 0.12d, 0.82d, 0.88d, 0.18d, -42d, 0.90d, 1.24d, 0.16d)
             ],
             "creature_lore" =>
             [
                 Transition("VS|Transition.SD.DiagonalTear", "Claw tear", "diagonal-tear", "upper-left", "claw", 0.88d, 0.16d, 0.10d, 0.84d, 138d, 1.05d, 1.38d, 0.16d),
-                Transition("VS|Transition.SD.Gate", "Shadow gate", "gate-in", "center-in", "threat", 0.50d, 0.92d, 0.50d, RecipeTransitionCleanPaddingBeforeSeconds, -90d, 1.00d, 1.42d, 0.18d),
+                Transition("VS|Transition.SD.Gate", "Shadow gate", "gate-in", "center-in", "threat", 0.50d, 0.92d, 0.50d, 0.08d, -90d, 1.00d, 1.42d, 0.18d),
                 Transition("VS|Transition.SD.DiagonalTear", "Reveal tear", "diagonal-tear", "lower-right", "reveal", 0.10d, 0.84d, 0.90d, 0.16d, -38d, 1.12d, 1.54d, 0.18d)
             ],
             "science_space_fact" =>
             [
                 Transition("VS|Transition.SD.ForwardPush", "Orbit push", "orbit-push", "arc-right", "orbit", 0.18d, 0.72d, 0.84d, 0.28d, -32d, 0.82d, 1.02d, 0.14d),
                 Transition("VS|Transition.SD.Gate", "Scale gate", "scale-gate", "vertical-open", "clean", 0.50d, 0.90d, 0.50d, 0.10d, -90d, 0.86d, 1.18d, 0.16d),
-                Transition("VS|Transition.SD.DiagonalTear", "Comet diagonal", "comet-tear", "upper-right", "surprise", RecipeTransitionCleanPaddingBeforeSeconds, 0.20d, 0.92d, 0.80d, 40d, 0.90d, 1.20d, 0.16d),
+                Transition("VS|Transition.SD.DiagonalTear", "Comet diagonal", "comet-tear", "upper-right", "surprise", 0.08d, 0.20d, 0.92d, 0.80d, 40d, 0.90d, 1.20d, 0.16d),
                 Transition("VS|Transition.SD.ForwardPush", "Reverse orbit push", "orbit-push-left", "arc-left", "orbit", 0.82d, 0.28d, 0.18d, 0.72d, 148d, 0.84d, 1.02d, 0.14d)
             ],
             "epic_comparison" =>
             [
                 Transition("VS|Transition.SD.ForwardPush", "Impact push", "impact-push", "right", "versus", 0.10d, 0.50d, 0.90d, 0.50d, 0d, 1.00d, 0.98d, 0.14d),
-                Transition("VS|Transition.SD.DiagonalTear", "Contrast tear", "diagonal-tear", "upper-right", "contrast", RecipeTransitionCleanPaddingBeforeSeconds, 0.18d, 0.92d, 0.82d, 42d, 1.04d, 1.14d, 0.16d),
-                Transition("VS|Transition.SD.Gate", "Winner gate", "winner-gate", "center", "payoff", 0.50d, 0.88d, 0.50d, RecipeTransitionCleanPaddingAfterSeconds, -90d, 1.10d, 1.20d, 0.16d),
+                Transition("VS|Transition.SD.DiagonalTear", "Contrast tear", "diagonal-tear", "upper-right", "contrast", 0.08d, 0.18d, 0.92d, 0.82d, 42d, 1.04d, 1.14d, 0.16d),
+                Transition("VS|Transition.SD.Gate", "Winner gate", "winner-gate", "center", "payoff", 0.50d, 0.88d, 0.50d, 0.12d, -90d, 1.10d, 1.20d, 0.16d),
                 Transition("VS|Transition.SD.ForwardPush", "Final push", "final-push", "left", "payoff", 0.90d, 0.50d, 0.10d, 0.50d, 180d, 1.02d, 1.02d, 0.14d)
             ],
             _ =>
             [
                 Transition("VS|Transition.SD.ForwardPush", "Clean push", "push-right", "right", "clean", 0.10d, 0.50d, 0.90d, 0.50d, 0d, 0.90d, 1.02d, 0.14d),
                 Transition("VS|Transition.SD.Gate", "Clean gate", "gate-in", "center", "clean", 0.50d, 0.90d, 0.50d, 0.10d, -90d, 0.90d, 1.18d, 0.16d),
-                Transition("VS|Transition.SD.DiagonalTear", "Clean diagonal", "diagonal-tear", "upper-right", "clean", RecipeTransitionCleanPaddingBeforeSeconds, 0.18d, 0.92d, 0.82d, 42d, 0.90d, 1.12d, 0.16d)
+                Transition("VS|Transition.SD.DiagonalTear", "Clean diagonal", "diagonal-tear", "upper-right", "clean", 0.08d, 0.18d, 0.92d, 0.82d, 42d, 0.90d, 1.12d, 0.16d)
             ]
         };
     }

@@ -279,7 +279,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             if (capability == null) return 0.0;
             // Phase runs from 0 to 1 over the nodes. A single node counts as phase 1, which is the
             // end, not the start. Example: node 2 of 5 gives 2/4 = 0.5.
-            double phase = nodeCount <= 1 ? 1.0 : nodeIndex / Math.Max(1.0, (double)(nodeCount - 1));
+            double phase = nodeCount <= 1 ? 1.0 : nodeIndex / Math.Max(1.0, nodeCount - 1);
             // For rage-like recipes, these early returns take priority over the generic hook,
             // payoff and default scores below. At phase 0.5 or later on a non-payoff node, the
             // generic rules still apply.
@@ -330,7 +330,7 @@ namespace RalmeDor.App.Features.CreatorRecipes.SceneDirectorLook
             // even when it is also the payoff.
             if (nodeIndex == 0) return forceRageLike ? "HookHit:RageIgnition" : "HookHit:FocusStart";
             if (isPayoffNode) return forceRageLike ? "Payoff:RagePeak" : "Payoff:Reveal";
-            double phase = nodeCount <= 1 ? 1.0 : nodeIndex / Math.Max(1.0, (double)(nodeCount - 1));
+            double phase = nodeCount <= 1 ? 1.0 : nodeIndex / Math.Max(1.0, nodeCount - 1);
             if (phase < 0.45) return forceRageLike ? "Build:EnergyRise" : "Build:Attention";
             if (phase < 0.75) return forceRageLike ? "Escalation:SurgeStack" : "Escalation:Motion";
             return forceRageLike ? "PrePayoff:Pressure" : "PrePayoff:Focus";
