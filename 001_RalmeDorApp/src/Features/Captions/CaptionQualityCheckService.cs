@@ -50,7 +50,7 @@ public sealed class CaptionQualityCheckService
 
         // A chunk counts as long above 56 characters or four under the chunk limit, whichever is
         // larger; with a limit of 64 the cutoff is 60.
-        var long1 = chunks.Count(x => x.Replace("\n", " ").Length > Math.Max(56, captions.MaxChunkCharacters - 4));
+        var longChunks = chunks.Count(x => x.Replace("\n", " ").Length > Math.Max(56, captions.MaxChunkCharacters - 4));
         // A line is lonely when it holds one word inside a chunk of more than two words, so a
         // two-word chunk split one per line is not flagged.
         var lonely = chunks.Count(x => x.Split('\n').Any(line => CountWords(line) <= 1 && line.Trim().Length > 0 && CountWords(x.Replace("\n", " ")) > 2));
@@ -69,9 +69,9 @@ public sealed class CaptionQualityCheckService
             warnings.Add("Safe zone is off. Captions can sit too close to Shorts buttons.");
         }
 
-        if (long1 > 0)
+        if (longChunks > 0)
         {
-            warnings.Add($"{long1} caption chunk{Plural(long1)} may be long. Split or shorten if it feels crowded.");
+            warnings.Add($"{longChunks} caption chunk{Plural(longChunks)} may be long. Split or shorten if it feels crowded.");
         }
 
         if (lonely > 0)
@@ -106,7 +106,7 @@ public sealed class CaptionQualityCheckService
             PreviewStrip = BuildPreviewStrip(chunks),
             Warnings = warnings,
             EstimatedCueCount = chunks.Count,
-            LongCueCount = long1,
+            LongCueCount = longChunks,
             ShortDurationRiskCount = shortRisk,
             HasUsableText = true
         };

@@ -3,9 +3,9 @@ using RalmeDor.Core.Media.Evidence;
 namespace RalmeDor.App.Features.MediaEvidence;
 
 /// <summary>
-/// V2A body-motion reliability layer.
+/// Body-motion reliability layer.
 ///
-/// Keeps v2 architecture intact:
+/// Keeps the evidence pipeline intact:
 /// media -> target evidence -> adjustment -> resolver -> decision.
 ///
 /// It does not add a parallel decider. It only enriches/filters target evidence:
@@ -140,25 +140,25 @@ internal static partial class SharedTargetBodyMotionReliabilityV2A
 
         foreach (var subject in subjects)
         {
-            // Here left is the upper edge of the subject box and right the lower edge, both
-            // clamped to 0..1. Example: YNorm 0.50, HeightNorm 0.80 gives left 0.10, right 0.90
+            // Here top is the upper edge of the subject box and bottom the lower edge, both
+            // clamped to 0..1. Example: YNorm 0.50, HeightNorm 0.80 gives top 0.10, bottom 0.90
             // and bodyH 0.80.
-            double left = Math.Clamp(subject.YNorm - subject.HeightNorm * 0.5, 0, 1);
-            double right = Math.Clamp(subject.YNorm + subject.HeightNorm * 0.5, 0, 1);
-            double bodyH = Math.Max(0.05, right - left);
+            double top = Math.Clamp(subject.YNorm - subject.HeightNorm * 0.5, 0, 1);
+            double bottom = Math.Clamp(subject.YNorm + subject.HeightNorm * 0.5, 0, 1);
+            double bodyH = Math.Max(0.05, bottom - top);
             double bodyW = Math.Max(0.05, subject.WidthNorm);
 
             // A box that reaches near the top and is taller than about half the frame is read as
-            // arms raised over the head. With left 0.10 and bodyH 0.80 the risk is 0.72 and the
+            // arms raised over the head. With top 0.10 and bodyH 0.80 the risk is 0.72 and the
             // head fraction becomes 0.39, so the face anchor sits at 0.10 + 0.80 * 0.39 = 0.412
             // rather than 0.364. This pushes the head down away from the hands that stretch the
             // box upward.
-            double raisedArmsRisk = left < 0.20 && bodyH > 0.54 ? 0.72 : 0.18;
-            double hatCorrection = raisedArmsRisk > 0.50 ? 0.39 : 0.33;
+            double raisedArmsRisk = top < 0.20 && bodyH > 0.54 ? 0.72 : 0.18;
+            double headFraction = raisedArmsRisk > 0.50 ? 0.39 : 0.33;
 
             AddAnchor(profile, subject, MediaTargetEvidenceKind.Face,
                 x: subject.XNorm,
-                y: left + bodyH * hatCorrection,
+                y: top + bodyH * headFraction,
                 w: bodyW * 0.30,
                 h: bodyH * 0.19,
                 radius: 0.15,
@@ -168,7 +168,7 @@ internal static partial class SharedTargetBodyMotionReliabilityV2A
 
             AddAnchor(profile, subject, MediaTargetEvidenceKind.CoreArea,
                 x: subject.XNorm,
-                y: left + bodyH * 0.56,
+                y: top + bodyH * 0.56,
                 w: bodyW * 0.42,
                 h: bodyH * 0.25,
                 radius: 0.19,
@@ -178,7 +178,7 @@ internal static partial class SharedTargetBodyMotionReliabilityV2A
 
             AddAnchor(profile, subject, MediaTargetEvidenceKind.Hips,
                 x: subject.XNorm,
-                y: left + bodyH * 0.70,
+                y: top + bodyH * 0.70,
                 w: bodyW * 0.44,
                 h: bodyH * 0.18,
                 radius: 0.17,
@@ -190,7 +190,7 @@ internal static partial class SharedTargetBodyMotionReliabilityV2A
             // outside 0..1 before AddAnchor clamps them to 0.02..0.98.
             AddAnchor(profile, subject, MediaTargetEvidenceKind.ExpressiveHand,
                 x: subject.XNorm - bodyW * 0.33,
-                y: left + bodyH * 0.43,
+                y: top + bodyH * 0.43,
                 w: bodyW * 0.26,
                 h: bodyH * 0.23,
                 radius: 0.16,
@@ -200,7 +200,7 @@ internal static partial class SharedTargetBodyMotionReliabilityV2A
 
             AddAnchor(profile, subject, MediaTargetEvidenceKind.ExpressiveHand,
                 x: subject.XNorm + bodyW * 0.33,
-                y: left + bodyH * 0.43,
+                y: top + bodyH * 0.43,
                 w: bodyW * 0.26,
                 h: bodyH * 0.23,
                 radius: 0.16,
@@ -212,7 +212,7 @@ internal static partial class SharedTargetBodyMotionReliabilityV2A
             // 0.852, below the 0.78 feet confirmation line.
             AddAnchor(profile, subject, MediaTargetEvidenceKind.Feet,
                 x: subject.XNorm,
-                y: left + bodyH * 0.94,
+                y: top + bodyH * 0.94,
                 w: bodyW * 0.54,
                 h: bodyH * 0.13,
                 radius: 0.15,

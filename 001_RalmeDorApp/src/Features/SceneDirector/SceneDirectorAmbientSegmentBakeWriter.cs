@@ -69,7 +69,7 @@ internal static class SceneDirectorAmbientSegmentBakeWriter
         // bake looks for them.
         var materialization = SceneDirectorAmbientSegmentMaterializer.MaterializeCleanBaseInputs(pre);
         // The planner is called again after materializing, so the bake sees inputs that now exist.
-        // Line 339 rebuilds once more after the bake, so the written manifest and its ready counts
+        // It is rebuilt once more after the bake, so the written manifest and its ready counts
         // reflect the outputs just produced.
         var result = SceneDirectorAmbientSegmentBakeService.Bake(SceneDirectorAmbientSegmentBakePlanner.Build(segmentPlan, renderPlan));
         var manifest = SceneDirectorAmbientSegmentBakePlanner.Build(segmentPlan, renderPlan);

@@ -36,10 +36,10 @@ public sealed class SceneDirectorCauseChainService
         // One cluster id is shared by every item in this call, so the chain can be grouped and
         // addressed together.
         var supportClusterId = Guid.NewGuid().ToString("D");
-        var rootLabel = sourceEvent.GroupId;
+        var parentGroupId = sourceEvent.GroupId;
         // Without a label, the first eight characters of the source event id stand in as the root
         // label.
-        var sourceBancleLabel = string.IsNullOrWhiteSpace(sourceEvent.Label)
+        var rootLabel = string.IsNullOrWhiteSpace(sourceEvent.Label)
             ? sourceEvent.EventId.ToString("D").Substring(0, 8)
             : sourceEvent.Label!;
         var items = new List<SceneDirectorLocalEffectEvent>();
@@ -78,16 +78,16 @@ public sealed class SceneDirectorCauseChainService
                     ["SupportClusterKind"] = "CauseChain",
                     ["SupportClusterRootEventId"] = sourceEvent.EventId.ToString("D"),
                     ["SupportClusterRootKind"] = sourceEvent.Kind.ToString(),
-                    ["SupportClusterRootLabel"] = sourceBancleLabel,
+                    ["SupportClusterRootLabel"] = rootLabel,
                     ["SupportClusterOrdinal"] = (i + 1).ToString()
                 }
             };
 
             // The source group id is recorded as parent only when present; the item's own group is
             // the new cluster.
-            if (!string.IsNullOrWhiteSpace(rootLabel))
+            if (!string.IsNullOrWhiteSpace(parentGroupId))
             {
-                item.StringParams["ParentGroupId"] = rootLabel;
+                item.StringParams["ParentGroupId"] = parentGroupId;
             }
 
             // Called after times are set so the range is normalized with a 0.12 argument before

@@ -1,18 +1,15 @@
-// AI-CONTRACT
-// Purpose: Implement extracted SceneDirector behavior for SceneDirectorEventOperationsService without changing Obvovo workspace semantics.
-// Owns: SceneDirectorEventOperationsService behavior and local guards.
 using System;
 using System.Linq;
 
 namespace RalmeDor.App.Features.SceneDirector
 {
     /// <summary>
-    /// Extracted SceneDirector event operations. This service mutates only the isolated
+    /// SceneDirector event operations. This service mutates only the isolated
     /// SceneDirector session/timeline and never touches MainWindow lifecycle services.
     /// </summary>
     public sealed partial class SceneDirectorEventOperationsService
     {
-        // ==== Public extracted operations ====
+        // ==== Public operations ====
         public bool SetSelectedAudioGainDb(double gainDb)
         {
             return ExecuteGuardedOperation(nameof(SetSelectedAudioGainDb), () =>

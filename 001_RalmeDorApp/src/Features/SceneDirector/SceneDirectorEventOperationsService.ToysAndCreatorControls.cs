@@ -6,7 +6,7 @@ using RalmeDor.App.Effects.Gpu.VideoStory.SceneDirector;
 namespace RalmeDor.App.Features.SceneDirector;
 
 /// <summary>
-/// MVP timeline editor for Scene Director events.
+/// Timeline editor for Scene Director events.
 ///
 /// The UI can ask for simple operations such as "place Confetti" or
 /// "soften Halftone". This service turns those requests into

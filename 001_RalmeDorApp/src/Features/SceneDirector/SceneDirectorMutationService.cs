@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
 using RalmeDor.Core.Obdemex.SceneDirector;
-using SceneEvents_Loc = RalmeDor.Core.Obdemex.Models.SceneDirector.SceneDirectorLocalEffectEvent;
-using SceneEvents_Behavior = RalmeDor.Core.Obdemex.Models.SceneDirector.SceneDirectorBehaviorEvent;
 
 namespace RalmeDor.App.Features.SceneDirector;
 
@@ -18,8 +16,8 @@ public sealed class SceneDirectorMutationService
         if (sourceEvent is null) throw new ArgumentNullException(nameof(sourceEvent));
         return sourceEvent switch
         {
-            SceneEvents_Loc local => BuildLocalMutations(local),
-            SceneEvents_Behavior behavior => BuildBehaviorMutations(behavior),
+            SceneDirectorLocalEffectEvent local => BuildLocalMutations(local),
+            SceneDirectorBehaviorEvent behavior => BuildBehaviorMutations(behavior),
             _ => Array.Empty<SceneDirectorEventBase>()
         };
     }
@@ -28,7 +26,7 @@ public sealed class SceneDirectorMutationService
     /// The variants go from mild to strong. Later profiles shift later, scale intensity harder and
     /// add more spread. Example: with Intensity 0.6 and Spread 0.30, Intense gives 0.672 and 0.40.
     /// </summary>
-    private static IReadOnlyList<SceneDirectorEventBase> BuildLocalMutations(SceneEvents_Loc source)
+    private static IReadOnlyList<SceneDirectorEventBase> BuildLocalMutations(SceneDirectorLocalEffectEvent source)
     {
         var subtle = CloneLocal(source, "Subtle", timeShift: 0.02, intensityScale: 0.84, spreadAdd: 0.02, directionBias: -0.04);
         // These hints are written after CloneLocal, so they replace the direction hint CloneLocal
@@ -51,9 +49,9 @@ public sealed class SceneDirectorMutationService
     /// The duration is kept at least 0.18 s and the start never goes below 0. Example: 1.00–1.10
     /// with a 0.05 shift gives 1.05–1.23.
     /// </summary>
-    private static SceneEvents_Loc CloneLocal(SceneEvents_Loc source, string profile, double timeShift, double intensityScale, double spreadAdd, double directionBias)
+    private static SceneDirectorLocalEffectEvent CloneLocal(SceneDirectorLocalEffectEvent source, string profile, double timeShift, double intensityScale, double spreadAdd, double directionBias)
     {
-        var clone = (SceneEvents_Loc)SceneDirectorEventCloneUtility.Clone(source);
+        var clone = (SceneDirectorLocalEffectEvent)SceneDirectorEventCloneUtility.Clone(source);
         clone.EventId = Guid.NewGuid();
         clone.Label = (source.Label ?? source.ToyId) + " · " + profile;
 
@@ -74,23 +72,23 @@ public sealed class SceneDirectorMutationService
         return clone;
     }
 
-    private static IReadOnlyList<SceneDirectorEventBase> BuildBehaviorMutations(SceneEvents_Behavior source)
+    private static IReadOnlyList<SceneDirectorEventBase> BuildBehaviorMutations(SceneDirectorBehaviorEvent source)
     {
-        var calm = CloneBehavior(source, "Focused", 0.04, "locks the read tighter around the selected area");
+        var focused = CloneBehavior(source, "Focused", 0.04, "locks the read tighter around the selected area");
         var cinematic = CloneBehavior(source, "Cinematic", 0.08, "opens the timing slightly for a cleaner reveal");
         var escalated = CloneBehavior(source, "Escalated", 0.10, "leans harder into the current behavior stack");
-        var unstable = CloneBehavior(source, "Unsettled", 0.12, "keeps the same idea but lets the behavior breathe more unevenly");
+        var unsettled = CloneBehavior(source, "Unsettled", 0.12, "keeps the same idea but lets the behavior breathe more unevenly");
 
-        return new SceneDirectorEventBase[] { calm, cinematic, escalated, unstable };
+        return new SceneDirectorEventBase[] { focused, cinematic, escalated, unsettled };
     }
 
     /// <summary>
     /// Only timing and notes vary here; the behavior's own parameters are copied unchanged. The
     /// minimum duration is 0.20 s.
     /// </summary>
-    private static SceneEvents_Behavior CloneBehavior(SceneEvents_Behavior source, string profile, double timeShift, string note)
+    private static SceneDirectorBehaviorEvent CloneBehavior(SceneDirectorBehaviorEvent source, string profile, double timeShift, string note)
     {
-        var clone = (SceneEvents_Behavior)SceneDirectorEventCloneUtility.Clone(source);
+        var clone = (SceneDirectorBehaviorEvent)SceneDirectorEventCloneUtility.Clone(source);
         clone.EventId = Guid.NewGuid();
         clone.Label = (source.Label ?? source.BehaviorId) + " · " + profile;
         var duration = Math.Max(0.20, source.EndTimeSeconds - source.StartTimeSeconds);
@@ -102,7 +100,7 @@ public sealed class SceneDirectorMutationService
         return clone;
     }
 
-    private static void ApplyLocalPreviewHints(SceneEvents_Loc local, string directionHint, string spreadHint, string timingHint)
+    private static void ApplyLocalPreviewHints(SceneDirectorLocalEffectEvent local, string directionHint, string spreadHint, string timingHint)
     {
         local.StringParams["MutationDirectionHint"] = directionHint;
         local.StringParams["MutationSpreadHint"] = spreadHint;
@@ -113,12 +111,12 @@ public sealed class SceneDirectorMutationService
     /// This keeps the end at least 0.18 s after the start, which is the same floor CloneLocal
     /// already applies.
     /// </summary>
-    private static void ClampTimeWindow(SceneEvents_Loc local)
+    private static void ClampTimeWindow(SceneDirectorLocalEffectEvent local)
     {
         if (local.EndTimeSeconds < local.StartTimeSeconds + 0.18)
             local.EndTimeSeconds = local.StartTimeSeconds + 0.18;
     }
 
-    private static double Get(SceneEvents_Loc source, string key, double fallback)
+    private static double Get(SceneDirectorLocalEffectEvent source, string key, double fallback)
         => source.NumericParams.TryGetValue(key, out var value) ? value : fallback;
 }

@@ -8,7 +8,7 @@ namespace RalmeDor.App.Features.SceneDirector.DirectorPolish;
 
 /// <summary>
 /// Turns effect-foundation metadata into a small, request-facing QA answer.
-/// It does not replace Wave 8's visual audit; it keeps creators honest about whether
+/// It does not replace a visual audit; it keeps creators honest about whether
 /// a SceneDirector look is preview-only, integrated, or render-hook armed.
 /// </summary>
 public sealed class SceneDirectorEffectQaBuilder

@@ -15,7 +15,7 @@ public static class SceneDirectorWorkspaceLayoutClamp
     public static SceneDirectorWorkspaceLayoutState Sanitize(SceneDirectorWorkspaceLayoutState? state)
     {
         var sanitized = state?.Clone() ?? SceneDirectorWorkspaceLayoutState.CreateDefault();
-        sanitized.Version = 2;
+        sanitized.Version = SceneDirectorWorkspaceConstants.LayoutVersion;
         sanitized.Zoom ??= new SceneDirectorWorkspaceZoomState();
 
         NormalizeColumns(sanitized);
@@ -68,7 +68,7 @@ public static class SceneDirectorWorkspaceLayoutClamp
     {
         // The left column stays within 0.12–0.55, and NaN or infinity becomes 0.12. Center takes
         // the rest. Example: left 0.7 becomes 0.55, so center is 0.45.
-        state.LeftRatio = ClampRatio(state.LeftRatio, 0.12, 0.55);
+        state.LeftRatio = ClampRatio(state.LeftRatio, SceneDirectorWorkspaceConstants.MinPanelRatio, 0.55);
         state.RightRatio = 0.0;
         state.CenterRatio = Math.Max(0.30, 1.0 - state.LeftRatio);
 
@@ -90,7 +90,7 @@ public static class SceneDirectorWorkspaceLayoutClamp
     {
         // The timeline row stays within 0.18–0.48 and main takes the rest. Example: timeline 0.1
         // becomes 0.18, so main is 0.82.
-        state.TimelineRatio = ClampRatio(state.TimelineRatio, 0.18, 0.48);
+        state.TimelineRatio = ClampRatio(state.TimelineRatio, SceneDirectorWorkspaceConstants.MinTimelineRatio, SceneDirectorWorkspaceConstants.MaxTimelineRatio);
         state.MainRatio = Math.Max(0.40, 1.0 - state.TimelineRatio);
 
         var total = state.MainRatio + state.TimelineRatio;
@@ -115,7 +115,7 @@ public static class SceneDirectorWorkspaceLayoutClamp
         if (double.IsNaN(value) || double.IsInfinity(value))
             return 1.0;
 
-        return Math.Clamp(value, 0.75, 1.45);
+        return Math.Clamp(value, SceneDirectorWorkspaceConstants.MinZoom, SceneDirectorWorkspaceConstants.MaxZoom);
     }
 
     private static double ClampRatio(double value, double min, double max)

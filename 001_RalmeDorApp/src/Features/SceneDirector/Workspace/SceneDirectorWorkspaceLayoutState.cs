@@ -10,7 +10,7 @@ namespace RalmeDor.App.Features.SceneDirector.Workspace;
 /// </summary>
 public sealed class SceneDirectorWorkspaceLayoutState
 {
-    public int Version { get; set; } = 2;
+    public int Version { get; set; } = SceneDirectorWorkspaceConstants.LayoutVersion;
 
     public string ActivePreset { get; set; } = SceneDirectorWorkspacePreset.Balanced.ToString();
 
@@ -56,13 +56,13 @@ public sealed class SceneDirectorWorkspaceLayoutState
 
 public sealed class SceneDirectorWorkspaceZoomState
 {
-    public double LookAudition { get; set; } = 1.0;
+    public double LookAudition { get; set; } = SceneDirectorWorkspaceConstants.DefaultLookZoom;
 
-    public double Stage { get; set; } = 1.0;
+    public double Stage { get; set; } = SceneDirectorWorkspaceConstants.DefaultStageZoom;
 
-    public double Inspector { get; set; } = 1.0;
+    public double Inspector { get; set; } = SceneDirectorWorkspaceConstants.DefaultInspectorZoom;
 
-    public double Timeline { get; set; } = 1.0;
+    public double Timeline { get; set; } = SceneDirectorWorkspaceConstants.DefaultTimelineZoom;
 
     public SceneDirectorWorkspaceZoomState Clone()
     {

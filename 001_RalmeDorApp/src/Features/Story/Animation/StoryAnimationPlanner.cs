@@ -102,8 +102,8 @@ public sealed class StoryAnimationPlanner
                 profile.PulseMultiplier = 0.42;
                 profile.ShadowMultiplier = 0.62;
                 profile.DriftMultiplier = 0.48;
-                profile.AttackSeconds = 0.28;
-                profile.SettleSeconds = 0.72;
+                profile.AttackSeconds = StoryAnimationDefaults.HookAttackSeconds;
+                profile.SettleSeconds = StoryAnimationDefaults.HookSettleSeconds;
                 profile.PreserveReadability = true;
                 profile.SuppressSpoilerLift = true;
                 break;
@@ -117,8 +117,8 @@ public sealed class StoryAnimationPlanner
                 profile.PulseMultiplier = 0.42;
                 profile.ShadowMultiplier = 0.62;
                 profile.DriftMultiplier = 0.56;
-                profile.AttackSeconds = 0.22;
-                profile.SettleSeconds = 0.54;
+                profile.AttackSeconds = StoryAnimationDefaults.BuildAttackSeconds;
+                profile.SettleSeconds = StoryAnimationDefaults.BuildSettleSeconds;
                 profile.PreserveReadability = true;
                 break;
             case StoryAnimationIntent.HandoffReveal:
@@ -131,8 +131,8 @@ public sealed class StoryAnimationPlanner
                 profile.PulseMultiplier = 0.32;
                 profile.ShadowMultiplier = 0.54;
                 profile.DriftMultiplier = 0.48;
-                profile.AttackSeconds = 0.16;
-                profile.SettleSeconds = 0.38;
+                profile.AttackSeconds = StoryAnimationDefaults.RevealAttackSeconds;
+                profile.SettleSeconds = StoryAnimationDefaults.RevealSettleSeconds;
                 profile.SuppressSpoilerLift = true;
                 profile.PreserveReadability = true;
                 break;
@@ -146,8 +146,8 @@ public sealed class StoryAnimationPlanner
                 profile.PulseMultiplier = 0.38;
                 profile.ShadowMultiplier = 0.58;
                 profile.DriftMultiplier = 0.52;
-                profile.AttackSeconds = 0.16;
-                profile.SettleSeconds = 0.38;
+                profile.AttackSeconds = StoryAnimationDefaults.RevealAttackSeconds;
+                profile.SettleSeconds = StoryAnimationDefaults.RevealSettleSeconds;
                 profile.SuppressSpoilerLift = true;
                 profile.PreserveReadability = true;
                 break;
@@ -163,8 +163,8 @@ public sealed class StoryAnimationPlanner
                 profile.PulseMultiplier = 0.18;
                 profile.ShadowMultiplier = 0.38;
                 profile.DriftMultiplier = 0.22;
-                profile.AttackSeconds = 0.14;
-                profile.SettleSeconds = 0.42;
+                profile.AttackSeconds = StoryAnimationDefaults.PayoffAttackSeconds;
+                profile.SettleSeconds = StoryAnimationDefaults.PayoffSettleSeconds;
                 profile.AddPayoffBloom = false;
                 profile.PreserveReadability = true;
                 profile.SuppressSpoilerLift = false;
@@ -181,8 +181,8 @@ public sealed class StoryAnimationPlanner
                 profile.PulseMultiplier = 0.24;
                 profile.ShadowMultiplier = 0.44;
                 profile.DriftMultiplier = 0.28;
-                profile.AttackSeconds = 0.20;
-                profile.SettleSeconds = 0.66;
+                profile.AttackSeconds = StoryAnimationDefaults.PassiveAttackSeconds;
+                profile.SettleSeconds = StoryAnimationDefaults.PassiveSettleSeconds;
                 profile.PreserveReadability = true;
                 profile.PassiveDecay = true;
                 profile.SuppressSpoilerLift = true;

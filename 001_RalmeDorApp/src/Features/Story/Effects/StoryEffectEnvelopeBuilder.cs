@@ -142,64 +142,64 @@ public sealed class StoryEffectEnvelopeBuilder
         switch (env.ZoneType)
         {
             case StoryZoneType.Hook:
-                env.MotionIntensityCap = 0.36;
+                env.MotionIntensityCap = StoryEffectDefaults.HookMotionIntensityCap;
                 env.MotionStrengthMultiplier = 0.68;
                 env.MotionSpeedMultiplier = 0.68;
-                env.MicroLifeAmountCap = 0.08;
-                env.ParticleAmountCap = 0.02;
+                env.MicroLifeAmountCap = StoryEffectDefaults.HookLifeCap;
+                env.ParticleAmountCap = StoryEffectDefaults.ParticleCapHook;
                 env.LightPulseCap = 0.04;
                 env.ShadowCap = 0.06;
-                env.DriftCap = 0.006;
-                env.TransitionIntensityCap = 0.40;
+                env.DriftCap = StoryEffectDefaults.DriftCapHook;
+                env.TransitionIntensityCap = StoryEffectDefaults.HookTransitionIntensityCap;
                 // For early zones the target cap also follows the current reveal cap, e.g. Hook
                 // with ImageBCap 0.10 gives min(0.14, 0.10) = 0.10.
-                env.TargetPresenceCap = Math.Min(0.14, InferTargetCap(env));
+                env.TargetPresenceCap = Math.Min(StoryEffectDefaults.HookTargetPresenceCap, InferTargetCap(env));
                 break;
             case StoryZoneType.Build:
-                env.MotionIntensityCap = 0.46;
+                env.MotionIntensityCap = StoryEffectDefaults.BuildMotionIntensityCap;
                 env.MotionStrengthMultiplier = 0.80;
                 env.MotionSpeedMultiplier = 0.82;
-                env.MicroLifeAmountCap = 0.14;
-                env.ParticleAmountCap = 0.06;
+                env.MicroLifeAmountCap = StoryEffectDefaults.BuildLifeCap;
+                env.ParticleAmountCap = StoryEffectDefaults.ParticleCapBuild;
                 env.LightPulseCap = 0.08;
                 env.ShadowCap = 0.12;
-                env.DriftCap = 0.014;
-                env.TransitionIntensityCap = 0.50;
-                env.TargetPresenceCap = Math.Min(0.22, InferTargetCap(env));
+                env.DriftCap = StoryEffectDefaults.DriftCapBuild;
+                env.TransitionIntensityCap = StoryEffectDefaults.BuildTransitionIntensityCap;
+                env.TargetPresenceCap = Math.Min(StoryEffectDefaults.BuildTargetPresenceCap, InferTargetCap(env));
                 break;
             case StoryZoneType.Reveal:
-                env.MotionIntensityCap = 0.56;
+                env.MotionIntensityCap = StoryEffectDefaults.RevealMotionIntensityCap;
                 env.MotionStrengthMultiplier = 0.88;
                 env.MotionSpeedMultiplier = 0.88;
-                env.MicroLifeAmountCap = 0.22;
-                env.ParticleAmountCap = 0.10;
+                env.MicroLifeAmountCap = StoryEffectDefaults.RevealLifeCap;
+                env.ParticleAmountCap = StoryEffectDefaults.ParticleCapReveal;
                 env.LightPulseCap = 0.12;
                 env.ShadowCap = 0.14;
-                env.DriftCap = 0.024;
-                env.TransitionIntensityCap = 0.60;
-                env.TargetPresenceCap = Math.Min(0.34, InferTargetCap(env));
+                env.DriftCap = StoryEffectDefaults.DriftCapReveal;
+                env.TransitionIntensityCap = StoryEffectDefaults.RevealTransitionIntensityCap;
+                env.TargetPresenceCap = Math.Min(StoryEffectDefaults.RevealTargetPresenceCap, InferTargetCap(env));
                 break;
             case StoryZoneType.Payoff:
-                env.MotionIntensityCap = 0.64;
+                env.MotionIntensityCap = StoryEffectDefaults.PayoffMotionIntensityCap;
                 env.MotionStrengthMultiplier = 0.92;
                 env.MotionSpeedMultiplier = 0.90;
-                env.MicroLifeAmountCap = 0.28;
-                env.ParticleAmountCap = 0.12;
+                env.MicroLifeAmountCap = StoryEffectDefaults.PayoffLifeCap;
+                env.ParticleAmountCap = StoryEffectDefaults.ParticleCapPayoff;
                 env.LightPulseCap = 0.14;
                 env.ShadowCap = 0.14;
-                env.DriftCap = 0.030;
-                env.TransitionIntensityCap = 0.66;
-                env.TargetPresenceCap = 0.60;
+                env.DriftCap = StoryEffectDefaults.DriftCapPayoff;
+                env.TransitionIntensityCap = StoryEffectDefaults.PayoffTransitionIntensityCap;
+                env.TargetPresenceCap = StoryEffectDefaults.PayoffTargetPresenceCap;
                 break;
             default:
-                env.MotionIntensityCap = 0.28;
+                env.MotionIntensityCap = StoryEffectDefaults.CtaMotionIntensityCap;
                 env.MotionStrengthMultiplier = 0.54;
                 env.MotionSpeedMultiplier = 0.58;
-                env.MicroLifeAmountCap = 0.06;
-                env.ParticleAmountCap = 0.02;
+                env.MicroLifeAmountCap = StoryEffectDefaults.CtaLifeCap;
+                env.ParticleAmountCap = StoryEffectDefaults.ParticleCapCta;
                 env.LightPulseCap = 0.04;
                 env.ShadowCap = 0.06;
-                env.DriftCap = 0.006;
+                env.DriftCap = StoryEffectDefaults.DriftCapCta;
                 env.TransitionIntensityCap = 0.0;
                 // This 1.0 is not final; unless ImageC may go full, the clamp below lowers it to
                 // the image C cap.

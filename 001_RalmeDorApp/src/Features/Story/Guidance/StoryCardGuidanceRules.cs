@@ -68,7 +68,7 @@ public static class StoryCardGuidanceRules
     /// Three visuals when metamorphosis is on, otherwise one.
     /// </summary>
     public static int GetRequiredVisualCount(VideoStoryCardData? story) =>
-        story?.MetamorphosisEnabled == true ? Math.Max(3, 3) : 1;
+        story?.MetamorphosisEnabled == true ? 3 : 1;
 
     public static bool UsesThreeImageFlow(VideoStoryCardData? story) =>
         !HasRawVideoSource(story, false) && GetRequiredVisualCount(story) >= 3;

@@ -545,8 +545,8 @@ public sealed class StoryRevealIntegrationService
         {
             // Writing a FORBID: prefix on each entry keeps these values apart from the narration
             // lines appended before them.
-            foreach (var forb in story.HookEngine.AppliedPlan.ForbiddenInterpretations)
-                sb.Append("FORBID:").Append(forb ?? string.Empty).Append('|');
+            foreach (var forbidden in story.HookEngine.AppliedPlan.ForbiddenInterpretations)
+                sb.Append("FORBID:").Append(forbidden ?? string.Empty).Append('|');
         }
 
         if (story.HookEngine?.AppliedPlan?.NarrativeSegments is not null)

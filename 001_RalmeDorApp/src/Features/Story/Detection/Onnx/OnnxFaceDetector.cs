@@ -798,7 +798,7 @@ public sealed class OnnxFaceDetector : IDisposable
     /// A zero or negative size yields 0. Results always fall within 0..1.
     /// </summary>
     private static double Normalize(float value, int size)
-        => size <= 0 ? 0.0 : Math.Clamp((double)(value / size), 0.0, 1.0);
+        => size <= 0 ? 0.0 : Math.Clamp(value / size, 0.0, 1.0);
 
     /// <summary>
     /// The init flag stays set, so after disposal this instance always returns no candidates and
