@@ -821,8 +821,6 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                         toggle.Click += this.OnEffectChanged;
                     }
                 }
-
-                var eff = this.Data;
             }
             catch (Exception ex)
             {

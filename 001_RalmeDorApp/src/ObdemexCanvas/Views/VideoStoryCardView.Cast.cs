@@ -190,10 +190,10 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         {
             InitializeComponent();
             InitializeNlrsInspector();
-            InitializeCreatorFlowV1();
-            InitializeCreatorFlowV3();
-            InitializeReadyToPostCheckV1();
-            InitializeCreatorUxFixV1();
+            InitializeCreatorFlowSync();
+            InitializeWizardButtons();
+            InitializeReadyToPostCheck();
+            InitializeWorkspaceTabTracking();
             Loaded += OnLoaded;
             Loaded += OnGuideStateLoaded;
             Unloaded += OnUnloaded;

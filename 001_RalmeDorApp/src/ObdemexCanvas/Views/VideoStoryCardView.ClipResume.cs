@@ -33,7 +33,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         /// to the saved resume position. Any exception from playing or seeking ends the restart
         /// quietly and never reaches the caller.
         /// </summary>
-        private async Task RestartClipPlayerAtBeat5Async()
+        private async Task RestartClipPlayerAtResumeAsync()
         {
             try
             {

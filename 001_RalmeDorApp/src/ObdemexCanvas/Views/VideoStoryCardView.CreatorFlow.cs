@@ -26,17 +26,17 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         /// </summary>
         private string _creatorRoadmapSuppressedFor = string.Empty;
 
-        private void InitializeCreatorFlowV1()
+        private void InitializeCreatorFlowSync()
         {
-            _wizardSyncTimer.Tick += (_, _) => RefreshCreatorFlowV1();
+            _wizardSyncTimer.Tick += (_, _) => RefreshCreatorFlow();
             DataContextChanged += (_, _) =>
             {
                 _lastCreatorFlowSignature = string.Empty;
                 _lastWizardSignature = string.Empty;
                 _lastReadyToPostSignature = string.Empty;
                 _lastCreatorRecipeUndo = null;
-                RefreshCreatorFlowV1();
-                RefreshReadyToPostCheckV1();
+                RefreshCreatorFlow();
+                RefreshReadyToPostCheck();
                 SyncCaptionUi();
                 RefreshNlrsInspector();
             };
@@ -46,7 +46,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         /// Mode button toggles guided mode for this card; guide button runs the guide's primary
         /// action. Both persist through the wizard controller.
         /// </summary>
-        private void InitializeCreatorFlowV3()
+        private void InitializeWizardButtons()
         {
             if (WizardModeButton != null)
             {
@@ -59,7 +59,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                     else
                         _wizardController.EnterGuidedMode(card);
                     _lastWizardSignature = string.Empty;
-                    RefreshCreatorFlowV1();
+                    RefreshCreatorFlow();
                 };
             }
 
@@ -79,7 +79,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                         RunRepairAction(key, "Guide");
                     }
                     _lastWizardSignature = string.Empty;
-                    RefreshCreatorFlowV1();
+                    RefreshCreatorFlow();
                 };
             }
         }
@@ -87,7 +87,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         /// <summary>
         /// Visiting a workspace tab counts as working on the guide step of the same name.
         /// </summary>
-        private void InitializeCreatorUxFixV1()
+        private void InitializeWorkspaceTabTracking()
         {
             if (CreatorWorkspaceTabs == null) return;
             CreatorWorkspaceTabs.SelectionChanged += (_, e) =>
@@ -99,14 +99,14 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             };
         }
 
-        private void InitializeReadyToPostCheckV1()
+        private void InitializeReadyToPostCheck()
         {
-            _readyToPostSyncTimer.Tick += (_, _) => RefreshReadyToPostCheckV1();
+            _readyToPostSyncTimer.Tick += (_, _) => RefreshReadyToPostCheck();
             if (ReadyToPostRenderButton != null)
             {
                 ReadyToPostRenderButton.Click += (_, _) =>
                 {
-                    RefreshReadyToPostCheckV1();
+                    RefreshReadyToPostCheck();
                     if (_readyToPostResult.BlocksRender)
                     {
                         if (!string.IsNullOrWhiteSpace(_readyToPostResult.PrimaryActionKey))
@@ -122,7 +122,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         /// Rebuilds the creator flow snapshot and the guide state from the card; the controls are
         /// only touched when either changed.
         /// </summary>
-        private void RefreshCreatorFlowV1()
+        private void RefreshCreatorFlow()
         {
             try
             {
@@ -171,7 +171,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             }
         }
 
-        private void RefreshReadyToPostCheckV1()
+        private void RefreshReadyToPostCheck()
         {
             try
             {
@@ -222,7 +222,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         {
             _wizardController.FocusStep(Card, e.Step.Key);
             _lastWizardSignature = string.Empty;
-            RefreshCreatorFlowV1();
+            RefreshCreatorFlow();
         }
 
         /// <summary>
@@ -298,8 +298,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             SyncCaptionUi();
             _lastCreatorFlowSignature = string.Empty;
             _lastReadyToPostSignature = string.Empty;
-            RefreshCreatorFlowV1();
-            RefreshReadyToPostCheckV1();
+            RefreshCreatorFlow();
+            RefreshReadyToPostCheck();
             RefreshNlrsInspector();
         }
 
@@ -308,8 +308,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             _lastCreatorFlowSignature = string.Empty;
             _lastWizardSignature = string.Empty;
             _lastReadyToPostSignature = string.Empty;
-            RefreshCreatorFlowV1();
-            RefreshReadyToPostCheckV1();
+            RefreshCreatorFlow();
+            RefreshReadyToPostCheck();
             if (IsVisible && string.IsNullOrEmpty(_creatorRoadmapSuppressedFor))
                 StartGuideSync();
         }
@@ -324,8 +324,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             if (visible && IsLoaded && string.IsNullOrEmpty(_creatorRoadmapSuppressedFor))
             {
                 StartGuideSync();
-                RefreshCreatorFlowV1();
-                RefreshReadyToPostCheckV1();
+                RefreshCreatorFlow();
+                RefreshReadyToPostCheck();
                 return;
             }
             if (!visible) StopGuideSync();
@@ -390,8 +390,8 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 Card?.Id, story.BeatRequirementMode, story.RequiresThirdStoryBeat(allowMusicTimelineOverride: true));
             _lastCreatorFlowSignature = string.Empty;
             _lastReadyToPostSignature = string.Empty;
-            RefreshCreatorFlowV1();
-            RefreshReadyToPostCheckV1();
+            RefreshCreatorFlow();
+            RefreshReadyToPostCheck();
             RefreshNlrsInspector();
         }
 
@@ -443,7 +443,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
         private async Task RunActionWarmTransitionAsync(string reason)
         {
             Log.Debug("[VS_UI][WARM_TRANSITION] Card={CardId} Reason={Reason} At={At:F3}s", Card?.Id, reason, _resumeSeconds);
-            await RestartClipPlayerAtBeat5Async().ConfigureAwait(true);
+            await RestartClipPlayerAtResumeAsync().ConfigureAwait(true);
         }
     }
 }

@@ -445,7 +445,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 }
 
                 AcknowledgeWizardUiInteraction("story");
-                RefreshCreatorFlowV1();
+                RefreshCreatorFlow();
                 Log.Information("[VS_UI][SCRIPT_DROP_OK] Card={CardId} File={File} Lines={Count}", Card?.Id, path, story.StoryLines.Count);
             }
             catch (Exception ex)
@@ -534,7 +534,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 editor.SaveIntoStory(story);
 
                 AcknowledgeWizardUiInteraction("story");
-                RefreshCreatorFlowV1();
+                RefreshCreatorFlow();
 
                 Log.Information("[VS_UI][STORY_EDITOR_SAVED] Card={CardId} Lines={Count}",
                     Card?.Id, story.StoryLines?.Count ?? 0);
@@ -612,7 +612,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 editor.SaveIntoStory(story);
 
                 AcknowledgeWizardUiInteraction("story");
-                RefreshCreatorFlowV1();
+                RefreshCreatorFlow();
 
                 Log.Information("[VS_UI][STORY_EDITOR_ADD_LINE_OK] Card={CardId} Lines={Count}",
                     Card?.Id, story.StoryLines.Count);
@@ -692,7 +692,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
 
                 ShowStoryEditor(false);
                 AcknowledgeWizardUiInteraction("story");
-                RefreshCreatorFlowV1();
+                RefreshCreatorFlow();
 
                 Log.Information("[VS_UI][STORY_EDITOR_SAVE] Card={CardId} Lines={Count}", Card?.Id, story.StoryLines.Count);
             }

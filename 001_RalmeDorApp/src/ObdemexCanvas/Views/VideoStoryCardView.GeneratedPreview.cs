@@ -502,7 +502,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             }
         }
 
-        // ========== Phase 3: CARD RENDER EVENT HANDLERS ==========
+        // ========== CARD RENDER EVENT HANDLERS ==========
 
         private void OnCardRenderPending(Guid cardId)
         {
@@ -702,7 +702,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 _previewController.SetPlayer(_clipPlayer);
                 _previewController.StatusChanged += OnPreviewStatusChanged;
 
-                // Phase 3: Subscribe to card render events
+                // Subscribe to card render events
                 EngineEventBus.CardRenderPending += OnCardRenderPending;
                 EngineEventBus.CardRenderProgress += OnCardRenderProgress;
                 EngineEventBus.CardRenderComplete += OnCardRenderComplete;
@@ -828,7 +828,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                     _previewController.StatusChanged -= OnPreviewStatusChanged;
                 }
 
-                // Phase 3: Unsubscribe from card render events
+                // Unsubscribe from card render events
                 EngineEventBus.CardRenderPending -= OnCardRenderPending;
                 EngineEventBus.CardRenderProgress -= OnCardRenderProgress;
                 EngineEventBus.CardRenderComplete -= OnCardRenderComplete;

@@ -404,7 +404,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
                 ClearLineVoiceAudioIfMatches(story, previousPath);
                 UpdateCustomNarrationUi();
                 RefreshBeatMarkerQuickUi();
-                RefreshCreatorFlowV1();
+                RefreshCreatorFlow();
                 RefreshNlrsInspector();
 
                 Log.Information("[VS_UI][CUSTOM_NARRATION_DISABLED] Card={CardId} Path={Path}", Card?.Id, previousPath ?? "<null>");
@@ -454,7 +454,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
 
                 UpdateCustomNarrationUi();
                 RefreshBeatMarkerQuickUi();
-                RefreshCreatorFlowV1();
+                RefreshCreatorFlow();
                 RefreshNlrsInspector();
                 Log.Information("[VS_UI][CUSTOM_NARRATION_CLEAR_OK] Card={CardId}", Card?.Id);
             }
@@ -585,7 +585,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             // 0.05) reaches the warning check as "unknown length" and not as a real value.
             WarnIfCustomNarrationIsRisky(story, duration);
             RefreshBeatMarkerQuickUi();
-            RefreshCreatorFlowV1();
+            RefreshCreatorFlow();
             RefreshNlrsInspector();
             Log.Information("[VS_UI][CUSTOM_NARRATION_SET_OK] Card={CardId} Enabled={Enabled} Path={Path} Duration={Duration:F3}", Card?.Id, enableCustomNarration, path, duration);
         }
@@ -679,7 +679,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             var captions = story.EnsureCaptions();
             captions.BurnInEnabled = CaptionBurnInCheckBox.IsChecked == true;
             captions.SafeZoneGuardEnabled = CaptionSafeZoneCheckBox.IsChecked == true;
-            RefreshReadyToPostCheckV1();
+            RefreshReadyToPostCheck();
         }
 
         /// <summary>
@@ -696,7 +696,7 @@ namespace RalmeDor.App.ObdemexCanvas.Views
             _suppressCaptionUiEvents = true;
             CaptionGlossaryTextBox.Text = captions.KeepWordsCsv;
             _suppressCaptionUiEvents = false;
-            RefreshReadyToPostCheckV1();
+            RefreshReadyToPostCheck();
         }
     }
 }

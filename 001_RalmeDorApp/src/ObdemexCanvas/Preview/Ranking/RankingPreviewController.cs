@@ -393,7 +393,7 @@ namespace RalmeDor.App.ObdemexCanvas.Preview.Ranking
                 return;
             }
 
-            // 2) Plan de timeline (Fase 2A): construido sobre slots ya preparados y medidos.
+            // 2) Plan de timeline: construido sobre slots ya preparados y medidos.
             try
             {
                 var plan = card.BuildRankingTimelinePlanOrThrow();

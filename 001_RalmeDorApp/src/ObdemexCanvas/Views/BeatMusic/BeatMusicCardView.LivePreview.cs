@@ -708,16 +708,15 @@ public partial class BeatMusicCardView
         if (!Model.Data.IsBeatLabCommittedMixCurrent())
         {
             var committedSignature = Model.Data.BuildBeatLabDraftEffectSignature();
-            var committedPreview = resolvedManifestPreviewPath;
             Model.Data.AcceptBeatLabCommittedMixTruth(
                 Model.Data.BeatLabDraftRevision,
                 committedSignature,
-                committedPreview);
+                resolvedManifestPreviewPath);
             Log.Information(
                 "[BEAT_REMIX_DECK_USE_FOR_RENDER_ACCEPTED_WITHOUT_SHOW_MIX] Variant={Variant} DraftRevision={DraftRevision} Preview={Preview} Reason=UseForRenderMayCommitCurrentDraft;FinalRenderUsesCurrentEffectChips",
                 Model.Data.SelectedVariant,
                 Model.Data.BeatLabDraftRevision,
-                Path.GetFileName(committedPreview ?? string.Empty));
+                Path.GetFileName(resolvedManifestPreviewPath ?? string.Empty));
         }
 
         LoadLivePreview(Model.Data.LastPreviewPath, autoPlay: false);

@@ -13,14 +13,11 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using RalmeDor.App.Features.SceneDirector;
 using RalmeDor.Core.Obdemex.Models.SceneDirector;
-using ButtonBrushes = System.Windows.Media.Brushes;
 using CreatorRecipes = RalmeDor.App.Features.CreatorRecipes;
 using MediaBrush = System.Windows.Media.Brush;
 using MediaDashStyle = System.Windows.Media.DashStyle;
 using MediaPointCollection = System.Windows.Media.PointCollection;
 using RalmeDor.App.ObdemexCanvas.Views.SceneDirector.Shared;
-using ShadowMath = System.Math;
-using RectangleVisualGeometry = System.Windows.Shapes.Rectangle;
 
 namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector;
 
@@ -294,16 +291,16 @@ public partial class SceneDirectorStage : UserControl
         Panel.SetZIndex(line, selected ? 76 : 42);
         OverlayCanvas.Children.Add(line);
 
-        var zone = new RectangleVisualGeometry
+        var zone = new Rectangle
         {
             Width = bounds.Width,
             Height = bounds.Height,
-            RadiusX = ShadowMath.Min(CtrlEdgeResizeHitPixels, bounds.Height * 0.45),
-            RadiusY = ShadowMath.Min(CtrlEdgeResizeHitPixels, bounds.Height * 0.45),
+            RadiusX = Math.Min(CtrlEdgeResizeHitPixels, bounds.Height * 0.45),
+            RadiusY = Math.Min(CtrlEdgeResizeHitPixels, bounds.Height * 0.45),
             Stroke = pathBrush,
             StrokeThickness = selected ? 1.4 : 1.0,
             StrokeDashArray = new DoubleCollection { 5, 5 },
-            Fill = ButtonBrushes.Transparent,
+            Fill = Brushes.Transparent,
             Tag = target.TargetId,
             Cursor = selected ? Cursors.SizeAll : Cursors.Hand,
             ToolTip = line.ToolTip,

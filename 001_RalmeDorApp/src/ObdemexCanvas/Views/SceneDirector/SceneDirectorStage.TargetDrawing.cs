@@ -273,10 +273,9 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
         {
             // The radius arrives already converted to screen units, so the diameter is simply r*2
             // and the shape's top-left corner is the centre minus r.
-            var (center, screenR) = MediaNormCircleToCanvas(target.XNorm, target.YNorm, target.RadiusNorm);
+            var (center, r) = MediaNormCircleToCanvas(target.XNorm, target.YNorm, target.RadiusNorm);
             var x = center.X;
             var y = center.Y;
-            var r = screenR;
 
             var ring = new Ellipse
             {
