@@ -124,8 +124,7 @@ namespace RalmeDor.App.RenderEngineV2
 
                 if (card.Kind == ObdemexCardKind.Ranking)
                 {
-                    var startedRanking = await EnqueueRankingRenderAsync(card, ct);
-                    return startedRanking;
+                    return await EnqueueRankingRenderAsync(card, ct);
                 }
 
                 if (card.Kind == ObdemexCardKind.VideoStory)

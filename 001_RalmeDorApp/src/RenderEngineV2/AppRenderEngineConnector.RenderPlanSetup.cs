@@ -269,12 +269,12 @@ namespace RalmeDor.App.RenderEngineV2
             EnableNativeGpuFfmpegStdoutSurfaceUploadBridge = settings.EnableNativeGpuFfmpegStdoutSurfaceUploadBridge,
             LogNativeGpuFrameTransportContract = settings.LogNativeGpuFrameTransportContract,
 
-            // V9.1.27A/A2: Native GPU EffectGraph V2 pilot + proof policy.
+            // Native GPU EffectGraph V2 pilot + proof policy.
             EnableNativeGpuEffectGraphV2 = settings.EnableNativeGpuEffectGraphV2,
             RequireNativeGpuEffectGraphNoCpuRgbaMidPath = settings.RequireNativeGpuEffectGraphNoCpuRgbaMidPath,
             LogNativeGpuEffectGraphContract = settings.LogNativeGpuEffectGraphContract,
 
-            // V9.1.28A: Native GPU encoder handoff boundary.
+            // Native GPU encoder handoff boundary.
             EnableNativeGpuEncoderBoundary = settings.EnableNativeGpuEncoderBoundary,
             EnableNativeGpuNv12EncoderBoundary = settings.EnableNativeGpuNv12EncoderBoundary,
             RequireNativeGpuHardwareEncoderBoundary = settings.RequireNativeGpuHardwareEncoderBoundary,
@@ -282,7 +282,7 @@ namespace RalmeDor.App.RenderEngineV2
             AllowNativeGpuEncoderReadbackBridge = settings.AllowNativeGpuEncoderReadbackBridge,
             LogNativeGpuEncoderBoundaryContract = settings.LogNativeGpuEncoderBoundaryContract,
 
-            // V9.1.28B: True-surface native GPU encode/output truth.
+            // True-surface native GPU encode/output truth.
             RequireNativeGpuTrueSurfaceEncodeNoFfmpegRawvideo = settings.RequireNativeGpuTrueSurfaceEncodeNoFfmpegRawvideo,
             AllowNativeGpuFfmpegRawvideoEncodeBridge = settings.AllowNativeGpuFfmpegRawvideoEncodeBridge,
 
@@ -291,7 +291,7 @@ namespace RalmeDor.App.RenderEngineV2
             RequireNativeGpuStoryVideoPreviewFinalParity = settings.RequireNativeGpuStoryVideoPreviewFinalParity,
             LogNativeGpuStoryVideoAdoptionContract = settings.LogNativeGpuStoryVideoAdoptionContract,
 
-            // V10.2.38E: Native GPU preview-system contract fields.
+            // Native GPU preview-system contract fields.
             EnableNativeGpuPreviewSystem = settings.EnableNativeGpuPreviewSystem,
             RequireNativeGpuPreviewLiveSurfaceCache = settings.RequireNativeGpuPreviewLiveSurfaceCache,
             RequireNativeGpuPreviewChangedRangeRerender = settings.RequireNativeGpuPreviewChangedRangeRerender,
@@ -309,7 +309,7 @@ namespace RalmeDor.App.RenderEngineV2
           // caption defaults. The two GPU policies then run in this order, and the story-video
           // policy comes last.
           ApplyVideoStoryCaptionOutputSettings(card, job.OutputSettings);
-          // V10.2.2E: Beat Music final-render GPU performance policy.
+          // Beat Music final-render GPU performance policy.
           BeatMusicGpuPerformancePolicy.ApplyFinalRenderPolicy(card, job);
           NativeGpuStoryVideoPerformancePolicy.ApplyFinalRenderPolicy(card, job, "VideoStoryFinalRender", isPreviewJob: false);
         }
@@ -354,7 +354,7 @@ namespace RalmeDor.App.RenderEngineV2
           map[key] = value;
         }
 
-        // V195Z3: Resolve narration truth from explicit file/project truth first.
+        // Resolve narration truth from explicit file/project truth first.
         // This prevents a stale VideoStory.StoryLines UI snapshot from overriding
         // a correct script.txt for the render job that is about to be materialized.
         private static IReadOnlyList<VideoStoryLineData> GetEffectiveRenderNarrationLines(ObdemexCardData card, VideoStoryCardData renderVs)

@@ -293,7 +293,7 @@ namespace RalmeDor.App.RenderEngineV2
             if (card is null || p is null) return;
 
             // Percent is mapped to the range 0 to 1; values of zero or below give 0.
-            double tool = p.Percent > 0 ? Math.Clamp((double)p.Percent / 100.0, 0.0, 1.0) : 0.0;
+            double tool = p.Percent > 0 ? Math.Clamp(p.Percent / 100.0, 0.0, 1.0) : 0.0;
             // Maps install stages onto the card's 0.08–0.90 band, leaving room for the gate's own
             // 0.92 and 0.99 steps. Downloading covers 0.12–0.66, so 50% gives 0.12 + 0.5 × 0.54 =
             // 0.39.

@@ -528,14 +528,14 @@ namespace RalmeDor.App.RenderEngineV2
                     corridorReport.ViolationsAfterTrim);
             }
 
-            bool structureHasVisualines = HasSceneDirectorVisualLayers(sanitizedStructure);
+            bool structureHasVisualLayers = HasSceneDirectorVisualLayers(sanitizedStructure);
             // With visual layers left, the id comes from the layer stack; without them a neutral
             // motion effect or pass-through is used.
-            string fallbackEffectId = structureHasVisualines
+            string fallbackEffectId = structureHasVisualLayers
                 ? ResolveBeatLabCarrierStackOwnerEffectId(sanitizedStructure, plan?.DefaultMotionEffectId)
                 : NormalizeSceneDirectorNeutralFallback(plan?.DefaultMotionEffectId);
 
-            if (structureHasVisualines)
+            if (structureHasVisualLayers)
             {
                 effectParams["BeatLabFxLayerStackExecutorArmed"] = 1.0;
                 effectParams["sceneDirectorStructureCarrierHasVisualLayers"] = 1.0;

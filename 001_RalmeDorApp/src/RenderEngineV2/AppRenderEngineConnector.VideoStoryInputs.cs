@@ -228,7 +228,7 @@ public partial class AppRenderEngineConnector
 			{
 				// Each slide gets an equal share of the narration; e.g. 4 slides of 3 s (12 s)
 				// against 20 s narration become 5 s each, and the master timeline becomes 20 s.
-				double perSlide = context.AuthoritativeDurationSeconds / (double)context.ValidImageSlides.Count;
+				double perSlide = context.AuthoritativeDurationSeconds / context.ValidImageSlides.Count;
 				foreach (ObdemexSlide slide in context.ValidImageSlides)
 				{
 					slide.DurationSeconds = perSlide;

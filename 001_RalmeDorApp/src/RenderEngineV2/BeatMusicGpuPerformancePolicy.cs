@@ -93,7 +93,7 @@ internal static class BeatMusicGpuPerformancePolicy
         job.SchedulerClass = draftVariantPreview
             ? RenderJobSchedulerClass.VariantDraftPreview
             : RenderJobSchedulerClass.InteractivePreview;
-        // Wave 3: preview jobs must not suspend themselves while the playhead/player is active.
+        // Preview jobs must not suspend themselves while the playhead/player is active.
         // The ClickWorker + gates can run alongside playback; UI will show a clickable/playable tile when ready.
         job.PauseWhenInteractivePlaybackActive = false;
         job.InteractivePlaybackHoldReleaseDelayMilliseconds = 0;
@@ -133,7 +133,7 @@ internal static class BeatMusicGpuPerformancePolicy
         settings.PreferGpuNv12OutputPrep = true;
         settings.PreferredGpuIntermediateFormat = "rgba";
         settings.PreferredEncoderInputPixelFormat = "nv12";
-        // Category A, wave 2: keep the whole SD/Beat FX chain shared at RGBA,
+        // Keep the whole SD/Beat FX chain shared at RGBA,
         // then convert only for the FFmpeg input. Do not start the chain as NV12;
         // that creates a cross-format hidden GPU boundary around each effect pass.
         // If a future backend can carry native NV12 through the same chain, this
@@ -158,7 +158,7 @@ internal static class BeatMusicGpuPerformancePolicy
         settings.RequireNativeGpuPreviewFinalParity = true;
         settings.LogNativeGpuPreviewSystemContract = true;
 
-        // Phase 7 / Native GPU Hero FX Pro: requested preview/final GPU jobs must
+        // Native GPU Hero FX Pro: requested preview/final GPU jobs must
         // resolve the no-user GPU-only determinism tier and keep the extra trails,
         // anchors, masks and per-card ownership guarantees required by SD/Beat.
         settings.EnableNativeGpuHeroFxPro = true;

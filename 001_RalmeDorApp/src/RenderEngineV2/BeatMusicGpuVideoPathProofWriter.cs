@@ -241,15 +241,15 @@ internal static class BeatMusicGpuVideoPathProofWriter
 
             // Reports are grouped in one folder per card, named from the Guid in N format (32 hex
             // digits, no dashes).
-            string dur = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "BeatMusicGpuVideoPath", cardId.ToString("N"));
-            Directory.CreateDirectory(dur);
+            string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", "BeatMusicGpuVideoPath", cardId.ToString("N"));
+            Directory.CreateDirectory(dir);
             // Only letters, digits, '-' and '_' are kept in the variant part of the file name; a
             // null or fully stripped name becomes "variant".
             string safeVariant = string.Concat((variantName ?? "variant").Where(ch => char.IsLetterOrDigit(ch) || ch is '-' or '_'));
             if (string.IsNullOrWhiteSpace(safeVariant)) safeVariant = "variant";
             // A UTC timestamp down to milliseconds keeps repeated previews of the same variant
             // from overwriting each other.
-            string file = Path.Combine(dur, $"gpu_video_path_{safeVariant}_{DateTime.UtcNow:yyyyMMdd_HHmmss_fff}.json");
+            string file = Path.Combine(dir, $"gpu_video_path_{safeVariant}_{DateTime.UtcNow:yyyyMMdd_HHmmss_fff}.json");
             File.WriteAllText(file, JsonSerializer.Serialize(proof, new JsonSerializerOptions { WriteIndented = true }));
             Log.Information("[BEAT_GPU_VIDEO_PATH_PROOF] Card={CardId} Job={JobId} Variant={Variant} Path={Path}", cardId, job.JobId, variantName, file);
             return file;

@@ -446,8 +446,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                 plan.Segments.Remove(conflict);
             }
 
-            int removed = overlapped.Count;
-            return removed;
+            return overlapped.Count;
         }
 
         private static int CompareTransitionCandidates(

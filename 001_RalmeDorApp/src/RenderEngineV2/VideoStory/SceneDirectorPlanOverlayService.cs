@@ -9,7 +9,7 @@ using Serilog;
 namespace RalmeDor.App.RenderEngineV2.VideoStory;
 
 /// <summary>
-/// Phase 6 canonical overlay: Renderer ve Preview ayni commit edilmis Scene Director projection truth'unu
+/// Canonical overlay: Renderer ve Preview ayni commit edilmis Scene Director projection truth'unu
 /// kullanir. Preview fallback snapshot eksik ise compute eder; Render Scene Director event authority'si ise
 /// finalize edilmis Timeline projection'unu zorunlu olarak yeniden uygular.
 /// </summary>
@@ -17,7 +17,7 @@ internal static partial class SceneDirectorPlanOverlayService
 {
     private const double TransitionBoundaryMicroSliceSeconds = 0.25;
     private const double TransitionBoundaryEpsilonSeconds = 0.001;
-    // Codex: geçiş anini ortalayan temiz koridor paddingleri.
+    // Geçiş anini ortalayan temiz koridor paddingleri.
     private const double TransitionCleanZonePaddingBeforeSeconds = 0.08;
     private const double TransitionCleanZonePaddingAfterSeconds = 0.48;
     private const double TransitionCleanZoneMinimumLocalEffectSeconds = 0.16;
@@ -53,7 +53,7 @@ internal static partial class SceneDirectorPlanOverlayService
         var carrier = FindBeatLabCarrier(plan, injected.StartSeconds, injected.EndSeconds, renderPlan);
         if (carrier is null)
         {
-            // Codex: Eski standalone fallback çökme yaratabilir; carrier yoksa bu efekti snapshot'a alma.
+            // Eski standalone fallback çökme yaratabilir; carrier yoksa bu efekti snapshot'a alma.
             Log.Error("[BEAT_LAB_FX_OVERLAY_LAYER_FAILED] EventId={EventId} Effect={EffectId} Start={Start:F3}s End={End:F3}s Reason=NoContinuousCarrier Action=DoNotInjectStandaloneSegment",
                 sourceEvent.EventId,
                 injected.EffectId ?? "<none>",
@@ -68,7 +68,7 @@ internal static partial class SceneDirectorPlanOverlayService
         // the carrier's layer count grew.
         var layersBefore = carrier.EffectLayers?.Count ?? 0;
 
-        // Codex: BeatLab FX modunda temel visual semantigi koru:
+        // BeatLab FX modunda temel visual semantigi koru:
         // - yeni video segmenti yok,
         // - dynamic frame yok,
         // - hook lead-in adimlarindan EffectLayer olarak gecir.
@@ -189,7 +189,7 @@ internal static partial class SceneDirectorPlanOverlayService
             layer.EffectParams["BeatLabNoDynamicFrameReplacement"] = 1.0;
             layer.EffectParams["BeatLabLayerAttachedToCarrier"] = 1.0;
 
-            // Codex: BeatLab Final Video plan/compiler katmanı carrier zaman çizelgeli overlay-only layer üretirken
+            // BeatLab Final Video plan/compiler katmanı carrier zaman çizelgeli overlay-only layer üretirken
             // bu markör, runtime frame uygulayıcısının bu layer'ı tam karede görünmeyecek şekilde yorumlamasını engeller.
             layer.EffectParams["BeatFxVideoSegmentBound"] = 0.0;
             layer.EffectParams["BeatFxFinalRenderSegmentBound"] = 0.0;
@@ -368,7 +368,7 @@ internal static partial class SceneDirectorPlanOverlayService
                 }
             }
 
-            // Codex — Beat FX Final Render Authority:
+            // Beat FX Final Render Authority:
             // Final export için Scene Director local effect segmenti "candidate" değil,
             // carrier layer olarak yaşamalıdır. BeatLab render path'inde hedef carrier
             // zaten çok-katmanlı VideoSource/full-frame video carrier'dır; yeni raw/video
@@ -401,7 +401,7 @@ internal static partial class SceneDirectorPlanOverlayService
                 // the counts from both are summed into removedConflicts.
                 if (renderPlan && item.SceneEvent.Kind == SceneDirectorEventKind.Transition)
                 {
-                    // Codex: transition artık content-aware semantiktir; ama yine de render sırasında
+                    // Transition artık content-aware semantiktir; ama yine de render sırasında
                     // diğer segmentleri içeren timeline carrier'a DELETE admit etme.
                     removedConflicts += EnforceTransitionReplaceWindow(plan, item.Segment);
                 }

@@ -806,10 +806,10 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
 
             // The transition to B starts 0.04 s after beat 2, or beat 1 when beat 2 is unset.
             // Example: beat 2 at 3.0 gives 3.04.
-            double acc2 = b2.HasValue ? Clamp(b2.Value + 0.04, 0, total) : Clamp(b1 + 0.04, 0, total);
+            double acc2 = b2.HasValue ? Clamp(b2.Value + VideoStoryEffectDefaults.BeatStartOffsetSeconds, 0, total) : Clamp(b1 + VideoStoryEffectDefaults.BeatStartOffsetSeconds, 0, total);
 
-            double beat1TransitionFade = story.Beat1TransitionFadeOutSec > 0 ? story.Beat1TransitionFadeOutSec : 0.18;
-            double accent1Fade = story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : 0.42;
+            double beat1TransitionFade = story.Beat1TransitionFadeOutSec > 0 ? story.Beat1TransitionFadeOutSec : VideoStoryEffectDefaults.DefaultTransitionFadeSeconds;
+            double accent1Fade = story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds;
 
 
             double b1TransitionEnd = ResolveTransitionEnd(
@@ -819,8 +819,8 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                 beat1TransitionFade,
                 total);
 
-            double beat2TransitionFadeOut = story.Beat2TransitionFadeOutSec > 0 ? story.Beat2TransitionFadeOutSec : 0.18;
-            double beat2TransitionDuration = story.Beat2TransitionDurationSec > 0.001 ? story.Beat2TransitionDurationSec : 1.65;
+            double beat2TransitionFadeOut = story.Beat2TransitionFadeOutSec > 0 ? story.Beat2TransitionFadeOutSec : VideoStoryEffectDefaults.DefaultTransitionFadeSeconds;
+            double beat2TransitionDuration = story.Beat2TransitionDurationSec > 0.001 ? story.Beat2TransitionDurationSec : VideoStoryEffectDefaults.DefaultTransitionDurationSeconds;
             double accent2End = b3.HasValue && haveEnd ? Clamp(b3.Value, 0, total) : total;
 
             // With an end beat, the second transition finishes at beat 3 and starts its duration
@@ -839,7 +839,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
             // added.
             double accent3Start = b3.HasValue && haveEnd ? beat2TransitionEnd : total;
 
-            double accent1Start = Clamp(b1 + 0.04, 0, total);
+            double accent1Start = Clamp(b1 + VideoStoryEffectDefaults.BeatStartOffsetSeconds, 0, total);
             double accent1End = ResolveEnd(
                 accent1Start,
                 b2,
@@ -895,13 +895,13 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
             // Scene B content never starts before the first transition has finished, even if beat
             // 2 falls inside it.
             double sceneBStart = b2.HasValue
-                ? Clamp(b2.Value + 0.04, b1TransitionEnd, total)
+                ? Clamp(b2.Value + VideoStoryEffectDefaults.BeatStartOffsetSeconds, b1TransitionEnd, total)
                 : b1TransitionEnd;
 
             // Scene B owns everything between B1 settle and B3.
             double acc2End = ResolveEnd(
                 Math.Max(b1TransitionEnd, sceneBStart),
-                b3.HasValue && haveEnd ? (double?)beat2TransitionStart : null,
+                b3.HasValue && haveEnd ? beat2TransitionStart : null,
                 story.Beat2EffectDurationSeconds,
                 story.Beat2FadeOutSeconds,
                 b3.HasValue && haveEnd ? beat2TransitionStart : total);
@@ -919,7 +919,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                     sceneBStart,
                     acc2End,
                     ResolveImageStoryAccentEffect(story, story.Beat2EffectId, "VS|Motion.CineAnchorFlow"),
-                    story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : 0.42,
+                    story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds,
                     "Mid",
                     null,
                     protectTransition: false,
@@ -927,7 +927,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                         story,
                         story.DirectorReveal,
                         renderSeed ^ 54168657,
-                        story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : 0.42));
+                        story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds));
             }
 
             if (haveEnd)
@@ -976,7 +976,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                         "VS|Motion.CinePayoffLock",
                         requireTransition: false);
 
-                    double accent3FadeOut = story.Beat3FadeOutSeconds > 0 ? story.Beat3FadeOutSeconds : 0.42;
+                    double accent3FadeOut = story.Beat3FadeOutSeconds > 0 ? story.Beat3FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds;
 
                     plan.Add(new VideoStoryEffectSegment
                     {
@@ -1109,16 +1109,16 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
 
             double accent1Fade = story.Beat1FadeOutSeconds > 0
                 ? story.Beat1FadeOutSeconds
-                : 0.42;
+                : VideoStoryEffectDefaults.DefaultRevealFadeSeconds;
 
             AddRevealSegment(
                 plan,
                 VideoStoryEffectRole.Reveal,
                 VideoStoryScenePhase.SceneA,
                 VideoStoryEffectOwnership.BeatAssigned,
-                b1 + 0.04,
+                b1 + VideoStoryEffectDefaults.BeatStartOffsetSeconds,
                 ResolveEnd(
-                    b1 + 0.04,
+                    b1 + VideoStoryEffectDefaults.BeatStartOffsetSeconds,
                     b2,
                     story.Beat1EffectDurationSeconds,
                     story.Beat1FadeOutSeconds,
@@ -1142,14 +1142,14 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                 // Without metamorphosis the transition has zero length and zero fade, and beat 2's
                 // reveal starts right at the beat.
                 double beat1TransitionFadeOut = plan.MetamorphosisEnabled
-                    ? (story.Beat1TransitionFadeOutSec > 0 ? story.Beat1TransitionFadeOutSec : 0.18)
+                    ? (story.Beat1TransitionFadeOutSec > 0 ? story.Beat1TransitionFadeOutSec : VideoStoryEffectDefaults.DefaultTransitionFadeSeconds)
                     : 0.0;
 
                 double beat1TransitionDuration = plan.MetamorphosisEnabled
-                    ? (story.Beat1TransitionDurationSec > 0.001 ? story.Beat1TransitionDurationSec : 1.65)
+                    ? (story.Beat1TransitionDurationSec > 0.001 ? story.Beat1TransitionDurationSec : VideoStoryEffectDefaults.DefaultTransitionDurationSeconds)
                     : 0.0;
 
-                double beat1TransitionStart = Math.Max(0, b2.Value + 0.04);
+                double beat1TransitionStart = Math.Max(0, b2.Value + VideoStoryEffectDefaults.BeatStartOffsetSeconds);
 
                 if (plan.MetamorphosisEnabled)
                 {
@@ -1212,7 +1212,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                             story.Beat2EffectId,
                             "VS|Motion.CineAnchorFlow",
                             requireTransition: false),
-                    FadeOutSeconds = story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : 0.42,
+                    FadeOutSeconds = story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds,
                     PrimaryPhaseKey = "Start",
                     SecondaryPhaseKey = dualRevealMode ? "Mid" : null,
                     AllowClipOverride = true,
@@ -1221,21 +1221,21 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                         story,
                         story.DirectorReveal,
                         renderSeed ^ 63475617,
-                        story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : 0.42)
+                        story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds)
                 });
             }
 
             if (b3.HasValue)
             {
                 double beat2TransitionFadeOut = plan.MetamorphosisEnabled
-                    ? (story.Beat2TransitionFadeOutSec > 0 ? story.Beat2TransitionFadeOutSec : 0.18)
+                    ? (story.Beat2TransitionFadeOutSec > 0 ? story.Beat2TransitionFadeOutSec : VideoStoryEffectDefaults.DefaultTransitionFadeSeconds)
                     : 0.0;
 
                 double beat2TransitionDuration = plan.MetamorphosisEnabled
-                    ? (story.Beat2TransitionDurationSec > 0.001 ? story.Beat2TransitionDurationSec : 1.65)
+                    ? (story.Beat2TransitionDurationSec > 0.001 ? story.Beat2TransitionDurationSec : VideoStoryEffectDefaults.DefaultTransitionDurationSeconds)
                     : 0.0;
 
-                double beat2TransitionStart = Math.Max(0, b3.Value + 0.04);
+                double beat2TransitionStart = Math.Max(0, b3.Value + VideoStoryEffectDefaults.BeatStartOffsetSeconds);
 
                 if (plan.MetamorphosisEnabled)
                 {
@@ -1288,7 +1288,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                         "VS|Motion.CinePayoffLock",
                         requireTransition: false);
 
-                double accent3FadeOut = story.Beat3FadeOutSeconds > 0 ? story.Beat3FadeOutSeconds : 0.42;
+                double accent3FadeOut = story.Beat3FadeOutSeconds > 0 ? story.Beat3FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds;
 
                 plan.Add(new VideoStoryEffectSegment
                 {
@@ -1840,9 +1840,9 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
             bool oceanThreatTheme = narrativeWindows?.OceanThreatTheme == true
                 || (string.IsNullOrWhiteSpace(authorityPlan?.SequenceFamily) == false
                     && authorityPlan.SequenceFamily.Contains("ocean", StringComparison.OrdinalIgnoreCase));
-            double acc1Fade = story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : 0.42;
-            double trans1Fade = story.Beat1TransitionFadeOutSec > 0 ? story.Beat1TransitionFadeOutSec : 0.18;
-            double trans2Fade = story.Beat2TransitionFadeOutSec > 0 ? story.Beat2TransitionFadeOutSec : 0.18;
+            double acc1Fade = story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds;
+            double trans1Fade = story.Beat1TransitionFadeOutSec > 0 ? story.Beat1TransitionFadeOutSec : VideoStoryEffectDefaults.DefaultTransitionFadeSeconds;
+            double trans2Fade = story.Beat2TransitionFadeOutSec > 0 ? story.Beat2TransitionFadeOutSec : VideoStoryEffectDefaults.DefaultTransitionFadeSeconds;
 
             double beat1 = plan.Beat1Seconds;
             // Missing beats default to 33% of the timeline for beat 2 and to a count-based
@@ -1859,7 +1859,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                 accent1End = Clamp(narrativeWindows.HookImpactEnd, accent1End, Math.Max(accent1End, beat2 - 1.6));
 
             // The first transition ends at least 1.1 s before beat 2, so scene B always has room.
-            double transition1Start = Clamp(Math.Max(beat1 + 0.04, accent1End), 0, Math.Max(0, beat2 - 1.1));
+            double transition1Start = Clamp(Math.Max(beat1 + VideoStoryEffectDefaults.BeatStartOffsetSeconds, accent1End), 0, Math.Max(0, beat2 - 1.1));
             double transition1End = transition1Start + Math.Max(1.2, story.Beat1TransitionDurationSec > 0.001 ? story.Beat1TransitionDurationSec : 1.42);
             // Kept at least 0.55 s long and ends 0.3 s before beat 2 whenever beat 2 leaves room.
             transition1End = Clamp(
@@ -1869,7 +1869,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                 transition1Start + 0.55,
                 Math.Max(transition1Start + 0.55, beat2 - 0.3));
 
-            double transition2Duration = story.Beat2TransitionDurationSec > 0.001 ? story.Beat2TransitionDurationSec : 1.65;
+            double transition2Duration = story.Beat2TransitionDurationSec > 0.001 ? story.Beat2TransitionDurationSec : VideoStoryEffectDefaults.DefaultTransitionDurationSeconds;
             // The second transition starts 1.1 s after the first ends at the earliest, even when
             // beat 3 would pull it earlier.
             double transition2Start = Clamp(beat3 - Math.Max(0.1, transition2Duration), transition1End + 1.1, Math.Max(transition1End + 1.1, beat3 - Math.Max(0.1, transition2Duration)));
@@ -1883,7 +1883,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                 trans2Fade,
                 total);
 
-            double payoffReveal = Math.Max(transition2End, Clamp(narrativeWindows?.PayoffStart ?? (beat3 + 0.04), 0, total));
+            double payoffReveal = Math.Max(transition2End, Clamp(narrativeWindows?.PayoffStart ?? (beat3 + VideoStoryEffectDefaults.BeatStartOffsetSeconds), 0, total));
 
             AddMotionSegment(
                 plan,
@@ -1957,7 +1957,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                         slotStart,
                         accentEnd,
                         ResolveImageStoryAccentEffect(story, story.Beat1EffectId, "VS|Motion.CineAnchorFlow"),
-                        story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : 0.42,
+                        story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds,
                         $"Node:{nodeIndex}",
                         null,
                         protectTransition: false,
@@ -1965,7 +1965,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                             story,
                             story.DirectorReveal,
                             renderSeed ^ (54168657 + nodeIndex),
-                            story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : 0.42,
+                            story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds,
                             intensityScale: 1.0,
                             pulseScale: 1.0,
                             lifeScale: 1.0));
@@ -1984,7 +1984,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                         stage2Anchor,
                         stage2End,
                         ResolveImageStoryAccentEffect(story, story.Beat1EffectId, "VS|Motion.CineAnchorFlow"),
-                        story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : 0.42,
+                        story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds,
                         $"Node:{nodeIndex}",
                         null,
                         protectTransition: false,
@@ -1992,7 +1992,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                             story,
                             story.DirectorReveal,
                             renderSeed ^ (76267797 + nodeIndex),
-                            story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : 0.42,
+                            story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds,
                             intensityScale: 1.12,
                             pulseScale: 1.18,
                             lifeScale: 1.10));
@@ -2027,7 +2027,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                         stage3Anchor,
                         stage3End,
                         ResolveImageStoryAccentEffect(story, story.Beat1EffectId, "VS|Motion.CineAnchorFlow"),
-                        story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : 0.42,
+                        story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds,
                         $"Node:{nodeIndex}",
                         null,
                         protectTransition: false,
@@ -2035,7 +2035,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                             story,
                             story.DirectorReveal,
                             renderSeed ^ (93045045 + nodeIndex),
-                            story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : 0.42,
+                            story.Beat1FadeOutSeconds > 0 ? story.Beat1FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds,
                             intensityScale: 1.24,
                             pulseScale: 1.3,
                             lifeScale: 1.18));
@@ -2095,7 +2095,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                     transition2End,
                     payoffClose,
                     ResolveImageStoryAccentEffect(story, story.Beat2EffectId, "VS|Motion.CineAnchorFlow"),
-                    story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : 0.42,
+                    story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds,
                     $"Node:{nodeCount - 1}",
                     null,
                     protectTransition: false,
@@ -2103,7 +2103,7 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
                         story,
                         story.DirectorPayoff,
                         renderSeed ^ 71769031,
-                        story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : 0.42));
+                        story.Beat2FadeOutSeconds > 0 ? story.Beat2FadeOutSeconds : VideoStoryEffectDefaults.DefaultRevealFadeSeconds));
             }
 
             double payoffClose2 = Math.Max(transition2End, payoffClose);
@@ -2803,24 +2803,24 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
         {
             double defaultDuration = explicitDurationSeconds > 0.001
                 ? explicitDurationSeconds
-                : 1.65;
+                : VideoStoryEffectDefaults.DefaultTransitionDurationSeconds;
 
             double end;
             if (nextBeatStart.HasValue)
-                end = nextBeatStart.Value - 0.24;
+                end = nextBeatStart.Value - VideoStoryEffectDefaults.BeatLeadOutSeconds;
             else
-                end = totalDurationSeconds - 0.18;
+                end = totalDurationSeconds - VideoStoryEffectDefaults.EndLeadSeconds;
 
             if (fadeOutSeconds <= 0)
-                fadeOutSeconds = 0.18;
+                fadeOutSeconds = VideoStoryEffectDefaults.DefaultTransitionFadeSeconds;
 
             double preferredEnd = Math.Min(end, totalDurationSeconds);
             preferredEnd = Math.Min(preferredEnd, totalDurationSeconds - Math.Max(0.0, fadeOutSeconds * 0.25));
 
             double capped = Math.Min(start + defaultDuration, preferredEnd);
 
-            if (capped < start + 0.1)
-                capped = Math.Min(totalDurationSeconds, start + 0.1);
+            if (capped < start + VideoStoryEffectDefaults.MinWindowSeconds)
+                capped = Math.Min(totalDurationSeconds, start + VideoStoryEffectDefaults.MinWindowSeconds);
 
             if (capped < start)
                 capped = start;
@@ -2844,16 +2844,16 @@ namespace RalmeDor.App.RenderEngineV2.VideoStory
             if (explicitDurationSeconds > 0.001)
                 end = start + explicitDurationSeconds;
             else if (nextBeatStart.HasValue)
-                end = nextBeatStart.Value - 0.24;
+                end = nextBeatStart.Value - VideoStoryEffectDefaults.BeatLeadOutSeconds;
             else
-                end = totalDurationSeconds - 0.18;
+                end = totalDurationSeconds - VideoStoryEffectDefaults.EndLeadSeconds;
 
             if (fadeOutSeconds <= 0)
                 // Older cards may leave Accent FadeOut at 0. Keep-until-next-image
                 // must still fade out instead of inheriting the motion earlier.
-                fadeOutSeconds = 0.42;
+                fadeOutSeconds = VideoStoryEffectDefaults.DefaultRevealFadeSeconds;
 
-            // V1 preserve-until-next-image:
+            // Preserve-until-next-image:
             // explicit fade-out movement only eases to the end, never starts earlier
             end = Math.Min(end, totalDurationSeconds);
             end = Math.Min(end, totalDurationSeconds - Math.Max(0.0, fadeOutSeconds * 0.25));

@@ -37,7 +37,7 @@ internal sealed class MediaFoundationD3D11DeviceManagerBridge : IDisposable
 
     public object CreateSourceReaderAttributes()
     {
-        // Phase 3.3: When the manager is the real native IMFDXGIDeviceManager created
+        // When the manager is the real native IMFDXGIDeviceManager created
         // by mfplat.dll, source reader attributes must stay native COM.
         if (MediaFoundationNativeSourceReaderAttributes.TryCreate(_manager, out object? nativeAttributes, out string reason)
             && nativeAttributes != null)

@@ -34,7 +34,7 @@ internal sealed class MediaFoundationEncodeStats
 }
 
 /// <summary>
-/// Phase 3B memory-sample encoder path.
+/// Memory-sample encoder path.
 /// Produces valid MP4 bytes through Media Foundation without ffmpeg rawvideo stdin.
 /// Uses explicit COM bridge methods and sample buffer conversion.
 /// </summary>

@@ -390,7 +390,7 @@ internal sealed class MediaFoundationMp4SurfaceWriter : IDisposable
                     sourceTexture,
                     packet.Timestamp,
                     TimeSpan.Zero,
-                    (long)frameIndex,
+                    frameIndex,
                     NativeGpuSurfaceSourceKind.EncoderReference,
                     "MediaFoundationSurfaceWriter.Frame" + frameIndex + ".ExistingNv12Reference",
                     false,

@@ -65,7 +65,7 @@ public static class VideoStoryDeliveryPlanBuilder
         var preHoldEnd = story.PreHookDurationSec > 0.001 ? Math.Min(total, Math.Max(0.08, story.PreHookDurationSec)) : 0d;
         var sceneAHoldEnd = VideoStorySceneAHoldPolicy.ResolveHoldEnd(total, plan.Beat1Seconds, delivery);
         // Handoff lasts at least 0.7 s; an unset duration uses 1.65 s.
-        var handoffDuration = Math.Max(0.7, story.Beat1TransitionDurationSec > 0.001 ? story.Beat1TransitionDurationSec : 1.65);
+        var handoffDuration = Math.Max(0.7, story.Beat1TransitionDurationSec > 0.001 ? story.Beat1TransitionDurationSec : VideoStoryEffectDefaults.DefaultTransitionDurationSeconds);
         // The handoff waits for whichever ends later, the pre-hook or the SceneA hold.
         var handoffStart = Math.Max(preHoldEnd, sceneAHoldEnd);
         var handoffEnd = Math.Min(total, handoffStart + handoffDuration);
@@ -75,7 +75,7 @@ public static class VideoStoryDeliveryPlanBuilder
         var (payoffStart, payoffDetonate, payoffAccentStart, payoffEnd) = VideoStorySceneCPayoffPlanner.Resolve(
             total,
             beat3,
-            story.Beat2TransitionDurationSec > 0.001 ? story.Beat2TransitionDurationSec : 1.65,
+            story.Beat2TransitionDurationSec > 0.001 ? story.Beat2TransitionDurationSec : VideoStoryEffectDefaults.DefaultTransitionDurationSeconds,
             story.Beat3EffectDurationSeconds > 0.01 ? story.Beat3EffectDurationSeconds : 1.2);
 
         // The pre-hook segment is only added when a pre-hook exists.

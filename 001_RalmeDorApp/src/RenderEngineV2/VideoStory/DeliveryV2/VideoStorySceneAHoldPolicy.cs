@@ -12,7 +12,7 @@ public static class VideoStorySceneAHoldPolicy
     {
         var delivered = delivery?.SceneAHoldMinSeconds > 0.1 ? delivery.SceneAHoldMinSeconds : 2.1d;
         // The hold always runs 0.04 s past the first beat.
-        var baseHold = Math.Max(beat1Seconds + 0.04, delivered);
+        var baseHold = Math.Max(beat1Seconds + VideoStoryEffectDefaults.BeatStartOffsetSeconds, delivered);
         var ceiling = Math.Max(1.0, totalSeconds * 0.24);
         return Math.Clamp(baseHold, 0.4, ceiling);
     }
