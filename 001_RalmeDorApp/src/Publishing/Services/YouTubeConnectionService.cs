@@ -347,7 +347,7 @@ public sealed class YouTubeConnectionService
         // Only the first channel of the signed-in account is used.
         req.MaxResults = 1;
         var resp = await req.ExecuteAsync(ct).ConfigureAwait(false);
-        var first = resp.Items?.FirstOrDefault() as Channel
+        var first = resp.Items?.FirstOrDefault()
             ?? throw new InvalidOperationException("No YouTube channel was found for the selected Google account.");
         return new ConnectedChannel
         {

@@ -55,9 +55,9 @@ public static class YouTubeThumbnailPreprocessor
         if (File.Exists(outputPath))
         {
             var cachedInfo = new FileInfo(outputPath);
-            // 1843200 bytes is the size ceiling used in every check here; a cached file that is
-            // empty or over it is discarded and rebuilt.
-            if (cachedInfo.Length > 0 && cachedInfo.Length <= 1843200L)
+            // SafeYouTubeThumbnailBytes is the size ceiling used in every check here; a cached file
+            // that is empty or over it is discarded and rebuilt.
+            if (cachedInfo.Length > 0 && cachedInfo.Length <= PublishPreflightService.SafeYouTubeThumbnailBytes)
             {
                 return new YouTubeThumbnailPrepareResult
                 {
@@ -140,7 +140,7 @@ public static class YouTubeThumbnailPreprocessor
         var saved = new FileInfo(outputPath);
         // The written file is measured again and deleted if empty or over the limit, so no
         // oversized file stays behind to be picked up as a cache hit.
-        if (saved.Length <= 0 || saved.Length > 1843200L)
+        if (saved.Length <= 0 || saved.Length > PublishPreflightService.SafeYouTubeThumbnailBytes)
         {
             TryDelete(outputPath);
             throw new InvalidOperationException(
@@ -238,13 +238,13 @@ public static class YouTubeThumbnailPreprocessor
 
             // Steps run from 92 down to 40 and the first result within the limit wins, so quality
             // drops only as far as needed.
-            if (bytes.Length <= 1843200L)
+            if (bytes.Length <= PublishPreflightService.SafeYouTubeThumbnailBytes)
                 return bytes;
         }
 
         // Last holds the quality-40 output, which already failed the loop check, so in practice
         // this falls through to the exception.
-        if (last != null && last.Length <= 1843200L)
+        if (last != null && last.Length <= PublishPreflightService.SafeYouTubeThumbnailBytes)
             return last;
 
         throw new InvalidOperationException(

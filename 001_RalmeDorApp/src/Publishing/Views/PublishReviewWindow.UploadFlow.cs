@@ -44,8 +44,7 @@ public partial class PublishReviewWindow : Window
 				bool wantsYouTube;
 				if (scheduleMode)
 				{
-					CheckBox chkSchedule = this.ChkSchedule;
-					chkSchedule.IsChecked = true;
+					this.ChkSchedule.IsChecked = true;
 				}
 				// The draft is synced after the schedule box is ticked, so preflight sees the
 				// schedule flag.
@@ -55,10 +54,9 @@ public partial class PublishReviewWindow : Window
 				// TikTok is forced off and its checkbox is cleared, so the TikTok branches below
 				// can't run while this stays false.
 				wantsTikTok = false;
-				CheckBox chkTargetTikTok = this.ChkTargetTikTok;
-				if (chkTargetTikTok != null)
+				if (this.ChkTargetTikTok != null)
 				{
-					chkTargetTikTok.IsChecked = false;
+					this.ChkTargetTikTok.IsChecked = false;
 				}
 				PublishPreflightResult preflight = PublishPreflightService.Validate(
 					this.Draft,
@@ -148,12 +146,12 @@ public partial class PublishReviewWindow : Window
 						this.ApplyConnectionUi(connectionResult, null);
 						if (connectionResult.ConnectionHealthState != ConnectionHealthState.Connected)
 						{
-							string message2 = string.IsNullOrWhiteSpace(connectionResult.LastHealthMessage) ? "YouTube connection is not ready. Refresh or reconnect before uploading." : connectionResult.LastHealthMessage;
-							this.TxtUploadError.Text = message2;
+							string healthMessage = string.IsNullOrWhiteSpace(connectionResult.LastHealthMessage) ? "YouTube connection is not ready. Refresh or reconnect before uploading." : connectionResult.LastHealthMessage;
+							this.TxtUploadError.Text = healthMessage;
 							this.TxtUploadError.Visibility = Visibility.Visible;
 							this.SetUploadVisualState(0.0, "Upload blocked: YouTube connection check failed.");
 							this.UpdateUploadButtonsState();
-							MessageBox.Show(this, message2, "YouTube connection not ready", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+							MessageBox.Show(this, healthMessage, "YouTube connection not ready", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 							return;
 						}
 					}
@@ -163,12 +161,12 @@ public partial class PublishReviewWindow : Window
 						this.ApplyTikTokConnectionUi(tikTokHealth);
 						if (tikTokHealth.ConnectionHealthState != ConnectionHealthState.Connected)
 						{
-							string message3 = string.IsNullOrWhiteSpace(tikTokHealth.LastHealthMessage) ? "TikTok connection is not ready. Refresh or reconnect before uploading." : tikTokHealth.LastHealthMessage;
-							this.TxtUploadError.Text = message3;
+							string tikTokMessage = string.IsNullOrWhiteSpace(tikTokHealth.LastHealthMessage) ? "TikTok connection is not ready. Refresh or reconnect before uploading." : tikTokHealth.LastHealthMessage;
+							this.TxtUploadError.Text = tikTokMessage;
 							this.TxtUploadError.Visibility = Visibility.Visible;
 							this.SetUploadVisualState(0.0, "Upload blocked: TikTok connection check failed.");
 							this.UpdateUploadButtonsState();
-							MessageBox.Show(this, message3, "TikTok connection not ready", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+							MessageBox.Show(this, tikTokMessage, "TikTok connection not ready", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 							return;
 						}
 					}
@@ -180,8 +178,8 @@ public partial class PublishReviewWindow : Window
 						{
 							// YouTube occupies the first half of the bar: Progress01 of 0.4
 							// becomes 20, and anything past 1.0 is capped at 50.
-							double num = Math.Max(0.0, Math.Min(100.0, info.Progress01 * 50.0));
-							this.SetUploadVisualState(num, "YouTube: " + info.Stage, this.ResolveUploadStep(num, info.Stage));
+							double percent = Math.Max(0.0, Math.Min(100.0, info.Progress01 * 50.0));
+							this.SetUploadVisualState(percent, "YouTube: " + info.Stage, this.ResolveUploadStep(percent, info.Stage));
 						}, CancellationToken.None).ConfigureAwait(true);
 						uploadResults.Add(uploadResult);
 					}
@@ -191,33 +189,33 @@ public partial class PublishReviewWindow : Window
 						{
 							// TikTok occupies 55–100 when YouTube ran first, otherwise the whole
 							// bar, so the gap from 50 to 55 is never reported.
-							double num = wantsYouTube ? 55.0 : 0.0;
-							double num2 = wantsYouTube ? 45.0 : 100.0;
+							double start = wantsYouTube ? 55.0 : 0.0;
+							double span = wantsYouTube ? 45.0 : 100.0;
 							// Here Progress01 is clamped to 0–100 and divided by 100, which
 							// differs from the 0–1 reading used for YouTube; a value of 50 with
 							// YouTube gives 55 + 0.5 × 45 = 77.5.
-							double num3 = num + (Math.Max(0.0, Math.Min(100.0, info.Progress01)) / 100.0 * num2);
-							this.SetUploadVisualState(num3, "TikTok: " + info.Stage, this.ResolveUploadStep(num3, info.Stage));
+							double percent = start + (Math.Max(0.0, Math.Min(100.0, info.Progress01)) / 100.0 * span);
+							this.SetUploadVisualState(percent, "TikTok: " + info.Stage, this.ResolveUploadStep(percent, info.Stage));
 						}, CancellationToken.None).ConfigureAwait(true);
 						uploadResults.Add(uploadResult);
 					}
 					await this._coordinator.SaveLastDraftAsync(this.Draft).ConfigureAwait(true);
 					string summary = "Upload complete ✅";
-					foreach (PublishResult result2 in uploadResults)
+					foreach (PublishResult result in uploadResults)
 					{
-						if (!string.IsNullOrWhiteSpace(result2.FinalUrl))
+						if (!string.IsNullOrWhiteSpace(result.FinalUrl))
 						{
-							summary = summary + "\n\nVideo: " + result2.FinalUrl;
+							summary = summary + "\n\nVideo: " + result.FinalUrl;
 						}
 						// Each target's result adds its own cover, caption, playlist and
 						// visibility lines in turn, so two targets give two blocks.
-						summary += (result2.ThumbnailUploaded ? "\n✓ Cover uploaded" : "\n• Cover not uploaded / skipped");
-						summary += (result2.CaptionsUploaded ? "\n✓ Captions uploaded" : "\n• Captions not uploaded / skipped");
-						summary += (result2.PlaylistAdded ? ("\n✓ Playlist: " + (result2.PlaylistTitle ?? "added")) : "\n• Playlist skipped");
-						summary = summary + "\n✓ Visibility: " + result2.FinalVisibility;
-						if (!string.IsNullOrWhiteSpace(result2.StudioTask))
+						summary += (result.ThumbnailUploaded ? "\n✓ Cover uploaded" : "\n• Cover not uploaded / skipped");
+						summary += (result.CaptionsUploaded ? "\n✓ Captions uploaded" : "\n• Captions not uploaded / skipped");
+						summary += (result.PlaylistAdded ? ("\n✓ Playlist: " + (result.PlaylistTitle ?? "added")) : "\n• Playlist skipped");
+						summary = summary + "\n✓ Visibility: " + result.FinalVisibility;
+						if (!string.IsNullOrWhiteSpace(result.StudioTask))
 						{
-							summary = summary + "\nNext step: " + result2.StudioTask;
+							summary = summary + "\nNext step: " + result.StudioTask;
 						}
 					}
 					this.SetUploadVisualState(100.0, "Upload finished.", 3);
@@ -241,18 +239,17 @@ public partial class PublishReviewWindow : Window
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
 				// The error is kept on the draft so the save in finally can store it with the
 				// draft.
-				this.Draft.LastUploadError = ex2.Message;
-				this.TxtUploadError.Text = ex2.Message;
+				this.Draft.LastUploadError = ex.Message;
+				this.TxtUploadError.Text = ex.Message;
 				this.TxtUploadError.Visibility = Visibility.Visible;
-				this.TxtPostUploadSummary.Text = "Upload failed: " + ex2.Message;
+				this.TxtPostUploadSummary.Text = "Upload failed: " + ex.Message;
 				// On failure the bar stays at its last value, so the partial progress remains
 				// visible.
 				this.SetUploadVisualState(this.UploadProgress?.Value ?? 0.0, scheduleMode ? "Scheduled upload failed." : "Upload failed.");
-				Serilog.Log.Error(ex2, "[PUBLISH_REVIEW_UPLOAD_FAIL]");
-				MessageBox.Show(this, ex2.Message, "Upload failed", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+				Serilog.Log.Error(ex, "[PUBLISH_REVIEW_UPLOAD_FAIL]");
+				MessageBox.Show(this, ex.Message, "Upload failed", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 			}
 		}
 		finally

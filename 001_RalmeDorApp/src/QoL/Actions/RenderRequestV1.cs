@@ -9,7 +9,7 @@ using System.Linq;
 namespace RalmeDor.App.QoL.Actions;
 
 /// <summary>
-/// QoL v4.3 — Enqueue render for focused card OR UI-selected cards (UI SSOT).
+/// Enqueue render for focused card OR UI-selected cards (UI SSOT).
 /// Uses EngineEventBus.RaiseRenderRequested (no direct GPU work).
 /// </summary>
 internal static class RenderRequestV1

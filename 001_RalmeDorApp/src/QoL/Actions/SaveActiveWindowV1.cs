@@ -6,7 +6,7 @@ using System.Windows;
 namespace RalmeDor.App.QoL.Actions;
 
 /// <summary>
-/// QoL v4.3 — Save SSOT for the currently active window/panel.
+/// Save SSOT for the currently active window/panel.
 /// No ad-hoc: delegates to IQoLSaveTargetV1 implemented by the active window.
 /// </summary>
 internal static class SaveActiveWindowV1

@@ -9,7 +9,7 @@ using System.Linq;
 namespace RalmeDor.App.QoL.Actions;
 
 /// <summary>
-/// QoL v4.3 — Select all cards via SSOT (UI checkboxes).
+/// Select all cards via SSOT (UI checkboxes).
 /// If ObdemexCanvas is available, select-all only works in overview mode.
 /// </summary>
 internal static class SelectAllCardsV1

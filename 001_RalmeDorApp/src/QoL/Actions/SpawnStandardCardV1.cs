@@ -5,7 +5,7 @@ using System;
 namespace RalmeDor.App.QoL.Actions;
 
 /// <summary>
-/// QoL v4.3 — Create Standard Card event (Early Access lockdown).
+/// Create Standard Card event (Early Access lockdown).
 /// Standard Card spawn is disabled in this build; use Story Card for Shorts.
 /// </summary>
 internal static class SpawnStandardCardV1

@@ -6,7 +6,7 @@ using System.Windows;
 namespace RalmeDor.App.QoL.Actions;
 
 /// <summary>
-/// QoL v4.3 — Toggle shortcut overlay via SSOT (ShortcutHelpWindow.Toggle).
+/// Toggle shortcut overlay via SSOT (ShortcutHelpWindow.Toggle).
 /// </summary>
 internal static class ToggleShortcutHelpV1
 {

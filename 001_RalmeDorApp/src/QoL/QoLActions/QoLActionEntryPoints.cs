@@ -14,7 +14,7 @@ namespace RalmeDor.App.QoL.QoLActions;
 /// - [QOL_SELECT_ALL] Counts + results
 /// - [QOL_SELECT_ALL_FAIL] Exceptions with actionable fixes
 /// </summary>
-static class DeleteSelectedCardsActions
+static class QoLActionEntryPoints
 {
     private static readonly ILogger _log = Serilog.Log.ForContext("Component", "QoLActions");
 

@@ -164,9 +164,7 @@ public sealed class RankingIdeaBuilder
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .ToList();
 
-        var items = lines.ToList();
-
-        return items;
+        return lines;
     }
 
     private static bool IsPlaceholderTitle(string title, string topic, int rank)

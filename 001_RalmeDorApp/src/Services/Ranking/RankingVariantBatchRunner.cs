@@ -116,7 +116,7 @@ public sealed class RankingVariantBatchRunner
     /// </summary>
     private static RankingHeader CloneHeader(RankingHeader source, RankingVariantSummary variant)
     {
-        var header = new RankingHeader
+        return new RankingHeader
         {
             Line1Text = source.Line1Text,
             Line2Text = variant.Subtitle,
@@ -167,8 +167,6 @@ public sealed class RankingVariantBatchRunner
             PreviewSummaryText = source.PreviewSummaryText,
             WorkflowSavedAtUtc = source.WorkflowSavedAtUtc
         };
-
-        return header;
     }
 
     private static RankingVariantSummary CloneVariant(RankingVariantSummary source)
@@ -201,7 +199,7 @@ public sealed class RankingVariantBatchRunner
     /// </summary>
     private static RankingSlot CloneSlot(RankingSlot source)
     {
-        var slot = new RankingSlot
+        return new RankingSlot
         {
             SlotId = Guid.NewGuid(),
             RankNumber = source.RankNumber,
@@ -236,6 +234,5 @@ public sealed class RankingVariantBatchRunner
             LastErrorMessage = source.LastErrorMessage,
             State = source.State
         };
-        return slot;
     }
 }

@@ -134,16 +134,16 @@ public sealed class RankingVariantComposer
     }
 
     /// <summary>
-    /// Despite the name, "words" counts characters: 270 characters gives 20 seconds. The result is
+    /// Counts script characters, not words: 270 characters gives 20 seconds. The result is
     /// the larger of that and 2.7 seconds per slot, clamped to 12–35. For example, 5 slots gives
     /// 13.5 seconds.
     /// </summary>
     private static double EstimateRuntime(string? script, int slots)
     {
-        var words = string.IsNullOrWhiteSpace(script) ? 0 : script.Length;
-        var estimatedWords = words / 13.5;
+        var characters = string.IsNullOrWhiteSpace(script) ? 0 : script.Length;
+        var narrationSeconds = characters / 13.5;
         var slotMatch = slots * 2.7;
-        return Math.Max(12, Math.Min(35, Math.Max(estimatedWords, slotMatch)));
+        return Math.Max(12, Math.Min(35, Math.Max(narrationSeconds, slotMatch)));
     }
 
     /// <summary>

@@ -63,10 +63,10 @@ public sealed class VideoThumbnailService
             string hash;
             using (var sha1 = SHA1.Create())
             {
-                byte[] bytes2 = Encoding.UTF8.GetBytes(stamp);
+                byte[] bytes = Encoding.UTF8.GetBytes(stamp);
                 // Keeps the first 12 hex characters (48 bits) of the hash. A name looks like
                 // "clip_" plus those 12 characters plus "_firstframe.png".
-                hash = Convert.ToHexString(sha1.ComputeHash(bytes2)).Substring(0, 12).ToLowerInvariant();
+                hash = Convert.ToHexString(sha1.ComputeHash(bytes)).Substring(0, 12).ToLowerInvariant();
             }
 
             string fileName = Path.GetFileNameWithoutExtension(videoPath) + "_" + hash + "_firstframe.png";

@@ -31,7 +31,7 @@ namespace RalmeDor.App.Views.Components
             // null checks below would otherwise always skip.
             this.InitializeComponent();
 
-            // [WAVE 8] Retire classic standard/ranking spawn buttons.
+            // Retire classic standard/ranking spawn buttons.
             // Keep defensive runtime disable in case old XAML remains in a stale binary.
             if (this.CreateStandardCardButton != null)
             {
@@ -86,7 +86,7 @@ namespace RalmeDor.App.Views.Components
 
         private void OnCreateStandardCardClick(object sender, RoutedEventArgs e)
         {
-            // [WAVE 8] Standard Core is deprecated from legacy spawn path.
+            // Standard Core is deprecated from legacy spawn path.
             e.Handled = true;
             // The click is swallowed and only logged; no card is spawned from this path.
             Serilog.Log.Information("[EA_STANDARD_CREATE_BLOCKED] Source=SidebarTab");
@@ -94,7 +94,7 @@ namespace RalmeDor.App.Views.Components
 
         private void OnCreateRankingCardClick(object sender, RoutedEventArgs e)
         {
-            // [WAVE 8] Ranking Core is deprecated from legacy spawn path.
+            // Ranking Core is deprecated from legacy spawn path.
             e.Handled = true;
             Serilog.Log.Information("[EA_RANKING_CREATE_BLOCKED] Source=SidebarTab");
         }

@@ -60,8 +60,7 @@ namespace RalmeDor.App.Views.Dialogs
                 if (!_isPreviewLoaded)
                 {
                     var provider = new ElevenLabsProvider(_apiKey, _voiceId);
-                    var result = await provider.GenerateSpeechAsync(_originalText ?? string.Empty, null, _cts.Token).ConfigureAwait(true);
-                    _previewAudio = result;
+                    _previewAudio = await provider.GenerateSpeechAsync(_originalText ?? string.Empty, null, _cts.Token).ConfigureAwait(true);
                     _isPreviewLoaded = true;
                 }
 

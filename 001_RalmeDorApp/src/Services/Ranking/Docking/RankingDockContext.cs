@@ -93,7 +93,7 @@ public sealed class RankingDockContext : IRankingDockContext
             ActiveCard = card;
             ActiveCardId = card.Id;
 
-            // Ô£à HYGIENE: ensure the card is registered in GlobalCardStorage
+            // Ensure the card is registered in GlobalCardStorage
             // Why: Start Render resolves cards via GlobalCardStorage; overlays pushed directly
             // via AttachCard() must not fail due to missing storage registration.
             try
@@ -402,7 +402,7 @@ public sealed class RankingDockContext : IRankingDockContext
     }
 
     /* =========================
-       SLOTS (NEXT)
+       SLOTS
        ========================= */
     public void AddSlot()
     {
@@ -600,7 +600,7 @@ public sealed class RankingDockContext : IRankingDockContext
         // A failure to create the connector is only logged and the request continues.
         try
         {
-            // Ô£à Ensure RenderEngine connector exists before publishing RenderRequested
+            // Ensure RenderEngine connector exists before publishing RenderRequested
             // This is defensive only: no RenderEngine API invocation.
             _ = AppRenderEngineConnector.Instance;
 
@@ -616,13 +616,12 @@ public sealed class RankingDockContext : IRankingDockContext
         }
 
         // Execute
-        var id = ActiveCardId;
         // GuardActive only checks ActiveCard, so this relies on ActiveCardId being set together
         // with it, which every assignment here does.
-        cardId = id!.Value;
+        cardId = ActiveCardId!.Value;
 
         // ========================================================
-        // Ô£à START RENDER CARD RESOLUTION HARDENING (CRITICAL)
+        // START RENDER CARD RESOLUTION HARDENING (CRITICAL)
         // Problem:
         //   EngineEventBus.RaiseRenderRequested(cardId) is consumed by
         //   AppRenderEngineConnector, which resolves the card via

@@ -29,7 +29,7 @@ public static class RankingMediaContractValidator
                     "[RC_INPUT_NOT_FOUND] Source file not found.",
                     seg.SourcePath);
 
-            // C1 fail-fast: avoid corrupted/empty downloads + locked files.
+            // Fail fast: avoid corrupted/empty downloads + locked files.
             var fi = new FileInfo(seg.SourcePath);
             // A zero-byte file is rejected up front rather than reaching FFmpeg.
             if (fi.Length == 0) throw new InvalidOperationException("[RC_INPUT_EMPTY] Source file is empty: " + seg.SourcePath);
@@ -55,7 +55,7 @@ public static class RankingMediaContractValidator
             }
         }
 
-        // C2 guard: segment count + duration sanity
+        // Guard: segment count + duration sanity
         RankingSmokeGuards.EnsureSegmentCountLimit(plan, settings.MaxSegments);
         RankingSmokeGuards.EnsureDurationSanity(plan);
     }
