@@ -7,7 +7,7 @@ namespace RalmeDor.Core.Obdemex
     /// <summary>
     /// Simple event mediator (Provider → EventBus → Listeners).
     /// Enables decoupled Card ↔ Element ↔ Part ↔ Engine communication.
-    /// SYNC-V1: Thread-safe with all-locks defense.
+    /// Thread-safe with all-locks defense.
     /// </summary>
     public static class EventBus
     {

@@ -8,7 +8,7 @@ namespace RalmeDor.Core.Obdemex
     /// <summary>
     /// Central registry for all live cards.
     /// Ensures single source of truth and eliminates parameter drilling.
-    /// SYNC-V1: Thread-safe concurrent dictionary.
+    /// Thread-safe concurrent dictionary.
     /// </summary>
     public static class ObdemexCardRegistry
     {

@@ -168,7 +168,7 @@ public sealed class HookPlan
     public int FilmicLateRevealZoneCount { get; set; }
     public double FilmicConfidenceScore { get; set; }
 
-    // Phase 1 authority/retention fields.
+    // Authority/retention fields.
     public bool HookAuthorityLocked { get; set; }
     public bool ForbidDownstreamSyntheticMeaning { get; set; }
     public bool ForbidLegacySemanticFallback { get; set; }

@@ -128,12 +128,12 @@ public sealed class HookNarrativeAnalyzer
 
         // ResolvePrimary matches whole tokens, unlike CountAny, so "flickering" counts as an
         // action but never becomes the primary action.
-        var words2 = words.Select(x => x.ToLowerInvariant()).ToArray();
-        var primarySubject = ResolvePrimary(words2, SubjectWords);
-        var primaryAction = ResolvePrimary(words2, ActionWords);
+        var lowerWords = words.Select(x => x.ToLowerInvariant()).ToArray();
+        var primarySubject = ResolvePrimary(lowerWords, SubjectWords);
+        var primaryAction = ResolvePrimary(lowerWords, ActionWords);
         // Candidate order is the priority: the first list entry present wins, not the first word
         // in the text.
-        var primaryObject = ResolvePrimary(words2, ["light", "lamp", "door", "window", "reflection", "mirror", "face", "eyes", "mouth", "hallway", "corridor", "shadow"]);
+        var primaryObject = ResolvePrimary(lowerWords, ["light", "lamp", "door", "window", "reflection", "mirror", "face", "eyes", "mouth", "hallway", "corridor", "shadow"]);
 
         var descriptor = new HookNarrativeDescriptor
         {

@@ -481,7 +481,7 @@ namespace RalmeDor.Core.Obdemex.HookEngine
     public static class StoryTimingUnitFeatureGate
     {
         /// <summary>
-        /// V1 optional placement substrate is build-enabled by default.
+        /// The optional placement substrate is build-enabled by default.
         /// </summary>
         public const bool UseStoryTimingUnitV1 = true;
 

@@ -84,8 +84,6 @@ public static class SceneProgressScorer
 
         // Passed compares the unclamped blend, while ComplianceScore stores the clamped one; with
         // these weights and 0..1 inputs the two are equal.
-        var resolvedComplianceScore = compliance;
-
         var scorecard = new RetentionPhaseScorecard
         {
             Order = phase.Order,
@@ -95,8 +93,8 @@ public static class SceneProgressScorer
             PressureScore = pressureScore,
             PayoffScore = payoffScore,
             LockResolveScore = lockResolveScore,
-            ComplianceScore = Clamp01(resolvedComplianceScore),
-            Passed = resolvedComplianceScore >= ResolvePassFloor(phase.PhaseRole),
+            ComplianceScore = Clamp01(compliance),
+            Passed = compliance >= ResolvePassFloor(phase.PhaseRole),
         };
 
         // Notes follow the phase's declared contract flags, not the computed scores, so a passing

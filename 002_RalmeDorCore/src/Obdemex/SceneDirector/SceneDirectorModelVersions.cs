@@ -6,35 +6,35 @@ namespace RalmeDor.Core.Obdemex.SceneDirector;
 /// </summary>
 public static class SceneDirectorModelVersions
 {
-    public const int Wave1 = 1;
-    public const int Wave2 = 2;
-    public const int Wave3 = 3;
-    public const int Wave4 = 4;
-    public const int Wave5 = 5;
-    public const int Wave6 = 6;
-    public const int Wave7 = 7;
-    public const int Wave8 = 8;
-    public const int Wave9 = 9;
-    public const int Wave10 = 10;
-    public const int Wave11 = 11;
-    public const int Wave12 = 12;
-    public const int Wave13 = 13;
-    public const int Wave14 = 14;
-    public const int Current = Wave14;
+    public const int Version1 = 1;
+    public const int Version2 = 2;
+    public const int Version3 = 3;
+    public const int Version4 = 4;
+    public const int Version5 = 5;
+    public const int Version6 = 6;
+    public const int Version7 = 7;
+    public const int Version8 = 8;
+    public const int Version9 = 9;
+    public const int Version10 = 10;
+    public const int Version11 = 11;
+    public const int Version12 = 12;
+    public const int Version13 = 13;
+    public const int Version14 = 14;
+    public const int Current = Version14;
 
     public static bool IsSupported(int version)
     {
-        return version is >= Wave1 and <= Current;
+        return version is >= Version1 and <= Current;
     }
 
     /// <summary>
-    /// Clamps into Wave1 to Current, e.g. 0 becomes 1 and 20 becomes 14.
+    /// Clamps into Version1 to Current, e.g. 0 becomes 1 and 20 becomes 14.
     /// </summary>
     public static int Normalize(int version)
     {
-        if (version < Wave1)
+        if (version < Version1)
         {
-            return Wave1;
+            return Version1;
         }
 
         return version > Current ? Current : version;

@@ -116,7 +116,7 @@ public static class SceneDirectorRenderProjectionService
         return new SceneDirectorProjectedPlan
         {
             TimelineRevision = timeline?.Revision ?? 0,
-            ModelVersion = timeline?.ModelVersion ?? 14
+            ModelVersion = timeline?.ModelVersion ?? SceneDirectorModelVersions.Current
         };
     }
 

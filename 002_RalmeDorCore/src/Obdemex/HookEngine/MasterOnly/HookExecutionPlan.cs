@@ -51,7 +51,7 @@ public sealed class HookExecutionSegment
     public HookExecutabilityRequirement ExecutabilityRequirement { get; set; } = HookExecutabilityRequirement.Required;
 
     /// <summary>
-    /// STORY-TIMING-ENGINE-V1 metadata.  This tells why the segment exists and
+    /// Story timing metadata.  This tells why the segment exists and
     /// which story timing unit was honored.
     /// </summary>
     public int StoryTimingUnitIndex { get; set; } = -1;

@@ -597,10 +597,8 @@ public sealed class HookExecutionPlanBuilder
                     // the payoff.
                     var middleNodes = Enumerable.Range(1, nodeCount - 2).ToList();
                     var sceneBRoles = BuildSceneBSteps(Math.Max(2, middleNodes.Count));
-                    var revealABStart = revealABEndSeconds;
-                    var revealBCStart = revealBCStartSeconds;
                     var betweenNodeTransitionDuration = ResolveInternalTransitionDuration(total, middleNodes.Count);
-                    var timeline = BuildNodeTimeline(middleNodes.Count, revealABStart, revealBCStart, betweenNodeTransitionDuration);
+                    var timeline = BuildNodeTimeline(middleNodes.Count, revealABEndSeconds, revealBCStartSeconds, betweenNodeTransitionDuration);
                     for (var idx = 0; idx < middleNodes.Count; idx++)
                     {
                         var nodeIndex = middleNodes[idx];
@@ -1188,11 +1186,10 @@ public sealed class HookExecutionPlanBuilder
 
         if (middleNodes.Count > 0)
         {
-            var revealAbEnd = revealABEnd;
             // The second reveal is kept at least one minimum segment after the first reveal.
-            var revealBcStart = Math.Max(revealAbEnd + minimumBuildSegmentDuration, revealBCStart);
+            var revealBcStart = Math.Max(revealABEnd + minimumBuildSegmentDuration, revealBCStart);
             var betweenNodeTransitionDuration = ResolveInternalTransitionDuration(total, middleNodes.Count);
-            var timeline = BuildNodeTimeline(middleNodes.Count, revealAbEnd, revealBcStart, betweenNodeTransitionDuration);
+            var timeline = BuildNodeTimeline(middleNodes.Count, revealABEnd, revealBcStart, betweenNodeTransitionDuration);
             var sceneBRoles = BuildSceneBSteps(Math.Max(1, middleNodes.Count));
             execution.SceneBBuildStepCount = sceneBRoles.Count;
             execution.SceneBBuildSteps = sceneBRoles;

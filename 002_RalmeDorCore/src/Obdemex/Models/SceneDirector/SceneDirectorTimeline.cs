@@ -11,7 +11,7 @@ namespace RalmeDor.Core.Obdemex.Models.SceneDirector;
 /// </summary>
 public sealed class SceneDirectorTimeline
 {
-    public int ModelVersion { get; set; } = 14;
+    public int ModelVersion { get; set; } = Core.Obdemex.SceneDirector.SceneDirectorModelVersions.Current;
     public int Revision { get; set; }
 
     public bool HasUnsavedChanges { get; set; }
@@ -39,7 +39,7 @@ public sealed class SceneDirectorTimeline
 
     public void UpgradeToCurrentModel()
     {
-        ModelVersion = 14;
+        ModelVersion = Core.Obdemex.SceneDirector.SceneDirectorModelVersions.Current;
         Normalize();
     }
 

@@ -42,7 +42,7 @@ public static class SceneDirectorBaseMotionModeHelper
     }
 
     /// <summary>
-    /// Resolved motion mode for a story. V7 deliberately makes Smooth the default;
+    /// Resolved motion mode for a story. Smooth is deliberately the default;
     /// Deep Motion is only active when explicitly selected.
     /// </summary>
     public static SceneDirectorBaseMotionMode Resolve(VideoStoryCardData? story)
@@ -325,7 +325,7 @@ public static class SceneDirectorBaseMotionModeHelper
     /// <summary>
     /// Shared rule for image, clip, music and low-quality live-preview param objects.
     /// In Video Source mode the motion drives final source framing rather than a hidden underlay.
-    /// V7 anti-ghost: keep camera drift separate from depth pressure and keep source-copy visible.
+    /// Anti-ghost: keep camera drift separate from depth pressure and keep source-copy visible.
     /// </summary>
     public static void ApplyToEffectParams(
         IDictionary<string, double> values,
