@@ -79,8 +79,7 @@ namespace RalmeDor.Core.AutoScan
                     return card;
                 }
 
-                var engineCard = card;
-                engineCard.Slides ??= new List<ObdemexSlide>();
+                card.Slides ??= new List<ObdemexSlide>();
 
                 // Map ImagePaths → Slides (image-first)
                 if (def.ImagePaths != null && def.ImagePaths.Count > 0)

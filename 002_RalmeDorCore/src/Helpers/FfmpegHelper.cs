@@ -178,8 +178,8 @@ namespace RalmeDor.Core.Helpers
                         if (File.Exists(configured))
                         {
                             _resolvedFfmpegPath = configured;
-                            var ffprobe0 = TryLocateBundledFfprobe();
-                            EnsureFfprobeNextTo(configured, ffprobe0);
+                            var bundledFfprobe = TryLocateBundledFfprobe();
+                            EnsureFfprobeNextTo(configured, bundledFfprobe);
                             EngineLog.Info("FFmpeg found via settings", ("Path", configured));
                             return FfmpegStatus.Available;
                         }
@@ -191,8 +191,8 @@ namespace RalmeDor.Core.Helpers
                             {
                                 _resolvedFfmpegPath = resolvedExe;
                                 SettingsService.Current.FfmpegPath = resolvedExe;
-                                var ffprobe1 = TryLocateBundledFfprobe();
-                                EnsureFfprobeNextTo(resolvedExe, ffprobe1);
+                                var bundledFfprobe = TryLocateBundledFfprobe();
+                                EnsureFfprobeNextTo(resolvedExe, bundledFfprobe);
                                 EngineLog.Info("FFmpeg resolved from folder", ("Folder", configured), ("Exe", resolvedExe));
                                 return FfmpegStatus.Available;
                             }
@@ -204,8 +204,8 @@ namespace RalmeDor.Core.Helpers
                     {
                         _resolvedFfmpegPath = localPath;
                         SettingsService.Current.FfmpegPath = localPath;
-                        var ffprobe2 = TryLocateBundledFfprobe();
-                        EnsureFfprobeNextTo(localPath, ffprobe2);
+                        var bundledFfprobe = TryLocateBundledFfprobe();
+                        EnsureFfprobeNextTo(localPath, bundledFfprobe);
                         EngineLog.Info("FFmpeg found locally", ("Path", localPath));
                         return FfmpegStatus.Available;
                     }
@@ -307,7 +307,7 @@ namespace RalmeDor.Core.Helpers
                 if (File.Exists(ffmpegExe))
                 {
                     _resolvedFfmpegPath = ffmpegExe;
-                    var ffprobeExe2 = Path.Combine(ffmpegDir, "ffprobe.exe");
+                    var localFfprobeExe = Path.Combine(ffmpegDir, "ffprobe.exe");
 
                     lock (_lock)
                     {
@@ -323,9 +323,9 @@ namespace RalmeDor.Core.Helpers
                         catch (Exception ex) { Log.Error(ex, "[FFMPEG_SAVE_FAIL] Phase=LocalDetect Path={Path}", SettingsService.Current.FfmpegPath); }
                     }
 
-                    if (!string.IsNullOrWhiteSpace(SettingsService.Current.FfmpegPath) && File.Exists(ffprobeExe2))
+                    if (!string.IsNullOrWhiteSpace(SettingsService.Current.FfmpegPath) && File.Exists(localFfprobeExe))
                     {
-                        EnsureFfprobeNextTo(SettingsService.Current.FfmpegPath, ffprobeExe2);
+                        EnsureFfprobeNextTo(SettingsService.Current.FfmpegPath, localFfprobeExe);
                     }
 
                     Log.Information("[FFMPEG_CHECK] FFmpeg already available at {Path}", ffmpegExe);

@@ -26,7 +26,7 @@ namespace RalmeDor.Core.Services
         private static readonly string AppDataRoot = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "RalmeDor");
-        private static readonly string SettingsFilePath = Path.Combine(AppDataRoot, "settings.json");
+        private static readonly string SettingsFilePath = Path.Combine(AppDataRoot, SettingsFileName);
         private static readonly string LegacyConfigPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json");
         private const string SettingsFileName = "settings.json";
 

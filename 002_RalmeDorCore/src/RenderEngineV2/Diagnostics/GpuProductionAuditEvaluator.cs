@@ -7,7 +7,7 @@ using RalmeDor.Core.RenderEngineV2.Gpu;
 namespace RalmeDor.Core.RenderEngineV2.Diagnostics;
 
 /// <summary>
-/// Diagnostics evaluator for the A-J GPU production rollout. It does not allocate
+/// Diagnostics evaluator for the A-J GPU production audit. It does not allocate
 /// D3D/FFmpeg resources or run Render Cards. It is safe to call after
 /// planning and before/after an actual render as long as the runtime snapshot is provided.
 /// </summary>

@@ -119,7 +119,7 @@ public static class GpuProductionAuditWriter
 
     private static string BuildText(GpuProductionAuditReport report)
     {
-        var sb = new List<string>
+        var lines = new List<string>
         {
             report.Scope,
             report.Summary,
@@ -127,12 +127,12 @@ public static class GpuProductionAuditWriter
         };
         foreach (var item in report.Items ?? System.Array.Empty<GpuProductionAuditItem>())
         {
-            sb.Add($"[{item.Severity}] {item.Category} - {item.Title}");
-            if (!string.IsNullOrWhiteSpace(item.Details)) sb.Add("  " + item.Details);
-            if (!string.IsNullOrWhiteSpace(item.Recommendation)) sb.Add("  Fix: " + item.Recommendation);
+            lines.Add($"[{item.Severity}] {item.Category} - {item.Title}");
+            if (!string.IsNullOrWhiteSpace(item.Details)) lines.Add("  " + item.Details);
+            if (!string.IsNullOrWhiteSpace(item.Recommendation)) lines.Add("  Fix: " + item.Recommendation);
         }
         // Blank Details or Recommendation lines are skipped above, so each item takes one to three
         // lines.
-        return string.Join(System.Environment.NewLine, sb);
+        return string.Join(System.Environment.NewLine, lines);
     }
 }

@@ -5,8 +5,8 @@ using RalmeDor.Core.RenderEngineV2.Jobs;
 namespace RalmeDor.Core.RenderEngineV2.Effects;
 
 /// <summary>
-/// Each capability is a single bit, so combine them with |. The highest bit used is 1 &lt;&lt; 18,
-/// so a new flag starts at 1 &lt;&lt; 19.
+/// Each capability is a single bit, so combine them with |. The highest bit used is 1 &lt;&lt; 29,
+/// so a new flag starts at 1 &lt;&lt; 30.
 /// </summary>
 [Flags]
 public enum EffectCapabilityFlags

@@ -94,8 +94,8 @@ public static class GpuFrameBoundaryCompatibility
         settings.FrameBoundaryConsumerKind = kind.ToString();
         settings.FrameBoundaryReason = string.IsNullOrWhiteSpace(reason) ? kind.ToString() : reason.Trim();
 
-        // Only the assembler kind also sets the assembler flag, which keeps the branch at line 146
-        // true even if the explicit request is cleared later.
+        // Only the assembler kind also sets the assembler flag, which keeps the assembler branch of
+        // ResolveConsumerKind true even if the explicit request is cleared later.
         if (kind == GpuFrameBoundaryConsumerKind.CurrentAssemblerFfmpeg)
         {
             settings.ForceCurrentAssemblerCpuBoundaries = true;

@@ -184,7 +184,7 @@ public static class GpuResourceRuntimeCounters
     /// <summary>
     /// Called only from Reset, inside the Sync lock.
     /// </summary>
-    private static void ResetCategoryABMaster2Counters()
+    private static void ResetCategoryABEncoderInputCounters()
     {
         _gpuPackedNv12ProducedFromResidentSurface = 0;
         _gpuPackedNv12ProducedFromCpuBoundaryUpload = 0;
@@ -310,7 +310,7 @@ public static class GpuResourceRuntimeCounters
     /// <summary>
     /// Copies the encoder-input counters into the snapshot with volatile reads.
     /// </summary>
-    private static void FillCategoryABMaster2Snapshot(GpuResourceRuntimeSnapshot snapshot)
+    private static void FillCategoryABEncoderInputSnapshot(GpuResourceRuntimeSnapshot snapshot)
     {
         snapshot.GpuPackedNv12ProducedFromResidentSurface = Volatile.Read(ref _gpuPackedNv12ProducedFromResidentSurface);
         snapshot.GpuPackedNv12ProducedFromCpuBoundaryUpload = Volatile.Read(ref _gpuPackedNv12ProducedFromCpuBoundaryUpload);
@@ -331,7 +331,7 @@ public static class GpuResourceRuntimeCounters
     }
 
 
-    private static void ResetCategoryCMaster1Counters()
+    private static void ResetCategoryCVideoDecodeCounters()
     {
         _videoDecodePlans = 0;
         _videoDecodeHardwarePlans = 0;
@@ -479,7 +479,7 @@ public static class GpuResourceRuntimeCounters
         Interlocked.Add(ref _videoInputPacketBytes, Math.Max(0, bytes));
     }
 
-    private static void FillCategoryCMaster1Snapshot(GpuResourceRuntimeSnapshot snapshot)
+    private static void FillCategoryCVideoDecodeSnapshot(GpuResourceRuntimeSnapshot snapshot)
     {
         snapshot.VideoDecodePlans = Volatile.Read(ref _videoDecodePlans);
         snapshot.VideoDecodeHardwarePlans = Volatile.Read(ref _videoDecodeHardwarePlans);
@@ -921,8 +921,8 @@ public static class GpuResourceRuntimeCounters
             _gpuFramePacketsCpuBoundaryUpdated = 0;
             // Each counter group has its own reset helper. A new group must be added both here and
             // in Snapshot, or its values will carry over across jobs or never be reported.
-            ResetCategoryABMaster2Counters();
-            ResetCategoryCMaster1Counters();
+            ResetCategoryABEncoderInputCounters();
+            ResetCategoryCVideoDecodeCounters();
             ResetCategoryFTemporalHistoryCounters();
             ResetCategoryEMotionTrackingCounters();
             ResetCategoryGImageMotionCounters();
@@ -1189,8 +1189,8 @@ public static class GpuResourceRuntimeCounters
 
         // The group fillers run after the initializer and before the summary. The summary reads
         // their results, so they must come first.
-        FillCategoryABMaster2Snapshot(snapshot);
-        FillCategoryCMaster1Snapshot(snapshot);
+        FillCategoryABEncoderInputSnapshot(snapshot);
+        FillCategoryCVideoDecodeSnapshot(snapshot);
         FillCategoryFTemporalHistorySnapshot(snapshot);
         FillCategoryEMotionTrackingSnapshot(snapshot);
         FillCategoryGImageMotionSnapshot(snapshot);

@@ -43,8 +43,8 @@ public static class RankingRenderJobBuilder
         var overlayEntries = (card.RankingSlots ?? new List<RankingSlot>())
             .OrderBy(s => s.RankNumber)
             .Select(slot => {
-                // A blank slot color falls back to the default color for that rank number. Line 74
-                // uses the same rule, so the list entry and the highlighted rank agree.
+                // A blank slot color falls back to the default color for that rank number. The slide
+                // loop below uses the same rule, so the list entry and the highlighted rank agree.
                 var color = string.IsNullOrWhiteSpace(slot.RankColorHex) ? GetDefaultRankColor(slot.RankNumber) : slot.RankColorHex;
                 var text = !string.IsNullOrWhiteSpace(slot.OptionalTitle) ? slot.OptionalTitle! : string.Empty;
                 return new RankingOverlayPayload.RankingOverlayEntry { RankNumber = slot.RankNumber, RankColorHex = color, RankText = text };

@@ -73,9 +73,9 @@ public static Result Preprocess(string text)
         // For emotion: on/off directive
         if (key == "emotion")
         {
-            var rawRaw = (rest ?? string.Empty).Trim().ToLowerInvariant();
+            var toggle = (rest ?? string.Empty).Trim().ToLowerInvariant();
             // If there's literally no rest text (e.g. "[emotion]" with nothing after), treat as invalid
-            if (string.IsNullOrWhiteSpace(rawRaw))
+            if (string.IsNullOrWhiteSpace(toggle))
             {
                 invalidCount++;
                 Log.Warning("[VS_TTS_EMOTION_TAG_INVALID] Value=<missing> Fix=Use [emotion on] or [emotion off]");
@@ -85,12 +85,12 @@ public static Result Preprocess(string text)
             // Parse on/off (or variants like true/false, 1/0)
             voice ??= new TtsVoiceSettingsOverride();
             // "auto" is accepted only for emotion, not for speaker_boost.
-            if (rawRaw == "on" || rawRaw == "true" || rawRaw == "1" || rawRaw == "auto")
+            if (toggle == "on" || toggle == "true" || toggle == "1" || toggle == "auto")
             {
                 voice.EnableAutoStyle = true;
                 emotionSpecified = true;
             }
-            else if (rawRaw == "off" || rawRaw == "false" || rawRaw == "0")
+            else if (toggle == "off" || toggle == "false" || toggle == "0")
             {
                 voice.EnableAutoStyle = false;
                 emotionSpecified = true;
@@ -100,7 +100,7 @@ public static Result Preprocess(string text)
                 // An unrecognised emotion value such as "rage" still creates an empty override
                 // object, which is dropped later if nothing else sets a value.
                 invalidCount++;
-                Log.Warning("[VS_TTS_EMOTION_TAG_INVALID] Value={Value} Fix=Use [emotion on] or [emotion off]", rawRaw);
+                Log.Warning("[VS_TTS_EMOTION_TAG_INVALID] Value={Value} Fix=Use [emotion on] or [emotion off]", toggle);
             }
             
             return string.Empty;
@@ -108,8 +108,8 @@ public static Result Preprocess(string text)
 
         if (key == "speaker_boost")
         {
-            var rawRaw = (rest ?? string.Empty).Trim().ToLowerInvariant();
-            if (string.IsNullOrWhiteSpace(rawRaw))
+            var toggle = (rest ?? string.Empty).Trim().ToLowerInvariant();
+            if (string.IsNullOrWhiteSpace(toggle))
             {
                 invalidCount++;
                 Log.Warning("[VS_TTS_SPEAKERBOOST_TAG_INVALID] Value=<missing> Fix=Use [speaker_boost on] or [speaker_boost off]");
@@ -117,18 +117,18 @@ public static Result Preprocess(string text)
             }
             
             voice ??= new TtsVoiceSettingsOverride();
-            if (rawRaw == "on" || rawRaw == "true" || rawRaw == "1")
+            if (toggle == "on" || toggle == "true" || toggle == "1")
             {
                 voice.UseSpeakerBoost = true;
             }
-            else if (rawRaw == "off" || rawRaw == "false" || rawRaw == "0")
+            else if (toggle == "off" || toggle == "false" || toggle == "0")
             {
                 voice.UseSpeakerBoost = false;
             }
             else
             {
                 invalidCount++;
-                Log.Warning("[VS_TTS_SPEAKERBOOST_TAG_INVALID] Value={Value} Fix=Use [speaker_boost on] or [speaker_boost off]", rawRaw);
+                Log.Warning("[VS_TTS_SPEAKERBOOST_TAG_INVALID] Value={Value} Fix=Use [speaker_boost on] or [speaker_boost off]", toggle);
             }
             
             return string.Empty;

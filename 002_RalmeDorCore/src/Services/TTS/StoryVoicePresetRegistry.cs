@@ -80,10 +80,9 @@ LINE: [speaker_boost on] Make it punchy.
             return null;
 
         // Return a copy to avoid mutating the singleton preset.
-        var src = preset.Override;
         // Presets live in a shared static list, so callers must receive a copy they can change
         // freely.
-        return Clone(src);
+        return Clone(preset.Override);
     }
 
     /// <summary>
@@ -181,7 +180,7 @@ LINE: [speaker_boost on] Make it punchy.
     private static IReadOnlyList<StoryVoicePreset> BuildPresets()
     {
         // Clamp to supported ranges in the provider too; this is “nice defaults”.
-        var list = new List<StoryVoicePreset>
+        return new List<StoryVoicePreset>
         {
             new StoryVoicePreset(
                 key: "",
@@ -250,7 +249,5 @@ LINE: [speaker_boost on] Make it punchy.
                 },
                 exampleSnippet: @"[emotion on] ... [speed 0.92] ... [pause 700ms]")
         };
-
-        return list;
     }
 }

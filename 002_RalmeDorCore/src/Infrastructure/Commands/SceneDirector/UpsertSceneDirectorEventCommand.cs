@@ -8,7 +8,7 @@ using SceneDirectorTimelineModel = RalmeDor.Core.Obdemex.Models.SceneDirector.Sc
 namespace RalmeDor.Core.Infrastructure.Commands.SceneDirector;
 
 /// <summary>
-/// SD-MICROCONSOLE-002: adds or replaces one Scene Director event as a reversible command.
+/// Adds or replaces one Scene Director event as a reversible command.
 /// Command history stores the event model directly so redo no longer depends on reparsing node widgets.
 /// </summary>
 public sealed class UpsertSceneDirectorEventCommand : ICommand

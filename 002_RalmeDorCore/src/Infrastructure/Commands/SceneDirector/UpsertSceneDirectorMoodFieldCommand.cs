@@ -6,7 +6,7 @@ using SceneDirectorTimelineModel = RalmeDor.Core.Obdemex.Models.SceneDirector.Sc
 namespace RalmeDor.Core.Infrastructure.Commands.SceneDirector;
 
 /// <summary>
-/// SD-MICROCONSOLE-002: adds or replaces one Scene Director mood field as a reversible command.
+/// Adds or replaces one Scene Director mood field as a reversible command.
 /// Mood fields are stored directly in the timeline model; undo restores or removes the previous snapshot.
 /// </summary>
 public sealed class UpsertSceneDirectorMoodFieldCommand : ICommand

@@ -75,14 +75,14 @@ namespace RalmeDor.Core.Media.Ranking.Preflight
             {
                 return RankingPreflightResult.Fail(new PreflightError { Code = PreflightErrorCode.Unknown, Message = "Preflight cancelled." });
             }
-            catch (SourceErrorException sex)
+            catch (SourceErrorException sourceError)
             {
                 // Preserve stable id if present
                 return RankingPreflightResult.Fail(new PreflightError
                 {
                     Code = PreflightErrorCode.InvalidMedia,
-                    StableId = sex.StableId,
-                    Message = sex.Message
+                    StableId = sourceError.StableId,
+                    Message = sourceError.Message
                 });
             }
             catch (Exception ex)

@@ -1,16 +1,15 @@
 namespace RalmeDor.Core.RenderEngineV2.NativeGpu.FinalOutput;
 
 /// <summary>
-/// Wave 1 + Wave 2 report model for the future MP4/final-clip-complete NativeGpuRenderJobMain backend.
-/// This report deliberately separates frame/timing planning from full output: Wave 2 can prove that a NativeGpu encoder bridge
-/// has been planned and validated, but the current executor still must continue with CurrentRenderGraphFallback until Wave 3
-/// promotes true production closure.
+/// Core and encoder-bridge report model for the future MP4/final-clip-complete NativeGpuRenderJobMain backend.
+/// This report deliberately separates frame/timing planning from full output: the encoder bridge can prove that a NativeGpu encoder bridge
+/// has been planned and validated, but the current executor still must continue with CurrentRenderGraphFallback until production
+/// closure is promoted.
 /// </summary>
 public sealed class NativeGpuFinalOutputBackendContractReport
 {
     /// <summary>
-    /// The version string names W3 although the class summary describes Wave 1 and Wave 2; it is
-    /// reported as is and never compared in this code.
+    /// The version string is reported as is and never compared in this code.
     /// </summary>
     public string ContractVersion { get; set; } = "NativeGpuFinalOutputBackend.W3";
     public bool ContractAvailable { get; set; }
@@ -242,7 +241,7 @@ public sealed class NativeGpuFinalOutputBackendContractReport
     }
 
     /// <summary>
-    /// Refuses promotion, and blocks the report, unless a Wave 2 bridge is already ready.
+    /// Refuses promotion, and blocks the report, unless the encoder bridge is already ready.
     /// </summary>
     public void PromoteProductionClosureWithCurrentAssemblerBridge(string reason)
     {

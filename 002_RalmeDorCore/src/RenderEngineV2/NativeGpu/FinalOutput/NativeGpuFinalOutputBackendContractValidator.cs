@@ -3,7 +3,7 @@ using RalmeDor.Core.RenderEngineV2.Jobs;
 namespace RalmeDor.Core.RenderEngineV2.NativeGpu.FinalOutput;
 
 /// <summary>
-/// Wave 1/2 validator for NativeGpuRenderJobMain final-output contracts.
+/// Validator for NativeGpuRenderJobMain final-output contracts.
 /// It validates the frame/timing core and, when requested, the encoder/MP4 bridge readiness.
 /// Every failed requirement blocks the report and records its own error.
 /// </summary>

@@ -1,10 +1,10 @@
 namespace RalmeDor.Core.RenderEngineV2.NativeGpu.FinalOutput;
 
 /// <summary>
-/// Wave 2 plan for the final GPU frame -> hardware encoder -> MP4 handoff.
+/// Plan for the final GPU frame -> hardware encoder -> MP4 handoff.
 /// This remains separate from NativeGpuFinalOutputPlan so the proven final-output frame plan does not become a long
 /// monolithic object. `CompleteBridgeReady` means all encoder-side proof is present, but `CompleteNativeOutputReady`
-/// stays false until Wave 3 production closure promotion.
+/// stays false until production closure is promoted.
 /// </summary>
 public sealed class NativeGpuFinalOutputEncoderBridgePlan
 {

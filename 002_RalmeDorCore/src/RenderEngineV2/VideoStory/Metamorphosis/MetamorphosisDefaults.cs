@@ -1,7 +1,7 @@
 namespace RalmeDor.Core.RenderEngineV2.VideoStory.Metamorphosis;
 
 /// <summary>
-/// Phase 4 (V2.6): default metamorphosis timing window.
+/// Default metamorphosis timing window.
 /// </summary>
 public static class MetamorphosisDefaults
 {

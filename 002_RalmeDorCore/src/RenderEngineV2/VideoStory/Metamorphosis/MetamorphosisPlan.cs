@@ -68,7 +68,7 @@ namespace RalmeDor.Core.RenderEngineV2.VideoStory.Metamorphosis
 
             // Windows shorter than 0.05 s disable the whole plan rather than rendering a
             // near-instant transition.
-            if (tr1.DurationSec < 0.05)
+            if (tr1.DurationSec < MetamorphosisDefaults.MinWindowSec)
             {
                 disabledReason = $"Transition1 window too small ({tr1.DurationSec:F3}s). Fix=Move Beat2 earlier or increase spacing.";
                 plan = new MetamorphosisPlan { Enabled = false, DisabledReason = disabledReason };
@@ -85,7 +85,7 @@ namespace RalmeDor.Core.RenderEngineV2.VideoStory.Metamorphosis
                 intensity: story.Beat2TransitionIntensity,
                 seed: tr2Seed);
 
-            if (tr2.DurationSec < 0.05)
+            if (tr2.DurationSec < MetamorphosisDefaults.MinWindowSec)
             {
                 disabledReason = $"Transition2 window too small ({tr2.DurationSec:F3}s). Fix=Move Beat3 earlier or increase StoryEnd duration.";
                 plan = new MetamorphosisPlan { Enabled = false, DisabledReason = disabledReason };
@@ -112,9 +112,9 @@ namespace RalmeDor.Core.RenderEngineV2.VideoStory.Metamorphosis
 
             // Each hold gets a floor of 1 ms after the drift correction, so the total can exceed
             // storyEndSec slightly.
-            phaseAStart = Math.Max(0.001, phaseAStart);
-            transitionBetweenAB = Math.Max(0.001, transitionBetweenAB);
-            tailAfterTr2 = Math.Max(0.001, tailAfterTr2);
+            phaseAStart = Math.Max(MetamorphosisDefaults.MinPhaseSec, phaseAStart);
+            transitionBetweenAB = Math.Max(MetamorphosisDefaults.MinPhaseSec, transitionBetweenAB);
+            tailAfterTr2 = Math.Max(MetamorphosisDefaults.MinPhaseSec, tailAfterTr2);
 
             plan = new MetamorphosisPlan
             {
@@ -148,7 +148,7 @@ namespace RalmeDor.Core.RenderEngineV2.VideoStory.Metamorphosis
             // then clamped to the range 0 to 3.
             if (fadeOut <= 0.001)
             {
-                fadeOut = 0.8;
+                fadeOut = MetamorphosisDefaults.DefaultFadeOutSec;
             }
             fadeOut = MetamorphosisDefaults.Clamp(fadeOut, 0.0, 3.0);
 
@@ -163,11 +163,11 @@ namespace RalmeDor.Core.RenderEngineV2.VideoStory.Metamorphosis
             {
                 // The window ends 0.4 s before the next beat, or before story end for the last
                 // transition, but never earlier than its start and never after storyEndSec.
-                endSec = Math.Max(startSec, nextBeatSec.Value - 0.4);
+                endSec = Math.Max(startSec, nextBeatSec.Value - MetamorphosisDefaults.NextBeatLeadSec);
             }
             else
             {
-                endSec = Math.Max(startSec, storyEndSec - 0.4);
+                endSec = Math.Max(startSec, storyEndSec - MetamorphosisDefaults.StoryEndLeadSec);
             }
             endSec = Math.Min(endSec, storyEndSec);
 

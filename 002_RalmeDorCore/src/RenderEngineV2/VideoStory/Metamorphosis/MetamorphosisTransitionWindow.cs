@@ -3,7 +3,7 @@ using System;
 namespace RalmeDor.Core.RenderEngineV2.VideoStory.Metamorphosis;
 
 /// <summary>
-/// Phase 2 (V2.6). Read-only view describing when and how a section's
+/// Read-only view describing when and how a section's
 /// outgoing morph occupies its tail.
 /// </summary>
 public readonly record struct MetamorphosisTransitionWindow(
