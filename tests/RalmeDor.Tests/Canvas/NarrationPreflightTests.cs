@@ -42,41 +42,12 @@ public class NarrationPreflightTests
             Assert.NotNull(result.TimingMap);
             Assert.Equal(2, result.TimingMap!.Sentences.Count);
             Assert.InRange(result.TimingMap.Sentences[^1].EndSeconds, 2.5, 3.1);
-        }
-        finally
-        {
-            settings.FfmpegPath = previous;
-            FfmpegHelper.ResetCachedStatus();
-            Directory.Delete(folder, true);
-        }
-    }
 
-    [Fact]
-    public async Task Own_narration_audio_left_on_the_lines_is_not_reused_once_switched_off()
-    {
-        var folder = Directory.CreateTempSubdirectory("ralmedor-narration-").FullName;
-        var wav = Path.Combine(folder, "voice.wav");
-        using (var p = Process.Start(new ProcessStartInfo("/usr/bin/ffmpeg", $"-v error -y -f lavfi -i sine=frequency=440:duration=3 \"{wav}\"") { RedirectStandardError = true })!)
-        {
-            p.WaitForExit();
-        }
-
-        var story = new VideoStoryCardData();
-        story.StoryLines.Add(new VideoStoryLineData { Text = "The door was open.", OrderIndex = 0, VoiceAudioPath = wav });
-        story.Audio.UseCustomNarrationAudio = false;
-        story.Audio.CustomNarrationAudioPath = wav;
-        var settings = SettingsService.Current;
-        var previous = settings.FfmpegPath;
-        settings.FfmpegPath = "/usr/bin/ffmpeg";
-        FfmpegHelper.ResetCachedStatus();
-        try
-        {
-            Assert.True(await FfmpegHelper.EnsureAvailableAsync());
-
-            var result = await new HookEngineNarrationPreflightService().EnsureNarrationAsync(story, CancellationToken.None);
-
-            Assert.NotEqual(wav, result.AudioPath);
-            Assert.True(result.NeedsSetup, result.Message);
+            // Switched off, the own file left on the lines is not reused: speech must be made again.
+            story.Audio.UseCustomNarrationAudio = false;
+            var switchedOff = await new HookEngineNarrationPreflightService().EnsureNarrationAsync(story, CancellationToken.None);
+            Assert.NotEqual(wav, switchedOff.AudioPath);
+            Assert.True(switchedOff.NeedsSetup, switchedOff.Message);
         }
         finally
         {

@@ -2,6 +2,7 @@ using RalmeDor.App.Services.Rendering.Ranking;
 using RalmeDor.Core.Obdemex.Models.Ranking;
 using RalmeDor.Core.RenderEngineV2.Ranking;
 using Xunit;
+using static RalmeDor.Tests.Story.CaptionReburnTests;
 
 namespace RalmeDor.Tests.Canvas;
 
@@ -75,17 +76,6 @@ public class RankingRenderCommandTests : IDisposable
         var pixel = Ffmpeg($"-ss 4 -i \"{settings.OutputPath}\" -frames:v 1 -f rawvideo -pix_fmt rgb24 -");
 
         Assert.True(pixel[2] > 200 && pixel[0] < 50, $"RGB at 4 s: {pixel[0]},{pixel[1]},{pixel[2]}");
-    }
-
-    private static byte[] Ffmpeg(string args)
-    {
-        var psi = new System.Diagnostics.ProcessStartInfo("/usr/bin/ffmpeg", "-v error -y " + args) { RedirectStandardOutput = true, RedirectStandardError = true };
-        using var p = System.Diagnostics.Process.Start(psi)!;
-        var ms = new MemoryStream();
-        p.StandardOutput.BaseStream.CopyTo(ms);
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, p.StandardError.ReadToEnd());
-        return ms.ToArray();
     }
 
     [Fact]

@@ -167,17 +167,6 @@ public class VideoStoryEffectsTests
     }
 
     private static object? CallApp(string typeName, string method, params object?[] args)
-    {
-        var target = typeof(VsTransitionCpuMode).Assembly
-            .GetType("RalmeDor.App.Effects.Gpu.VideoStory." + typeName, throwOnError: true)!
-            .GetMethod(method, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
-        try
-        {
-            return target.Invoke(null, args);
-        }
-        catch (System.Reflection.TargetInvocationException ex)
-        {
-            throw ex.InnerException!;
-        }
-    }
+        => HeroFx.HeroFxApp.CallStatic(typeof(VsTransitionCpuMode).Assembly
+            .GetType("RalmeDor.App.Effects.Gpu.VideoStory." + typeName, throwOnError: true)!, method, args);
 }

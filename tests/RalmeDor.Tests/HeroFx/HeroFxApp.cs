@@ -12,8 +12,12 @@ internal static class HeroFxApp
     public static Type Type(string name) => App.GetType(Namespace + name, throwOnError: true)!;
 
     public static object? Call(string typeName, string method, params object?[] args)
+        => CallStatic(Type(typeName), method, args);
+
+    /// <summary>Calls a static method of the given type, unwrapping the exception it throws.</summary>
+    public static object? CallStatic(Type type, string method, params object?[] args)
     {
-        var candidates = Type(typeName).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
+        var candidates = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
             .Where(m => m.Name == method && m.GetParameters().Length == args.Length)
             .ToList();
         try

@@ -54,7 +54,8 @@ public class CaptionReburnTests
         Assert.Equal(new[] { "final.mp4" }, Directory.GetFiles(fx.Folder).Select(Path.GetFileName));
     }
 
-    private static byte[] Ffmpeg(string args)
+    /// <summary>Runs Debian's FFmpeg and returns what it writes to stdout.</summary>
+    internal static byte[] Ffmpeg(string args)
     {
         var psi = new ProcessStartInfo("/usr/bin/ffmpeg", "-v error -y " + args) { RedirectStandardOutput = true, RedirectStandardError = true };
         using var p = Process.Start(psi)!;
