@@ -154,6 +154,31 @@ public class VideoStoryEffectsTests
         Assert.True(values["visualProbeEnergySupport"] >= 0.58);
     }
 
+    // A high-tier trail gets its visibility boost above 1, so the A slot is amplified.
+    [Fact]
+    public void VisualProbe_TrailVisibilityBoostAmplifiesTheASlot()
+    {
+        var values = new Dictionary<string, double> { ["BeatFxStrengthTier"] = 2 };
+        var raw = new StoryShaderParamSet(1f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f, 0f);
+
+        var p = (StoryShaderParamSet)CallApp("VisualProbeParamWriter", "EnhanceParamSet", "VS|Beat.MotionTrail", raw, values)!;
+
+        Assert.Equal(1.4, values["sdVisibilityBoost"], 3);
+        Assert.Equal(1.64f, p.A, 3);
+    }
+
+    // Small flicker between frames is damped, while a large change such as motion passes through.
+    [Fact]
+    public void TemporalSmoother_DampsSmallFlickerAndKeepsLargeChanges()
+    {
+        var smoother = new StoryTemporalFrameSmoother("VS|PowerSurge");
+        smoother.Apply(new byte[] { 100, 100, 100, 255, 100, 100, 100, 255 }, 0);
+
+        var output = smoother.Apply(new byte[] { 104, 104, 104, 255, 200, 200, 200, 255 }, 1);
+
+        Assert.Equal(new byte[] { 103, 103, 103, 255, 200, 200, 200, 255 }, output);
+    }
+
     [Fact]
     public void BaseMotion_StaysOffForAnEffectThatDisablesTheUnderlay()
     {

@@ -243,9 +243,8 @@ internal static class VisualProbeParamWriter
             var fxTier = (float)Clamp(ReadRaw(values, "BeatFxStrengthTier", 1.0), 0.0, 2.0);
             var pathPoints = (float)Clamp(ReadRaw(values, "BeatFxPoseTrackPathPoints", ReadRaw(values, "motionFxPathPoints", 0.0)) / 32.0, 0.0, 1.0);
             var particleDensity = Read01f(values, "particleTrailDensity", Read01f(values, "motionFxEmissionDensity", 0.36f));
-            // A visibility boost already seeded by SeedBeatMotionTrailDefaults is at most 1,
-            // because Max clamps to 0..1. The 1.0 lower bound here therefore turns that into a
-            // boost of exactly 1.0, with no amplification.
+            // The visibility boost seeded by SeedBeatMotionTrailDefaults is at least 1.2, or 1.4
+            // at a high tier, and is held to 1.0..1.65 here.
             var visibilityBoost = (float)Clamp(ReadRaw(values, "sdVisibilityBoost", fxTier >= 1.5f ? 1.4 : 1.2), 1.0, 1.65);
             a = Clamp((a * visibilityBoost) + 0.10f + (fxTier * 0.07f), 0.18f, 2.45f);
             b = Clamp(b + 0.20f + (particleDensity * 0.22f) + (pathPoints * 0.14f), 0.10f, 2.20f);
@@ -332,8 +331,8 @@ internal static class VisualProbeParamWriter
         Max(values, "sdSupportImageFusion", imageFusion);
         Max(values, "sdSupportMaterialField", Clamp01(0.25 + (energyPath * 0.42) + (density * 0.18)));
         Max(values, "sdSupportMapConfidence", Clamp01(0.46 + (confidence * 0.32) + (pathPoints * 0.16)));
-        // Max clamps to 0..1, so the stored boost becomes 1 rather than 1.4 or 1.2.
-        Max(values, "sdVisibilityBoost", fxTier >= 1.5 ? 1.4 : 1.2);
+        // The boost is a multiplier above 1, so it is raised without the 0..1 clamp of Max.
+        values["sdVisibilityBoost"] = Math.Max(ReadRaw(values, "sdVisibilityBoost", 0.0), fxTier >= 1.5 ? 1.4 : 1.2);
         Max(values, "sdVisibilityFloor", fxTier >= 1.5 ? 0.30 : 0.23);
     }
 

@@ -68,13 +68,13 @@ public sealed class StoryTemporalFrameSmoother
     {
         var delta = current - previous;
 
-        // Changes under 10 levels pass through unchanged, so small noise is kept and only large
-        // jumps are damped.
-        if (Math.Abs(delta) < 10)
+        // Changes of 10 levels or more pass through unchanged, so motion and cuts stay sharp and
+        // only small flicker is damped.
+        if (Math.Abs(delta) >= 10)
             return current;
 
         // Moves the channel back toward the previous value by the strength fraction. With previous
-        // 100, current 200 and strength 0.3, the result is 200 - 30 = 170.
+        // 100, current 108 and strength 0.25, the result is 108 - 2 = 106.
         var smoothed = current - (delta * strength);
         return (byte)Math.Clamp((int)Math.Round((double)smoothed), 0, 255);
     }
