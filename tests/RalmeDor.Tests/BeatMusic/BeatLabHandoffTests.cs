@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using RalmeDor.App.Features.BeatMusic;
 using RalmeDor.Core.Obdemex.Models.BeatMusic;
 using Xunit;
@@ -86,5 +88,61 @@ public class BeatLabHandoffTests : IDisposable
         // The hero comes back once with its own settings, and at equal times it sorts first.
         Assert.Equal(new[] { "Hold", "Impact Flash", "Punch" }, merged.Select(x => x.Name));
         Assert.Equal(data.EffectChips[0].Intensity, merged.Single(x => x.Name == "Impact Flash").Intensity);
+    }
+
+    private static object PoseTrack(double x)
+    {
+        var app = typeof(BeatMusicBeatAnalyzer).Assembly;
+        var track = Activator.CreateInstance(app.GetType("RalmeDor.App.Features.BeatMusic.BeatLabTargetTrack", true)!)!;
+        track.GetType().GetProperty("DurationSeconds")!.SetValue(track, 2.0);
+        foreach (var time in new[] { 0.0, 2.0 })
+        {
+            var sample = Activator.CreateInstance(app.GetType("RalmeDor.App.Features.BeatMusic.BeatLabTargetTrackSample", true)!)!;
+            sample.GetType().GetProperty("TimeSeconds")!.SetValue(sample, time);
+            var point = Activator.CreateInstance(app.GetType("RalmeDor.App.Features.BeatMusic.BeatLabTargetPoint", true)!)!;
+            point.GetType().GetProperty("X")!.SetValue(point, x);
+            point.GetType().GetProperty("Confidence")!.SetValue(point, 0.9);
+            point.GetType().GetProperty("Source")!.SetValue(point, "Pose");
+            ((IDictionary)sample.GetType().GetProperty("Points")!.GetValue(sample)!)["Core"] = point;
+            ((IList)track.GetType().GetProperty("Samples")!.GetValue(track)!).Add(sample);
+        }
+        return track;
+    }
+
+    [Fact]
+    public void A_video_stamped_with_another_videos_pose_track_gets_its_own_once_it_is_built()
+    {
+        var first = Path.Combine(_dir, "first.mp4");
+        var second = Path.Combine(_dir, "second.mp4");
+        File.WriteAllBytes(first, new byte[16]);
+        File.WriteAllBytes(second, new byte[16]);
+        var stamper = typeof(BeatMusicBeatAnalyzer).Assembly.GetType("RalmeDor.App.Features.BeatMusic.BeatLabRenderPoseTrackStamper", true)!;
+        var builder = typeof(BeatMusicBeatAnalyzer).Assembly.GetType("RalmeDor.App.Features.BeatMusic.BeatLabTargetTrackBuilder", true)!;
+        var lastGood = stamper.GetField("LastGoodModelBackedTrack", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var lastGoodSource = stamper.GetField("LastGoodModelBackedTrackSource", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var (savedTrack, savedSource) = (lastGood.GetValue(null), lastGoodSource.GetValue(null));
+        var builderCache = (IDictionary)builder.GetField("TrackCache", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var key = (string)BeatApp.Call("BeatLabTargetTrackBuilder", "BuildCacheKey", second, 0.0, BeatApp.Call("BeatLabTargetTrackBuilder", "ProbeDuration", second))!;
+        var (firstTrack, secondTrack) = (PoseTrack(0.2), PoseTrack(0.8));
+        try
+        {
+            BeatApp.Call("BeatLabRenderPoseTrackStamper", "RememberGoodTrack", first, firstTrack);
+            var lookup = new object?[] { second, null };
+            Assert.True((bool)BeatApp.Call("BeatLabRenderPoseTrackStamper", "TryGetTrack", lookup)!);
+            Assert.Same(firstTrack, lookup[1]);
+
+            // The editor has since built this video's own track.
+            builderCache[key] = secondTrack;
+            lookup = new object?[] { second, null };
+            Assert.True((bool)BeatApp.Call("BeatLabRenderPoseTrackStamper", "TryGetTrack", lookup)!);
+            Assert.Same(secondTrack, lookup[1]);
+        }
+        finally
+        {
+            builderCache.Remove(key);
+            ((IDictionary)stamper.GetField("Cache", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Remove(second);
+            lastGood.SetValue(null, savedTrack);
+            lastGoodSource.SetValue(null, savedSource);
+        }
     }
 }

@@ -245,12 +245,11 @@ namespace RalmeDor.App.Features.BeatMusic
                 if (!AllowSynchronousRenderPoseTrackBuild())
                 {
                     // With no synchronous build allowed, the most recent model-backed track from
-                    // any path is reused and cached under this path. That path keeps the other
-                    // video's track until the entry is trimmed.
+                    // any path is reused for this call only. It is not cached under this path, so
+                    // a real track for this path wins once the builder has one.
                     if (LastGoodModelBackedTrack != null && LastGoodModelBackedTrack.Samples.Count > 0)
                     {
                         track = LastGoodModelBackedTrack;
-                        Cache[fullPath] = track;
                         Log.Warning("[BEATFX_RENDER_POSE_TRACK_LAST_GOOD_REUSED_V1] Path={Path} Source={Source} Samples={Samples} ModelBacked={ModelBacked} Reason=Avoid synchronous hotpath build while preserving visible tracking/effects.",
                             fullPath, LastGoodModelBackedTrackSource, track.Samples.Count, track.ModelBacked);
                         return true;
@@ -597,7 +596,7 @@ namespace RalmeDor.App.Features.BeatMusic
         /// <summary>
         /// Drops keys in dictionary enumeration order until at most PoseCacheMaxEntries (8) remain,
         /// so this is not a least-recently-used policy and the entry just added can be dropped too.
-        /// It runs only after a synchronous build, so the reuse paths can leave the cache above 8
+        /// It runs only after a synchronous build, so the cache-reuse path can leave the cache above 8
         /// until the next build.
         /// </summary>
         private static void TrimCache()

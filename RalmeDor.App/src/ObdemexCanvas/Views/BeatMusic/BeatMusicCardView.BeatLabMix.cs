@@ -67,8 +67,8 @@ public partial class BeatMusicCardView
                 // showing a stale mix.
                 if (!Model.Data.IsBeatLabDraftCurrent(requestedRevision, requestedSignature))
                 {
-                    _beatLabMixQueued = true;
-                    _beatLabQueuedReason = "Latest Beat Lab edits changed during render.";
+                    _beatLabMixBuildQueued = true;
+                    _beatLabMixQueuedReason = "Latest Beat Lab edits changed during render.";
                     Model.MarkPreviewStale("Beat Lab changed while rendering. Building the latest mix…", true);
                     Log.Warning(
                         "[BEAT_LAB_MIX_STALE_OUTPUT_REJECTED] Card={CardId} Generation={Generation} RenderRevision={RenderRevision} CurrentRevision={CurrentRevision}",
