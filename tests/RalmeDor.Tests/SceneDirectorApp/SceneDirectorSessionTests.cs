@@ -97,4 +97,20 @@ public class SceneDirectorSessionTests
         Assert.True(session.SessionState.IsDirty);
         Assert.Same(session.ActiveTimeline, story.SceneDirector);
     }
+
+    [Fact]
+    public void ShowAllOverlayModeKeepsAnEventFarFromThePlayheadOnStage()
+    {
+        var (session, commands, _) = Open();
+        var effect = Effect();
+        commands.UpsertEvent(effect, "Test", "Add effect");
+        session.SessionState.PlayheadSeconds = 8.0;
+
+        while (session.CycleOverlayVisibilityMode() != SceneDirectorOverlayVisibilityMode.Everything)
+        {
+        }
+
+        Assert.Equal("show all", session.GetOverlayVisibilitySummary());
+        Assert.Contains(session.GetStageVisibleEvents(), x => x.EventId == effect.EventId);
+    }
 }

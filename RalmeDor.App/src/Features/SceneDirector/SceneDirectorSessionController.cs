@@ -1086,7 +1086,7 @@ public sealed class SceneDirectorSessionController
         {
             SceneDirectorOverlayVisibilityMode.CurrentOnly => containsPlayhead || (isSelected && isNearSelection),
             SceneDirectorOverlayVisibilityMode.SelectedOnly => (isSelected && isNearSelection) || (matchesSelectedTarget && isNearPlayhead),
-            SceneDirectorOverlayVisibilityMode.Everything => isNearPlayhead || (isSelected && isNearSelection),
+            SceneDirectorOverlayVisibilityMode.Everything => true,
             _ => isNearPlayhead || (isSelected && isNearSelection)
         };
     }

@@ -57,6 +57,9 @@ public sealed class SceneDirectorLookAuditionPreviewRenderer
             snapshot?.SourcePath ?? "demo",
             snapshot?.IsVideo ?? false,
             previewMode,
+            snapshot?.SelectedTarget is { } target
+                ? FormattableString.Invariant($"{target.XNorm},{target.YNorm},{target.WidthNorm},{target.HeightNorm},{target.RadiusNorm}")
+                : "none",
             item?.LookId ?? "look",
             item?.AccentHex ?? "#47DEFF");
 

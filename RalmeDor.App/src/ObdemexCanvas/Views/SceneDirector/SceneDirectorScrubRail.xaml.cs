@@ -156,11 +156,10 @@ namespace RalmeDor.App.ObdemexCanvas.Views.SceneDirector
         {
             InitializeComponent();
 
-            // The audio engine is disposed when the control unloads. Playing audio after a reload
-            // would use a disposed engine.
+            // Playback stops when the control unloads; the engine stays usable after a reload.
             Unloaded += (_, __) =>
             {
-                _audioPreviewEngine.Dispose();
+                _audioPreviewEngine.StopAsync();
             };
         }
 
