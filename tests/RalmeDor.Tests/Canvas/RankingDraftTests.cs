@@ -1,11 +1,12 @@
 using RalmeDor.App.Services.Ranking;
+using RalmeDor.Core.Obdemex.Models;
 using RalmeDor.Core.Obdemex.Models.Ranking;
 using Xunit;
 
 namespace RalmeDor.Tests.Canvas;
 
-// Card-level services take ObdemexCardData, whose WPF Point/Size fields do not load on Linux, so
-// these go through the parts that work on headers, slots and text.
+// Most cases go through the parts that work on headers, slots and text; the draft case builds a
+// whole ObdemexCardData, which loads here.
 public class RankingDraftTests
 {
     [Fact]
@@ -66,5 +67,21 @@ public class RankingDraftTests
         Assert.False(plan.Enabled);
         Assert.False(plan.RequiresConsent);
         Assert.Equal(0.0, plan.EstimatedCredits);
+    }
+
+    [Fact]
+    public void A_moved_entry_keeps_its_slot_and_the_rank_it_left_gets_a_new_one()
+    {
+        var tacos = new RankingSlot { RankNumber = 2, OptionalTitle = "Tacos" };
+        var card = new ObdemexCardData
+        {
+            RankingSlots = new List<RankingSlot> { new RankingSlot { RankNumber = 1, OptionalTitle = "Pizza" }, tacos }
+        };
+
+        new RankingIdeaBuilder().ApplyDraft(card, "Street food", "", "Tacos\nBurger", 2, "Cinematic", false);
+
+        Assert.Same(tacos, card.RankingSlots[0]);
+        Assert.Equal(new[] { "Tacos", "Burger" }, card.RankingSlots.Select(x => x.OptionalTitle));
+        Assert.Equal(new[] { 1, 2 }, card.RankingSlots.Select(x => x.RankNumber));
     }
 }

@@ -90,4 +90,12 @@ public class RankingRenderCommandTests : IDisposable
         Assert.StartsWith("[RC_FILE_MISSING] SegmentIndex=1", ex.Message);
         Assert.Equal(gone, ex.FileName);
     }
+
+    [Fact]
+    public void A_frozen_plan_keeps_its_stills_as_pictures()
+    {
+        var snapshot = Plan(Image("a.png"), Image("b.png")).FreezeOrThrow();
+
+        Assert.All(snapshot.Segments, s => Assert.Equal(RankingMediaKind.Image, s.Segment.MediaKind));
+    }
 }

@@ -56,6 +56,7 @@ public sealed class RankingIdeaBuilder
         var items = ParseItems(rawItems, desiredCount, topic);
         var explicitItems = ParseExplicitItems(rawItems);
         var rebuilt = new List<RankingSlot>(items.Count);
+        var taken = new HashSet<RankingSlot>();
 
         for (var i = 0; i < items.Count; i++)
         {
@@ -65,9 +66,12 @@ public sealed class RankingIdeaBuilder
 
             RankingSlot existing = null;
             // A slot is reused by matching title first, then by rank, so reordering entries keeps
-            // their assets and query overrides with the entry rather than the position.
+            // their assets and query overrides with the entry rather than the position. A slot
+            // already taken by an earlier entry is not reused again.
             if (!existingByTitle.TryGetValue(key, out existing) && existingByRank.TryGetValue(rank, out var byRank))
                 existing = byRank;
+            if (existing != null && !taken.Add(existing))
+                existing = null;
 
             var slot = existing ?? new RankingSlot { SlotId = Guid.NewGuid(), OwnerCardId = card.Id };
             slot.AttachToCard(card.Id);

@@ -255,7 +255,7 @@ tailSlot.AttachToCard(card.Id);
                 rs.SourcePath,
                 rs.TrimStartSeconds,
                 rs.TrimEndSeconds,
-                RankingMediaKind.Video);
+                rs.MediaKind);
 
             // Create a new timeline segment wrapper with copied timing + rebuild chain refs
             var copied = new RankingTimelineSegment(

@@ -26,19 +26,28 @@ public partial class CardProgressDock : UserControl
     private double _lastProgress;
     private string _lastTitle = "Ready to render";
     private string _lastStage = "Waiting for render";
+    private string? _pushedCardState;
 
     public CardProgressDock()
     {
         InitializeComponent();
 
         // The timer runs at Background priority, below rendering and input. It re-reads the card
-        // every 450 ms.
+        // every 450 ms, except while state pushed by SetProgress or SetError is shown and the card
+        // has not changed since.
         _pollTimer = new DispatcherTimer(DispatcherPriority.Background)
         {
             Interval = TimeSpan.FromMilliseconds(450)
         };
 
-        _pollTimer.Tick += (_, _) => RefreshFromCard();
+        _pollTimer.Tick += (_, _) =>
+        {
+            if (_pushedCardState != ReadCardState())
+            {
+                _pushedCardState = null;
+                RefreshFromCard();
+            }
+        };
 
         Loaded += (_, _) =>
         {
@@ -96,6 +105,7 @@ public partial class CardProgressDock : UserControl
         _lastProgress = value;
         _lastStage = normalizedStage;
         _lastTitle = normalizedTitle;
+        _pushedCardState = ReadCardState();
 
         ApplyVisualState(value, normalizedStage, normalizedTitle, meta, stepLine);
     }
@@ -103,12 +113,14 @@ public partial class CardProgressDock : UserControl
     public void SetIdle(string? stage = null)
     {
         _activeSinceUtc = null;
+        _pushedCardState = null;
         ApplyVisualState(0, string.IsNullOrWhiteSpace(stage) ? "Waiting for render" : stage.Trim(), "Ready to render", "No active job", "○ Prepare   ○ Render   ○ Encode   ○ Publish");
     }
 
     public void SetError(string? stage = null)
     {
         string normalizedStage = string.IsNullOrWhiteSpace(stage) ? "Render failed" : stage.Trim();
+        _pushedCardState = ReadCardState();
         // The bar keeps the last progress from SetProgress, so a failure shows how far the job
         // got.
         ApplyVisualState(_lastProgress, normalizedStage, "Render blocked", BuildElapsedMeta(normalizedStage), "✓ Prepare   ! Render   ○ Encode   ○ Publish");
@@ -189,6 +201,14 @@ public partial class CardProgressDock : UserControl
         {
             SetIdle("Progress unavailable");
         }
+    }
+
+    private string ReadCardState()
+    {
+        object? source = Card ?? DataContext;
+        return source is null
+            ? string.Empty
+            : $"{ReadBool(source, "IsRendering")}|{ReadDouble(source, "RenderProgress")}|{ReadString(source, "RenderStage")}";
     }
 
     private void ApplyVisualState(double progress, string stage, string title, string? meta, string? stepLine)
