@@ -3,6 +3,7 @@ using RalmeDor.Core.RenderEngineV2;
 using RalmeDor.Core.RenderEngineV2.Assembler;
 using RalmeDor.Core.RenderEngineV2.Diagnostics;
 using RalmeDor.Core.RenderEngineV2.Jobs;
+using RalmeDor.Core.RenderEngineV2.Media;
 using RalmeDor.Core.RenderEngineV2.Scheduler;
 using RalmeDor.Core.Services;
 using Xunit;
@@ -127,6 +128,36 @@ public class RenderEngineJobTests : IDisposable
             SettingsService.Current.FfmpegPath = previous;
             FfmpegHelper.ResetCachedStatus();
         }
+    }
+
+    // A stream whose parameter sets are lost makes ffprobe write far more error text than a pipe
+    // holds; the probe still finishes.
+    [Fact]
+    public async Task Video_probe_of_a_damaged_file_finishes()
+    {
+        var path = Path.Combine(_root, "damaged.ts");
+        Story.CaptionReburnTests.Ffmpeg("-f lavfi -i testsrc=size=320x240:rate=30:duration=3 -c:v libx264 -x264-params slices=15 -bsf:v filter_units=remove_types=7|8 -f mpegts " + path);
+
+        var probe = new MediaLoader().ProbeVideoAsync(new VideoMediaSource("v", path));
+
+        Assert.Same(probe, await Task.WhenAny(probe, Task.Delay(TimeSpan.FromSeconds(20))));
+    }
+
+    // Matroska keeps no duration on its streams, so the probe reads the container's.
+    [Fact]
+    public async Task Matroska_video_and_audio_are_probed_with_their_length()
+    {
+        var (video, audio) = (Path.Combine(_root, "clip.mkv"), Path.Combine(_root, "voice.mka"));
+        Story.CaptionReburnTests.Ffmpeg("-f lavfi -i testsrc=size=320x240:rate=30:duration=2 -c:v libx264 " + video);
+        Story.CaptionReburnTests.Ffmpeg("-f lavfi -i sine=duration=2 -c:a libopus " + audio);
+
+        var clip = await new RalmeDor.Core.Media.Sources.SourceMediaProber().ProbeAsync(video, CancellationToken.None);
+        var voice = await new RalmeDor.Core.Media.Sources.SourceMediaProber().ProbeAsync(audio, CancellationToken.None);
+
+        Assert.True(clip!.HasVideo);
+        Assert.Equal(2.0, clip.DurationSeconds, 1);
+        Assert.True(voice!.HasAudio);
+        Assert.Equal(2.0, voice.DurationSeconds, 1);
     }
 
     private sealed class ConfigProvider : IRenderEngineConfigProvider

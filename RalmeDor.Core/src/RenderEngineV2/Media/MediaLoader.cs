@@ -87,8 +87,9 @@ public class MediaLoader
         var path = source.PhysicalPath;
         if (!File.Exists(path)) return null;
 
-        // The parsing below expects bare values one per line: width, height, frame rate, duration.
-        var args = $"-v error -select_streams v:0 -show_entries stream=width,height,avg_frame_rate,duration -of default=noprint_wrappers=1:nokey=1 \"{path}\"";
+        // The parsing below expects bare values one per line: width, height, frame rate, duration,
+        // then the container's duration.
+        var args = $"-v error -select_streams v:0 -show_entries stream=width,height,avg_frame_rate,duration:format=duration -of default=noprint_wrappers=1:nokey=1 \"{path}\"";
         var output = await RunFfprobeAsync(args, ct).ConfigureAwait(false);
 
         if (string.IsNullOrWhiteSpace(output)) return null;
@@ -105,7 +106,9 @@ public class MediaLoader
         var fps = ParseFps(lines[2]);
 
         var dur = ParseDouble(lines[3]);
-        // A duration such as "N/A" parses to 0, so the file is rejected.
+        // A stream duration such as "N/A" (Matroska, WebM) parses to 0, and the container's
+        // duration is taken instead. Without either the file is rejected.
+        if (dur <= 0 && lines.Length > 4) dur = ParseDouble(lines[4]);
         if (dur <= 0) return null;
 
         return new VideoFrameInfo
@@ -131,8 +134,9 @@ public class MediaLoader
         }
 
         // ffprobe prints the fields in its own order (sample_rate, channels, duration), not in the
-        // order they are asked for, so each line keeps its key and is read by it.
-        var args = $"-v error -select_streams a:0 -show_entries stream=duration,channels,sample_rate -of default=noprint_wrappers=1 \"{path}\"";
+        // order they are asked for, so each line keeps its key and is read by it. The container's
+        // duration comes last.
+        var args = $"-v error -select_streams a:0 -show_entries stream=duration,channels,sample_rate:format=duration -of default=noprint_wrappers=1 \"{path}\"";
         var output = await RunFfprobeAsync(args, ct).ConfigureAwait(false);
 
         if (string.IsNullOrWhiteSpace(output)) return null;
@@ -141,9 +145,10 @@ public class MediaLoader
         if (lines.Length < 3) return null;
         string Field(string key) => lines.FirstOrDefault(l => l.StartsWith(key + "=", StringComparison.Ordinal))?[(key.Length + 1)..] ?? string.Empty;
 
-        // An unparsable duration becomes zero instead of failing. Channels fall back to 2 and the
-        // sample rate to 44100.
+        // A stream duration of "N/A" falls back to the container's; an unparsable duration becomes
+        // zero instead of failing. Channels fall back to 2 and the sample rate to 44100.
         var duration = ParseDouble(Field("duration"));
+        if (duration <= 0) duration = ParseDouble(lines[^1].StartsWith("duration=", StringComparison.Ordinal) ? lines[^1][9..] : string.Empty);
         if (!int.TryParse(Field("channels"), out var channels)) channels = 2;
         if (!int.TryParse(Field("sample_rate"), out var sampleRate)) sampleRate = 44100;
 
@@ -188,7 +193,10 @@ public class MediaLoader
             throw new InvalidOperationException(
                 $"[FFPROBE_START_FAIL] Failed to start ffprobe. Path='{startInfo.FileName}'. Fix: Ensure ffprobe.exe exists next to ffmpeg.exe or in RalmeDor\\ffmpeg\\.", ex);
         }
+        // Drained alongside stdout so a long error text cannot fill its pipe and block ffprobe.
+        var errorDrain = proc.StandardError.ReadToEndAsync();
         var resultUtf8 = await proc.StandardOutput.ReadToEndAsync().ConfigureAwait(false);
+        await errorDrain.ConfigureAwait(false);
 
         await proc.WaitForExitAsync(ct).ConfigureAwait(false);
         return resultUtf8;
