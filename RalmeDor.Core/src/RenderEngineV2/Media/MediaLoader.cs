@@ -148,7 +148,7 @@ public class MediaLoader
         // A stream duration of "N/A" falls back to the container's; an unparsable duration becomes
         // zero instead of failing. Channels fall back to 2 and the sample rate to 44100.
         var duration = ParseDouble(Field("duration"));
-        if (duration <= 0) duration = ParseDouble(lines[^1].StartsWith("duration=", StringComparison.Ordinal) ? lines[^1][9..] : string.Empty);
+        if (duration <= 0) duration = ParseDouble(lines.LastOrDefault(l => l.StartsWith("duration=", StringComparison.Ordinal))?["duration=".Length..] ?? string.Empty);
         if (!int.TryParse(Field("channels"), out var channels)) channels = 2;
         if (!int.TryParse(Field("sample_rate"), out var sampleRate)) sampleRate = 44100;
 
